@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Holds no members or behavior.
+/// </summary>
+public class ChoreographyTargetTestingTool : MonoBehaviour
+{
+}

@@ -1,0 +1,143 @@
+using System.Collections.Generic;
+using System.IO;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using UnityEngine;
+
+public static class RoomDialogueCatalog
+{
+  public const string FolderName = "room-dialogue";
+  public const string CastFolderName = "cast";
+  /// <summary>
+  /// Caches keep failed loads too, as empty data, so a missing file is logged only once until
+  /// ClearCache.
+  /// </summary>
+  private static readonly Dictionary<string, RoomDialogueData> cache = new Dictionary<string, RoomDialogueData>();
+  private static readonly Dictionary<string, RoomDialogueCast> castCache = new Dictionary<string, RoomDialogueCast>();
+
+  public static string DirectoryPath
+  {
+    get => Path.Combine(Application.streamingAssetsPath, "grid", "room-dialogue");
+  }
+
+  public static string CastDirectoryPath => Path.Combine(RoomDialogueCatalog.DirectoryPath, "cast");
+
+  public static string FilePath(string roomId)
+  {
+    return Path.Combine(RoomDialogueCatalog.DirectoryPath, $"{roomId}.json");
+  }
+
+  public static string CastFilePath(string castId)
+  {
+    return Path.Combine(RoomDialogueCatalog.CastDirectoryPath, $"{castId}.json");
+  }
+
+  public static RoomDialogueData Get(string roomId)
+  {
+    // A null or empty id is never cached and gives fresh empty data each time.
+    if (string.IsNullOrEmpty(roomId))
+      return RoomDialogueData.Empty(roomId);
+    RoomDialogueData roomDialogueData;
+    if (RoomDialogueCatalog.cache.TryGetValue(roomId, out roomDialogueData))
+      return roomDialogueData;
+    RoomDialogueData empty = RoomDialogueCatalog.Load(roomId) ?? RoomDialogueData.Empty(roomId);
+    RoomDialogueCatalog.cache[roomId] = empty;
+    return empty;
+  }
+
+  public static bool Exists(string roomId)
+  {
+    return !string.IsNullOrEmpty(roomId) && File.Exists(RoomDialogueCatalog.FilePath(roomId));
+  }
+
+  public static void ClearCache()
+  {
+    RoomDialogueCatalog.cache.Clear();
+    RoomDialogueCatalog.castCache.Clear();
+  }
+
+  public static RoomDialogueCast GetCast(string castId)
+  {
+    // An empty cast id returns a new empty cast that is not cached.
+    if (string.IsNullOrEmpty(castId))
+      return new RoomDialogueCast()
+      {
+        characters = new List<RoomDialogueCharacter>()
+      };
+    RoomDialogueCast cast;
+    if (RoomDialogueCatalog.castCache.TryGetValue(castId, out cast))
+      return cast;
+    RoomDialogueCast empty = RoomDialogueCatalog.LoadJson<RoomDialogueCast>(RoomDialogueCatalog.CastFilePath(castId), $"cast '{castId}'") ?? new RoomDialogueCast()
+    {
+      castId = castId,
+      characters = new List<RoomDialogueCharacter>()
+    };
+    // Fills gaps from partial JSON so callers can loop over characters without null checks.
+    if (empty.characters == null)
+      empty.characters = new List<RoomDialogueCharacter>();
+    if (empty.castId == null)
+      empty.castId = castId;
+    RoomDialogueCatalog.castCache[castId] = empty;
+    return empty;
+  }
+
+  private static RoomDialogueData Load(string roomId)
+  {
+    RoomDialogueData empty = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
+    if (empty == null)
+      return (RoomDialogueData) null;
+    if (empty.roomId == null)
+      empty.roomId = roomId;
+    if (empty.characters == null)
+      empty.characters = new List<RoomDialogueCharacter>();
+    if (empty.dialogueSequences == null)
+      empty.dialogueSequences = new List<RoomDialogueSequence>();
+    // The shared cast merges after the room's own characters, so room entries win on duplicate
+    // ids.
+    RoomDialogueCatalog.MergeSharedCast(empty);
+    Debug.Log((object) $"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{empty.characters.Count} characters, {empty.dialogueSequences.Count} sequences"}");
+    return empty;
+  }
+
+  private static void MergeSharedCast(RoomDialogueData data)
+  {
+    if (string.IsNullOrEmpty(data.cast))
+      return;
+    foreach (RoomDialogueCharacter character in RoomDialogueCatalog.GetCast(data.cast).characters)
+    {
+      // Cast entries that are null, have no id, or whose id is already present are skipped.
+      if (character != null && !string.IsNullOrEmpty(character.id) && data.FindCharacter(character.id) == null)
+        data.characters.Add(character);
+    }
+  }
+
+  private static T LoadJson<T>(string filePath, string label) where T : class
+  {
+    if (!File.Exists(filePath))
+    {
+      Debug.LogError((object) $"[RoomDialogueCatalog] No dialogue file for {label} at {filePath}");
+      return (T) null;
+    }
+    try
+    {
+      JsonSerializerSettings serializerSettings = new JsonSerializerSettings()
+      {
+        Converters = {
+          (JsonConverter) new StringEnumConverter()
+        }
+      };
+      serializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
+      JsonSerializerSettings serializer = serializerSettings;
+      T obj = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), serializer);
+      // A JSON null document gives null with a log; a malformed one is caught below.
+      if ((object) obj == null)
+        Debug.LogError((object) $"[RoomDialogueCatalog] Dialogue file for {label} parsed to nothing");
+      return obj;
+    }
+    catch (JsonException ex)
+    {
+      Debug.LogError((object) $"[RoomDialogueCatalog] Could not parse dialogue for {label}: {ex.Message}");
+      return default (T);
+    }
+  }
+}

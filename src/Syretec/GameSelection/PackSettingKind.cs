@@ -1,0 +1,8 @@
+namespace Syretec.GameSelection
+{
+    public enum PackSettingKind
+    {
+        Choice,
+        Toggle,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Syretec.Quality
+{
+    /// <summary>
+    /// Tiers run from lowest to highest, so comparing values orders quality.
+    /// </summary>
+    public enum QualityTier
+    {
+        VeryLow,
+        Low,
+        Medium,
+        High,
+    }
+}

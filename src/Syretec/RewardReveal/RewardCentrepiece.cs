@@ -1,0 +1,9 @@
+namespace Syretec.RewardReveal
+{
+    public enum RewardCentrepiece
+    {
+        ItemIcon,
+        SkinSilhouette,
+        Portrait,
+    }
+}

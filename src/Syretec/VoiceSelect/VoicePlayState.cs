@@ -1,0 +1,9 @@
+namespace Syretec.VoiceSelect
+{
+    public enum VoicePlayState
+    {
+        Idle,
+        Loading,
+        Speaking,
+    }
+}

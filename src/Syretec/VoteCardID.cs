@@ -1,0 +1,119 @@
+namespace Syretec
+{
+    /// <summary>
+    /// Card ids are compared as strings; the values, including the all-caps one, must stay as
+    /// written.
+    /// </summary>
+    public static class VoteCardID
+    {
+        public const string Bonk = "Bonk";
+        public const string Dogpile = "Dogpile";
+        public const string RizzUp = "RizzUp";
+        public const string STRENGTH = "STRENGTH";
+        public const string GalaxyBrain = "GalaxyBrain";
+        public const string Zoomies = "Zoomies";
+        public const string RollTheBones = "RollTheBones";
+        public const string ChaosDie = "ChaosDie";
+        public const string Sneeze = "Sneeze";
+        public const string NaturalTwenty = "NaturalTwenty";
+        public const string SecondWind = "SecondWind";
+        public const string GroupHug = "GroupHug";
+        public const string PatchUp = "PatchUp";
+        public const string Revive = "Revive";
+        public const string HypeUp = "HypeUp";
+        public const string WallOfMeat = "WallOfMeat";
+        public const string Bodyguard = "Bodyguard";
+        public const string TrashTalk = "TrashTalk";
+        public const string PocketSand = "PocketSand";
+        public const string Loot = "Loot";
+        public const string Plunder = "Plunder";
+        public const string LootTheBody = "LootTheBody";
+        public const string CharityPunch = "CharityPunch";
+        public const string GlassCannon = "GlassCannon";
+        public const string BeAHero = "BeAHero";
+        public const string Mog = "Mog";
+        public const string Flee = "Flee";
+        public const string HuntersMark = "HuntersMark";
+        public const string PrayerCircle = "PrayerCircle";
+        public const string Sanctuary = "Sanctuary";
+        public const string Fireball = "Fireball";
+        public const string Smite = "Smite";
+        public const string StickyFingers = "StickyFingers";
+        public const string BigChop = "BigChop";
+        public const string ShieldBash = "ShieldBash";
+        public const string LifeDrain = "LifeDrain";
+        public const string ChainLightning = "ChainLightning";
+        public const string ViciousMockery = "ViciousMockery";
+        public const string KnifeJuggling = "KnifeJuggling";
+        public const string PoisonBlade = "PoisonBlade";
+        public const string EloilsVolley = "EloilsVolley";
+        public const string Whack = "Whack";
+        public const string BigWhack = "BigWhack";
+        public const string Sweep = "Sweep";
+        public const string WildSwing = "WildSwing";
+        public const string CheapShot = "CheapShot";
+        public const string VenomSpit = "VenomSpit";
+        public const string Mug = "Mug";
+        public const string Pummel = "Pummel";
+        public const string Heckle = "Heckle";
+        public const string Extortion = "Extortion";
+        public const string PocketThePile = "PocketThePile";
+        public const string LickWounds = "LickWounds";
+        public const string Rally = "Rally";
+        public const string Curse = "Curse";
+        public const string CallNames = "CallNames";
+        public const string ShellUp = "ShellUp";
+        public const string LegIt = "LegIt";
+        public const string GobboSwarm = "GobboSwarm";
+        public const string NickYerPurse = "NickYerPurse";
+        public const string TorchIt = "TorchIt";
+        public const string Berserk = "Berserk";
+        public const string SnackBreak = "SnackBreak";
+        public const string Wail = "Wail";
+        public const string SoulSiphon = "SoulSiphon";
+        public const string PhaseShift = "PhaseShift";
+        public const string Terrify = "Terrify";
+        public const string DarkPact = "DarkPact";
+        public const string Chomp = "Chomp";
+        public const string Pounce = "Pounce";
+        public const string Web = "Web";
+        public const string Venom = "Venom";
+        public const string Splash = "Splash";
+        public const string Maul = "Maul";
+        public const string Pickpocket = "Pickpocket";
+        public const string Volley = "Volley";
+        public const string AimedShot = "AimedShot";
+        public const string Shakedown = "Shakedown";
+        public const string FanOfKnives = "FanOfKnives";
+        public const string HealthInspection = "HealthInspection";
+        public const string EvilEye = "EvilEye";
+        public const string PinDoll = "PinDoll";
+        public const string Hexbolt = "Hexbolt";
+        public const string HexWard = "HexWard";
+        public const string BloodPact = "BloodPact";
+        public const string TrollSweep = "TrollSweep";
+        public const string Regenerate = "Regenerate";
+        public const string Gore = "Gore";
+        public const string ChestBump = "ChestBump";
+        public const string MoltenVenom = "MoltenVenom";
+        public const string Swallow = "Swallow";
+        public const string GoldenHoard = "GoldenHoard";
+        public const string TailSwipe = "TailSwipe";
+        public const string Roar = "Roar";
+        public const string ShedSkin = "ShedSkin";
+        public const string Stomp = "Stomp";
+        public const string LootMillion = "LootMillion";
+        public const string SuperBlast = "SuperBlast";
+        public const string WhackThePinata = "WhackThePinata";
+        public const string HonorDuel = "HonorDuel";
+        public const string SynchronizedMog = "SynchronizedMog";
+        public const string Truce = "Truce";
+        public const string BigRedButton = "BigRedButton";
+        public const string SmallBlueButton = "SmallBlueButton";
+        public const string Squish = "Squish";
+        public const string SquishEveryoneElse = "SquishEveryoneElse";
+        public const string TaxCollector = "TaxCollector";
+        public const string PassTheHat = "PassTheHat";
+    }
+
+}

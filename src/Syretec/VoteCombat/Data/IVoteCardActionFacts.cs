@@ -1,0 +1,7 @@
+namespace Syretec.VoteCombat.Data
+{
+    public interface IVoteCardActionFacts
+    {
+        VoteCardActionFact Of(string actionId);
+    }
+}
