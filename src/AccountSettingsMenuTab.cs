@@ -277,7 +277,7 @@ public class AccountSettingsMenuTab : SettingsMenuTab
         ShowInfo();
         infoLabel.text = string.IsNullOrEmpty(message) ? Localization.T("settings.signUpInfo") : message;
         if (kit != null)
-            infoLabel.color = kit.Ink(isError ? HostInk.Accent : HostInk.Muted);
+            infoLabel.color = kit.Ink(isError ? HostInk.Rust : HostInk.Muted);
         // The default text is not logged.
         if (string.IsNullOrEmpty(message)) return;
         if (isError) Debug.LogWarning(message);

@@ -3,6 +3,8 @@ using System.Collections;
 using System.Collections.Generic;
 using Syretec;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
+using Syretec.Labyrinth;
 
 /// <summary>
 /// The Art Gallery room: a drawing contest judged on the day's theme. Two artists' premade paintings hang

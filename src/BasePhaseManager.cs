@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Syretec;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Abstract base class for all game phase managers.

@@ -122,7 +122,7 @@ public abstract class CharacterRepresentation : MonoBehaviour
         }
 
         // Neutral skips the variant lookup, since "state.idle.Neutral" is never tried.
-        if (CurrentEmotion != CharacterEmotion.Neutral)
+        if (CurrentEmotion != CharacterEmotion.None)
         {
             var emotionState = $"{RESPONSE_STATE_IDLE}.{CurrentEmotion}";
             // ActivateResponse returns false when the key isn't authored, which lets execution

@@ -63,7 +63,7 @@ public class CharacterRosterManager
             var p = kvp.Value;
             if (p == null) continue;
             // Players with no character chosen get no entry and claim nothing.
-            if (p.Character == LeHavreCharacter.None) continue;
+            if (p.Character == Syretec.CharacterId.None) continue;
             var characterId = p.Character.ToString();
             // Dictionary order decides who wins when two players share a character: the first adds
             // it, and a later one only claims it if the first is no longer holding it.

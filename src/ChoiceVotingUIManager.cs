@@ -1,6 +1,7 @@
 using UnityEngine;
 using System.Collections.Generic;
 using Syretec;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Manages the UI display for choice voting

@@ -10,7 +10,7 @@ using System.Collections.Generic;
 /// steers a shot plan with hysteresis so it never flickers between speakers.
 /// </para>
 /// </summary>
-public class CinematicShotPlanner
+public partial class CinematicShotPlanner
 {
     /// <summary>What the shot should frame on.</summary>
     public enum ShotKind { None, Closeup, GroupShot, Overview }

@@ -6,6 +6,7 @@ using Syretec;
 using Syretec.VoteCombat.Core;
 using Syretec.VoteCombat.Host;
 using Syretec.Achievements;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Handles what follows a finished encounter: archives the result, asks for the post-combat
@@ -114,7 +115,7 @@ public class CombatOutcomeHandler
 
         // A victory that ended the quest goes to GameOver after the final narration, not to
         // ReadingPrompt.
-        if (outcome.Result == CombatResult.Victory && context.QuestState != QuestState.Active)
+        if (outcome.Result == CombatResult.Win && context.QuestState != QuestState.Questing)
         {
             Debug.Log($"[CombatOutcomeHandler] Quest already ended ({context.QuestState}) after combat victory; skipping ReadingPrompt.");
             yield return PresentFinalNarration(narrative);

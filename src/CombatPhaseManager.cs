@@ -4,6 +4,7 @@ using Syretec.VoteCombat;
 using Syretec.VoteCombat.Host;
 using Syretec.VoteCombat.Stage;
 using Syretec.VoteCombat.UI;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// CombatPhaseManager manages the Combat phase for TurnManager:

@@ -5,6 +5,7 @@ using Syretec;
 using Syretec.Dungeon;
 using Syretec.Labyrinth;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// The Custom Enemy room is a giant crate in an otherwise plain generated

@@ -5,6 +5,7 @@ using Syretec;
 using Syretec.Dungeon;
 using Syretec.Labyrinth;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Lions Labyrinth — the custom nonsense trap (Eloil's room).

@@ -135,7 +135,7 @@ public class DialogueUIMenu : MenuPanelController, IGridDialogueBox
             return instance;
         }
 
-        var prefabInstance = await AddressablePrefabService.Instance.GetOrInstantiateAsync(AddressablePrefabKeys.DialogueUIMenu, parent);
+        var prefabInstance = await AddressablePrefabService.Instance.GetOrInstantiateAsync(Address.Menu.DialogueUI, parent);
         if (prefabInstance == null)
         {
             Debug.LogWarning("[DialogueUIMenu] Failed to load prefab.");
@@ -156,7 +156,7 @@ public class DialogueUIMenu : MenuPanelController, IGridDialogueBox
     public static void ReleaseInstance()
     {
         instance = null;
-        AddressablePrefabService.Instance.DestroySingleton(AddressablePrefabKeys.DialogueUIMenu);
+        AddressablePrefabService.Instance.DestroySingleton(Address.Menu.DialogueUI);
     }
 
     private void OnDestroy()

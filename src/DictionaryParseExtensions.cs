@@ -96,7 +96,7 @@ public static class DictionaryParseExtensions
     /// for all non-string runtime types (<c>int</c>, <c>long</c>,
     /// <c>double</c>, <c>bool</c>, etc.).
     /// </summary>
-    public static string AsString(object raw)
+    public static string AsString(this object raw)
     {
         return raw switch
         {
@@ -111,7 +111,7 @@ public static class DictionaryParseExtensions
     /// Handles <c>int</c>, <c>long</c>, <c>double</c>, <c>float</c>, <c>bool</c>, and <c>string</c> representations.
     /// Returns <paramref name="fallback"/> on null or unparseable input.
     /// </summary>
-    public static int AsInt(object raw, int fallback = 0)
+    public static int AsInt(this object raw, int fallback = 0)
     {
         switch (raw)
         {
@@ -141,7 +141,7 @@ public static class DictionaryParseExtensions
     /// Handles <c>long</c>, <c>int</c>, <c>double</c>, and <c>string</c> representations.
     /// Returns <paramref name="fallback"/> on null or unparseable input.
     /// </summary>
-    public static long AsLong(object raw, long fallback = 0L)
+    public static long AsLong(this object raw, long fallback = 0L)
     {
         switch (raw)
         {
@@ -167,7 +167,7 @@ public static class DictionaryParseExtensions
     /// <c>"1"/"0"</c>, and numeric <c>int</c>/<c>long</c> (0 = false, nonzero = true).
     /// Returns <paramref name="fallback"/> on null or unparseable input.
     /// </summary>
-    public static bool AsBool(object raw, bool fallback = false)
+    public static bool AsBool(this object raw, bool fallback = false)
     {
         switch (raw)
         {

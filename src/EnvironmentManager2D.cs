@@ -656,6 +656,11 @@ public class EnvironmentManager2D : MonoBehaviour, IEnvironmentManager
         return visibleCharacterIds.ToList();
     }
 
+    public List<QuestCharacter> GetVisibleCharacters()
+    {
+        return visibleCharacterIds.Where(characterRoster.ContainsKey).Select(id => characterRoster[id]).ToList();
+    }
+
     public void SetCharacterEmotion(string characterId, CharacterEmotion emotion)
     {
         if (!characterRoster.TryGetValue(characterId, out QuestCharacter character))
@@ -697,7 +702,7 @@ public class EnvironmentManager2D : MonoBehaviour, IEnvironmentManager
             killed,
             revived,
             IsAutoShownQuestWideCharacter,
-            keepAlive: castDecorator.IsPinned);
+            pinned: castDecorator.IsPinned);
 
         // Deaths run first, then hides, revivals and shows; a character both killed and shown is
         // handled by the planner's lists.
@@ -718,7 +723,7 @@ public class EnvironmentManager2D : MonoBehaviour, IEnvironmentManager
     {
         return characterRoster.TryGetValue(characterId, out QuestCharacter character) &&
                character.IsQuestWide &&
-               character.Type == CharacterCanvasType.InScene &&
+               character.Type == SceneCharacterType.InScene &&
                inSceneSlots.ContainsKey(characterId) &&
                !deadCharacterIds.Contains(characterId);
     }
@@ -755,7 +760,7 @@ public class EnvironmentManager2D : MonoBehaviour, IEnvironmentManager
     {
         // In-scene presentation needs the InScene type and a slot in the current background
         // holding a valid loaded character.
-        return character.Type == CharacterCanvasType.InScene &&
+        return character.Type == SceneCharacterType.InScene &&
                inSceneSlots.TryGetValue(characterId, out CharacterRepresentationSlot slot) &&
                slot.HasValidLoadedCharacter();
     }

@@ -17,7 +17,11 @@ public enum EnvironmentObjectType
     NPC,             // Merchant, guard
     Puzzle,          // Rune puzzle
     Sign,            // Arrow, notice
-    Special          // Anything else
+    Special,         // Anything else
+    Obstacle,
+    Searchable,
+    Interactive,
+    BusyDesk
 }
 
 /// <summary>

@@ -68,7 +68,7 @@ public class EquipmentSubmissionHandler
             if (!roomService.Players.TryGetValue(pid, out var player) || player == null) continue;
             // Players with no chosen character have no loadout key, so their submissions are
             // skipped and not recorded.
-            if (player.Character == PlayerCharacter.Undecided) continue;
+            if (player.Character == CharacterId.None) continue;
             string charName = player.Character.ToString();
 
             // Client sends the composition keyed by placement. Each entry is

@@ -1,12 +1,5 @@
 using System;
 
-public enum AIModels
-{
-    GPT_4_1,
-    GPT_4_1_NANO,
-    GPT_4o,
-}
-
 public enum AIResponseType
 {
     Narrative,
@@ -40,13 +33,6 @@ public enum CharacterEmotion
 {
     None,
     Woozy,
-}
-
-public enum ContentRating
-{
-    AnythingGoes,
-    Moderate,
-    FamilyFriendly,
 }
 
 /// <summary>
@@ -93,13 +79,6 @@ public enum EnvironmentObjectState
     Searched,
 }
 
-public enum EnvironmentObjectType
-{
-    Obstacle,
-    Searchable,
-    Interactive,
-}
-
 public enum EventEffectKind
 {
     Damage,
@@ -137,6 +116,7 @@ public enum EventEffectTarget
     Stepper,
     Self,
     AllPlayers,
+    Host,
 }
 
 /// <summary>

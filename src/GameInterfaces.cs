@@ -156,11 +156,6 @@ public interface IEnvironmentManager
     void SlideAllCharactersBackOnScreen(float duration = 0.5f);
 }
 
-public interface IFunctionsCommunicator
-{
-    Task<T> CallFunction<T>(string functionName, Dictionary<string, object> callData);
-}
-
 public interface IGameSessionInitializer
 {
     void PrepareForSessionCreation();

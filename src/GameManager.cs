@@ -243,7 +243,7 @@ public class GameManager : MonoBehaviour, IGridGameContext, IPlayerRoster, IComp
     public Syretec.PlayerGmController PlayerGm { get; private set; }
     public Syretec.CpuParty Cpus { get; private set; }
     public Syretec.AnswerAbilityLedger AnswerAbilities { get; private set; }
-    public QuestState questState = QuestState.Pending;
+    public QuestState questState = QuestState.Questing;
     public bool playersDraw = false;
     public bool itemDesignRound = false;
     public bool enemyDesignRound = false;
@@ -2006,7 +2006,7 @@ public class GameManager : MonoBehaviour, IGridGameContext, IPlayerRoster, IComp
 
     public void EndDlcRun(bool victory)
     {
-        questState = victory ? QuestState.Won : QuestState.Lost;
+        questState = victory ? QuestState.Success : QuestState.Failed;
         if (victory && SelectedGamePackId == "LionsLabyrinth")
         {
             AchievementService.Unlock(AchievementId.EscapedLionsLabyrinth);
@@ -2609,9 +2609,9 @@ public class GameManager : MonoBehaviour, IGridGameContext, IPlayerRoster, IComp
     void OnQuestEnded(bool success)
     {
         // The first result wins so duplicate AI callbacks cannot change it.
-        if (questState == QuestState.Pending)
+        if (questState == QuestState.Questing)
         {
-            questState = success ? QuestState.Won : QuestState.Lost;
+            questState = success ? QuestState.Success : QuestState.Failed;
             Debug.Log($"[GameManager] Quest ended. Success = {success}, state = {questState}");
         }
     }

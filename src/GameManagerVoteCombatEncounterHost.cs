@@ -7,6 +7,7 @@ using Syretec;
 using Syretec.VoteCombat.Core;
 using Syretec.VoteCombat.Host;
 using Syretec.VoteCombat.Wire;
+using MelsaVik.FirebaseRest;
 
 /// <summary>
 /// <see cref="IVoteCombatEncounterHost"/> backed by the live <see cref="GameManager"/>.

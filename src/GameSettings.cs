@@ -300,8 +300,8 @@ public static class GameSettings
         {
             int stored = store.GetInt(NarratorSpeedKey, (int)NarratorSpeedSetting.Default);
             // This range check assumes NarratorSpeedSetting values run contiguously from 0 to
-            // FastPlus; any value outside that range reads back as Default.
-            return stored >= 0 && stored <= (int)NarratorSpeedSetting.FastPlus
+            // Fastest; any value outside that range reads back as Default.
+            return stored >= 0 && stored <= (int)NarratorSpeedSetting.Fastest
                 ? (NarratorSpeedSetting)stored
                 : NarratorSpeedSetting.Default;
         }

@@ -11,6 +11,7 @@ using DG.Tweening;
 using Syretec;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// GameUIManager handles the game's UI: the addressable menus, the prompt,

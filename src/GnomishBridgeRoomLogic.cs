@@ -44,13 +44,6 @@ public readonly struct ArrivalTriggerOutcome
     public ArrivalTriggerReason Reason { get; }
 }
 
-public enum ArrivalTriggerReason
-{
-    Fired,
-    AlreadyFired,
-    NotFromLeftStrip,
-}
-
 /// <summary>
 /// Pure (no Unity) encoding of the gnomish-bridge room's gameplay model:
 /// the per-room route + invisibility decision, the 14x7 grid geometry

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Drives one gold snake boss per instance; state such as the swallowed-line flags and the

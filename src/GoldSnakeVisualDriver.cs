@@ -1,4 +1,5 @@
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Goldsnake-specific visual adjustments layered on top of a GridCharacterVisual: a shadow wider

@@ -8,6 +8,7 @@ using Newtonsoft.Json.Converters;
 using UnityEngine;
 using Syretec;
 using Syretec.Dungeon;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Manages interactive NPC dialogues during grid exploration.

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Keeps an active dialogue's camera-side neighbours from occluding its

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Real <see cref="IGridDialogueSpeakerAnimator"/>: drives a room NPC's

@@ -195,7 +195,7 @@ public class GridExitDetector
 
         Debug.LogWarning("[GridExitDetector] Recovery abandoned: exit detection stays off until the next room load");
         game.StartCoroutine(LoadingIndicatorMenu.RunThenHide(
-            Syretec.TransitionManager.FadeFromBlack(HiddenWallFadeDuration)));
+            TransitionManager.FadeFromBlack(HiddenWallFadeDuration)));
         // Gameplay is switched back on even though exit detection is not restarted, so players can
         // still move; only Start, run after a later successful load, brings the check loop back.
         game.GridRoomActive = true;
@@ -295,7 +295,7 @@ public class GridExitDetector
         // The swap runs behind the black screen: combat ends and the room is snapshotted under its
         // old id before CurrentSectionId moves to the target, so the snapshot is filed under the
         // room being left.
-        yield return Syretec.TransitionManager.RunRoomSwap(
+        yield return TransitionManager.RunRoomSwap(
             swap: () =>
             {
                 enterableCoordinator?.ClearForTransition();
@@ -374,7 +374,7 @@ public class GridExitDetector
         string fromSectionId = dlcGM.CurrentSectionId;
         GameObject hiddenWalls = null;
 
-        yield return Syretec.TransitionManager.RunRoomSwap(
+        yield return TransitionManager.RunRoomSwap(
             swap: () =>
             {
                 // Use the runtime arrival anchor of the door crossing if there is

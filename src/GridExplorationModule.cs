@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using MelsaVik.FirebaseRest;
 using Syretec;
 using Syretec.Dungeon;
-using LlmCommunication;
 using UnityEngine;
 
 /// <summary>

@@ -2,6 +2,7 @@ using System.Collections;
 using Syretec;
 using Syretec.Dungeon;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Phase manager for grid exploration mode.

@@ -412,7 +412,7 @@ public class GridInteractionResolver
         inFlightTracker?.AcquireInFlight(roomId, objectId, actionId);
 
         return InteractionResult.SkillCheckRequested(
-            manual ? InteractionOutcome.ManualSkillCheck : InteractionOutcome.ResolveSkillCheck,
+            manual ? InteractionOutcome.ManualSkillCheckRequested : InteractionOutcome.AutomaticSkillCheck,
             playerId, objectId, actionId, focus, actionDef.skillCheck);
     }
 

@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Threading;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Reusable mechanics for a scripted, non-control-based move: an arcing animation and a

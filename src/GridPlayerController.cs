@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Bridges RoomState subscriptions with grid logic.

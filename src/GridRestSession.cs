@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Syretec;
-using Syretec.GridDowned;
-using Syretec.SkillChecks;
 using UnityEngine;
 
 /// <summary>

@@ -545,7 +545,7 @@ public class GridRoomLifecycle : IGridRoomLoader
             // Restore the menu background and camera when leaving the grid scene
             uiManager.ReturnToSceneStage(new EnvironmentTransitionSpec
             {
-                EnvironmentId = nameof(EnvironmentState.Tavern)
+                EnvironmentId = EnvironmentManager2D.BUILTIN_ENVIRONMENT_ID_TAVERN
             });
         }
 
@@ -646,7 +646,7 @@ public class GridRoomLifecycle : IGridRoomLoader
         if (uiManager != null)
         {
             uiManager.SetSceneCameraActive(false);
-            uiManager.backgroundManager.TransitionToEnvironment(nameof(EnvironmentState.None));
+            uiManager.backgroundManager.TransitionToEnvironment(EnvironmentManager2D.BUILTIN_ENVIRONMENT_ID_NONE);
         }
 
         if (!string.IsNullOrEmpty(roomData.sceneName))
@@ -1063,7 +1063,7 @@ public class GridRoomLifecycle : IGridRoomLoader
     {
         if (!gridInitialized || gridManager?.Logic == null || string.IsNullOrEmpty(playerId)) return;
         if (!game.Players.TryGetValue(playerId, out var player) || player == null ||
-            player.Character == SyretecCharacter.None)
+            player.Character == CharacterId.None)
         {
             return;
         }
@@ -1122,7 +1122,7 @@ public class GridRoomLifecycle : IGridRoomLoader
         foreach (var kvp in game.Players)
         {
             string playerId = kvp.Key;
-            if (kvp.Value == null || kvp.Value.Character == SyretecCharacter.None)
+            if (kvp.Value == null || kvp.Value.Character == CharacterId.None)
             {
                 continue;
             }

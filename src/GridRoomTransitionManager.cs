@@ -5,6 +5,7 @@ using DG.Tweening;
 using UnityEngine;
 using Syretec.Dungeon;
 using Syretec.Labyrinth;
+using Syretec;
 
 /// <summary>
 /// Manages room-to-room transitions in the grid exploration system.

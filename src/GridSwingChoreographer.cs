@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Playback engine behind the action-triggered choreography phases:

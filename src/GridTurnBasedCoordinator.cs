@@ -914,8 +914,8 @@ public class GridTurnBasedCoordinator : IGridTurnGate, IGridOpeningSeatHold
             CombatantModel model = game.Stats?.Get(entityId);
             // A missing model falls back to Cat on the player team, so every id still gets a
             // portrait entry.
-            CharacterId character = model != null ? model.Character : CharacterId.Cat;
-            Team team = model != null ? model.team : Team.Player;
+            CharacterId character = model != null ? model.Character : CharacterId.CatBurglar;
+            Team team = model != null ? model.team : Team.Players;
             // SpeedTone.Default: the coordinator shows speed as a number, so the
             // tone-colouring layer is deliberately left off here.
             entries.Add(new ExecutionOrderEntry(entityId, SpeedOf(entityId), character, team, SpeedTone.Default,

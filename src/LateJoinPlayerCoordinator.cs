@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Syretec;
 using Syretec.Dungeon.Save;
-using Syretec.FirebaseRest;
+using MelsaVik.FirebaseRest;
 using UnityEngine;
 
 /// <summary>

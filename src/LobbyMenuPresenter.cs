@@ -48,7 +48,7 @@ public class LobbyMenuPresenter : ILobbyMenuHandler
     /// <summary>True in the two menu states this window stands in for.</summary>
     public static bool StateUsesLobbyMenu(GameState state)
     {
-        return state == GameState.MainMenu || state == GameState.Lobby;
+        return state == GameState.PreGame || state == GameState.Lobby;
     }
 
     /// <summary>
@@ -311,7 +311,7 @@ public class LobbyMenuPresenter : ILobbyMenuHandler
 
         // Cancelling only applies in the main menu while the launcher is creating; a lobby press
         // always leaves the room, and anything else goes back a state.
-        if (gameManager.currentState == GameState.MainMenu && launcher != null && launcher.IsCreating)
+        if (gameManager.currentState == GameState.PreGame && launcher != null && launcher.IsCreating)
         {
             launcher.CancelCreation();
         }

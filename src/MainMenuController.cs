@@ -7,7 +7,6 @@ using UnityEngine.SceneManagement;
 
 using DG.Tweening;
 
-using RSTTS;
 using Syretec;
 using Syretec.GameSelection;
 using Syretec.Diagnostics;

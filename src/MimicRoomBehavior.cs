@@ -6,6 +6,7 @@ using System.Threading;
 using UnityEngine;
 using Syretec;
 using Syretec.Dungeon;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// The Mimic Room. Eloil (via LabyrinthEloilNpc) asks the party one personal question and

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using Syretec;
 
 /// <summary>
 /// Shared placement code for modular grid rooms: floor tiles, wall segments and wall

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Syretec.Dungeon;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Asks the party one question, waits for the collected answers, then has each member say theirs

@@ -2,6 +2,8 @@ using System.Collections;
 using System.Collections.Generic;
 using Syretec.Dungeon;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
+using Syretec;
 
 // Plays party members' lines one at a time, each as a speech bubble or, when no bubble
 // is shown, in the prompt box.

@@ -19,7 +19,7 @@ public static class PauseMenuInputPolicy
         {
             // In the main menu and at game over, Cancel doesn't pause; every other state does,
             // including any added later.
-            case GameState.MainMenu:
+            case GameState.PreGame:
             case GameState.GameOver:
                 return false;
             default:

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using DG.Tweening;
 using Syretec;
-using Syretec.UI;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;

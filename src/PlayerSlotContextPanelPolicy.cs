@@ -1,5 +1,4 @@
 using Syretec;
-using Syretec.UI;
 
 /// <summary>
 /// Policy for whether the per-slot context panel (Kick / Add CPU / microphone

@@ -306,7 +306,7 @@ public class PrisonRoomBehavior : IRoomBehavior
             out CombatantModel prisoner);
 
         // On any other result the room object stays, so the prisoner remains visible.
-        if (result == CompanionRecruitResult.Succeeded || result == CompanionRecruitResult.AlreadyRecruited)
+        if (result == CompanionRecruitResult.Recruited || result == CompanionRecruitResult.AlreadyRecruited)
         {
             RemoveRoomObject(context, npcId);
             Debug.Log($"[PrisonRoomBehavior] Freed '{npcId}' ({result})");

@@ -120,7 +120,7 @@ public class ProgressionSubmissionHandler
     private PickPools CreationPoolsFor(string playerId)
     {
         if (!roomService.Players.TryGetValue(playerId, out Player player)) return null;
-        if (player.Character == PlayableCharacter.Invalid) return null;
+        if (player.Character == CharacterId.None) return null;
         return PickPools.For(player.Character, GetCreationLevel(playerId), GridPickEconomy);
     }
 
@@ -191,7 +191,7 @@ public class ProgressionSubmissionHandler
             return false;
         }
         if (!players.TryGetValue(playerId, out Player player)) return false;
-        if (player == null || player.Character == PlayableCharacter.Invalid) return false;
+        if (player == null || player.Character == CharacterId.None) return false;
 
         string character = player.Character.ToString();
         if (!(payload is Dictionary<string, object> req)) return false;

@@ -390,7 +390,7 @@ public class PromptSpeaker
         else
             narratorManager?.SetAnimationState(
                 speaking
-                    ? NarratorManager.NarratorAnimationState.NarratorTalking
+                    ? NarratorManager.NarratorAnimationState.Speaking
                     : NarratorManager.NarratorAnimationState.Idle);
     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using UnityEngine;
 using Syretec;
+using MelsaVik.FirebaseRest;
 
 /// <summary>
 /// Commits the chosen quest: wires the quest into QuestManager, initializes the

@@ -1,5 +1,6 @@
 using System;
 using Syretec;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Drives the lobby backdrop for quest creation: as the preview document changes it

@@ -2,7 +2,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Syretec;
-using Syretec.MessageLog;
 using Syretec.ReadingPrompt;
 using UnityEngine;
 
@@ -416,7 +415,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
     private (GameState nextState, EnvironmentTransitionSpec environmentSpec) DetermineNextState(AIChatMessage message)
     {
         // A quest that is no longer being played goes to game over.
-        if (gameManager.questState != QuestState.Playing)
+        if (gameManager.questState != QuestState.Questing)
         {
             Debug.Log($"[ReadingPromptPhaseManager] Quest state is {gameManager.questState}, ending quest");
             return (GameState.GameOver, default);
@@ -538,7 +537,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
 
         // QuestSuccess decides only between Completed and Failed, and only once an ending is
         // confirmed.
-        return turn.QuestSuccess ? QuestState.Completed : QuestState.Failed;
+        return turn.QuestSuccess ? QuestState.Success : QuestState.Failed;
     }
 
     private void TryRecruitCompanionsForMessage(AIChatMessage message)

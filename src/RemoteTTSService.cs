@@ -11,6 +11,7 @@ using MelsaVik.FirebaseRest;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.Networking;
+using Syretec.Tts;
 
 /// <summary>
 /// Handles remote text-to-speech service calls.

@@ -5,7 +5,6 @@ using DG.Tweening;
 using MoreMountains.Feedbacks;
 using System;
 using UnityEngine.Playables;
-using Lumos;
 using Syretec;
 using Sirenix.Utilities;
 

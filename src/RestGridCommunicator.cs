@@ -32,8 +32,8 @@ public class RestGridCommunicator : IGridCommunicator, IDisposable
     {
         return new WriteRetryPolicy(
             OrderingRestClient.DefaultIsRetryable,
-            maxRetries: 2,
-            backoff: new[] { TimeSpan.FromSeconds(4f), TimeSpan.FromSeconds(8f) });
+            maxAttempts: 1 + 2,
+            backoffs: new[] { TimeSpan.FromSeconds(4f), TimeSpan.FromSeconds(8f) });
     }
 
     public RestGridCommunicator(

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Syretec;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Phase that settles ties, reveals the winning answer, runs the winner's die roll, then waits for
@@ -89,7 +90,7 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
         {
             // While a quest result is set, the counter shows 0 of the limit instead of the turns
             // taken.
-            if (gameManager.questState == QuestState.None)
+            if (gameManager.questState == QuestState.Questing)
                 uiManager.SetTurnCount(gameManager.turnsTaken, gameManager.turnLimit);
             else
                 uiManager.SetTurnCount(0, gameManager.turnLimit);
@@ -306,13 +307,13 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
         {
             // Reaching the limit counts as success only when a player narrates. Random-event
             // effects can still override the result on the next line.
-            gameManager.questState = PlayerGmTurn.Narrates(gameManager) ? QuestState.Success : QuestState.Fail;
+            gameManager.questState = PlayerGmTurn.Narrates(gameManager) ? QuestState.Success : QuestState.Failed;
             Debug.Log($"Turn limit reached, quest {gameManager.questState}");
         }
         gameManager.questState = gameManager.RandomEvents.Effects.Turns.ResolveQuestState(gameManager.questState);
 
         // Quest ended?
-        if (gameManager.questState != QuestState.None)
+        if (gameManager.questState != QuestState.Questing)
         {
             Debug.Log($"Quest state is {gameManager.questState}, ending quest");
             // A lost quest skips the verdict; otherwise the ending is asked for in the background.

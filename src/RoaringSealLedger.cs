@@ -72,7 +72,7 @@ public static class RoaringSealLedger
     private static bool IsSealOpportunity(DungeonSection section, DungeonLayout layout)
     {
         if (section == null) return false;
-        if (section.Type == SectionType.Main) return section.RoomId != "labyrinth_prison";
+        if (section.Type == SectionType.Room) return section.RoomId != "labyrinth_prison";
         if (section.Type == SectionType.HiddenPassage) return section.HasTreasureChamber;
         return section.Id == layout.StartSectionId;
     }

@@ -1,3 +1,4 @@
+using Syretec;
 /// <summary>
 /// Maps a room's data to the behaviour object that drives it; every branch yields a fresh instance,
 /// so callers own what they get.

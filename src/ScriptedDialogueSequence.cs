@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 using Syretec.Dungeon;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
+using Syretec;
 
 /// <summary>
 /// Walks the lines of a chat in order, showing each on the prompt box and holding it long

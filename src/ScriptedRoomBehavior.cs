@@ -5,6 +5,7 @@ using System.Globalization;
 using System.Linq;
 using Syretec;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// Data-driven IRoomBehavior: interprets a room's rule book (room.logic).
@@ -115,7 +116,7 @@ public class ScriptedRoomBehavior : IRoomBehavior, IInteractionInterceptingRoomB
         GridExplorationContext context)
     {
         this.context = context;
-        RoomTriggerKind kind = result.Success ? RoomTriggerKind.SkillCheckWon : RoomTriggerKind.SkillCheckLost;
+        RoomTriggerKind kind = result.Success ? RoomTriggerKind.SkillCheckPassed : RoomTriggerKind.SkillCheckFailed;
         Run(FireRules(kind, new TriggerPayload { PlayerId = playerId, ObjectId = objectId, ActionId = actionId }));
     }
 
@@ -127,14 +128,14 @@ public class ScriptedRoomBehavior : IRoomBehavior, IInteractionInterceptingRoomB
     }
 
     // == Interaction interception =============================================
-    // Runs every matching SkillCheckTriggered rule. Returns true only if one of them
+    // Runs every matching Interact rule. Returns true only if one of them
     // asks to consume the interaction; false keeps the interaction on its normal path.
     public bool TryInterceptInteraction(string playerId, string objectId, string actionId, GridExplorationContext context)
     {
         this.context = context;
         bool consume = false;
         TriggerPayload payload = new TriggerPayload { PlayerId = playerId, ObjectId = objectId, ActionId = actionId };
-        foreach (RoomRule rule in MatchingRules(RoomTriggerKind.SkillCheckTriggered, payload))
+        foreach (RoomRule rule in MatchingRules(RoomTriggerKind.Interact, payload))
         {
             // Consume is OR-ed across all matching rules, so a single rule asking to consume is
             // enough, and every matching rule still runs.

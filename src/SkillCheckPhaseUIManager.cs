@@ -120,7 +120,7 @@ public class SkillCheckPhaseUIManager
 
             // Snapping off-screen above first makes the Dart panel slide in from the top.
             SetSkillCheckPanelScreenPosition(SkillCheckPhaseView.SkillCheckPanelScreenPosition.OffScreenAbove, 0f);
-            SetSkillCheckPanelScreenPosition(overridePanelPosition ?? SkillCheckPhaseView.SkillCheckPanelScreenPosition.CenterScreen, 0.55f);
+            SetSkillCheckPanelScreenPosition(overridePanelPosition ?? SkillCheckPhaseView.SkillCheckPanelScreenPosition.MiddleScreen, 0.55f);
         }
         else
         {
@@ -132,7 +132,7 @@ public class SkillCheckPhaseUIManager
             }
 
             // Placed at once, with no slide, for every game type but Dart.
-            SetSkillCheckPanelScreenPosition(overridePanelPosition ?? SkillCheckPhaseView.SkillCheckPanelScreenPosition.TopCenter, 0f);
+            SetSkillCheckPanelScreenPosition(overridePanelPosition ?? SkillCheckPhaseView.SkillCheckPanelScreenPosition.TopScreen, 0f);
         }
         RecalculateRequiredPassesAndRefreshUI();
 

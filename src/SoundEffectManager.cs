@@ -61,7 +61,7 @@ public class SoundEffectManager : MonoBehaviour
 
     public AudioClip GetRandomCharacterVocalizationClip(CharacterId characterId)
     {
-        if (characterId == CharacterId.NONE)
+        if (characterId == CharacterId.None)
         {
             return null;
         }

@@ -6,7 +6,6 @@ using UnityEngine;
 using System.Linq;
 using System.Threading.Tasks;
 using System;
-using SpecialActors;
 
 /// <summary>
 /// Resolves the quest vote once voting ends: tallies, picks the winner or a fallback, publishes it
@@ -121,7 +120,7 @@ public class SpecialFinishedVotingPhaseManager : BasePhaseManager
                 // player answers, so later generation continues from it.
                 gameManager.aiInteractor.SetCurrentMessage(firstNarrative, suppressGenerationPulse: true);
                 PrefetchTTSForIntroChain(questScene, firstNarrative);
-                gameManager.aiInteractor.AddMessageToHistory(firstNarrative.narrative, Syretec.AIRole.Assistant);
+                gameManager.aiInteractor.AddMessageToHistory(firstNarrative.narrative, AIRole.Assistant);
             }
         }
 

@@ -5,7 +5,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using DG.Tweening;
-using NarrativeMachine;
 using UnityEngine;
 
 /// <summary>
@@ -176,7 +175,7 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         // character; otherwise every stat shows 0.
         if (baseStats == null
             && gameManager.players.TryGetValue(playerId, out var player)
-            && player.Character != CharacterType.None)
+            && player.Character != CharacterId.None)
         {
             baseStats = BasicCharacterCustomizationPhaseManager.BuildBaseStatsFromCatalog(player.Character);
         }

@@ -31,5 +31,5 @@ public class SteamDemoLionsGameManager : LionsGameManager
     /// <summary>
     /// A save slot is created only when the local save/load experiment setting is on.
     /// </summary>
-    protected override bool CreatesSaveSlot => LocalExperimentSettings.enableSaveLoad;
+    protected override bool CreatesSaveSlot => LocalExperimentSettings.Get_enableSaveLoad();
 }

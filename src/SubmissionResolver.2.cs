@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using MelsaVik.FirebaseRest;
+using Syretec;
 // SubmissionResolver turns the SHARED pending submissions
 // (room.submissions.*) into authoritative game state — the one door
 // into the combat pipeline.

@@ -140,8 +140,8 @@ public class TransitionManager : MenuPanelController
         fadeToBlack ??= () => FadeToBlack(RoomSwapFadeSeconds);
         fadeFromBlack ??= () => FadeFromBlack(RoomSwapFadeSeconds);
         unscaledNow ??= () => Time.realtimeSinceStartup;
-        showSavingIndicator ??= () => undream.SyretecLib.Menus.LoadingIndicatorMenu.ShowAsync("common.saving");
-        hideSavingIndicator ??= undream.SyretecLib.Menus.LoadingIndicatorMenu.Hide;
+        showSavingIndicator ??= () => LoadingIndicatorMenu.ShowAsync("common.saving");
+        hideSavingIndicator ??= LoadingIndicatorMenu.Hide;
 
         // The saving indicator goes up before the fade out and comes down once the room is revealed.
         showSavingIndicator();

@@ -1,6 +1,7 @@
 using System.Collections;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Syretec;
 
 /// <summary>
 /// The concrete scene handoff view: fades through a TransitionManager and loads the next scene.

@@ -6,6 +6,7 @@ using DG.Tweening;
 using Syretec;
 using Newtonsoft.Json;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// The troll encounter room: three trolls (Tom, Bert and William) guard the Roaring Seal inside a pen.

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Syretec;
 using Syretec.Dungeon;
 using UnityEngine;
+using ReadingPrompt = Syretec.ReadingPrompt;
 
 /// <summary>
 /// "The Two Guards" — a detached optional room in the labyrinth.

@@ -1,6 +1,7 @@
 using System.Collections;
 using Syretec;
 using UnityEngine;
+using Syretec.Tts;
 
 /// <summary>
 /// The two narration paths, remote and local, behind the one seam the game uses.

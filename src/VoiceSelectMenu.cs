@@ -482,7 +482,7 @@ public class VoiceSelectMenu : MenuPanelController
 
         Debug.Log("[VoiceSelectMenu] voices: " + string.Join(" | ",
             options.ConvertAll(o => o.Kind + ":" + o.VoiceId +
-                (o.Note != VoiceOptionNote.None ? "(" + o.Note + ")" : ""))));
+                (o.Note != NarratorVoiceNote.None ? "(" + o.Note + ")" : ""))));
         CaptureIfRequested();
     }
 

@@ -75,7 +75,7 @@ public class VoiceSelectRow : MonoBehaviour
         this.onPlay = onPlay;
         this.onSelect = onSelect;
         // A null option counts as a full-quality voice, so it never shows the sand clock.
-        RunsSlower = option != null && option.Note != TtsQualityNote.Full;
+        RunsSlower = option != null && option.Note != NarratorVoiceNote.None;
         if (nameText != null)
         {
             nameText.text = NarratorVoiceSelection.DisplayName(option);

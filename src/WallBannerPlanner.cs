@@ -23,7 +23,7 @@ public static class WallBannerPlanner
             foreach ((int x, int y) in GridWallAutotile.ExpandSegmentCells(segment))
             {
                 wallCells.Add((x, y));
-                if (segment.Kind != GridWallAutotile.WallSegmentKind.Masonry)
+                if (segment.Kind != GridWallAutotile.WallSegmentKind.Straight)
                 {
                     cornerOrArchCells.Add((x, y));
                 }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Syretec;
-using Syretec.Quests;
 using Newtonsoft.Json;
 
 namespace Syretec

@@ -108,7 +108,7 @@ namespace Syretec
             foreach (CharacterId characterId in characterIds)
             {
                 // NONE has no prefab and is skipped, so it never turns into a failed load.
-                if (characterId != CharacterId.NONE)
+                if (characterId != CharacterId.None)
                 {
                     addresses.Add(BuildAddress(characterId));
                 }
@@ -136,7 +136,7 @@ namespace Syretec
         /// </summary>
         public GameObject GetPrefab(CharacterId characterId)
         {
-            if (characterId == CharacterId.NONE)
+            if (characterId == CharacterId.None)
             {
                 return null;
             }

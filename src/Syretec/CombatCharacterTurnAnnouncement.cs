@@ -66,7 +66,7 @@ namespace Syretec
 
             if (outlineProceduralImage != null && CombatVisualAdjustablesSO.Instance != null)
             {
-                outlineProceduralImage.color = team == Team.Player
+                outlineProceduralImage.color = team == Team.Players
                     ? CombatVisualAdjustablesSO.Instance.playerOutlineColorActive
                     : CombatVisualAdjustablesSO.Instance.enemyOutlineColorActive;
             }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MelsaVik.Game.Combat;
 using UnityEngine;
 
 namespace Syretec

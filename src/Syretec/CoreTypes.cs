@@ -83,6 +83,8 @@ namespace Syretec
         RandomEnemy,
         RandomAlly,
         SingleDeadAlly,
+        // The acting combatant; vote-combat steps name it beside Self.
+        Actor,
     }
 
     public enum Team

@@ -22,9 +22,9 @@ namespace Syretec
 
         private static readonly DiceType[] AllDiceTypes = (DiceType[])System.Enum.GetValues(typeof(DiceType));
 
-        /// <summary>Every skin this service knows, <see cref="DiceSkinId.NONE"/> excluded.</summary>
+        /// <summary>Every skin this service knows, <see cref="DiceSkinId.None"/> excluded.</summary>
         private static readonly DiceSkinId[] AllSkinIds = ((DiceSkinId[])System.Enum.GetValues(typeof(DiceSkinId)))
-            .Where(id => id != DiceSkinId.NONE)
+            .Where(id => id != DiceSkinId.None)
             .ToArray();
 
         private static DiceTextureAddressableService _instance;

@@ -106,15 +106,6 @@ namespace Syretec
         Kobold
     }
 
-    public enum CharacterStat
-    {
-        Health,
-        Strength,
-        Speed,
-        Wisdom,
-        Charisma
-    }
-
     public enum ChickenActivity
     {
         Dropping,

@@ -101,12 +101,12 @@ namespace Syretec
 
             var sprite = overrideCharacterImageSprite != null
                 ? overrideCharacterImageSprite
-                : Syretec.PortraitSpriteLibrary.Get(entry.Character);
+                : PortraitSpriteLibrary.Get(entry.Character);
 
             // Falls back to the None portrait when neither the override nor the character has a
             // sprite.
             if (sprite == null)
-                sprite = Syretec.PortraitSpriteLibrary.Get(Syretec.CharacterId.None);
+                sprite = PortraitSpriteLibrary.Get(Syretec.CharacterId.None);
 
             characterImage.sprite = sprite;
         }

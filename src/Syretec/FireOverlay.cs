@@ -5,7 +5,6 @@ using System.Linq;
 using DG.Tweening;
 using UnityEngine;
 using UnityEngine.UI;
-using MelsaVik.Runtime.AddressableManagement;
 using Syretec.Quality;
 using Syretec.VoteCombat.UI;
 

@@ -156,7 +156,7 @@ namespace Syretec
         }
 
         // Resolves a dotted UI key and fills its {{name}} placeholders.
-        public static string T(string key, params (string name, object value)[] parameters)
+        public static string T(this string key, params (string name, object value)[] parameters)
         {
             EnsureInitialized();
             // Lookup order is the current locale, then English, then the key itself. A key that is

@@ -27,7 +27,8 @@ namespace Syretec
 		SpawnCharacters,
 		ChangeScene,
 		Spectacle,
-		NarratorLanguage
+		NarratorLanguage,
+		ForbidWord
 	}
 
 	/// <summary>
@@ -55,21 +56,14 @@ namespace Syretec
 		Chickens
 	}
 
-	public enum RandomEventBoardMotion
-	{
-		Hidden,
-		Appear,
-		Idle,
-		Scroll,
-		Reveal,
-		Exit
-	}
-
 	public enum RandomEventVoteTarget
 	{
 		LastPlace,
 		FirstPlace,
-		WordInAnswer
+		WordInAnswer,
+		ActiveTarget,
+		ThreatenerVotingAgainst,
+		Host
 	}
 
 	/// <summary>

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using MelsaVik.FirebaseRest;
 
 namespace Syretec
 {
@@ -64,7 +65,7 @@ namespace Syretec
 
                 // A one-round effect lapses once a standard round is complete.
                 return Roll.Definition.Effects.Where(effect =>
-                    effect.EffectiveLifetime != RandomEventEffectLifetime.OneRound
+                    effect.EffectiveLifetime != RandomEventLifetime.NextRound
                     || !nextRoundOver);
             }
         }

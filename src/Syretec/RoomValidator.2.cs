@@ -683,7 +683,7 @@ namespace Syretec
 
                 if (effect.effect == EventEffectKind.ApplyStatus)
                 {
-                    if (effect.statusType == CharacterStatusType.None)
+                    if (effect.statusType == StatusAilmentType.None)
                         report.AddError(RoomValidationCode.BadStatus,
                             path + ".statusType", "statusTypeMissing");
 

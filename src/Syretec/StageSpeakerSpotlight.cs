@@ -116,7 +116,7 @@ namespace Syretec
                 var cue = plan.CueFor(id, stage);
                 // A rig is only resolved through RigOnStage, so an id that has left the stage gets
                 // null and is cleared below.
-                var rig = cue != StageSpeakerCue.NotPresent || this.staged.ContainsKey(id) ? RigOnStage(id, stage) : null;
+                var rig = cue != StageSpeakerCue.Neutral || this.staged.ContainsKey(id) ? RigOnStage(id, stage) : null;
                 // Compares against the rig now on stage; a Unity-destroyed rig reads as null here.
                 if (this.staged.TryGetValue(id, out var existing) && (existing.Rig == null || existing.Rig != rig))
                 {
@@ -127,7 +127,7 @@ namespace Syretec
                 }
 
                 // Never stages a fresh rig just to show it as not present.
-                if (rig == null || (existing == null && cue == StageSpeakerCue.NotPresent))
+                if (rig == null || (existing == null && cue == StageSpeakerCue.Neutral))
                 {
                     continue;
                 }

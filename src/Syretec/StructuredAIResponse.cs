@@ -5,15 +5,6 @@ using Newtonsoft.Json;
 namespace Syretec
 {
     /// <summary>
-    /// Structured AI response types for LLM output
-    /// </summary>
-    public enum StructuredResponseType
-    {
-        Narrative,   // AI responds with narrative text dialogue
-        SkillCheck   // AI requests a skill check
-    }
-
-    /// <summary>
     /// Structured AI response format
     /// </summary>
     [Serializable]

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using MelsaVik.AppAttest;
 using MelsaVik.FirebaseRest;
 using UnityEngine;
+using Syretec;
 
 namespace MelsaVik.Identity
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Syretec;
-using Syretec.Extensions.MMFeedback;
 using UnityEngine;
 using UnityEngine.Serialization;
 

@@ -130,6 +130,7 @@ namespace Syretec.Dungeon
         Hallway,
         FinalRoom,
         HiddenPassage,
+        Entrance,
     }
 
     public enum SoundEffectDungeon

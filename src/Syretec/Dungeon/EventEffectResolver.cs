@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Syretec.Dungeon.RoomCharacters;
 using UnityEngine;
 
 namespace Syretec.Dungeon

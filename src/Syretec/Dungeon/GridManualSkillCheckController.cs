@@ -325,7 +325,7 @@ namespace Syretec.Dungeon
                     dc,
                     modifier,
                     WorldSpaceSkillCheckBanner.DisplayStyle.Normal,
-                    rawRoll ? WorldSpaceSkillCheckBanner.ResultMode.RawRoll : WorldSpaceSkillCheckBanner.ResultMode.DiceCheck);
+                    rawRoll ? WorldSpaceSkillCheckBanner.ResultMode.RawRoll : WorldSpaceSkillCheckBanner.ResultMode.PassFail);
             }
 
             // Advantage spawns two dice and takes the higher face. For example, faces 7 and 15
@@ -579,7 +579,7 @@ namespace Syretec.Dungeon
                 if (check.Focus && skillCheckUIManager != null)
                 {
                     skillCheckUIManager.SetPlayerResult(check.PlayerId,
-                        success ? SkillCheckResultSlot.SlotState.SuccessSilhouette : SkillCheckResultSlot.SlotState.FailureSilhouette,
+                        success ? SkillCheckResultSlot.SlotState.Success : SkillCheckResultSlot.SlotState.Failure,
                         success ? 1 : 0);
                     yield return skillCheckUIManager.PlayResultCelebration(success);
                 }

@@ -129,7 +129,7 @@ namespace Syretec.ReadingPrompt
                 // bubbled.
                 bool bubbled = bubbleRows.TryGetValue(line.Index, out int rows) && rows > 0;
                 lines.Add(new PromptPlannedLine(line.Index,
-                    bubbled ? PromptLineRole.OnStage : PromptLineRole.BubbledLine, line.SpeakerId,
+                    bubbled ? PromptLineRole.OnStage : PromptLineRole.Fallback, line.SpeakerId,
                     line.Identity, line.Colour, line.Side, line.Text,
                     bubbled ? rows : 0));
             }

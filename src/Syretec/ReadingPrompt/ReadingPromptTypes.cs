@@ -37,6 +37,7 @@ namespace Syretec.ReadingPrompt
     {
         Beside,
         OverHead,
+        FirstPerson,
     }
 
     /// <summary>

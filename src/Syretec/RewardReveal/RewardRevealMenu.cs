@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Syretec.Audio;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -86,7 +86,7 @@ namespace Syretec.Tts
                 .Select(v => SystemOption(v, NarratorVoiceKind.System)).ToList();
             // On a reduced-performance host Supertonic 3 carries a note, which the alternate
             // styles below copy.
-            NarratorVoiceOption sv3 = v3 ? Supertonic(SupertonicModel.V3, reduced ? NarratorVoiceNote.RecommendedOnHost : NarratorVoiceNote.None) : null;
+            NarratorVoiceOption sv3 = v3 ? Supertonic(SupertonicModel.V3, reduced ? NarratorVoiceNote.MayRunSlower : NarratorVoiceNote.None) : null;
             NarratorVoiceOption sv2 = v2 ? Supertonic(SupertonicModel.V2, NarratorVoiceNote.None) : null;
             switch (ctx.Host)
             {

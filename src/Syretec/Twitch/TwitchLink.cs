@@ -1,7 +1,6 @@
 using System;
 using MelsaVik.FirebaseRest;
 using Syretec.Twitch;
-using Syretec.Flow;
 using UnityEngine;
 
 namespace Syretec.Twitch

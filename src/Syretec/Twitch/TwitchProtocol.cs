@@ -16,15 +16,4 @@ namespace Syretec.Twitch
         CodeExpired,
         DisconnectFailed,
     }
-
-    /// <summary>
-    /// Why device authorization ended without a link.
-    /// </summary>
-    public enum TwitchDeviceAuthFailure
-    {
-        Expired,
-        Denied,
-        Rejected,
-        Network,
-    }
 }

@@ -38,4 +38,15 @@ namespace MelsaVik.Steam.Workshop
 
         Task<WorkshopDeleteResult> DeleteItemAsync(ulong publishedFileId, CancellationToken cancellationToken);
     }
+
+    /// <summary>
+    /// Member order sets the numeric values, so reorder only with care.
+    /// </summary>
+    public enum WorkshopVisibility
+    {
+        Public,
+        FriendsOnly,
+        Private,
+        Unlisted
+    }
 }

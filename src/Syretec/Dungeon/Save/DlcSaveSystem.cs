@@ -264,7 +264,7 @@ namespace Syretec.Dungeon.Save
             {
                 var player = kvp.Value;
                 // Slots with no chosen character are not captured and do not claim a roster entry.
-                if (player == null || player.Character == Character.None) continue;
+                if (player == null || player.Character == CharacterId.None) continue;
                 // Only capture finalized characters; a pending, unaccepted stat
                 // set is skipped.
                 if (gm.RoomService?.StatCustomization != null

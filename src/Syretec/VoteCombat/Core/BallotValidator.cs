@@ -3,19 +3,7 @@ using System.Collections.Generic;
 
 namespace Syretec.VoteCombat.Core
 {
-    public enum BallotRejectReason
-    {
-        StaleTurn,
-        NotAVoter,
-        NoVotesThisTurn,
-        InvalidCount,
-        UnknownCard,
-        GhostCannotVoteAttack,
-        NotTheTarget,
-        SingleVoterTaken,
-        CapacityFull,
-        VotesAllowedExceeded
-    }
+    // BallotRejectReason is declared once, in VoteCombatProtocol.cs (the fuller list).
 
     /// <summary>
     /// VotesDropped counts the votes not granted. It is 0 for negative counts.

@@ -140,13 +140,12 @@ namespace Syretec.VoteCombat.Core
                 dealt.Add(new DealtCard(
                     cardId: $"p{i}",
                     def: entry.Def,
-                    activatorId: entry.ActorId,
-                    slot: i,
-                    slotNum: ExecutionOrderBuilder.SlotNumber(CombatSide.Player, i, playerEntries.Count, enemyEntries.Count),
-                    applyTargetIds: pick.TargetIds,
-                    applyTargetSpared: pick.SparedId,
-                    requiredVotes: required,
-                    ghostOfCardId: null));
+                    actorId: entry.ActorId,
+                    row: i,
+                    number: ExecutionOrderBuilder.SlotNumber(CombatSide.Player, i, playerEntries.Count, enemyEntries.Count),
+                    targetIds: pick.TargetIds,
+                    sparedId: pick.SparedId,
+                    minVotes: required));
             }
 
             var enemyDealt = new List<DealtCard>(enemyEntries.Count);
@@ -162,20 +161,19 @@ namespace Syretec.VoteCombat.Core
                 enemyDealt.Add(new DealtCard(
                     cardId: $"e{i}",
                     def: entry.Def,
-                    activatorId: entry.ActorId,
-                    slot: i,
-                    slotNum: ExecutionOrderBuilder.SlotNumber(CombatSide.Enemy, i, playerEntries.Count, enemyEntries.Count),
-                    applyTargetIds: pick.TargetIds,
-                    applyTargetSpared: pick.SparedId,
-                    requiredVotes: ActivationEvaluator.RequiredVotes(entry.Def.Activation, table.BlockBase),
-                    ghostOfCardId: null));
+                    actorId: entry.ActorId,
+                    row: i,
+                    number: ExecutionOrderBuilder.SlotNumber(CombatSide.Enemy, i, playerEntries.Count, enemyEntries.Count),
+                    targetIds: pick.TargetIds,
+                    sparedId: pick.SparedId,
+                    minVotes: ActivationEvaluator.RequiredVotes(entry.Def.Activation, table.BlockBase)));
             }
 
             // Matchup-pinned enemy cards always show.
             EnemyHandGhostCap.Apply(
                 enemyDealt,
                 table.BlockBase,
-                isAlwaysShowing: c => pinnedEnemyCardIds.Contains(c.CardId));
+                isPinned: c => pinnedEnemyCardIds.Contains(c.CardId));
 
             dealt.AddRange(enemyDealt);
 

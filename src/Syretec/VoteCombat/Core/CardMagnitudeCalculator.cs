@@ -14,7 +14,7 @@ namespace Syretec.VoteCombat.Core
         /// A null card reads as the authored source.
         /// </summary>
         public static int? Preview(VoteCardDefinition card,
-            IReadOnlyList<CombatantSnapshot> acceptedVoters, string primaryVoterId)
+            IReadOnlyList<CombatantSnapshot> acceptedVoters, string primaryVoterId = null)
         {
             MagnitudeSource source = card?.Magnitude ?? MagnitudeSource.Authored;
             // A null voter list counts as no voters, so every branch below can read Count.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Syretec.VoteCombat.Wire;
+using Side = Syretec.VoteCombat.Core.CombatSide;
 
 namespace Syretec.VoteCombat.Core
 {
@@ -148,7 +149,7 @@ namespace Syretec.VoteCombat.Core
                 {
                     if (seat.Role == VoterRole.Alive) activation--;
                     block--;
-                    seat = new VoterSeat(seat.PlayerId, seat.Role, 0, seat.CharacterId, isStunned: true);
+                    seat = new VoterSeat(seat.PlayerId, seat.Role, 0, seat.CharacterId, stunned: true);
                 }
                 seats.Add(seat);
             }

@@ -43,6 +43,8 @@ namespace Syretec.VoteCombat.Core
         Executed,
         Fizzled,
         Skipped,
+        // The executor's name for a card that ran; the engine records it as Executed.
+        Resolved = Executed,
     }
 
     public enum CardTargetRule
@@ -64,12 +66,22 @@ namespace Syretec.VoteCombat.Core
         DeadAlly,
         RichestDeadAlly,
         Everyone,
+        DeadEnemy,
+        Random,
+        Parry,
+        Ward,
     }
 
     public enum CombatSide
     {
         Player,
         Enemy,
+        // Other names the code uses for the player side; one value, so a side compares equal
+        // whichever name it was written with.
+        Players = Player,
+        Party = Player,
+        Friendly = Player,
+        Human = Player,
     }
 
     public enum DefeatPenaltyScope
@@ -116,6 +128,8 @@ namespace Syretec.VoteCombat.Core
         GoldOfVoter,
         BlockerCount,
         BlockerStatSum,
+        // The kind of MagnitudeSource.Authored: the fixed value as authored.
+        Authored = Fixed,
     }
 
     /// <summary>
@@ -141,5 +155,7 @@ namespace Syretec.VoteCombat.Core
         None,
         Alive,
         Ghost,
+        // No voter role; the wire's name for None.
+        Unknown = None,
     }
 }

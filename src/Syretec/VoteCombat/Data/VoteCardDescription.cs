@@ -230,7 +230,7 @@ namespace Syretec.VoteCombat.Data
                 case MagnitudeSourceKind.VoterStatSum:
                 case MagnitudeSourceKind.SingleVoterStat:
                 {
-                    var stat = m.Stat ?? CharacterStat.Attack;
+                    var stat = m.Stat ?? CharacterStat.Charisma;
                     state.Segments.Add(Segment(
                         "voteCombat.desc.statDamage",
                         stat,
@@ -445,7 +445,7 @@ namespace Syretec.VoteCombat.Data
                 case MagnitudeSourceKind.VoterStatSum:
                 case MagnitudeSourceKind.SingleVoterStat:
                 {
-                    var stat = m.Stat ?? CharacterStat.Attack;
+                    var stat = m.Stat ?? CharacterStat.Charisma;
                     state.Segments.Add(Segment(
                         "voteCombat.desc.statDamage",
                         stat,
@@ -508,7 +508,7 @@ namespace Syretec.VoteCombat.Data
                 case MagnitudeSourceKind.BlockerStatSum:
                     state.Segments.Add(Segment(
                         "voteCombat.desc.perBlockerStat",
-                        ("stat", (m.Stat ?? CharacterStat.Attack).ToString())));
+                        ("stat", (m.Stat ?? CharacterStat.Charisma).ToString())));
                     break;
                 default:
                     return;

@@ -811,7 +811,7 @@ namespace Syretec.VoteCombat.Data
         private static StatusAilmentType? ParseStatus(string value)
         {
             return !string.IsNullOrEmpty(value) && Enum.TryParse(value, out StatusAilmentType status)
-                && status != StatusAilmentType.NONE
+                && status != StatusAilmentType.None
                 ? status
                 : (StatusAilmentType?)null;
         }

@@ -71,7 +71,7 @@ namespace Syretec.VoteCombat.Data
         /// Instances are immutable, so this returns a copy with only the note swapped in. Pass null
         /// to remove a note.
         /// </summary>
-        public VoteCardFaceLine WithNote(string noteKey, string noteValue) => new VoteCardFaceLine(
+        public VoteCardFaceLine WithNote(string noteKey, string noteValue = null) => new VoteCardFaceLine(
             Icon, Value, Tone, VerbKey, UnitKey, ScopeKey, Plus, Stat, Status, ActionId,
             noteKey, noteValue, OriginKey, TargetKey, TakesFromTarget);
 

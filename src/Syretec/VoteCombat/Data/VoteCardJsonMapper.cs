@@ -154,7 +154,7 @@ namespace Syretec.VoteCombat.Data
                 requiresMajorityAlive: card.requiresMajorityAlive,
                 oncePerCombat: card.oncePerCombat,
                 oncePerQuest: card.oncePerQuest,
-                targetRule: card.target.rule,
+                target: card.target.rule,
                 availability: ToCore(card.availability),
                 minTier: card.minTier,
                 pools: card.pools.ToArray(),
@@ -172,15 +172,15 @@ namespace Syretec.VoteCombat.Data
             // The roll triggers are exact, case-sensitive matches. Any other text, including
             // "kill" or "KILL", turns the flag off without raising an error.
             return new MagnitudeSource(
-                source: magnitude.source,
+                kind: magnitude.source,
                 stat: magnitude.stat,
                 dice: MapDice(magnitude.dice),
                 flat: magnitude.flat,
                 multiplier: magnitude.multiplier,
                 appliesTo: magnitude.appliesTo,
-                onMaxRollKill: string.Equals(magnitude.onMaxRoll, VoteCardMagnitudeJson.OnMaxRollKill,
+                killOnMaxRoll: string.Equals(magnitude.onMaxRoll, VoteCardMagnitudeJson.OnMaxRollKill,
                     StringComparison.Ordinal),
-                onMinRollKillVoters: string.Equals(magnitude.onMinRoll,
+                killVotersOnMinRoll: string.Equals(magnitude.onMinRoll,
                     VoteCardMagnitudeJson.OnMinRollKillVoters, StringComparison.Ordinal));
         }
 
@@ -225,8 +225,8 @@ namespace Syretec.VoteCombat.Data
                 id: matchup.id,
                 minVoters: matchup.minVoters,
                 minLootGold: matchup.minLootGold,
-                playerCards: (matchup.playerCards ?? new List<string>()).ToArray(),
-                enemyCards: (matchup.enemyCards ?? new List<string>()).ToArray(),
+                playerCardIds: (matchup.playerCards ?? new List<string>()).ToArray(),
+                enemyCardIds: (matchup.enemyCards ?? new List<string>()).ToArray(),
                 fillRest: matchup.fillRest);
         }
 
@@ -244,9 +244,9 @@ namespace Syretec.VoteCombat.Data
             return new EnemyFamilyDefinition(
                 name: name,
                 members: (family.members ?? new List<string>()).ToArray(),
-                tier1: LadderTier(family.ladder, "1"),
-                tier2: LadderTier(family.ladder, "2"),
-                tier3: LadderTier(family.ladder, "3"),
+                ladderT1: LadderTier(family.ladder, "1"),
+                ladderT2: LadderTier(family.ladder, "2"),
+                ladderT3: LadderTier(family.ladder, "3"),
                 minionFamily: family.minionFamily == null
                     ? null
                     : new Dictionary<string, string>(family.minionFamily, StringComparer.Ordinal));

@@ -19,6 +19,7 @@ namespace Syretec.VoteCombat.Data
         Shield,
         Run,
         Sparkle,
+        Star,
     }
 
     public enum VoteCardFaceArrow

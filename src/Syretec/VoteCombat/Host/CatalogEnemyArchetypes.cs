@@ -42,7 +42,7 @@ namespace Syretec.VoteCombat.Host
         {
             archetype = null;
             if (string.IsNullOrEmpty(catalogId)) return false;
-            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(catalogId, warnIfMissing: true);
+            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(catalogId);
             // A resolvable entry whose id is "None" is treated as absent, matching the whitelist
             // exclusion.
             if (entry == null || entry.id == "None") return false;

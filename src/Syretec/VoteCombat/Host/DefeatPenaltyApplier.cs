@@ -83,7 +83,7 @@ namespace Syretec.VoteCombat.Host
                 // Non-positive amounts are skipped; a failed Remove leaves the player untouched,
                 // so no mirror is sent for them.
                 if (g == null || g.Gold <= 0) continue;
-                if (inventory.Remove(g.PlayerId, "Gold", g.Gold, warnIfMissing: false))
+                if (inventory.Remove(g.PlayerId, "Gold", g.Gold))
                 {
                     touched.Add(g.PlayerId);
                 }
@@ -91,7 +91,7 @@ namespace Syretec.VoteCombat.Host
             foreach (PenaltyItemRemoval i in plan.ItemsRemoved)
             {
                 if (i == null || i.Qty <= 0) continue;
-                if (inventory.Remove(i.PlayerId, i.ItemId, i.Qty, warnIfMissing: false))
+                if (inventory.Remove(i.PlayerId, i.ItemId, i.Qty))
                 {
                     touched.Add(i.PlayerId);
                 }
@@ -159,7 +159,7 @@ namespace Syretec.VoteCombat.Host
         {
             string playerId = player.Id;
             string cid = player.Character.ToString();
-            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(cid, warnIfMissing: true);
+            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(cid);
             // An unknown character keeps its current base stats; abilities, proficiencies and
             // tongues are still cleared.
             if (entry != null)

@@ -17,7 +17,7 @@ namespace Syretec.VoteCombat.Host
         /// <summary>
         /// Takes the lootable items away from a player and returns what was taken.
         /// </summary>
-        IReadOnlyList<(string itemId, int qty)> TakeLootableItems(string fromPid);
+        IReadOnlyList<(string id, int count)> TakeLootableItems(string fromPid);
         int GetEnemyPurse(string enemyId);
         /// <summary>
         /// Delta is signed, so one call both adds to and takes from an enemy purse.

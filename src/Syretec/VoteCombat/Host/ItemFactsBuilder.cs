@@ -76,7 +76,7 @@ namespace Syretec.VoteCombat.Host
         public static bool IsCatalogDefault(string characterId, string itemId)
         {
             if (string.IsNullOrEmpty(characterId) || string.IsNullOrEmpty(itemId)) return false;
-            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(characterId, warnIfMissing: true);
+            CombatantCatalogEntry entry = CombatantCatalog.GetBaseStats(characterId);
             // Characters with no catalog entry or no default items never count an item as default.
             return entry?.defaultItems != null && entry.defaultItems.Contains(itemId);
         }

@@ -46,7 +46,7 @@ namespace Syretec.VoteCombat.Host
             foreach (string pid in pids)
             {
                 if (!string.IsNullOrEmpty(pid))
-                    inventory.Add(pid, "Gold", amount, save: true);
+                    inventory.Add(pid, "Gold", amount);
             }
         }
 
@@ -63,7 +63,7 @@ namespace Syretec.VoteCombat.Host
                 return 0;
             // For example, with 50 held, asking for 80 takes 50 and asking for 0 takes all 50.
             int qty = amountOrAll <= 0 ? held : Math.Min(amountOrAll, held);
-            inventory.Remove(pid, "Gold", qty, save: true);
+            inventory.Remove(pid, "Gold", qty);
             return held - inventory.GetCount(pid, "Gold");
         }
 
@@ -92,14 +92,14 @@ namespace Syretec.VoteCombat.Host
             foreach (string pid in pids)
             {
                 if (!string.IsNullOrEmpty(pid))
-                    inventory.Add(pid, itemId, qty, save: true);
+                    inventory.Add(pid, itemId, qty);
             }
         }
 
         /// <summary>
         /// Removes every lootable item from a player and returns the ids and counts actually lost.
         /// </summary>
-        public IReadOnlyList<(string Id, int Qty)> TakeLootableItems(string fromPid)
+        public IReadOnlyList<(string id, int count)> TakeLootableItems(string fromPid)
         {
             var takes = new List<(string, int)>();
             if (string.IsNullOrEmpty(fromPid))
@@ -130,7 +130,7 @@ namespace Syretec.VoteCombat.Host
             foreach (var (item, want) in ordered)
             {
                 int before = inventory.GetCount(fromPid, item.id);
-                inventory.Remove(fromPid, item.id, want, save: true);
+                inventory.Remove(fromPid, item.id, want);
                 // Records only what the inventory really lost. Items whose count did not drop are
                 // skipped.
                 int lost = before - inventory.GetCount(fromPid, item.id);

@@ -329,7 +329,7 @@ namespace Syretec.VoteCombat.Host
             return new CombatantSnapshot(
                 id: e.Id,
                 side: e.Source.Side,
-                alive: m.hp > 0,
+                isAlive: m.hp > 0,
                 characterId: m.Character.ToString(),
                 catalogId: e.Source.CatalogId,
                 isCompanion: e.Source.IsCompanion,
@@ -338,13 +338,13 @@ namespace Syretec.VoteCombat.Host
                 strength: m.strength,
                 charisma: m.charisma,
                 wisdom: m.wisdom,
-                baseSpeed: m.baseSpeed,
+                speed: m.baseSpeed,
                 gold: gold,
-                xpReward: e.Source.XpValue,
+                xpValue: e.Source.XpValue,
                 tier: e.Source.Tier,
-                ailments: ailments,
-                lootableItems: e.Source.IsHuman && lootableItemCount != null ? Math.Max(0, lootableItemCount(e.Id)) : 0,
-                statuses: statuses);
+                statuses: ailments,
+                itemCount: e.Source.IsHuman && lootableItemCount != null ? Math.Max(0, lootableItemCount(e.Id)) : 0,
+                statusDetails: statuses);
         }
 
         internal sealed class Entry

@@ -43,6 +43,15 @@ namespace Syretec.VoteCombat.Wire
         /// <summary>One PATCH: submissions cleanup + turn + voting=true + full cards/voters maps.</summary>
         Task PublishTurnAdvance(TurnAdvanceWire advance);
 
+        /// <summary>Writes only the changed cards, each under its own child path.</summary>
+        Task PublishCards(IReadOnlyList<CardWire> changed);
+
+        /// <summary>Writes one voter's seat.</summary>
+        Task PublishVoterSeat(VoterWire voter);
+
+        /// <summary>Deletes one voter's seat.</summary>
+        Task PublishVoterRemoved(string playerId);
+
         /// <summary>The voting switch: only <c>voting</c> is written.</summary>
         Task PublishVoting(bool voting);
 

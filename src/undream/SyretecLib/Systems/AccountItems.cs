@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace undream.SyretecLib.Systems
+namespace Syretec
 {
     /// <summary>
     /// The signed-in account's loadout: one dice style and a list of account item keys.

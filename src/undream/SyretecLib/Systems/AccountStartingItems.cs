@@ -3,11 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using MelsaVik;
 using MelsaVik.FirebaseRest;
-using undream.SyretecLib.Systems.Firestore;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 
-namespace undream.SyretecLib.Systems
+namespace Syretec
 {
     /// <summary>
     /// Pays each player the starting items of their declared account items, once per session:

@@ -3,11 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using MelsaVik.FirebaseRest;
 using Syretec;
-using undream.SyretecLib.Firebase;
-using undream.SyretecLib.Shared.Attributes;
-using undream.SyretecLib.Systems.Firestore;
 
-namespace undream.SyretecLib.Systems
+namespace Syretec
 {
     /// <summary>
     /// The whole of the account-unlock machinery behind one seam: the declaration store

@@ -8,7 +8,7 @@ using MelsaVik.FirebaseRest;
 using Syretec;
 using UnityEngine;
 
-namespace undream.SyretecLib.Systems
+namespace Syretec
 {
     /// <summary>
     /// The quest reward: on a successful quest, one item is drawn from the catalog, granted to

@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Syretec.Dungeon;
+
+namespace Syretec.Labyrinth
+{
+    /// <summary>
+    /// Builds a labyrinth section's hallway room from the section alone, so every client and every
+    /// revisit builds the same room: a 16 x 9 grid whose outer ring is masonry, with a 14 x 7 interior
+    /// (1,1)-(14,7). Each of the section's exits opens the ring at that side's middle and stands an
+    /// "exit" object there (its door type, colour and hidden flag carried over), with a spawn group
+    /// named for the side just inside it; the "Center" group stands in the middle. The section's
+    /// stationed NPCs, its keys and map pieces are placed on free interior cells, then the
+    /// furnisher (traps, chests, loot) and the prop placer (corner barrels and crates, rocks) fill the
+    /// rest, all picked from the section id. Grid y grows north.
+    /// </summary>
+    public static class HallwayRoomGenerator
+    {
+        public const int Width = 16;
+        public const int Height = 9;
+        public const int InteriorOriginX = 1;
+        public const int InteriorOriginY = 1;
+        public const int InteriorWidth = Width - 2;
+        public const int InteriorHeight = Height - 2;
+
+        public const string SceneName = "LionsLabyrinthHallway";
+        public const string ExitIdPrefix = "exit_";
+        public const string NpcIdPrefix = "";
+        public const string KeyIdPrefix = "key_";
+        public const string MapPieceIdPrefix = "mapPiece_";
+        public const string StartingKeyId = "starting_hidden_key";
+        public const int StartingKeyPerceptionDc = 10;
+
+        /// <summary>The cells of a side's doorway on the masonry ring (north and south are two wide).</summary>
+        public static IReadOnlyList<(int X, int Y)> DoorwayCells(Direction side)
+        {
+            int midX = Width / 2;
+            int midY = Height / 2;
+            switch (side)
+            {
+                case Direction.North: return new[] { (midX - 1, Height - 1), (midX, Height - 1) };
+                case Direction.South: return new[] { (midX - 1, 0), (midX, 0) };
+                case Direction.East: return new[] { (Width - 1, midY) };
+                default: return new[] { (0, midY) };
+            }
+        }
+
+        /// <summary>The interior cells just inside a side's doorway, where arrivals from that side stand.</summary>
+        public static IReadOnlyList<(int X, int Y)> ArrivalCells(Direction side)
+        {
+            var cells = new List<(int X, int Y)>();
+            foreach (var (x, y) in DoorwayCells(side))
+            {
+                switch (side)
+                {
+                    case Direction.North: cells.Add((x, y - 1)); cells.Add((x, y - 2)); break;
+                    case Direction.South: cells.Add((x, y + 1)); cells.Add((x, y + 2)); break;
+                    case Direction.East: cells.Add((x - 1, y)); cells.Add((x - 1, y + 1)); cells.Add((x - 1, y - 1)); cells.Add((x - 2, y)); break;
+                    default: cells.Add((x + 1, y)); cells.Add((x + 1, y + 1)); cells.Add((x + 1, y - 1)); cells.Add((x + 2, y)); break;
+                }
+            }
+            return cells;
+        }
+
+        public static HallwayRoomResult Generate(DungeonSection section, IReadOnlyList<DungeonNpcDef> npcPool,
+            bool isStartingRoom, DungeonLayout layout)
+        {
+            if (section == null) throw new ArgumentNullException(nameof(section));
+            string roomId = section.Id;
+
+            var room = new RoomData
+            {
+                roomId = roomId,
+                sceneName = SceneName,
+                grid = new GridDimensions { width = Width, height = Height, blocked = new List<int[]>() },
+                objects = new List<RoomObject>(),
+                spawnPoints = new List<SpawnPoint>(),
+            };
+
+            // Doorways first: the ring stays masonry except where an exit opens it.
+            var open = new HashSet<(int X, int Y)>();
+            var reserved = new HashSet<(int X, int Y)>();
+            var doors = new List<DoorVisualDescriptor>();
+            foreach (Direction side in DirectionHelper.All)
+            {
+                if (!section.Exits.TryGetValue(side, out DungeonExit exit) || exit == null) continue;
+
+                var doorway = DoorwayCells(side);
+                foreach (var cell in doorway) open.Add(cell);
+                var first = doorway[0];
+                room.objects.Add(new RoomObject
+                {
+                    id = ExitIdPrefix + side.ToString().ToLowerInvariant(),
+                    type = "exit",
+                    pos = new[] { first.X, first.Y },
+                    size = side == Direction.North || side == Direction.South ? new[] { 2, 1 } : new[] { 1, 1 },
+                    facing = FacingOf(side),
+                    leadsTo = exit.TargetSectionId,
+                    hidden = exit.Hidden,
+                    locked = exit.DoorType == DoorType.Locked,
+                    sealLocked = exit.DoorType == DoorType.SealLocked,
+                    doorColor = exit.Color?.ToString(),
+                });
+                doors.Add(new DoorVisualDescriptor(side, exit.DoorType, exit.Color, exit.TargetSectionId));
+
+                foreach (var cell in ArrivalCells(side))
+                {
+                    reserved.Add(cell);
+                    room.spawnPoints.Add(new SpawnPoint { x = cell.X, y = cell.Y, facing = FacingOf(DirectionHelper.Opposite(side)), group = side.ToString() });
+                }
+            }
+
+            var masonry = new HashSet<(int X, int Y)>();
+            for (int x = 0; x < Width; x++)
+            {
+                for (int y = 0; y < Height; y++)
+                {
+                    bool ring = x == 0 || y == 0 || x == Width - 1 || y == Height - 1;
+                    if (!ring || open.Contains((x, y))) continue;
+                    masonry.Add((x, y));
+                    room.grid.blocked.Add(new[] { x, y });
+                }
+            }
+
+            // The centre group: a 3 x 3 block around the middle, facing north.
+            var taken = new HashSet<(int X, int Y)>(reserved);
+            int cx = Width / 2, cy = Height / 2;
+            for (int dy = -1; dy <= 1; dy++)
+            {
+                for (int dx = -1; dx <= 1; dx++)
+                {
+                    var cell = (cx + dx, cy + dy);
+                    room.spawnPoints.Add(new SpawnPoint { x = cell.Item1, y = cell.Item2, facing = "N", group = "Center" });
+                    reserved.Add(cell);
+                    taken.Add(cell);
+                }
+            }
+
+            // Stationed NPCs, keys and map pieces take free interior cells picked from the room id.
+            var free = InteriorCells().Where(c => !taken.Contains(c)).ToList();
+            foreach (string npcId in section.Npcs)
+            {
+                DungeonNpcDef def = npcPool?.FirstOrDefault(n => n != null && n.NpcId == npcId);
+                if (def == null || !TryTake(free, roomId, "npc:" + npcId, out var cell)) continue;
+                room.objects.Add(new RoomObject
+                {
+                    id = NpcIdPrefix + def.NpcId,
+                    type = "npc",
+                    characterId = def.CharacterId.ToString(),
+                    dialogueId = def.DialogueId,
+                    authoredLook = def.AuthoredLook,
+                    pos = new[] { cell.X, cell.Y },
+                    size = new[] { 1, 1 },
+                    facing = "S",
+                });
+                reserved.Add(cell);
+            }
+
+            foreach (DoorColor color in section.KeysAvailable)
+            {
+                if (!TryTake(free, roomId, "key:" + color, out var cell)) continue;
+                room.objects.Add(Pickup(KeyIdPrefix + color.ToString().ToLowerInvariant(), color + "Key", cell));
+                reserved.Add(cell);
+            }
+
+            foreach (string piece in section.MapPiecesAvailable)
+            {
+                if (string.IsNullOrEmpty(piece) || !TryTake(free, roomId, "map:" + piece, out var cell)) continue;
+                room.objects.Add(Pickup(MapPieceIdPrefix + piece, piece, cell));
+                reserved.Add(cell);
+            }
+
+            // The start holds a key found by looking: hidden until someone perceives it.
+            if (isStartingRoom && TryTake(free, roomId, "startingKey", out var keyCell))
+            {
+                RoomObject key = Pickup(StartingKeyId, "Key", keyCell);
+                key.hidden = true;
+                key.revealCheck = new RevealCheck { skill = "Perception", difficultyClass = StartingKeyPerceptionDc };
+                room.objects.Add(key);
+                reserved.Add(keyCell);
+            }
+
+            foreach (var o in room.objects)
+            {
+                if (o?.pos != null) reserved.Add((o.pos[0], o.pos[1]));
+            }
+
+            // The furnisher and the prop placer work only on plain hallways; a hallway-based room
+            // furnishes itself through its behavior.
+            if (section.IsPlainHallway && !isStartingRoom)
+            {
+                var teleportTargets = layout?.Hallways.Where(h => h != null && h.Id != roomId).Select(h => h.Id).OrderBy(id => id, StringComparer.Ordinal).ToList()
+                    ?? new List<string>();
+                HallwayFurnishings furnishings = HallwayFurnisher.BuildFurnishings(
+                    roomId, roomId, teleportTargets, TierOf(section, layout),
+                    InteriorOriginX, InteriorOriginY, InteriorWidth, InteriorHeight, reserved,
+                    (key, id, pos) => ObjectTemplateCatalog.Instance.Instantiate(key, id, pos));
+                foreach (var o in furnishings.WalkableObjects) AddObject(room, o, reserved);
+                foreach (var blocker in furnishings.BlockingObjects)
+                {
+                    AddObject(room, blocker.Blocker, reserved);
+                    if (blocker.HiddenLootAuthoring != null) AddObject(room, blocker.HiddenLootAuthoring, reserved);
+                }
+                foreach (var o in furnishings.HazardObjects) AddObject(room, o, reserved);
+            }
+
+            if (section.IsPlainHallway && !isStartingRoom)
+            {
+                foreach (var prop in HallwayPropPlacer.BuildProps(roomId, InteriorOriginX, InteriorOriginY,
+                             InteriorWidth, InteriorHeight, masonry, reserved))
+                {
+                    AddObject(room, prop, reserved);
+                }
+            }
+
+            return new HallwayRoomResult(room, doors);
+        }
+
+        /// <summary>How deep the section lies: one tier per two sections' straight distance from the start.</summary>
+        public static int TierOf(DungeonSection section, DungeonLayout layout)
+        {
+            DungeonSection start = layout != null && !string.IsNullOrEmpty(layout.StartSectionId)
+                ? layout.GetSection(layout.StartSectionId)
+                : null;
+            if (start == null) return 1;
+            int distance = Math.Abs(section.GridPosition.x - start.GridPosition.x)
+                           + Math.Abs(section.GridPosition.y - start.GridPosition.y);
+            return 1 + distance / 2;
+        }
+
+        internal static string FacingOf(Direction side)
+        {
+            switch (side)
+            {
+                case Direction.North: return "N";
+                case Direction.South: return "S";
+                case Direction.East: return "E";
+                default: return "W";
+            }
+        }
+
+        internal static IEnumerable<(int X, int Y)> InteriorCells()
+        {
+            for (int x = InteriorOriginX; x < InteriorOriginX + InteriorWidth; x++)
+                for (int y = InteriorOriginY; y < InteriorOriginY + InteriorHeight; y++)
+                    yield return (x, y);
+        }
+
+        internal static RoomObject Pickup(string id, string itemKey, (int X, int Y) cell)
+        {
+            return new RoomObject
+            {
+                id = id,
+                type = "pickup",
+                prefab = "Shared/ItemPile",
+                pos = new[] { cell.X, cell.Y },
+                size = new[] { 1, 1 },
+                items = new List<ItemEntry> { new ItemEntry { itemKey = itemKey } },
+                actions = new List<RoomObjectAction> { new RoomObjectAction { id = "pickup", focus = false } },
+            };
+        }
+
+        static bool TryTake(List<(int X, int Y)> free, string roomId, string salt, out (int X, int Y) cell)
+        {
+            cell = default;
+            if (free.Count == 0) return false;
+            int index = GridDeterministicSelection.Index(free.Count, roomId, salt);
+            cell = free[index];
+            free.RemoveAt(index);
+            return true;
+        }
+
+        static void AddObject(RoomData room, RoomObject obj, HashSet<(int X, int Y)> reserved)
+        {
+            if (obj == null) return;
+            room.objects.Add(obj);
+            if (obj.pos != null && obj.pos.Length >= 2) reserved.Add((obj.pos[0], obj.pos[1]));
+        }
+    }
+}
