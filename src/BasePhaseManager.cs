@@ -75,7 +75,7 @@ public abstract class BasePhaseManager
         // Every phase re-places the game code and timer here, so a subclass that moves them must
         // do so after calling this base method.
         uiManager.PlaceInGameCode(InGameCodePlacement.TopRight);
-        uiManager.PlaceTimer();
+        uiManager.PlaceTimer(null);
         if (uiManager.turnCounterContainer != null)
         {
             uiManager.turnCounterContainer.gameObject.SetActive(false);
@@ -152,7 +152,7 @@ public abstract class BasePhaseManager
         if (nextMessage != null)
         {
             // Set the next message and record it in the history
-            gameManager.aiInteractor.SetCurrentMessage(nextMessage, silentReset: true);
+            gameManager.aiInteractor.SetCurrentMessage(nextMessage);
             // The history entry is added after the message is set, so the history order follows
             // the spoken order.
             gameManager.aiInteractor.AddMessageToHistory(nextMessage.narrative, AIRole.Assistant);

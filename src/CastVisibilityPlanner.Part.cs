@@ -8,7 +8,7 @@ public static partial class CastVisibilityPlanner
     /// already standing; the unheld desired ids fill the places left, first listed first, and the
     /// rest are evicted. Order is kept. With more held ids than places nothing unheld stands.
     /// </summary>
-    static IReadOnlyCollection<string> MakeRoom(List<string> desired, HashSet<string> held, int capacity)
+    internal static List<string> MakeRoom(List<string> desired, HashSet<string> held, int capacity)
     {
         int free = capacity - held.Count;
         var kept = new List<string>(desired.Count);

@@ -459,7 +459,7 @@ public class DialogueUIMenu : MenuPanelController, IGridDialogueBox
         // An empty line is replaced with a single space so the label keeps one line.
         string lineText = string.IsNullOrEmpty(line) ? " " : line;
         // Pacing is set before textFull is assigned, so the new text reveals at the new pace.
-        TypewriterPacing.Pace(lineTypewriter, lineText);
+        TypewriterPacing.Pace(lineTypewriter, lineText, null);
         lineAnimator.textFull = lineText;
 
         if (!string.IsNullOrEmpty(revealLoopSoundKey) && lineText.Length > 1)

@@ -114,7 +114,7 @@ public class GameManager : MonoBehaviour, IGridGameContext, IPlayerRoster, IComp
 
         // The class baseline for this character: its catalog row's base stats.
         var catalog = Syretec.CombatantCatalog.GetBaseStats(p.Character.ToString(),
-            isPlayer: true);
+            suppressMissingWarning: true);
         if (catalog == null)
         {
             return 0;

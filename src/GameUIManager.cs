@@ -355,7 +355,7 @@ public class GameUIManager : MonoBehaviour, IPauseMenuHandler, ISettingsMenuHand
         LobbyMenuPresenter.ShowPreGame();
 
         PlayerGridUI.SetGridActive(true);
-        PlayerGridUI.SetPlayerGridPosition(PlayerGridUIManager.PlayerGridPosition.OffScreenBelow, 0f, 0f, useBumpEffect: false);
+        PlayerGridUI.SetPlayerGridPosition(PlayerGridUIManager.PlayerGridPosition.OffScreenBelow, 0f, 0f);
 
         pauseMenu?.HideMenu(0f, 0f);
         promptUIHandler?.Hide();
@@ -510,7 +510,7 @@ public class GameUIManager : MonoBehaviour, IPauseMenuHandler, ISettingsMenuHand
         if (showingSettingsForNext)
             PlayerSlotContextPanels?.OnSettingsMenuOpened();
 
-        settingsMenu.ToggleMenu();
+        settingsMenu.ToggleMenu(0f, 0.2f, 0.2f);
         // The player grid and its background are hidden while settings are open and shown again
         // once they close.
         PlayerGridUI.SetGridActive(!showingSettingsForNext);
@@ -583,7 +583,7 @@ public class GameUIManager : MonoBehaviour, IPauseMenuHandler, ISettingsMenuHand
         // Captured before toggling so the selection matches the new state. Closing clears the
         // selection entirely.
         bool showingAfterToggle = !pauseMenu.showingMenu;
-        pauseMenu.ToggleMenu();
+        pauseMenu.ToggleMenu(0f, 0.2f, 0.2f);
 
         if (showingAfterToggle) {
             SetEventSystemSelectedGameObject(pauseMenu.GetDefaultEventSystemSelectedGameObject());
@@ -606,7 +606,7 @@ public class GameUIManager : MonoBehaviour, IPauseMenuHandler, ISettingsMenuHand
 
         SoundEffectManager.Instance?.PlaySound(SoundEffectCommon.UI_Click_1.ToSoundEffectKey());
         loadGameMenu.Configure(GameManager.SelectedGamePackId, HandleSaveSlotPicked);
-        loadGameMenu.ShowMenu();
+        loadGameMenu.ShowMenu(0f, 0.2f);
     }
 
     void HandleSaveSlotPicked(string slotId) {
@@ -617,7 +617,7 @@ public class GameUIManager : MonoBehaviour, IPauseMenuHandler, ISettingsMenuHand
         bool loaded = gameManager.LoadLionsLabyrinthSave(slotId);
         if (loaded)
         {
-            loadGameMenu?.HideMenu();   // the restored game shows through
+            loadGameMenu?.HideMenu(0.2f);   // the restored game shows through
             return;
         }
 

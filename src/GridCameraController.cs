@@ -5,6 +5,7 @@ using MoreMountains.Feedbacks;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
+using MoreMountains.Tools;
 
 /// <summary>
 /// Dynamic camera controller for grid-based gameplay.

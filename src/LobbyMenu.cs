@@ -157,9 +157,9 @@ public class LobbyMenu : MenuPanelController
         SetShowTavernButtonActive(active: true);
         sessionCreationProgressBar?.DeactivateAndDisable();
 
-        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu();
+        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu(0.15f);
 
-        ShowMenu();
+        ShowMenu(0f, 0.2f);
 
         // woodStands is passed on to the bar as it rises.
         titleBar?.Rise(woodStands);
@@ -187,9 +187,9 @@ public class LobbyMenu : MenuPanelController
         sessionCreationProgressBar?.DeactivateAndDisable();
 
         // Fresh make or back from the tavern: the card always starts at its bare words.
-        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu();
+        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu(0.15f);
 
-        ShowMenu();
+        ShowMenu(0f, 0.2f);
 
         // Coming from the room-making page, the book is already open and only the join page comes
         // in; otherwise the whole book enters.
@@ -321,7 +321,7 @@ public class LobbyMenu : MenuPanelController
         poses?.Apply(titleStands: true, lit: true);
         if (qrCodeImage != null) qrCodeImage.SetActive(false);
         SetLeaveRoomButtonActive(false);
-        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu();
+        if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu(0.15f);
         // The book is turned on here while the session motion below is what brings the page into
         // view.
         if (lobbyBook != null) lobbyBook.SetActive(true);       // the page built invisible by the motion below

@@ -102,7 +102,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
 
         // A player-GM line still owed from the previous message is awaited before reading forward.
         if (Syretec.PlayerGmTurn.OwesLine(gameManager))
-            yield return Syretec.PlayerGmTurn.AwaitOwedEntry(gameManager, repeatPromptWhenSkipped: false);
+            yield return Syretec.PlayerGmTurn.AwaitOwedEntry(gameManager, finalTurn: false);
 
         if (gameManager.currentState != GameState.ReadingPrompt)
             yield break;
@@ -186,7 +186,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
 
             // Apply state and load animation, but don't start idle yet — it plays during the comic box fade
             yield return SceneTransitioner.RunEnvironmentTransition(envTransition,
-                beginIdleImmediately: false,
+                showPromptAfterTransition: false, hideNarrator: false,
                 applyEnvironmentDrawings: message.SetEnvironmentDrawings);
         }
         else if (gameManager.QuestManager != null &&
@@ -195,7 +195,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
         {
             Debug.Log($"[ReadingPromptPhaseManager] Revealing quest starting environment: {envTransition.EnvironmentId}");
             yield return SceneTransitioner.RunEnvironmentTransition(envTransition,
-                beginIdleImmediately: false);
+                showPromptAfterTransition: false, hideNarrator: false);
         }
         else if (message?.SetEnvironmentDrawings == true)
         {
@@ -557,7 +557,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
             if (character == null || character.AddToPartyOnMessageId != messageId) continue;
 
             CompanionRecruitResult result = gameManager.TryRecruitCompanion(character, out _);
-            if (result == CompanionRecruitResult.Success)
+            if (result == CompanionRecruitResult.Recruited)
             {
                 Debug.Log($"[ReadingPromptPhaseManager] Recruited '{character.Id}' into the party on message '{messageId}'.");
             }
@@ -653,10 +653,10 @@ public class ReadingPromptPhaseManager : BasePhaseManager
         if (string.IsNullOrEmpty(envTransition.EnvironmentId)) yield break;
 
         yield return SceneTransitioner.RunEnvironmentTransition(envTransition,
-            beginIdleImmediately: false,
+            showPromptAfterTransition: false,
             hideNarrator: hideNarrator,
             applyEnvironmentDrawings: envTransition.ApplyEnvironmentDrawings,
-            onTransitionMidpoint: () => SceneTransitioner.SetupCharactersForCurrentScene(fallbackVisibleIds));
+            onBackgroundReady: () => SceneTransitioner.SetupCharactersForCurrentScene(fallbackVisibleIds));
     }
 
     private IEnumerator RunMoveAfterRead(EnvironmentTransitionSpec transitionSpec, bool introQueued)
@@ -664,10 +664,10 @@ public class ReadingPromptPhaseManager : BasePhaseManager
         // The cast the prompt arrived with, gathered before the transition runs.
         List<string> visibleIds = gameManager.aiInteractor?.currentMessage?.VisibleCharacters;
         yield return SceneTransitioner.RunEnvironmentTransition(transitionSpec,
-            beginIdleImmediately: !introQueued,
+            showPromptAfterTransition: !introQueued,
             hideNarrator: true,
             applyEnvironmentDrawings: transitionSpec.ApplyEnvironmentDrawings,
-            onTransitionMidpoint: () => SceneTransitioner.SetupCharactersForCurrentScene(visibleIds));
+            onBackgroundReady: () => SceneTransitioner.SetupCharactersForCurrentScene(visibleIds));
     }
 
     /// <summary>

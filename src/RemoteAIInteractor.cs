@@ -405,7 +405,8 @@ public class RemoteAIInteractor : MonoBehaviour, IAIInteractor
                 Debug.LogWarning("[RemoteAI] Empty response from the narrator");
                 return default;
             }
-            return new Reply(response, false);
+            // A reply the server's screening deflected is shown, but is not story.
+            return new Reply(response, result.Screening?.deflected == true);
         }
         catch (Exception ex) when (ContentBlockedException.TryUnwrap(ex, out ContentBlockedException blocked))
         {
@@ -452,5 +453,8 @@ public class RemoteAIInteractor : MonoBehaviour, IAIInteractor
     {
         [JsonProperty("response")]
         public StructuredAIResponse Response { get; set; }
+
+        [JsonProperty("screening")]
+        public AIScreeningSummary Screening { get; set; }
     }
 }

@@ -326,7 +326,7 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
                 uiManager.SetTopVoteSlotActive(false);
 
                 // Move grid off-screen for cinematic quest-ending moment.
-                uiManager.PlayerGridUI.SetPlayerGridPosition(PlayerGridUIManager.PlayerGridPosition.OffScreenBelow, animDuration: 0.3f, startDelay: 0f);
+                uiManager.PlayerGridUI.SetPlayerGridPosition(PlayerGridUIManager.PlayerGridPosition.OffScreenBelow, tweenDuration: 0.3f, delayBeforeBeginningTween: 0f);
 
                 gameManager.roundTranscriptArchiver?.AddRoundMessage(RoundMessageSender.AI,
                     prompt, gameManager.turnsTaken);
@@ -414,7 +414,7 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
             hasSeenTieBreakerNarrator = true;
             yield return gameManager.StartCoroutine(
                 gameManager.narratorManager.SpeakDialogue(
-                    NarratorDialogue.Tiebreaker, runHeadless: true, displayText: false));
+                    NarratorDialogue.Tiebreaker, voiceOnly: true));
         }
 
         // Slots past the grid's count, or past the answer count, are left untouched.
@@ -595,10 +595,10 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
 
         bool gridRound = gameManager.GridAnswerRound.IsActive;
         var rollSpecs = new List<(DiceType dieType, int forcedResult)> { (DiceType.D20, topAnswer.DiceRoll) };
-        ObjectLauncherManager.LaunchDiceDeterministic(rollSpecs, effect, throwVelocity: unityThrowVelocity, skinId: sharedSkinId,
-            performanceSkinId: performanceSkinId, applyRollerPerformanceToVisual: true,
-            landingPosition: uiManager.TopVoteDieRest(), horizontalSpawnOffset: unityXOffset,
-            verboseLogging: false, diceVocalizationEnabled: false, onEachDieLanded: (_, face) => WinningAnswerRoll.PlaySettleSting(face, gridRound), tintColorSlotId: tintColorSlotId);
+        ObjectLauncherManager.LaunchDiceDeterministic(rollSpecs, effect, requestedThrowVelocity: unityThrowVelocity, requestedDiceSkin: sharedSkinId,
+            fallbackDiceSkin: performanceSkinId, playCriticalVFXAndSFXOnLanding: true,
+            landOn: uiManager.TopVoteDieRest(), horizontalSpawnpointOffset: unityXOffset,
+            onDiceLanded: (_, face) => WinningAnswerRoll.PlaySettleSting(face, gridRound), diceStyle: tintColorSlotId);
         diceLaunchedTime = Time.time;
     }
 

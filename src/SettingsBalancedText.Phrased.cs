@@ -11,7 +11,7 @@ public sealed partial class SettingsBalancedText
     /// that follow them, ended early by a space or an ideographic comma or stop. Text with no kana
     /// comes back unchanged, as does text already phrased.
     /// </summary>
-    static string Phrased(string text)
+    internal static string Phrased(string text)
     {
         if (string.IsNullOrEmpty(text) || text.Contains(NoBreakOpen)) return text;
 

@@ -256,19 +256,19 @@ public class SkillCheckPhaseManager : BasePhaseManager
 		var bonusGrace = new BonusThrowGrace();
 
 		yield return diceSession.RunTimedRollWindow(
-			allRollersSettled: () => DiceRollManager.AreAllMultiDiceSettled(rollerIds, pendingRolls, expectedRollCounts),
-			pollNewSubmissions: () => DiceRollManager.PollNewMultiSubmissions(
+			allSettled: () => DiceRollManager.AreAllMultiDiceSettled(rollerIds, pendingRolls, expectedRollCounts),
+			pollSubmissions: () => DiceRollManager.PollNewMultiSubmissions(
 				diceComm, rollerIds, pendingRolls, expectedRollCounts, LaunchDiceForPlayer),
-			setTimerText: seconds => uiManager.SetTimerText($"{seconds}"),
-			onCountdownComplete: () =>
+			onDisplaySeconds: seconds => uiManager.SetTimerText($"{seconds}"),
+			onTickSfx: () =>
 			{
 				if (SoundEffectManager.Instance != null)
 				{
 					SoundEffectManager.Instance.PlaySound(SoundEffectCommon.UI_Percussion_Lyr_2.ToSoundEffectKey(), 1f, 1f);
 				}
 			},
-			maxSeconds: RollTimeout,
-			graceWindowSecondsLeft: () => bonusGrace.SecondsLeft(
+			timeoutSeconds: RollTimeout,
+			capSeconds: () => bonusGrace.SecondsLeft(
 				DiceRollManager.EveryRollerHasLandedADie(rollerIds, pendingRolls),
 				Time.time));
 
@@ -384,8 +384,8 @@ public class SkillCheckPhaseManager : BasePhaseManager
 		{
 			yield return new WaitForSeconds(remainingWaitTime);
 		}
-		ObjectLauncherManager.FadeOutAndClearAllDice();
-		SkillCheckUIManager?.Hide(0.3f, skipReparent: false);
+		ObjectLauncherManager.FadeOutAndClearAllDice(0.3f);
+		SkillCheckUIManager?.Hide(0.3f);
 		yield return new WaitForSeconds(0.5f);
 		float currentMessageWaitStart = Time.time;
 		const float currentMessageWaitTimeout = 20f;
@@ -574,8 +574,8 @@ public class SkillCheckPhaseManager : BasePhaseManager
 		var launchedDice = ObjectLauncherManager.LaunchDiceNonDeterministic(
 			new[] { DiceType.D20 },
 			specialEffect,
-			launchVelocity: ObjectLauncherManager.ConvertWebAppVelocityToUnityVelocity(rollState.WebAppVelocity),
-			launchXOffset: ObjectLauncherManager.ConvertWebAppNormalizedOffsetToUnityHorizontalSpawnOffset(rollState.WebAppXOffsetNormalized),
+			requestedThrowVelocity: ObjectLauncherManager.ConvertWebAppVelocityToUnityVelocity(rollState.WebAppVelocity),
+			horizontalSpawnpointOffset: ObjectLauncherManager.ConvertWebAppNormalizedOffsetToUnityHorizontalSpawnOffset(rollState.WebAppXOffsetNormalized),
 			primarySkin,
 			secondarySkin,
 			false,

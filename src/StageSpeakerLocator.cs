@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Spine.Unity;
 using Syretec;
+using Spine;
 
 /// <summary>
 /// A speaker's whole form on the stage, and where their head is.

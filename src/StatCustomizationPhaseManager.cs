@@ -68,7 +68,7 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         // Skip-vote monitor rides along on the instruction narrator line.
         skipMonitor.Begin();
 
-        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.StatCustomizationInstructions, allowSkip: true);
+        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.StatCustomizationInstructions, hideAtEnd: true);
 
         skipMonitor.End();
 
@@ -144,8 +144,7 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         // Keep playerNameText visible so each client can see which player belongs to which panel.
         uiManager.PlayerGridUI.SetPlayerGridPosition(
             PlayerGridUIManager.PlayerGridPosition.SilhouetteAndNameVisible,
-            tweenDuration: 0.5f,
-            overshoot: 0f);
+            tweenDuration: 0.5f);
         // Slightly longer than the 0.5s grid tween so panels appear after the grid settles.
         yield return new WaitForSeconds(0.6f);
 
@@ -383,8 +382,7 @@ public class StatCustomizationPhaseManager : BasePhaseManager
 
         uiManager.PlayerGridUI.SetPlayerGridPosition(
             PlayerGridUIManager.PlayerGridPosition.SilhouetteAndNameVisible,
-            tweenDuration: 0.5f,
-            overshoot: 0f);
+            tweenDuration: 0.5f);
         ObjectLauncherManager.FadeOutAndClearAllDice(0.3f);
         ObjectLauncherManager.Instance?.TargetZoneMap?.SlideOffScreenAndHide(1f);
         yield return new WaitForSeconds(0.5f);

@@ -59,8 +59,7 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
         uiManager.PlayerGridUI.SetPlayerGridPosition(
             PlayerGridUIManager.PlayerGridPosition.SilhouetteAndNameVisible,
             0.3f,
-            0.25f,
-            animate: false);
+            0.25f);
 
         // InGameCode
         uiManager.inGameCodeContainer.SetActive(!hideCode);

@@ -166,7 +166,7 @@ namespace Syretec
             }
             if (jitter && this.uiJitter != null)
             {
-                this.uiJitter.EnableJitter(jitter: jitter, forceRestart: true);
+                this.uiJitter.EnableJitter(enabled: jitter, recaptureBase: true);
             }
 
             this.PlayPop(showPop);
@@ -1024,7 +1024,7 @@ namespace Syretec
             }
             if (this.uiJitter != null)
             {
-                this.uiJitter.EnableJitter(jitter: false, forceRestart: true);
+                this.uiJitter.EnableJitter(enabled: false, recaptureBase: true);
             }
 
             // Ensure transform tweening target is at its identity transform

@@ -265,8 +265,8 @@ namespace Syretec
             }
             // Both ballot cards and allowed cards still waiting for a seat are checked, so two
             // identical audience texts can't both reach the ballot.
-            if (AnswerMergeHelper.FindTextDuplicate(ballot, entry.Content) != null ||
-                AnswerMergeHelper.FindTextDuplicate(UnseatedCards(), entry.Content) != null)
+            if (AnswerMergeHelper.FindTextDuplicate(ballot, entry.Content, null) != null ||
+                AnswerMergeHelper.FindTextDuplicate(UnseatedCards(), entry.Content, null) != null)
             {
                 return AudienceAllowVerdict.Duplicate;
             }

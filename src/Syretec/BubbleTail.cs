@@ -12,16 +12,6 @@ namespace Syretec {
 	/// </summary>
 	[ExecuteAlways]
 	public class BubbleTail : MaskableGraphic {
-		/// <summary>The pendant art lengths, shortest first, in ref units.</summary>
-		public static readonly float[] ArtLengths = { 40f, 80f, 130f, 180f };
-
-		/// <summary>The shortest art that reaches a tail of this length; past the longest, the longest.</summary>
-		public static float ArtLengthFor(float length) {
-			foreach (float art in ArtLengths)
-				if (art >= length) return art;
-			return ArtLengths[ArtLengths.Length - 1];
-		}
-
 		[SerializeField] RectTransform target;   // not a sibling: cross-canvas targets work
 
 		/// <summary>Aim at a new target.</summary>

@@ -62,7 +62,7 @@ namespace Syretec
 
             // Only pinned characters stay visible; everyone else who was visible is recorded as
             // having made room.
-            List<string> pinned = state.WithPinnedCast(state.CurrentlyVisibleCharacterIds);
+            List<string> pinned = state.WithPinnedCast(state.CurrentlyVisibleCharacterIds, null);
             madeRoom.AddRange(state.CurrentlyVisibleCharacterIds.Except(pinned));
             state.CurrentlyVisibleCharacterIds = pinned;
 

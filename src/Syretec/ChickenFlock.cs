@@ -492,6 +492,28 @@ namespace Syretec
 
         private readonly Sprite[,] frames;
 
+        /// <summary>Sorts the overlay's drawings into frames by <see cref="SpriteName"/> and picks
+        /// the shadow by <see cref="ShadowName"/>; a frame with no drawing of its name stays null.</summary>
+        public ChickenSheet(IEnumerable<Sprite> drawings)
+        {
+            frames = new Sprite[Enum.GetValues(typeof(ChickenView)).Length, Enum.GetValues(typeof(ChickenPose)).Length];
+            if (drawings == null) return;
+            foreach (Sprite drawing in drawings)
+            {
+                if (drawing == null) continue;
+                if (drawing.name == ShadowName)
+                {
+                    Shadow = drawing;
+                    continue;
+                }
+                foreach (ChickenView view in Enum.GetValues(typeof(ChickenView)))
+                foreach (ChickenPose pose in Enum.GetValues(typeof(ChickenPose)))
+                {
+                    if (drawing.name == SpriteName(view, pose)) frames[(int)view, (int)pose] = drawing;
+                }
+            }
+        }
+
         /// <summary>
         /// Indexed by enum value, so the enums' order must match the array's dimensions.
         /// </summary>

@@ -59,7 +59,7 @@ namespace Syretec
 					string text = scriptedLine.Resolve();
 					// Voiced length comes back in seconds, and 0 means unvoiced; an unvoiced line
 					// plays the text loop sound instead.
-					float voiced = DialogueVoiceover.CanVoice(scriptedLine)
+					float voiced = DialogueVoiceover.CanVoice(scriptedLine, null)
 						? DialogueVoiceover.Play(scriptedLine.Key)
 						: 0f;
 					ui.ShowPrompt(text, true, null, PromptHeightPolicy.Compact,

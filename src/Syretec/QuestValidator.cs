@@ -51,7 +51,7 @@ namespace Syretec
             // problem is still collected.
             if (quest.Scenes.Count > 25)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, "scenes", "tooManyScenes", "count", quest.Scenes.Count, "max", 25);
+                report.AddError(QuestValidationCode.LimitExceeded, "scenes", "tooManyScenes", ("count", quest.Scenes.Count), ("max", 25));
             }
 
             // The first scene must be an existing key. ValidateReachability repeats this condition
@@ -59,7 +59,7 @@ namespace Syretec
             // unreachable scenes.
             if (string.IsNullOrEmpty(quest.FirstSceneId) || !quest.Scenes.ContainsKey(quest.FirstSceneId))
             {
-                report.AddError(QuestValidationCode.BadFirstScene, "firstSceneId", "badFirstScene", "id", quest.FirstSceneId);
+                report.AddError(QuestValidationCode.BadFirstScene, "firstSceneId", "badFirstScene", ("id", quest.FirstSceneId));
             }
 
             // The message map must be built before characters and scenes are checked. Party
@@ -98,12 +98,12 @@ namespace Syretec
             // a set QuestId is a mismatch.
             if (quest.Id != quest.QuestId)
             {
-                report.AddError(QuestValidationCode.IdMismatch, "id", "idMismatch", "id", quest.Id, "questId", quest.QuestId);
+                report.AddError(QuestValidationCode.IdMismatch, "id", "idMismatch", ("id", quest.Id), ("questId", quest.QuestId));
             }
 
             if (context.ReservedQuestIds != null && context.ReservedQuestIds.Contains(quest.QuestId))
             {
-                report.AddError(QuestValidationCode.ReservedQuestId, "questId", "reservedId", "id", quest.QuestId);
+                report.AddError(QuestValidationCode.ReservedQuestId, "questId", "reservedId", ("id", quest.QuestId));
             }
 
             // A null prefix list disables this check, while an empty list rejects every id because
@@ -112,7 +112,7 @@ namespace Syretec
                 !context.AllowedIdPrefixes.Any(prefix => quest.QuestId.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)))
             {
                 report.AddError(QuestValidationCode.BadIdNamespace, "questId", "badIdNamespace",
-                    "id", quest.QuestId, "prefixes", string.Join(", ", context.AllowedIdPrefixes));
+                    ("id", quest.QuestId), ("prefixes", string.Join(", ", context.AllowedIdPrefixes)));
             }
         }
 
@@ -171,7 +171,7 @@ namespace Syretec
                     // the same slot.
                     if (!map.TryAdd(id, pair.Key))
                     {
-                        report.AddError(QuestValidationCode.DuplicateMessageId, path, "duplicateMessageId", "id", id);
+                        report.AddError(QuestValidationCode.DuplicateMessageId, path, "duplicateMessageId", ("id", id));
                         continue;
                     }
 
@@ -191,7 +191,7 @@ namespace Syretec
                       + quest.Scenes.Values.Sum(scene => scene?.Characters?.Count ?? 0);
             if (total > 20)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, "characters", "tooManyCharacters", "count", total, "max", 20);
+                report.AddError(QuestValidationCode.LimitExceeded, "characters", "tooManyCharacters", ("count", total), ("max", 20));
             }
 
             // Passing null here means the quest-level list is only checked for duplicates within
@@ -241,7 +241,7 @@ namespace Syretec
                 if (!string.IsNullOrEmpty(character.AddToPartyOnMessageId) &&
                     !messageIdMap.ContainsKey(character.AddToPartyOnMessageId))
                 {
-                    report.AddWarning(QuestValidationCode.UnknownPartyMessage, path + ".addToPartyOnMessageId", "unknownPartyMessage", "id", character.AddToPartyOnMessageId);
+                    report.AddWarning(QuestValidationCode.UnknownPartyMessage, path + ".addToPartyOnMessageId", "unknownPartyMessage", ("id", character.AddToPartyOnMessageId));
                 }
 
                 ValidateVoiceSettings(character.VoiceSettings, path + ".voiceSettings", report);
@@ -262,13 +262,13 @@ namespace Syretec
             // allowed rate range 0.5 to 1.5 is inclusive at both ends.
             if (settings.SpeakingRate is float rate && (rate < 0.5f || rate > 1.5f))
             {
-                report.AddWarning(QuestValidationCode.BadVoiceSettings, path + ".SpeakingRate", "speakingRateOutOfRange", "value", rate, "min", 0.5f, "max", 1.5f);
+                report.AddWarning(QuestValidationCode.BadVoiceSettings, path + ".SpeakingRate", "speakingRateOutOfRange", ("value", rate), ("min", 0.5f), ("max", 1.5f));
             }
 
             // Temperature must be above 0 and at most 2. Exactly 0 is out of range.
             if (settings.Temperature is float temperature && (temperature <= 0f || temperature > 2f))
             {
-                report.AddWarning(QuestValidationCode.BadVoiceSettings, path + ".Temperature", "voiceTemperatureOutOfRange", "value", temperature, "min", 0f, "max", 2f);
+                report.AddWarning(QuestValidationCode.BadVoiceSettings, path + ".Temperature", "voiceTemperatureOutOfRange", ("value", temperature), ("min", 0f), ("max", 2f));
             }
         }
 
@@ -286,7 +286,7 @@ namespace Syretec
             if (scene == null || !string.Equals(scene.Id, sceneKey, StringComparison.Ordinal))
             {
                 report.AddError(QuestValidationCode.SceneKeyMismatch, path, "sceneKeyMismatch",
-                    "sceneId", sceneKey, "found", scene?.Id);
+                    ("sceneId", sceneKey), ("found", scene?.Id));
             }
 
             // The key's format is checked even for a null scene, because the key is what other
@@ -304,7 +304,7 @@ namespace Syretec
             if (string.IsNullOrWhiteSpace(scene.EnvironmentId) ||
                 !context.EnvironmentExists(scene.EnvironmentId))
             {
-                report.AddError(QuestValidationCode.BadEnvironmentId, path + ".environmentId", "badEnvironment", "id", scene.EnvironmentId);
+                report.AddError(QuestValidationCode.BadEnvironmentId, path + ".environmentId", "badEnvironment", ("id", scene.EnvironmentId));
             }
 
             // Known characters are the quest-level ones plus this scene's own. Characters declared
@@ -351,7 +351,7 @@ namespace Syretec
             // The message limit is reported, but every message is still checked.
             if (scene.IntroMessages.Count > 40)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".introMessages", "tooManyMessages", "count", scene.IntroMessages.Count, "max", 40);
+                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".introMessages", "tooManyMessages", ("count", scene.IntroMessages.Count), ("max", 40));
             }
 
             for (int i = 0; i < scene.IntroMessages.Count; i++)
@@ -371,11 +371,11 @@ namespace Syretec
                     // another scene is allowed but warned about.
                     if (!messageIdMap.TryGetValue(message.NextMessageId, out string targetScene))
                     {
-                        report.AddError(QuestValidationCode.BrokenMessageChain, messagePath + ".nextMessageId", "brokenMessageChain", "id", message.NextMessageId);
+                        report.AddError(QuestValidationCode.BrokenMessageChain, messagePath + ".nextMessageId", "brokenMessageChain", ("id", message.NextMessageId));
                     }
                     else if (!string.Equals(targetScene, sceneKey, StringComparison.Ordinal))
                     {
-                        report.AddWarning(QuestValidationCode.CrossSceneMessageJump, messagePath + ".nextMessageId", "crossSceneMessageJump", "id", message.NextMessageId, "scene", targetScene);
+                        report.AddWarning(QuestValidationCode.CrossSceneMessageJump, messagePath + ".nextMessageId", "crossSceneMessageJump", ("id", message.NextMessageId), ("scene", targetScene));
                     }
                 }
 
@@ -386,7 +386,7 @@ namespace Syretec
                         var characterId = message.VisibleCharacters[j];
                         if (!string.IsNullOrEmpty(characterId) && !knownCharacterIds.Contains(characterId))
                         {
-                            report.AddWarning(QuestValidationCode.UnknownVisibleCharacter, $"{messagePath}.visibleCharacters[{j}]", "unknownCharacter", "id", characterId);
+                            report.AddWarning(QuestValidationCode.UnknownVisibleCharacter, $"{messagePath}.visibleCharacters[{j}]", "unknownCharacter", ("id", characterId));
                         }
                     }
                 }
@@ -415,7 +415,7 @@ namespace Syretec
 
             if (message.DialogueLines.Count > 12)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, messagePath + ".dialogueLines", "tooManyDialogueLines", "count", message.DialogueLines.Count, "max", 12);
+                report.AddError(QuestValidationCode.LimitExceeded, messagePath + ".dialogueLines", "tooManyDialogueLines", ("count", message.DialogueLines.Count), ("max", 12));
             }
 
             for (int i = 0; i < message.DialogueLines.Count; i++)
@@ -429,7 +429,7 @@ namespace Syretec
 
                 if (!string.IsNullOrEmpty(line.speaker) && !knownCharacterIds.Contains(line.speaker))
                 {
-                    report.AddWarning(QuestValidationCode.UnknownSpeaker, $"{messagePath}.dialogueLines[{i}].speaker", "unknownSpeaker", "id", line.speaker);
+                    report.AddWarning(QuestValidationCode.UnknownSpeaker, $"{messagePath}.dialogueLines[{i}].speaker", "unknownSpeaker", ("id", line.speaker));
                 }
             }
         }
@@ -454,7 +454,7 @@ namespace Syretec
             // Exceeding the drawing option limit is reported, but all options are still checked.
             if (message.DrawingOptions.Count > 10)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, messagePath + ".drawingOptions", "tooManyDrawingOptions", "count", message.DrawingOptions.Count, "max", 10);
+                report.AddError(QuestValidationCode.LimitExceeded, messagePath + ".drawingOptions", "tooManyDrawingOptions", ("count", message.DrawingOptions.Count), ("max", 10));
             }
 
             for (int i = 0; i < message.DrawingOptions.Count; i++)
@@ -491,7 +491,7 @@ namespace Syretec
                             var combatantId = option.CombatantIds[j];
                             if (string.IsNullOrEmpty(combatantId) || !context.CombatantExists(combatantId))
                             {
-                                report.AddError(QuestValidationCode.BadCombatantId, $"{optionPath}.combatantIds[{j}]", "badCombatant", "id", combatantId);
+                                report.AddError(QuestValidationCode.BadCombatantId, $"{optionPath}.combatantIds[{j}]", "badCombatant", ("id", combatantId));
                             }
                         }
                     }
@@ -499,7 +499,7 @@ namespace Syretec
                 else
                 {
                     // Every non-enemy option gets this hint, whatever its id.
-                    report.AddWarning(QuestValidationCode.NamedDrawingSlotHint, optionPath + ".id", "namedDrawingSlotHint", "id", option.Id);
+                    report.AddWarning(QuestValidationCode.NamedDrawingSlotHint, optionPath + ".id", "namedDrawingSlotHint", ("id", option.Id));
                 }
             }
         }
@@ -519,7 +519,7 @@ namespace Syretec
                 {
                     report.AddError(QuestValidationCode.MessageChainCycle,
                         "scenes." + sceneKey + ".introMessages",
-                        "messageChainCycle", "scene", sceneKey);
+                        "messageChainCycle", ("scene", sceneKey));
                     return;
                 }
 
@@ -543,7 +543,7 @@ namespace Syretec
 
             if (scene.Objects.Count > 30)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".objects", "tooManyObjects", "count", scene.Objects.Count, "max", 30);
+                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".objects", "tooManyObjects", ("count", scene.Objects.Count), ("max", 30));
             }
 
             var seenObjectIds = new HashSet<string>(StringComparer.Ordinal);
@@ -588,7 +588,7 @@ namespace Syretec
             };
             if (suspicious)
             {
-                report.AddWarning(QuestValidationCode.SuspiciousInitialState, objectPath + ".initialState", "suspiciousInitialState", "state", obj.InitialState, "type", obj.Type);
+                report.AddWarning(QuestValidationCode.SuspiciousInitialState, objectPath + ".initialState", "suspiciousInitialState", ("state", obj.InitialState), ("type", obj.Type));
             }
         }
 
@@ -603,7 +603,7 @@ namespace Syretec
             // Exceeding the skill check limit is reported, but all checks are still validated.
             if (obj.SkillChecks.Count > 8)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, objectPath + ".skillChecks", "tooManySkillChecks", "count", obj.SkillChecks.Count, "max", 8);
+                report.AddError(QuestValidationCode.LimitExceeded, objectPath + ".skillChecks", "tooManySkillChecks", ("count", obj.SkillChecks.Count), ("max", 8));
             }
 
             var seenIds = new HashSet<string>(StringComparer.Ordinal);
@@ -624,13 +624,13 @@ namespace Syretec
 
                 if (!IsKnownSkill(check.Skill))
                 {
-                    report.AddError(QuestValidationCode.BadSkill, path + ".skill", "badSkill", "skill", check.Skill);
+                    report.AddError(QuestValidationCode.BadSkill, path + ".skill", "badSkill", ("skill", check.Skill));
                 }
 
                 // Difficulty outside 1 to 30 (inclusive) is a warning, not an error.
                 if (check.DifficultyClass < 1 || check.DifficultyClass > 30)
                 {
-                    report.AddWarning(QuestValidationCode.SuspiciousDifficultyClass, path + ".difficultyClass", "suspiciousDifficultyClass", "dc", check.DifficultyClass, "min", 1, "max", 30);
+                    report.AddWarning(QuestValidationCode.SuspiciousDifficultyClass, path + ".difficultyClass", "suspiciousDifficultyClass", ("dc", check.DifficultyClass), ("min", 1), ("max", 30));
                 }
 
                 CheckLength(report, check.Description, 300, path + ".description", "skillCheckDescriptionTooLong");
@@ -648,7 +648,7 @@ namespace Syretec
             // Exceeding the hidden item limit is reported, but all items are still validated.
             if (obj.SearchableItems.Count > 12)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, objectPath + ".searchableItems", "tooManyHiddenItems", "count", obj.SearchableItems.Count, "max", 12);
+                report.AddError(QuestValidationCode.LimitExceeded, objectPath + ".searchableItems", "tooManyHiddenItems", ("count", obj.SearchableItems.Count), ("max", 12));
             }
 
             var seenIds = new HashSet<string>(StringComparer.Ordinal);
@@ -676,7 +676,7 @@ namespace Syretec
                 // also only warned.
                 if (item.PerceptionDC < 1 || item.PerceptionDC > 30)
                 {
-                    report.AddWarning(QuestValidationCode.SuspiciousDifficultyClass, path + ".perceptionDC", "suspiciousPerceptionDc", "dc", item.PerceptionDC, "min", 1, "max", 30);
+                    report.AddWarning(QuestValidationCode.SuspiciousDifficultyClass, path + ".perceptionDC", "suspiciousPerceptionDc", ("dc", item.PerceptionDC), ("min", 1), ("max", 30));
                 }
             }
         }
@@ -696,7 +696,7 @@ namespace Syretec
 
             if (scene.Connections.Count > 8)
             {
-                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".connections", "tooManyConnections", "count", scene.Connections.Count, "max", 8);
+                report.AddError(QuestValidationCode.LimitExceeded, scenePath + ".connections", "tooManyConnections", ("count", scene.Connections.Count), ("max", 8));
             }
 
             for (int i = 0; i < scene.Connections.Count; i++)
@@ -713,7 +713,7 @@ namespace Syretec
                 if (string.IsNullOrEmpty(connection.TargetSceneId) ||
                     !quest.Scenes.ContainsKey(connection.TargetSceneId))
                 {
-                    report.AddError(QuestValidationCode.BadConnectionTarget, path + ".targetSceneId", "badConnectionTarget", "id", connection.TargetSceneId);
+                    report.AddError(QuestValidationCode.BadConnectionTarget, path + ".targetSceneId", "badConnectionTarget", ("id", connection.TargetSceneId));
                 }
 
                 CheckLength(report, connection.SpatialHint, 200, path + ".spatialHint", "spatialHintTooLong");
@@ -759,7 +759,7 @@ namespace Syretec
             {
                 if (!visited.Contains(sceneId))
                 {
-                    report.AddError(QuestValidationCode.UnreachableScene, "scenes." + sceneId, "unreachableScene", "id", sceneId);
+                    report.AddError(QuestValidationCode.UnreachableScene, "scenes." + sceneId, "unreachableScene", ("id", sceneId));
                 }
             }
         }
@@ -772,13 +772,13 @@ namespace Syretec
                 // The limit is counted in string characters, not bytes: 524288 is 512 × 1024.
                 if (json.Length > 524288L)
                 {
-                    report.AddError(QuestValidationCode.QuestTooLarge, "quest", "tooLarge", "count", json.Length, "max", 524288L);
+                    report.AddError(QuestValidationCode.QuestTooLarge, "quest", "tooLarge", ("count", json.Length), ("max", 524288L));
                 }
             }
             catch (Exception ex)
             {
                 // Serialisation failures surface as a validation error rather than throwing into the caller.
-                report.AddError(QuestValidationCode.QuestTooLarge, "quest", "notSerializable", "detail", ex.Message);
+                report.AddError(QuestValidationCode.QuestTooLarge, "quest", "notSerializable", ("detail", ex.Message));
             }
         }
 
@@ -801,7 +801,7 @@ namespace Syretec
             // Null is never too long, so optional fields pass. Length counts UTF-16 code units.
             if (value != null && value.Length > max)
             {
-                report.AddError(QuestValidationCode.StringTooLong, path, messageKey, "count", value.Length, "max", max);
+                report.AddError(QuestValidationCode.StringTooLong, path, messageKey, ("count", value.Length), ("max", max));
             }
         }
 
@@ -816,13 +816,13 @@ namespace Syretec
             // callers skip duplicate tracking.
             if (string.IsNullOrEmpty(id))
             {
-                report.AddError(code, path, "missingId", "kind", kind);
+                report.AddError(code, path, "missingId", ("kind", kind));
                 return false;
             }
             if (!IdPattern.IsMatch(id))
             {
                 // The max of 64 is passed so the message can state the pattern's length limit.
-                report.AddError(code, path, "badId", "kind", kind, "id", id, "max", 64);
+                report.AddError(code, path, "badId", ("kind", kind), ("id", id), ("max", 64));
                 return false;
             }
             return true;
@@ -830,7 +830,7 @@ namespace Syretec
 
         private static void AddDuplicateId(QuestValidationReport report, string path, string kind, string id)
         {
-            report.AddError(QuestValidationCode.DuplicateId, path, "duplicateId", "kind", kind, "id", id);
+            report.AddError(QuestValidationCode.DuplicateId, path, "duplicateId", ("kind", kind), ("id", id));
         }
     }
 }

@@ -141,6 +141,11 @@ namespace DG.Tweening
             bool backwards = loopType == LoopType.Yoyo && (loopIndex % 2 == 1);
             try
             {
+                // Loops passed over in this step are first played to their end (so their callbacks fire).
+                if (duration > 0f)
+                    for (int l = prevLoops; l < loopIndex && l - prevLoops < 64 && active; l++)
+                        ApplyAt(duration, l, loopType == LoopType.Yoyo && (l % 2 == 1));
+                if (!active) return;
                 ApplyAt(local, loopIndex, backwards);
             }
             catch (Exception e)

@@ -82,6 +82,11 @@ namespace Febucci.UI.Core
 
         protected abstract void SetLabelText(string text);
 
+        /// <summary>A disabled animator hides nothing: the label shows all its text again.</summary>
+        protected virtual void OnDisable() => SetLabelVisibleCount(int.MaxValue);
+
+        protected virtual void OnEnable() => RefreshVisible();
+
         protected abstract void SetLabelVisibleCount(int count);
 
         /// <summary>Sets the text; with <paramref name="hideText"/> every character starts hidden.</summary>
@@ -100,7 +105,7 @@ namespace Febucci.UI.Core
                 };
             }
             latestShownIndex = hideText ? -1 : characters.Length - 1;
-            SetLabelText(fullText);
+            SetLabelText(StripTags(fullText, '{', '}'));
             RefreshVisible();
         }
 
@@ -125,6 +130,22 @@ namespace Febucci.UI.Core
             int count = 0;
             while (count < characters.Length && characters[count].isVisible) count++;
             SetLabelVisibleCount(count);
+        }
+
+        /// <summary>The text without tags of one kind ({...} are Text Animator's own; TMP never sees them).</summary>
+        internal static string StripTags(string text, char open, char close)
+        {
+            var sb = new StringBuilder(text.Length);
+            for (int i = 0; i < text.Length; i++)
+            {
+                if (text[i] == open)
+                {
+                    int end = text.IndexOf(close, i + 1);
+                    if (end > i + 1 && text.IndexOf(open, i + 1, end - i - 1) < 0) { i = end; continue; }
+                }
+                sb.Append(text[i]);
+            }
+            return sb.ToString();
         }
 
         /// <summary>The text without rich-text tags (&lt;...&gt;) and Text Animator tags ({...}).</summary>
@@ -171,8 +192,23 @@ namespace Febucci.UI.Core
         TAnimCore textAnimator;
         Coroutine routine;
         bool resumeOnEnable;
+        bool showing;
+        // Runtime state belongs to the component that made it; a copy made by Instantiate starts afresh.
+        [NonSerialized] int runtimeOwnerId;
 
-        public bool isShowingText { get; private set; }
+        public bool isShowingText { get { OwnRuntime(); return showing; } private set { OwnRuntime(); showing = value; } }
+
+        void OwnRuntime()
+        {
+            int id = GetInstanceID();
+            if (runtimeOwnerId == id) return;
+            bool copied = runtimeOwnerId != 0;
+            runtimeOwnerId = id;
+            if (!copied) return;
+            routine = null;
+            resumeOnEnable = false;
+            showing = false;
+        }
 
         public TAnimCore TextAnimator
         {
@@ -248,6 +284,7 @@ namespace Febucci.UI.Core
 
         void StopRoutine()
         {
+            OwnRuntime();
             if (routine != null)
             {
                 StopCoroutine(routine);
@@ -257,6 +294,7 @@ namespace Febucci.UI.Core
 
         protected virtual void OnEnable()
         {
+            OwnRuntime();
             if (resumeOnEnable && isShowingText) StartShowingText(false);
         }
 
@@ -324,7 +362,9 @@ namespace Febucci.UI
         protected override void SetLabelVisibleCount(int count)
         {
             var l = TMProComponent;
-            if (l != null) l.maxVisibleCharacters = count >= CharactersCount ? 99999 : count;
+            if (l == null) return;
+            if (!isActiveAndEnabled && count < CharactersCount) return;
+            l.maxVisibleCharacters = count >= CharactersCount ? 99999 : count;
         }
     }
 

@@ -192,14 +192,30 @@ namespace MoreMountains.Feedbacks
         float cachedTotalDuration;
         bool initialized;
         Coroutine playing;
+        // Runtime state belongs to the component that made it; a copy made by Instantiate starts afresh.
+        [NonSerialized] int runtimeOwnerId;
+
+        void OwnRuntime()
+        {
+            int id = GetInstanceID();
+            if (runtimeOwnerId == id) return;
+            bool copied = runtimeOwnerId != 0;
+            runtimeOwnerId = id;
+            if (!copied) return;
+            initialized = false;
+            playing = null;
+            IsPlaying = false;
+        }
 
         protected virtual void Start()
         {
+            OwnRuntime();
             if (!initialized) Initialization();
         }
 
         public virtual void Initialization()
         {
+            OwnRuntime();
             initialized = true;
             if (FeedbacksList == null) FeedbacksList = new List<MMF_Feedback>();
             for (int i = 0; i < FeedbacksList.Count; i++)
@@ -212,6 +228,7 @@ namespace MoreMountains.Feedbacks
         public virtual void PlayFeedbacks(Vector3 position, float feedbacksIntensity = 1f)
         {
             if (!CanPlay) return;
+            OwnRuntime();
             if (!initialized) Initialization();
             if (FeedbacksList == null) return;
             var list = new List<MMF_Feedback>(FeedbacksList);
@@ -240,6 +257,7 @@ namespace MoreMountains.Feedbacks
 
         public virtual void StopFeedbacks(Vector3 position, float feedbacksIntensity = 1f)
         {
+            OwnRuntime();
             if (FeedbacksList != null)
                 foreach (var f in FeedbacksList) f?.Stop(position, feedbacksIntensity);
             if (playing != null) { StopCoroutine(playing); playing = null; }

@@ -38,10 +38,26 @@ namespace MoreMountains.Tools
         Vector3 offset;
         float elapsed;
         Vector3 phase;
+        // Runtime state belongs to the component that made it; a copy made by Instantiate starts at rest.
+        [NonSerialized] int runtimeOwnerId;
+
+        void OwnRuntime()
+        {
+            int id = GetInstanceID();
+            if (runtimeOwnerId == id) return;
+            bool copied = runtimeOwnerId != 0;
+            runtimeOwnerId = id;
+            if (!copied) return;
+            if (wiggling) transform.localPosition = restPosition;
+            wiggling = false;
+            offset = Vector3.zero;
+            positionTimeLeft = 0f;
+        }
 
         /// <summary>Wiggles the position for <paramref name="duration"/> seconds.</summary>
         public virtual void WigglePosition(float duration)
         {
+            OwnRuntime();
             if (!wiggling) restPosition = transform.localPosition - offset;
             positionTimeLeft = duration;
             wiggling = true;
@@ -54,6 +70,7 @@ namespace MoreMountains.Tools
 
         protected virtual void Update()
         {
+            OwnRuntime();
             var p = PositionWiggleProperties;
             bool continuous = PositionActive && p != null && p.WigglePermitted;
             if (!wiggling && !continuous) return;

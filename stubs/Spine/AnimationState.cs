@@ -217,7 +217,9 @@ namespace Spine
             var from = to.MixingFrom;
             if (from == null) return;
             to.MixTime += delta;
+            float before = from.TrackTime;
             from.TrackTime += delta * from.TimeScale;
+            RaiseCompletes(from, before, from.TrackTime);
             if (to.MixTime >= to.MixDuration)
             {
                 to.MixingFrom = null;
@@ -280,21 +282,20 @@ namespace Spine
                 current.MixingFrom = from;
                 from.MixingTo = current;
                 current.MixTime = 0f;
-                // A finished mix (or none) ends the old entry at once.
-                if (current.MixDuration <= 0f)
-                {
-                    current.MixingFrom = null;
-                    from.MixingTo = null;
-                    if (from.MixingFrom != null) FireEnd(from.MixingFrom);
-                    FireEnd(from);
-                }
-                else if (from.MixingFrom != null)
+                if (from.MixingFrom != null)
                 {
                     FireEnd(from.MixingFrom);
                     from.MixingFrom = null;
                 }
             }
             FireStart(current);
+            // Without a mix the old entry ends at once, after the new one started.
+            if (from != null && current.MixDuration <= 0f && current.MixingFrom == from)
+            {
+                current.MixingFrom = null;
+                from.MixingTo = null;
+                FireEnd(from);
+            }
         }
 
         Animation Find(string animationName)

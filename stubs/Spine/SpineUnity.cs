@@ -153,21 +153,44 @@ namespace Spine.Unity
         [NonSerialized] public bool valid;
         [NonSerialized] public Skeleton skeleton;
 
-        internal readonly SkeletonCore core = new SkeletonCore();
-        readonly MeshGenerator meshGenerator = new MeshGenerator();
+        // Runtime state belongs to the component that made it; a copy made by Instantiate starts afresh
+        // (the engine copies only serialized data).
+        [NonSerialized] int runtimeOwnerId;
+        internal SkeletonCore core = new SkeletonCore();
+        MeshGenerator meshGenerator = new MeshGenerator();
+        SkeletonRendererDelegate onRebuild, onMeshAndMaterialsUpdated;
 
-        public event SkeletonRendererDelegate OnRebuild;
-        public event SkeletonRendererDelegate OnMeshAndMaterialsUpdated;
+        public event SkeletonRendererDelegate OnRebuild { add { OwnRuntime(); onRebuild += value; } remove { onRebuild -= value; } }
+        public event SkeletonRendererDelegate OnMeshAndMaterialsUpdated { add { OwnRuntime(); onMeshAndMaterialsUpdated += value; } remove { onMeshAndMaterialsUpdated -= value; } }
 
         public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
-        public Skeleton Skeleton { get { Initialize(false); return skeleton; } set { skeleton = value; } }
+        public Skeleton Skeleton { get { Initialize(false); return skeleton; } set { OwnRuntime(); skeleton = value; } }
         public bool IsValid => skeleton != null;
-        public MeshGenerator MeshGenerator => meshGenerator;
+        public MeshGenerator MeshGenerator { get { OwnRuntime(); return meshGenerator; } }
+
+        internal void OwnRuntime()
+        {
+            int id = GetInstanceID();
+            if (runtimeOwnerId == id) return;
+            bool copied = runtimeOwnerId != 0;
+            runtimeOwnerId = id;
+            if (!copied) return;
+            core = new SkeletonCore();
+            meshGenerator = new MeshGenerator { settings = meshGenerator.settings };
+            onRebuild = null;
+            onMeshAndMaterialsUpdated = null;
+            skeleton = null;
+            valid = false;
+            ResetCopiedRuntime();
+        }
+
+        internal virtual void ResetCopiedRuntime() { }
 
         public virtual void Awake() => Initialize(false);
 
         public virtual void ClearState()
         {
+            OwnRuntime();
             core.skeleton = null;
             core.state = null;
             skeleton = null;
@@ -177,6 +200,7 @@ namespace Spine.Unity
         /// <summary>Builds the skeleton from the data asset (again when <paramref name="overwrite"/>).</summary>
         public virtual void Initialize(bool overwrite, bool quiet = false)
         {
+            OwnRuntime();
             if (valid && !overwrite) return;
             if (!core.Initialize(skeletonDataAsset, initialSkinName, true)) { ClearState(); return; }
             skeleton = core.skeleton;
@@ -184,15 +208,16 @@ namespace Spine.Unity
             skeleton.ScaleY = initialFlipY ? -1f : 1f;
             valid = true;
             AfterInitialize();
-            OnRebuild?.Invoke(this);
+            onRebuild?.Invoke(this);
         }
 
         internal virtual void AfterInitialize() { }
 
         public virtual void LateUpdate()
         {
+            OwnRuntime();
             if (!valid) return;
-            OnMeshAndMaterialsUpdated?.Invoke(this);
+            onMeshAndMaterialsUpdated?.Invoke(this);
         }
     }
 
@@ -205,9 +230,10 @@ namespace Spine.Unity
         public float timeScale = 1f;
         public bool unscaledTime;
 
-        public event UpdateBonesDelegate UpdateLocal;
-        public event UpdateBonesDelegate UpdateWorld;
-        public event UpdateBonesDelegate UpdateComplete;
+        UpdateBonesDelegate updateLocal, updateWorld, updateComplete;
+        public event UpdateBonesDelegate UpdateLocal { add { OwnRuntime(); updateLocal += value; } remove { updateLocal -= value; } }
+        public event UpdateBonesDelegate UpdateWorld { add { OwnRuntime(); updateWorld += value; } remove { updateWorld -= value; } }
+        public event UpdateBonesDelegate UpdateComplete { add { OwnRuntime(); updateComplete += value; } remove { updateComplete -= value; } }
 
         public AnimationState AnimationState { get { Initialize(false); return state; } }
 
@@ -228,6 +254,12 @@ namespace Spine.Unity
             }
         }
 
+        internal override void ResetCopiedRuntime()
+        {
+            state = null;
+            updateLocal = updateWorld = updateComplete = null;
+        }
+
         internal override void AfterInitialize()
         {
             state = core.state;
@@ -242,6 +274,7 @@ namespace Spine.Unity
 
         public virtual void Update()
         {
+            OwnRuntime();
             if (!valid) return;
             Update(unscaledTime ? Time.unscaledDeltaTime : Time.deltaTime);
         }
@@ -249,15 +282,16 @@ namespace Spine.Unity
         /// <summary>Advances the animation state by <paramref name="deltaTime"/> and poses the skeleton.</summary>
         public virtual void Update(float deltaTime)
         {
+            OwnRuntime();
             if (!valid || state == null) return;
             deltaTime *= timeScale;
             skeleton.Update(deltaTime);
             state.Update(deltaTime);
             state.Apply(skeleton);
-            UpdateLocal?.Invoke(this);
+            updateLocal?.Invoke(this);
             skeleton.UpdateWorldTransform(Skeleton.Physics.Update);
-            UpdateWorld?.Invoke(this);
-            UpdateComplete?.Invoke(this);
+            updateWorld?.Invoke(this);
+            updateComplete?.Invoke(this);
         }
     }
 
@@ -278,42 +312,72 @@ namespace Spine.Unity
         public List<string> separatorSlotNames = new List<string>();
         public Vector2 meshOffset;
 
+        // Runtime state belongs to the component that made it; a copy made by Instantiate starts afresh
+        // (the engine copies only serialized data).
+        [NonSerialized] int runtimeOwnerId;
         [NonSerialized] Skeleton skeleton;
         [NonSerialized] AnimationState state;
-        readonly SkeletonCore core = new SkeletonCore();
-        readonly MeshGenerator meshGenerator = new MeshGenerator();
-        readonly List<CanvasRenderer> canvasRendererList = new List<CanvasRenderer>();
-        readonly ExposedList<Mesh> meshesMultiple = new ExposedList<Mesh>();
-        readonly List<Transform> separatorParts = new List<Transform>();
+        SkeletonCore core = new SkeletonCore();
+        MeshGenerator meshGenerator = new MeshGenerator();
+        List<CanvasRenderer> canvasRendererList = new List<CanvasRenderer>();
+        ExposedList<Mesh> meshesMultiple = new ExposedList<Mesh>();
+        List<Transform> separatorParts = new List<Transform>();
         Mesh lastMesh;
 
-        public event UpdateBonesDelegate UpdateLocal;
-        public event UpdateBonesDelegate UpdateWorld;
-        public event UpdateBonesDelegate UpdateComplete;
+        UpdateBonesDelegate updateLocal, updateWorld, updateComplete;
+        SkeletonRendererDelegate onRebuild, onMeshAndMaterialsUpdated;
+        MeshAssignmentDelegateSingle assignSingle;
+        MeshAssignmentDelegateMultiple assignMultiple;
+
+        public event UpdateBonesDelegate UpdateLocal { add { OwnRuntime(); updateLocal += value; } remove { updateLocal -= value; } }
+        public event UpdateBonesDelegate UpdateWorld { add { OwnRuntime(); updateWorld += value; } remove { updateWorld -= value; } }
+        public event UpdateBonesDelegate UpdateComplete { add { OwnRuntime(); updateComplete += value; } remove { updateComplete -= value; } }
 
         public delegate void SkeletonRendererDelegate(SkeletonGraphic skeletonGraphic);
-        public event SkeletonRendererDelegate OnRebuild;
-        public event SkeletonRendererDelegate OnMeshAndMaterialsUpdated;
-        public event MeshAssignmentDelegateSingle AssignMeshOverrideSingleRenderer;
-        public event MeshAssignmentDelegateMultiple AssignMeshOverrideMultipleRenderers;
+        public event SkeletonRendererDelegate OnRebuild { add { OwnRuntime(); onRebuild += value; } remove { onRebuild -= value; } }
+        public event SkeletonRendererDelegate OnMeshAndMaterialsUpdated { add { OwnRuntime(); onMeshAndMaterialsUpdated += value; } remove { onMeshAndMaterialsUpdated -= value; } }
+        public event MeshAssignmentDelegateSingle AssignMeshOverrideSingleRenderer { add { OwnRuntime(); assignSingle += value; } remove { assignSingle -= value; } }
+        public event MeshAssignmentDelegateMultiple AssignMeshOverrideMultipleRenderers { add { OwnRuntime(); assignMultiple += value; } remove { assignMultiple -= value; } }
 
         public SkeletonDataAsset SkeletonDataAsset => skeletonDataAsset;
-        public Skeleton Skeleton { get { Initialize(false); return skeleton; } set { skeleton = value; } }
+        public Skeleton Skeleton { get { Initialize(false); return skeleton; } set { OwnRuntime(); skeleton = value; } }
         public SkeletonData SkeletonData { get { Initialize(false); return skeleton == null ? null : skeleton.Data; } }
         public AnimationState AnimationState { get { Initialize(false); return state; } }
-        public bool IsValid => skeleton != null;
-        public MeshGenerator MeshGenerator => meshGenerator;
-        public List<CanvasRenderer> canvasRenderers => canvasRendererList;
-        public ExposedList<Mesh> MeshesMultipleCanvasRenderers => meshesMultiple;
-        public List<Transform> SeparatorParts => separatorParts;
+        public bool IsValid { get { OwnRuntime(); return skeleton != null; } }
+        public MeshGenerator MeshGenerator { get { OwnRuntime(); return meshGenerator; } }
+        public List<CanvasRenderer> canvasRenderers { get { OwnRuntime(); return canvasRendererList; } }
+        public ExposedList<Mesh> MeshesMultipleCanvasRenderers { get { OwnRuntime(); return meshesMultiple; } }
+        public List<Transform> SeparatorParts { get { OwnRuntime(); return separatorParts; } }
         public bool UnscaledTime { get => unscaledTime; set => unscaledTime = value; }
 
         /// <summary>Skeleton units to canvas units (the canvas's reference pixels per unit).</summary>
         public float MeshScale => canvas == null ? 100f : canvas.referencePixelsPerUnit;
         public Vector2 MeshOffset => meshOffset;
 
+        void OwnRuntime()
+        {
+            int id = GetInstanceID();
+            if (runtimeOwnerId == id) return;
+            bool copied = runtimeOwnerId != 0;
+            runtimeOwnerId = id;
+            if (!copied) return;
+            skeleton = null;
+            state = null;
+            core = new SkeletonCore();
+            meshGenerator = new MeshGenerator { settings = meshGenerator.settings };
+            canvasRendererList = new List<CanvasRenderer>();
+            meshesMultiple = new ExposedList<Mesh>();
+            separatorParts = new List<Transform>();
+            lastMesh = null;
+            updateLocal = updateWorld = updateComplete = null;
+            onRebuild = onMeshAndMaterialsUpdated = null;
+            assignSingle = null;
+            assignMultiple = null;
+        }
+
         public Mesh GetLastMesh()
         {
+            OwnRuntime();
             if (lastMesh == null) lastMesh = new Mesh();
             return lastMesh;
         }
@@ -321,13 +385,15 @@ namespace Spine.Unity
         protected override void Awake()
         {
             base.Awake();
-            if (!IsValid) Initialize(false);
+            OwnRuntime();
+            if (skeleton == null) Initialize(false);
         }
 
         /// <summary>Builds the skeleton and animation state from the data asset (again when <paramref name="overwrite"/>).</summary>
         public void Initialize(bool overwrite)
         {
-            if (IsValid && !overwrite) return;
+            OwnRuntime();
+            if (skeleton != null && !overwrite) return;
             if (!core.Initialize(skeletonDataAsset, initialSkinName, true))
             {
                 skeleton = null;
@@ -339,7 +405,7 @@ namespace Spine.Unity
             skeleton.ScaleY = initialFlipY ? -1f : 1f;
             state = core.state;
             core.StartAnimation(startingAnimation, startingLoop);
-            OnRebuild?.Invoke(this);
+            onRebuild?.Invoke(this);
         }
 
         public virtual void Update()
@@ -356,10 +422,10 @@ namespace Spine.Unity
             skeleton.Update(deltaTime);
             state.Update(deltaTime);
             state.Apply(skeleton);
-            UpdateLocal?.Invoke(this);
+            updateLocal?.Invoke(this);
             skeleton.UpdateWorldTransform(Skeleton.Physics.Update);
-            UpdateWorld?.Invoke(this);
-            UpdateComplete?.Invoke(this);
+            updateWorld?.Invoke(this);
+            updateComplete?.Invoke(this);
         }
 
         public virtual void LateUpdate()
@@ -374,11 +440,11 @@ namespace Spine.Unity
             if (!IsValid) return;
             meshGenerator.Begin();
             var mesh = GetLastMesh();
-            if (allowMultipleCanvasRenderers && AssignMeshOverrideMultipleRenderers != null)
-                AssignMeshOverrideMultipleRenderers(1, new[] { mesh }, new[] { material }, new[] { mainTexture });
+            if (allowMultipleCanvasRenderers && assignMultiple != null)
+                assignMultiple(1, new[] { mesh }, new[] { material }, new[] { mainTexture });
             else
-                AssignMeshOverrideSingleRenderer?.Invoke(mesh, material, mainTexture);
-            OnMeshAndMaterialsUpdated?.Invoke(this);
+                assignSingle?.Invoke(mesh, material, mainTexture);
+            onMeshAndMaterialsUpdated?.Invoke(this);
         }
     }
 
@@ -407,6 +473,8 @@ namespace Spine.Unity
             return true;
         }
 
+        public void Awake() => bone = null;
+
         public void Initialize()
         {
             bone = null;
@@ -416,6 +484,8 @@ namespace Spine.Unity
         public void LateUpdate()
         {
             if (!valid) return;
+            // A bone of another skeleton (this follower was copied, or the graphic rebuilt) is looked up again.
+            if (bone != null && bone.Skeleton != skeletonGraphic.Skeleton) bone = null;
             if (bone == null) { if (string.IsNullOrEmpty(boneName) || !SetBone(boneName)) return; }
             if (!followXYPosition) return;
             float scale = skeletonGraphic.MeshScale;

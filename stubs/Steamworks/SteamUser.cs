@@ -11,8 +11,7 @@ namespace Steamworks
         /// <summary>Size of the ticket buffer in the callback; the ticket fills its first m_cubTicket bytes.</summary>
         private const int TicketBufferSize = 2560;
 
-        private static uint s_nextTicket = 1;
-        private static readonly HashSet<uint> s_liveTickets = new HashSet<uint>();
+        private static int s_lastTicket;
 
         public static bool BLoggedOn()
         {
@@ -32,12 +31,7 @@ namespace Steamworks
         public static HAuthTicket GetAuthTicketForWebApi(string pchIdentity)
         {
             SteamStandIn.RequireRunning();
-            HAuthTicket handle;
-            lock (s_liveTickets)
-            {
-                handle = new HAuthTicket(s_nextTicket++);
-                s_liveTickets.Add(handle.m_HAuthTicket);
-            }
+            HAuthTicket handle = new HAuthTicket((uint)System.Threading.Interlocked.Increment(ref s_lastTicket));
 
             byte[] ticket = SteamStandIn.WebApiTicket();
             byte[] buffer = new byte[Math.Max(TicketBufferSize, ticket.Length)];
@@ -52,13 +46,10 @@ namespace Steamworks
             return handle;
         }
 
+        /// <summary>The ticket is made from the user id alone, so there is nothing to revoke.</summary>
         public static void CancelAuthTicket(HAuthTicket hAuthTicket)
         {
             SteamStandIn.RequireRunning();
-            lock (s_liveTickets)
-            {
-                s_liveTickets.Remove(hAuthTicket.m_HAuthTicket);
-            }
         }
     }
 

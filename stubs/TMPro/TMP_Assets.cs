@@ -74,6 +74,28 @@ namespace TMPro
             return true;
         }
 
+        /// <summary>Whether every character is in the table (or a fallback's); the missing code points are listed.</summary>
+        public bool HasCharacters(string text, out uint[] missingCharacters, bool searchFallbacks = false, bool tryAddCharacter = false)
+        {
+            var missing = new List<uint>();
+            if (text != null)
+            {
+                for (int i = 0; i < text.Length; i++)
+                {
+                    uint c = char.IsSurrogatePair(text, i) ? (uint)char.ConvertToUtf32(text[i], text[i + 1]) : text[i];
+                    if (c > 0xFFFF) i++;
+                    if (characterLookupTable.ContainsKey(c)) continue;
+                    bool found = false;
+                    if (searchFallbacks && fallbackFontAssetTable != null)
+                        foreach (var f in fallbackFontAssetTable)
+                            if (f != null && f != this && f.characterLookupTable.ContainsKey(c)) { found = true; break; }
+                    if (!found) missing.Add(c);
+                }
+            }
+            missingCharacters = missing.ToArray();
+            return missing.Count == 0;
+        }
+
         /// <summary>No source font file is here to draw from: nothing missing can be added.</summary>
         public bool TryAddCharacters(uint[] unicodes, bool includeFontFeatures = false)
         {

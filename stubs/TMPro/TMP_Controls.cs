@@ -60,7 +60,7 @@ namespace TMPro
 
         private void SetValue(int input, bool sendCallback)
         {
-            if (Application.isPlaying && (input == m_Value || options.Count == 0)) return;
+            if (input == m_Value || options.Count == 0) return;
             m_Value = Mathf.Clamp(input, 0, options.Count - 1);
             RefreshShownValue();
             if (sendCallback) m_OnValueChanged.Invoke(m_Value);
@@ -88,20 +88,64 @@ namespace TMPro
             RefreshShownValue();
         }
 
-        /// <summary>Opens the list (nothing is drawn; the state is kept).</summary>
+        private GameObject m_Dropdown;
+
+        /// <summary>
+        /// Opens the list: a copy of the template named "Dropdown List" under this object, with one item (a copy of the
+        /// template's Toggle) per option, the current one on and selected. Picking an item sets the value and closes it.
+        /// </summary>
         public void Show()
         {
             if (!IsActive() || !IsInteractable() || m_Expanded) return;
             m_Expanded = true;
+            if (m_Template == null) return;
+            m_Dropdown = Instantiate(m_Template.gameObject, transform, false);
+            m_Dropdown.name = "Dropdown List";
+            m_Dropdown.SetActive(true);
+            var prototype = m_Dropdown.GetComponentInChildren<Toggle>(true);
+            if (prototype == null) return;
+            var itemParent = prototype.transform.parent;
+            Toggle current = null;
+            for (int i = 0; i < options.Count; i++)
+            {
+                var itemObject = Instantiate(prototype.gameObject, itemParent, false);
+                itemObject.name = "Item " + i + ": " + (options[i].text ?? string.Empty);
+                itemObject.SetActive(true);
+                var item = itemObject.GetComponent<Toggle>();
+                var label = itemObject.GetComponentInChildren<TMP_Text>(true);
+                if (label != null) label.text = options[i].text ?? string.Empty;
+                item.SetIsOnWithoutNotify(i == m_Value);
+                if (i == m_Value) current = item;
+                int index = i;
+                item.onValueChanged.AddListener(_ => OnSelectItem(index));
+            }
+            prototype.gameObject.SetActive(false);
+            if (current != null) current.Select();
         }
 
-        public void Hide() { m_Expanded = false; }
+        private void OnSelectItem(int index)
+        {
+            value = index;
+            Hide();
+        }
+
+        public void Hide()
+        {
+            if (!m_Expanded) return;
+            m_Expanded = false;
+            if (m_Dropdown != null)
+            {
+                Destroy(m_Dropdown);
+                m_Dropdown = null;
+            }
+            if (IsActive()) Select();
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData) => Show();
         public virtual void OnSubmit(BaseEventData eventData) => Show();
         public virtual void OnCancel(BaseEventData eventData) => Hide();
 
-        protected override void OnDisable() { m_Expanded = false; base.OnDisable(); }
+        protected override void OnDisable() { if (m_Dropdown != null) Destroy(m_Dropdown); m_Dropdown = null; m_Expanded = false; base.OnDisable(); }
     }
 
     /// <summary>A text field: keeps its text and focus; typing, submit and deselect fire its events.</summary>

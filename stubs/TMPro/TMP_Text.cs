@@ -352,6 +352,7 @@ namespace TMPro
         public int pageToDisplay { get => m_pageToDisplay; set { m_pageToDisplay = value; SetDirty(); } }
         public bool autoSizeTextContainer { get; set; }
         public bool isOverlay { get; set; }
+        public bool isOrthographic { get; set; }
         public bool ignoreVisibility { get; set; }
         public TextRenderFlags renderMode { get; set; } = TextRenderFlags.Render;
         public bool havePropertiesChanged { get => m_havePropertiesChanged; set { m_havePropertiesChanged = value; if (value) SetVerticesDirty(); } }
@@ -416,8 +417,10 @@ namespace TMPro
 
         private bool NeedsLayout() => m_havePropertiesChanged || RectSize() != m_laidOutSize;
 
+        /// <summary>Lays the text out now (inside a text-changed callback of this text, the layout just made stands).</summary>
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
+            if (m_generating) return;
             m_havePropertiesChanged = true;
             GenerateTextMesh();
         }

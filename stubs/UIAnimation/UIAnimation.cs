@@ -19,6 +19,11 @@ namespace UIAnimation
         public string LastAnimationName { get; private set; }
         public int PlayCount { get; private set; }
 
+        public bool Initialized { get; private set; }
+
+        /// <summary>Readies the animator (caches its rest pose in the plug-in).</summary>
+        public void Initialize() { Initialized = true; }
+
         public void PlayAnimation(InteractiveData data, string animationName)
         {
             LastAnimation = data;

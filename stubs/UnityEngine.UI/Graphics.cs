@@ -185,7 +185,7 @@ namespace UnityEngine.UI
         public virtual Texture mainTexture => s_WhiteTexture;
 
         public virtual void SetAllDirty() { SetLayoutDirty(); SetVerticesDirty(); SetMaterialDirty(); }
-        public virtual void SetLayoutDirty() { }
+        public virtual void SetLayoutDirty() { if (IsActive() && rectTransform != null) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); }
         public virtual void SetVerticesDirty() { m_VertsDirty = true; }
         public virtual void SetMaterialDirty() { m_MaterialDirty = true; }
 
@@ -497,6 +497,8 @@ namespace UnityEngine.UI
 
         protected override void OnEnable() { base.OnEnable(); Handle(); }
 
+        protected virtual void Update() { Handle(); }
+
         /// <summary>Sets the canvas scale from the screen size the way the chosen mode says.</summary>
         protected virtual void Handle()
         {
@@ -524,8 +526,9 @@ namespace UnityEngine.UI
                     }
                 }
             }
-            canvas.scaleFactor = scale;
+            if (!Mathf.Approximately(canvas.scaleFactor, scale)) canvas.scaleFactor = scale;
             canvas.referencePixelsPerUnit = m_ReferencePixelsPerUnit;
+            canvas.DriveRootRect();
         }
     }
 

@@ -69,29 +69,64 @@ namespace UnityEngine.UI
         }
     }
 
-    /// <summary>Runs a layout pass at once: sizes are gathered bottom-up and set top-down, first across, then down.</summary>
+    /// <summary>
+    /// Runs layout passes: sizes are gathered bottom-up and set top-down, first across, then down. A rebuild asked for
+    /// with MarkLayoutForRebuild waits, as in the engine, until the frame's layout update (the end of the frame's
+    /// LateUpdate, or Canvas.ForceUpdateCanvases); ForceRebuildLayoutImmediate runs at once.
+    /// </summary>
     public partial class LayoutRebuilder
     {
+        private static readonly List<RectTransform> s_Pending = new List<RectTransform>();
+        private static bool s_Performing;
+
         public static void ForceRebuildLayoutImmediate(RectTransform layoutRoot)
         {
             if (layoutRoot == null) return;
-            Calculate(layoutRoot, e => e.CalculateLayoutInputHorizontal());
-            Control(layoutRoot, c => c.SetLayoutHorizontal());
-            Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
-            Control(layoutRoot, c => c.SetLayoutVertical());
+            bool was = s_Performing;
+            s_Performing = true;
+            try
+            {
+                Calculate(layoutRoot, e => e.CalculateLayoutInputHorizontal());
+                Control(layoutRoot, c => c.SetLayoutHorizontal());
+                Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
+                Control(layoutRoot, c => c.SetLayoutVertical());
+            }
+            finally
+            {
+                s_Performing = was;
+            }
+            s_Pending.Remove(layoutRoot);
         }
 
-        /// <summary>Rebuilds from the top-most layout group above the rect (done at once here).</summary>
+        /// <summary>Queues a rebuild from the top-most layout group above the rect (done at the frame's layout update).</summary>
         public static void MarkLayoutForRebuild(RectTransform rect)
         {
-            if (rect == null) return;
+            if (rect == null || s_Performing) return;
             var root = rect;
             for (var t = rect.parent as RectTransform; t != null; t = t.parent as RectTransform)
             {
                 if (!HasActive<ILayoutGroup>(t)) break;
                 root = t;
             }
-            ForceRebuildLayoutImmediate(root);
+            // Only a rect with a layout controller (a group or a fitter) has anything to rebuild.
+            if (!HasActive<ILayoutController>(root)) return;
+            s_Pending.RemoveAll(r => r == null);
+            if (!s_Pending.Contains(root)) s_Pending.Add(root);
+        }
+
+        /// <summary>Runs every queued rebuild (what the canvas does before it draws).</summary>
+        internal static void PerformPendingRebuilds()
+        {
+            if (s_Performing) return;
+            int guard = 0;
+            while (s_Pending.Count > 0 && guard++ < 8)
+            {
+                var roots = s_Pending.ToArray();
+                s_Pending.Clear();
+                foreach (var root in roots)
+                    if (root != null) ForceRebuildLayoutImmediate(root);
+            }
+            s_Pending.Clear();
         }
 
         private static bool HasActive<T>(Component rect)
@@ -134,16 +169,24 @@ namespace UnityEngine.UI
         [SerializeField] private float m_FlexibleHeight = -1f;
         [SerializeField] private int m_LayoutPriority = 1;
 
-        public virtual bool ignoreLayout { get => m_IgnoreLayout; set => m_IgnoreLayout = value; }
+        public virtual bool ignoreLayout { get => m_IgnoreLayout; set { m_IgnoreLayout = value; SetDirty(); } }
+        protected void SetDirty()
+        {
+            if (IsActive() && transform is RectTransform rt) LayoutRebuilder.MarkLayoutForRebuild(rt);
+        }
+
+        protected override void OnEnable() { base.OnEnable(); SetDirty(); }
+        protected override void OnDisable() { if (transform is RectTransform rt) LayoutRebuilder.MarkLayoutForRebuild(rt); base.OnDisable(); }
+
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }
-        public virtual float minWidth { get => m_MinWidth; set => m_MinWidth = value; }
-        public virtual float minHeight { get => m_MinHeight; set => m_MinHeight = value; }
-        public virtual float preferredWidth { get => m_PreferredWidth; set => m_PreferredWidth = value; }
-        public virtual float preferredHeight { get => m_PreferredHeight; set => m_PreferredHeight = value; }
-        public virtual float flexibleWidth { get => m_FlexibleWidth; set => m_FlexibleWidth = value; }
-        public virtual float flexibleHeight { get => m_FlexibleHeight; set => m_FlexibleHeight = value; }
-        public virtual int layoutPriority { get => m_LayoutPriority; set => m_LayoutPriority = value; }
+        public virtual float minWidth { get => m_MinWidth; set { m_MinWidth = value; SetDirty(); } }
+        public virtual float minHeight { get => m_MinHeight; set { m_MinHeight = value; SetDirty(); } }
+        public virtual float preferredWidth { get => m_PreferredWidth; set { m_PreferredWidth = value; SetDirty(); } }
+        public virtual float preferredHeight { get => m_PreferredHeight; set { m_PreferredHeight = value; SetDirty(); } }
+        public virtual float flexibleWidth { get => m_FlexibleWidth; set { m_FlexibleWidth = value; SetDirty(); } }
+        public virtual float flexibleHeight { get => m_FlexibleHeight; set { m_FlexibleHeight = value; SetDirty(); } }
+        public virtual int layoutPriority { get => m_LayoutPriority; set { m_LayoutPriority = value; SetDirty(); } }
     }
 
     /// <summary>Base of the layout groups: gathers the laid-out children and places them.</summary>
@@ -152,8 +195,8 @@ namespace UnityEngine.UI
         [SerializeField] protected RectOffset m_Padding = new RectOffset();
         [SerializeField] protected TextAnchor m_ChildAlignment = TextAnchor.UpperLeft;
 
-        public RectOffset padding { get => m_Padding; set => m_Padding = value; }
-        public TextAnchor childAlignment { get => m_ChildAlignment; set => m_ChildAlignment = value; }
+        public RectOffset padding { get => m_Padding; set { m_Padding = value; SetDirty(); } }
+        public TextAnchor childAlignment { get => m_ChildAlignment; set { m_ChildAlignment = value; SetDirty(); } }
 
         protected DrivenRectTransformTracker m_Tracker;
         private Vector2 m_TotalMinSize, m_TotalPreferredSize, m_TotalFlexibleSize;
@@ -250,6 +293,15 @@ namespace UnityEngine.UI
         {
             if (IsActive() && rectTransform != null) LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
         }
+
+        protected override void OnEnable() { base.OnEnable(); SetDirty(); }
+        protected override void OnDisable() { if (rectTransform != null) LayoutRebuilder.MarkLayoutForRebuild(rectTransform); base.OnDisable(); }
+        protected override void OnRectTransformDimensionsChange() { base.OnRectTransformDimensionsChange(); SetDirty(); }
+        protected override void OnDidApplyAnimationProperties() { SetDirty(); }
+        protected virtual void OnTransformChildrenChanged() { SetDirty(); }
+
+        // The frame's layout update: queued rebuilds run after the scripts' LateUpdate.
+        protected virtual void LateUpdate() { LayoutRebuilder.PerformPendingRebuilds(); }
     }
 
     public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -263,14 +315,14 @@ namespace UnityEngine.UI
         [SerializeField] protected bool m_ChildScaleHeight;
         [SerializeField] protected bool m_ReverseArrangement;
 
-        public float spacing { get => m_Spacing; set => m_Spacing = value; }
-        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set => m_ChildForceExpandWidth = value; }
-        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => m_ChildForceExpandHeight = value; }
-        public bool childControlWidth { get => m_ChildControlWidth; set => m_ChildControlWidth = value; }
-        public bool childControlHeight { get => m_ChildControlHeight; set => m_ChildControlHeight = value; }
-        public bool childScaleWidth { get => m_ChildScaleWidth; set => m_ChildScaleWidth = value; }
-        public bool childScaleHeight { get => m_ChildScaleHeight; set => m_ChildScaleHeight = value; }
-        public bool reverseArrangement { get => m_ReverseArrangement; set => m_ReverseArrangement = value; }
+        public float spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
+        public bool childForceExpandWidth { get => m_ChildForceExpandWidth; set { m_ChildForceExpandWidth = value; SetDirty(); } }
+        public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set { m_ChildForceExpandHeight = value; SetDirty(); } }
+        public bool childControlWidth { get => m_ChildControlWidth; set { m_ChildControlWidth = value; SetDirty(); } }
+        public bool childControlHeight { get => m_ChildControlHeight; set { m_ChildControlHeight = value; SetDirty(); } }
+        public bool childScaleWidth { get => m_ChildScaleWidth; set { m_ChildScaleWidth = value; SetDirty(); } }
+        public bool childScaleHeight { get => m_ChildScaleHeight; set { m_ChildScaleHeight = value; SetDirty(); } }
+        public bool reverseArrangement { get => m_ReverseArrangement; set { m_ReverseArrangement = value; SetDirty(); } }
 
         protected void CalcAlongAxis(int axis, bool isVertical)
         {
@@ -423,12 +475,12 @@ namespace UnityEngine.UI
         [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
         [SerializeField] protected int m_ConstraintCount = 2;
 
-        public Corner startCorner { get => m_StartCorner; set => m_StartCorner = value; }
-        public Axis startAxis { get => m_StartAxis; set => m_StartAxis = value; }
-        public Vector2 cellSize { get => m_CellSize; set => m_CellSize = value; }
-        public Vector2 spacing { get => m_Spacing; set => m_Spacing = value; }
-        public Constraint constraint { get => m_Constraint; set => m_Constraint = value; }
-        public int constraintCount { get => m_ConstraintCount; set => m_ConstraintCount = Mathf.Max(1, value); }
+        public Corner startCorner { get => m_StartCorner; set { m_StartCorner = value; SetDirty(); } }
+        public Axis startAxis { get => m_StartAxis; set { m_StartAxis = value; SetDirty(); } }
+        public Vector2 cellSize { get => m_CellSize; set { m_CellSize = value; SetDirty(); } }
+        public Vector2 spacing { get => m_Spacing; set { m_Spacing = value; SetDirty(); } }
+        public Constraint constraint { get => m_Constraint; set { m_Constraint = value; SetDirty(); } }
+        public int constraintCount { get => m_ConstraintCount; set { m_ConstraintCount = Mathf.Max(1, value); SetDirty(); } }
 
         public override void CalculateLayoutInputHorizontal()
         {
@@ -542,10 +594,19 @@ namespace UnityEngine.UI
         [SerializeField] protected FitMode m_HorizontalFit = FitMode.Unconstrained;
         [SerializeField] protected FitMode m_VerticalFit = FitMode.Unconstrained;
 
-        public FitMode horizontalFit { get => m_HorizontalFit; set => m_HorizontalFit = value; }
-        public FitMode verticalFit { get => m_VerticalFit; set => m_VerticalFit = value; }
+        public FitMode horizontalFit { get => m_HorizontalFit; set { m_HorizontalFit = value; SetDirty(); } }
+        public FitMode verticalFit { get => m_VerticalFit; set { m_VerticalFit = value; SetDirty(); } }
 
         private RectTransform rectTransform => transform as RectTransform;
+
+        protected void SetDirty()
+        {
+            if (IsActive() && rectTransform != null) LayoutRebuilder.MarkLayoutForRebuild(rectTransform);
+        }
+
+        protected override void OnEnable() { base.OnEnable(); SetDirty(); }
+        protected override void OnRectTransformDimensionsChange() { SetDirty(); }
+        protected virtual void LateUpdate() { LayoutRebuilder.PerformPendingRebuilds(); }
 
         private void HandleSelfFittingAlongAxis(int axis)
         {

@@ -72,13 +72,21 @@ namespace UnityEngine
         };
     }
 
+    /// <summary>
+    /// The UI's root: keeps its render settings. A root canvas drawn on the screen drives its own rect as the engine
+    /// does: the screen's size over the scale factor, scaled by it, centred on the screen.
+    /// </summary>
+    [RequireComponent(typeof(RectTransform))]
     public partial class Canvas : Behaviour
     {
-        public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
+        private RenderMode m_RenderMode = RenderMode.ScreenSpaceOverlay;
+        private float m_ScaleFactor = 1f;
+
+        public RenderMode renderMode { get => m_RenderMode; set { m_RenderMode = value; DriveRootRect(); } }
         public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
         public bool overrideSorting { get; set; }
-        public float scaleFactor { get; set; } = 1f;
+        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = value; DriveRootRect(); } }
         public float referencePixelsPerUnit { get; set; } = 100f;
         public float planeDistance { get; set; } = 100f;
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
@@ -100,7 +108,38 @@ namespace UnityEngine
 
         public bool isRootCanvas => rootCanvas == this;
 
-        public static void ForceUpdateCanvases() { }
+        private static readonly List<Canvas> s_Canvases = new List<Canvas>();
+
+        internal override void OnAttached()
+        {
+            base.OnAttached();
+            s_Canvases.Add(this);
+            DriveRootRect();
+        }
+
+        /// <summary>Sizes a root screen-space canvas to the screen (nothing for world-space or nested canvases).</summary>
+        internal void DriveRootRect()
+        {
+            if (m_RenderMode == RenderMode.WorldSpace || !(transform is RectTransform rt) || !isRootCanvas) return;
+            float w = Screen.width, h = Screen.height;
+            if (w <= 0f || h <= 0f) return;
+            float s = m_ScaleFactor > 0f ? m_ScaleFactor : 1f;
+            var size = new Vector2(w / s, h / s);
+            if (rt.anchorMin != Vector2.zero) rt.anchorMin = Vector2.zero;
+            if (rt.anchorMax != Vector2.zero) rt.anchorMax = Vector2.zero;
+            if (rt.pivot != new Vector2(0.5f, 0.5f)) rt.pivot = new Vector2(0.5f, 0.5f);
+            if (rt.sizeDelta != size) rt.sizeDelta = size;
+            if (rt.localScale != new Vector3(s, s, s)) rt.localScale = new Vector3(s, s, s);
+            if (rt.anchoredPosition != new Vector2(w * 0.5f, h * 0.5f)) rt.anchoredPosition = new Vector2(w * 0.5f, h * 0.5f);
+        }
+
+        /// <summary>Sizes the root canvases and runs the pending layout rebuilds.</summary>
+        public static void ForceUpdateCanvases()
+        {
+            s_Canvases.RemoveAll(c => c == null);
+            foreach (var c in s_Canvases.ToArray()) if (c.isActiveAndEnabled) c.DriveRootRect();
+            UnityEngine.UI.LayoutRebuilder.PerformPendingRebuilds();
+        }
     }
 
     public partial class CanvasGroup : Behaviour
@@ -153,7 +192,7 @@ namespace UnityEngine
 
     public static partial class RectTransformUtility
     {
-        /// <summary>A screen point to the rect's local space; with no camera (overlay) world space is screen space.</summary>
+        /// <summary>A screen point to the rect's local space: with no camera (overlay) world space is screen space; with one, the camera's ray meets the rect's plane.</summary>
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 localPoint)
         {
             localPoint = Vector2.zero;
@@ -164,10 +203,21 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        private static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
         {
-            worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect != null ? rect.position.z : 0f);
-            return rect != null;
+            worldPoint = Vector2.zero;
+            if (rect == null) return false;
+            if (cam == null)
+            {
+                worldPoint = new Vector3(screenPoint.x, screenPoint.y, rect.position.z);
+                return true;
+            }
+            Ray ray = cam.ScreenPointToRay(screenPoint);
+            Plane plane = new Plane(rect.rotation * Vector3.back, rect.position);
+            float enter;
+            if (!plane.Raycast(ray, out enter)) return false;
+            worldPoint = ray.GetPoint(enter);
+            return true;
         }
 
         public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
@@ -175,15 +225,6 @@ namespace UnityEngine
             if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
             Vector3 s = cam.WorldToScreenPoint(worldPoint);
             return new Vector2(s.x, s.y);
-        }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
-        {
-            Vector2 local;
-            if (!ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out local)) return false;
-            return rect.rect.Contains(local);
         }
     }
 }

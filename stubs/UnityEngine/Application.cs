@@ -130,7 +130,12 @@ namespace UnityEngine
         internal static void RaiseLog(string condition, string stackTrace, LogType type)
         {
             try { logMessageReceivedThreaded?.Invoke(condition, stackTrace, type); } catch { }
-            try { logMessageReceived?.Invoke(condition, stackTrace, type); } catch { }
+            if (logMessageReceived == null) return;
+            if (EngineLoop.OnMainThread)
+            {
+                try { logMessageReceived?.Invoke(condition, stackTrace, type); } catch { }
+            }
+            else EngineLoop.Post(() => logMessageReceived?.Invoke(condition, stackTrace, type));
         }
 
         internal static bool AskWantsToQuit()

@@ -86,7 +86,7 @@ namespace UnityEngine
             {
                 string prefix = type == LogType.Log ? "" : "[" + type + "] ";
                 var w = (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) ? Console.Error : Console.Out;
-                if (!EngineLoop.QuietLog) w.WriteLine(prefix + message);
+                if (!EngineLoop.QuietLog) w.WriteLine(prefix + message + (type == LogType.Exception && stackTrace.Length > 0 ? "\n" + stackTrace : ""));
             }
             Application.RaiseLog(message, stackTrace, type);
         }

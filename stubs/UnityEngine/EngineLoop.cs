@@ -24,6 +24,14 @@ namespace UnityEngine
         /// <summary>The exit code passed to Application.Quit.</summary>
         public static int ExitCode { get; private set; }
 
+        /// <summary>For other stand-ins that advance with the frames (audio, animation...): raised once a frame, before Update.</summary>
+        internal static event Action Frame;
+
+        /// <summary>The thread that runs the frames (the engine's main thread).</summary>
+        internal static int MainThreadId = -1;
+
+        internal static bool OnMainThread => MainThreadId == -1 || MainThreadId == Environment.CurrentManagedThreadId;
+
         internal static bool QuietLog = Environment.GetEnvironmentVariable("UNITY_QUIET_LOG") == "1";
 
         /// <summary>Runs one frame: advances Time by deltaTime (real seconds; scaled by Time.timeScale), then
@@ -32,6 +40,8 @@ namespace UnityEngine
         {
             if (InFrame) throw new InvalidOperationException("EngineLoop.Tick called from inside a frame.");
             InFrame = true;
+            MainThreadId = Environment.CurrentManagedThreadId;
+            var syncScope = EngineSynchronizationContext.Enter();
             try
             {
                 if (Time.captureDeltaTime > 0f) deltaTime = Time.captureDeltaTime;
@@ -75,6 +85,13 @@ namespace UnityEngine
                 LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.PreUpdate));
                 RunStarts();
                 LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.Update));
+                if (Frame != null)
+                {
+                    foreach (Action a in Frame.GetInvocationList())
+                    {
+                        try { ((Action)a)(); } catch (Exception e) { Debug.LogException(e); }
+                    }
+                }
                 SendToBehaviours("Update");
                 InvokeScheduler.Run();
                 CoroutineRunner.Run(0);
@@ -90,6 +107,7 @@ namespace UnityEngine
             finally
             {
                 InFrame = false;
+                syncScope.Dispose();
             }
             if (s_QuitPending) { s_QuitPending = false; DoQuit(); }
         }
@@ -114,6 +132,7 @@ namespace UnityEngine
             PlayerPrefs.ResetCache();
             QuitRequested = false;
             s_QuitPending = false;
+            MainThreadId = -1;
             ExitCode = 0;
         }
 
@@ -144,6 +163,8 @@ namespace UnityEngine
         /// BeforeSceneLoad start-up methods, loads the first scene (its registered builder), then the AfterSceneLoad methods.</summary>
         public static void Start(string firstScene, params Assembly[] assemblies)
         {
+            MainThreadId = Environment.CurrentManagedThreadId;
+            using var syncScope = EngineSynchronizationContext.Enter();
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.SubsystemRegistration, assemblies);
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.AfterAssembliesLoaded, assemblies);
             RunInitializeOnLoadMethods(RuntimeInitializeLoadType.BeforeSplashScreen, assemblies);

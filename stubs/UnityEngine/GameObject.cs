@@ -392,6 +392,7 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
+            PrimitiveShapes.Populate(go, type);
             return go;
         }
     }

@@ -191,7 +191,7 @@ namespace MelsaVik.Identity
                 // platform-specific and local; the host wrapper owns those bounded retries.
                 var response = await HostSignInRetry.RunAsync(
                     () => login.LoginAsync(request, appCheckToken),
-                    initialDelayMilliseconds: 1000,
+                    retryDelayMs: 1000,
                     shouldRetry: error => !(error is AppAttestLoginException login && login.IsClientError));
 
                 // The auth provider is resolved only now, after login succeeds, so a failed login

@@ -131,7 +131,7 @@ namespace MelsaVik.Identity
                 // 클라이언트 오류가 아닌 실패만 재시도한다.
                 var response = await HostSignInRetry.RunAsync(
                     () => client.LoginAsync(request),
-                    initialDelayMilliseconds: 1000,
+                    retryDelayMs: 1000,
                     shouldRetry: error => !(error is AppStoreLoginException login && login.IsClientError));
 
                 var session = auth();

@@ -9,6 +9,7 @@ using UnityEngine.Networking;
 using Steamworks;
 using MelsaVik.FirebaseRest;
 using Syretec.Diagnostics;
+using Debug = UnityEngine.Debug;
 
 namespace MelsaVik.Steam
 {

@@ -131,13 +131,13 @@ namespace MoreMountains.Feedbacks
 				// after switching to keys.
 				_lastPlayedClip = null;
 
-				float intensityVolume = ComputeIntensity(feedbacksIntensity, position);
+				float keyIntensityVolume = ComputeIntensity(feedbacksIntensity, position);
 				float playbackVolume = Random.Range(MinVolume, MaxVolume);
 				// With ConstantIntensity, feedback intensity is ignored and only the random volume
 				// applies; e.g. range 0.8-1.2 and intensity 0.5 gives 0.4-0.6 otherwise.
 				if (!Timing.ConstantIntensity)
 				{
-					playbackVolume *= intensityVolume;
+					playbackVolume *= keyIntensityVolume;
 				}
 
 				// Random.Range on floats is inclusive of both ends, and Min greater than Max still

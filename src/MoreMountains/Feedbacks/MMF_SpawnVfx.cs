@@ -160,7 +160,7 @@ namespace MoreMountains.Feedbacks
 			{
 				// Travel endpoints on the target side take only TargetPositionOffset;
 				// PositionOffset is already in sourceStart.
-				VfxSpawner.Instance.SpawnTravel(VfxKey, sourceStart, ResolveTargetPosition(targetPositions[index], TargetPositionOffset, PositionOffset, alsoApplySpawnOffset: false), TravelDuration, attachToSource: false, DelayForIndex(index, perSpawnDelay), ResolvedScaleOverride, ShouldFlipHorizontally);
+				VfxSpawner.Instance.SpawnTravel(VfxKey, sourceStart, ResolveTargetPosition(targetPositions[index], TargetPositionOffset, PositionOffset, alsoApplySpawnOffset: false), TravelDuration, orientToDirection: false, DelayForIndex(index, perSpawnDelay), ResolvedScaleOverride, ShouldFlipHorizontally);
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace MoreMountains.Feedbacks
 		{
 			for (int index = 0; index < targetPositions.Count; index++)
 			{
-				VfxSpawner.Instance.SpawnTravel(VfxKey, ResolveTargetPosition(targetPositions[index], TargetPositionOffset, PositionOffset, alsoApplySpawnOffset: false), sourceEnd, TravelDuration, attachToSource: false, DelayForIndex(index, perSpawnDelay), ResolvedScaleOverride, ShouldFlipHorizontally);
+				VfxSpawner.Instance.SpawnTravel(VfxKey, ResolveTargetPosition(targetPositions[index], TargetPositionOffset, PositionOffset, alsoApplySpawnOffset: false), sourceEnd, TravelDuration, orientToDirection: false, DelayForIndex(index, perSpawnDelay), ResolvedScaleOverride, ShouldFlipHorizontally);
 			}
 		}
 
@@ -367,7 +367,7 @@ namespace MoreMountains.Feedbacks
 							travelSource,
 							ResolveSingleTargetDestination(position, alsoApplySpawnOffset: false),
 							TravelDuration,
-							attachToSource: false,
+							orientToDirection: false,
 							0f,
 							ResolvedScaleOverride,
 							ShouldFlipHorizontally
@@ -423,7 +423,7 @@ namespace MoreMountains.Feedbacks
 							ResolveSingleTargetDestination(position, alsoApplySpawnOffset: false),
 							travelTargetSource,
 							TravelDuration,
-							attachToSource: false,
+							orientToDirection: false,
 							0f,
 							ResolvedScaleOverride,
 							ShouldFlipHorizontally

@@ -96,7 +96,7 @@ public class GridDeadMarkerService {
     }
 
     async Task SpawnAsync(string entityId, Entry entry) {
-        string prefabAddress = GridPrefabService.ResolvePrefabAddress("Shared/Skull");
+        string prefabAddress = GridPrefabService.ResolvePrefabAddress("Shared/Skull", null);
         GameObject skull;
         try {
             skull = await AddressablePrefabService.Instance.InstantiateAsync(prefabAddress);

@@ -67,7 +67,7 @@ namespace Syretec.Dungeon
             dice.diceType = type;
 
             dice.ConfigureVisuals(requestedSkin, fallbackSkin, specialEffect, diceStyle);
-            dice.SetLaunchVisualOptions(spinWhileRolling: true, hideOfflineResultWhileRolling: true);
+            dice.SetLaunchVisualOptions(enableShadowSprite: true, enableDustTrail: true);
             dice.SetXRayEnabled(true);
 
             // The lambda captures the instance so the caller receives both the die and the face it

@@ -8,12 +8,14 @@ namespace Syretec.Labyrinth
     /// <summary>
     /// Builds a labyrinth section's hallway room from the section alone, so every client and every
     /// revisit builds the same room: a 16 x 9 grid whose outer ring is masonry, with a 14 x 7 interior
-    /// (1,1)-(14,7). Each of the section's exits opens the ring at that side's middle and stands an
-    /// "exit" object there (its door type, colour and hidden flag carried over), with a spawn group
-    /// named for the side just inside it; the "Center" group stands in the middle. The section's
-    /// stationed NPCs, its keys and map pieces are placed on free interior cells, then the
-    /// furnisher (traps, chests, loot) and the prop placer (corner barrels and crates, rocks) fill the
-    /// rest, all picked from the section id. Grid y grows north.
+    /// (1,1)-(14,7). Each of the section's exits opens the ring at that side's middle with an "exit"
+    /// pad leading to the next section (hidden when the exit is); a locked or seal-locked exit also
+    /// gets a door one step inside, facing the doorway, that closes that edge until opened. Arrivals
+    /// from a side stand past its door (a spawn group named for the side); the "Center" group stands
+    /// in the middle. The section's stationed NPCs, its keys and map pieces take free interior cells;
+    /// on a plain hallway the furnisher (traps, chests, loot) and the prop placer (corner barrels and
+    /// crates, rocks) fill the rest, all picked from the section id. The start section becomes the
+    /// tutorial hallway (its behavior furnishes it). Grid y grows north.
     /// </summary>
     public static class HallwayRoomGenerator
     {
@@ -29,8 +31,10 @@ namespace Syretec.Labyrinth
         public const string NpcIdPrefix = "";
         public const string KeyIdPrefix = "key_";
         public const string MapPieceIdPrefix = "mapPiece_";
-        public const string StartingKeyId = "starting_hidden_key";
-        public const int StartingKeyPerceptionDc = 10;
+        public const string DoorIdPrefix = "door_";
+        public const string SealItemKey = "RoaringSeal";
+        public const string KeyItemSuffix = "Key";
+        public const int LockpickDc = 10;
 
         /// <summary>The cells of a side's doorway on the masonry ring (north and south are two wide).</summary>
         public static IReadOnlyList<(int X, int Y)> DoorwayCells(Direction side)
@@ -46,21 +50,45 @@ namespace Syretec.Labyrinth
             }
         }
 
-        /// <summary>The interior cells just inside a side's doorway, where arrivals from that side stand.</summary>
+        /// <summary>The interior cells one step inside a side's doorway, where its door stands.</summary>
+        public static IReadOnlyList<(int X, int Y)> DoorCells(Direction side)
+        {
+            var cells = new List<(int X, int Y)>();
+            var (dx, dy) = Inward(side);
+            foreach (var (x, y) in DoorwayCells(side)) cells.Add((x + dx, y + dy));
+            return cells;
+        }
+
+        /// <summary>The interior cells past a side's door, where arrivals from that side stand.</summary>
         public static IReadOnlyList<(int X, int Y)> ArrivalCells(Direction side)
         {
             var cells = new List<(int X, int Y)>();
+            var (dx, dy) = Inward(side);
             foreach (var (x, y) in DoorwayCells(side))
             {
-                switch (side)
-                {
-                    case Direction.North: cells.Add((x, y - 1)); cells.Add((x, y - 2)); break;
-                    case Direction.South: cells.Add((x, y + 1)); cells.Add((x, y + 2)); break;
-                    case Direction.East: cells.Add((x - 1, y)); cells.Add((x - 1, y + 1)); cells.Add((x - 1, y - 1)); cells.Add((x - 2, y)); break;
-                    default: cells.Add((x + 1, y)); cells.Add((x + 1, y + 1)); cells.Add((x + 1, y - 1)); cells.Add((x + 2, y)); break;
-                }
+                cells.Add((x + 2 * dx, y + 2 * dy));
+                // Beside the doorway's line, one cell each way across it.
+                cells.Add((x + 2 * dx + dy, y + 2 * dy + dx));
+                cells.Add((x + 2 * dx - dy, y + 2 * dy - dx));
             }
-            return cells;
+            var distinct = new List<(int X, int Y)>();
+            foreach (var cell in cells)
+            {
+                if (!distinct.Contains(cell)) distinct.Add(cell);
+            }
+            return distinct;
+        }
+
+        /// <summary>The step from a side's doorway toward the middle (grid y grows north).</summary>
+        public static (int dx, int dy) Inward(Direction side)
+        {
+            switch (side)
+            {
+                case Direction.North: return (0, -1);
+                case Direction.South: return (0, 1);
+                case Direction.East: return (-1, 0);
+                default: return (1, 0);
+            }
         }
 
         public static HallwayRoomResult Generate(DungeonSection section, IReadOnlyList<DungeonNpcDef> npcPool,
@@ -89,19 +117,26 @@ namespace Syretec.Labyrinth
                 var doorway = DoorwayCells(side);
                 foreach (var cell in doorway) open.Add(cell);
                 var first = doorway[0];
+                bool wide = side == Direction.North || side == Direction.South;
+                // The exit pad lies in the doorway; leaving needs the party to stand on it.
                 room.objects.Add(new RoomObject
                 {
                     id = ExitIdPrefix + side.ToString().ToLowerInvariant(),
                     type = "exit",
                     pos = new[] { first.X, first.Y },
-                    size = side == Direction.North || side == Direction.South ? new[] { 2, 1 } : new[] { 1, 1 },
+                    size = wide ? new[] { 2, 1 } : new[] { 1, 1 },
                     facing = FacingOf(side),
                     leadsTo = exit.TargetSectionId,
                     hidden = exit.Hidden,
-                    locked = exit.DoorType == DoorType.Locked,
-                    sealLocked = exit.DoorType == DoorType.SealLocked,
-                    doorColor = exit.Color?.ToString(),
                 });
+                // A door that is not simply open stands one step inside, facing the doorway, and
+                // closes that edge until it is opened.
+                if (exit.DoorType != DoorType.Open)
+                {
+                    var doorCells = DoorCells(side);
+                    foreach (var cell in doorCells) reserved.Add(cell);
+                    room.objects.Add(Door(side, exit, doorCells[0], wide));
+                }
                 doors.Add(new DoorVisualDescriptor(side, exit.DoorType, exit.Color, exit.TargetSectionId));
 
                 foreach (var cell in ArrivalCells(side))
@@ -160,7 +195,7 @@ namespace Syretec.Labyrinth
             foreach (DoorColor color in section.KeysAvailable)
             {
                 if (!TryTake(free, roomId, "key:" + color, out var cell)) continue;
-                room.objects.Add(Pickup(KeyIdPrefix + color.ToString().ToLowerInvariant(), color + "Key", cell));
+                room.objects.Add(Pickup(KeyIdPrefix + color.ToString().ToLowerInvariant(), color + KeyItemSuffix, cell));
                 reserved.Add(cell);
             }
 
@@ -171,15 +206,9 @@ namespace Syretec.Labyrinth
                 reserved.Add(cell);
             }
 
-            // The start holds a key found by looking: hidden until someone perceives it.
-            if (isStartingRoom && TryTake(free, roomId, "startingKey", out var keyCell))
-            {
-                RoomObject key = Pickup(StartingKeyId, "Key", keyCell);
-                key.hidden = true;
-                key.revealCheck = new RevealCheck { skill = "Perception", difficultyClass = StartingKeyPerceptionDc };
-                room.objects.Add(key);
-                reserved.Add(keyCell);
-            }
+            // The start is the tutorial hallway: its behavior places the hidden key, the chest and
+            // the guide, so nothing else is furnished there.
+            if (isStartingRoom) room.behaviorId = LabyrinthRoomId.StartingHallway;
 
             foreach (var o in room.objects)
             {
@@ -197,11 +226,7 @@ namespace Syretec.Labyrinth
                     InteriorOriginX, InteriorOriginY, InteriorWidth, InteriorHeight, reserved,
                     (key, id, pos) => ObjectTemplateCatalog.Instance.Instantiate(key, id, pos));
                 foreach (var o in furnishings.WalkableObjects) AddObject(room, o, reserved);
-                foreach (var blocker in furnishings.BlockingObjects)
-                {
-                    AddObject(room, blocker.Blocker, reserved);
-                    if (blocker.HiddenLootAuthoring != null) AddObject(room, blocker.HiddenLootAuthoring, reserved);
-                }
+                foreach (var blocker in furnishings.BlockingObjects) AddObject(room, blocker.Blocker, reserved);
                 foreach (var o in furnishings.HazardObjects) AddObject(room, o, reserved);
             }
 
@@ -227,6 +252,56 @@ namespace Syretec.Labyrinth
             int distance = Math.Abs(section.GridPosition.x - start.GridPosition.x)
                            + Math.Abs(section.GridPosition.y - start.GridPosition.y);
             return 1 + distance / 2;
+        }
+
+        /// <summary>
+        /// The door of a locked or seal-locked exit: a coloured lock opens with that colour's key
+        /// in the party's packs, an uncoloured one is picked (a manual lockpicking check), and a
+        /// seal lock opens with the run's required seals.
+        /// </summary>
+        internal static RoomObject Door(Direction side, DungeonExit exit, (int X, int Y) cell, bool wide)
+        {
+            var actions = new List<RoomObjectAction>();
+            if (exit.DoorType == DoorType.SealLocked)
+            {
+                actions.Add(new RoomObjectAction
+                {
+                    id = "open", focus = true,
+                    requires = new ActionRequirement { partyItem = SealItemKey, countRef = ActionRequirement.RequiredSealsCountRef },
+                });
+            }
+            else if (exit.Color.HasValue)
+            {
+                actions.Add(new RoomObjectAction
+                {
+                    id = "open", focus = true,
+                    requires = new ActionRequirement { partyItem = exit.Color.Value + KeyItemSuffix },
+                });
+            }
+            else
+            {
+                actions.Add(new RoomObjectAction
+                {
+                    id = "lockpick", focus = true,
+                    skillCheck = new SkillCheckData { skill = Skill.Lockpicking.ToString(), difficultyClass = LockpickDc, manual = true },
+                });
+                actions.Add(new RoomObjectAction { id = "open", focus = false });
+            }
+
+            return new RoomObject
+            {
+                id = DoorIdPrefix + side.ToString().ToLowerInvariant(),
+                type = "door",
+                pos = new[] { cell.X, cell.Y },
+                size = wide ? new[] { 2, 1 } : new[] { 1, 1 },
+                facing = FacingOf(side),
+                locked = true,
+                sealLocked = exit.DoorType == DoorType.SealLocked,
+                doorColor = exit.Color?.ToString(),
+                hidden = exit.Hidden,
+                leadsTo = exit.TargetSectionId,
+                actions = actions,
+            };
         }
 
         internal static string FacingOf(Direction side)

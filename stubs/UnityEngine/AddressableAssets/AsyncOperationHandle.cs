@@ -189,7 +189,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             get
             {
                 Task<object> inner = Valid.Task;
-                return inner.ContinueWith(t => t.Result is TObject r ? r : default,
+                return inner.ContinueWith(t => t.GetAwaiter().GetResult() is TObject r ? r : default,
                     CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
             }
         }

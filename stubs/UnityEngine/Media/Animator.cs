@@ -68,12 +68,13 @@ namespace UnityEngine
 
     public partial class ParticleSystem : Component
     {
-        private readonly Settings settings = new Settings();
+        private Settings settings = new Settings();
         private bool playing;
         private bool paused;
         private float startedAt;
         private int emitted;
 
+        [Serializable]
         internal sealed class Settings
         {
             public float duration = 5f;
@@ -109,6 +110,12 @@ namespace UnityEngine
         {
             if (!withChildren || gameObject == null) return new[] { this };
             return gameObject.GetComponentsInChildren<ParticleSystem>(true);
+        }
+
+        // As in the engine: a system set to play on awake starts when its object wakes.
+        private void Awake()
+        {
+            if (settings.playOnAwake) Play(false);
         }
 
         public void Play() => Play(true);

@@ -26,6 +26,16 @@ namespace UnityEngine
 
         private AudioClip() { }
 
+        internal override Object CloneForInstantiate()
+        {
+            return new AudioClip
+            {
+                samples = samples, channels = channels, frequency = frequency, IsStream = IsStream,
+                reader = reader, setPosition = setPosition, data = (float[])data.Clone(),
+                loadState = loadState, loadType = loadType
+            };
+        }
+
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             Create(name, lengthSamples, channels, frequency, stream, null, null);
 
@@ -271,6 +281,14 @@ namespace UnityEngine
             streamedFrames = frame;
             if (clipValue.IsStream) clipValue.StreamSeek(frame);
         }
+
+        // As in the engine: a source with a clip starts when it is enabled if playOnAwake is set, and stops when disabled.
+        private void OnEnable()
+        {
+            if (playOnAwake && clipValue != null) Play();
+        }
+
+        private void OnDisable() => Stop();
 
         public void Play()
         {

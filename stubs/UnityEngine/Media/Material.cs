@@ -62,6 +62,8 @@ namespace UnityEngine
 
         private Shader(string name) { this.name = name; }
 
+        internal override Object CloneForInstantiate() => new Shader(name);
+
         public bool isSupported => true;
         public int maximumLOD { get; set; } = -1;
         public int renderQueue { get; set; } = 2000;
@@ -280,6 +282,8 @@ namespace UnityEngine
         public string GetTag(string tag, bool searchFallbacks, string defaultValue) => tags.TryGetValue(tag, out string v) ? v : defaultValue;
 
         public void SetShaderPassEnabled(string passName, bool enabled) { }
+
+        internal override Object CloneForInstantiate() => new Material(this);
         public bool SetPass(int pass) => true;
         public int FindPass(string passName) => -1;
     }

@@ -16,6 +16,23 @@ namespace UnityEngine
 
         public Mesh() { }
 
+        internal override Object CloneForInstantiate()
+        {
+            var copy = new Mesh
+            {
+                verticesData = (Vector3[])verticesData.Clone(),
+                normalsData = (Vector3[])normalsData.Clone(),
+                tangentsData = (Vector4[])tangentsData.Clone(),
+                colorsData = (Color[])colorsData.Clone(),
+                boundsData = boundsData,
+                indexFormat = indexFormat
+            };
+            for (int i = 0; i < uvChannels.Length; i++) copy.uvChannels[i] = (Vector4[])uvChannels[i]?.Clone();
+            copy.subMeshes.Clear();
+            foreach (int[] s in subMeshes) copy.subMeshes.Add((int[])s.Clone());
+            return copy;
+        }
+
         public bool isReadable { get; private set; } = true;
         public int vertexCount => verticesData.Length;
         public Bounds bounds { get => boundsData; set => boundsData = value; }

@@ -68,6 +68,13 @@ namespace UnityEngine
 
         public RenderTexture(RenderTexture textureToCopy) : this(textureToCopy.descriptor) { }
 
+        internal override Object CloneForInstantiate()
+        {
+            var copy = new RenderTexture(descriptor) { filterMode = filterMode, wrapMode = wrapMode };
+            if (pixels != null) copy.pixels = (Color[])pixels.Clone();
+            return copy;
+        }
+
         public static RenderTexture active { get; set; }
 
         public override int width { get => base.width; set { base.width = value; desc.width = value; pixels = null; } }

@@ -36,9 +36,16 @@ namespace UnityEngine
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border, bool generateFallbackPhysicsShape)
         {
             if (texture == null) throw new ArgumentNullException(nameof(texture), "Sprite.Create: the texture is null");
-            if (pixelsPerUnit <= 0f) throw new ArgumentException("Sprite.Create: pixelsPerUnit must be above 0");
+            if (pixelsPerUnit <= 0f)
+            {
+                Debug.LogError("Could not create sprite: pixelsPerUnit must be above 0");
+                return null;
+            }
             if (rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height)
-                throw new ArgumentException("Could not create sprite: the rect is outside the texture");
+            {
+                Debug.LogError($"Could not create sprite ({rect.x}, {rect.y}, {rect.width}, {rect.height}) from a {texture.width}x{texture.height} texture.");
+                return null;
+            }
             var sprite = new Sprite(texture, rect, new Vector2(pivot.x * rect.width, pivot.y * rect.height), pixelsPerUnit, border)
             {
                 packingMode = meshType == SpriteMeshType.FullRect ? SpritePackingMode.Rectangle : SpritePackingMode.Tight
@@ -47,6 +54,8 @@ namespace UnityEngine
         }
 
         public Texture2D texture { get; }
+
+        internal override Object CloneForInstantiate() => new Sprite(texture, rect, pivot, pixelsPerUnit, border) { packingMode = packingMode };
         public Rect rect { get; }
         public Rect textureRect => rect;
         public Vector2 textureRectOffset => Vector2.zero;

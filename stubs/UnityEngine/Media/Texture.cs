@@ -79,6 +79,22 @@ namespace UnityEngine
         public TextureFormat format { get; private set; }
         internal bool linear { get; private set; }
 
+        internal override Object CloneForInstantiate()
+        {
+            var copy = new Texture2D(base.width, base.height, format, mipmapCount > 1, linear)
+            {
+                filterMode = filterMode, wrapMode = wrapMode, anisoLevel = anisoLevel, mipMapBias = mipMapBias, ignoreMipmapLimit = ignoreMipmapLimit
+            };
+            copy.pixels = (Color[])pixels.Clone();
+            return copy;
+        }
+
+        /// <summary>Whether the quality setting's mipmap limit passes this texture by.</summary>
+        public bool ignoreMipmapLimit { get; set; }
+
+        /// <summary>Mip levels dropped from the top by the quality setting (none for a texture without mips).</summary>
+        public int activeMipmapLimit => ignoreMipmapLimit || mipmapCount <= 1 ? 0 : Math.Min(QualitySettings.globalTextureMipmapLimit, mipmapCount - 1);
+
         public override int width { get => base.width; set => throw new InvalidOperationException("Texture2D width is set by Reinitialize"); }
         public override int height { get => base.height; set => throw new InvalidOperationException("Texture2D height is set by Reinitialize"); }
 
@@ -361,6 +377,13 @@ namespace UnityEngine
         }
 
         public TextureFormat format { get; }
+
+        internal override Object CloneForInstantiate()
+        {
+            var copy = new Cubemap(base.width, format, mipmapCount > 1) { filterMode = filterMode, wrapMode = wrapMode };
+            for (int i = 0; i < 6; i++) copy.faces[i] = (Color[])faces[i].Clone();
+            return copy;
+        }
 
         public void SetPixels(Color[] colors, CubemapFace face) => SetPixels(colors, face, 0);
 

@@ -162,6 +162,8 @@ namespace UnityEngine.Rendering
                         yield return f;
         }
 
+        internal override Object CloneForInstantiate() => DeepCopy();
+
         public virtual void SetAllOverridesTo(bool state)
         {
             foreach (VolumeParameter p in parameters) p.overrideState = state;
@@ -236,6 +238,8 @@ namespace UnityEngine.Rendering
         }
 
         public void Reset() => isDirty = true;
+
+        internal override Object CloneForInstantiate() => DeepCopy();
 
         internal VolumeProfile DeepCopy()
         {

@@ -130,6 +130,7 @@ namespace UnityEngine.SceneManagement
         {
             s_Scenes.Clear();
             s_Pending.Clear();
+            s_Processing = false;
             s_Building = null;
             s_DontDestroy = null;
             s_Active = NewScene("", -1);
@@ -138,18 +139,26 @@ namespace UnityEngine.SceneManagement
             activeSceneChanged = null;
         }
 
+        private static bool s_Processing;
+
         internal static void ProcessPending()
         {
-            int guard = 0;
-            while (s_Pending.Count > 0 && guard++ < 16)
+            if (s_Processing) return;
+            s_Processing = true;
+            try
             {
-                Action[] list = s_Pending.ToArray();
-                s_Pending.Clear();
-                foreach (Action a in list)
+                int guard = 0;
+                while (s_Pending.Count > 0 && guard++ < 16)
                 {
-                    try { a(); } catch (Exception e) { Debug.LogException(e); }
+                    Action[] list = s_Pending.ToArray();
+                    s_Pending.Clear();
+                    foreach (Action a in list)
+                    {
+                        try { a(); } catch (Exception e) { Debug.LogException(e); }
+                    }
                 }
             }
+            finally { s_Processing = false; }
         }
 
         private static int BuildIndexOf(string name) => s_Builders.FindIndex(kv => kv.Key == name);
@@ -183,6 +192,7 @@ namespace UnityEngine.SceneManagement
             }
             SceneData prevBuilding = s_Building;
             s_Building = data;
+            using var syncScope = EngineSynchronizationContext.Enter();
             try { build?.Invoke(scene); }
             catch (Exception e) { Debug.LogException(e); }
             finally { s_Building = prevBuilding; }
@@ -260,13 +270,14 @@ namespace UnityEngine.SceneManagement
 
         public static Scene CreateScene(string sceneName, CreateSceneParameters parameters) => CreateScene(sceneName);
 
-        /// <summary>Loads at the end of the current frame when called inside a frame; at once otherwise.</summary>
+        /// <summary>Loads at the end of the current frame when called inside a frame; at once otherwise
+        /// (a load asked for while a scene is being built follows once that build is done).</summary>
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
 
         public static void LoadScene(string sceneName, LoadSceneMode mode)
         {
-            if (EngineLoop.InFrame) s_Pending.Add(() => DoLoad(sceneName, mode));
-            else DoLoad(sceneName, mode);
+            s_Pending.Add(() => DoLoad(sceneName, mode));
+            if (!EngineLoop.InFrame) ProcessPending();
         }
 
         public static Scene LoadScene(string sceneName, LoadSceneParameters parameters)

@@ -14,6 +14,8 @@ namespace UnityEngine.Video
     {
         public VideoClip() { }
 
+        internal override Object CloneForInstantiate() => new VideoClip(name, length, width, height, frameRate, originalPath);
+
         internal VideoClip(string name, double length, uint width, uint height, double frameRate, string path)
         {
             this.name = name;
@@ -221,6 +223,12 @@ namespace UnityEngine.Video
             if (Uri.TryCreate(u, UriKind.Absolute, out Uri parsed))
                 return parsed.IsFile ? parsed.LocalPath : null;
             return u;
+        }
+
+        // As in the engine: a player with something to play starts when enabled if playOnAwake is set.
+        private void OnEnable()
+        {
+            if (playOnAwake && (source == VideoSource.VideoClip ? clipValue != null : !string.IsNullOrEmpty(urlValue))) Play();
         }
 
         public void Play()

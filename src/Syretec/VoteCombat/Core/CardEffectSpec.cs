@@ -103,5 +103,10 @@ namespace Syretec.VoteCombat.Core
         /// <c>null</c> = no substitution.
         /// </summary>
         public string NameKey { get; }
+
+        /// <summary>
+        /// The strength the effect lands with when it rolls no dice: its authored amount.
+        /// </summary>
+        public int Potency => Amount;
     }
 }

@@ -351,12 +351,12 @@ namespace Syretec.VoteCombat.Host
                     new ActionTimelineEvaluator(s.Mutator, s.Roster.ModelOf, s.Deps.ActionLookup));
             }
 
-            if (def.ImplementsMaxRollKill())
+            if (def.ImplementsMaxRollKill() && roll.KillOnMaxRoll)
             {
                 ApplyMaxRollKill(run, targetIds);
             }
 
-            if (action == null && magnitude.HasValue && def.FacesProduceAKill()
+            if (action == null && magnitude.HasValue && def.FacesProduceAKill() && roll.KillVotersOnMinRoll
                 && (!magnitude.HasValue || magnitude.Value > 0))
             {
                 ApplyMinRollKill(run);
@@ -394,9 +394,7 @@ namespace Syretec.VoteCombat.Host
             CombatEffectSink sink = new CombatEffectSink(
                 s.Mutator,
                 s.Roster.ModelOf,
-                context: null,
-                opponents: null,
-                primaryVoterId: run.ActorId);
+                sourceId: run.ActorId);
             foreach (string id in ids)
             {
                 if (string.IsNullOrEmpty(id))

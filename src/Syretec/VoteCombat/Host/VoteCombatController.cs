@@ -914,7 +914,7 @@ namespace Syretec.VoteCombat.Host
             // loss or a flee does.
             if (claimants.Count > 0)
             {
-                List<LootAllocation> payouts = current.Engine.Pile.SplitEvenly(claimants, current.Random);
+                IReadOnlyList<LootAllocation> payouts = current.Engine.Pile.SplitEvenly(claimants, current.Random);
                 foreach (LootAllocation pay in payouts)
                 {
                     if (pay.Gold > 0) { current.Deps.Economy.GiveGold(new[] { pay.RecipientId }, pay.Gold); paid[pay.RecipientId] = pay.Gold; }

@@ -99,7 +99,7 @@ namespace Syretec.VoteCombat.Host
         {
             // Sync, then render, then re-evaluate, so the view and the rules both see the updated
             // state.
-            s.Sync(fromHost: false);
+            s.Sync(false);
             s.Render();
             s.Reevaluate();
         }

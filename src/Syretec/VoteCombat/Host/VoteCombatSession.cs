@@ -139,6 +139,41 @@ namespace Syretec.VoteCombat.Host
         }
         public float Speed => Deps.CombatSpeed();
 
+        private ActionTimelineEvaluator evaluator;
+
+        /// <summary>
+        /// Plays a card's action for the card now executing (<see cref="CurrentCard"/>): each step
+        /// aims at the card's surviving targets, or the live pools around the actor.
+        /// </summary>
+        public ActionTimelineEvaluator Evaluator =>
+            evaluator ??= new ActionTimelineEvaluator(Mutator, Roster.ModelOf, Deps.ActionLookup, StepTargetsFor);
+
+        private List<List<string>> StepTargetsFor(ActionDefinition action, string actorId)
+        {
+            DealtCard card = null;
+            if (CurrentCard != null && CurrentPlan != null)
+                foreach (ExecutionEntry entry in CurrentPlan.Entries)
+                    if (entry?.Card != null && entry.Card.CardId == CurrentCard.CardId) { card = entry.Card; break; }
+            CardTargetRule rule = card?.Def.Target ?? CardTargetRule.Self;
+            var targets = new List<string>();
+            if (rule == CardTargetRule.Voters)
+            {
+                foreach (string voter in CurrentCard?.VoterIds ?? Array.Empty<string>())
+                    if (IsAlive(voter)) targets.Add(voter);
+            }
+            else if (card != null)
+            {
+                foreach (string id in card.TargetIds)
+                {
+                    string current = CurrentId(id);
+                    if (IsAlive(current)) targets.Add(current);
+                }
+            }
+            CombatSide side = card?.Side ?? SnapshotOf(actorId)?.Side ?? CombatSide.Player;
+            return VoteCombatStepTargets.Build(action, rule, actorId, targets,
+                opponents => LiveSide(actorId, opponents, side), Random);
+        }
+
         public CombatantSnapshot SnapshotOf(string id)
         {
             if (string.IsNullOrEmpty(id)) return null;

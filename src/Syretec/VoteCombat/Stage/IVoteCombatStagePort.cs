@@ -5,16 +5,8 @@ using UnityEngine;
 
 namespace Syretec.VoteCombat.Stage
 {
-    /// <summary>
-    /// A load step polled by the caller: wait for IsDone, then read Succeeded, and Error when it
-    /// failed.
-    /// </summary>
-    public interface IStageOperation
-    {
-        bool IsDone { get; }
-        bool Succeeded { get; }
-        string Error { get; }
-    }
+    // IStageOperation (a load step polled by the caller: wait for IsDone, then read Succeeded,
+    // and Error when it failed) is declared once, in IVoteCombatStage.cs.
 
     /// <summary>
     /// Everything the adapter asks of the host - the dungeon's guards, fade and debug log, and the

@@ -1,12 +1,6 @@
 namespace Syretec.VoteCombat.Stage
 {
-    public enum VoteCombatChoreographySource
-    {
-        CharacterPick,
-        CardDefault,
-        CardAction,
-        KindDefault,
-    }
+    // VoteCombatChoreographySource is declared once, in VoteCombatChoreographyResolver.cs.
 
     public enum VoteCombatShotKind
     {

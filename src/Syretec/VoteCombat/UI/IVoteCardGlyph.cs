@@ -1,4 +1,3 @@
-using Syretec.TextFormat;
 using Syretec.VoteCombat.Core;
 using TMPro;
 using UnityEngine;

@@ -330,9 +330,9 @@ namespace Syretec.VoteCombat.UI
         {
             switch (line.OriginKey)
             {
-                case "voteCombat.desc.flee": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, icon: VoteCardFaceIcon.Run));
-                case "voteCombat.desc.enemiesFlee": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, icon: VoteCardFaceIcon.Run));
-                case "voteCombat.desc.nothing": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, icon: VoteCardFaceIcon.Sparkle));
+                case "voteCombat.desc.flee": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, null, null, VoteCardSquareInk.Plain, icon: VoteCardFaceIcon.Run));
+                case "voteCombat.desc.enemiesFlee": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, null, null, VoteCardSquareInk.Plain, icon: VoteCardFaceIcon.Run));
+                case "voteCombat.desc.nothing": return Single(new VoteCardSquare(VoteCardSquareContent.Icon, null, null, VoteCardSquareInk.Plain, icon: VoteCardFaceIcon.Sparkle));
                 case "voteCombat.desc.gold":
                 case "voteCombat.desc.goldToPile": case "voteCombat.desc.lootPile":
                 case "voteCombat.desc.lootPileAll": case "voteCombat.desc.plunder":

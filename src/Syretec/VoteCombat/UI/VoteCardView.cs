@@ -61,11 +61,11 @@ namespace Syretec.VoteCombat.UI
             return new VoteCombatBoardViewModel(
                 state.Turn, state.Phase, player, enemy,
                 state.VotedCount, state.VoterTotal,
-                ghostsVoted: ghosts,
+                hasGhosts: ghosts,
                 executingCardId: state.ExecutingCardId,
-                voteToAttack: text.Format("voteCombat.host.voteToAttack"),
-                voteToBlock: text.Format("voteCombat.host.voteToBlock"),
-                ghostLegend: ghosts ? text.Format("voteCombat.host.ghostLegend") : string.Empty);
+                attackBannerText: text.Format("voteCombat.host.voteToAttack"),
+                blockBannerText: text.Format("voteCombat.host.voteToBlock"),
+                ghostLegendText: ghosts ? text.Format("voteCombat.host.ghostLegend") : string.Empty);
         }
 
         public VoteCardViewModel BuildCard(VoteCombatHostViewState state, DealtCard card)
@@ -79,7 +79,6 @@ namespace Syretec.VoteCombat.UI
             string portrait = string.IsNullOrEmpty(card.ActorId) ? null : PortraitFor(state, card.ActorId);
             string sparedName = string.IsNullOrEmpty(card.SparedId) ? null : state.DisplayNameOf(card.SparedId);
             var descriptionContext = new DescriptionContext(
-                actorCurrentHealth: null,
                 sparedName: sparedName,
                 damageBonus: state.DamageBonus,
                 isBoss: BossesOf(state));
@@ -310,7 +309,7 @@ namespace Syretec.VoteCombat.UI
             {
                 bool below = cursor >= required;
                 circles.Add(new VoteCircleViewModel(cursor, below ? VoteCircleState.Notch : VoteCircleState.Empty,
-                    below, null, null, VoteCircleRingKind.Ink));
+                    below, null, null, VoteCircleRingKind.Ink, null));
             }
             return circles;
         }

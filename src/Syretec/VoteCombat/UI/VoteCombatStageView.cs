@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using DG.Tweening;
-using Syretec.UI;
 using TMPro;
 using Unity.VectorGraphics;
 using UnityEngine;
