@@ -82,11 +82,7 @@ public class AnswerTest : MonoBehaviour
         target.SetAnswer(
             testAnswer,
             showPlayerName,
-            showVotes,
-            interactable: true,
-            selectable: true,
-            showCheckbox: false,
-            nonCombatStageAnswer: true
+            showVotes
         );
     }
 
@@ -216,11 +212,7 @@ public class AnswerTest : MonoBehaviour
         target.SetAnswer(
             testAnswer,
             showPlayerName,
-            showVotes,
-            interactable: true,
-            selectable: true,
-            showCheckbox: false,
-            nonCombatStageAnswer: true
+            showVotes
         );
 
         Debug.Log($"[AnswerTest] Drawing test complete! Inspect the AnswerSlot visually.");

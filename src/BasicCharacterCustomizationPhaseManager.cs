@@ -179,11 +179,11 @@ public class BasicCharacterCustomizationPhaseManager : BasePhaseManager
         // Intro1 — welcome to the game (first time only)
         if (shouldPlayIntro1)
         {
-            yield return skipMonitor.Speak(narratorManager, NarratorDialogue.Intro1);
+            yield return skipMonitor.Speak(narratorManager, NarratorDialogue.Intro1, hideAtEnd: false);
         }
 
         // BCC intro — explains stat customization at this stage
-        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.BCCIntro);
+        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.BCCIntro, hideAtEnd: false);
 
         // Dice box flies in as narration covers the device rolling mechanics
         if (targetZoneMap != null)
@@ -191,7 +191,7 @@ public class BasicCharacterCustomizationPhaseManager : BasePhaseManager
             targetZoneMap.SlideOnScreenFromBelow();
         }
 
-        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.BCCRollInstructions, isInstruction: true);
+        yield return skipMonitor.Speak(narratorManager, NarratorDialogue.BCCRollInstructions, hideAtEnd: true);
 
         skipMonitor.End();
 
@@ -514,10 +514,7 @@ public class BasicCharacterCustomizationPhaseManager : BasePhaseManager
             ObjectLauncherManager.ConvertWebAppNormalizedOffsetToUnityHorizontalSpawnOffset(rollState.WebAppXOffsetNormalized),
             playerSkin,
             opponentSkin,
-            makeNonKinematic: false,
-            setCollisionLayerAndTag: true,
-            unparentFromSpawner: true,  // Unparent from spawner so active hosts don't hide them
-            onComplete: (dice, value) =>
+            onDiceCameToRest: (dice, value) =>
             {
                 // D6 settled: apply face value
                 Debug.Log($"[BasicCharacterCustomizationPhaseManager] Player {playerId} D6 came to rest on {value}");
@@ -527,7 +524,7 @@ public class BasicCharacterCustomizationPhaseManager : BasePhaseManager
                 rollState.HasLanded = true;
                 CheckTargetZonesOnDiceLanding(playerId, dice);
             },
-            skinSource: skinSource);
+            diceStyle: skinSource);
         
         // Store reference for icon animation
         if (launchedDice != null && launchedDice.Count > 0)

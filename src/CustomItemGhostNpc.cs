@@ -86,9 +86,8 @@ public static class CustomItemGhostNpc
             NameKey,
             GridCameraController.ResolveRoomObjectFocusPosition(context, ObjectId),
             delayPerLine,
-            objectId: ObjectId,
-            focusProfile: GridCameraController.FocusProfile.Dialogue,
-            waitForPanelHide: true);
+            speakerRoomObjectId: ObjectId,
+            focusProfile: GridCameraController.FocusProfile.Dialogue);
     }
 
     /// <summary>
@@ -105,8 +104,7 @@ public static class CustomItemGhostNpc
             NameKey,
             GridCameraController.ResolveRoomObjectFocusPosition(context, ObjectId),
             0f,
-            objectId: ObjectId,
-            focusProfile: GridCameraController.FocusProfile.Dialogue,
-            waitForPanelHide: true);
+            speakerRoomObjectId: ObjectId,
+            focusProfile: GridCameraController.FocusProfile.Dialogue);
     }
 }

@@ -257,13 +257,13 @@ public class DartSkillGame
             palette,
             submission.AngleDeg,
             submission.Speed,
-            ownerId: playerId,
-            attributeScalings: null,
-            onHit: (dart, collider) =>
+            owningPlayerId: playerId,
+            onHit: null,
+            onAnyStick: (dart, collider) =>
             {
                 // The target can be destroyed before a late dart lands; such hits are scored as
-                // Floor, a failure.
-                var zone = target != null ? target.ClassifyHit(collider) : Syretec.SkillGameTarget.DartHitZone.Floor;
+                // None, a failure.
+                var zone = target != null ? target.ClassifyHit(collider) : Syretec.SkillGameTarget.DartHitZone.None;
                 bool scored = zone == Syretec.SkillGameTarget.DartHitZone.ScoringTarget
                            || zone == Syretec.SkillGameTarget.DartHitZone.Bullseye;
 

@@ -165,9 +165,9 @@ public class DemoExitRoomBehavior : IRoomBehavior, IWorldSuspendingRoomBehavior
 
 		var objects = roomData.objects ?? (roomData.objects = new List<RoomObject>());
 		// Spawns are replaced before Eloil is placed at the centre.
-		HallwayCenterSpawns.Replace(roomData);
+		HallwayCenterSpawns.Replace(roomData, null);
 		// Eloil at the hallway's centre, facing south.
-		LabyrinthEloilNpc.EnsurePlaced(roomData, cx, cy);
+		LabyrinthEloilNpc.EnsurePlaced(roomData, cx, cy, "S");
 		// The hidden prize chest beside him, unless it is already there.
 		if (roomData.GetObject(ChestId) == null) roomData.objects.Add(BuildChest(roomData));
 		Debug.Log($"[DemoExitRoomBehavior] Configured the demo exit: Eloil at ({cx},{cy}) facing the south doorway, his prize chest beside him");

@@ -721,7 +721,8 @@ public class DeterministicDice : MonoBehaviour
 
     // visuals scale
 
-    public void TriggerPirouetteMotion(float numberOfSpins, float scalePulse, float duration)
+    // Unset, the die makes one full turn while swelling a fifth larger and back, over half a second.
+    public void TriggerPirouetteMotion(float numberOfSpins = 1f, float scalePulse = 1.2f, float duration = 0.5f)
     {
         if (visualsContainer == null || duration <= 0f || numberOfSpins == 0f)
         {

@@ -55,14 +55,14 @@ public class DiceLaunchDeveloperTest : MonoBehaviour
 			GameUIManager ui = tweenToTopAnswerPositionOnLand ? FindAnyObjectByType<GameUIManager>() : null;
 
 			ObjectLauncherManager.LaunchDiceDeterministic(
-				dt: dice,
-				sfxr: diceType == DiceType.D20 ? specialEffect : 0,
-				playerThrowDirection: direction,
+				diceRequests: dice,
+				specialEffect: diceType == DiceType.D20 ? specialEffect : 0,
+				requestedThrowVelocity: direction,
 				requestedDiceSkin: requestedDiceSkin,
 				fallbackDiceSkin: DiceTextureAddressableService.GlobalFallbackDiceSkinId,
 				playCriticalVFXAndSFXOnLanding: playCriticalVFXAndSFXOnLanding,
-				answerPosition: ui != null ? (Vector3?)ui.TopVoteDieRest() : null,
-				horizontalDiceSpawnpointOffset: horizontalSpawnpointOffset,
+				landOn: ui != null ? (Vector3?)ui.TopVoteDieRest() : null,
+				horizontalSpawnpointOffset: horizontalSpawnpointOffset,
 				diceStyle: diceStyle
 				);
 		} else
@@ -72,16 +72,14 @@ public class DiceLaunchDeveloperTest : MonoBehaviour
 				dice.Add(diceType);
 
 			ObjectLauncherManager.LaunchDiceNonDeterministic(
-				dt: dice,
-				sfxr: diceType == DiceType.D20 ? specialEffect : 0,
-				playerThrowDirection: direction,
-				horizontalDiceSpawnpointOffset: horizontalSpawnpointOffset,
+				types: dice,
+				specialEffect: diceType == DiceType.D20 ? specialEffect : 0,
+				requestedThrowVelocity: direction,
+				horizontalSpawnpointOffset: horizontalSpawnpointOffset,
 				requestedDiceSkin: requestedDiceSkin,
 				fallbackDiceSkin: DiceTextureAddressableService.GlobalFallbackDiceSkinId,
 				playCriticalVFXAndSFXOnLanding: playCriticalVFXAndSFXOnLanding,
-				finishParty: false,
-				disableDiceProjections: false,
-				diceEvent: logDiceLandingCallbacks ? (deterministicDice, value) =>
+				onDiceCameToRest: logDiceLandingCallbacks ? (deterministicDice, value) =>
 				{
 					Debug.Log($"[DiceLaunchDeveloperTest] Die came to rest: {value}");
 				} : null,

@@ -89,7 +89,7 @@ public class FinalBossRoomBehavior : IRoomBehavior, IWorldSuspendingRoomBehavior
         roomData.spawnPoints ??= new List<SpawnPoint>();
 
         // Eloil stands near the party's entry rows; the GoldSnake sits centered near the far wall.
-        LabyrinthEloilNpc.EnsurePlaced(roomData, x: 2, y: 1, orientation: "E");
+        LabyrinthEloilNpc.EnsurePlaced(roomData, gridX: 2, gridY: 1, facing: "E");
         // An already-authored boss is kept as is, and the spawn points below are then not added
         // either, so they are never duplicated.
         if (roomData.GetObject(BossObjectId) != null) return;
@@ -193,9 +193,7 @@ public class FinalBossRoomBehavior : IRoomBehavior, IWorldSuspendingRoomBehavior
         bossAI = new GoldSnakeBossAI(context, BossEnemyId);
         // The override is removed in OnRoomExit so the AI does not outlive the room.
         combat.RegisterAiTurnOverride(BossEnemyId, bossAI.TakeTurn);
-        // The returned task is discarded, so any failure from starting combat does not reach this
-        // coroutine.
-        _ = combat.HandleStartCombatOutcome(null, BossObjectId, "gridCombat.combatStarted");
+        combat.HandleStartCombatOutcome(null, BossObjectId, "gridCombat.combatStarted");
     }
 
     // Turns the camera onto the boss before Eloil's third line.

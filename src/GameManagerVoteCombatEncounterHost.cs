@@ -102,7 +102,7 @@ public sealed class GameManagerVoteCombatEncounterHost : IVoteCombatEncounterHos
         // Class default items are passed as null here, while the economy is handed the character's
         // class defaults.
         var subject = new PenaltySubject(playerId, CharacterIdOf(playerId),
-            game.PlayerInventory.ToDict(playerId), classDefaultItemIds: null);
+            game.PlayerInventory.ToDict(playerId), equipped: null);
         return DefeatPenaltyService.LootableItemCount(subject, ItemFactsBuilder.ForItemId);
     }
 
@@ -146,7 +146,7 @@ public sealed class GameManagerVoteCombatEncounterHost : IVoteCombatEncounterHos
         var completed = false;
         try {
             yield return narrator.SpeakDialogueAtTable(line,
-                (text, seconds) => ui.ShowPrompt(text, forceOpen: true, seconds));
+                (text, seconds) => ui.ShowPrompt(text, useTypewriterEffect: true, seconds));
             yield return new WaitForSeconds(SpokenLineHoldSeconds);
             completed = true;
         }
@@ -155,9 +155,84 @@ public sealed class GameManagerVoteCombatEncounterHost : IVoteCombatEncounterHos
             // finished line stays up unless the caller asked to hide it.
             if (hideAtEnd || !completed) {
                 if (ui != null && ui.promptUIHandler != null) ui.HidePrompt();
-                if (narrator != null) narrator.Hide(cancelled: !completed);
+                if (narrator != null) narrator.Hide(immediately: !completed);
             }
         }
+    }
+
+    // ── the encounter's own surfaces ─────────────────────────────────────
+
+    private readonly System.Threading.CancellationTokenSource cancel = new System.Threading.CancellationTokenSource();
+    private CombatantViewPools viewPools;
+
+    /// <summary>Cancelled once the game object is gone, so background warm-ups stop with it.</summary>
+    public System.Threading.CancellationToken Cancel {
+        get {
+            if (game == null && !cancel.IsCancellationRequested) cancel.Cancel();
+            return cancel.Token;
+        }
+    }
+
+    public Transform RunnerCanvas =>
+        game.uiManager != null && game.uiManager.canvas != null ? game.uiManager.canvas.transform : null;
+
+    public Func<Vector3> Mouse => () => Input.mousePosition;
+
+    // One set of pools for the host's life, parented under the canvas it was first asked under.
+    public CombatantViewPools CombatantViewPools => viewPools ??= new CombatantViewPools(RunnerCanvas);
+
+    // The combat view stands at the grid camera's overview boom length.
+    public float CameraDistance => GridCameraController.OverviewBoomLength;
+
+    // The tutorial is read through the narrator that Speak uses; null when the scene has none.
+    public object HumanStreamSpeaker => game.narratorManager != null ? game.narratorManager : null;
+
+    public ICombatEconomy BeginCombatEconomy() => CreateEconomy();
+
+    public IVoteCombatWirePublisher BeginCombatWire(int wireKey, IVoteCombatWirePublisher previous) {
+        if (previous != null) {
+            // A wire left open by an earlier fight is cleared; its fault is only logged.
+            previous.Clear()?.ContinueWith(t => Debug.LogWarning(
+                    $"[GameManagerVoteCombatEncounterHost] clearing the previous combat wire failed: {t.Exception?.GetBaseException().Message}"),
+                System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
+        }
+        Debug.Log($"[GameManagerVoteCombatEncounterHost] combat wire {wireKey} opened");
+        return CreateWirePublisher();
+    }
+
+    public void PublishCombatStarted(VoteCombatTableauMember player) {
+        int seated = player?.Humans.Count ?? 0;
+        Debug.Log($"[GameManagerVoteCombatEncounterHost] combat started for {seated} seated player(s), lead {player?.Id ?? "none"}");
+    }
+
+    public void ClearCombatState() {
+        // The bracket is only closed when it was opened; the round's item state is cleared either way.
+        if (game.EncounterBracket.IsOpen) game.EncounterBracket.Close();
+        game.ItemsManager?.ClearRoundState();
+    }
+
+    public void RunVoteCombatItem(string receiverId, IReadOnlyList<string> toolbox, Action<string> done) {
+        string used = null;
+        if (!string.IsNullOrEmpty(receiverId) && toolbox != null) {
+            var itemHost = game.EncounterBracket.ItemHost;
+            foreach (var itemId in toolbox) {
+                if (string.IsNullOrEmpty(itemId)) continue;
+                if (itemHost != null && !itemHost.AcceptsItemUse(receiverId, itemId)) continue;
+                if (game.ApplyConsumableItem(receiverId, itemId, 1)) { used = itemId; break; }
+            }
+        }
+        done?.Invoke(used);
+    }
+
+    public void UseVoteCombatUtilityItem(string utilityItemId, Action<bool> done) {
+        // A party utility acts on every seated player it applies to.
+        bool used = false;
+        if (!string.IsNullOrEmpty(utilityItemId)) {
+            foreach (var playerId in new List<string>(game.players.Keys)) {
+                if (game.ApplyConsumableItem(playerId, utilityItemId, 1)) used = true;
+            }
+        }
+        done?.Invoke(used);
     }
 
     /// <summary>The player's character id as a string, or null when the player

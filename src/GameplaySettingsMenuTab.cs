@@ -398,7 +398,7 @@ public class GameplaySettingsMenuTab : SettingsMenuTab
     {
         // A missing state counts as not in game.
         GameState? state = GetCurrentGameState();
-        return state.HasValue && state.Value != GameState.None && state.Value != GameState.Lobby;
+        return state.HasValue && state.Value != GameState.PreGame && state.Value != GameState.Lobby;
     }
 
     /// <summary>
@@ -409,7 +409,7 @@ public class GameplaySettingsMenuTab : SettingsMenuTab
     {
         // Rows are only hidden here and never shown again; LoadSettingsToUI is what restores
         // visibility for pre-game states.
-        if (state == GameState.None || state == GameState.Lobby) return;
+        if (state == GameState.PreGame || state == GameState.Lobby) return;
 
         _turnLimitRow.SetVisible(false);
         _playerLimitRow.SetVisible(false);

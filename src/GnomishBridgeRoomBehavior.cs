@@ -153,8 +153,8 @@ public class GnomishBridgeRoomBehavior : IRoomBehavior
         return await WorldTextBanner.SpawnAsync(
             worldPosition, text,
             WorldTextBanner.PanelOrientation.FlatHorizontal,
-            widthTiles: 10f,
-            heightTiles: 2.9f, autoFont: true);
+            widthCells: 10f,
+            heightCells: 2.9f);
     }
 
     private static IEnumerator DefaultPresentHintPrompt(
@@ -257,7 +257,7 @@ public class GnomishBridgeRoomBehavior : IRoomBehavior
 
         // Marked before the inventory add so a failure further on cannot lead to a second grant.
         partyMemory.Mark(context, SealGrantedMemoryKey);
-        context.Game?.PartyInventory?.Add("RoaringSeal", 1, suppressAttentionToasts: true);
+        context.Game?.PartyInventory?.Add("RoaringSeal", 1);
         RoaringSealLedger.RecordGranted(context);
         PresentSealBanner(playerId, context);
 
@@ -395,7 +395,7 @@ public class GnomishBridgeRoomBehavior : IRoomBehavior
         {
             // Puts the panel at grid cell (2, 6) in world units; y is forced to 0.01 so the flat
             // panel sits just above the floor.
-            var worldPos = worldLayout.GridToWorldObject(2f, 6f, tileScale: 10f);
+            var worldPos = worldLayout.GridToWorldObject(2f, 6f, 10f, 2.9f);
             worldPos.y = 0.01f;
             return worldPos;
         }

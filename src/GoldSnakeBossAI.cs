@@ -272,7 +272,7 @@ public class GoldSnakeBossAI
             logic.SetPlayerPosition(enemyId, nextCell.Value.x, nextCell.Value.y, ownPosition.Value.direction);
             context.GridCommunicator?.SetCharacterPosition(enemyId, nextCell.Value.x, nextCell.Value.y);
             visualManager?.SetPlayerFacingTowardsGridPosition(enemyId, targetPosition.Value.x, targetPosition.Value.y);
-            visualManager?.AnimatePlayerVisualPosition(enemyId, nextCell.Value.x, nextCell.Value.y, StepSeconds, travelSteps);
+            visualManager?.AnimatePlayerVisualPosition(enemyId, nextCell.Value.x, nextCell.Value.y, StepSeconds, travelSteps, false);
             yield return new WaitForSeconds(StepSeconds);
         }
     }
@@ -377,7 +377,7 @@ public class GoldSnakeBossAI
         GridCharacterVisual bossVisual = BossVisual();
         if (bossVisual != null)
         {
-            context.CameraController?.SetFocusOnTransform(bossVisual.transform, followCell: true, focus: GridCameraController.FocusProfile.Closeup);
+            context.CameraController?.SetFocusOnTransform(bossVisual.transform, profile: GridCameraController.FocusProfile.Closeup);
         }
 
         Syretec.ActionDefinition action = Syretec.ActionCatalog.Get("Swallow");

@@ -119,15 +119,15 @@ public class GridActionResolver
 
         // The gates run in a fixed order and the first one that fails names the fail reason, so
         // reordering them changes which reason a caller sees.
-        if (!GridRangeShapes.IsCellInRangeShape(action.gridRangeShape, actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+        if (!GridRangeShapes.IsCellInRangeShape(action.gridRangeShape, actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
         {
             resolution.Complete(GridActionOutcome.Failed("out-of-range-shape"));
             yield break;
         }
 
-        if (!GridRangeShapes.IsWithinMeleeReach(action, logic, actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+        if (!GridRangeShapes.IsWithinMeleeReach(action, logic, actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
         {
             resolution.Complete(GridActionOutcome.Failed("out-of-reach-height"));
             yield break;
@@ -135,8 +135,8 @@ public class GridActionResolver
 
 
         if (GridRangeShapes.RequiresLineOfSight(action) && !GridRangeShapes.HasLineOfSightFromFootprint(logic,
-                actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+                actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
         {
             resolution.Complete(GridActionOutcome.Failed("no-line-of-sight"));
             yield break;
@@ -144,9 +144,9 @@ public class GridActionResolver
 
         // The actor's width and height go in so frontArc and aroundSelf shapes start from the edge
         // of a large actor rather than from its anchor cell.
-        var footprint = FootprintCells(action, actorPos.Value.cellX, actorPos.Value.cellY, targetX, targetY, logic.Width, logic.Height,
-            logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h);
-        foreach (float delay in ResolveFootprintStepped(logic, actor, actorPos.Value.cellX, actorPos.Value.cellY,
+        var footprint = FootprintCells(action, actorPos.Value.x, actorPos.Value.y, targetX, targetY, logic.Width, logic.Height,
+            logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height);
+        foreach (float delay in ResolveFootprintStepped(logic, actor, actorPos.Value.x, actorPos.Value.y,
                      targetX, targetY, action, footprint, resolution,
                      friendlyFire, includeActor, includeExcluded))
         {
@@ -319,22 +319,22 @@ public class GridActionResolver
             return result;
         if (logic.ChebyshevFromEntity(actorId, targetX, targetY) > Mathf.Max(0, action.gridRange))
             return result;
-        if (!GridRangeShapes.IsCellInRangeShape(action.gridRangeShape, actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+        if (!GridRangeShapes.IsCellInRangeShape(action.gridRangeShape, actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
             return result;
-        if (!GridRangeShapes.IsWithinMeleeReach(action, logic, actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+        if (!GridRangeShapes.IsWithinMeleeReach(action, logic, actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
             return result;
         if (GridRangeShapes.RequiresLineOfSight(action) && !GridRangeShapes.HasLineOfSightFromFootprint(logic,
-                actorPos.Value.cellX, actorPos.Value.cellY,
-                logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h, targetX, targetY))
+                actorPos.Value.x, actorPos.Value.y,
+                logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height, targetX, targetY))
             return result;
 
 
         // No recipient filtering by life state happens here, so the preview can list a target that
         // ResolveFootprintStepped would skip as downed mid-action.
-        var footprint = FootprintCells(action, actorPos.Value.cellX, actorPos.Value.cellY, targetX, targetY, logic.Width, logic.Height,
-            logic.GetEntityFootprint(actorId).w, logic.GetEntityFootprint(actorId).h);
+        var footprint = FootprintCells(action, actorPos.Value.x, actorPos.Value.y, targetX, targetY, logic.Width, logic.Height,
+            logic.GetEntityFootprint(actorId).width, logic.GetEntityFootprint(actorId).height);
         var entitiesInArea = EntitiesInCells(logic, footprint, includeExcluded);
         var steps = action.steps ?? new List<ActionStep>();
         foreach (var step in steps)
@@ -431,19 +431,19 @@ public class GridActionResolver
                 continue;
             // Entities bigger than 1×1 are not pushed.
             var footprint = logic.GetEntityFootprint(id);
-            if (footprint.w > 1 || footprint.h > 1)
+            if (footprint.width > 1 || footprint.height > 1)
                 continue;
 
             // The direction is the sign per axis, so a target two cells east and one north is
             // pushed diagonally north-east, one cell per push.
-            int dx = Math.Sign(position.Value.cellX - actorX);
-            int dy = Math.Sign(position.Value.cellY - actorY);
+            int dx = Math.Sign(position.Value.x - actorX);
+            int dy = Math.Sign(position.Value.y - actorY);
             // A target on the origin cell has no direction to be pushed in and stays put.
             if (dx == 0 && dy == 0)
                 continue;
 
-            int curX = position.Value.cellX;
-            int curY = position.Value.cellY;
+            int curX = position.Value.x;
+            int curY = position.Value.y;
             bool flying = logic.IsFlying(id);
             for (int step = 0; step < pushCells; step++)
             {
@@ -475,11 +475,11 @@ public class GridActionResolver
                 if (knockedOver || ledge)
                     break;
             }
-            if (curX != position.Value.cellX || curY != position.Value.cellY)
+            if (curX != position.Value.x || curY != position.Value.y)
             {
                 // Facing is kept; only cells that actually changed produce a displacement entry.
-                logic.SetPlayerPosition(id, curX, curY, position.Value.facingCode);
-                moved.Add((id, position.Value.cellX, position.Value.cellY, curX, curY));
+                logic.SetPlayerPosition(id, curX, curY, position.Value.facing);
+                moved.Add((id, position.Value.x, position.Value.y, curX, curY));
             }
         }
         return moved;
@@ -642,7 +642,7 @@ public class GridActionResolver
         var entities = new List<CombatantModel>();
         foreach (var kvp in logic.AllPlayerPositions)
         {
-            if (!EntityIntersectsFootprint(logic, kvp.Key, kvp.Value.cellX, kvp.Value.cellY, inFootprint))
+            if (!EntityIntersectsFootprint(logic, kvp.Key, kvp.Value.x, kvp.Value.y, inFootprint))
                 continue;
             // Excluded entities are dropped unless includeExcluded is set; a null isExcluded
             // excludes nobody.

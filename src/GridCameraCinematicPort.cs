@@ -56,7 +56,7 @@ public class GridCameraCinematicPort : ICinematicCameraPort
 
         // Recenter/overview (or player-following) returns through the controller's computed
         // framing, never a stale ortho/position blind-applied.
-        if ( shot.Mode == GridCameraController.FocusMode.Recenter ||
+        if ( shot.Mode == GridCameraController.FocusMode.FocusOnMapCenter ||
             shot.Mode == GridCameraController.FocusMode.FocusOnPlayer )
         {
             camera.SetFocusOnMapCenter();

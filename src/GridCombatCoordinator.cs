@@ -791,7 +791,7 @@ public partial class GridCombatCoordinator : IDisposable
         // Recipients are fixed before the wind-up. The impact and the choreography's target
         // visuals then use the same list even if entities move in between.
         List<string> responseTargetIds = actionResolver.PreviewRecipientIds(
-            playerId, action, targetX, targetY, friendlyFire, noProvoke: false, fromInanimate: false);
+            playerId, action, targetX, targetY, friendlyFire);
 
         RunPacedActionWithChoreography(playerId, actionId,
             impactMoment: delegate
@@ -835,7 +835,7 @@ public partial class GridCombatCoordinator : IDisposable
         FaceActorTowards(playerId, targetX, targetY);
 
         List<string> responseTargetIds = actionResolver.PreviewRecipientIds(
-            playerId, action, targetX, targetY, friendlyFire, noProvoke: false, fromInanimate: false);
+            playerId, action, targetX, targetY, friendlyFire);
 
         RunPacedActionWithChoreography(playerId, actionId,
             impactMoment: delegate

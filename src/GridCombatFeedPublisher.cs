@@ -204,9 +204,9 @@ public class GridCombatFeedPublisher
             start,
             FloatFontSize,
             color,
-            entranceDuration: 0.2f,
-            riseDistance: 110f,
+            popInDuration: 0.2f,
+            floatUpDistance: 110f,
             fadeOutDuration: 0.6f,
-            initialVisibleDuration: 0.6f);
+            floatDuration: 0.6f);
     }
 }

@@ -296,7 +296,7 @@ public class GridExitDetector
         // old id before CurrentSectionId moves to the target, so the snapshot is filed under the
         // room being left.
         yield return TransitionManager.RunRoomSwap(
-            swap: () =>
+            swapRoom: () =>
             {
                 enterableCoordinator?.ClearForTransition();
                 DlcGameManager feGm = game.DlcGameManager;
@@ -312,8 +312,8 @@ public class GridExitDetector
             },
             // A faulted load releases too, so the fader lifts: the throw below
             // reports the failure.
-            reloadReady: () => loader.GridInitialized || loader.LoadFaulted,
-            beforeFadeFromBlack: () =>
+            destinationReady: () => loader.GridInitialized || loader.LoadFaulted,
+            beforeReveal: () =>
             {
                 // Hidden walls are shown just before the fade lifts, then faded out over
                 // HiddenWallFadeDuration after gameplay resumes.
@@ -375,7 +375,7 @@ public class GridExitDetector
         GameObject hiddenWalls = null;
 
         yield return TransitionManager.RunRoomSwap(
-            swap: () =>
+            swapRoom: () =>
             {
                 // Use the runtime arrival anchor of the door crossing if there is
                 // one; otherwise arrive at the reciprocal of the origin section.
@@ -407,8 +407,8 @@ public class GridExitDetector
                 return true;
             },
             // Faulted counts as settled — see the room branch above.
-            reloadReady: () => loader.GridInitialized || loader.LoadFaulted,
-            beforeFadeFromBlack: () =>
+            destinationReady: () => loader.GridInitialized || loader.LoadFaulted,
+            beforeReveal: () =>
             {
                 hiddenWalls = gridManager != null ? gridManager.HiddenWallsRoot : null;
                 if (hiddenWalls != null) hiddenWalls.SetActive(true);

@@ -100,17 +100,17 @@ public class GridExplorationModule
         // transport or token source.
         var gridCommunicator = preSuppliedCommunicator
                                ?? new RestGridCommunicator(
-                                   client: null,
-                                   transport: null,
-                                   currentTokenAsync: null,
-                                   configForUpdateFlags: null
+                                   restClient: null,
+                                   sseTransport: null,
+                                   idTokenProvider: null,
+                                   config: null
                                );
         
         // === Build services ===
         var playerController = new GridPlayerController();
         PlayerController = playerController;
         // The controller needs the communicator before any binding below.
-        playerController.Initialize(gridCommunicator);
+        playerController.Initialize(gridCommunicator, null);
         // Route the shared move writer through RoomService (SD6 Sc 1).
         playerController.BindMoveSubmissions(roomService);
 
@@ -158,10 +158,10 @@ public class GridExplorationModule
         var speech = prompt != null
             ? GridSpeechBubbles.Create(prompt,
                 GridSpeechStage.Create(
-                    characterVisuals: () =>
+                    visuals: () =>
                         gridManager != null ? gridManager.CharacterVisuals : null,
-                    canvasSpace: () => prompt.CanvasSpace),
-                rosterNameLookup: playerId =>
+                    space: () => prompt.CanvasSpace),
+                nameOf: playerId =>
                     ExecutionOrderNaming.RosterNameOrNull(
                         gameManager != null ? gameManager.players : null,
                         playerId))
@@ -174,10 +174,10 @@ public class GridExplorationModule
         if (prompt != null)
         {
             prompt.SetSpeechStage(GridSpeechStage.Create(
-                characterVisuals: () =>
+                visuals: () =>
                     gridManager != null ? gridManager.CharacterVisuals : null,
-                canvasSpace: () => prompt.CanvasSpace,
-                collector: speech != null
+                space: () => prompt.CanvasSpace,
+                alsoKeepClear: speech != null
                     ? (Action<List<Rect>>)speech.CollectFootprints
                     : null));
         }
@@ -248,13 +248,13 @@ public class GridExplorationModule
                     check,
                     focus,
                     onResolved,
-                    announce: true,
+                    standalone: true,
                     onAborted: onAborted);
             });
 
 
         var chatController = new GridChatController(
-            sayAloud: speech != null
+            say: speech != null
                 ? (Action<string, string>)speech.SayAloud
                 : null);
         chatController.SetDialogueEngagementQuery(
@@ -348,11 +348,11 @@ public class GridExplorationModule
             playerController,
             gridCommunicator,
             Lifecycle,
-            writeDlcSaveOnRoomEnter: () =>
+            writeDlcSave: () =>
                 saveResume?.WriteDlcSaveOnRoomEnter(),
-            chargeStateProvider: () =>
+            chargeTracker: () =>
                 ChargeTracker,
-            worldActionsHeldProvider: () =>
+            isRestVotingSuspended: () =>
                 dialogueManager.IsDialogueActive
                 || (CombatCoordinator != null
                     && CombatCoordinator.InCombat)
@@ -360,9 +360,9 @@ public class GridExplorationModule
 
         saveResume = new GridSaveResumeCoordinator(
             gameManager,
-            applyPendingResumeCampCounters:
+            applyResumeRestCounters:
                 campCoordinator.ApplyPendingResumeRestCounters,
-            chargeStateProvider: () =>
+            chargeTracker: () =>
                 ChargeTracker);
 
         CampCoordinator = campCoordinator;
@@ -381,18 +381,18 @@ public class GridExplorationModule
         // Microphone-triggered cinematic reactions.
         CinematicDirector = new GridCinematicDirector(
             gameManager,
-            studioSource: () =>
+            micSource: () =>
                 uiManager != null ? uiManager.MicrophoneTalking : null,
-            micTriggersEnabled: () =>
+            micFeatureEnabled: () =>
                 GameSettings.EnableMicrophoneTalking,
-            sectionActive: () =>
+            isRoomActive: () =>
                 sessionPort.GridRoomActive,
             new GridCameraCinematicPort(cameraController, gridManager),
-            relayReady: () =>
+            canPublish: () =>
                 gridCommunicator.IsConnected,
             publishState: (available, active) =>
                 gridCommunicator.SetCinematicState(available, active),
-            setTalking: (playerId, talking) =>
+            setTalkingVisual: (playerId, talking) =>
             {
                 // Talking state is applied only to players with a live visual.
                 if (gridManager != null
@@ -432,13 +432,13 @@ public class GridExplorationModule
             gridManager, gridCommunicator, gameManager);
 
         var actionResolver = new GridActionResolver(
-            gridLogic: () =>
+            logicProvider: () =>
                 gridManager.Logic,
-            combatantStats: gameManager.Stats,
-            isCombatExcluded: id =>
+            stats: gameManager.Stats,
+            isExcluded: id =>
                 CombatCoordinator != null && CombatCoordinator.IsCombatExcluded(id),
             onFootprintResolved: areaFlashes.HandleFootprintResolved,
-            publishAttackRoll: combatFeed.Add);
+            onAttackRoll: combatFeed.Add);
         // This gives a uniform d20. The upper bound of Random.Range for ints is exclusive, so 21
         // yields 1 to 20.
         actionResolver.SetD20Provider(() => UnityEngine.Random.Range(1, 21));
@@ -447,10 +447,10 @@ public class GridExplorationModule
         // The tracker is the authority the AI composes from and the panel
         // greys from, so the player's and the enemies' views agree.
         var chargeTracker = new GridActionChargeTracker(
-            actionsFor: entityId =>
+            deckActionsFor: entityId =>
                 gameManager.ActionKit?.ComposeKit(entityId)
                 ?? gameManager.Stats.Get(entityId)?.availableActions,
-            controllableEntities: () =>
+            trackedEntityIds: () =>
             {
                 // This is a fresh list on every call, with players first and then companions when
                 // a companion party exists.
@@ -462,7 +462,7 @@ public class GridExplorationModule
 
                 return entities;
             },
-            publishCharges: (entityId, actions, charges) =>
+            publish: (entityId, actions, charges) =>
             {
                 // Charges are published only for players and companions, and only while the relay
                 // is connected. Enemy charges stay local.
@@ -484,7 +484,7 @@ public class GridExplorationModule
             playerController,
             actionResolver,
             TurnCoordinator,
-            isCombatExcluded: id =>
+            isExcluded: id =>
                 CombatCoordinator != null && CombatCoordinator.IsCombatExcluded(id),
             chargeTracker: chargeTracker);
 
@@ -497,19 +497,19 @@ public class GridExplorationModule
             playerController,
             actionResolver,
             TurnCoordinator,
-            isCombatExcluded: id =>
+            isExcluded: id =>
                 CombatCoordinator != null && CombatCoordinator.IsCombatExcluded(id),
-            isTargetableEnemy: (actor, other) =>
+            isOpponent: (actor, other) =>
                 other.Id != actor.Id
                 && (other.team == Team.Enemies
                     || (CombatCoordinator != null
                         && CombatCoordinator.IsHostile(other.Id))),
-            isFriendlyFireAlly: (actor, other) =>
+            isAlly: (actor, other) =>
                 other.Id == actor.Id
                 || (other.team != Team.Enemies
                     && (CombatCoordinator == null
                         || !CombatCoordinator.IsHostile(other.Id))),
-            simulantsCompactMode: () =>
+            useFriendlyFire: () =>
                 GameSettings.FriendlyFireEnabled,
             chargeTracker: chargeTracker);
 
@@ -522,27 +522,25 @@ public class GridExplorationModule
             actionResolver,
             simulantsAI,
             gameManager,
-            playerOrder: () => gameManager.players.Keys,
+            humanPlayerIds: () => gameManager.players.Keys,
             isDowned: campCoordinator.IsDowned,
             chargeTracker: chargeTracker,
-            gridCommunicator: gridCommunicator,
+            communicator: gridCommunicator,
             showSystemLine: dialogueManager.ShowSystemLine,
-            simulantsAIWithChecks: null,
-            presentPhaseBanner: GridCombatBannerPopup.Present,
-            simulantsAIWithJealousy: simulantsAIWithJealousy);
+            showCombatBanner: GridCombatBannerPopup.Present,
+            companionAi: simulantsAIWithJealousy);
 
         // Blast detonation, NPC promotion in the footprint and combat start.
         ExplosionCoordinator = new GridExplosionCoordinator(
-            gridLogic: () => gridManager.Logic,
-            findObject: id => gridManager.FindRoomObjectById(id),
+            logic: () => gridManager.Logic,
+            authoringLookup: id => gridManager.FindRoomObjectById(id),
             actionResolver: actionResolver,
             interactionResolver: () => playerController.InteractionResolver,
             promoteNpcsInFootprint: (cx, cy, r, beforeThreats) =>
                 CombatCoordinator.PromoteNpcsInFootprint(cx, cy, r, beforeThreats),
-            combatInProgress: () => CombatCoordinator.InCombat,
+            inCombat: () => CombatCoordinator.InCombat,
             startCombatIfEnemiesAlive: cause => CombatCoordinator.StartCombatIfEnemiesAlive(cause),
             refreshTurnOrder: () => CombatCoordinator.RefreshTurnOrder(),
-            choreographer: null,
             presenter: new GridExplosionPresenter(() => gridManager, gameManager));
 
         // A defeated enemy's charges are dropped so the tracker does not keep entries for dead
@@ -585,7 +583,7 @@ public class GridExplorationModule
             // The session reads whether a fight is currently running.
             progression.ConfigureSession(
                 () => CombatCoordinator != null && CombatCoordinator.InCombat,
-                gridCommunicator: gridCommunicator,
+                communicator: gridCommunicator,
                 showSystemLine: dialogueManager.ShowSystemLine);
             CombatCoordinator.OnEnemyDefeated += (enemyId, sourceObjectId, xpValue) =>
             {
@@ -613,10 +611,10 @@ public class GridExplorationModule
                         xpVisual.FloatingTextPosition,
                         fontSize: 64f,
                         color: new UnityEngine.Color32(232, 201, 106, 255),
-                        verticalOffset: 0.2f,
-                        floatDistance: 110f,
-                        duration: 0.6f,
-                        slowPortion: 0.6f);
+                        popInDuration: 0.2f,
+                        floatUpDistance: 110f,
+                        floatDuration: 0.6f,
+                        fadeOutDuration: 0.6f);
                 }
             };
             progression.OnPersonalXpGranted += personalXpFloatHandler;
@@ -683,11 +681,11 @@ public class GridExplorationModule
             gridManager,
             playerController,
             gridCommunicator,
-            isLockdown: () =>
+            isEnterBlocked: () =>
                 (CombatCoordinator != null && CombatCoordinator.InCombat)
                 || (exitDetector != null && exitDetector.IsTransitioning),
-            isDowned: campCoordinator.IsDowned,
-            isDead: campCoordinator.IsDead);
+            isPlayerDowned: campCoordinator.IsDowned,
+            isPlayerDead: campCoordinator.IsDead);
         playerController.OnPlayerArrivedAtCell +=
             EnterableExitCoordinator.HandlePlayerArrivedAtCell;
         playerController.SetEnterableExitGate(
@@ -717,11 +715,11 @@ public class GridExplorationModule
         var occupantBadges = new GridEnterableOccupantBadgeService(
             gridManager,
             EnterableExitCoordinator,
-            playerIdToCharacterId: pid =>
+            characterOf: pid =>
                 gameManager.players.TryGetValue(pid, out var player) && player != null
                     ? player.Character
                     : CharacterId.None,
-            isDead: id =>
+            isPlayerDead: id =>
                 gameManager.Stats != null && gameManager.Stats.IsDeadFromInjuries(id));
         EnterableExitCoordinator.OnOccupancyChanged += occupantBadges.HandleOccupancyChanged;
         // The exit detector was built before the enterable coordinator, so it is attached here.
@@ -730,11 +728,11 @@ public class GridExplorationModule
         // === Binary portal stones (`portal/1.md`) ===
         var portalCoordinator = new GridPortalCoordinator(
             gridManager: gridManager,
-            gridCommunicator: gridCommunicator,
+            communicator: gridCommunicator,
             playerController: playerController,
             enterableCoordinator: EnterableExitCoordinator,
-            currentSectionId: () => gameManager.DlcGameManager?.CurrentSectionId,
-            consumeRoomHazard: (sectionId, objectId) => gameManager.DlcGameManager?.RemoveSavedRoomObjectState(sectionId, objectId));
+            getCurrentSectionId: () => gameManager.DlcGameManager?.CurrentSectionId,
+            removeSavedRoomObjectState: (sectionId, objectId) => gameManager.DlcGameManager?.RemoveSavedRoomObjectState(sectionId, objectId));
         PortalCoordinator = portalCoordinator;
         playerController.OnPlayerArrivedAtCell += portalCoordinator.HandlePlayerArrivedAtCell;
         CombatCoordinator.SetPortalCoordinator(portalCoordinator);
@@ -743,11 +741,11 @@ public class GridExplorationModule
         // === Falling in holes ===
         HoleFalls = new GridHoleFallCoordinator(
             gridManager: gridManager,
-            gridCommunicator: gridCommunicator,
+            communicator: gridCommunicator,
             playerController: playerController,
-            combatantStats: gameManager.Stats,
-            combatCoordinator: CombatCoordinator,
-            shortPideHostActions: gameManager);
+            stats: gameManager.Stats,
+            combat: CombatCoordinator,
+            coroutineRunner: gameManager);
 
         // === Falling off ledges ===
         var fallDamage = new GridFallDamage(gameManager.Stats);
@@ -755,29 +753,29 @@ public class GridExplorationModule
             gridManager: gridManager,
             playerController: playerController,
             fallDamage: fallDamage,
-            shortPideHostActions: gameManager);
+            coroutineRunner: gameManager);
 
         // === Jumping and falling ===
         Jumps = new GridJumpCoordinator(
             gridManager: gridManager,
-            gridCommunicator: gridCommunicator,
+            communicator: gridCommunicator,
             playerController: playerController,
-            combatantStats: gameManager.Stats,
+            stats: gameManager.Stats,
             equipment: gameManager.Equipment,
-            turnCoordinator: TurnCoordinator,
-            shortPideHostActions: gameManager,
+            turns: TurnCoordinator,
+            coroutineRunner: gameManager,
             fallDamage: fallDamage,
             id => gameManager.players.ContainsKey(id),
-            isHoleFalling: HoleFalls.IsFalling);
+            isFalling: HoleFalls.IsFalling);
 
         CombatCoordinator.SetJumpCoordinator(Jumps);
 
         // === World-chat effects (room_messaging.md Phase 3) ===
         var worldEffectHandler = new GridWorldEffectHandler(
-            gameManager: gameManager,
+            game: gameManager,
             gridManager: gridManager,
             enterableCoordinator: EnterableExitCoordinator,
-            forcePartyRoomChange: sectionId =>
+            forcePartyTransition: sectionId =>
                 exitDetector.ForcePartyTransition(sectionId),
             pileCoordinator: () => PileCoordinator,
             sayAloud: speech != null
@@ -790,15 +788,15 @@ public class GridExplorationModule
             dlcGameManager: () =>
                 gameManager.DlcGameManager,
             dialogueManager: dialogueManager,
-            plantAttachedRoomObject: worldEffectHandler.OpenPortalAtCell,
-            playerPosition: playerId =>
+            openPortalAtCell: worldEffectHandler.OpenPortalAtCell,
+            playerCellOf: playerId =>
             {
                 var logicPos = gridManager?.Logic?.GetPlayerPosition(playerId);
                 return logicPos.HasValue
                     ? ((int, int)?)(logicPos.Value.x, logicPos.Value.y)
                     : null;
             },
-            inDayRace: () =>
+            isBlocked: () =>
                 (CombatCoordinator != null && CombatCoordinator.InCombat)
                 || (exitDetector != null && exitDetector.IsTransitioning)
                 || campCoordinator.IsCampActive
@@ -812,22 +810,22 @@ public class GridExplorationModule
 
         // === Nuke canisters (SD6 Round 3 Review) ===
         var nukeCoordinator = new GridNukeItemCoordinator(
-            gridLogic: () => gridManager,
+            gridManager: () => gridManager,
             actionResolver: actionResolver,
             gridCommunicator: gridCommunicator,
             pileCoordinator: PileCoordinator,
-            combatantStats: gameManager,
-            onStationObjectDestroyed: ExplosionCoordinator.HandleObjectDestroyed);
+            coroutineRunner: gameManager,
+            onObjectSwept: ExplosionCoordinator.HandleObjectDestroyed);
         gameManager.SetGridBlastItemApplier(nukeCoordinator.TryUse);
 
         // === Dialogue outcomes (4.3b) ===
         dialogueManager.SetOutcomeApplier(
             new GridDialogueOutcomeApplier(
-                resolveEffects: () =>
+                effectResolver: () =>
                     sessionControllers.EventEffectResolver,
                 combatCoordinator: () =>
                     CombatCoordinator,
-                gameManager: gameManager,
+                game: gameManager,
                 gridManager: gridManager,
                 gridCommunicator: gridCommunicator));
 
@@ -842,7 +840,7 @@ public class GridExplorationModule
 
         // === Interaction outcome router (GridInteractionOutcomeRouter) ===
         var outcomeRouter = new GridInteractionOutcomeRouter(
-            gameManager: gameManager,
+            game: gameManager,
             gridManager: gridManager,
             playerController: playerController,
             dialogueManager: dialogueManager,

@@ -105,7 +105,7 @@ public class GridExplorationPhaseManager : BasePhaseManager
 
     /// <summary>Rest-loop counters for save/load. Null when no grid session is
     /// active.</summary>
-    public (int rob, int dig, int stop)? RestCountersForSave => module?.CampCoordinator.RestCountersForSave;
+    public (int campsRemaining, int napsRemaining, int campsConsumed)? RestCountersForSave => module?.CampCoordinator.RestCountersForSave;
     /// <summary>
     /// Reports zero rather than null when no session is active, unlike RestCountersForSave.
     /// </summary>

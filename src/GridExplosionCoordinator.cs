@@ -231,10 +231,9 @@ public sealed class GridExplosionCoordinator
             presenter?.Play(originX, originY, cells, delaySeconds: (chainDepth - 1) * ChainLinkStaggerSeconds,
                 sourceObjectId);
 
-            // Storing the result is requested here. A failed resolution does not stop the sweep
-            // below.
+            // A failed resolution does not stop the sweep below.
             GridActionOutcome stored = actionResolver.ResolveAtCell(action, originX, originY,
-                storeActionResult: true, sourceObjectId: sourceObjectId);
+                sourceId: sourceObjectId);
             if (stored.Success)
             {
                 report.AffectedEntityIds.AddRange(stored.AffectedEntityIds);

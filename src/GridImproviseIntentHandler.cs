@@ -46,7 +46,7 @@ public class GridImproviseIntentHandler
             { "playerId", playerId },
             { "playerName", playerId },
             { "actionText", improviseText },
-            { "playerPosition", new List<object> { pos.Value.gridX, pos.Value.gridY } },
+            { "playerPosition", new List<object> { pos.Value.x, pos.Value.y } },
             { "roomState", new Dictionary<string, object> {
                 { "objects", BuildVisibleObjectsSnapshot(gridLogic) },
                 { "gridWidth", gridLogic.Width },
@@ -83,7 +83,7 @@ public class GridImproviseIntentHandler
                             objState.Actions = new List<GridAction>();
                             foreach (var actionId in kvp.Value.actions)
                             {
-                                objState.Actions.Add(new GridAction(actionId));
+                                objState.Actions.Add(new GridAction(actionId, false));
                             }
                         }
                         // Each object is written and awaited in turn, so a failed write stops the

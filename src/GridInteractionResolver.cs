@@ -603,8 +603,8 @@ public class GridInteractionResolver
             foreach (var d in drops)
             {
                 dropped = new RoomObjectState(
-                    id: d.id, type: d.type ?? "pickup", pos: position,
-                    actions: new List<GridAction> { new GridAction("pickup") });
+                    id: d.id, type: d.type ?? "pickup", pos: position, size: null,
+                    actions: new List<GridAction> { new GridAction("pickup", false) });
                 gridLogic.SetObject(dropped);
                 break;
             }

@@ -38,7 +38,7 @@ public static class GridItemGrantService
         }
         else if (pileCoordinator != null
             && game.PlayerInventory != null
-            && !game.PlayerInventory.CanAccept(playerId, resolvedItem.id))
+            && !game.PlayerInventory.CanAccept(playerId, resolvedItem.id, pileCoordinator.MaxStacks))
         {
             pileCoordinator.OverflowToFeet(playerId, resolvedItem.id, qty);
         }

@@ -83,7 +83,7 @@ public class GridNukeItemCoordinator
     this.onObjectSwept = onObjectSwept;
     // Warms both explosion prefabs up front so the first detonation doesn't wait on an
     // Addressables load mid-sequence.
-    VfxPrefabAddressableService.Instance?.PreloadKeysAsync(FireballExplosionVfxKey, SmokyExplosionVfxKey);
+    VfxPrefabAddressableService.Instance?.PreloadKeysAsync(new[] { FireballExplosionVfxKey, SmokyExplosionVfxKey });
   }
 
   public bool TryUse(string playerId, string itemId)
@@ -111,7 +111,7 @@ public class GridNukeItemCoordinator
     // Resolve is skipped.
     List<string> recipients = actionResolver.PreviewRecipientIds(
       playerId, action, origin.Value.gridX, origin.Value.gridY,
-      dropHeldItems: true, removeTraps: true, destroysObjects: true);
+      friendlyFire: true, includeActor: true, includeExcluded: true);
 
     ActionTargetData targets = GridActionTargets.ForRecipients(
       manager, recipients, origin.Value.gridX, origin.Value.gridY, action, playerId);
@@ -127,7 +127,7 @@ public class GridNukeItemCoordinator
     {
       GridActionOutcome outcome = actionResolver.Resolve(
         playerId, action, origin.Value.gridX, origin.Value.gridY,
-        dropHeldItems: true, removeTraps: true, destroysObjects: true);
+        friendlyFire: true, includeActor: true, includeExcluded: true);
       if (outcome.Success)
       {
         hit = outcome.AffectedEntityIds.Count;
@@ -338,7 +338,7 @@ public class GridNukeItemCoordinator
       SoundEffectManager.Instance?.PlaySound(SoundEffectDungeon.Combat_Action_Fireball.ToSoundEffectKey());
 
       VfxSpawner spawner = VfxSpawner.Instance;
-      spawner?.SpawnAt(FireballExplosionVfxKey, center, scale: Vector3.one * CenterBlastScale);
+      spawner?.SpawnAt(FireballExplosionVfxKey, center, scaleOverride: Vector3.one * CenterBlastScale);
 
       if (spawner != null && cellPositions != null && cellPositions.Count > 0)
       {
@@ -356,7 +356,7 @@ public class GridNukeItemCoordinator
           // Alternates by spawn count, not by cell index: spawns 0, 2, 4 are Fireball and 1, 3, 5
           // are Smoky.
           string vfxKey = (i / FireCellStride) % 2 == 0 ? FireballExplosionVfxKey : SmokyExplosionVfxKey;
-          spawner.SpawnAt(vfxKey, order[i], scale: Vector3.one * CellFireScale);
+          spawner.SpawnAt(vfxKey, order[i], scaleOverride: Vector3.one * CellFireScale);
           yield return new WaitForSecondsRealtime(FireStaggerSeconds);
         }
       }

@@ -266,10 +266,10 @@ public class GridOpportunityAttackController : IDisposable
             visual.FloatingTextPosition + Vector3.up * 0.35f,
             64f,
             ReactionFloatColor,
-            startDelay: 0.2f,
-            riseDistance: 110f,
-            animationDuration: 0.6f,
-            lifetimeSeconds: 0.6f);
+            popInDuration: 0.2f,
+            floatUpDistance: 110f,
+            floatDuration: 0.6f,
+            fadeOutDuration: 0.6f);
     }
 
     private bool MoverStillStanding(string moverId)

@@ -20,6 +20,9 @@ public class GridPileCoordinator
     private readonly PlayerEquipmentService equipment;
     private readonly int maxStacks;
 
+    /// <summary>How many distinct item kinds a player may carry before takes spill.</summary>
+    public int MaxStacks => maxStacks;
+
     /// <summary>
     /// Fires after a successful take from a pile or container (player, object, item, quantity).
     /// </summary>

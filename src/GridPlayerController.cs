@@ -1828,10 +1828,10 @@ public class GridPlayerController : IDisposable
 
     private static bool IsLandedSwing(InteractionOutcome outcome)
     {
-        // None counts as landed, so a swing that hits and does nothing special still costs the
-        // action.
+        // ActionConsumed counts as landed, so a swing that hits and does nothing special still
+        // costs the action.
         return outcome == InteractionOutcome.ObjectDamaged
-            || outcome == InteractionOutcome.None
+            || outcome == InteractionOutcome.ActionConsumed
             || outcome == InteractionOutcome.StartCombat;
     }
 

@@ -1041,7 +1041,7 @@ public class GridRoomLifecycle : IGridRoomLoader
             // The nearest player's own cell is passed as both the origin and the target. If no
             // free adjacent cell is found, the companion shares the player's cell.
             var free = gridManager.Logic.FindClosestWalkableAdjacent(
-                x, y, x, y, excludeId: companionId, teamAware: false);
+                x, y, x, y, movingPlayerId: companionId);
             if (free != null)
             {
                 x = free.Value.x;
@@ -1168,7 +1168,7 @@ public class GridRoomLifecycle : IGridRoomLoader
             var free = gridManager.Logic.FindClosestWalkableAdjacent(
                 nearestPlayer.Value.x, nearestPlayer.Value.y,
                 nearestPlayer.Value.x, nearestPlayer.Value.y,
-                excludeId: playerId, teamAware: false);
+                movingPlayerId: playerId);
             if (free != null)
             {
                 return (free.Value.x, free.Value.y, "S");

@@ -205,7 +205,7 @@ public class GridRoomObjectSpawner
                 characterId,
                 obj.pos[0],
                 obj.pos[1],
-                snapToGrid: true,
+                isRoomScoped: true,
                 PlayerEquipment.ParseFromStringDictionary(obj.equipment),
                 obj.authoredLook,
                 obj.facing);

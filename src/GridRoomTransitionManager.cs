@@ -193,10 +193,9 @@ public class GridRoomTransitionManager
         // --- Carry-over walls now paint over the dimmed new room ---
         foreach (var piece in heldBackWalls)
         {
-            // preserveBoundaryAlpha is passed only for carried-over walls, which fade in over the
-            // new room.
+            // Carried-over walls fade in over the new room.
             if (piece.Instance != null)
-                RoomFadeUtility.FadeIn(piece.Instance, 0.45f, preserveBoundaryAlpha: true);
+                RoomFadeUtility.FadeIn(piece.Instance, 0.45f);
         }
 
         // --- Rebind player controller to new room BEFORE onRoomBound fires, so anything
@@ -317,7 +316,7 @@ public class GridRoomTransitionManager
                      gridManager.CurrentRoom, gridManager.Logic, fromSectionId))
         {
             var revealTask = gridManager.RoomObjects.RevealHiddenObjectAsync(
-                exitId, playRevealEffect: false, interactable: true, forceOpen: false);
+                exitId, flourish: false);
             while (!revealTask.IsCompleted)
                 yield return null;
         }

@@ -233,7 +233,7 @@ public class GridSessionControllers
             manualSkillCheckController = host.GetComponent<GridManualSkillCheckController>()
                 ?? host.AddComponent<GridManualSkillCheckController>();
         manualSkillCheckController.Initialize(
-            dungeonManager: game,
+            game: game,
             gridManager: gridManager,
             playerController: playerController,
             cameraController: cameraController,
@@ -241,9 +241,9 @@ public class GridSessionControllers
             skillCheckUIManager: skillCheckUIManager,
             roomService: roomService,
             inFlightTracker: game.SkillCheckInFlightTracker,
-            communicator: gridCommunicator,
-            resolverLookup: () => playerController != null ? playerController.InteractionResolver : null,
-            isLoading: () => isTransitioning?.Invoke() ?? false);
+            gridCommunicator: gridCommunicator,
+            resolverProvider: () => playerController != null ? playerController.InteractionResolver : null,
+            isTransitioningProvider: () => isTransitioning?.Invoke() ?? false);
     }
 
     #endregion
@@ -263,10 +263,10 @@ public class GridSessionControllers
         // The previous resolver is replaced without disposal; the hazard predicate picks up the
         // new one on its next call.
         eventEffectResolver = new EventEffectResolver(
-            gameManager: game.Stats,
-            findSpawn: (id) => gridManager.FindRoomObjectById(id),
-            destroySpawn: gridManager.RoomObjects.DestroySpawnedObject,
-            playerIdsProvider: () => game.Players.Keys,
+            stats: game.Stats,
+            findRoomObject: (id) => gridManager.FindRoomObjectById(id),
+            despawnObject: gridManager.RoomObjects.DestroySpawnedObject,
+            allPlayerIds: () => game.Players.Keys,
             worldEffects: worldEffectHandler
         );
     }

@@ -896,7 +896,7 @@ public class GridTurnBasedCoordinator : IGridTurnGate, IGridOpeningSeatHold
         // The search is bounded by the remaining movement, so cells already paid for this turn
         // shrink the set.
         var reachable = gridManager.Logic.GetReachableCells(pos.Value.x, pos.Value.y, moveRemaining, id,
-            occupancy: playerController?.PlayerBlocksOccupancyPredicate);
+            playerBlocksOccupancy: playerController?.PlayerBlocksOccupancyPredicate);
         foreach ((int x, int y) in reachable)
         {
             cells.Add(new List<object> { x, y });

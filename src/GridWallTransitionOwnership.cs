@@ -25,7 +25,7 @@ public static class GridWallTransitionOwnership
             .Where(piece => !piece.CameraSuppressed &&
                 PapercraftWallLayout.SupportCells(new[] { piece.Segment })
                 .Any(cell => owned.Contains(
-                    (cell.x + incomingToOutgoing.x, cell.y + incomingToOutgoing.y))))
+                    (cell.X + incomingToOutgoing.x, cell.Y + incomingToOutgoing.y))))
             .ToList();
     }
 }

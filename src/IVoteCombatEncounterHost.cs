@@ -98,4 +98,44 @@ public interface IVoteCombatEncounterHost
     /// Narrates one line through the shared narrator, hiding at the end only when asked.
     /// </summary>
     IEnumerator Speak(NarratorDialogue line, bool hideAtEnd);
+
+    // ── the encounter's own surfaces ─────────────────────────────────────
+
+    /// <summary>Cancels work the encounter starts in the background when the game goes away.</summary>
+    System.Threading.CancellationToken Cancel { get; }
+
+    /// <summary>The canvas the default host view is built under.</summary>
+    UnityEngine.Transform RunnerCanvas { get; }
+
+    /// <summary>Where the pointer is, in screen pixels.</summary>
+    System.Func<UnityEngine.Vector3> Mouse { get; }
+
+    /// <summary>The pooled combatant views the default stage draws from.</summary>
+    CombatantViewPools CombatantViewPools { get; }
+
+    /// <summary>How far the combat camera stands from the tableau.</summary>
+    float CameraDistance { get; }
+
+    /// <summary>The speaker that reads lines aloud, or null when none is live.</summary>
+    object HumanStreamSpeaker { get; }
+
+    /// <summary>The economy for one encounter.</summary>
+    ICombatEconomy BeginCombatEconomy();
+
+    /// <summary>The wire for one encounter under <paramref name="wireKey"/>; a previous wire
+    /// still open is cleared first.</summary>
+    IVoteCombatWirePublisher BeginCombatWire(int wireKey, IVoteCombatWirePublisher previous);
+
+    /// <summary>Tells the room the fight has begun for the table's member.</summary>
+    void PublishCombatStarted(VoteCombatTableauMember player);
+
+    /// <summary>Clears what a fight that never came up left behind.</summary>
+    void ClearCombatState();
+
+    /// <summary>Runs one of <paramref name="toolbox"/>'s items on <paramref name="receiverId"/>;
+    /// <paramref name="done"/> gets the item used, or null.</summary>
+    void RunVoteCombatItem(string receiverId, IReadOnlyList<string> toolbox, System.Action<string> done);
+
+    /// <summary>Uses a party utility item; <paramref name="done"/> tells whether it was used.</summary>
+    void UseVoteCombatUtilityItem(string utilityItemId, System.Action<bool> done);
 }

@@ -65,7 +65,7 @@ public static partial class InworldVoiceLanguageResolver
     InworldVoiceGender gender = InworldVoiceCatalog.GetGender(requested);
 
     List<InworldVoice> pool = Enum.GetValues(typeof(InworldVoice)).Cast<InworldVoice>()
-        .Where(v => v != requested && InworldVoiceBans.IsBanned(v) == false && InworldVoiceCatalog.SpeaksAnyLanguage(v, accepted) && (gender == InworldVoiceGender.None || InworldVoiceCatalog.GetGender(v) == gender))
+        .Where(v => v != requested && InworldVoiceBans.IsBanned(v) == false && InworldVoiceCatalog.SpeaksAnyLanguage(v, accepted) && (gender == InworldVoiceGender.Unknown || InworldVoiceCatalog.GetGender(v) == gender))
         .ToList();
 
     // Prefer voices bound to one of the accepted languages over ones that merely speak it.
@@ -139,7 +139,7 @@ public static partial class InworldVoiceLanguageResolver
   internal static int AgeScore(InworldVoiceAge wanted, InworldVoiceAge candidate)
   {
     // An unknown age on either side neither helps nor hurts.
-    if (wanted == InworldVoiceAge.None || candidate == InworldVoiceAge.None) return 0;
+    if (wanted == InworldVoiceAge.Unknown || candidate == InworldVoiceAge.Unknown) return 0;
 
     // Assumes age enum values are ordered so adjacent values are adjacent ages: an exact match
     // scores 2, one step 1, further 0.

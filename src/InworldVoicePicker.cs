@@ -29,9 +29,9 @@ public static class InworldVoicePicker
     List<(InworldVoice v, int score)> scored = Enum.GetValues(typeof(InworldVoice)).Cast<InworldVoice>()
         .Where(v => v != narrator && InworldVoiceBans.IsBanned(v) == false)
         .Where(v => InworldVoiceCatalog.HasCategory(v, InworldVoiceCategory.InteractiveMedia))
-        .Where(v => InworldVoiceCatalog.GetGender(v) != InworldVoiceGender.None)
+        .Where(v => InworldVoiceCatalog.GetGender(v) != InworldVoiceGender.Unknown)
         .Where(v => English.Contains(InworldVoiceCatalog.GetLanguage(v)))
-        .Where(v => gender == InworldVoiceGender.None || InworldVoiceCatalog.GetGender(v) == gender)
+        .Where(v => gender == InworldVoiceGender.Unknown || InworldVoiceCatalog.GetGender(v) == gender)
         .Select(v => (v, score: InworldVoiceLanguageResolver.AgeScore(age, InworldVoiceCatalog.GetAge(v))))
         .ToList();
 

@@ -503,7 +503,7 @@ public class LabyrinthBeggarNpc
             {
                 yield return ScriptedDialogueSequence.Play(
                     new List<ScriptedLine> { ScriptedLine.FromKey(ShoveReactionLineKey(tier)) },
-                    context, NameKey, npcObjectId: ObjectId);
+                    context, NameKey, speakerRoomObjectId: ObjectId);
             }
 
             if (!IsShoveReactionPlaying)

@@ -107,7 +107,7 @@ public class LabyrinthLostScholarNpc : IStationedNpc
         effects.ApplyEffects(new List<EventEffect>
         {
             new() { effect = EventEffectKind.GiveGold, amount = gold },
-        }, sourceId: ObjectId, walletPlayerId: playerId);
+        }, sourceObjectId: ObjectId, stepperPlayerId: playerId);
 
         UnityEngine.Debug.Log($"[LabyrinthLostScholarNpc] {playerId} sold {n}x {itemId} for {gold}g"
             + (rare ? " (Library premium)" : ""));

@@ -209,8 +209,8 @@ public class LabyrinthProfessorNukeNpc : IStationedNpc
             context,
             NameKey,
             focusWorldPosition: null,
-            lineDelaySeconds: 0f,
-            speakerEntityId: ObjectId);
+            delayPerLine: 0f,
+            speakerRoomObjectId: ObjectId);
     }
 
     void SpeakReaction(string lineKey, string playerId)
@@ -230,6 +230,6 @@ public class LabyrinthProfessorNukeNpc : IStationedNpc
         effects.ApplyEffects(new List<EventEffect>
         {
             new() { effect = EventEffectKind.GiveItem, itemId = RewardItemId },
-        }, sourceId: ObjectId, walletPlayerId: playerId);
+        }, sourceObjectId: ObjectId, stepperPlayerId: playerId);
     }
 }

@@ -174,8 +174,8 @@ public class LabyrinthSirRobinNpc : IStationedNpc
         // world position.
         yield return ScriptedDialogueSequence.Play(
             new System.Collections.Generic.List<string>(IntimidatedLineKeys),
-            context, speakerNameKey: NameKey, at: stood.HasValue ? context.GridToWorld(stood.Value.x, stood.Value.y) : (Vector3?)null,
-            objectId: ObjectId);
+            context, npcNameKey: NameKey, focusWorldPosition: stood.HasValue ? context.GridToWorld(stood.Value.x, stood.Value.y) : (Vector3?)null,
+            speakerRoomObjectId: ObjectId);
 
         GridCharacterVisual visual = null;
         // Without a live visual the flee choreography does nothing, but he is still removed and
@@ -271,7 +271,7 @@ public class LabyrinthSirRobinNpc : IStationedNpc
             visual.SetFacingDirectionTowardsTargetPosition(feet);
             visual.ActivateDustTrail();
             visual.MoveTo(feet, runCells * FleeSecondsPerCell, FleeAnimationSpeed);
-            yield return visual.WaitUntilMoveSettles();
+            yield return visual.WaitUntilMoveSettles(runCells * FleeSecondsPerCell + 1f);
             // The Unity object may be destroyed during the wait, for example by leaving the room,
             // and the overloaded == catches that.
             if (visual == null) yield break;

@@ -196,7 +196,7 @@ public sealed class LateJoinPlayerCoordinator {
         // The current inventory is emptied before the saved one goes in, so items are replaced,
         // not summed; subscribers are not notified during the rebuild.
         foreach (KeyValuePair<string, int> counted in playerInventory.ToDict(playerId)) {
-            playerInventory.Remove(playerId, counted.Key, counted.Value, notifySubscribers: false);
+            playerInventory.Remove(playerId, counted.Key, counted.Value, notify: false);
         }
         if (entry.inventory != null) {
             foreach (KeyValuePair<string, int> counted in entry.inventory) {
@@ -204,7 +204,7 @@ public sealed class LateJoinPlayerCoordinator {
                 if (string.IsNullOrEmpty(counted.Key) || counted.Value <= 0) {
                     continue;
                 }
-                playerInventory.Add(playerId, counted.Key, counted.Value, notifySubscribers: false);
+                playerInventory.Add(playerId, counted.Key, counted.Value, notify: false);
             }
         }
 

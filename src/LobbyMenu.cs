@@ -144,7 +144,7 @@ public class LobbyMenu : MenuPanelController
     public void ShowPreGame(bool woodStands = false)
     {
         // The banner, lights and dim take the title's pose, and the lobby book is hidden.
-        poses?.Apply(titleStands: false);
+        poses?.Apply(lobbyPose: false, glideThere: true);
         if (lobbyBook != null) lobbyBook.SetActive(false);
 
         SetActionButtonsActive(active: true);
@@ -172,7 +172,7 @@ public class LobbyMenu : MenuPanelController
         bool enteredFromSessionCreation = sessionCreationProgressBar != null && sessionCreationProgressBar.gameObject.activeInHierarchy;
         this.createQuestMode = createQuestMode;
         ApplyJoinInstructions();
-        poses?.Apply(titleStands: true);
+        poses?.Apply(lobbyPose: true, glideThere: true);
         if (lobbyBook != null) lobbyBook.SetActive(true);
         SetActionButtonsActive(active: false);
         titleBar?.Hide();   // the wood leaves with the buttons
@@ -310,7 +310,7 @@ public class LobbyMenu : MenuPanelController
         sessionCreationProgressBar?.DeactivateAndDisable();
         CloseRoomMakingPage();
         // Back in the title's pose, with the room lit as during making.
-        poses?.Apply(titleStands: false, lit: true);
+        poses?.Apply(lobbyPose: false, glideThere: true);
         SetActionButtonsActive(active: true);
         titleBar?.Rise();
         SetShowTavernButtonActive(true);
@@ -318,7 +318,7 @@ public class LobbyMenu : MenuPanelController
 
     void OpenRoomMakingPage()
     {
-        poses?.Apply(titleStands: true, lit: true);
+        poses?.Apply(lobbyPose: true, glideThere: true);
         if (qrCodeImage != null) qrCodeImage.SetActive(false);
         SetLeaveRoomButtonActive(false);
         if (gameStartCountdownPanel != null) gameStartCountdownPanel.HideMenu(0.15f);
@@ -341,7 +341,7 @@ public class LobbyMenu : MenuPanelController
             return;
         }
 
-        sessionMotion.PlayClose(lobbyPage, onComplete: () =>
+        sessionMotion.PlayClose(lobbyPage, done: () =>
         {
             // The close runs over time, and Play may be pressed again before it ends; an active
             // progress bar means the page has been reopened, so the book is kept.

@@ -32,7 +32,7 @@ public static class PartySpeechSequence
         // The ticket outlives the worst case of every line; for example, three lines give 3 * (15
         // + 2.5 + 3) + 30 = 91.5 seconds.
         var sequenceSeconds = lines.Count * (MaxTypingSeconds + ReadSeconds + MaxPlacingSeconds) + 30f;
-        var sequenceTicket = ScriptedDialogueSequence.BeginSequenceTicket(sequenceSeconds, clip);
+        var sequenceTicket = ScriptedDialogueSequence.BeginSequenceTicket(sequenceSeconds, clip, null);
         var occlusionFader = context.GridManager != null ? context.GridManager.OcclusionFader : null;
         var speech = context.Speech;
         var loopKey = SoundEffectDungeon.TextLoop.ToSoundEffectKey();
@@ -86,8 +86,8 @@ public static class PartySpeechSequence
                 camera = true;
 
                 var hold = $"party-speech-{++holdCounter}";
-                occlusionFader?.FadeAroundSpeaker(hold, playerId, blockerPosition: null,
-                    continueWhile: () => ScriptedDialogueSequence.IsAnyActive, maxDurationSeconds: sequenceSeconds);
+                occlusionFader?.FadeAroundSpeaker(hold, playerId,
+                    stillNeeded: () => ScriptedDialogueSequence.IsAnyActive, maxHoldRealtimeSeconds: sequenceSeconds);
                 // The previous speaker's hold is released once the new one is in place.
                 if (activeHold != null)
                 {

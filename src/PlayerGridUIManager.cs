@@ -93,7 +93,7 @@ public class PlayerGridUIManager : MonoBehaviour
 		foreach (var slot in slots)
 		{
 			// Every seat starts at base height, whatever the prefab left behind.
-			slot.CollapseVertically();
+			slot.CollapseVertically(0f);
 		}
 
 		if (transform is RectTransform rectTransform)
@@ -315,7 +315,7 @@ public class PlayerGridUIManager : MonoBehaviour
 	public static bool IsEmptySeat(int index, int occupied, GameState state, int lobbySeats, bool pauseSeat)
 	{
 		if (index < occupied) return false;
-		if (state == GameState.None || state == GameState.Lobby)
+		if (state == GameState.PreGame || state == GameState.Lobby)
 		{
 			// Before and in the lobby, the lobbySeats bound counts seats, occupied ones included.
 			// For example, with a limit of 8 and 3 seated, seats 3 to 7 show as open.
@@ -529,7 +529,7 @@ public class PlayerGridUIManager : MonoBehaviour
 		}
 		// This snaps seats to their base height and unit scale after the loop, because the last
 		// frame can stop short of an ease of exactly 0.
-		foreach (var slot in slots) { slot.CollapseVertically(); if (!slot.IsHeightHeld) ((RectTransform)slot.transform).localScale = Vector3.one; }
+		foreach (var slot in slots) { slot.CollapseVertically(0f); if (!slot.IsHeightHeld) ((RectTransform)slot.transform).localScale = Vector3.one; }
 
 		if (gridLayoutGroup == null) yield break;
 
@@ -773,7 +773,7 @@ public class PlayerGridUIManager : MonoBehaviour
 			float extraHeight = extraHeights.TryGetValue(slot, out var e) ? e : 0f;
 			// ExpandVertically is given the final full height, so the seat keeps it after the
 			// coroutine ends.
-			slot.ExpandVertically(115f + extraHeight);
+			slot.ExpandVertically(115f + extraHeight, 0f);
 
 			float scale = targetScales.TryGetValue(slot, out var s) ? s : 1f;
 			slotRect.localScale = new Vector3(scale, scale, 1f);

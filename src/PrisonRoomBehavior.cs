@@ -357,7 +357,7 @@ public class PrisonRoomBehavior : IRoomBehavior
                 // The move time grows with distance and is kept between 0.6 and 4. Example: a
                 // distance of 4 gives 1.8.
                 visual.MoveTo(waypoint, Mathf.Clamp(distance * 0.45f, 0.6f, 4f));
-                yield return visual.WaitUntilMoveSettles();
+                yield return visual.WaitUntilMoveSettles(5f);
             }
         }
 

@@ -98,7 +98,7 @@ public class ProgressionSubmissionHandler
     {
         GameState stateEnum;
         if (!Enum.TryParse(roomService.Shared.State, out stateEnum)) return false;
-        if (stateEnum == GameState.Invalid || stateEnum == GameState.Lobby
+        if (stateEnum == GameState.PreGame || stateEnum == GameState.Lobby
             || stateEnum == GameState.BasicCharacterCustomization
             || stateEnum == GameState.StatCustomization) return false;
         return roomService.StatCustomization.TryGetValue(playerId, out PlayerStatCustomization c)
@@ -203,7 +203,7 @@ public class ProgressionSubmissionHandler
             return false;
         }
 
-        CombatantCatalogEntry baseEntry = CombatantCatalog.GetBaseStats(character, normalize: true);
+        CombatantCatalogEntry baseEntry = CombatantCatalog.GetBaseStats(character, suppressMissingWarning: true);
         if (baseEntry == null) return false;
 
         if (!(req.TryGetValue("base", out object baseObj) && baseObj is Dictionary<string, object> baseDict))

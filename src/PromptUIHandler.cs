@@ -146,7 +146,7 @@ public class PromptUIHandler : MonoBehaviour
         // The stage is read fresh here so speakers are placed where they stand now, not where they
         // stood last line.
         PromptStage stage = speechStage.Read();
-        var identity = new PromptSpeakerIdentity(speakerName, speechStage.RigOf(speakerId));
+        var identity = new PromptSpeakerIdentity(speakerName, speechStage.RigOf(speakerId), null, null);
         // Bubbles go up before the plan is set so the word cards exist when the reveal begins.
         bubbles.gameObject.SetActive(true);
         SetPlan(PromptLinePlanner.Single(prompt, speakerId, identity, stage.Find(speakerId)),
@@ -207,7 +207,7 @@ public class PromptUIHandler : MonoBehaviour
         var plan = PromptLinePlanner.Single(prompt ?? string.Empty, null,
             string.IsNullOrEmpty(speakerName)
                 ? (PromptSpeakerIdentity?)null
-                : new PromptSpeakerIdentity(speakerName, CharacterId.None), null);
+                : new PromptSpeakerIdentity(speakerName, CharacterId.None, null, null), null);
         // The empty stage falls back to a height of 1080 when there's no canvas space to measure.
         SetPlan(plan, PromptStage.Empty(CanvasSpace != null ? CanvasSpace.rect.height : 1080f), policy, null);
         // A blank line is laid out so the page clears, but nothing is revealed and no loop starts.

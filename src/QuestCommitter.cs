@@ -113,8 +113,7 @@ public class QuestCommitter
             var introMessage = firstScene.GetFirstIntroMessage();
             if (introMessage != null)
             {
-                // floatToOrders defers showing the intro until the player order phase.
-                gameManager.aiInteractor.SetCurrentMessage(introMessage, floatToOrders: true);
+                gameManager.aiInteractor.SetCurrentMessage(introMessage);
                 prefetchIntroTts?.Invoke(firstScene, introMessage);
                 // Also written to history as assistant text so later narrator replies follow on
                 // from the intro.

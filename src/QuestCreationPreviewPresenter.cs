@@ -126,8 +126,7 @@ public sealed class QuestCreationPreviewPresenter : IDisposable
 
     uiManager.ShowPrompt(
       text,
-      isFull: false,
-      heightPolicy: ReadingPrompt.PromptHeightPolicy.Compact);
+      policy: ReadingPrompt.PromptHeightPolicy.Compact);
   }
 
   /// <summary>Restores the environment and hands the backdrop back to the lobby menu.</summary>

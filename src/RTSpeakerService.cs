@@ -352,7 +352,7 @@ public sealed class RTSpeakerService : ITextSpeakerService
         yield return speech.Speak(clean, line => host.StartCoroutine(PrepareAudio(line)),
             useUnscaledTime: useUnscaledTime, preserveClip: preserveClip,
             onAudioStarted: onAudioStarted,
-            onAudioTimeout: () => Debug.LogWarning(
+            onTimeout: () => Debug.LogWarning(
                 $"RTSpeakerService: no audio within {speech.AudioStartTimeoutSeconds:F1}s for \"{Truncate(clean)}\"; skipping it (its render still finishes into the cache)."));
     }
 

@@ -165,7 +165,7 @@ public static class RandomEncounterPlanner
 
             enemies.Add(new RandomEncounterPlan.PlannedEnemy(
                 objectId:    EnemyObjectId(i),
-                lootId:      LootObjectId(i),
+                lootObjectId: LootObjectId(i),
                 characterId: spec.CharacterId,
                 health:      spec.BaseHealth + day * 2,
                 loot:        RollLoot(random, day)));

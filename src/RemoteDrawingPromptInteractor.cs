@@ -69,7 +69,7 @@ public class RemoteDrawingPromptInteractor
 
         // The prompt is shown and then also added as an Assistant entry, so later requests include
         // it.
-        gameManager.aiInteractor.SetCurrentMessage(new NarrativeMessage(promptText), saveToHistory: true);
+        gameManager.aiInteractor.SetCurrentMessage(new NarrativeMessage(promptText));
         gameManager.aiInteractor.AddMessageToHistory(promptText, AIRole.Assistant);
     }
 
@@ -140,7 +140,7 @@ public class RemoteDrawingPromptInteractor
             : Localization.T("drawing.fallbackPromptInspired", ("answer", userMessage));
 
         Debug.LogWarning("[RemoteDrawingPromptInteractor] Using fallback drawing prompt.");
-        gameManager.aiInteractor.SetCurrentMessage(new NarrativeMessage(fallbackPrompt), saveToHistory: true);
+        gameManager.aiInteractor.SetCurrentMessage(new NarrativeMessage(fallbackPrompt));
         gameManager.aiInteractor.AddMessageToHistory(fallbackPrompt, AIRole.Assistant);
     }
 }

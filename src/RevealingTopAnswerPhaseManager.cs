@@ -536,7 +536,7 @@ public class RevealingTopAnswerPhaseManager : BasePhaseManager
         if (nudge == null) return true;
 
         nudge.Say(rollerId, Localization.T("voting.rollYourDie", ("name", roller.Name)),
-            duration: 10f, showSkip: false, ReadingPrompt.BubbleStyle.OverHead);
+            seconds: 10f, richText: false, ReadingPrompt.BubbleStyle.OverHead);
         figure.MakeCharacterTalkForDuration(1.4f);
         return true;
     }

@@ -107,7 +107,7 @@ public class RiddleRoomBehavior : IRoomBehavior
         string riddleText = Localization.T(riddle.QuestionKey);
         bool riddleVocal = DialogueVoiceover.Play(riddle.QuestionKey) > 0f;
         context.UIManager?.ShowPrompt(riddleText, speakerName: Localization.T("lions-labyrinth.startingRoom.ally.name"),
-            audioLoop: riddleVocal ? null : SoundEffectDungeon.TextLoop.ToSoundEffectKey());
+            revealLoopSoundKey: riddleVocal ? null : SoundEffectDungeon.TextLoop.ToSoundEffectKey());
 
         // If the round can't start, no attempt-done mark is written, so re-entering the room
         // retries the whole attempt.

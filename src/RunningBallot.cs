@@ -75,7 +75,7 @@ public sealed class RunningBallot
         if (backers.Count == 0) return;
 
         Dictionary<string, object> handoff = new Dictionary<string, object>();
-        VotingAnswerProcessor.ResetVotes(backers, handoff, delayUntilNextRound: true);
+        VotingAnswerProcessor.ResetVotes(backers, handoff, clearSubmissions: true);
         roomService.ApplyPatch(handoff);
 
         Debug.Log($"[RunningBallot] Gave {backers.Count} vote(s) for {answerId} back");

@@ -166,8 +166,7 @@ public class SceneRuntimeState
             id, displayName: displayName, description: description, environmentId: environmentId,
             characters: new List<QuestCharacter>(),
             objects:    new List<EnvironmentObject>(),
-            connections: connections,
-            isStart: false);
+            connections: connections);
         RuntimeScenes[id] = scene;
         return scene;
     }
@@ -188,11 +187,11 @@ public class SceneRuntimeState
         // ends in 3.
         int ordinal = RuntimeCast.Count(member => member.Character.CharacterId == rig) + 1;
         QuestCharacter character = new QuestCharacter(
-            $"{RuntimeIdPrefix}{rig}{ordinal}", rig: rig,
-            displayName: displayName, info: info, characterType: SceneCharacterType.Canvas)
+            $"{RuntimeIdPrefix}{rig}{ordinal}", characterId: rig,
+            displayName: displayName, info: info, type: SceneCharacterType.Canvas)
         { IsQuestWide = followsParty };
 
-        RuntimeCast.Add(new RuntimeCastMember(character, CurrentSceneId, followsParty, billOnStage: true));
+        RuntimeCast.Add(new RuntimeCastMember(character, CurrentSceneId, followsParty, pinned: true));
         // Added even past four portraits or when already listed; the four-portrait limit is
         // applied only by StageArrivals and WithPinnedCast.
         CurrentlyVisibleCharacterIds = new List<string>(CurrentlyVisibleCharacterIds) { character.Id };
@@ -212,12 +211,12 @@ public class SceneRuntimeState
             return null;
 
         QuestCharacter character = new QuestCharacter(
-            arrivalId, rig: rig,
-            displayName: displayName, info: info, characterType: SceneCharacterType.Canvas)
+            arrivalId, characterId: rig,
+            displayName: displayName, info: info, type: SceneCharacterType.Canvas)
         { AuthoredLook = look, VoiceSettings = voice, ShowsNameplate = true };
 
         // Not put on the visible roster; StageArrivals must be called to show them.
-        RuntimeCast.Add(new RuntimeCastMember(character, sceneId, followsParty: false, billOnStage: false));
+        RuntimeCast.Add(new RuntimeCastMember(character, sceneId, followsParty: false, pinned: false));
         return character;
     }
 

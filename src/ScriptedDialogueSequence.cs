@@ -334,7 +334,7 @@ public class ScriptedDialogueSequence
                     context.Game.UpdateFirebasePrompt(firebaseText);
                     // The text loop sound plays only for a named speaker with no voice; a voiced
                     // line would double up audio.
-                    context.UIManager?.ShowPrompt(textKey, true, heightPolicy: Syretec.ReadingPrompt.PromptHeightPolicy.Compact, speakerDisplayName: resolvedSpeakerName, streamSfxLibraryKey: resolvedSpeakerName != null && voiceSeconds <= 0f ? Syretec.Dungeon.SoundEffectDungeon.TextLoop.ToSoundEffectKey() : null, speakerRoomObjectId: lineSpeakerRoomId);
+                    context.UIManager?.ShowPrompt(textKey, true, policy: Syretec.ReadingPrompt.PromptHeightPolicy.Compact, speakerName: resolvedSpeakerName, revealLoopSoundKey: resolvedSpeakerName != null && voiceSeconds <= 0f ? Syretec.Dungeon.SoundEffectDungeon.TextLoop.ToSoundEffectKey() : null, speakerId: lineSpeakerRoomId);
                 }
                 else
                 {
@@ -342,7 +342,7 @@ public class ScriptedDialogueSequence
                     // what's voiced; the line's sound effect plays with it.
                     firebaseText = WithSpeaker(tongueLine.DisplayText);
                     context.Game.UpdateFirebasePromptInTongue(WithSpeaker(tongueLine.GarbledText), tongueLine.TongueId, WithSpeaker(textKey));
-                    context.UIManager?.ShowPrompt(tongueLine.DisplayText, true, heightPolicy: Syretec.ReadingPrompt.PromptHeightPolicy.Compact, speakerDisplayName: resolvedSpeakerName, speakerRoomObjectId: lineSpeakerRoomId);
+                    context.UIManager?.ShowPrompt(tongueLine.DisplayText, true, policy: Syretec.ReadingPrompt.PromptHeightPolicy.Compact, speakerName: resolvedSpeakerName, speakerId: lineSpeakerRoomId);
                     if (!string.IsNullOrEmpty(tongueLine.SfxKey))
                     {
                         SoundEffectManager.Instance?.PlaySound(tongueLine.SfxKey);

@@ -397,7 +397,7 @@ public class SettingsMenu : MenuPanelController
 	{
 		GameState? currentGameState = GetCurrentGameState();
 		// Outside the title and the lobby only the in-game tabs show; with no known game state every tab shows.
-		bool shouldHideAccountTab = currentGameState.HasValue && currentGameState.Value != GameState.Title && currentGameState.Value != GameState.Lobby;
+		bool shouldHideAccountTab = currentGameState.HasValue && currentGameState.Value != GameState.PreGame && currentGameState.Value != GameState.Lobby;
 		for (int i = 0; i < tabs.Length; i++)
 		{
 			if (tabs[i] == null)

@@ -22,7 +22,7 @@ public readonly struct SkillCheckAttemptResult
     {
         // A roll counts as natural 20 only when no special effect applied; a 20 reached through an
         // effect does not qualify.
-        return SpecialEffect == SkillGameSpecialEffect.None && ReportedValue == 20;
+        return SpecialEffect == SkillGameSpecialEffect.Normal && ReportedValue == 20;
     }
 
     public int GetSuccessContribution(SkillCheck skillCheck)

@@ -356,7 +356,7 @@ public class SkillCheckPhaseUIManager
             var slot = view?.GetResultSlot(i);
             if (slot != null)
             {
-                slot.PlayBumpAnimation(bumpScale: 15f, duration: bumpDuration);
+                slot.PlayBumpAnimation(bumpHeight: 15f, duration: bumpDuration);
             }
 
             // Bumps are staggered 0.1s apart; the extra wait after lets the last 0.25s bump finish

@@ -118,7 +118,7 @@ public class SpecialFinishedVotingPhaseManager : BasePhaseManager
             if (firstNarrative != null) {
                 // The opening line becomes the current message and is added to history before any
                 // player answers, so later generation continues from it.
-                gameManager.aiInteractor.SetCurrentMessage(firstNarrative, suppressGenerationPulse: true);
+                gameManager.aiInteractor.SetCurrentMessage(firstNarrative);
                 PrefetchTTSForIntroChain(questScene, firstNarrative);
                 gameManager.aiInteractor.AddMessageToHistory(firstNarrative.narrative, AIRole.Assistant);
             }

@@ -345,7 +345,7 @@ public sealed class SupertonicSpeakerService : ITextSpeakerService
 
         yield return speech.Speak(clean, Enqueue, useUnscaledTime, preserveClip, onAudioStarted,
             onTimeout: () => Debug.LogWarning($"[Supertonic] no audio within {speech.AudioStartTimeoutSeconds:F1}s ({workers.Waiting} lines still waiting): " + Truncate(clean)),
-            isLoaded: () => workers.Loaded, waitForLoad: WaitForLoad);
+            engineUp: () => workers.Loaded, waitForEngine: WaitForLoad);
     }
 
     private IEnumerator WaitForLoad()

@@ -298,7 +298,7 @@ public class TributeRoomBehavior : IRoomBehavior
 
             // A Roaring Seal for the whole party, granted on either verdict,
             // announced by a banner beside the tribute.
-            context.Game?.PartyInventory?.Add("RoaringSeal", 1, instant: true);
+            context.Game?.PartyInventory?.Add("RoaringSeal", 1);
             RoaringSealLedger.RecordGranted(context);
             sealBannerPresenter(context, occupantId);
             yield return beatWaiter(OutcomeHoldSeconds);
@@ -506,7 +506,7 @@ public class TributeRoomBehavior : IRoomBehavior
         state.Actions.RemoveAll(action => action != null && (action.id == CloseActionId || action.id == OpenActionId));
         if (offerClose)
         {
-            state.Actions.Add(new GridAction(CloseActionId));
+            state.Actions.Add(new GridAction(CloseActionId, false));
         }
 
         context.GridCommunicator?.UpdateObject(
@@ -534,7 +534,7 @@ public class TributeRoomBehavior : IRoomBehavior
         // Only open is added; a close action already present is left in place.
         if (!state.Actions.Exists(action => action?.id == OpenActionId))
         {
-            state.Actions.Add(new GridAction(OpenActionId));
+            state.Actions.Add(new GridAction(OpenActionId, false));
         }
 
         context.GridCommunicator?.UpdateObject(

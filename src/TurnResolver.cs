@@ -10,6 +10,45 @@ using Syretec;
 public static class TurnResolver
 {
     /// <summary>
+    /// The whole outcome of one turn, read from the environment envelope
+    /// against the quest and the scene the party stands in now.
+    /// </summary>
+    public static TurnResult Resolve(StructuredAIResponse narratorResponse,
+        EnvironmentAIResponse envResponse,
+        QuestData quest,
+        SceneRuntimeState runtimeState)
+    {
+        var result = new TurnResult
+        {
+            NarratorFlaggedSkillCheck = narratorResponse?.ResponseType == StructuredResponseType.SkillCheck,
+            HasEnvironmentResponse = envResponse != null,
+        };
+        if (envResponse == null) return result;
+
+        // The turn belongs to the scene it was resolved in; a move reads its newcomers from here.
+        result.SceneId = runtimeState?.CurrentSceneId;
+        result.SceneTransitionId = MoveTarget(envResponse);
+        result.NewPlace = envResponse.newPlace;
+        result.NewcomerIds = NewcomerIds(envResponse);
+        result.ArrivalLine = envResponse.arrivalLine;
+        result.ArrivalCast = Moves(envResponse, runtimeState)
+            ? ArrivalCast(envResponse, quest, runtimeState, result.SceneTransitionId)
+            : null;
+        result.VisibleCharacters = envResponse.visibleCharacters != null && runtimeState != null
+            ? VisibleCast(envResponse, quest, runtimeState)
+            : envResponse.visibleCharacters;
+        result.ShouldEndQuest = envResponse.ShouldEndQuest;
+        result.QuestSuccess = envResponse.endQuest?.success ?? false;
+        result.PendingSkillCheck = ResolveSkillCheck(envResponse, quest, runtimeState);
+        result.CompanionsToRecruit = envResponse.partyAdditions;
+        result.CompanionsToDismiss = NamedIds(envResponse.partyRemovals);
+        result.CharacterEmotions = envResponse.characterEmotions;
+        result.KilledCharacters = NamedIds(envResponse.killedCharacters);
+        result.RevivedCharacters = NamedIds(envResponse.revivedCharacters);
+        return result;
+    }
+
+    /// <summary>
     /// Where the turn moves: the envelope's scene transition, or else the id
     /// of its new place.
     /// </summary>

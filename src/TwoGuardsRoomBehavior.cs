@@ -284,7 +284,7 @@ public class TwoGuardsRoomBehavior : IRoomBehavior
     private void StartRiddleRound(GridExplorationContext context)
     {
         var question = Localization.T("lions-labyrinth.twoGuards.riddlePrompt");
-        context.UIManager?.ShowPrompt(question, processVariables: true);
+        context.UIManager?.ShowPrompt(question);
         var started = context.Game.GridAnswerRound.StartRound(context.Game, question,
             answer => { guardTwoQuirk = TwoGuardsRoomLogic.SanitizeQuirk(answer?.Content); },
             _ => context.Game.StartCoroutine(ContinueAfterRiddle(context)));
@@ -311,7 +311,7 @@ public class TwoGuardsRoomBehavior : IRoomBehavior
     private void StartQuestionRound(GridExplorationContext context)
     {
         var question = Localization.T("lions-labyrinth.twoGuards.questionPrompt");
-        context.UIManager?.ShowPrompt(question, processVariables: true);
+        context.UIManager?.ShowPrompt(question);
         var started = context.Game.GridAnswerRound.StartRound(context.Game, question,
             answer => HandleQuestionPicked(answer, context),
             _ => context.Game.StartCoroutine(RevealAndAnswer(context)));
@@ -409,12 +409,11 @@ public class TwoGuardsRoomBehavior : IRoomBehavior
                 Localization.T("lions-labyrinth.twoGuards.door2"))
         };
         var question = Localization.T("lions-labyrinth.twoGuards.doorVotePrompt");
-        context.UIManager?.ShowPrompt(question, processVariables: true);
+        context.UIManager?.ShowPrompt(question);
         // The door ballot ids must match the ones ResolveChosenDoor compares against; any other or
         // null winner counts as the correct door.
         var started = context.Game.GridAnswerRound.StartChoiceRound(context.Game, question, answers, null,
-            answer => context.Game.StartCoroutine(ResolveDoorChoice(answer, context)),
-            showParticipation: true);
+            answer => context.Game.StartCoroutine(ResolveDoorChoice(answer, context)));
         if (!started)
         {
             Debug.LogWarning("[TwoGuardsRoomBehavior] Could not start the door vote; resolving leniently");
@@ -594,7 +593,7 @@ public class TwoGuardsRoomBehavior : IRoomBehavior
         effectResolver.ApplyEffects(new List<EventEffect>
         {
             new EventEffect { effect = EventEffectKind.TeleportParty, targetSectionId = targetSectionId, once = false }
-        });
+        }, null, null);
     }
 
     private static readonly Regex RichTextTagPattern = new Regex(@"<[^>]+>", RegexOptions.Compiled);

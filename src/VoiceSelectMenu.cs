@@ -443,7 +443,7 @@ public class VoiceSelectMenu : MenuPanelController
             row.gameObject.SetActive(true);
             // The chosen voice is found by reference, since Current is given the same options
             // list.
-            row.Bind(option, chosen: ReferenceEquals(option, chosen), PlayRow, SelectRow);
+            row.Bind(option, selected: ReferenceEquals(option, chosen), PlayRow, SelectRow);
             rows.Add(row);
             canvasGroups.Add(row.GetComponent<CanvasGroup>());
         }
@@ -609,7 +609,7 @@ public class VoiceSelectMenu : MenuPanelController
             NarratorVoiceSelection.Apply(row.Option);
 
         // Only the picked row stays selected.
-        foreach (var r in rows) r.SetSelected(r == row);
+        foreach (var r in rows) r.SetSelected(r == row, true);
 
         // When the mark does not animate onto the row, it lands at once.
         if (!ShowSavedMark(true)) OnMarkLanded();

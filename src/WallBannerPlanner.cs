@@ -46,18 +46,14 @@ public static class WallBannerPlanner
                 placements.Add(new WallDecorationPlacement(
                     segment,
                     WallDecorationType.Banners,
-                    AnchorCellAlongX: -0.5f,
-                    DepthWalls: 0,
-                    StackOrder: 0));
+                    alongCells: -0.5f));
             }
             if (HasFaceToHangOn(segment.X + segment.Length, segment.Y, wallCells, cornerOrArchCells))
             {
                 placements.Add(new WallDecorationPlacement(
                     segment,
                     WallDecorationType.Banners,
-                    AnchorCellAlongX: segment.Length + 0.5f,
-                    DepthWalls: 0,
-                    StackOrder: 0));
+                    alongCells: segment.Length + 0.5f));
             }
         }
 

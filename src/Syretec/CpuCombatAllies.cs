@@ -34,6 +34,14 @@ namespace Syretec
             return Math.Max(0, MinPartySide - partySide);
         }
 
+        /// <summary>How many CPUs to send beside one human against <paramref name="enemies"/>: none
+        /// without a human or without a foe, else what a party side of one needs.</summary>
+        public static int Needed(CombatantModel human, IReadOnlyCollection<object> enemies)
+        {
+            if (human == null || enemies == null || enemies.Count == 0) return 0;
+            return Needed(1);
+        }
+
         /// <summary>
         /// The CPUs to fight alongside the human, promoting the seated ones first.
         ///

@@ -74,7 +74,7 @@ namespace Syretec
         {
             // Null when there is no narrator manager, so the caller yields nothing and the line is
             // skipped.
-            return game.narratorManager?.SpeakDynamicText(line, game.useAITTS, markConversation: true);
+            return game.narratorManager?.SpeakDynamicText(line, game.useAITTS);
         }
 
         public void AddPoints(string playerId, int points)

@@ -974,12 +974,12 @@ public class GridCharacterVisual : MonoBehaviour, GridCharacterStatsBinder.IComb
             CombatFloatingTextManager.SpawnTextWithUpwardFloatStyle(
                 amount.ToString(),
                 floatingTextSpawnpoint.position,
-                upwardSpeed: 80f + amount / 3f,
+                fontSize: 80f + amount / 3f,
                 color: CombatVisualAdjustablesSO.Instance.receivedDamageColor,
-                destroyTime: 0.2f,
-                width: 110f,
-                scaleDuration: 0.6f,
-                size: 0.6f);
+                popInDuration: 0.2f,
+                floatUpDistance: 110f,
+                floatDuration: 0.6f,
+                fadeOutDuration: 0.6f);
         }
     }
 
@@ -997,12 +997,12 @@ public class GridCharacterVisual : MonoBehaviour, GridCharacterStatsBinder.IComb
             CombatFloatingTextManager.SpawnTextWithUpwardFloatStyle(
                 amount.ToString(),
                 floatingTextSpawnpoint.position,
-                upwardSpeed: 80f + amount / 3f,
+                fontSize: 80f + amount / 3f,
                 color: CombatVisualAdjustablesSO.Instance.receivedHealingColor,
-                destroyTime: 0.2f,
-                width: 110f,
-                scaleDuration: 0.6f,
-                size: 0.6f);
+                popInDuration: 0.2f,
+                floatUpDistance: 110f,
+                floatDuration: 0.6f,
+                fadeOutDuration: 0.6f);
         }
     }
 

@@ -154,6 +154,25 @@ namespace Syretec
             InitialVelocity = (target - start) / duration - 0.5f * duration * Gravity;
         }
 
+        /// <summary>
+        /// The flight for a toss: the flick's speed sets the duration (weak is slow, strong is fast) and how high in
+        /// <see cref="GlassTargetArea"/> it lands; its offset across the board sets where across the band. The item leaves
+        /// from below the screen at <see cref="LaunchViewportY"/>, reading <see cref="LaunchScreenHeights"/> of the screen,
+        /// and arrives at <see cref="GlassDepth"/>.
+        /// </summary>
+        public static ScreenThrowFlight For(ThrowParams toss, float itemSize, float aspect)
+        {
+            float strength = Mathf.InverseLerp(WeakFlickSpeed, StrongFlickSpeed, toss.WebVelocity.magnitude);
+            float duration = Mathf.Lerp(SlowestFlightSeconds, FastestFlightSeconds, strength);
+            var targetViewport = new Vector2(
+                Mathf.Lerp(GlassTargetArea.xMin, GlassTargetArea.xMax, (toss.XOffsetNormalized + 1f) * 0.5f),
+                Mathf.Lerp(GlassTargetArea.yMin, GlassTargetArea.yMax, strength));
+            Vector3 start = ViewportToCamera(new Vector2(targetViewport.x, LaunchViewportY),
+                DepthShowing(itemSize, LaunchScreenHeights), aspect);
+            Vector3 target = ViewportToCamera(targetViewport, GlassDepth(itemSize), aspect);
+            return new ScreenThrowFlight(start, target, targetViewport, duration);
+        }
+
         public Vector3 Start { get; }
         public Vector3 Target { get; }
 

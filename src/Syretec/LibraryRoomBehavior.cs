@@ -292,7 +292,7 @@ namespace Syretec
                 ? "lions-labyrinth.library.quietNow"
                 : "lions-labyrinth.library.noTalking";
             yield return ScriptedDialogueSequence.Play(
-                new List<string> { line }, context, focusPosition: context.ObjectWorldPosition(AltarId));
+                new List<string> { line }, context, focusWorldPosition: context.ObjectWorldPosition(AltarId));
         }
 
         public void OnRoomExit(GridExplorationContext context)

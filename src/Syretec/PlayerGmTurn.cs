@@ -94,7 +94,7 @@ namespace Syretec
                 () => game.aiInteractor.currentMessage == null,
                 () => game.combatPhaseManager.VoteCombat.IsActive,
                 finalTurn,
-                showPrompt: text =>
+                playPrompt: text =>
                 {
                     // F8: FadeOutEffect dims the screen as part of the normal writing
                     // transition, so the narration prompt has to be visible again here.
@@ -102,8 +102,8 @@ namespace Syretec
                     // The second argument is passed as true for every Game Master line.
                     game.aiInteractor.SetCurrentMessage(new NarrativeMessage(text), true);
                 },
-                openRollScreen: entry => game.combatPhaseManager.EnterCombat(entry.ToCheck()),
-                markOwed: () =>
+                startCombat: entry => game.combatPhaseManager.EnterCombat(entry.ToCheck()),
+                showWaiting: () =>
                 {
                     // The prompt is hidden while waiting so the empty dialogue box doesn't show
                     // behind the centred banner.
@@ -149,7 +149,7 @@ namespace Syretec
                 if (Time.realtimeSinceStartup >= refreshAt)
                 {
                     banner.Show(Localization.T("prompt.waitingForGameMaster"),
-                        WaitingSubtitle(game), fadeTime: 0.75f);
+                        WaitingSubtitle(game), fadeInTime: 0.75f);
                     refreshAt = Time.realtimeSinceStartup + BannerRefreshSeconds;
                 }
                 yield return null;

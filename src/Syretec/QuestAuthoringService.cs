@@ -75,21 +75,21 @@ namespace Syretec
                 questId: id,
                 title: title?.Trim() ?? "",
                 description: "",
-                objectives: "",
+                fullDetails: "",
                 characters: new System.Collections.Generic.List<QuestCharacter>(),
                 combatEnvironments: null,
-                startSceneId: "scene_1",
+                firstSceneId: "scene_1",
                 scenes: new System.Collections.Generic.Dictionary<string, QuestScene>
                 {
                     {
                         "scene_1",
                         new QuestScene(
                             id: "scene_1",
-                            title: firstSceneName?.Trim() ?? "",
+                            displayName: firstSceneName?.Trim() ?? "",
                             description: "",
-                            environmentType: "Tavern",
+                            environmentId: "Tavern",
                             combatEnvironments: null,
-                            messages: new System.Collections.Generic.List<NarrativeMessage>
+                            introMessages: new System.Collections.Generic.List<NarrativeMessage>
                             {
                                 new NarrativeMessage(new System.Collections.Generic.List<DialogueLine>
                                 {

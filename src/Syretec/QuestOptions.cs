@@ -37,32 +37,31 @@ namespace Syretec
         {
             return new QuestData(
                 id: "MakeYourOwn",
-                type: "MakeYourOwn",
-                name: Localization.T("guidedCustomQuest.flyerTitle"),
+                questId: "MakeYourOwn",
+                title: Localization.T("guidedCustomQuest.flyerTitle"),
                 description: "",
-                questGiverTitle: "",
+                fullDetails: "",
                 characters: null,
-                environments: null,
-                startingSceneId: "make_your_own",
+                combatEnvironments: null,
+                firstSceneId: "make_your_own",
                 scenes: new Dictionary<string, QuestScene> {
                     { "make_your_own", new QuestScene(
-                        sceneId: "make_your_own",
-                        sceneName: "Tavern",
-                        sceneDescription: "The party gathers at the quest board to invent a custom adventure together.",
-                        environment: "Tavern",
-                        sceneEnvironments: null,
-                        sceneMessages: new List<NarrativeMessage> {
+                        id: "make_your_own",
+                        displayName: "Tavern",
+                        description: "The party gathers at the quest board to invent a custom adventure together.",
+                        environmentId: "Tavern",
+                        combatEnvironments: null,
+                        introMessages: new List<NarrativeMessage> {
                             new NarrativeMessage(
-                                dialogLines: new List<DialogueLine> {
+                                dialogueLines: new List<DialogueLine> {
                                     new DialogueLine { text = Localization.T("guidedCustomQuest.goalPrompt") }
                                 },
-                                messageId: "guided_goal"
+                                id: "guided_goal"
                             )
                         },
-                        sceneCharacters: new List<QuestCharacter>(),
-                        sceneObjects: new List<EnvironmentObject>(),
-                        connections: null,
-                        enableCutscene: false
+                        characters: new List<QuestCharacter>(),
+                        objects: new List<EnvironmentObject>(),
+                        connections: null
                     ) }
                 }
             );

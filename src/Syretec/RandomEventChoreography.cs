@@ -82,7 +82,7 @@ namespace Syretec
                     stage.PlaySound(SoundEffectCommon.Object_Launcher_Dice_Roll_1);
                     stage.Shake(0.3f, 38, 0.55f);
                 },
-                onSideImpact: () => stage.PlaySound(SoundEffectCommon.UI_Confirmation_Jingle_1),
+                onSettled: () => stage.PlaySound(SoundEffectCommon.UI_Confirmation_Jingle_1),
                 onHeartbeat: () => stage.PlaySound(SoundEffectCommon.Generic_Object_Heartbeat_1, DieHeartbeatVolume, DieHeartbeatPitch),
                 heartbeatIntervalSeconds: DieHeartbeatIntervalSeconds);
             // The die stays visible for one heartbeat interval after it settles and before it is

@@ -382,7 +382,7 @@ namespace Syretec
             // speaking it again.
             if (queuedIntro != null)
             {
-                interactor.SetCurrentMessage(queuedIntro, spoken: false);
+                interactor.SetCurrentMessage(queuedIntro, shouldPrepareTTSAudio: false);
             }
 
             // Only now does the consequence change the scene.

@@ -468,9 +468,9 @@ namespace Syretec
             {
                 player.Score = 0;
                 patch["players/" + player.Id + "/score"] = 0;
-                // Gold is removed with sync deferred, and the score patch below is sent once for
-                // all players.
-                host.Inventories.Remove(player.Id, "Gold", host.Inventories.GetCount(player.Id, "Gold"), deferNetworkSync: true);
+                // Gold is removed (each removal mirrors that player's inventory), and the score
+                // patch below is sent once for all players.
+                host.Inventories.Remove(player.Id, "Gold", host.Inventories.GetCount(player.Id, "Gold"));
             }
             Patch(patch);
             host.RefreshPlayerGrid();

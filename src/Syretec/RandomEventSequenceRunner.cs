@@ -136,17 +136,16 @@ namespace Syretec
         {
             uiManager.ShowPrompt();
             uiManager.SetPromptTextAndLayout(
-                Localization.T("common.loading"),
-                skipTypewriterEffect: false);
+                Localization.T("common.loading"));
         }
 
         public IEnumerator ReadOutcome(AIChatMessage message) =>
-            gameManager.RevealAllDialogueLines(message.DialogueLines, PromptHeightPolicy.Story, lockForMagnifier: false);
+            gameManager.RevealAllDialogueLines(message.DialogueLines, PromptHeightPolicy.Story);
 
         public void ShowOutcome(string prompt)
         {
             uiManager.ShowPrompt();
-            uiManager.SetPromptTextAndLayout(prompt, skipTypewriterEffect: false);
+            uiManager.SetPromptTextAndLayout(prompt);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace Syretec
             NarratorManager narrator = gameManager.narratorManager;
             if (narrator == null) yield break;
 
-            yield return narrator.SpeakDynamicText(text, gameManager.useAITTS, showSubtitle: true);
+            yield return narrator.SpeakDynamicText(text, gameManager.useAITTS);
         }
 
         /// <summary>

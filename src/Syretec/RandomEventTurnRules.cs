@@ -49,8 +49,7 @@ namespace Syretec
 
             questLost = true;
             interactor.SetCurrentMessage(
-                new NarrativeMessage(Localization.T("randomEvent.pantsLoss")),
-                moveToLogIfExists: true);
+                new NarrativeMessage(Localization.T("randomEvent.pantsLoss")));
             return true;
         }
 

@@ -46,7 +46,7 @@ namespace Syretec
                     continue;
                 }
                 QuestScene scene = Destination(environmentId, effect.Info);
-                EnvironmentTransitionSpec spec = scenes.EnterScene(scene, advanceMessage: false);
+                EnvironmentTransitionSpec spec = scenes.EnterScene(scene);
                 // A null environment id means the scene couldn't be entered; this effect then
                 // changes nothing.
                 if (spec.EnvironmentId == null)
@@ -73,10 +73,10 @@ namespace Syretec
                     EnvironmentId = decided.Spec.EnvironmentId,
                     IsPlaceChange = decided.Spec.IsPlaceChange
                 },
-                advanceMessage: false,
-                targetIsCustomBackground: true,
-                drawApplier: decided.Spec.ApplyEnvironmentDrawings,
-                whileHidden: () => scenes.SetupCharactersForCurrentScene());
+                showPromptAfterTransition: false,
+                hideNarrator: false,
+                applyEnvironmentDrawings: decided.Spec.ApplyEnvironmentDrawings,
+                onBackgroundReady: () => scenes.SetupCharactersForCurrentScene());
         }
 
         /// <summary>

@@ -114,7 +114,7 @@ namespace Syretec
             twinkles.applicator = skinApplicator;
 
             // Seeded per instance and per session, so the stars' order does not repeat.
-            twinkles.random = new System.Random(twinkles.GetInstanceID() * 397 ^ Environment.TickCount);
+            twinkles.random = new System.Random(twinkles.GetInstanceID() * 397 ^ System.Environment.TickCount);
             twinkles.schedule = new GoldTwinkleSchedule(twinkles.random);
 
             // A method group allocates per call, and this one is asked every frame.

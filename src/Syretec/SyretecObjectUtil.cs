@@ -7,7 +7,7 @@ namespace Syretec
         /// <summary>
         /// Destroys an object with Destroy in play mode and DestroyImmediate otherwise.
         /// </summary>
-        public static void DestroySafely(Object obj)
+        public static void DestroySafely(this Object obj)
         {
             // Unity's overloaded null check also catches already destroyed objects.
             if (obj == null) return;

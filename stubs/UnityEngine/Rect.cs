@@ -63,10 +63,12 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Rect r && Equals(r);
         public bool Equals(Rect other) => this == other;
         public override int GetHashCode() => x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1);
-        public override string ToString()
+        public override string ToString() => ToString("F2");
+
+        public string ToString(string format)
         {
             var f = CultureInfo.InvariantCulture.NumberFormat;
-            return "(x:" + x.ToString("F2", f) + ", y:" + y.ToString("F2", f) + ", width:" + width.ToString("F2", f) + ", height:" + height.ToString("F2", f) + ")";
+            return "(x:" + x.ToString(format, f) + ", y:" + y.ToString(format, f) + ", width:" + width.ToString(format, f) + ", height:" + height.ToString(format, f) + ")";
         }
     }
 

@@ -76,7 +76,7 @@ namespace Syretec.Dungeon
         /// <summary>
         /// A null arrival cell leaves where the party arrives to the handler.
         /// </summary>
-        void OpenPortal(string sourceObjectId, string targetSectionId, (int, int)? arrivalCell);
+        void OpenPortal(string sourceObjectId, string targetSectionId, (int x, int y)? arrivalCell);
     }
 
     public interface IWorldTextBanner

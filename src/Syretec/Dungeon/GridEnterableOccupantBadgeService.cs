@@ -113,8 +113,7 @@ public class GridEnterableOccupantBadgeService
                 WorldTextBanner.PanelOrientation.Vertical,
                 widthCells,
                 BadgeHeightCells,
-                alwaysOnTop: true,
-                alpha: alpha)
+                maxCanvasGroupAlpha: alpha)
             : null;
         entry.Spawning = false;
 
@@ -181,7 +180,7 @@ public class GridEnterableOccupantBadgeService
         // Width follows the living-voter majority, so the badge may resize when players die or
         // leave even without a change here.
         banner.SetSize(ResolveBadgeWidthCells(required), BadgeHeightCells);
-        banner.SetText(" ", playEntranceAnimation: true, widenContainerForAnimatedText: false);
+        banner.SetText(" ", animate: true);
         banner.SetPortraits(
             ResolvePortraitSlots(objectId, occupants, required),
             BadgePortraitSizeUi,

@@ -50,9 +50,7 @@ public static class GridItemGetBannerService {
 
         WorldTextBanner banner = await WorldTextBanner.SpawnInPanelAsync(
             target,
-            GridItemGetMessageFormatter.Format(presentation.Batch.Entries),
-            showChromeBackground: false,
-            showChromeBorder: false);
+            GridItemGetMessageFormatter.Format(presentation.Batch.Entries));
         if (banner == null) {
             activeByCharacter.Remove(target);
             return;
@@ -74,8 +72,7 @@ public static class GridItemGetBannerService {
 
         presentation.Banner.SetText(
             GridItemGetMessageFormatter.Format(presentation.Batch.Entries),
-            playEntranceAnimation: false,
-            widenContainerForAnimatedText: false);
+            animate: false);
     }
 
     static async Task DismissAfterHold(GridCharacterVisual target, ActivePresentation presentation) {

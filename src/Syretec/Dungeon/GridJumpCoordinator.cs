@@ -220,7 +220,7 @@ namespace Syretec.Dungeon
                 playerController.CancelPendingMovement(playerId);
                 // A step whose tween is still running has committed its source/destination and is
                 // merely between them. Judge the jump from the cell it has actually reached.
-                yield return playerController.WaitForStepToLand(playerId, ledgeSettle: 1.5f);
+                yield return playerController.WaitForStepToLand(playerId, timeoutSeconds: 1.5f);
                 // Even after waiting up to the settle time, a step can still be in flight. Jumping
                 // from a cell the body has not reached would start the arc from the wrong place.
                 if (playerController.IsStepInFlight(playerId))

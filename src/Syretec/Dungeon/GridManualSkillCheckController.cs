@@ -306,9 +306,9 @@ namespace Syretec.Dungeon
                     {
                         skill = skillCheck.skill,
                         difficultyClass = dc
-                    }, playerCount: 1, new List<string> { check.PlayerId }, new List<Player> { player },
-                        gameType: SkillGameType.Dice, playAudio: true,
-                        panelScreenPosition: SkillCheckPhaseView.SkillCheckPanelScreenPosition.TopScreen);
+                    }, rollerCount: 1, new List<string> { check.PlayerId }, new List<Player> { player },
+                        skillGameType: SkillGameType.Dice,
+                        overridePanelPosition: SkillCheckPhaseView.SkillCheckPanelScreenPosition.TopScreen);
                 }
             }
 
@@ -338,7 +338,7 @@ namespace Syretec.Dungeon
                 // Advantage asks the web app for two rolls. Its roll UI is shown only for focused
                 // checks.
                 var addTask = diceComm.AddRoller(check.PlayerId, new PlayerRollSpec(DiceType.D20, expectedDiceCount),
-                    showRollUI: check.Focus, context: DiceRollContext);
+                    focused: check.Focus, context: DiceRollContext);
                 // Waits until the roller is armed before polling submissions, so no roll arrives
                 // before the spawn loop starts.
                 yield return new WaitUntil(() => addTask.IsCompleted);
@@ -704,7 +704,7 @@ namespace Syretec.Dungeon
                 cameraController?.SetFocusOnMapCenter();
                 // Hide the skill-check UI so the next focused check doesn't start
                 // from a stale state.
-                if (skillCheckUIManager != null) skillCheckUIManager.Hide(DespawnFadeDuration, fadeBackground: false);
+                if (skillCheckUIManager != null) skillCheckUIManager.Hide(DespawnFadeDuration);
             }
         }
 
@@ -815,7 +815,7 @@ namespace Syretec.Dungeon
 
             if (gridManager?.Logic != null)
             {
-                Vector2Int? playerRoomPos = gridManager.Logic.GetPlayerPosition(playerId);
+                var playerRoomPos = gridManager.Logic.GetPlayerPosition(playerId);
                 // A player with no grid position has left the room.
                 if (!playerRoomPos.HasValue) return false;
             }

@@ -191,15 +191,15 @@ namespace Syretec.Dungeon
                 gridManager,
                 trigger.Skill,
                 trigger.DifficultyClass,
-                showOnboardingHint: true,
-                displayStyle: WorldSpaceSkillCheckBanner.DisplayStyle.Compact,
-                resultMode: WorldSpaceSkillCheckBanner.ResultMode.PassFail);
+                proficiencyGrantsAdvantage: true,
+                style: WorldSpaceSkillCheckBanner.DisplayStyle.Compact,
+                mode: WorldSpaceSkillCheckBanner.ResultMode.PassFail);
             // Holes are revealed at once. Other objects wait for the banner's result beat.
             if (result.Success && GridHoles.IsHole(trigger.Object.type))
             {
                 if (gridManager != null)
                     gridManager.RoomObjects.RevealHiddenObjectAsync(
-                        objectId, persistState: true, playReveal: true, showBanner: false);
+                        objectId, flourish: true);
             }
             else if (result.Success)
             {
@@ -219,7 +219,7 @@ namespace Syretec.Dungeon
             if (disposed || gridManager == null)
                 yield break;
 
-            gridManager.RoomObjects.RevealHiddenObjectAsync(objectId, persistState: true, playReveal: true, showBanner: false);
+            gridManager.RoomObjects.RevealHiddenObjectAsync(objectId, flourish: true);
         }
     }
 }

@@ -653,7 +653,7 @@ namespace Syretec.Dungeon
                     int wisdom = SkillCheckUtils.GetAbilityModifier(watcher.wisdom);
                     // Enemies never roll with advantage. Only the hiding player's Stealth
                     // proficiency grants advantage.
-                    int wisTotal = SkillCheckUtils.RollD20(useAdvantage: false) + wisdom;
+                    int wisTotal = SkillCheckUtils.RollD20(advantage: false) + wisdom;
                     watcherTotals.Add((kvp.Key, wisTotal));
                     if (wisTotal > bestEnemyPerception) bestEnemyPerception = wisTotal;
                 }
@@ -700,7 +700,7 @@ namespace Syretec.Dungeon
             int bestWatcherPerception = int.MinValue;
             for (int i = 0; i < seeing.Count; i++)
             {
-                int watcherTotal = SkillCheckUtils.RollD20(useAdvantage: false) + seeing[i].PerceptionModifier;
+                int watcherTotal = SkillCheckUtils.RollD20(advantage: false) + seeing[i].PerceptionModifier;
                 watcherTotals.Add((seeing[i].Object.id, watcherTotal));
                 if (watcherTotal > bestWatcherPerception) bestWatcherPerception = watcherTotal;
             }

@@ -27,8 +27,7 @@ namespace Syretec.Dungeon
                     pair.Key,
                     "",
                     "LionsLabyrinthHallway",
-                    rare: true,
-                    consumable: false,
+                    hallwayBased: true,
                     minPlayers: minPlayers));
             }
 

@@ -62,7 +62,8 @@ namespace Syretec.GameSelection
                 limits.Count,
                 choice => Localization.TPlural(TurnsKey, limits[choice]),
                 () => GameSettings.TurnLimitChoice,
-                choice => GameSettings.TurnLimitChoice = choice);
+                choice => GameSettings.TurnLimitChoice = choice,
+                wraps: false);
         }
 
         /// <summary>
@@ -78,8 +79,8 @@ namespace Syretec.GameSelection
                 choice => Localization.T(choice == 0 ? DungeonMasterCpuKey : DungeonMasterPlayerKey),
                 () => GameSettings.EnablePlayerGm ? 1 : 0,
                 choice => GameSettings.EnablePlayerGm = choice == 1,
-                hasSideNote: true,
-                sideNote: _ => PlayerDungeonMasterNoteKey);
+                wraps: true,
+                noteKey: _ => PlayerDungeonMasterNoteKey);
         }
 
         /// <summary>
@@ -95,8 +96,8 @@ namespace Syretec.GameSelection
                 choice => Localization.T(choice == 0 ? DifficultyRelaxedKey : DifficultyChallengeKey),
                 () => GameSettings.AllowUnlimitedCamps ? 0 : 1,
                 choice => GameSettings.AllowUnlimitedCamps = choice == 0,
-                hasSideNote: true,
-                sideNote: choice => choice == 0 ? UnlimitedRestsKey : LimitedRestsKey);
+                wraps: true,
+                noteKey: choice => choice == 0 ? UnlimitedRestsKey : LimitedRestsKey);
         }
 
         /// <summary>
@@ -111,8 +112,8 @@ namespace Syretec.GameSelection
                 choice => Localization.T(choice == 1 ? "common.on" : "common.off"),
                 () => GameSettings.EnableCombat ? 1 : 0,
                 choice => GameSettings.EnableCombat = choice == 1,
-                hasSideNote: true,
-                sideNote: choice => choice == 1 ? CombatNoteKey : CombatOffNoteKey);
+                wraps: false,
+                noteKey: choice => choice == 1 ? CombatNoteKey : CombatOffNoteKey);
         }
 
         /// <summary>
@@ -127,7 +128,7 @@ namespace Syretec.GameSelection
                 choice => Localization.T(choice == 1 ? "common.on" : "common.off"),
                 () => GameSettings.FriendlyFireEnabled ? 1 : 0,
                 choice => GameSettings.FriendlyFireEnabled = choice == 1,
-                hasSideNote: true);
+                wraps: false);
         }
 
         /// <summary>
@@ -144,7 +145,7 @@ namespace Syretec.GameSelection
                 choice => Localization.T(all[choice].LocalizationKey()),
                 () => System.Array.IndexOf(all, GameSettings.ContentRating),
                 choice => GameSettings.ContentRating = all[choice],
-                hasSideNote: true);
+                wraps: true);
         }
     }
 }

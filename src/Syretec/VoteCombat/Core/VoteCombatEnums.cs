@@ -142,6 +142,9 @@ namespace Syretec.VoteCombat.Core
         Lockdown,
         Executing,
         Outcome,
+        // The outcome has been shown (the result callout and end beat played); the encounter's
+        // run is over.
+        ResultDisplay,
     }
 
     public enum VoterRestriction

@@ -152,6 +152,8 @@ namespace Syretec.VoteCombat.Host
         public void SetLootPile(LootPileSnapshot pile) { shownPile = pile; }
         public void ShowFloat(string combatantId, string text, StageFloatStyle style) { }
         public void ShowLootGrab(string combatantId, int gold) { }
+        /// <summary>Nothing was brought up, so nothing is released.</summary>
+        public void Dispose() { }
 
         private void PlayCues(IReadOnlyList<VoteCombatSfxCue> cues)
         {

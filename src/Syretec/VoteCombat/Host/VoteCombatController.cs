@@ -18,7 +18,7 @@ namespace Syretec.VoteCombat.Host
     /// One instance runs one encounter. Construct it with
     /// <see cref="VoteCombatControllerDeps"/>, then <code>yield return controller.Run(setup)</code>.
     /// </summary>
-    public sealed class VoteCombatController : IVoteCombatDebugControls, IDisposable
+    public sealed partial class VoteCombatController : IVoteCombatDebugControls, IDisposable
     {
         private readonly VoteCombatControllerDeps deps;
         private readonly VoteCombatItemHost itemHost;

@@ -157,7 +157,7 @@ namespace Syretec.VoteCombat.Host
                 yield return VoteCombatRoutineGuard.Run(
                     EncounterRoutine(check, run),
                     captured => { fault = captured; },
-                    isCurrent: () => generation == run);
+                    keepRunning: () => generation == run);
                 // The fault path tears down only when this run is still current and has not
                 // already returned to Idle. A superseded run leaves teardown to its successor.
                 if (fault != null && generation == run && state != RunState.Idle)
@@ -168,7 +168,7 @@ namespace Syretec.VoteCombat.Host
                     yield return VoteCombatRoutineGuard.Run(
                         TearDownWithoutOutcome(run),
                         captured => { teardownFault = captured; },
-                        isCurrent: () => generation == run);
+                        keepRunning: () => generation == run);
                     if (teardownFault != null)
                         Debug.LogError($"[VoteCombatEncounterLifecycle] The fault teardown faulted too: {teardownFault}");
                 }
@@ -201,7 +201,7 @@ namespace Syretec.VoteCombat.Host
                 : new VoteCombatStage(host.CombatantViewPools);
             var viewInstance = ViewFactory != null
                 ? ViewFactory()
-                : new VoteCombatHostView(host.RunnerCanvas,
+                : VoteCombatHostView.Create(host.RunnerCanvas,
                                          new VoteCombatHostViewActions(
                                              castNameOf: name => host.CastName(name),
                                              chooseItem: (receiver, toolbox, done) =>
@@ -266,7 +266,7 @@ namespace Syretec.VoteCombat.Host
                 yield return VoteCombatRoutineGuard.Run(
                     WhileEnterCovered(run),
                     _ => { },
-                    isCurrent: () => generation == run);
+                    keepRunning: () => generation == run);
 
                 // The tutorial narration only plays when a human speaker is present. Without one,
                 // the run goes straight to waiting on the result.
@@ -276,7 +276,7 @@ namespace Syretec.VoteCombat.Host
                     yield return VoteCombatRoutineGuard.Run(
                         VoteCombatTutorial.Narrate(host.Speak),
                         _ => { },
-                        isCurrent: () => generation == run);
+                        keepRunning: () => generation == run);
                 }
 
                 // The controller's wait is pumped by hand rather than yielded as a whole, so that
@@ -321,8 +321,8 @@ namespace Syretec.VoteCombat.Host
             {
                 exitStarted = true;
                 yield return heldStage.Exit(new StageExitRequest(
-                    whileCovered: () => WhileExitCovered(run, report, humans),
-                    restore: true));
+                    running.Outcome,
+                    whileCovered: () => WhileExitCovered(run, report, humans)));
             }
             // Runs the settle again after the covered exit. This also covers a missing stage or an
             // exit that never invoked whileCovered. Reconcile and the bracket are idempotent, so
@@ -334,10 +334,10 @@ namespace Syretec.VoteCombat.Host
                 outcomeHandler.ContinueAfterEncounterRoutine(
                     report,
                     AfterHandBack,
-                    isCurrent: () => host.CurrentState == GameState.Combat,
-                    holdBeforeStoryPopup: ResultCardHoldSeconds()),
+                    shouldEnterNextState: () => host.CurrentState == GameState.Combat,
+                    phoneHoldSeconds: ResultCardHoldSeconds()),
                 _ => { },
-                isCurrent: () => generation == run);
+                keepRunning: () => generation == run);
             ClearWireOnce();
             // Setting Idle only at the very end keeps IsActive true through the handoff, so Begin
             // will force-reset a fight that is still closing.
@@ -496,7 +496,7 @@ namespace Syretec.VoteCombat.Host
             {
                 exitStarted = true;
                 yield return exiting.Exit(new StageExitRequest(
-                    whileCovered: () => WhileAbortCovered(run, humans), restore: true));
+                    running?.Outcome, whileCovered: () => WhileAbortCovered(run, humans)));
             }
             SettleOwed(controllerReport, humans);
             ReleaseEncounter();
@@ -507,8 +507,8 @@ namespace Syretec.VoteCombat.Host
                 // outer guard in RunEncounter, and the finally block in RunEncounter then settles.
                 yield return outcomeHandler.ContinueAfterEncounterRoutine(
                     report, AfterHandBack,
-                    isCurrent: () => host.CurrentState == GameState.Combat,
-                    holdBeforeStoryPopup: controllerReport != null
+                    shouldEnterNextState: () => host.CurrentState == GameState.Combat,
+                    phoneHoldSeconds: controllerReport != null
                         ? ResultCardHoldSeconds()
                         : 0f);
             }
@@ -548,7 +548,7 @@ namespace Syretec.VoteCombat.Host
                 // coroutine. No whileCovered is passed, because the settle has already happened
                 // above.
                 Try(() => host.Runner.StartCoroutine(VoteCombatRoutineGuard.Run(
-                        exiting.Exit(new StageExitRequest(restore: true)),
+                        exiting.Exit(new StageExitRequest(running?.Outcome)),
                         exception => Debug.LogWarning(
                             $"[VoteCombatEncounterLifecycle] The detached stage exit threw: {exception}"))),
                     "detached stage exit");
@@ -712,7 +712,6 @@ namespace Syretec.VoteCombat.Host
                 partySize,
                 FlavorOf(check?.EnemyCombatants, host.LivingSceneCast),
                 seed,
-                allowRareCursed: true,
                 exactRoster: check?.ExactRoster == true);
             return VoteCombatEncounterPlanner.Plan(
                 request,

@@ -11,7 +11,7 @@ namespace Syretec.VoteCombat.Stage
     /// The combat stage; its coroutines are driven by the caller, so each beat finishes before the
     /// next begins.
     /// </summary>
-    public interface IVoteCombatStage
+    public interface IVoteCombatStage : IDisposable
     {
         bool IsUp { get; }
 

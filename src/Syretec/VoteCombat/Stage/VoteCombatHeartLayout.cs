@@ -709,8 +709,9 @@ namespace Syretec.VoteCombat.Stage
             var body = heart.Owner;
             Vector3 mark = body.transform.position;
             var g = heart.Wide ? null : GraphicOf(body);
+            Vector3 frameOrigin = default, frameExtent = default;
             bool framed = g != null && VoteCombatRigSilhouette.TryFramed(
-                g, out Vector3 frameOrigin, out Vector3 frameExtent, out _, out _);
+                g, out frameOrigin, out frameExtent, out _, out _);
             if (framed)
             {
                 // The bottom is extended down to the mark when the frame starts above it.

@@ -37,7 +37,7 @@ namespace Syretec.VoteCombat.Stage
 
         public StageCombatant CombatantOf(string combatantId) => Find(combatantId)?.Combatant;
 
-        public (int, int)? MarkOf(string combatantId) => Find(combatantId) is { } e ? e.Mark : ((int, int)?)null;
+        public (int X, int Z)? MarkOf(string combatantId) => Find(combatantId) is { } e ? e.Mark : ((int X, int Z)?)null;
 
         /// <summary>The seat the combatant stood on last, even after it left the stage.</summary>
         public (int, int)? LastKnownMarkOf(string combatantId)

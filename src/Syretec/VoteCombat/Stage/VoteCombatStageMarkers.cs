@@ -405,7 +405,7 @@ namespace Syretec.VoteCombat.Stage
             /// </summary>
             public static readonly int[] SwooshAngles = { 225, 315, 270 };
             private Vector3 baseScale;
-            private Camera camera;
+            private Func<Camera> camera;
             private StripRect strip;
             private float halfDepth, halfWidth;
             private CanvasGroup group;

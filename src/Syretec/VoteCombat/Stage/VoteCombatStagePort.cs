@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Syretec.Environment;
 using Syretec.VoteCombat.Core;
 using Syretec.VoteCombat.UI;
 using UnityEngine;

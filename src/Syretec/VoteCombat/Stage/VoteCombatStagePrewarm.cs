@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Syretec.Environment;
 using Syretec.VoteCombat.Core;
 using Syretec.VoteCombat.UI;
 

@@ -316,5 +316,14 @@ namespace Syretec.VoteCombat.Stage
                 context.BarCover.RevealAll();
             }
         }
+
+        /// <summary>
+        /// Lets go of the board. What the stage brought up is torn down by <see cref="Exit"/>;
+        /// a stage disposed without one never came up.
+        /// </summary>
+        public void Dispose()
+        {
+            SetBoard(null);
+        }
     }
 }

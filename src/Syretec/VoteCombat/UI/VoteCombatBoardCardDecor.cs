@@ -159,7 +159,7 @@ namespace Syretec.VoteCombat.UI
             }
             else if (boardArt.SoftShadow != null)
             {
-                decor.shadow = VoteCombatUiFactory.Image("BoardShadow", parent, boardArt.SoftShadow, 1f, raycast: false);
+                decor.shadow = VoteCombatUiFactory.Image("BoardShadow", parent, boardArt.SoftShadow, 1f, raycastTarget: false);
                 decor.shadow.color = boardArt.Shadow;
 
                 // The soft fallback shadow, dropped below the card.
@@ -176,9 +176,9 @@ namespace Syretec.VoteCombat.UI
             if (boardArt.Sparkle != null)
             {
                 decor.sparkleA = VoteCombatUiFactory.Image("SparkleA", parent, boardArt.Sparkle,
-                    raycast: true);
+                    raycastTarget: true);
                 decor.sparkleB = VoteCombatUiFactory.Image("SparkleB", parent, boardArt.Sparkle,
-                    raycast: true);
+                    raycastTarget: true);
                 decor.sparkleA.gameObject.SetActive(false);
                 decor.sparkleB.gameObject.SetActive(false);
             }
@@ -342,7 +342,7 @@ namespace Syretec.VoteCombat.UI
 
             // A card without a badge has no number, so the medallion is hidden even when showOrder
             // is true.
-            int? number = model.Badge != VoteCardBadge.None ? model.BadgeNumber : (int?)null;
+            int? number = model.Badge != VoteCardBadgeKind.Hidden ? model.BadgeNumber : (int?)null;
             var place = showOrder && card.Mode == VoteCardViewMode.Callout && number.HasValue;
             VoteCombatUiFactory.SetActive(order, place);
             // OrderLit is reset whenever the medallion is hidden, so a hidden medallion never

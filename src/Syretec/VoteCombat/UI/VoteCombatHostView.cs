@@ -81,6 +81,27 @@ namespace Syretec.VoteCombat.UI
             return host;
         }
 
+        /// <summary>
+        /// The view over a runner's canvas with the resident kit, for a fight no presentation was
+        /// bound to: the game's item actions and the pointer's item tray ride along with it.
+        /// </summary>
+        public static VoteCombatHostView Create(Transform canvas, Syretec.VoteCombat.Host.VoteCombatHostViewActions actions,
+            Syretec.VoteCombat.Host.CombatItemHud hud)
+        {
+            var view = Create(new VoteCombatHostViewOptions(
+                VoteCombatUiKitService.Instance.GetOrLoadImmediate(),
+                parent: canvas as RectTransform));
+            view.Actions = actions;
+            view.ItemHud = hud;
+            return view;
+        }
+
+        /// <summary>What the view may ask of the game; null when built from options alone.</summary>
+        public Syretec.VoteCombat.Host.VoteCombatHostViewActions Actions { get; private set; }
+
+        /// <summary>The pointer's item tray; null when built from options alone.</summary>
+        public Syretec.VoteCombat.Host.CombatItemHud ItemHud { get; private set; }
+
         private void Build(VoteCombatHostViewOptions opts)
         {
             options = opts;
@@ -386,9 +407,9 @@ namespace Syretec.VoteCombat.UI
             var pins = new Image[4];
             for (var i = 0; i < 2; i++)
             {
-                var shadow = VoteCombatUiFactory.Image("PinShadow" + i, holder, art.Pin, raycast: true);
+                var shadow = VoteCombatUiFactory.Image("PinShadow" + i, holder, art.Pin, raycastTarget: true);
                 shadow.color = new Color(art.Shadow.r, art.Shadow.g, art.Shadow.b, 0.3f);
-                var pin = VoteCombatUiFactory.Image("Pin" + i, holder, art.Pin, raycast: true);
+                var pin = VoteCombatUiFactory.Image("Pin" + i, holder, art.Pin, raycastTarget: true);
                 pins[i * 2] = pin;
                 pins[i * 2 + 1] = shadow;
             }

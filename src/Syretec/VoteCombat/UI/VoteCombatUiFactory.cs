@@ -166,5 +166,12 @@ namespace Syretec.VoteCombat.UI
             if (sprite == null || height <= 0f || sprite.rect.height <= 0f) return 1f;
             return height / sprite.rect.height;
         }
+
+        /// <summary>The art scale that draws the sprite at the given height; 1 without a sprite.</summary>
+        public static float ArtScaleForHeight(Sprite sprite, float height)
+        {
+            if (sprite == null || height <= 0f || sprite.rect.height <= 0f) return 1f;
+            return height / sprite.rect.height;
+        }
     }
 }
