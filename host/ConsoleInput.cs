@@ -4,6 +4,7 @@ using System;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
+using UnityEngine.EventSystems;
 using TMPro;
 
 namespace Host
@@ -12,8 +13,11 @@ namespace Host
     {
         public static void Apply(string line)
         {
+            // The selected button when it matches, else the newest (instance ids count down): a menu made from a prefab is newer than the prefab.
+            GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             Button button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
                 .Where(b => b.isActiveAndEnabled && b.interactable)
+                .OrderBy(b => b.gameObject == selected ? 0 : 1).ThenBy(b => b.GetInstanceID())
                 .FirstOrDefault(b => Matches(b.gameObject.name, line)
                     || b.GetComponentsInChildren<TMP_Text>().Any(t => Matches(t.text, line)));
             if (button != null)
@@ -26,6 +30,12 @@ namespace Host
             Rewired.ReInput.Press(line);
         }
 
-        static bool Matches(string text, string line) => text != null && string.Equals(text.Trim(), line, StringComparison.OrdinalIgnoreCase);
+        static bool Matches(string text, string line)
+        {
+            if (text == null) return false;
+            text = text.Trim();
+            if (text.EndsWith("Button", StringComparison.OrdinalIgnoreCase)) text = text.Substring(0, text.Length - "Button".Length);
+            return string.Equals(text, line, StringComparison.OrdinalIgnoreCase);
+        }
     }
 }

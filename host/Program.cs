@@ -22,6 +22,7 @@ namespace Host
             Settings.Apply();
             using var server = Settings.StartServer();
             Scenes.RegisterAll();
+            Prefabs.Register();
 
             var typed = new ConcurrentQueue<string>();
             var reader = new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) typed.Enqueue(line.Trim()); }) { IsBackground = true };

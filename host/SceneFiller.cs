@@ -34,10 +34,87 @@ namespace Host
                 foreach (FieldInfo field in type.GetFields(Fields | BindingFlags.DeclaredOnly))
                 {
                     if (!IsSerialized(field) || field.GetValue(target) != null) continue;
-                    object value = Make(field.FieldType, field.Name, owner, depth, nesting);
+                    object value = Make(field, owner, depth, nesting);
                     if (value != null) field.SetValue(target, value);
                 }
             }
+        }
+
+        /// <summary>The components the game's code looks up on the object of a reference (<c>field.GetComponent&lt;T&gt;()</c> for an engine part T,
+        /// read from its compiled code) are on that object in a scene; they are added to a made object.</summary>
+        static void AddParts(GameObject made, FieldInfo field)
+        {
+            // A reference named as a button is a button with its label, as the menus' buttons are.
+            if (field.Name.EndsWith("Button", StringComparison.OrdinalIgnoreCase) && made.GetComponent<UnityEngine.UI.Selectable>() == null)
+            {
+                made.AddComponent<UnityEngine.UI.Button>();
+                var label = new GameObject("Label", typeof(RectTransform));
+                label.transform.SetParent(made.transform, false);
+                label.AddComponent<TMPro.TextMeshProUGUI>();
+            }
+            foreach (Type part in LookUps(field.DeclaringType).Where(l => l.field == field).Select(l => l.part))
+                if (part.Assembly == typeof(Object).Assembly && typeof(Component).IsAssignableFrom(part) && !typeof(Transform).IsAssignableFrom(part)
+                    && made.GetComponent(part) == null && Concrete(part) is Type concrete) made.AddComponent(concrete);
+        }
+
+        static readonly Dictionary<Type, List<(FieldInfo field, Type part)>> lookUps = new Dictionary<Type, List<(FieldInfo, Type)>>();
+
+        /// <summary>Each <c>ldfld F; call GetComponent&lt;T&gt;</c> (F null: <c>ldarg.0; call GetComponent&lt;T&gt;</c>) in the type's own methods.</summary>
+        static List<(FieldInfo field, Type part)> LookUps(Type type)
+        {
+            if (lookUps.TryGetValue(type, out var found)) return found;
+            var list = new List<(FieldInfo, Type)>();
+            foreach (MethodBase method in type.GetMethods(Fields | BindingFlags.Static | BindingFlags.DeclaredOnly).Cast<MethodBase>()
+                         .Concat(type.GetConstructors(Fields | BindingFlags.DeclaredOnly)))
+            {
+                byte[] il;
+                try { il = method.GetMethodBody()?.GetILAsByteArray(); } catch { continue; }
+                if (il == null) continue;
+                for (int i = 0; i + 10 <= il.Length; i++)
+                {
+                    FieldInfo f = null;
+                    int next;
+                    if (il[i] == 0x7B) { try { f = method.Module.ResolveField(BitConverter.ToInt32(il, i + 1), type.GetGenericArguments(), null); } catch { continue; } next = i + 5; }
+                    else if (il[i] == 0x02) next = i + 1;
+                    else continue;
+                    if (next + 5 > il.Length || (il[next] != 0x28 && il[next] != 0x6F)) continue;
+                    MethodBase called;
+                    try { called = method.Module.ResolveMethod(BitConverter.ToInt32(il, next + 1), type.GetGenericArguments(), null); } catch { continue; }
+                    if (called is MethodInfo mi && mi.Name == "GetComponent" && mi.IsGenericMethod && mi.GetParameters().Length == 0
+                        && mi.DeclaringType.Assembly == typeof(Object).Assembly && f?.FieldType != typeof(Transform))
+                        list.Add((f, mi.GetGenericArguments()[0]));
+                }
+            }
+            if (type.BaseType != null && type.BaseType.Assembly != typeof(Object).Assembly) list.AddRange(LookUps(type.BaseType));
+            return lookUps[type] = list;
+        }
+
+        /// <summary>The engine parts a script looks up on its own object (a private, unserialized field of an engine
+        /// component type, such as a cached label) are on that object in a scene; they are added where missing.</summary>
+        public static void AddLookedUpParts(Component component)
+        {
+            foreach (Type part in LookUps(component.GetType()).Where(l => l.field == null).Select(l => l.part))
+                if (typeof(Component).IsAssignableFrom(part) && part.Assembly == typeof(Object).Assembly && !typeof(Transform).IsAssignableFrom(part)
+                    && component.GetComponent(part) == null && Concrete(part) is Type self) component.gameObject.AddComponent(self);
+            for (Type type = component.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
+                foreach (FieldInfo field in type.GetFields(Fields | BindingFlags.DeclaredOnly))
+                {
+                    Type part = field.FieldType;
+                    if (field.IsStatic || IsSerialized(field) || !typeof(Component).IsAssignableFrom(part) || part.Assembly != typeof(Object).Assembly
+                        || typeof(Transform).IsAssignableFrom(part) || component.GetComponent(part) != null) continue;
+                    if (Concrete(part) is Type concrete) component.gameObject.AddComponent(concrete);
+                }
+        }
+
+        static readonly Dictionary<Type, Type> concretes = new Dictionary<Type, Type>();
+
+        /// <summary>The type itself, or for an abstract engine type the concrete one a UI scene uses (TMP_Text: TextMeshProUGUI).</summary>
+        static Type Concrete(Type type)
+        {
+            if (!type.IsAbstract) return type;
+            if (concretes.TryGetValue(type, out Type found)) return found;
+            Type[] subs = type.Assembly.GetTypes().Where(t => type.IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters).OrderBy(t => t.Name).ToArray();
+            return concretes[type] = subs.FirstOrDefault(t => t.Name.EndsWith("UGUI")) ?? subs.FirstOrDefault();
         }
 
         static bool IsSerialized(FieldInfo field)
@@ -46,16 +123,19 @@ namespace Host
             return field.IsPublic || field.IsDefined(typeof(SerializeField));
         }
 
-        static object Make(Type type, string name, GameObject owner, int depth, int nesting)
+        static object Make(FieldInfo field, GameObject owner, int depth, int nesting)
         {
+            Type type = field.FieldType;
+            string name = field.Name;
             if (type == typeof(string)) return string.Empty;
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
             if (type == typeof(GameObject))
             {
                 if (depth <= 0) return null;
-                var child = new GameObject(name);
+                var child = new GameObject(name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
+                AddParts(child, field);
                 return child;
             }
             if (typeof(Component).IsAssignableFrom(type))
@@ -63,10 +143,12 @@ namespace Host
                 if (type != typeof(Transform) && type != typeof(RectTransform))
                     foreach (GameObject root in sceneRoots)
                         if (root.GetComponentInChildren(type, true) is Component existing) return existing;
-                if (depth <= 0 || type.IsAbstract || type.IsInterface || type.ContainsGenericParameters) return null;
-                var child = new GameObject(name);
+                if (depth <= 0 || Concrete(type) == null || type.IsInterface || type.ContainsGenericParameters) return null;
+                var child = new GameObject(name, typeof(RectTransform));
                 child.transform.SetParent(owner.transform, false);
-                Component made = type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(type);
+                Component made = type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(Concrete(type));
+                AddParts(child, field);
+                AddLookedUpParts(made);
                 foreach (Component c in child.GetComponents<Component>()) FillObject(c, child, depth - 1, 0);
                 return made;
             }

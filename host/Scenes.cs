@@ -16,9 +16,10 @@ namespace Host
         static readonly string[] StartingScene =
         {
             EventSystemType,
-            "SteamManager", "SteamAuthHandler", "VersionChecker", "TextSpeaker", "SoundtrackManager", "SoundEffectManager",
-            "RewiredInputHandler", "TheFixens", "NarratorCalibrationProbe", "TransitionManager", "LoadingIndicatorMenu",
-            "VoiceSelectMenu", "DebugOverlay", "SaveSystemManagerComponent", "GameStart",
+            // The singletons that don't keep themselves across scene loads share VersionChecker's object, which does.
+            "VersionChecker+SteamManager+SteamAuthHandler+RewiredInputHandler+SoundEffectManager+TheFixens+SaveSystemManagerComponent",
+            "TextSpeaker", "SoundtrackManager", "NarratorCalibrationProbe", "TransitionManager", "LoadingIndicatorMenu",
+            "VoiceSelectMenu", "DebugOverlay", "GameStart",
         };
 
         static readonly string[] GameSelection = { EventSystemType, "MainMenuController" };
@@ -29,36 +30,59 @@ namespace Host
         static readonly string[] MainScene =
         {
             EventSystemType,
-            "GameUIManager", "RoomCodeManager", "NarratorManager", "ObjectLauncherManager", "DartLauncher", "RemoteAIInteractor",
-            "LocalAIInteractor", "MicrophoneTalkingController", "PhoneMicLevelReceiver", "GameManager",
+            "GameUIManager", "NarratorManager", "ObjectLauncherManager", "DartLauncher", "LocalAIInteractor",
+            "MicrophoneTalkingController",
+            // GameManager finds its narrator, environment voice and room-code manager on its own object.
+            "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
         };
 
         public static void RegisterAll()
         {
             SceneManager.RegisterBuilder(RenraVoScene.StartingScene.ToString(), _ => Build(StartingScene));
-            SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection));
+            SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection, PlacePackBoxes));
             SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene));
         }
 
-        /// <summary>Creates one root a component type name, inactive; fills them; then activates them in order.</summary>
-        public static GameObject[] Build(IEnumerable<string> typeNames)
+        /// <summary>The selection screen's boxes: the main game's fixed box and the expansion packs beside it.</summary>
+        static void PlacePackBoxes(GameObject[] roots)
+        {
+            foreach (MainMenuController menu in roots.Select(r => r.GetComponent<MainMenuController>()).Where(m => m != null))
+            {
+                menu.mainBox.AddComponent<GamePack>().id = "RenraVo";
+                foreach (string id in new[] { "LionsLabyrinth", "CreatorContent" })
+                {
+                    var box = new GameObject(id, typeof(RectTransform));
+                    box.transform.SetParent(menu.expansionPackHolder.transform, false);
+                    box.AddComponent<GamePack>().id = id;
+                }
+            }
+        }
+
+        /// <summary>Creates one root an entry ("A" or "A+B": the component types on it), inactive; fills them; then activates them in order.</summary>
+        public static GameObject[] Build(IEnumerable<string> entries, Action<GameObject[]> compose = null)
         {
             var roots = new List<GameObject>();
-            foreach (string typeName in typeNames)
+            foreach (string entry in entries)
             {
-                Type type = typeof(RenraVoScene).Assembly.GetType(typeName) ?? typeof(EventSystem).Assembly.GetType(typeName);
-                if (type == null)
-                {
-                    Debug.LogWarning($"[Host] {typeName} is not in the build; the scene goes on without it.");
-                    continue;
-                }
-                var root = new GameObject(typeName);
+                string[] typeNames = entry.Split('+');
+                var root = new GameObject(typeNames[0], typeof(RectTransform));
                 root.SetActive(false);
-                root.AddComponent(type);
-                if (type == typeof(EventSystem)) root.AddComponent<StandaloneInputModule>();
+                foreach (string typeName in typeNames)
+                {
+                    Type type = typeof(EventSystem).Assembly.GetType(typeName)
+                        ?? typeof(RenraVoScene).Assembly.GetTypes().FirstOrDefault(t => t.Name == typeName && typeof(Component).IsAssignableFrom(t));
+                    if (type == null)
+                    {
+                        Debug.LogWarning($"[Host] {typeName} is not in the build; the scene goes on without it.");
+                        continue;
+                    }
+                    SceneFiller.AddLookedUpParts(root.AddComponent(type));
+                    if (type == typeof(EventSystem)) root.AddComponent<StandaloneInputModule>();
+                }
                 roots.Add(root);
             }
             SceneFiller.Fill(roots.ToArray());
+            compose?.Invoke(roots.ToArray());
             foreach (GameObject root in roots) root.SetActive(true);
             return roots.ToArray();
         }

@@ -37,6 +37,9 @@ namespace UnityEngine.AddressableAssets
         public static void Register(string key, Object asset) => factories[key] = t => t.IsInstanceOfType(asset) ? asset : null;
         public static void Clear() => factories.Clear();
 
+        /// <summary>Asked for a key no factory is registered for (host/ builds prefabs here, as it builds scenes); null goes on to the folder.</summary>
+        public static Func<string, Type, Object> Fallback { get; set; }
+
         internal static Object Load(string key, Type type)
         {
             if (factories.TryGetValue(key, out var factory))
@@ -44,6 +47,7 @@ namespace UnityEngine.AddressableAssets
                 Object made = factory(type);
                 if (made != null) return made;
             }
+            if (Fallback?.Invoke(key, type) is Object built) return built;
             string file = AssetFiles.Find(Folder, key);
             Object loaded = file != null ? AssetFiles.Load(file, type) : null;
             return loaded ?? AssetFiles.Placeholder(type, key);

@@ -21,12 +21,6 @@ namespace Syretec.VoteCombat.UI
         Purple,
     }
 
-    /// <summary>A corner badge on a board card.</summary>
-    public enum VoteCardBadge
-    {
-        None,
-    }
-
     /// <summary>What a card's corner badge shows.</summary>
     public enum VoteCardBadgeKind
     {
