@@ -18,7 +18,7 @@ namespace Host
 
         /// <summary>Fills every component under the roots. A reference to a component type that one of the roots
         /// holds points at that one, as a scene's links do; otherwise a new object is made and filled, to the given depth.</summary>
-        public static void Fill(GameObject[] roots, int depth = 3)
+        public static void Fill(GameObject[] roots, int depth = 6)
         {
             sceneRoots = roots;
             foreach (GameObject root in roots)
