@@ -16,8 +16,9 @@ namespace Host
 
         static GameObject[] sceneRoots = Array.Empty<GameObject>();
 
-        /// <summary>Fills every component under the roots. A reference to a component type that one of the roots
-        /// holds points at that one, as a scene's links do; otherwise a new object is made and filled, to the given depth.</summary>
+        /// <summary>Fills every component under the roots. A reference to one of the game's component types that one
+        /// of the roots holds points at that one, as a scene's links do; otherwise (and for every engine part: texts,
+        /// images, buttons) a new object is made and filled, to the given depth.</summary>
         public static void Fill(GameObject[] roots, int depth = 6)
         {
             sceneRoots = roots;
@@ -29,6 +30,11 @@ namespace Host
 
         static void FillObject(object target, GameObject owner, int depth, int nesting)
         {
+            // Missing art is a blank placeholder: an engine part's own asset references (a skeleton's data) get blank assets.
+            if (target is Component part && part.GetType().Assembly == typeof(Object).Assembly)
+                foreach (FieldInfo field in part.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+                    if (typeof(ScriptableObject).IsAssignableFrom(field.FieldType) && !field.FieldType.IsAbstract && field.GetValue(part) == null)
+                        field.SetValue(part, ScriptableObject.CreateInstance(field.FieldType));
             for (Type type = target.GetType(); type != null && type.Assembly != typeof(Object).Assembly; type = type.BaseType)
             {
                 foreach (FieldInfo field in type.GetFields(Fields | BindingFlags.DeclaredOnly))
@@ -140,7 +146,7 @@ namespace Host
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
-                if (type != typeof(Transform) && type != typeof(RectTransform))
+                if (type.Assembly != typeof(Object).Assembly)
                     foreach (GameObject root in sceneRoots)
                         if (root.GetComponentInChildren(type, true) is Component existing) return existing;
                 if (depth <= 0 || Concrete(type) == null || type.IsInterface || type.ContainsGenericParameters) return null;

@@ -26,6 +26,8 @@ namespace Tests.Host
             Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", "1");
             try
             {
+                // A fresh process: no sign-in provider made against another test's server.
+                MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 EngineLoop.Reset();
                 global::Host.Scenes.RegisterAll();
                 global::Host.Prefabs.Register();
@@ -53,6 +55,7 @@ namespace Tests.Host
             finally
             {
                 EngineLoop.Reset();
+                MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
                 Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", null);
