@@ -30,12 +30,13 @@ namespace Host
             Rewired.ReInput.Press(line);
         }
 
-        static bool Matches(string text, string line)
+        static bool Matches(string text, string line) => text != null && string.Equals(Bare(text), Bare(line), StringComparison.OrdinalIgnoreCase);
+
+        // "playButton" and "Play" name the same button.
+        static string Bare(string name)
         {
-            if (text == null) return false;
-            text = text.Trim();
-            if (text.EndsWith("Button", StringComparison.OrdinalIgnoreCase)) text = text.Substring(0, text.Length - "Button".Length);
-            return string.Equals(text, line, StringComparison.OrdinalIgnoreCase);
+            name = name.Trim();
+            return name.EndsWith("Button", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - "Button".Length) : name;
         }
     }
 }

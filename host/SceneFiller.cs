@@ -50,6 +50,14 @@ namespace Host
         /// read from its compiled code) are on that object in a scene; they are added to a made object.</summary>
         static void AddParts(GameObject made, FieldInfo field)
         {
+            // A prefab reference named after one of the game's components (updateMenuPrefab: UpdateMenu) holds that component.
+            if (field.FieldType == typeof(GameObject) && field.Name.EndsWith("Prefab", StringComparison.Ordinal))
+            {
+                string typeName = field.Name.Substring(0, field.Name.Length - "Prefab".Length);
+                Type prefabType = field.DeclaringType.Assembly.GetTypes().FirstOrDefault(t => string.Equals(t.Name, typeName, StringComparison.OrdinalIgnoreCase)
+                    && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
+                if (prefabType != null && made.GetComponent(prefabType) == null) AddLookedUpParts(made.AddComponent(prefabType));
+            }
             // A reference named as a button is a button with its label, as the menus' buttons are.
             if (field.Name.EndsWith("Button", StringComparison.OrdinalIgnoreCase) && made.GetComponent<UnityEngine.UI.Selectable>() == null)
             {
