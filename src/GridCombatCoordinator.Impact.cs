@@ -23,13 +23,7 @@ public partial class GridCombatCoordinator
         HashSet<string> directlyTargeted = EntityIdsCoveringCell(targetX, targetY);
 
         GridActionResolution resolution = new GridActionResolution();
-        foreach (float delay in actionResolver.ResolveStepped(playerId, action, targetX, targetY, resolution, friendlyFire))
-        {
-            if (delay > 0f)
-            {
-                yield return new WaitForSeconds(delay);
-            }
-        }
+        yield return ResolveSteps(playerId, action, targetX, targetY, resolution, friendlyFire);
         GridActionOutcome outcome = resolution.Outcome;
 
         if (!SwingReachedItsCell(outcome))
@@ -66,13 +60,7 @@ public partial class GridCombatCoordinator
         List<string> responseTargetIds)
     {
         GridActionResolution resolution = new GridActionResolution();
-        foreach (float delay in actionResolver.ResolveStepped(playerId, action, targetX, targetY, resolution, friendlyFire))
-        {
-            if (delay > 0f)
-            {
-                yield return new WaitForSeconds(delay);
-            }
-        }
+        yield return ResolveSteps(playerId, action, targetX, targetY, resolution, friendlyFire);
         GridActionOutcome outcome = resolution.Outcome;
 
         if (!SwingReachedItsCell(outcome))
@@ -107,6 +95,19 @@ public partial class GridCombatCoordinator
         if ((promotedEnemyIds != null && promotedEnemyIds.Count > 0) || struckEnemy)
         {
             StartCombatIfEnemiesAlive(playerId);
+        }
+    }
+
+    /// <summary>Resolves the action step by step, waiting out each step's pause so the hits land in order.</summary>
+    private IEnumerator ResolveSteps(string playerId, ActionDefinition action, int targetX, int targetY,
+        GridActionResolution resolution, bool friendlyFire)
+    {
+        foreach (float delay in actionResolver.ResolveStepped(playerId, action, targetX, targetY, resolution, friendlyFire))
+        {
+            if (delay > 0f)
+            {
+                yield return new WaitForSeconds(delay);
+            }
         }
     }
 }

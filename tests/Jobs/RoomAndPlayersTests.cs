@@ -14,28 +14,6 @@ namespace Tests.Jobs
     /// <summary>Jobs of JOBS.md §2 C: the room, phones joining, picking, leaving, being kicked, and phone intents.</summary>
     public class RoomAndPlayersTests
     {
-        /// <summary>A main-thread context like the engine's: posted work runs when the test pumps it.</summary>
-        private sealed class FrameContext : SynchronizationContext
-        {
-            private readonly Queue<(SendOrPostCallback, object)> posted = new Queue<(SendOrPostCallback, object)>();
-
-            public override void Post(SendOrPostCallback d, object state)
-            {
-                lock (posted) posted.Enqueue((d, state));
-            }
-
-            public void RunPosted()
-            {
-                var batch = new List<(SendOrPostCallback, object)>();
-                lock (posted)
-                {
-                    batch.AddRange(posted);
-                    posted.Clear();
-                }
-                foreach (var (d, state) in batch) d(state);
-            }
-        }
-
         /// <summary>A room on the game's fake backend, with the resolver and roster manager wired as GameManager.ConnectRoomService wires them.</summary>
         private sealed class Room : IDisposable
         {
