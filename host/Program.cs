@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.LowLevel;
 using UnityEngine.SceneManagement;
 
 namespace Host
@@ -28,12 +29,17 @@ namespace Host
             var reader = new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) typed.Enqueue(line.Trim()); }) { IsBackground = true };
             reader.Start();
 
+            // Typed lines are input: the engine reads its input inside the frame (EarlyUpdate), on the main thread.
+            PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
+            int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
+            loop.subSystemList[early].updateDelegate = () => { while (typed.TryDequeue(out string line)) if (line.Length > 0) ConsoleInput.Apply(line); };
+            PlayerLoop.SetPlayerLoop(loop);
+
             EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
             var clock = Stopwatch.StartNew();
             double last = 0;
             for (int frame = 1; !EngineLoop.QuitRequested; frame++)
             {
-                while (typed.TryDequeue(out string line)) if (line.Length > 0) ConsoleInput.Apply(line);
                 double now = clock.Elapsed.TotalSeconds;
                 EngineLoop.Tick((float)(now - last));
                 last = now;

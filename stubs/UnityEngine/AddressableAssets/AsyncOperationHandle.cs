@@ -13,7 +13,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
     public enum AsyncOperationStatus { None = 0, Succeeded = 1, Failed = 2 }
 
     /// <summary>The work behind a handle: it runs when started, and completes (IsDone, Completed, Task) on the next engine frame,
-    /// or shortly after on its own when nothing runs the engine loop.</summary>
+    /// on the main thread, or shortly after on its own when no engine loop has run yet.</summary>
     internal sealed class AddressableOperation
     {
         private readonly object sync = new object();
@@ -52,7 +52,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
                 await System.Threading.Tasks.Task.Delay(50).ConfigureAwait(false);
-                if (Time.frameCount == frame) Finish();
+                if (Time.frameCount == frame && EngineLoop.MainThreadId == -1) Finish();
             });
         }
 
