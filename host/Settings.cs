@@ -17,12 +17,16 @@ namespace Host
             Default("UNITY_STREAMING_ASSETS_PATH", Path.Combine(data, "StreamingAssets"));
         }
 
-        /// <summary>Starts the game server's stand-in on the loopback port that the shipped Firebase config names.</summary>
+        /// <summary>Starts the game server's stand-in on the loopback port that the shipped Firebase config names,
+        /// and points Twitch's host at it.</summary>
         public static IDisposable StartServer()
         {
             string config = Path.Combine(Application.streamingAssetsPath, "google-services-desktop.json");
             var databaseUrl = new Uri((string)JObject.Parse(File.ReadAllText(config))["project_info"]["firebase_url"]);
-            return FirebaseServer.StandInServer.Start(databaseUrl.Port);
+            var server = FirebaseServer.StandInServer.Start(databaseUrl.Port);
+            // The game's Twitch sign-in goes to the stand-in's Twitch beside the server.
+            Default("UNITY_WEB_REQUEST_HOSTS", "id.twitch.tv=" + server.BaseUrl + "/twitch");
+            return server;
         }
 
         static void Default(string name, string value)

@@ -300,10 +300,9 @@ public class RosterSubmissionHandler {
     /// True only for a defined `CharacterId` member written by its exact name.
     /// </summary>
     private static bool IsCharacterIdName(string charId) {
-        // Rejects numeric strings such as "3", undefined values, a case mismatch and GameMaster;
-        // only a defined name written exactly passes.
+        // Rejects numeric strings such as "3", undefined values and a case mismatch; only a
+        // defined name written exactly passes (GameMaster too, which the caller gates on its seat).
         return Enum.TryParse(charId, ignoreCase: false, out CharacterId parsed) &&
-               parsed != CharacterId.GameMaster &&
                Enum.IsDefined(typeof(CharacterId), parsed) &&
                parsed.ToString() == charId;
     }

@@ -1,5 +1,11 @@
 // Stand-in for the game's server: one HTTP server on 127.0.0.1 serving the Realtime Database REST API
-// and its event stream, the sign-in token exchange, and the cloud functions.
+// and its event stream, the sign-in token exchange, and the cloud functions; Twitch's sign-in beside them
+// under /twitch (Twitch.cs).
+//
+// Settings (environment variables, read at start):
+//   FIREBASE_STANDIN_SEED        a JSON file written over the database at start (see Seed)
+//   FIREBASE_STANDIN_TOKEN_FILE  the file that keeps the refresh tokens across starts
+//                                (default firebase-standin-refresh-tokens.txt beside the program)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -41,12 +47,13 @@ namespace FirebaseServer
         public DatabaseTree Database { get; } = new DatabaseTree();
         public Tokens Tokens { get; }
         public Functions Functions { get; }
+        public Twitch Twitch { get; } = new Twitch();
 
         internal Server(int port, TimeSpan keepAliveInterval)
         {
             KeepAliveInterval = keepAliveInterval;
-            Tokens = new Tokens("partygame-local");
-            Functions = new Functions(Database, Tokens);
+            Tokens = new Tokens("partygame-local", Setting("FIREBASE_STANDIN_TOKEN_FILE", Path.Combine(AppContext.BaseDirectory, "firebase-standin-refresh-tokens.txt")));
+            Functions = new Functions(Database, Tokens, Twitch);
             Seed();
 
             // HttpListener cannot be given port 0: a free port is found first (and retried if taken meanwhile).
@@ -79,7 +86,8 @@ namespace FirebaseServer
 
         /// <summary>
         /// What the backend holds before anyone writes: the version node the game's boot reads, with no
-        /// update required and the server up.
+        /// update required and the server up; then the seed file FIREBASE_STANDIN_SEED names, if any, written
+        /// over it as a multi-path update (its keys may be paths, e.g. "versions/default/requireUpgrade").
         /// </summary>
         private void Seed()
         {
@@ -89,6 +97,14 @@ namespace FirebaseServer
                 ["aiTTSEnabled"] = true,
                 ["default"] = new JObject { ["requireUpgrade"] = -1, ["suggestUpgrade"] = -1 },
             });
+            string seed = Setting("FIREBASE_STANDIN_SEED", null);
+            if (seed != null) Database.Patch("", (JObject)ParseJson(File.ReadAllText(seed)));
+        }
+
+        private static string Setting(string name, string fallback)
+        {
+            string value = Environment.GetEnvironmentVariable(name);
+            return string.IsNullOrWhiteSpace(value) ? fallback : value;
         }
 
         public void Dispose()
@@ -161,6 +177,15 @@ namespace FirebaseServer
                     Write(context, Refresh(ReadBody(request)));
                     return;
                 }
+                if (path.StartsWith("/twitch/", StringComparison.Ordinal) && method == "POST")
+                {
+                    var form = ParseForm(ReadBody(request));
+                    Write(context, path == "/twitch/oauth2/device" ? Twitch.DeviceCode(form)
+                        : path == "/twitch/oauth2/token" ? Twitch.Token(form)
+                        : path == "/twitch/activate" ? Twitch.Activate(form)
+                        : Answer.Json(new JObject { ["status"] = 404, ["message"] = "Not Found" }, 404));
+                    return;
+                }
                 if (path.StartsWith("/hallOfHeroes/", StringComparison.Ordinal) && method == "GET"
                     && long.TryParse(Path.GetFileNameWithoutExtension(path), out long stone)
                     && Functions.HallOfHeroesImage(stone) is byte[] png)
@@ -194,6 +219,10 @@ namespace FirebaseServer
             using (var reader = new StreamReader(request.InputStream, request.ContentEncoding ?? Encoding.UTF8))
                 return reader.ReadToEnd();
         }
+
+        /// <summary>JSON as the database keeps it: strings stay as written (no date parsing).</summary>
+        internal static JToken ParseJson(string json) =>
+            JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
 
         private static void Write(HttpListenerContext context, Answer answer)
         {
@@ -235,7 +264,7 @@ namespace FirebaseServer
             {
                 try
                 {
-                    value = JToken.Parse(string.IsNullOrWhiteSpace(body) ? "null" : body);
+                    value = ParseJson(string.IsNullOrWhiteSpace(body) ? "null" : body);
                 }
                 catch (JsonException)
                 {
@@ -405,7 +434,7 @@ namespace FirebaseServer
             JObject json = null;
             if (!string.IsNullOrWhiteSpace(body))
             {
-                try { json = JToken.Parse(body) as JObject; }
+                try { json = ParseJson(body) as JObject; }
                 catch (JsonException) { return new CallableError("INVALID_ARGUMENT", "Request body is not JSON.").ToAnswer(); }
             }
             string uid = null;

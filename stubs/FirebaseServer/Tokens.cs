@@ -1,7 +1,9 @@
 // Stand-in for the game's server: the sign-in token exchange (custom tokens minted by steamLogin,
 // Identity Toolkit signInWithCustomToken, Secure Token refresh). Tokens are unsigned JWT-shaped strings.
+// Refresh tokens are kept in a file (one "token uid" line each), so they stay valid across starts.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
@@ -18,10 +20,20 @@ namespace FirebaseServer
         private readonly Dictionary<string, string> refreshTokens = new Dictionary<string, string>();
         private readonly Dictionary<string, (string Uid, long Exp)> idTokens = new Dictionary<string, (string, long)>();
         private readonly string projectId;
+        private readonly string refreshTokenFile;
 
-        public Tokens(string projectId)
+        public Tokens(string projectId, string refreshTokenFile)
         {
             this.projectId = projectId;
+            this.refreshTokenFile = refreshTokenFile;
+            if (File.Exists(refreshTokenFile))
+            {
+                foreach (string line in File.ReadAllLines(refreshTokenFile))
+                {
+                    string[] parts = line.Split(' ');
+                    if (parts.Length == 2) refreshTokens[parts[0]] = parts[1];
+                }
+            }
         }
 
         /// <summary>A custom token for uid, as a backend function mints it; usable once.</summary>
@@ -57,7 +69,11 @@ namespace FirebaseServer
         public string NewRefreshToken(string uid)
         {
             string token = RandomText(48);
-            lock (gate) refreshTokens[token] = uid;
+            lock (gate)
+            {
+                refreshTokens[token] = uid;
+                File.AppendAllText(refreshTokenFile, token + " " + uid + "\n");
+            }
             return token;
         }
 

@@ -4,26 +4,31 @@
 // Settings (environment variables, read when SteamAPI.Init runs):
 //   STEAM_STANDIN_USER_ID       the signed-in user's 64-bit Steam id   (default 76561190000000001)
 //   STEAM_STANDIN_PERSONA_NAME  the user's persona name                (default "Steam User")
-//   STEAM_STANDIN_APP_ID        the app id Steam launched              (default 1000001)
+//   STEAM_STANDIN_APP_ID        the app id Steam launched              (default 1000001); RestartAppIfNecessary
+//                               answers true for any other app id
+//   STEAM_STANDIN_WORKSHOP_DIR  the user's subscribed, installed Workshop items: a folder of item folders, each
+//                               named by its published file id         (default none)
 //
 // Web API auth ticket format (SteamUser.GetAuthTicketForWebApi; the backend stand-in checks it):
 //   ticket bytes = UTF-8 of "steam-standin:<steam id in decimal>", e.g. "steam-standin:76561190000000001".
 //   The game posts them as lowercase hex, so the server receives hex("steam-standin:<id>") and reads the id
 //   back from it. The identity string the game passes is not part of the ticket.
 //
-// The user owns no DLC and holds no Workshop items unless a test adds them (SteamUGC.AddSubscribedItem).
+// The user owns no DLC and holds no Workshop items but those of STEAM_STANDIN_WORKSHOP_DIR or a test's
+// SteamUGC.AddSubscribedItem.
 // Asynchronous answers (ticket, Workshop calls) arrive through SteamAPI.RunCallbacks, as with the real client.
 using System;
+using System.IO;
 using System.Text;
 
 namespace Steamworks
 {
     public static class SteamAPI
     {
-        /// <summary>The app was launched through Steam, so no relaunch is needed.</summary>
+        /// <summary>True when Steam did not launch this app under the app id asked for, so it must relaunch.</summary>
         public static bool RestartAppIfNecessary(AppId_t unOwnAppID)
         {
-            return false;
+            return unOwnAppID.m_AppId != (uint)SteamStandIn.ReadULong("STEAM_STANDIN_APP_ID", SteamStandIn.DefaultAppId);
         }
 
         /// <summary>Connects to the (always running) stand-in client.</summary>
@@ -101,6 +106,17 @@ namespace Steamworks
             PersonaName = string.IsNullOrWhiteSpace(name) ? DefaultPersonaName : name.Trim();
             Running = true;
             Log($"[Steam stand-in] Client running: user {UserId} ({PersonaName}), app {AppId}.");
+            string workshop = Environment.GetEnvironmentVariable("STEAM_STANDIN_WORKSHOP_DIR");
+            if (!string.IsNullOrWhiteSpace(workshop) && Directory.Exists(workshop))
+            {
+                foreach (string item in Directory.GetDirectories(workshop))
+                {
+                    if (ulong.TryParse(Path.GetFileName(item), out ulong id) && id != 0UL)
+                    {
+                        SteamUGC.AddSubscribedItem(id, item);
+                    }
+                }
+            }
         }
 
         internal static void Stop()
@@ -131,7 +147,7 @@ namespace Steamworks
             return Encoding.UTF8.GetBytes("steam-standin:" + UserId.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
 
-        private static ulong ReadULong(string name, ulong fallback)
+        internal static ulong ReadULong(string name, ulong fallback)
         {
             string raw = Environment.GetEnvironmentVariable(name);
             if (!string.IsNullOrWhiteSpace(raw) && ulong.TryParse(raw.Trim(), out ulong value) && value != 0UL)

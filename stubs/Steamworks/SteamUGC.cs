@@ -1,8 +1,9 @@
 // Stand-in for Steamworks.NET's SteamUGC (Steam Workshop): published and subscribed items are kept in memory for
-// the session. The signed-in user starts with no items; a test adds subscribed, installed items with
-// SteamUGC.AddSubscribedItem(publishedFileId, installFolder). Items the user creates and submits are "published"
-// (they belong to the user and are not subscribed); content and preview must exist on disk when submitted, as Steam
-// reads them then. Answers to CreateItem / SubmitItemUpdate / DeleteItem arrive on the next SteamAPI.RunCallbacks.
+// the session. The signed-in user starts with the items of STEAM_STANDIN_WORKSHOP_DIR (see SteamAPI.cs); a test
+// adds subscribed, installed items with SteamUGC.AddSubscribedItem(publishedFileId, installFolder). Items the user
+// creates and submits are "published" (they belong to the user and are not subscribed); content and preview must
+// exist on disk when submitted, as Steam reads them then. Answers to CreateItem / SubmitItemUpdate / DeleteItem
+// arrive on the next SteamAPI.RunCallbacks.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,6 @@
 // Stand-in for the Unity engine: UnityEngine.Networking.UnityWebRequest, handed on to HttpClient (a real request to the URL given).
+// Setting: UNITY_WEB_REQUEST_HOSTS ("host=base URL;..."): a request to a named host goes to its base URL instead,
+// path and query kept (host/ points Twitch's id.twitch.tv at the server stand-in's Twitch).
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -139,8 +141,19 @@ namespace UnityEngine.Networking
                 Finish(Result.ConnectionError, "Cannot resolve destination host");
                 return operation;
             }
-            _ = Task.Run(() => RunAsync(target));
+            _ = Task.Run(() => RunAsync(HostSetting(target)));
             return operation;
+        }
+
+        private static Uri HostSetting(Uri target)
+        {
+            foreach (string pair in (Environment.GetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS") ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = pair.Split('=', 2);
+                if (parts.Length == 2 && string.Equals(parts[0].Trim(), target.Host, StringComparison.OrdinalIgnoreCase))
+                    return new Uri(parts[1].Trim().TrimEnd('/') + target.PathAndQuery);
+            }
+            return target;
         }
 
         public void Abort()
