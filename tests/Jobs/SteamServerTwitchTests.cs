@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using MelsaVik.FirebaseRest;
+using MelsaVik.FirebaseRest.Fakes;
+using MelsaVik.Identity;
+using Syretec;
+using Syretec.Twitch;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Jobs
+{
+    /// <summary>Jobs 2, 23 and 29: the Steam relaunch, the player Game-Master seat and the Twitch link.</summary>
+    public class SteamServerTwitchTests
+    {
+        // Job 2: launched by Steam under another app id (here the demo's, in the full build), the game relaunches through Steam and quits.
+        [Fact]
+        public async Task LaunchUnderAnotherAppIdRelaunchesThroughSteamAndQuits()
+        {
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_APP_ID", MelsaVik.Steam.SteamAppIds.Demo.ToString());
+            try
+            {
+                EngineLoop.Reset();
+                typeof(SteamManager).GetMethod("InitOnPlayMode", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                new GameObject("SteamManager").AddComponent<SteamManager>();
+
+                await new SteamHostIdentity().EnsureAvailableAsync();
+                Assert.True(EngineLoop.QuitRequested);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_APP_ID", null);
+            }
+        }
+
+        private sealed class Stage : IPlayerGmStage
+        {
+            public void Handle(string kind, Dictionary<string, object> data) { }
+            public bool Busy => false;
+            public void Begin() { }
+        }
+
+        // Job 23: with the player-GM setting on, a phone picks the GameMaster seat, the run starts with it, and its prompt is queued for the room.
+        [Fact]
+        public void PhoneTakesTheGameMasterSeatAndItsPromptIsQueued()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            var frame = new FrameContext();
+            SynchronizationContext.SetSynchronizationContext(frame);
+            var backend = new FakeFirebaseBackend();
+            var service = new RoomService(backend.CreateRoomCommunicator());
+            var resolver = new SubmissionResolver(service);
+            void Pump()
+            {
+                for (int i = 0; i < 10; i++) { backend.DrainNotifications(); frame.RunPosted(); }
+            }
+            void Phone(string rest, object value) { backend.Db.Put("games/ROOM/" + rest, value); Pump(); }
+            try
+            {
+                service.Connect("ROOM");
+                service.SetValue("", RoomSessionReset.Build("ROOM", 6, "pack", "host-uid", null));
+                Pump();
+                // As GameManager.WirePlayerGm, with the setting on in the main pack.
+                var gm = new PlayerGmController(() => PlayerRosterManager.FindGameMasterId(service.Players), () => true,
+                    patch => service.ApplyPatch(patch, WriteDelivery.Durable), new Stage(), entry => { }, () => 0f);
+                resolver.Configure(new RosterDeps { PlayerRemoval = new PlayerRosterManager(service), GameMasterSeatOpen = () => gm.SeatOpen });
+                resolver.GameMasterIntentHandler = gm.Handle;
+                resolver.Start();
+                gm.SyncSeatFlag();
+                Pump();
+
+                Phone("submissions/join/p1", new Dictionary<string, object> { ["playerName"] = "Ada" });
+                Phone("submissions/characterSelection/p1", "GameMaster");
+                Assert.Equal("p1", backend.Db.Get("games/ROOM/characters/GameMaster/claimedBy"));
+
+                gm.BeginRun();
+                Assert.True(gm.IsActive);
+                Phone("submissions/intents/p1/-N001", new Dictionary<string, object>
+                {
+                    ["kind"] = "gmSetPrompt",
+                    ["data"] = new Dictionary<string, object> { ["text"] = "A goblin bursts in." },
+                });
+                Pump();
+                var queue = (List<object>)backend.Db.Get("games/ROOM/gm/queue");
+                Assert.Equal("A goblin bursts in.", ((Dictionary<string, object>)Assert.Single(queue))["text"]);
+            }
+            finally
+            {
+                resolver.Stop();
+                service.Disconnect();
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        /// <summary>Engine frames pass, at real pace, until the game's task is done (at most 15 s).</summary>
+        private static async Task Frames(Task task)
+        {
+            DateTime deadline = DateTime.UtcNow.AddSeconds(15);
+            while (!task.IsCompleted)
+            {
+                Assert.True(DateTime.UtcNow < deadline, "timed out");
+                EngineLoop.Tick(0.02f);
+                await Task.Delay(10);
+            }
+            await task;
+        }
+
+        // Job 29: the Twitch row's service, signed in through Steam: a device code, the user enters it on Twitch, the link is stored; then unlinked.
+        [Fact]
+        public async Task TwitchLinksOnceTheCodeIsEnteredAndUnlinks()
+        {
+            using var server = FirebaseServer.StandInServer.Start(0);
+            string assets = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs29-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(assets);
+            System.IO.File.WriteAllText(System.IO.Path.Combine(assets, "google-services-desktop.json"),
+                System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"))
+                    .Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
+            string oldAssets = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+            string oldPersistent = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", assets);
+            // As host/ points it: Twitch's host goes to the stand-in beside the server.
+            Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", "id.twitch.tv=" + server.BaseUrl + "/twitch");
+            GameSettings.HoldForTests();
+            EngineLoop.Reset();
+            FirebaseRestAuth.SetDefault(null);
+            try
+            {
+                typeof(SteamManager).GetMethod("InitOnPlayMode", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                var steam = new GameObject("SteamManager");
+                steam.AddComponent<SteamManager>();
+                steam.AddComponent<MelsaVik.Steam.SteamAuthHandler>();
+                Assert.True(await FramesOf(MelsaVik.Steam.FirebaseSessionRecovery.EnsureHostSignedInAsync()));
+                string uid = FirebaseRestAuth.Default.UserId;
+
+                // As TwitchLink.Default, with Twitch's 5 s poll interval shortened.
+                var link = new TwitchLinkService(
+                    new TwitchDeviceAuth("YOUR_TWITCH_CLIENT_ID", new UnityFormRequester(), delay: (wait, token) => Task.Delay(20, token)),
+                    FirebaseFunctionsCommunicator.CreateDefault(), new FirebaseRestSession().RestClient,
+                    () => FirebaseRestAuth.Default.UserId, () => null, url => { });
+                Task connect = link.ActivateAsync();
+                DateTime deadline = DateTime.UtcNow.AddSeconds(15);
+                while (link.State != TwitchLinkState.AwaitingUser)
+                {
+                    Assert.True(DateTime.UtcNow < deadline, "no device code");
+                    EngineLoop.Tick(0.02f);
+                    await Task.Delay(10);
+                }
+
+                // The user enters the code on Twitch.
+                using (var browser = new HttpClient())
+                {
+                    var entered = await browser.PostAsync(server.BaseUrl + "/twitch/activate", new FormUrlEncodedContent(
+                        new Dictionary<string, string> { ["user_code"] = link.UserCode, ["login"] = "ada_streams" }));
+                    Assert.True(entered.IsSuccessStatusCode);
+                }
+                await Frames(connect);
+                Assert.Equal(TwitchLinkState.Connected, link.State);
+                Assert.Equal("ada_streams", link.Login);
+                Assert.Equal("ada_streams", (string)server.Get("twitchLinks/" + uid + "/login"));
+
+                await Frames(link.ActivateAsync());
+                Assert.Equal(TwitchLinkState.Disconnected, link.State);
+                Assert.Null(server.Get("twitchLinks/" + uid));
+            }
+            finally
+            {
+                FirebaseRestAuth.Default.SignOut();
+                FirebaseRestAuth.SetDefault(null);
+                EngineLoop.Reset();
+                GameSettings.ReleaseForTests();
+                Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", null);
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", oldAssets);
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPersistent);
+                try { System.IO.Directory.Delete(assets, true); } catch (System.IO.IOException) { }
+            }
+        }
+
+        private static async Task<T> FramesOf<T>(Task<T> task)
+        {
+            await Frames(task);
+            return await task;
+        }
+    }
+}
