@@ -29,12 +29,7 @@ namespace Host
             var reader = new Thread(() => { string line; while ((line = Console.In.ReadLine()) != null) typed.Enqueue(line.Trim()); }) { IsBackground = true };
             reader.Start();
 
-            // Typed lines are input: the engine reads its input inside the frame (EarlyUpdate), on the main thread.
-            PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
-            int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
-            loop.subSystemList[early].updateDelegate = () => { while (typed.TryDequeue(out string line)) if (line.Length > 0) ConsoleInput.Apply(line); };
-            PlayerLoop.SetPlayerLoop(loop);
-
+            ApplyInFrame(typed);
             EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
             var clock = Stopwatch.StartNew();
             double last = 0;
@@ -48,6 +43,15 @@ namespace Host
                 if (sleep > 0) Thread.Sleep(sleep);
             }
             return EngineLoop.ExitCode;
+        }
+
+        /// <summary>Typed lines are input: the engine reads its input inside the frame (EarlyUpdate), on the main thread.</summary>
+        public static void ApplyInFrame(ConcurrentQueue<string> typed)
+        {
+            PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
+            int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
+            loop.subSystemList[early].updateDelegate = () => { while (typed.TryDequeue(out string line)) if (line.Length > 0) ConsoleInput.Apply(line); };
+            PlayerLoop.SetPlayerLoop(loop);
         }
 
         static int IntArg(string[] args, string name, int fallback)
