@@ -1,10 +1,13 @@
-// Stand-in for LLMUnity (local language model plug-in, 2.x API): no local model can be had or run here. No model
-// file is ever downloaded (DownloadFile fails), an LLM never starts (Awake marks it failed), and an LLMCharacter's
-// Chat answers null, the way the plug-in answers when its model is not running. The game's own fallback takes over.
+// Stand-in for LLMUnity (local language model plug-in, 2.x API): no model weights can be had or run here. No model
+// file is ever downloaded (DownloadFile fails); an LLM starts when its model file exists and fails when it is missing;
+// an LLMCharacter's Chat answers with text made from its chat's own words (the server stand-in's ReplyComposer),
+// streamed through its callback, or null, the way the plug-in answers, when its LLM is not running.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
+using FirebaseServer;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 
 namespace LLMUnity
@@ -62,7 +65,7 @@ namespace LLMUnity
         }
     }
 
-    /// <summary>The local model server. It never starts here: starting marks it failed.</summary>
+    /// <summary>The local model server: it starts when its model file exists, and fails otherwise.</summary>
     public class LLM : MonoBehaviour
     {
         public bool started;
@@ -92,11 +95,12 @@ namespace LLMUnity
         public void Awake()
         {
             if (!enabled) return;
-            started = false;
-            failed = true;
-            Debug.LogError(string.IsNullOrEmpty(model)
+            started = !string.IsNullOrEmpty(model) && File.Exists(GetLLMManagerAsset(model));
+            failed = !started;
+            if (started) Debug.Log($"LLMUnity: local model '{model}' started.");
+            else Debug.LogError(string.IsNullOrEmpty(model)
                 ? "LLMUnity: no model provided."
-                : $"LLMUnity: the local model '{model}' cannot be started: no local inference engine is available.");
+                : $"LLMUnity: the local model '{model}' cannot be started: the model file is missing.");
         }
 
         public void Destroy()
@@ -106,7 +110,7 @@ namespace LLMUnity
         }
     }
 
-    /// <summary>A character that chats through an LLM. The LLM never runs here, so Chat answers null.</summary>
+    /// <summary>A character that chats through an LLM (the scene's LLM when none is set).</summary>
     public class LLMCharacter : MonoBehaviour
     {
         public LLM llm;
@@ -139,19 +143,38 @@ namespace LLMUnity
             chat.Add(new ChatMessage { role = AIName, content = content });
         }
 
-        /// <summary>Nothing to warm up: there is no running model.</summary>
+        /// <summary>Nothing to warm up: no model weights run here.</summary>
         public Task Warmup(EmptyCallback completionCallback = null)
         {
             completionCallback?.Invoke();
             return Task.CompletedTask;
         }
 
-        /// <summary>The model is not running: no answer (null), and nothing is added to the chat.</summary>
+        /// <summary>A reply made from the chat's and the query's words, streamed word by word; null (nothing added
+        /// to the chat) when the LLM is not running.</summary>
         public Task<string> Chat(string query, Callback<string> callback = null, EmptyCallback completionCallback = null, bool addToHistory = true)
         {
-            Debug.LogWarning("LLMUnity: the LLM is not running; no reply.");
+            LLM server = llm != null ? llm : FindObjectOfType<LLM>();
+            if (server == null || !server.started)
+            {
+                Debug.LogWarning("LLMUnity: the LLM is not running; no reply.");
+                completionCallback?.Invoke();
+                return Task.FromResult<string>(null);
+            }
+
+            var messages = new JArray();
+            foreach (ChatMessage message in chat) messages.Add(new JObject { ["role"] = message.role, ["content"] = message.content });
+            messages.Add(new JObject { ["role"] = playerName, ["content"] = query });
+            string reply = new ReplyComposer(new JObject { ["messages"] = messages }, new System.Random()).Sentences(2);
+            string[] words = reply.Split(' ');
+            for (int i = 1; callback != null && i <= words.Length; i++) callback(string.Join(" ", words, 0, i));
+            if (addToHistory)
+            {
+                AddPlayerMessage(query);
+                AddAIMessage(reply);
+            }
             completionCallback?.Invoke();
-            return Task.FromResult<string>(null);
+            return Task.FromResult(reply);
         }
     }
 }
