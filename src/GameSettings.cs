@@ -549,13 +549,13 @@ public static class GameSettings
     }
 
     /// <summary>
-    /// Whether local AI is used. The saved choice is written, but availability decides.
+    /// Whether local AI is used: the saved choice, where availability allows it.
     /// </summary>
     public static bool UseLocalAI
     {
-        // The stored USE_LOCAL_AI value is never read; the result depends only on experiment and
-        // platform availability.
-        get => LocalExperimentSettings.Get_enableLocalAI() & LocalDmAvailable;
+        // The stored USE_LOCAL_AI value (on until saved off, as after a crashed local start) is
+        // read along with experiment and platform availability.
+        get => LocalExperimentSettings.Get_enableLocalAI() & LocalDmAvailable & store.GetInt(UseLocalAIKey, 1) == 1;
         set => store.SetInt(UseLocalAIKey, value ? 1 : 0);
     }
 
