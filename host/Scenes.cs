@@ -31,7 +31,7 @@ namespace Host
         {
             EventSystemType,
             "GameUIManager", "NarratorManager", "ObjectLauncherManager", "DartLauncher", "LocalAIInteractor",
-            "MicrophoneTalkingController",
+            "SyretecLLMManager", "MicrophoneTalkingController",
             // GameManager finds its narrator, environment voice and room-code manager on its own object.
             "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
         };
