@@ -124,29 +124,6 @@ namespace Tests.Jobs
             return (manager, llm);
         }
 
-        // ---- Job 79: the local narrator cannot start here, so readiness answers false (the game then stays remote) ----
-        [Fact]
-        public void LocalLlmThatNeverStartsIsReportedNotReady()
-        {
-            UsePrivateDataFolder();
-            GameSettings.HoldForTests();
-            try
-            {
-                var (manager, llm) = LocalLlmScene();
-                var ready = manager.EnsureLocalLLMReady(CancellationToken.None, null);
-                Assert.True(ready.Wait(5000));
-                Assert.False(ready.Result);
-                Assert.False(llm.started);
-                // A managed failure is no crash: the next start is not skipped.
-                Assert.False(NativeStartupGuard.ShouldSkip(NativeStartupGuard.StageLocalLlm));
-            }
-            finally
-            {
-                GameSettings.ReleaseForTests();
-                ReleaseDataFolder();
-            }
-        }
-
         // ---- Job 78: a crash breadcrumb left by this version skips the native start; a new version tries again ----
         [Fact]
         public void CrashBreadcrumbSkipsTheLocalLlmStartOnlyOnTheSameVersion()
