@@ -259,29 +259,19 @@ namespace Tests.Jobs
         [Fact]
         public void AccountLoadoutKeepsOnlyCatalogDiceStylesAndAccountItems()
         {
-            ItemCatalog.RegisterRuntime(new Item { id = "GoldDice", diceStyle = "gold" });
-            ItemCatalog.RegisterRuntime(new Item { id = "LuckyCharm", accountItem = true });
-            ItemCatalog.RegisterRuntime(new Item { id = "Sword" });
-            try
-            {
-                var loadouts = new AccountLoadouts();
-                using var room = new Room(r => r.Configure(new AccountLoadoutDeps { Loadouts = loadouts }));
-                room.Phone("submissions/join/ana", D(("playerName", "Ana")));
-                room.Phone("submissions/join/ben", D(("playerName", "Ben")));
+            var loadouts = new AccountLoadouts();
+            using var room = new Room(r => r.Configure(new AccountLoadoutDeps { Loadouts = loadouts }));
+            room.Phone("submissions/join/ana", D(("playerName", "Ana")));
+            room.Phone("submissions/join/ben", D(("playerName", "Ben")));
 
-                room.Phone("submissions/accountLoadout/ana", D(("diceStyle", "GoldDice"),
-                    ("accountItems", new List<object> { "LuckyCharm", "Sword", "Nope" })));
-                room.Phone("submissions/accountLoadout/ben", D(("diceStyle", "Sword")));
+            room.Phone("submissions/accountLoadout/ana", D(("diceStyle", "GoldDice"),
+                ("accountItems", new List<object> { "LuckyCharm", "HealthPotion", "Nope" })));
+            room.Phone("submissions/accountLoadout/ben", D(("diceStyle", "HealthPotion")));
 
-                Assert.Equal("GoldDice", room.Get("players/ana/diceStyle"));
-                Assert.Equal(new[] { "LuckyCharm" }, loadouts.Of("ana").AccountItems);
-                Assert.Null(room.Get("players/ben/diceStyle"));
-                Assert.Null(loadouts.Of("ben").DiceStyle);
-            }
-            finally
-            {
-                foreach (var id in new[] { "GoldDice", "LuckyCharm", "Sword" }) ItemCatalog.UnregisterRuntime(id);
-            }
+            Assert.Equal("GoldDice", room.Get("players/ana/diceStyle"));
+            Assert.Equal(new[] { "LuckyCharm" }, loadouts.Of("ana").AccountItems);
+            Assert.Null(room.Get("players/ben/diceStyle"));
+            Assert.Null(loadouts.Of("ben").DiceStyle);
         }
 
         // Job 49: the end screen's verdict follows the quest state and names the top scorer; a
@@ -405,13 +395,13 @@ namespace Tests.Jobs
             Assert.False(Gate(true, 9, false));
             Assert.True(Gate(true, 8, false));
 
-            var catalog = RandomEventCatalog.Parse(
-                "{\"boards\":{\"anythingGoes\":[\"storm\"]},\"events\":[{\"id\":\"storm\",\"aiDirective\":\"A storm rolls in.\"}]}");
-            Assert.Equal(new[] { "storm" }, RandomEventCatalog.GetBoard(catalog, ContentRating.FamilyFriendly));
+            RandomEventCatalog.ResetForTest();
+            Assert.Equal(new[] { "storm" }, RandomEventCatalog.GetBoard(ContentRating.FamilyFriendly));
 
             var events = new RandomEventCoordinator();
             Assert.False(events.ShouldSuppressQuestEnd);
-            events.Arm(RandomEventRoll.Resolve(1, catalog.Events[0], new[] { new Player("ana", "Ana") }));
+            Assert.True(RandomEventCatalog.TryCreateRoll(ContentRating.FamilyFriendly, 1, new[] { new Player("ana", "Ana") }, out RandomEventRoll roll));
+            events.Arm(roll);
             Assert.True(events.ShouldSuppressQuestEnd);
             Assert.Contains("A storm rolls in.", events.BuildFollowUpDirective());
             Assert.False(Gate(true, 8, events.HasFiredThisGame));
@@ -425,32 +415,27 @@ namespace Tests.Jobs
         {
             var inventory = new PlayerInventoryService();
             var resolver = new ItemUseResolver(inventory, null, (p, i, n) => true);
-            ItemCatalog.RegisterRuntime(new Item { id = "LuckyDice", useableFromInventory = true });
-            try
+            using var room = new Room(r => r.Configure(new EconomyDeps
             {
-                using var room = new Room(r => r.Configure(new EconomyDeps
-                {
-                    ItemUseCanApply = resolver.CanUse,
-                    ItemUseEffectApplier = (p, i, t, toss) => resolver.ApplyEffects(p, i, t, toss),
-                    SyncSpentItem = (p, i) => inventory.Remove(p, i, 1, false),
-                    ItemLookup = ItemCatalog.Get,
-                    PlayerInventoryCounts = inventory.GetCount,
-                }));
-                room.Phone("submissions/join/ana", D(("playerName", "Ana")));
-                room.Phone("submissions/join/ben", D(("playerName", "Ben")));
-                inventory.Add("ana", "LuckyDice", 2);
+                ItemUseCanApply = resolver.CanUse,
+                ItemUseEffectApplier = (p, i, t, toss) => resolver.ApplyEffects(p, i, t, toss),
+                SyncSpentItem = (p, i) => inventory.Remove(p, i, 1, false),
+                ItemLookup = ItemCatalog.Get,
+                PlayerInventoryCounts = inventory.GetCount,
+            }));
+            room.Phone("submissions/join/ana", D(("playerName", "Ana")));
+            room.Phone("submissions/join/ben", D(("playerName", "Ben")));
+            inventory.Add("ana", "LuckyDice", 2);
 
-                room.Phone("submissions/intents/ana/push1", D(("kind", "itemUse"), ("data", D(("itemId", "LuckyDice")))));
-                room.Phone("submissions/intents/ben/push2", D(("kind", "itemUse"), ("data", D(("itemId", "LuckyDice")))));
+            room.Phone("submissions/intents/ana/push1", D(("kind", "itemUse"), ("data", D(("itemId", "LuckyDice")))));
+            room.Phone("submissions/intents/ben/push2", D(("kind", "itemUse"), ("data", D(("itemId", "LuckyDice")))));
 
-                Assert.Equal(true, ((Dictionary<string, object>)room.Get("intentResults/ana/push1"))["ok"]);
-                Assert.Equal(1, Convert.ToInt32(room.Get("playerInventories/ana/LuckyDice")));
-                Assert.Equal(1, inventory.GetCount("ana", "LuckyDice"));
-                Assert.Null(room.Get("submissions/intents/ana/push1"));
-                Assert.Equal(false, ((Dictionary<string, object>)room.Get("intentResults/ben/push2"))["ok"]);
-                Assert.Null(room.Get("playerInventories/ben"));
-            }
-            finally { ItemCatalog.UnregisterRuntime("LuckyDice"); }
+            Assert.Equal(true, ((Dictionary<string, object>)room.Get("intentResults/ana/push1"))["ok"]);
+            Assert.Equal(1, Convert.ToInt32(room.Get("playerInventories/ana/LuckyDice")));
+            Assert.Equal(1, inventory.GetCount("ana", "LuckyDice"));
+            Assert.Null(room.Get("submissions/intents/ana/push1"));
+            Assert.Equal(false, ((Dictionary<string, object>)room.Get("intentResults/ben/push2"))["ok"]);
+            Assert.Null(room.Get("playerInventories/ben"));
         }
 
         // Job 46: votes on a hero's answer pay personal XP once a round; crossing a threshold
@@ -459,38 +444,34 @@ namespace Tests.Jobs
         [Fact]
         public void AnswerVotesLevelTheHeroUpAfterCombatAndThePhoneSeesTheNewBudget()
         {
-            ProgressionConfig.SetForTesting(new List<int> { 25, 100 }, statPointsPerLevel: 2, baseStatPoints: 5);
-            try
-            {
-                using var room = new Room();
-                var stats = new StatsService();
-                stats.RegisterEntity("ana", new Player("ana", "Ana") { Character = CharacterId.Ranger });
-                var progression = new PartyProgression(stats, () => new[] { ("ana", "Ranger") });
-                var publisher = new Syretec.VoteCombat.Host.QuestProgressionPublisher(room.Service);
-                progression.ConfigureQuestPublisher(publisher.PublishPlayer, publisher.PublishShared);
-                bool inCombat = true;
-                progression.ConfigureQuestSession(() => inCombat);
-                var levelUps = new List<(string, int)>();
-                progression.OnCharacterLeveledUp += (c, l) => levelUps.Add((c, l));
+            ProgressionConfig.Reload();
+            using var room = new Room();
+            var stats = new StatsService();
+            stats.RegisterEntity("ana", new Player("ana", "Ana") { Character = CharacterId.Ranger });
+            var progression = new PartyProgression(stats, () => new[] { ("ana", "Ranger") });
+            var publisher = new Syretec.VoteCombat.Host.QuestProgressionPublisher(room.Service);
+            progression.ConfigureQuestPublisher(publisher.PublishPlayer, publisher.PublishShared);
+            bool inCombat = true;
+            progression.ConfigureQuestSession(() => inCombat);
+            var levelUps = new List<(string, int)>();
+            progression.OnCharacterLeveledUp += (c, l) => levelUps.Add((c, l));
 
-                var answerXp = new QuestAnswerXp();
-                answerXp.BeginRound();
-                answerXp.PayReveal(progression, new[] { "ana" }, paidVotes: 3, isGridRunActive: false);
-                answerXp.PayReveal(progression, new[] { "ana" }, paidVotes: 3, isGridRunActive: false);
-                Assert.Equal(30, progression.PersonalXpFor("Ranger"));
-                Assert.Empty(levelUps);
+            var answerXp = new QuestAnswerXp();
+            answerXp.BeginRound();
+            answerXp.PayReveal(progression, new[] { "ana" }, paidVotes: 3, isGridRunActive: false);
+            answerXp.PayReveal(progression, new[] { "ana" }, paidVotes: 3, isGridRunActive: false);
+            Assert.Equal(30, progression.PersonalXpFor("Ranger"));
+            Assert.Empty(levelUps);
 
-                inCombat = false;
-                progression.ProcessPendingLevelUps();
-                room.Pump();
+            inCombat = false;
+            progression.ProcessPendingLevelUps();
+            room.Pump();
 
-                Assert.Equal(new[] { ("Ranger", 2) }, levelUps);
-                var node = (Dictionary<string, object>)room.Get("playerGameData/ana/progression");
-                Assert.Equal(2, Convert.ToInt32(node["level"]));
-                Assert.Equal(7, Convert.ToInt32(node["statBudget"]));
-                Assert.Equal(100, Convert.ToInt32(node["nextLevelXp"]));
-            }
-            finally { ProgressionConfig.Reload(); }
+            Assert.Equal(new[] { ("Ranger", 2) }, levelUps);
+            var node = (Dictionary<string, object>)room.Get("playerGameData/ana/progression");
+            Assert.Equal(2, Convert.ToInt32(node["level"]));
+            Assert.Equal(7, Convert.ToInt32(node["statBudget"]));
+            Assert.Equal(100, Convert.ToInt32(node["nextLevelXp"]));
         }
     }
 }

@@ -68,7 +68,7 @@ namespace Tests.Jobs
             }
         }
 
-        /// <summary>Game data files in a temporary StreamingAssets folder (the repository ships none of these); the catalogs reread them and are reread again on dispose.</summary>
+        /// <summary>Game data files in a temporary StreamingAssets folder; the catalogs reread them and are reread again on dispose.</summary>
         private sealed class Assets : IDisposable
         {
             private readonly string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobsC-" + Guid.NewGuid().ToString("N"));
@@ -299,9 +299,7 @@ namespace Tests.Jobs
         [Fact]
         public void LonePhoneAsksForCpuPlayersAndTheHostSeatsThem()
         {
-            using var assets = new Assets(("Crossplatform/combatants/CombatantCatalog.json",
-                "{\"items\":[{\"id\":\"Ranger\",\"characterId\":\"Ranger\"},{\"id\":\"Cleric\",\"characterId\":\"Cleric\"},"
-                + "{\"id\":\"Tiefling\",\"characterId\":\"Tiefling\"},{\"id\":\"Wizard\",\"characterId\":\"Wizard\"}]}"));
+            CombatantCatalog.Reload();
             CpuParty cpus = null;
             using var room = new Room(resolver => resolver.AddCpuPlayersHandler = id => cpus.SeatForSoloStart(id));
             cpus = new CpuParty(room.Service, new CpuPartyDeps
@@ -334,10 +332,7 @@ namespace Tests.Jobs
         [Fact]
         public void PerformerPhoneRunsTheJukeboxThroughIntents()
         {
-            using var assets = new Assets(("Crossplatform/music/music.json",
-                "{\"performers\":[{\"characterId\":\"Bard\"}],"
-                + "\"songs\":[{\"id\":\"tavern\",\"track\":\"CalmTheme\"},{\"id\":\"battle\",\"track\":\"BattleTheme\"}],"
-                + "\"soundEffects\":[{\"id\":\"horn\",\"keys\":[\"Combat_Attacks_Magic_Dark_1\"]}]}"));
+            MusicCatalog.Reload();
             UnityEngine.EngineLoop.Reset();
             try
             {

@@ -287,10 +287,6 @@ namespace Tests.Jobs
         [Fact]
         public void LanguagePickSwitchesTheLocaleAndRelabelsTheTab()
         {
-            string assets = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "i18n-" + System.Guid.NewGuid().ToString("N"));
-            UiFile(assets, "en", "{\"settings\":{\"turnTimeLimit\":\"Turn time\",\"playerLimit\":\"Players\"}}");
-            UiFile(assets, "es", "{\"settings\":{\"turnTimeLimit\":\"Tiempo de turno\"}}");
-            System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
             GameSettings.HoldForTests();
             try
             {
@@ -313,7 +309,6 @@ namespace Tests.Jobs
             finally
             {
                 EngineLoop.Reset();
-                System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
                 Localization.SetLocale(LanguageCode.En);
                 GameSettings.ReleaseForTests();
             }
@@ -388,13 +383,6 @@ namespace Tests.Jobs
                 SetField(row, "rowLabel", Text(row, "Label"));
                 SetField(row, "reason", Text(row, "Reason"));
             }
-        }
-
-        private static void UiFile(string assets, string code, string json)
-        {
-            string folder = System.IO.Path.Combine(assets, "i18n", code);
-            System.IO.Directory.CreateDirectory(folder);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(folder, "unity-ui." + code + ".json"), json);
         }
 
         private static TMPro.TMP_Text Text(Component owner, string name)
