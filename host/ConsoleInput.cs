@@ -1,5 +1,6 @@
-// Console input for the running game: a typed line presses the input action of that name through the Rewired
-// stand-in, or clicks the visible button whose object name or label is that text.
+// Console input for the running game: a typed line clicks the visible button or seat whose object name or label is
+// that text, taps the keyboard key of that name (Escape), or presses the input action of that name through the
+// Rewired stand-in ("-" before an axis action presses its negative side).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -13,17 +14,28 @@ namespace Host
     {
         public static void Apply(string line)
         {
-            // The selected button when it matches, else the newest (instance ids count down): a menu made from a prefab is newer than the prefab.
+            // The selected one when it matches, else the newest (instance ids count down): a menu made from a prefab is newer than the prefab.
+            // A click reaches what is shown (no canvas above it is off): buttons and whatever else takes one (a seat, IPointerClickHandler).
             GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
-            Button button = UnityEngine.Object.FindObjectsByType<Button>(FindObjectsSortMode.None)
-                .Where(b => b.isActiveAndEnabled && b.interactable)
-                .OrderBy(b => b.gameObject == selected ? 0 : 1).ThenBy(b => b.GetInstanceID())
-                .FirstOrDefault(b => Matches(b.gameObject.name, line)
-                    || b.GetComponentsInChildren<TMP_Text>().Any(t => Matches(t.text, line)));
-            if (button != null)
+            MonoBehaviour target = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
+                .Where(c => c is IPointerClickHandler && c.isActiveAndEnabled && (!(c is Selectable s) || s.interactable)
+                    && c.GetComponentsInParent<Canvas>().All(canvas => canvas.enabled))
+                .OrderBy(c => c.gameObject == selected ? 0 : 1).ThenBy(c => c.GetInstanceID())
+                .FirstOrDefault(c => Matches(c.gameObject.name, line)
+                    || c.GetComponentsInChildren<TMP_Text>().Any(t => Matches(t.text, line)));
+            if (target != null)
             {
-                Debug.Log($"[Host] click {button.gameObject.name}");
-                button.onClick.Invoke();
+                Debug.Log($"[Host] click {target.gameObject.name}");
+                if (target is Button button) button.onClick.Invoke();
+                else EventSystem.current.SendClick(target.gameObject);
+                return;
+            }
+            // A key the game reads from the keyboard is tapped: down and up again within this frame.
+            if (!int.TryParse(line, out _) && Enum.TryParse(line, true, out KeyCode key))
+            {
+                Debug.Log($"[Host] key {key}");
+                EngineLoop.SetKey(key, true);
+                EngineLoop.SetKey(key, false);
                 return;
             }
             Debug.Log($"[Host] press {line}");

@@ -1,5 +1,5 @@
 // Stand-in for Rewired (input manager plug-in): Player, the game's view of one player's actions and controllers.
-// Button state comes from ReInput.Press (see ReInput.cs); axes read 0.
+// Button and axis state come from ReInput.Press (see ReInput.cs).
 using System;
 using System.Collections.Generic;
 
@@ -32,11 +32,8 @@ namespace Rewired
 
         public bool GetAnyButtonDown() => ReInput.AnyDown();
 
-        public float GetAxis(string actionName)
-        {
-            ReInput.Advance();
-            return 0f;
-        }
+        /// <summary>1 while the axis's action is pressed, -1 while its negative side is (see ReInput.Press), else 0.</summary>
+        public float GetAxis(string actionName) => ReInput.IsDown(actionName) ? 1f : ReInput.IsDown("-" + actionName) ? -1f : 0f;
 
         public void AddInputEventDelegate(Action<InputActionEventData> callback, UpdateLoopType updateLoop,
             InputActionEventType eventType, string actionName)

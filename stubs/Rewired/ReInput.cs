@@ -5,7 +5,8 @@
 // host types action names on its console; a test calls it directly). It may be called from any thread. On the next
 // engine frame the button reads as down for that one frame (Player.GetButtonDown / GetAnyButtonDown) and the
 // input event delegates registered for it (ButtonJustPressed / ButtonPressed, Update loop) are called; on the frame
-// after that it is up again. Axes read 0.
+// after that it is up again. An axis action reads 1 while it is pressed; "-" before its name presses its negative
+// side (a key mapped to the axis's negative direction), which reads -1.
 using System;
 using System.Collections.Generic;
 using UnityEngine;

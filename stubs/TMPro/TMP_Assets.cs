@@ -28,9 +28,12 @@ namespace TMPro
         public TMP_Character(uint unicode, TMP_FontAsset fontAsset, Glyph glyph) : this(unicode, glyph) { textAsset = fontAsset; }
     }
 
-    /// <summary>A font: face info, its character table (empty unless filled) and its fallbacks. Adds no characters of its own.</summary>
+    /// <summary>A font: face info, its material, its character table (empty unless filled) and its fallbacks. Adds no characters of its own.</summary>
     public partial class TMP_FontAsset : TMP_Asset
     {
+        /// <summary>A font asset carries its material: its atlas drawn with the distance-field shader.</summary>
+        public TMP_FontAsset() { material = new Material(Shader.Find("TextMeshPro/Distance Field")); }
+
         public FaceInfo faceInfo { get; set; } = new FaceInfo { pointSize = 90f, scale = 1f, lineHeight = 108f, ascentLine = 72f, capLine = 63f, meanLine = 45f, baseline = 0f, descentLine = -18f };
         public Texture2D atlasTexture { get; set; }
         public Texture2D[] atlasTextures => atlasTexture != null ? new[] { atlasTexture } : Array.Empty<Texture2D>();

@@ -180,12 +180,23 @@ namespace UnityEngine.EventSystems
         public virtual bool IsPointerOverGameObject(int pointerId) => false;
     }
 
-    /// <summary>The standalone module: its pointer flags are kept (a television turns them off).</summary>
+    /// <summary>The scene's input module, as Rewired's UI module: its pointer flags are kept (a television turns them off);
+    /// each frame the Rewired UI actions of player 0 move, submit or cancel the selection.</summary>
     public partial class StandaloneInputModule : BaseInputModule
     {
         public bool allowMouseInput { get; set; } = true;
         public bool allowMouseInputIfTouchSupported { get; set; } = true;
         public bool allowTouchInput { get; set; } = true;
+
+        public override void Process()
+        {
+            var player = Rewired.ReInput.players.GetPlayer(0);
+            float x = player.GetAxis("UIHorizontal"), y = player.GetAxis("UIVertical");
+            if (x != 0f) eventSystem.SendMove(x > 0f ? MoveDirection.Right : MoveDirection.Left);
+            else if (y != 0f) eventSystem.SendMove(y > 0f ? MoveDirection.Up : MoveDirection.Down);
+            if (player.GetButtonDown("UISubmit")) eventSystem.SendSubmit();
+            if (player.GetButtonDown("UICancel")) eventSystem.SendCancel();
+        }
     }
 
     /// <summary>
@@ -245,6 +256,12 @@ namespace UnityEngine.EventSystems
         {
             base.Start();
             if (m_CurrentSelected == null && m_FirstSelected != null) SetSelectedGameObject(m_FirstSelected);
+        }
+
+        /// <summary>The current event system runs its input module every frame.</summary>
+        protected virtual void Update()
+        {
+            if (current == this && currentInputModule != null && currentInputModule.isActiveAndEnabled) currentInputModule.Process();
         }
 
         public void SetSelectedGameObject(GameObject selected) => SetSelectedGameObject(selected, new BaseEventData(this));

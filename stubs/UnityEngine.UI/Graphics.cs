@@ -129,7 +129,7 @@ namespace UnityEngine.UI
         private static Material s_DefaultUI;
 
         protected static Texture2D s_WhiteTexture => s_White ??= new Texture2D(4, 4);
-        public static Material defaultGraphicMaterial => s_DefaultUI ??= new Material((Shader)null);
+        public static Material defaultGraphicMaterial => s_DefaultUI ??= new Material(Shader.Find("UI/Default"));
 
         [SerializeField] protected Material m_Material;
         [SerializeField] private Color m_Color = Color.white;

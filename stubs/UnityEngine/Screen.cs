@@ -138,7 +138,7 @@ namespace UnityEngine
     public sealed partial class QualitySettings
     {
         private static int s_Level = 0;
-        public static string[] names { get; } = { "Low", "Medium", "High", "Ultra" };
+        public static string[] names { get; } = { "Very Low", "Low", "Medium", "High" };
         public static int GetQualityLevel() => s_Level;
         public static void SetQualityLevel(int index) => SetQualityLevel(index, true);
         public static void SetQualityLevel(int index, bool applyExpensiveChanges)
