@@ -40,7 +40,7 @@ namespace Host
         {
             SceneManager.RegisterBuilder(RenraVoScene.StartingScene.ToString(), _ => Build(StartingScene));
             SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection, PlacePackBoxes));
-            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene));
+            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, ThrowParts.Place));
         }
 
         /// <summary>The selection screen's boxes: the main game's fixed box and the expansion packs beside it.</summary>

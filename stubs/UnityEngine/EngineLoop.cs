@@ -76,6 +76,7 @@ namespace UnityEngine
                     {
                         LowLevel.PlayerLoop.RunPhase(typeof(PlayerLoop.FixedUpdate));
                         SendToBehaviours("FixedUpdate");
+                        if (Physics.simulationMode == SimulationMode.FixedUpdate) Physics.Step(fdt);
                         CoroutineRunner.Run(3);
                     }
                     finally { Time.s_InFixedStep = false; }

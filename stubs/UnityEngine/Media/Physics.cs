@@ -1,4 +1,9 @@
-// Stand-in for the Unity engine: 3D physics (colliders and rigidbodies keep their settings; no simulation runs and rays hit nothing).
+// Stand-in for the Unity engine: 3D physics in its plainest form. Each fixed step (or Physics.Simulate) moves the
+// non-kinematic rigidbodies under their velocity, gravity and damping, then tests the colliders' world bounds (boxes
+// along the axes) against each other: an overlap with a trigger is a trigger contact; any other overlap that holds a
+// non-kinematic body is a collision, pushed apart along the shallowest axis, with its closing speed taken out (or
+// bounced) and friction on the rest. OnCollisionEnter / OnTriggerEnter / OnTriggerExit reach both objects (and their
+// bodies' objects) as contacts begin and end. Rays hit nothing.
 using System;
 using System.Collections.Generic;
 
@@ -41,6 +46,128 @@ namespace UnityEngine
         {
             if (step <= 0f) return;
             SimulatedSeconds += step;
+            Step(step);
+        }
+
+        internal static readonly List<Rigidbody> s_Bodies = new List<Rigidbody>();
+        internal static readonly List<Collider> s_Colliders = new List<Collider>();
+        private static Dictionary<(int, int), (Collider a, Collider b, bool trigger)> s_Touching = new Dictionary<(int, int), (Collider, Collider, bool)>();
+
+        /// <summary>One step of the simulation: bodies move, then the contacts are found, resolved and reported.</summary>
+        internal static void Step(float dt)
+        {
+            s_Bodies.RemoveAll(b => b.m_Destroyed);
+            s_Colliders.RemoveAll(c => c.m_Destroyed);
+            foreach (Rigidbody body in s_Bodies.ToArray())
+            {
+                if (body.isKinematic || !body.gameObject.activeInHierarchy) continue;
+                Vector3 v = body.linearVelocity, w = body.angularVelocity;
+                if (body.useGravity) v += gravity * dt;
+                v *= 1f / (1f + body.linearDamping * dt);
+                w *= 1f / (1f + body.angularDamping * dt);
+                RigidbodyConstraints c = body.constraints;
+                if ((c & RigidbodyConstraints.FreezePositionX) != 0) v.x = 0f;
+                if ((c & RigidbodyConstraints.FreezePositionY) != 0) v.y = 0f;
+                if ((c & RigidbodyConstraints.FreezePositionZ) != 0) v.z = 0f;
+                if ((c & RigidbodyConstraints.FreezeRotationX) != 0) w.x = 0f;
+                if ((c & RigidbodyConstraints.FreezeRotationY) != 0) w.y = 0f;
+                if ((c & RigidbodyConstraints.FreezeRotationZ) != 0) w.z = 0f;
+                w = Vector3.ClampMagnitude(w, body.maxAngularVelocity);
+                body.linearVelocity = v;
+                body.angularVelocity = w;
+                body.transform.position += v * dt;
+                if (w.sqrMagnitude > 0f) body.transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * body.transform.rotation;
+            }
+
+            var live = s_Colliders.FindAll(c => c.enabled && c.gameObject.activeInHierarchy);
+            var touching = new Dictionary<(int, int), (Collider a, Collider b, bool trigger)>();
+            var began = new List<(Collider a, Collider b, bool trigger, Vector3 relative)>();
+            for (int i = 0; i < live.Count; i++)
+            {
+                for (int j = i + 1; j < live.Count; j++)
+                {
+                    Collider a = live[i], b = live[j];
+                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
+                    if (ra == rb || (ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions) || GetIgnoreCollision(a, b)) continue;
+                    bool trigger = a.isTrigger || b.isTrigger;
+                    bool da = ra != null && !ra.isKinematic, db = rb != null && !rb.isKinematic;
+                    if (!trigger && !da && !db) continue;
+                    Bounds ba = a.bounds, bb = b.bounds;
+                    if (!ba.Intersects(bb)) continue;
+                    Vector3 relative = (ra != null ? ra.linearVelocity : Vector3.zero) - (rb != null ? rb.linearVelocity : Vector3.zero);
+                    if (!trigger) Resolve(a, b, ra, rb, da, db, ba, bb);
+                    var key = Key(a, b);
+                    touching[key] = (a, b, trigger);
+                    if (!s_Touching.ContainsKey(key)) began.Add((a, b, trigger, relative));
+                }
+            }
+            var ended = new List<(Collider a, Collider b, bool trigger)>();
+            foreach (var pair in s_Touching)
+                if (!touching.ContainsKey(pair.Key)) ended.Add(pair.Value);
+            s_Touching = touching;
+
+            foreach (var (a, b, trigger, relative) in began)
+            {
+                if (trigger)
+                {
+                    Tell(a, "OnTriggerEnter", b);
+                    Tell(b, "OnTriggerEnter", a);
+                }
+                else
+                {
+                    Vector3 point = a.bounds.ClosestPoint(b.bounds.center);
+                    Tell(a, "OnCollisionEnter", new Collision(b, relative, relative * (a.attachedRigidbody != null ? a.attachedRigidbody.mass : 1f), new[] { new ContactPoint(point, Vector3.zero, a, b, 0f) }));
+                    Tell(b, "OnCollisionEnter", new Collision(a, -relative, -relative * (b.attachedRigidbody != null ? b.attachedRigidbody.mass : 1f), new[] { new ContactPoint(point, Vector3.zero, b, a, 0f) }));
+                }
+            }
+            foreach (var (a, b, trigger) in ended)
+            {
+                if (!trigger || a == null || b == null) continue;
+                Tell(a, "OnTriggerExit", b);
+                Tell(b, "OnTriggerExit", a);
+            }
+        }
+
+        /// <summary>Pushes the overlapping pair apart along the axis of least overlap and takes out the closing speed.</summary>
+        private static void Resolve(Collider a, Collider b, Rigidbody ra, Rigidbody rb, bool da, bool db, Bounds ba, Bounds bb)
+        {
+            Vector3 d = ba.center - bb.center;
+            Vector3 overlap = ba.extents + bb.extents - new Vector3(Math.Abs(d.x), Math.Abs(d.y), Math.Abs(d.z));
+            Vector3 n;
+            float depth;
+            if (overlap.x <= overlap.y && overlap.x <= overlap.z) { n = new Vector3(d.x < 0f ? -1f : 1f, 0f, 0f); depth = overlap.x; }
+            else if (overlap.y <= overlap.z) { n = new Vector3(0f, d.y < 0f ? -1f : 1f, 0f); depth = overlap.y; }
+            else { n = new Vector3(0f, 0f, d.z < 0f ? -1f : 1f); depth = overlap.z; }
+
+            float share = da && db ? 0.5f : 1f;
+            if (da) ra.transform.position += n * (depth * share);
+            if (db) rb.transform.position -= n * (depth * share);
+
+            Vector3 va = ra != null ? ra.linearVelocity : Vector3.zero, vb = rb != null ? rb.linearVelocity : Vector3.zero;
+            float closing = Vector3.Dot(va - vb, n);
+            if (closing >= 0f) return;
+            float bounce = Math.Max(a.sharedMaterial != null ? a.sharedMaterial.bounciness : 0f, b.sharedMaterial != null ? b.sharedMaterial.bounciness : 0f);
+            float friction = ((a.sharedMaterial != null ? a.sharedMaterial.dynamicFriction : 0.6f) + (b.sharedMaterial != null ? b.sharedMaterial.dynamicFriction : 0.6f)) * 0.5f;
+            float wa = da ? 1f / Math.Max(ra.mass, 1e-6f) : 0f, wb = db ? 1f / Math.Max(rb.mass, 1e-6f) : 0f;
+            float impulse = -(1f + bounce) * closing / (wa + wb);
+            if (da) Rub(ra, va + n * (impulse * wa), n, friction);
+            if (db) Rub(rb, vb - n * (impulse * wb), n, friction);
+        }
+
+        // Friction takes its share off the sliding speed and the spin of a body in contact.
+        private static void Rub(Rigidbody body, Vector3 v, Vector3 n, float friction)
+        {
+            Vector3 along = n * Vector3.Dot(v, n);
+            body.linearVelocity = along + (v - along) * (1f - friction);
+            body.angularVelocity *= 1f - friction;
+        }
+
+        // A contact message goes to the collider's object and to its body's object.
+        private static void Tell(Collider self, string message, object other)
+        {
+            Messages.SendToObject(self.gameObject, message, other);
+            Rigidbody body = self.attachedRigidbody;
+            if (body != null && body.gameObject != self.gameObject) Messages.SendToObject(body.gameObject, message, other);
         }
 
         public static void SyncTransforms() { }
@@ -167,6 +294,8 @@ namespace UnityEngine
 
     public partial class Collider : Component
     {
+        public Collider() { Physics.s_Colliders.Add(this); }
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
@@ -246,6 +375,8 @@ namespace UnityEngine
 
     public partial class Rigidbody : Component
     {
+        public Rigidbody() { Physics.s_Bodies.Add(this); }
+
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
