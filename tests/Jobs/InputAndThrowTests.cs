@@ -1,0 +1,143 @@
+using System.Reflection;
+using Syretec;
+using Syretec.GameSelection;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests.Jobs
+{
+    // Jobs played through input and the engine's stand-ins: the selection cursor, the pause menu, the reading
+    // prompt's banner and the dart throw at the quest flyers, in scenes host/ builds as the program does.
+    public class InputAndThrowTests : System.IDisposable
+    {
+        private readonly string persistent = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobsIT-" + System.Guid.NewGuid().ToString("N"));
+
+        public InputAndThrowTests()
+        {
+            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
+            EngineLoop.Reset();
+            global::Host.Scenes.RegisterAll();
+            global::Host.Prefabs.Register();
+        }
+
+        public void Dispose()
+        {
+            EngineLoop.Reset();
+            Time.timeScale = 1f;
+            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
+            if (System.IO.Directory.Exists(persistent)) System.IO.Directory.Delete(persistent, true);
+        }
+
+        // Job 8: the Rewired horizontal axis moves the selection cursor from the main box to the labyrinth's box and
+        // back; the labyrinth's box picked, its Play starts the Lion's Labyrinth in the main scene.
+        [Fact]
+        public void AxisMovesTheCursorBoxToBoxAndPlayStartsTheLabyrinth()
+        {
+            GameSettings.HoldForTests();
+            try
+            {
+                EngineLoop.Start(RenraVoScene.GameSelection.ToString(), typeof(RenraVoScene).Assembly);
+                // The input handler, kept from the start scene.
+                Object.DontDestroyOnLoad(new GameObject("RewiredInputHandler").AddComponent<RewiredInputHandler>().gameObject);
+                var menu = Object.FindFirstObjectByType<MainMenuController>();
+                var pick = (PackBoxPickFlow)Field(menu, "pick");
+                Run(() => !(bool)Field(menu, "isAnimating"), 5f);
+                Assert.Equal("RenraVo", menu.focusedTarget.id);
+
+                // One step a press, once the menu's cooldown since the last step has run out.
+                foreach (var (action, box) in new[] { ("UIHorizontal", "LionsLabyrinth"), ("-UIHorizontal", "RenraVo"), ("UIHorizontal", "LionsLabyrinth") })
+                {
+                    for (float t = 0f; t < menu.inputCooldown; t += 0.02f) EngineLoop.Tick(0.02f);
+                    Rewired.ReInput.Press(action);
+                    Run(() => menu.focusedTarget.id == box, 1f);
+                }
+
+                Rewired.ReInput.Press("UISubmit");
+                Run(() => pick.ShowingBack, 10f);
+                pick.Menu.Play.onClick.Invoke();
+                Assert.Equal("LionsLabyrinth", GameManager.SelectedGamePackId);
+                Run(() => SceneManager.GetSceneByName(RenraVoScene.MainScene.ToString()).isLoaded, 20f);
+                Run(() => Object.FindFirstObjectByType<GameManager>()?.IsDlcPack == true, 5f);
+            }
+            finally
+            {
+                GameSettings.ReleaseForTests();
+            }
+        }
+
+        // Job 74: in a phase, Escape opens the pause menu (game time stops) and Escape again closes it.
+        [Fact]
+        public void EscapeOpensAndClosesThePauseMenuInAPhase()
+        {
+            EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
+            var gm = Object.FindFirstObjectByType<GameManager>();
+            var ui = Object.FindFirstObjectByType<GameUIManager>();
+            Run(() => true, 0.2f);
+            typeof(GameManager).GetProperty(nameof(GameManager.currentState)).SetValue(gm, GameState.Voting);
+
+            Tap(KeyCode.Escape);
+            Run(() => ui.pauseMenu != null && ui.pauseMenu.showingMenu, 5f);
+            Assert.Equal(0f, Time.timeScale);
+            Tap(KeyCode.Escape);
+            Run(() => !ui.pauseMenu.showingMenu, 5f);
+            Assert.Equal(1f, Time.timeScale);
+        }
+
+        // Job 36: the reading prompt's banner shows the narration (its fonts carry their materials).
+        [Fact]
+        public void ReadingPromptBannerShowsTheNarration()
+        {
+            EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
+            var prompt = Object.FindFirstObjectByType<PromptUIHandler>(FindObjectsInactive.Include);
+            Run(() => true, 0.2f);
+
+            prompt.Show("The miller begs you to find his son.", false);
+            Run(() => prompt.IsVisible, 2f);
+            Assert.Equal("The miller begs you to find his son.", prompt.GetText());
+        }
+
+        // Job 35: a dart flicked left, straight or right flies under gravity to the flyer it is aimed at and
+        // reports that flyer's index.
+        [Fact]
+        public void ThrownDartHitsTheFlyerItIsAimedAt()
+        {
+            EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
+            var launcher = DartLauncher.FindInLoadedScene();
+            launcher.PreSpawnDarts(3);
+            int[] hits = { -1, -1, -1 };
+            float[] angles = { -60f, 0f, 60f };
+            for (int i = 0; i < angles.Length; i++)
+            {
+                int dart = i;
+                launcher.LaunchDart(default, angles[i], 900f, "p" + i, (d, flyer) => hits[dart] = flyer.FlyerIndex);
+                Run(() => hits[dart] >= 0, 3f);
+            }
+
+            Assert.Equal(new[] { 0, 1, 2 }, hits);
+        }
+
+        private static object Field(object target, string name) =>
+            target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+
+        // A key tapped as the console does: down and up within one frame.
+        private static void Tap(KeyCode key)
+        {
+            EngineLoop.SetKey(key, true);
+            EngineLoop.SetKey(key, false);
+            EngineLoop.Tick(0.02f);
+        }
+
+        // Frames of 20 ms (the fixed step), each after a short real pause so work handed to other threads can land.
+        private static void Run(System.Func<bool> until, float seconds)
+        {
+            for (float t = 0f; !until() && t < seconds; t += 0.02f)
+            {
+                EngineLoop.Tick(0.02f);
+                System.Threading.Thread.Sleep(1);
+            }
+
+            Assert.True(until());
+        }
+    }
+}
