@@ -117,6 +117,29 @@ namespace Tests.Jobs
             Assert.Equal(new[] { 0, 1, 2 }, hits);
         }
 
+        // Job 41: a skill-check die, thrown as the skill check throws it, falls, rolls to rest on the floor and reports
+        // the face on top; throws of different strength come to rest on different faces.
+        [Fact]
+        public void ThrownDieRestsAndReportsTheFaceOnTop()
+        {
+            EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
+            Random.InitState(41);
+            var faces = new System.Collections.Generic.HashSet<int>();
+            for (int i = 0; i < 4; i++)
+            {
+                int face = 0;
+                var dice = ObjectLauncherManager.LaunchDiceNonDeterministic(new[] { DiceType.D20 }, requestedThrowVelocity: new Vector3(i, 0f, 10f + 5f * i),
+                    onDiceCameToRest: (die, value) => face = value);
+                Run(() => face > 0, 5f);
+                Assert.Equal(dice[0].ReadTopFace(), face);
+                Assert.True(dice[0].transform.position.y < 0f);
+                faces.Add(face);
+                ObjectLauncherManager.FadeOutAndClearAllDice(0f);
+            }
+
+            Assert.True(faces.Count > 1);
+        }
+
         private static object Field(object target, string name) =>
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
