@@ -14,7 +14,7 @@ using Xunit;
 
 namespace Tests.Jobs
 {
-    /// <summary>Jobs 2, 23 and 29: the Steam relaunch, the player Game-Master seat and the Twitch link.</summary>
+    /// <summary>Jobs 2, 23, 29 and 50: the Steam relaunch, the player Game-Master seat, the Twitch link and the quest reward.</summary>
     public class SteamServerTwitchTests
     {
         // Job 2: launched by Steam under another app id (here the demo's, in the full build), the game relaunches through Steam and quits.
@@ -110,32 +110,59 @@ namespace Tests.Jobs
             await task;
         }
 
-        // Job 29: the Twitch row's service, signed in through Steam: a device code, the user enters it on Twitch, the link is stored; then unlinked.
-        [Fact]
-        public async Task TwitchLinksOnceTheCodeIsEnteredAndUnlinks()
+        /// <summary>The server stand-in, the game's config pointed at it, and the host signed in through Steam as at boot.</summary>
+        private sealed class SignedInHost : IDisposable
         {
-            using var server = FirebaseServer.StandInServer.Start(0);
-            string assets = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs29-" + Guid.NewGuid().ToString("N"));
-            System.IO.Directory.CreateDirectory(assets);
-            System.IO.File.WriteAllText(System.IO.Path.Combine(assets, "google-services-desktop.json"),
-                System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"))
-                    .Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
-            string oldAssets = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
-            string oldPersistent = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
-            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
-            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", assets);
-            // As host/ points it: Twitch's host goes to the stand-in beside the server.
-            Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", "id.twitch.tv=" + server.BaseUrl + "/twitch");
-            GameSettings.HoldForTests();
-            EngineLoop.Reset();
-            FirebaseRestAuth.SetDefault(null);
-            try
+            public readonly FirebaseServer.Server Server = FirebaseServer.StandInServer.Start(0);
+            private readonly string assets = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "jobs-host-" + Guid.NewGuid().ToString("N"));
+            private readonly string oldAssets = Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+            private readonly string oldPersistent = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+
+            public SignedInHost()
+            {
+                System.IO.Directory.CreateDirectory(assets);
+                System.IO.File.WriteAllText(System.IO.Path.Combine(assets, "google-services-desktop.json"),
+                    System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"))
+                        .Replace("127.0.0.1:9400", "127.0.0.1:" + Server.Port));
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", assets);
+                GameSettings.HoldForTests();
+                EngineLoop.Reset();
+                FirebaseRestAuth.SetDefault(null);
+            }
+
+            public async Task SignIn()
             {
                 typeof(SteamManager).GetMethod("InitOnPlayMode", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
                 var steam = new GameObject("SteamManager");
                 steam.AddComponent<SteamManager>();
                 steam.AddComponent<MelsaVik.Steam.SteamAuthHandler>();
                 Assert.True(await FramesOf(MelsaVik.Steam.FirebaseSessionRecovery.EnsureHostSignedInAsync()));
+            }
+
+            public void Dispose()
+            {
+                FirebaseRestAuth.Default.SignOut();
+                FirebaseRestAuth.SetDefault(null);
+                EngineLoop.Reset();
+                GameSettings.ReleaseForTests();
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", oldAssets);
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPersistent);
+                Server.Dispose();
+                try { System.IO.Directory.Delete(assets, true); } catch (System.IO.IOException) { }
+            }
+        }
+
+        // Job 29: the Twitch row's service, signed in through Steam: a device code, the user enters it on Twitch, the link is stored; then unlinked.
+        [Fact]
+        public async Task TwitchLinksOnceTheCodeIsEnteredAndUnlinks()
+        {
+            using var host = new SignedInHost();
+            // As host/ points it: Twitch's host goes to the stand-in beside the server.
+            Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", "id.twitch.tv=" + host.Server.BaseUrl + "/twitch");
+            try
+            {
+                await host.SignIn();
                 string uid = FirebaseRestAuth.Default.UserId;
 
                 // As TwitchLink.Default, with Twitch's 5 s poll interval shortened.
@@ -155,30 +182,48 @@ namespace Tests.Jobs
                 // The user enters the code on Twitch.
                 using (var browser = new HttpClient())
                 {
-                    var entered = await browser.PostAsync(server.BaseUrl + "/twitch/activate", new FormUrlEncodedContent(
+                    var entered = await browser.PostAsync(host.Server.BaseUrl + "/twitch/activate", new FormUrlEncodedContent(
                         new Dictionary<string, string> { ["user_code"] = link.UserCode, ["login"] = "ada_streams" }));
                     Assert.True(entered.IsSuccessStatusCode);
                 }
                 await Frames(connect);
                 Assert.Equal(TwitchLinkState.Connected, link.State);
                 Assert.Equal("ada_streams", link.Login);
-                Assert.Equal("ada_streams", (string)server.Get("twitchLinks/" + uid + "/login"));
+                Assert.Equal("ada_streams", (string)host.Server.Get("twitchLinks/" + uid + "/login"));
 
                 await Frames(link.ActivateAsync());
                 Assert.Equal(TwitchLinkState.Disconnected, link.State);
-                Assert.Null(server.Get("twitchLinks/" + uid));
+                Assert.Null(host.Server.Get("twitchLinks/" + uid));
             }
             finally
             {
-                FirebaseRestAuth.Default.SignOut();
-                FirebaseRestAuth.SetDefault(null);
-                EngineLoop.Reset();
-                GameSettings.ReleaseForTests();
                 Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", null);
-                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", oldAssets);
-                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", oldPersistent);
-                try { System.IO.Directory.Delete(assets, true); } catch (System.IO.IOException) { }
             }
+        }
+
+        private static System.Collections.IEnumerator Nothing() { yield break; }
+
+        // Job 50: a won quest earns an item drawn from the shipped catalog; the server grants it to the room's players and the phones are told who holds it.
+        [Fact]
+        public async Task WonQuestRewardIsGrantedToThePlayersAndAnnounced()
+        {
+            using var host = new SignedInHost();
+            await host.SignIn();
+            var items = ItemCatalog.ParseItems(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory,
+                "Data", "StreamingAssets", "Crossplatform", "items", "items.json")));
+            var players = new Dictionary<string, Player> { ["p1"] = new Player("p1", "Ada"), ["p2"] = new Player("p2", "Bo") };
+            var published = new List<Dictionary<string, object>>();
+            var grants = new UnlockGrantsClient(FirebaseFunctionsCommunicator.CreateDefault());
+            var reward = new QuestRewardBeat(() => grants, published.Add, () => "ROOM", () => players,
+                lines => Nothing(), content => Nothing(), () => items);
+
+            Assert.True(QuestRewardBeat.Applies(QuestState.Success, steamDemoLabyrinthRun: false));
+            for (var run = reward.Run(null, null, earned: true); run.MoveNext();) { }
+            await Frames(Task.Run(async () => { while (published.Count == 0) await Task.Delay(10); }));
+
+            var notice = (Dictionary<string, object>)published[0][QuestRewardBeat.NoticeKey];
+            Assert.Contains(items, item => item.id == (string)notice["itemId"]);
+            Assert.Equal(new object[] { "p1", "p2" }, (List<object>)notice["playerIds"]);
         }
 
         private static async Task<T> FramesOf<T>(Task<T> task)
