@@ -112,25 +112,34 @@ namespace Tests.Jobs
             Assert.False(grid.ValidateMove("p1", 1, 0));
         }
 
-        // Job 62 (Monty Hall room): the first pick opens every other door but one, which hides the exit when the
-        // pick was wrong; picks during the reveal are ignored, and switching to the door left shut wins.
+        // Job 62 (Monty Hall room): the shipped first chamber has three doors and stairs back to the lobby; the first
+        // pick opens every other door but one, which hides the exit when the pick was wrong; picks during the reveal
+        // are ignored, and switching to the door left shut wins; the onward stairs wait hidden behind it.
         [Fact]
         public void MontyHallFirstWrongPickLeavesTheExitShutAndSwitchingWins()
         {
-            var logic = MontyHallRoomLogic.CreateDeterministic(MontyHallRoomVariant.First(), 4, "seed-room-7");
-            int wrong = (logic.ExitDoorIndex + 1) % 4;
+            RoomData chamber = MontyHallRoomBehavior.BuildDetachedRooms("lobby")[0];
+            var behavior = new MontyHallRoomBehavior(MontyHallRoomVariant.First());
+            behavior.ConfigureRoom(chamber);
+            var logic = behavior.Logic;
+            Assert.Equal(3, logic.DoorCount);
+            Assert.Equal("lobby", chamber.GetObject(MontyHallRoomLogic.ReturnStairsId).leadsTo);
+            int wrong = (logic.ExitDoorIndex + 1) % 3;
 
             var first = logic.HandleDoorChoice(wrong);
             Assert.Equal(MontyHallRoomLogic.MontyChoiceKind.FirstChoice, first.Kind);
-            Assert.Equal(2, first.RevealDoorIndices.Count);
-            Assert.DoesNotContain(logic.ExitDoorIndex, first.RevealDoorIndices);
-            Assert.DoesNotContain(wrong, first.RevealDoorIndices);
+            int revealed = Assert.Single(first.RevealDoorIndices);
+            Assert.NotEqual(logic.ExitDoorIndex, revealed);
+            Assert.NotEqual(wrong, revealed);
             Assert.Equal(MontyHallRoomLogic.MontyChoiceKind.Ignored, logic.HandleDoorChoice(logic.ExitDoorIndex).Kind);
 
             logic.FinishReveal();
-            Assert.Equal(MontyHallRoomLogic.MontyChoiceKind.Ignored, logic.HandleDoorChoice(first.RevealDoorIndices[0]).Kind);
+            Assert.Equal(MontyHallRoomLogic.MontyChoiceKind.Ignored, logic.HandleDoorChoice(revealed).Kind);
             Assert.Equal(MontyHallRoomLogic.MontyChoiceKind.FinalCorrect, logic.HandleDoorChoice(logic.ExitDoorIndex).Kind);
             Assert.Equal(MontyHallRoomLogic.MontyPhase.Resolved, logic.Phase);
+            RoomObject onward = chamber.GetObject(MontyHallRoomLogic.OnwardStairsId);
+            Assert.True(onward.hidden);
+            Assert.Equal("lobby_monty_second", onward.leadsTo);
         }
 
         // Job 57: a hero's adjacent strike damages the goblin beside it; a downed goblin is no target for the hero,
@@ -216,9 +225,9 @@ namespace Tests.Jobs
             }
         }
 
-        // Job 60: a phone's purchase intent beside Bram's stall takes one from his stock, charges the price and
-        // adds the item where phones read inventories; selling it back pays half the price; a buyer not beside
-        // the stall is refused.
+        // Job 60: in Bram's shop built from the shipped catalogs, a phone's purchase intent beside Bram takes one from
+        // his stock, charges the price and adds the item where phones read inventories; selling it back pays half the
+        // price (at least one); a buyer not beside him is refused.
         [Fact]
         public void MerchantPurchaseAndSellIntentsMoveStockGoldAndInventory()
         {
@@ -239,13 +248,13 @@ namespace Tests.Jobs
                 room.SetValue("", RoomSessionReset.Build("ABCD", 6, "LionsLabyrinth", "host-uid", null, players)).Wait();
                 backend.DrainUntilQuiet();
 
+                var shop = new RoomData { roomId = "bram", grid = new GridDimensions { width = 16, height = 9 } };
+                new MerchantBramRoomBehavior().ConfigureRoom(shop);
                 var gridManager = new GameObject("Grid").AddComponent<GridManager>();
-                gridManager.LoadRoomFromDataLocal(new RoomData { roomId = "bram", grid = new GridDimensions { width = 4, height = 1 } });
-                var stall = new RoomObjectState { Id = "bram", Type = "npc", Pos = new[] { 1, 0 }, Merchant = true,
-                    Items = new Dictionary<string, int> { ["Torch"] = 2 } };
-                gridManager.Logic.SetObject(stall);
-                gridManager.Logic.SetPlayerPosition("p1", 0, 0, "E");
-                gridManager.Logic.SetPlayerPosition("p2", 3, 0, "W");
+                gridManager.LoadRoomFromDataLocal(shop);
+                var bram = shop.GetObject(MerchantBramRoomBehavior.BramId);
+                gridManager.Logic.SetPlayerPosition("p1", bram.pos[0], bram.pos[1] - 1, "N");
+                gridManager.Logic.SetPlayerPosition("p2", 15, 0, "W");
                 var merchant = new GridMerchantCoordinator(gridManager, grid);
 
                 var inventory = new PlayerInventoryService();
@@ -254,7 +263,7 @@ namespace Tests.Jobs
                 resolver = new SubmissionResolver(room);
                 resolver.Configure(new EconomyDeps
                 {
-                    ItemLookup = id => id == "Torch" ? new Item { id = "Torch", cost = 4 } : null,
+                    ItemLookup = ItemCatalog.Get,
                     PlayerInventoryCounts = inventory.GetCount,
                     SyncPurchasedItem = (pid, iid, party) => inventory.Add(pid, iid, 1, false),
                     SyncSpentItem = (pid, iid) => inventory.Remove(pid, iid, 1, false),
@@ -269,21 +278,23 @@ namespace Tests.Jobs
                 };
                 resolver.Start();
 
-                Intent("p1", "-a1", "purchase", new Dictionary<string, object> { ["itemId"] = "Torch", ["merchantId"] = "bram" });
-                Intent("p2", "-b1", "purchase", new Dictionary<string, object> { ["itemId"] = "Torch", ["merchantId"] = "bram" });
+                Intent("p2", "-b1", "purchase", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
                 Settle(() => backend.Db.Get("games/ABCD/intentResults/p2/-b1") != null);
-
-                Assert.Equal(true, backend.Db.Get("games/ABCD/intentResults/p1/-a1/ok"));
-                Assert.Equal(1L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Torch")));
-                Assert.Equal(6L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
                 Assert.Equal(false, backend.Db.Get("games/ABCD/intentResults/p2/-b1/ok"));
-                Assert.Equal(1, merchant.StockCount("bram", "Torch"));
+                Assert.Equal(1, merchant.StockCount(bram.id, "RevivalPotion"));
 
-                Intent("p1", "-a2", "sell", new Dictionary<string, object> { ["itemId"] = "Torch", ["merchantId"] = "bram" });
+                Intent("p1", "-a1", "purchase", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
+                Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a1") != null);
+                Assert.Equal(true, backend.Db.Get("games/ABCD/intentResults/p1/-a1/ok"));
+                Assert.Equal(1L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/RevivalPotion")));
+                Assert.Equal(9L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
+                Assert.Equal(0, merchant.StockCount(bram.id, "RevivalPotion"));
+
+                Intent("p1", "-a2", "sell", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
                 Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a2") != null);
                 Assert.Equal(true, backend.Db.Get("games/ABCD/intentResults/p1/-a2/ok"));
-                Assert.Equal(8L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
-                Assert.Equal(2, merchant.StockCount("bram", "Torch"));
+                Assert.Equal(10L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
+                Assert.Equal(1, merchant.StockCount(bram.id, "RevivalPotion"));
             }
             finally
             {

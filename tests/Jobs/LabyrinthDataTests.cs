@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Syretec;
+using UnityEngine;
+using Xunit;
+
+namespace Tests.Jobs
+{
+    public class LabyrinthDataTests
+    {
+        // Job 70: a phone creates a room from each starter template the editor offers; each draft is a copy of the
+        // shipped room, listed as valid.
+        [Fact]
+        public void RoomEditorCreatesAValidDraftFromEachStarterTemplate()
+        {
+            string persistent = Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(Path.GetTempPath(), "lab70-" + Guid.NewGuid().ToString("N")));
+            EngineLoop.Reset();
+            RoomAuthoringService.ResetInstance();
+            Dictionary<string, object> state = null;
+            var bridge = new RoomEditorHostBridge(RoomAuthoringService.Instance,
+                (path, value) => { state = (Dictionary<string, object>)value; return System.Threading.Tasks.Task.CompletedTask; });
+            try
+            {
+                bridge.Refresh(true);
+                foreach (var template in UserRoomTemplates.Starters)
+                {
+                    bridge.HandleCommand("phone1", new Dictionary<string, object>
+                    {
+                        ["action"] = "create", ["nonce"] = template.TemplateRoomId, ["templateRoomId"] = template.TemplateRoomId,
+                    });
+                    Assert.Equal(true, ((Dictionary<string, object>)state["lastResult"])["ok"]);
+                }
+
+                var drafts = (List<object>)state["drafts"];
+                Assert.Equal(UserRoomTemplates.Starters.Count, drafts.Count);
+                Assert.All(drafts, d => Assert.Equal(true, ((Dictionary<string, object>)d)["valid"]));
+            }
+            finally
+            {
+                bridge.Dispose();
+                RoomAuthoringService.ResetInstance();
+                EngineLoop.Reset();
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
+            }
+        }
+    }
+}
