@@ -19,6 +19,7 @@ namespace Tests.Jobs
             EngineLoop.Reset();
             RoomAuthoringService.ResetInstance();
             Dictionary<string, object> state = null;
+            var created = new List<string>();
             var bridge = new RoomEditorHostBridge(RoomAuthoringService.Instance,
                 (path, value) => { state = (Dictionary<string, object>)value; return System.Threading.Tasks.Task.CompletedTask; });
             try
@@ -30,16 +31,20 @@ namespace Tests.Jobs
                     {
                         ["action"] = "create", ["nonce"] = template.TemplateRoomId, ["templateRoomId"] = template.TemplateRoomId,
                     });
-                    Assert.Equal(true, ((Dictionary<string, object>)state["lastResult"])["ok"]);
+                    var result = (Dictionary<string, object>)state["lastResult"];
+                    Assert.Equal(true, result["ok"]);
+                    created.Add((string)result["roomId"]);
                 }
 
-                var drafts = (List<object>)state["drafts"];
+                var drafts = ((List<object>)state["drafts"]).ConvertAll(d => (Dictionary<string, object>)d)
+                    .FindAll(d => created.Contains((string)d["roomId"]));
                 Assert.Equal(UserRoomTemplates.Starters.Count, drafts.Count);
-                Assert.All(drafts, d => Assert.Equal(true, ((Dictionary<string, object>)d)["valid"]));
+                Assert.All(drafts, d => Assert.Equal(true, d["valid"]));
             }
             finally
             {
                 bridge.Dispose();
+                created.ForEach(RoomAuthoringService.Instance.DeleteDraft);
                 RoomAuthoringService.ResetInstance();
                 EngineLoop.Reset();
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
