@@ -48,6 +48,7 @@ namespace Tests.Host
                 }
                 return until();
             }
+            GameManager game = null;
             try
             {
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
@@ -62,7 +63,6 @@ namespace Tests.Host
                 typed.Enqueue("UISubmit");
                 Frames(() => false, 2);
                 typed.Enqueue("Play");
-                GameManager game = null;
                 Assert.True(Frames(() => (game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null && game.currentState == GameState.PreGame));
                 Frames(() => false, 2);
                 typed.Enqueue("Play");
@@ -93,6 +93,10 @@ namespace Tests.Host
             }
             finally
             {
+                // The game deletes its room as it goes (GameManager.OnDestroy): that runs in frames, as in the program.
+                string room = game != null ? "games/" + game.GameCode : null;
+                if (game != null) UnityEngine.Object.Destroy(game.gameObject);
+                Frames(() => room == null || server.Get(room) == null, 5);
                 EngineLoop.Reset();
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);

@@ -25,6 +25,7 @@ namespace Tests.Jobs
         {
             EngineLoop.Reset();
             Time.timeScale = 1f;
+            GameManager.SelectedGamePackId = null;
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
             if (System.IO.Directory.Exists(persistent)) System.IO.Directory.Delete(persistent, true);
         }
