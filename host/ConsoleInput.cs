@@ -15,11 +15,10 @@ namespace Host
         public static void Apply(string line)
         {
             // The selected one when it matches, else the newest (instance ids count down): a menu made from a prefab is newer than the prefab.
-            // A click reaches what is shown (no canvas above it is off): buttons and whatever else takes one (a seat, IPointerClickHandler).
+            // A click reaches buttons and whatever else takes one (a seat, IPointerClickHandler).
             GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             MonoBehaviour target = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
-                .Where(c => c is IPointerClickHandler && c.isActiveAndEnabled && (!(c is Selectable s) || s.interactable)
-                    && c.GetComponentsInParent<Canvas>().All(canvas => canvas.enabled))
+                .Where(c => c is IPointerClickHandler && c.isActiveAndEnabled && (!(c is Selectable s) || s.interactable))
                 .OrderBy(c => c.gameObject == selected ? 0 : 1).ThenBy(c => c.GetInstanceID())
                 .FirstOrDefault(c => Matches(c.gameObject.name, line)
                     || c.GetComponentsInChildren<TMP_Text>().Any(t => Matches(t.text, line)));

@@ -17,6 +17,8 @@ namespace Tests.Jobs
         {
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
             EngineLoop.Reset();
+            // Menus load fresh: a reset destroyed the prefabs an earlier test loaded.
+            AddressablePrefabService.Instance.ReleaseAll();
             global::Host.Scenes.RegisterAll();
             global::Host.Prefabs.Register();
         }
@@ -24,6 +26,7 @@ namespace Tests.Jobs
         public void Dispose()
         {
             EngineLoop.Reset();
+            AddressablePrefabService.Instance.ReleaseAll();
             Time.timeScale = 1f;
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
             if (System.IO.Directory.Exists(persistent)) System.IO.Directory.Delete(persistent, true);
@@ -73,7 +76,7 @@ namespace Tests.Jobs
             EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
             var gm = Object.FindFirstObjectByType<GameManager>();
             var ui = Object.FindFirstObjectByType<GameUIManager>();
-            Run(() => true, 0.2f);
+            Run(() => Time.frameCount > 2, 1f); // the scene has started (GameManager.Start)
             typeof(GameManager).GetProperty(nameof(GameManager.currentState)).SetValue(gm, GameState.Voting);
 
             Tap(KeyCode.Escape);
