@@ -79,16 +79,17 @@ namespace UnityEngine
                 if (w.sqrMagnitude > 0f) body.transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w.normalized) * body.transform.rotation;
             }
 
-            var live = s_Colliders.FindAll(c => c.enabled && c.gameObject.activeInHierarchy);
+            var live = s_Colliders.FindAll(c => c.enabled && c.gameObject.activeInHierarchy).ConvertAll(c => (collider: c, body: c.attachedRigidbody));
             var touching = new Dictionary<(int, int), (Collider a, Collider b, bool trigger)>();
             var began = new List<(Collider a, Collider b, bool trigger, Vector3 relative)>();
             for (int i = 0; i < live.Count; i++)
             {
                 for (int j = i + 1; j < live.Count; j++)
                 {
-                    Collider a = live[i], b = live[j];
-                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
-                    if (ra == rb || (ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions) || GetIgnoreCollision(a, b)) continue;
+                    var (a, ra) = live[i];
+                    var (b, rb) = live[j];
+                    // Two parts of one body (or two without one) never meet.
+                    if (ReferenceEquals(ra, rb) || (ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions) || GetIgnoreCollision(a, b)) continue;
                     bool trigger = a.isTrigger || b.isTrigger;
                     bool da = ra != null && !ra.isKinematic, db = rb != null && !rb.isKinematic;
                     if (!trigger && !da && !db) continue;
