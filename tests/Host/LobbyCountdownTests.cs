@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using FirebaseServer;
@@ -53,18 +54,22 @@ namespace Tests.Host
             {
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 EngineLoop.Reset();
+                Syretec.AddressablePrefabService.Instance.ReleaseAll();
                 global::Host.Scenes.RegisterAll();
                 global::Host.Prefabs.Register();
                 global::Host.Program.ApplyInFrame(typed);
                 EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
 
                 Assert.True(Frames(() => !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60));
-                Frames(() => false, 2);
+                var selection = UnityEngine.Object.FindFirstObjectByType<MainMenuController>();
+                object Field(string name) => typeof(MainMenuController).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(selection);
+                Assert.True(Frames(() => !(bool)Field("isAnimating")));
                 typed.Enqueue("UISubmit");
-                Frames(() => false, 2);
+                Assert.True(Frames(() => ((Syretec.GameSelection.PackBoxPickFlow)Field("pick")).ShowingBack));
                 typed.Enqueue("Play");
-                Assert.True(Frames(() => (game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null && game.currentState == GameState.PreGame));
-                Frames(() => false, 2);
+                // The pre-game menu is up: its Play creates the room.
+                Assert.True(Frames(() => (game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null
+                    && UnityEngine.Object.FindObjectsByType<LobbyMenu>(FindObjectsSortMode.None).Any(menu => menu.PlayButton.activeInHierarchy)));
                 typed.Enqueue("Play");
                 Assert.True(Frames(() => game.currentState == GameState.Lobby && !string.IsNullOrEmpty(game.GameCode)));
 
