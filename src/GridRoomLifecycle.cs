@@ -833,6 +833,8 @@ public class GridRoomLifecycle : IGridRoomLoader
 
         // Wire the player-step-on trigger to the outcome router.
         playerController.OnPlayerSteppedOnTrigger = outcomeRouter.HandlePlayerSteppedOnTrigger;
+        // Apply an improvised action's result (its object changes are already applied).
+        playerController.OnImproviseResolved = HandleImproviseResolved;
 
         // Perception — hidden-entity spot-check.
         sessionControllers.InitializePerception(gridManager.CurrentRoom);
@@ -1330,6 +1332,33 @@ public class GridRoomLifecycle : IGridRoomLoader
                 portalCoordinator?.OnRoomLoaded(game.DlcGameManager?.CurrentSectionId);
                 randomEncounterCoordinator?.OnRoomEntered(activeBehavior);
             });
+    }
+
+    /// <summary>
+    /// Shows an improvised action's narration and applies what its result calls for: reveals,
+    /// new objects, a skill check and combat.
+    /// </summary>
+    private void HandleImproviseResolved(string playerId, GridImproviseResult result)
+    {
+        dialogueManager.ShowSystemLine(result.narration);
+        foreach (string objectId in result.stateChanges?.reveals ?? new List<string>())
+        {
+            _ = gridManager.RoomObjects.RevealHiddenObjectAsync(objectId);
+        }
+        foreach (GridImproviseNewObject added in result.stateChanges?.newObjects ?? new List<GridImproviseNewObject>())
+        {
+            _ = gridManager.RoomObjects.SpawnAuthoredObjectAsync(ObjectTemplateCatalog.Instance.Instantiate(added.type, added.id, added.pos));
+        }
+        Skill? skill = result.skillCheck?.GetSkillEnum();
+        if (skill.HasValue)
+        {
+            GridSkillCheckManager.ResolveAndPresentForPlayer(playerId, game, gridManager, skill.Value, result.skillCheck.difficultyClass, true,
+                riggedFaces: result.skillCheck.faces);
+        }
+        foreach (DialogueCombatEnemy enemy in result.triggersCombat ?? new List<DialogueCombatEnemy>())
+        {
+            combatCoordinator?.HandleStartCombatOutcome(playerId, enemy.id);
+        }
     }
 
     /// <summary>
