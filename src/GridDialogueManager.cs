@@ -457,7 +457,7 @@ public class GridDialogueManager
 		{
 			List<string> allowed = new List<string> { interactingPlayerId };
 			yield return SetAllowedSubmitters(allowed);
-			game.SetGameState(GameState.SubmittingAnswers);
+			StartReplyRound(session, npcName, initialLine);
 		}
 		else
 		{
@@ -553,7 +553,7 @@ public class GridDialogueManager
 			}
 			else
 			{
-				game.SetGameState(GameState.SubmittingAnswers);
+				StartReplyRound(session, npcName, fallbackLine);
 			}
 			yield break;
 		}
@@ -577,7 +577,7 @@ public class GridDialogueManager
 			case "ContinueDialogue":
 				DisplayNpcLine(session, npcName, narration);
 				yield return new WaitForSeconds(2f);
-				game.SetGameState(GameState.SubmittingAnswers);
+				StartReplyRound(session, npcName, narration);
 				break;
 			case "EndDialogue":
 				DisplayNpcLine(session, npcName, narration);
@@ -603,6 +603,22 @@ public class GridDialogueManager
 				EndDialogue();
 				break;
 		}
+	}
+
+	// The player's free-text reply is collected by the grid's answer round, which returns to the
+	// grid; the reply then goes to the NPC. No reply ends the dialogue.
+	private void StartReplyRound(DialogueSession session, string npcName, string line)
+	{
+		game.GridAnswerRound.StartCollectRound(game, SpeakerLine(npcName, line), answers =>
+		{
+			Answer reply = answers.Find(answer => answer.PlayerId == session.PlayerId);
+			if (reply == null)
+			{
+				EndDialogue();
+				return;
+			}
+			game.StartCoroutine(ProcessPlayerResponse(session.PlayerId, reply.Content));
+		});
 	}
 
 	private string PrepareBlockedNpcReply(DialogueSession session, string npcName, ContentBlockedException blocked)
