@@ -36,7 +36,7 @@ namespace Syretec.Labyrinth
         public const string KeyItemSuffix = "Key";
         public const int LockpickDc = 10;
 
-        /// <summary>The cells of a side's doorway on the masonry ring (north and south are two wide).</summary>
+        /// <summary>The cells of a side's doorway on the masonry ring (two wide on every side).</summary>
         public static IReadOnlyList<(int X, int Y)> DoorwayCells(Direction side)
         {
             int midX = Width / 2;
@@ -45,8 +45,8 @@ namespace Syretec.Labyrinth
             {
                 case Direction.North: return new[] { (midX - 1, Height - 1), (midX, Height - 1) };
                 case Direction.South: return new[] { (midX - 1, 0), (midX, 0) };
-                case Direction.East: return new[] { (Width - 1, midY) };
-                default: return new[] { (0, midY) };
+                case Direction.East: return new[] { (Width - 1, midY - 1), (Width - 1, midY) };
+                default: return new[] { (0, midY - 1), (0, midY) };
             }
         }
 
@@ -117,14 +117,14 @@ namespace Syretec.Labyrinth
                 var doorway = DoorwayCells(side);
                 foreach (var cell in doorway) open.Add(cell);
                 var first = doorway[0];
-                bool wide = side == Direction.North || side == Direction.South;
+                bool horizontal = side == Direction.North || side == Direction.South;
                 // The exit pad lies in the doorway; leaving needs the party to stand on it.
                 room.objects.Add(new RoomObject
                 {
                     id = ExitIdPrefix + side.ToString().ToLowerInvariant(),
                     type = "exit",
                     pos = new[] { first.X, first.Y },
-                    size = wide ? new[] { 2, 1 } : new[] { 1, 1 },
+                    size = horizontal ? new[] { 2, 1 } : new[] { 1, 2 },
                     facing = FacingOf(side),
                     leadsTo = exit.TargetSectionId,
                     hidden = exit.Hidden,
@@ -135,7 +135,7 @@ namespace Syretec.Labyrinth
                 {
                     var doorCells = DoorCells(side);
                     foreach (var cell in doorCells) reserved.Add(cell);
-                    room.objects.Add(Door(side, exit, doorCells[0], wide));
+                    room.objects.Add(Door(side, exit, doorCells[0], horizontal));
                 }
                 doors.Add(new DoorVisualDescriptor(side, exit.DoorType, exit.Color, exit.TargetSectionId));
 
@@ -259,7 +259,7 @@ namespace Syretec.Labyrinth
         /// in the party's packs, an uncoloured one is picked (a manual lockpicking check), and a
         /// seal lock opens with the run's required seals.
         /// </summary>
-        internal static RoomObject Door(Direction side, DungeonExit exit, (int X, int Y) cell, bool wide)
+        internal static RoomObject Door(Direction side, DungeonExit exit, (int X, int Y) cell, bool horizontal)
         {
             var actions = new List<RoomObjectAction>();
             if (exit.DoorType == DoorType.SealLocked)
@@ -293,7 +293,7 @@ namespace Syretec.Labyrinth
                 id = DoorIdPrefix + side.ToString().ToLowerInvariant(),
                 type = "door",
                 pos = new[] { cell.X, cell.Y },
-                size = wide ? new[] { 2, 1 } : new[] { 1, 1 },
+                size = horizontal ? new[] { 2, 1 } : new[] { 1, 2 },
                 facing = FacingOf(side),
                 locked = true,
                 sealLocked = exit.DoorType == DoorType.SealLocked,
