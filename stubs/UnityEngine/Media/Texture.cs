@@ -258,8 +258,7 @@ namespace UnityEngine
             else
             {
                 int size = System.Runtime.InteropServices.Marshal.SizeOf<T>();
-                bytes = new byte[data.Length * size];
-                Buffer.BlockCopy(data, 0, bytes, 0, bytes.Length);
+                bytes = System.Runtime.InteropServices.MemoryMarshal.AsBytes(data.AsSpan()).ToArray();
                 sourceDataStartIndex *= size;
             }
             LoadRaw(bytes, sourceDataStartIndex);
