@@ -365,7 +365,7 @@ namespace Tests.Jobs
         }
 
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
-        static void WithLocalSettings(LocalExperimentSettings settings, Action body)
+        internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {
             var field = typeof(LocalExperimentSettings).GetField("current", BindingFlags.NonPublic | BindingFlags.Static);
             object old = field.GetValue(null);
@@ -374,7 +374,7 @@ namespace Tests.Jobs
             finally { field.SetValue(null, old); }
         }
 
-        static GameManager BootMainScene()
+        internal static GameManager BootMainScene()
         {
             EngineLoop.Reset();
             global::Host.Scenes.RegisterAll();
@@ -389,7 +389,7 @@ namespace Tests.Jobs
             return gm;
         }
 
-        static void RunInMainScene(Action<GameManager> body)
+        internal static void RunInMainScene(Action<GameManager> body)
         {
             string root = Path.Combine(Path.GetTempPath(), "lab-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(root, "persistent"));

@@ -1,0 +1,245 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using FirebaseServer;
+using MelsaVik.FirebaseRest.Fakes;
+using Newtonsoft.Json.Linq;
+using Syretec;
+using Syretec.Dungeon;
+using Syretec.Labyrinth;
+using UnityEngine;
+using UnityEngine.LowLevel;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Tests.Jobs
+{
+    /// <summary>Lion's Labyrinth jobs played as host/ runs the program: typed input, two phones on the server stand-in.</summary>
+    public class LabyrinthRunTests
+    {
+        /// <summary>The program from its start to the first room, with the shipped data pointed at a fresh server.</summary>
+        sealed class Run : IDisposable
+        {
+            public readonly FirebaseServer.Server Server = StandInServer.Start(0);
+            public readonly List<string> Log = new List<string>();
+            readonly string root = Path.Combine(Path.GetTempPath(), "labrun-" + Guid.NewGuid().ToString("N"));
+            readonly Application.LogCallback onLog;
+            readonly ConcurrentQueue<string> typed = new ConcurrentQueue<string>();
+            public GameManager Game;
+            public string Code;
+            int pushes;
+
+            public Run()
+            {
+                string shipped = Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets");
+                string assets = Path.Combine(root, "StreamingAssets");
+                foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+                {
+                    string copy = Path.Combine(assets, Path.GetRelativePath(shipped, file));
+                    Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                    File.Copy(file, copy);
+                }
+                string config = Path.Combine(assets, "google-services-desktop.json");
+                File.WriteAllText(config, File.ReadAllText(config).Replace("127.0.0.1:9400", "127.0.0.1:" + Server.Port));
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(root, "persistent"));
+                Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", "1");
+                MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
+                EngineLoop.Reset();
+                onLog = (text, stack, type) => { lock (Log) Log.Add(text); };
+                Application.logMessageReceived += onLog;
+                // Typed lines are applied inside the frame (EarlyUpdate), as host/ applies them.
+                PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
+                int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
+                loop.subSystemList[early].updateDelegate = () => { while (typed.TryDequeue(out string line)) global::Host.ConsoleInput.Apply(line); };
+                PlayerLoop.SetPlayerLoop(loop);
+                global::Host.Scenes.RegisterAll();
+                global::Host.Prefabs.Register();
+                EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
+            }
+
+            /// <summary>Boot, the Lion's Labyrinth box, a room, two phones in the lobby, and the first room's opening round answered.</summary>
+            public void ToFirstRoom()
+            {
+                Assert.True(Until(() => SceneManager.GetSceneByName(RenraVoScene.GameSelection.ToString()).isLoaded
+                    && !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60));
+                // The boxes take their input once their covers are shown.
+                Frames(60);
+                Type("UIHorizontal");
+                Type("UISubmit");
+                // Play is taken once the box is held up with its back shown.
+                for (int i = 0; i < 20 && !Logged("StartMode"); i++) Type("Play");
+                Assert.True(Until(() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null && Logged("Suceeded getting game settings"), 60));
+                // The pre-game menu's Play makes the room once the menu is up.
+                for (int i = 0; i < 20 && !Logged("Generating room code"); i++) Type("Play");
+                Assert.True(Until(() => !string.IsNullOrEmpty(Game.GameCode) && State == GameState.Lobby, 30));
+                Code = Game.GameCode;
+                Phone("join/p1", new JObject { ["playerName"] = "Ada" });
+                Phone("join/p2", new JObject { ["playerName"] = "Bo" });
+                Assert.True(Until(() => Db("players/p1") != null && Db("players/p2") != null, 10));
+                Phone("characterSelection/p1", "Ranger");
+                Phone("characterSelection/p2", "Cleric");
+                Assert.True(Until(() => Db("characters/Ranger/claimedBy") != null && Db("characters/Cleric/claimedBy") != null, 10));
+                Phone("statCustomization/p1", new JObject { ["accepted"] = true });
+                Phone("statCustomization/p2", new JObject { ["accepted"] = true });
+                Assert.True(Until(() => Db("statCustomization/p1/accepted")?.Value<bool>() == true && Db("statCustomization/p2/accepted")?.Value<bool>() == true, 10));
+                // Ada presses Start until the lobby takes it (once both heroes are ready).
+                for (int i = 0; i < 20 && State == GameState.Lobby; i++)
+                {
+                    Phone("lobby/p1", new JObject { ["startGame"] = true });
+                    Until(() => State != GameState.Lobby, 2);
+                }
+                // The first room opens with a round for every player (the guide asks the party about themselves).
+                Assert.True(Until(() => State == GameState.SubmittingAnswers && Game.GridAnswerRound.IsActive, 120));
+                Answer("p1", "I kept a lighthouse");
+                Answer("p2", "I sold turnips");
+                Assert.True(Until(() => State == GameState.GridExploration && !Game.GridAnswerRound.IsActive, 60));
+            }
+
+            /// <summary>The room as the server holds it.</summary>
+            public JToken Db(string path) => Server.Get("games/" + Code + "/" + path);
+
+            public GameState State => ((IGameSessionPort)Game).CurrentState;
+
+            public bool Logged(string text)
+            {
+                lock (Log) return Log.Any(l => l.Contains(text));
+            }
+
+            /// <summary>A line typed on the program's console (host/ applies it inside a frame).</summary>
+            public void Type(string line)
+            {
+                typed.Enqueue(line);
+                Frames(20);
+            }
+
+            /// <summary>A phone's write under the room's submissions.</summary>
+            public void Phone(string path, JToken value)
+            {
+                Server.Put("games/" + Code + "/submissions/" + path, value);
+                Frames(10);
+            }
+
+            /// <summary>A phone's answer to the open round, sent again if the round's start cleared it.</summary>
+            public void Answer(string playerId, string content)
+            {
+                for (int i = 0; i < 10 && Db("submissions/answers/" + playerId) == null && State == GameState.SubmittingAnswers; i++)
+                {
+                    Phone("answers/" + playerId, new JObject { ["content"] = content });
+                    Frames(30);
+                }
+            }
+
+            /// <summary>A phone's intent envelope (kind and data), as the phones push them.</summary>
+            public void Intent(string playerId, string kind, JObject data) =>
+                Phone("intents/" + playerId + "/-push" + (++pushes), new JObject { ["kind"] = kind, ["data"] = data });
+
+            public void Frames(int count)
+            {
+                int frame = 0;
+                Until(() => ++frame > count, 60);
+            }
+
+            /// <summary>Frames advance by real time, as host/ runs them, until done or the limit.</summary>
+            public static bool Until(Func<bool> done, double seconds)
+            {
+                var clock = Stopwatch.StartNew();
+                double last = 0;
+                while (!done() && clock.Elapsed < TimeSpan.FromSeconds(seconds))
+                {
+                    Thread.Sleep(10);
+                    double now = clock.Elapsed.TotalSeconds;
+                    EngineLoop.Tick((float)(now - last));
+                    last = now;
+                }
+                return done();
+            }
+
+            public void Dispose()
+            {
+                Application.logMessageReceived -= onLog;
+                // The game's teardown (the room's deletion on destroy) is left to finish on its own, as at a program's exit.
+                SynchronizationContext test = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(null);
+                EngineLoop.Reset();
+                SynchronizationContext.SetSynchronizationContext(test);
+                MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
+                Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", null);
+                Server.Dispose();
+                try { Directory.Delete(root, true); } catch (IOException) { }
+            }
+        }
+
+        // Job 53: two heroes leave a hallway by its east exit: the exit pad spans the doorway, so each stands on it
+        // and the party's majority takes the exit to the section beyond.
+        [Fact]
+        public void TwoHeroesLeaveAHallwayByItsEastExit()
+        {
+            LabyrinthTests.WithLocalSettings(null, () => LabyrinthTests.RunInMainScene(gm =>
+            {
+                gm.StartLionsLabyrinth();
+                var layout = gm.DlcGameManager.DungeonLayout;
+                var section = layout.Sections.Values.First(s => s.Exits.TryGetValue(Direction.East, out var exit) && !exit.Hidden);
+                var gridManager = new GameObject("Grid").AddComponent<GridManager>();
+                gridManager.LoadRoomFromDataLocal(HallwayRoomGenerator.Generate(section, null, false, layout).RoomData);
+                var logic = gridManager.Logic;
+
+                Assert.True(logic.TryGetObject("exit_east", out var pad));
+                int heroes = 0;
+                for (int x = pad.Pos[0]; x < pad.Pos[0] + pad.Size[0]; x++)
+                    for (int y = pad.Pos[1]; y < pad.Pos[1] + pad.Size[1]; y++)
+                    {
+                        Assert.True(logic.IsWalkable(x, y));
+                        logic.SetPlayerPosition("p" + ++heroes, x, y, "E");
+                    }
+                Assert.Equal(2, heroes);
+
+                Assert.True(GridExitResolver.TryResolveMajorityExit(logic.AllPlayerPositions, null, logic.GetObjectsAt,
+                    id => logic.TryGetObject(id, out var state) ? state : null, id => gridManager.FindRoomObjectById(id)?.leadsTo,
+                    logic.Width, logic.Height, out string target, out Direction direction, out _));
+                Assert.Equal(section.Exits[Direction.East].TargetSectionId, target);
+                Assert.Equal(Direction.East, direction);
+            }));
+        }
+
+        // Job 65: a won run ends in the Hall of Heroes (its drawing is armed and Eloil opens the hall) and the game is over.
+        [Fact]
+        public void WonRunEndsInTheHallOfHeroesAndGameOver()
+        {
+            LabyrinthTests.WithLocalSettings(null, () => LabyrinthTests.RunInMainScene(gm =>
+            {
+                gm.StartLionsLabyrinth();
+                // The host's room, on the game's fake backend.
+                var backend = new FakeFirebaseBackend();
+                var session = ((IGameSessionInitializer)gm).InitializeGameSessionAsync("ABCD", backend.CreateRoomCommunicator(), false);
+                Assert.True(Run.Until(() => { backend.DrainUntilQuiet(); return session.IsCompleted; }, 10));
+                gm.EndDlcRun(true);
+                Assert.Equal(GameState.GameOver, ((IGameSessionPort)gm).CurrentState);
+                string opening = Localization.T(HallOfHeroesPolicy.Intro1LineKey);
+                Assert.True(Run.Until(() => gm.uiManager.GetPromptText() == opening, 10));
+            }));
+        }
+
+        // Job 54: a phone's improvised action goes to gridImprovise; the host shows the narration made from it.
+        [Fact]
+        public void ImprovisedActionNarrationIsShown()
+        {
+            using var run = new Run();
+            run.ToFirstRoom();
+            // The phone retries while the room's opening scene holds the world, as a player would.
+            for (int i = 0; i < 90 && !run.Logged("Calling gridImprovise"); i++)
+            {
+                run.Intent("p1", "improvise", new JObject { ["text"] = "I juggle three torches" });
+                Run.Until(() => run.Logged("Calling gridImprovise"), 1);
+            }
+            Assert.True(Run.Until(() => run.Game.uiManager.GetPromptText()?.Contains("torches") == true, 10));
+            Assert.Equal(GameState.GridExploration, run.State);
+        }
+    }
+}
