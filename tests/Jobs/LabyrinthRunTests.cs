@@ -4,15 +4,16 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using FirebaseServer;
 using MelsaVik.FirebaseRest.Fakes;
 using Newtonsoft.Json.Linq;
 using Syretec;
 using Syretec.Dungeon;
+using Syretec.GameSelection;
 using Syretec.Labyrinth;
 using UnityEngine;
-using UnityEngine.LowLevel;
 using UnityEngine.SceneManagement;
 using Xunit;
 
@@ -50,32 +51,32 @@ namespace Tests.Jobs
                 Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", "1");
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 EngineLoop.Reset();
+                AddressablePrefabService.Instance.ReleaseAll();
                 onLog = (text, stack, type) => { lock (Log) Log.Add(text); };
                 Application.logMessageReceived += onLog;
-                // Typed lines are applied inside the frame (EarlyUpdate), as host/ applies them.
-                PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
-                int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
-                loop.subSystemList[early].updateDelegate = () => { while (typed.TryDequeue(out string line)) global::Host.ConsoleInput.Apply(line); };
-                PlayerLoop.SetPlayerLoop(loop);
                 global::Host.Scenes.RegisterAll();
                 global::Host.Prefabs.Register();
+                global::Host.Program.ApplyInFrame(typed);
                 EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
             }
 
             /// <summary>Boot, the Lion's Labyrinth box, a room, two phones in the lobby, and the first room's opening round answered.</summary>
             public void ToFirstRoom()
             {
-                Assert.True(Until(() => SceneManager.GetSceneByName(RenraVoScene.GameSelection.ToString()).isLoaded
-                    && !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60));
+                Assert.True(Until(() => !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60));
+                var selection = UnityEngine.Object.FindFirstObjectByType<MainMenuController>();
+                var pick = (PackBoxPickFlow)typeof(MainMenuController).GetField("pick", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(selection);
                 // The boxes take their input once their covers are shown.
-                Frames(60);
+                Assert.True(Until(() => !(bool)typeof(MainMenuController).GetField("isAnimating", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(selection), 30));
                 Type("UIHorizontal");
+                Assert.True(Until(() => selection.focusedTarget.id == "LionsLabyrinth", 5));
                 Type("UISubmit");
-                // Play is taken once the box is held up with its back shown.
-                for (int i = 0; i < 20 && !Logged("StartMode"); i++) Type("Play");
-                Assert.True(Until(() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null && Logged("Suceeded getting game settings"), 60));
-                // The pre-game menu's Play makes the room once the menu is up.
-                for (int i = 0; i < 20 && !Logged("Generating room code"); i++) Type("Play");
+                Assert.True(Until(() => pick.ShowingBack, 10));
+                Type("Play");
+                // The pre-game menu is up: its Play creates the room.
+                Assert.True(Until(() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null
+                    && UnityEngine.Object.FindObjectsByType<LobbyMenu>(FindObjectsSortMode.None).Any(menu => menu.PlayButton.activeInHierarchy), 30));
+                Type("Play");
                 Assert.True(Until(() => !string.IsNullOrEmpty(Game.GameCode) && State == GameState.Lobby, 30));
                 Code = Game.GameCode;
                 Phone("join/p1", new JObject { ["playerName"] = "Ada" });
@@ -111,11 +112,7 @@ namespace Tests.Jobs
             }
 
             /// <summary>A line typed on the program's console (host/ applies it inside a frame).</summary>
-            public void Type(string line)
-            {
-                typed.Enqueue(line);
-                Frames(20);
-            }
+            public void Type(string line) => typed.Enqueue(line);
 
             /// <summary>A phone's write under the room's submissions.</summary>
             public void Phone(string path, JToken value)
@@ -162,11 +159,10 @@ namespace Tests.Jobs
             public void Dispose()
             {
                 Application.logMessageReceived -= onLog;
-                // The game's teardown (the room's deletion on destroy) is left to finish on its own, as at a program's exit.
-                SynchronizationContext test = SynchronizationContext.Current;
-                SynchronizationContext.SetSynchronizationContext(null);
+                // The game deletes its room as it goes (GameManager.OnDestroy): that runs in frames, as in the program.
+                if (Game != null) UnityEngine.Object.Destroy(Game.gameObject);
+                Until(() => Code == null || Server.Get("games/" + Code) == null, 5);
                 EngineLoop.Reset();
-                SynchronizationContext.SetSynchronizationContext(test);
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
