@@ -40,7 +40,7 @@ namespace Host
                 foreach (FieldInfo field in type.GetFields(Fields | BindingFlags.DeclaredOnly))
                 {
                     if (!IsSerialized(field) || field.GetValue(target) != null) continue;
-                    object value = Make(field, owner, depth, nesting);
+                    object value = OnSiblingPart(target, field) ?? Make(field, owner, depth, nesting);
                     if (value != null) field.SetValue(target, value);
                 }
             }
@@ -58,10 +58,10 @@ namespace Host
                     && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
                 if (prefabType != null && made.GetComponent(prefabType) == null) AddLookedUpParts(made.AddComponent(prefabType));
             }
-            // A reference named as a button is a button with its label, as the menus' buttons are.
-            if (field.Name.EndsWith("Button", StringComparison.OrdinalIgnoreCase) && made.GetComponent<UnityEngine.UI.Selectable>() == null)
+            // A reference named or typed as a button is a button with its label, as the menus' buttons are.
+            if (field.Name.EndsWith("Button", StringComparison.OrdinalIgnoreCase) || field.FieldType == typeof(UnityEngine.UI.Button))
             {
-                made.AddComponent<UnityEngine.UI.Button>();
+                if (made.GetComponent<UnityEngine.UI.Selectable>() == null) made.AddComponent<UnityEngine.UI.Button>();
                 var label = new GameObject("Label", typeof(RectTransform));
                 label.transform.SetParent(made.transform, false);
                 label.AddComponent<TMPro.TextMeshProUGUI>();
@@ -131,6 +131,45 @@ namespace Host
             return concretes[type] = subs.FirstOrDefault(t => t.Name.EndsWith("UGUI")) ?? subs.FirstOrDefault();
         }
 
+        static Transform Holder(GameObject owner, string name, bool active)
+        {
+            var holder = new GameObject(name + "Holder", typeof(RectTransform));
+            holder.SetActive(active);
+            holder.transform.SetParent(owner.transform, false);
+            return holder.transform;
+        }
+
+        /// <summary>Parts the code finds on one object are made on one object: a behaviour part that looks up, on its own object, a part
+        /// that another reference of the same component holds (a text animator its label, a typewriter its animator) is added there.</summary>
+        static Component OnSiblingPart(object target, FieldInfo field)
+        {
+            Type type = field.FieldType;
+            if (!typeof(MonoBehaviour).IsAssignableFrom(type) || typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(type) || Concrete(type) == null) return null;
+            var wanted = new List<Type>();
+            for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)
+                if (t.Assembly == typeof(Object).Assembly) wanted.AddRange(LookUps(t).Where(l => l.field == null).Select(l => l.part));
+            GameObject with = field.DeclaringType.GetFields(Fields).Select(f => f.GetValue(target)).OfType<Component>()
+                .Select(c => c.gameObject).FirstOrDefault(go => wanted.Any(w => go.GetComponent(w) != null));
+            return with == null ? null : with.GetComponent(type) ?? with.AddComponent(Concrete(type));
+        }
+
+        public static object Get(object target, string name) => FieldOf(target.GetType(), name).GetValue(target);
+
+        public static void Set(object target, string name, object value) => FieldOf(target.GetType(), name).SetValue(target, value);
+
+        static FieldInfo FieldOf(Type type, string name) => type.GetField(name, Fields) ?? FieldOf(type.BaseType, name);
+
+        /// <summary>The seats a container holds in a scene (a grid's seats, a view's result slots): one object with the
+        /// component, made and filled as a prefab is, and copies of it, all under the container.</summary>
+        public static void Seat(Transform container, Type type, int count)
+        {
+            var seat = new GameObject(type.Name, typeof(RectTransform));
+            seat.transform.SetParent(container, false);
+            AddLookedUpParts(seat.AddComponent(type));
+            Fill(new[] { seat });
+            for (int i = 1; i < count; i++) Object.Instantiate(seat, container);
+        }
+
         static bool IsSerialized(FieldInfo field)
         {
             if (field.IsStatic || field.IsInitOnly || field.IsLiteral || field.IsDefined(typeof(NonSerializedAttribute))) return false;
@@ -144,22 +183,26 @@ namespace Host
             if (type == typeof(string)) return string.Empty;
             if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Activator.CreateInstance(type);
+            // A prefab reference is an asset, not in the world: it sits in an inactive holder (no Awake, no clicks), and its copies are live.
+            bool prefab = name.EndsWith("Prefab", StringComparison.OrdinalIgnoreCase);
             if (type == typeof(GameObject))
             {
                 if (depth <= 0) return null;
                 var child = new GameObject(name, typeof(RectTransform));
-                child.transform.SetParent(owner.transform, false);
+                child.transform.SetParent(prefab ? Holder(owner, name, false) : owner.transform, false);
                 AddParts(child, field);
+                foreach (Component c in child.GetComponents<Component>()) FillObject(c, child, depth - 1, 0);
                 return child;
             }
             if (typeof(Component).IsAssignableFrom(type))
             {
-                if (type.Assembly != typeof(Object).Assembly)
+                if (type.Assembly != typeof(Object).Assembly && !prefab)
                     foreach (GameObject root in sceneRoots)
                         if (root.GetComponentInChildren(type, true) is Component existing) return existing;
                 if (depth <= 0 || Concrete(type) == null || type.IsInterface || type.ContainsGenericParameters) return null;
                 var child = new GameObject(name, typeof(RectTransform));
-                child.transform.SetParent(owner.transform, false);
+                // A made engine part has its own holder, as in a scene (code that hides a text's parent hides only that).
+                child.transform.SetParent(prefab || type.Assembly == typeof(Object).Assembly ? Holder(owner, name, !prefab) : owner.transform, false);
                 Component made = type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(Concrete(type));
                 AddParts(child, field);
                 AddLookedUpParts(made);

@@ -7,6 +7,8 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Syretec;
 
 namespace Host
 {
@@ -17,7 +19,7 @@ namespace Host
         {
             EventSystemType,
             // The singletons that don't keep themselves across scene loads share VersionChecker's object, which does.
-            "VersionChecker+SteamManager+SteamAuthHandler+RewiredInputHandler+SoundEffectManager+TheFixens+SaveSystemManagerComponent",
+            "VersionChecker+SteamManager+SteamAuthHandler+RewiredInputHandler+SoundEffectManager+TheFixens+SaveSystemManagerComponent+AudioDeviceAutoRecover",
             "TextSpeaker", "SoundtrackManager", "NarratorCalibrationProbe", "TransitionManager", "LoadingIndicatorMenu",
             "VoiceSelectMenu", "DebugOverlay", "GameStart",
         };
@@ -31,7 +33,7 @@ namespace Host
         {
             EventSystemType,
             "GameUIManager", "NarratorManager", "ObjectLauncherManager", "DartLauncher", "LocalAIInteractor",
-            "MicrophoneTalkingController",
+            "MicrophoneTalkingController", "SyretecLLMManager", "RemoteTTSService", "WindowAspectResizer",
             // GameManager finds its narrator, environment voice and room-code manager on its own object.
             "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
         };
@@ -40,8 +42,39 @@ namespace Host
         {
             SceneManager.RegisterBuilder(RenraVoScene.StartingScene.ToString(), _ => Build(StartingScene));
             SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection, PlacePackBoxes));
-            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene));
+            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, PlaceSeats));
         }
+
+        /// <summary>The main scene's seats: the player grid's and the answer grid's (the ballot seats 8 cards), then the buttons only the scene wires.</summary>
+        static void PlaceSeats(GameObject[] roots)
+        {
+            foreach (GameObject root in roots)
+            {
+                foreach (PlayerGridUIManager grid in root.GetComponentsInChildren<PlayerGridUIManager>(true))
+                    SceneFiller.Seat(grid.GetComponentInChildren<HorizontalLayoutGroup>(true).transform, typeof(PlayerSlot), GameSettings.PlayerLimitMax);
+                foreach (AnswerGridUIManager grid in root.GetComponentsInChildren<AnswerGridUIManager>(true))
+                    SceneFiller.Seat(grid.GetComponentInChildren<GridLayoutGroup>(true).transform, typeof(AnswerSlot), GameSettings.PlayerLimitMax);
+                foreach (var (type, button, target, handler) in SceneWired)
+                    foreach (Component owner in root.GetComponentsInChildren(type, true))
+                    {
+                        object on = target == null ? owner : SceneFiller.Get(owner, target);
+                        ((Button)SceneFiller.Get(owner, button)).onClick.AddListener(() => on.GetType().GetMethod(handler).Invoke(on, null));
+                    }
+            }
+        }
+
+        // Handlers only a scene file wires to its buttons (nothing in src adds them): the component, its button, the
+        // component's reference that holds the handler (none: the component itself), the handler.
+        static readonly (Type, string, string, string)[] SceneWired =
+        {
+            (typeof(PlayerSlotContextPanel), "kickButton", null, "ButtonPressed_Kick"),
+            (typeof(PlayerSlotContextPanel), "banButton", null, "ButtonPressed_Ban"),
+            (typeof(PlayerSlotContextPanel), "addCpuButton", null, "ButtonPressed_AddCpu"),
+            (typeof(PlayerSlotContextPanel), "closeButton", null, "ButtonPressed_Close"),
+            (typeof(TavernViewMenu), "toggleQuestProgressionButton", null, "ButtonPressed_ViewQuestProgression"),
+            (typeof(TavernViewMenu), "toggleWantedBoardButton", null, "ButtonPressed_ViewWantedBoard"),
+            (typeof(TavernViewMenu), "backButton", "uiManager", "BackFromTavernButtonPressed"),
+        };
 
         /// <summary>The selection screen's boxes: the main game's fixed box and the expansion packs beside it.</summary>
         static void PlacePackBoxes(GameObject[] roots)
