@@ -144,6 +144,10 @@ namespace Host
         static Component OnSiblingPart(object target, FieldInfo field)
         {
             Type type = field.FieldType;
+            // A button's text (updateButton's updateButtonText) is its label.
+            if (field.Name.EndsWith("Text", StringComparison.Ordinal) && type.IsAssignableFrom(typeof(TMPro.TextMeshProUGUI))
+                && field.DeclaringType.GetField(field.Name.Substring(0, field.Name.Length - 4), Fields)?.GetValue(target) is UnityEngine.UI.Button button)
+                return button.GetComponentInChildren(type, true);
             if (!typeof(MonoBehaviour).IsAssignableFrom(type) || typeof(UnityEngine.EventSystems.UIBehaviour).IsAssignableFrom(type) || Concrete(type) == null) return null;
             var wanted = new List<Type>();
             for (Type t = type; t != typeof(MonoBehaviour); t = t.BaseType)

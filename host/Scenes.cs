@@ -15,7 +15,7 @@ namespace Host
     public static class Scenes
     {
         // DontDestroyOnLoad singletons and handlers the boot finds first, then the scene's own behaviour.
-        static readonly string[] StartingScene =
+        public static readonly string[] StartingScene =
         {
             EventSystemType,
             // The singletons that don't keep themselves across scene loads share VersionChecker's object, which does.
@@ -33,9 +33,10 @@ namespace Host
         {
             EventSystemType,
             "GameUIManager", "NarratorManager", "ObjectLauncherManager", "DartLauncher", "LocalAIInteractor",
-            "MicrophoneTalkingController", "SyretecLLMManager", "RemoteTTSService", "WindowAspectResizer",
+            "SyretecLLMManager", "MicrophoneTalkingController",
             // GameManager finds its narrator, environment voice and room-code manager on its own object.
             "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
+            "RemoteTTSService", "WindowAspectResizer",
         };
 
         public static void RegisterAll()
@@ -45,7 +46,7 @@ namespace Host
             SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, PlaceSeats));
         }
 
-        /// <summary>The main scene's seats: the player grid's and the answer grid's (the ballot seats 8 cards), then the buttons only the scene wires.</summary>
+        /// <summary>The main scene's seats: the player grid's and the answer grid's (the ballot seats 8 cards); the tavern's lists; the buttons only the scene wires.</summary>
         static void PlaceSeats(GameObject[] roots)
         {
             foreach (GameObject root in roots)
@@ -54,6 +55,12 @@ namespace Host
                     SceneFiller.Seat(grid.GetComponentInChildren<HorizontalLayoutGroup>(true).transform, typeof(PlayerSlot), GameSettings.PlayerLimitMax);
                 foreach (AnswerGridUIManager grid in root.GetComponentsInChildren<AnswerGridUIManager>(true))
                     SceneFiller.Seat(grid.GetComponentInChildren<GridLayoutGroup>(true).transform, typeof(AnswerSlot), GameSettings.PlayerLimitMax);
+                // The tavern lists its sub-menus and the Back labels it sets.
+                foreach (TavernViewMenu tavern in root.GetComponentsInChildren<TavernViewMenu>(true))
+                {
+                    tavern.allSubMenuPanelControllers.AddRange(new MenuPanelController[] { tavern.questProgressionMenu, tavern.wantedBoardMenu });
+                    tavern.backButtonLabels.Add(tavern.backButton.GetComponentInChildren<TMPro.TMP_Text>(true));
+                }
                 foreach (var (type, button, target, handler) in SceneWired)
                     foreach (Component owner in root.GetComponentsInChildren(type, true))
                     {
