@@ -131,6 +131,23 @@ namespace Host
             return concretes[type] = subs.FirstOrDefault(t => t.Name.EndsWith("UGUI")) ?? subs.FirstOrDefault();
         }
 
+        /// <summary>A dropdown holds its caption and its list template (inactive: one item toggle with its label), as the engine's default dropdown does.</summary>
+        static void AddDropdownParts(TMPro.TMP_Dropdown dropdown)
+        {
+            dropdown.captionText = Part<TMPro.TextMeshProUGUI>("Label", dropdown.transform);
+            RectTransform template = Part<RectTransform>("Template", dropdown.transform);
+            template.gameObject.SetActive(false);
+            dropdown.template = template;
+            Part<TMPro.TextMeshProUGUI>("Item Label", Part<UnityEngine.UI.Toggle>("Item", template).transform);
+        }
+
+        static T Part<T>(string name, Transform parent) where T : Component
+        {
+            var part = new GameObject(name, typeof(RectTransform));
+            part.transform.SetParent(parent, false);
+            return part.GetComponent<T>() ?? part.AddComponent<T>();
+        }
+
         static Transform Holder(GameObject owner, string name, bool active)
         {
             var holder = new GameObject(name + "Holder", typeof(RectTransform));
@@ -210,6 +227,7 @@ namespace Host
                 Component made = type == typeof(Transform) ? child.transform : child.GetComponent(type) ?? child.AddComponent(Concrete(type));
                 AddParts(child, field);
                 AddLookedUpParts(made);
+                if (made is TMPro.TMP_Dropdown dropdown) AddDropdownParts(dropdown);
                 foreach (Component c in child.GetComponents<Component>()) FillObject(c, child, depth - 1, 0);
                 return made;
             }
