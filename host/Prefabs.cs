@@ -49,6 +49,9 @@ namespace Host
                 menu.SliderRowPrefab.Slider.maxValue = SettingsSliderRow.Steps;
                 menu.SliderRowPrefab.Slider.wholeNumbers = true;
             }
+            // The game-over stage's glow template is an image: the layout colours its copy.
+            if (component is GameOverMenu gameOver)
+                ((RectTransform)SceneFiller.Get(SceneFiller.Get(gameOver, "stage"), "glowTemplate")).gameObject.AddComponent<Image>();
             if (component is SkillCheckPhaseView view)
                 SceneFiller.Seat((Transform)SceneFiller.Get(view, "resultSlotsContainer"), typeof(SkillCheckResultSlot), GameSettings.PlayerLimitMax);
             return asked == typeof(GameObject) || asked == typeof(Object) ? root : root.GetComponent(asked);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -18,18 +19,23 @@ namespace Tests.Host
     public class ScenesTests : IDisposable
     {
         private readonly string persistent = Path.Combine(Path.GetTempPath(), "scenes-" + Guid.NewGuid().ToString("N"));
+        private static readonly ConcurrentQueue<string> Typed = new ConcurrentQueue<string>();
 
         public ScenesTests()
         {
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
             GameSettings.HoldForTests();
             EngineLoop.Reset();
+            // Prefabs another test loaded went with its world.
+            AddressablePrefabService.Instance.ReleaseAll();
             global::Host.Scenes.RegisterAll();
             global::Host.Prefabs.Register();
+            global::Host.Program.ApplyInFrame(Typed);
         }
 
         public void Dispose()
         {
+            AddressablePrefabService.Instance.ReleaseAll();
             EngineLoop.Reset();
             GameSettings.ReleaseForTests();
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
@@ -116,6 +122,54 @@ namespace Tests.Host
             }
         }
 
+        // Job 74: from the boot, the main box's Play and the pre-game Play make a room; Start pauses the lobby and the pause
+        // menu's Leave room deletes the room on the server and brings back the pre-game menu.
+        [Fact]
+        public void PauseMenuLeaveRoomDeletesTheRoom()
+        {
+            using var server = StandInServer.Start(0);
+            string assets = Path.Combine(persistent, "StreamingAssets");
+            Directory.CreateDirectory(assets);
+            string shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"));
+            File.WriteAllText(Path.Combine(assets, "google-services-desktop.json"), shipped.Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
+            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            // A headless run skips the first-launch voice offer.
+            Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", "1");
+            MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
+            try
+            {
+                EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
+                RunRealTime(() => UnityEngine.Object.FindFirstObjectByType<MainMenuController>() != null
+                    && !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60);
+                RunRealTime(() => false, 2);
+                Type("UISubmit");
+                RunRealTime(() => false, 1);
+                Type("Play");
+                GameUIManager ui = null;
+                RunRealTime(() => (ui = UnityEngine.Object.FindFirstObjectByType<GameUIManager>()) != null && ui.LobbyMenuPresenter?.Menu != null, 30);
+                GameManager game = ui.gameManager;
+                Type("Play");
+                RunRealTime(() => game.currentState == GameState.Lobby, 30);
+                string code = game.GameCode;
+                Assert.NotNull(server.Get("games/" + code + "/shared"));
+
+                Type("StartButton");
+                RunRealTime(() => false, 1);
+                Type("leaveRoom");
+                RunRealTime(() => server.Get("games/" + code) == null && UnityEngine.Object.FindFirstObjectByType<GameManager>() is GameManager next
+                    && next != game && next.currentState == GameState.PreGame, 30);
+                Assert.Null(server.Get("games/" + code));
+                Assert.Equal(GameState.PreGame, UnityEngine.Object.FindFirstObjectByType<GameManager>().currentState);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+                MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
+                Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
+                Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", null);
+            }
+        }
+
         private static GameUIManager StartMainScene()
         {
             // The start scene's singletons (kept across scenes) are up before the main scene loads for the picked main pack.
@@ -132,7 +186,7 @@ namespace Tests.Host
         // A typed line, as the program applies it inside the next frame; then a few frames pass.
         private static void Type(string line)
         {
-            global::Host.ConsoleInput.Apply(line);
+            Typed.Enqueue(line);
             for (int i = 0; i < 10; i++) EngineLoop.Tick(0.05f);
         }
 
