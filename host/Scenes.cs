@@ -43,7 +43,7 @@ namespace Host
         {
             SceneManager.RegisterBuilder(RenraVoScene.StartingScene.ToString(), _ => Build(StartingScene));
             SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection, PlacePackBoxes));
-            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, PlaceSeats));
+            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, roots => { PlaceSeats(roots); ThrowParts.Place(roots); }));
         }
 
         /// <summary>The main scene's seats: the player grid's and the answer grid's (the ballot seats 8 cards); the tavern's lists; the buttons only the scene wires.</summary>
