@@ -20,6 +20,7 @@ namespace Tests.Host
     {
         private readonly string persistent = Path.Combine(Path.GetTempPath(), "scenes-" + Guid.NewGuid().ToString("N"));
         private static readonly ConcurrentQueue<string> Typed = new ConcurrentQueue<string>();
+        private readonly string pack = GameManager.SelectedGamePackId;
 
         public ScenesTests()
         {
@@ -37,6 +38,7 @@ namespace Tests.Host
         {
             AddressablePrefabService.Instance.ReleaseAll();
             EngineLoop.Reset();
+            GameManager.SelectedGamePackId = pack;
             GameSettings.ReleaseForTests();
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
             if (Directory.Exists(persistent)) Directory.Delete(persistent, true);
@@ -89,11 +91,7 @@ namespace Tests.Host
         {
             using var server = StandInServer.Start(0);
             server.Put("versions/default", JObject.Parse("{\"requireUpgrade\":99,\"suggestUpgrade\":99,\"link\":\"https://store.example/app\"}"));
-            string assets = Path.Combine(persistent, "StreamingAssets");
-            Directory.CreateDirectory(assets);
-            string shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"));
-            File.WriteAllText(Path.Combine(assets, "google-services-desktop.json"), shipped.Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
-            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            UseServer(server);
             MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
             try
             {
@@ -128,11 +126,7 @@ namespace Tests.Host
         public void PauseMenuLeaveRoomDeletesTheRoom()
         {
             using var server = StandInServer.Start(0);
-            string assets = Path.Combine(persistent, "StreamingAssets");
-            Directory.CreateDirectory(assets);
-            string shipped = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets", "google-services-desktop.json"));
-            File.WriteAllText(Path.Combine(assets, "google-services-desktop.json"), shipped.Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
-            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            UseServer(server);
             // A headless run skips the first-launch voice offer.
             Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", "1");
             MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
@@ -168,6 +162,20 @@ namespace Tests.Host
                 Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
                 Environment.SetEnvironmentVariable("UNITY_BATCH_MODE", null);
             }
+        }
+
+        // The shipped data, its Firebase config pointed at the test's server.
+        private void UseServer(FirebaseServer.Server server)
+        {
+            string shipped = Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets");
+            string assets = Path.Combine(persistent, "StreamingAssets");
+            foreach (string file in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(assets, Path.GetRelativePath(shipped, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.WriteAllText(copy, File.ReadAllText(file).Replace("127.0.0.1:9400", "127.0.0.1:" + server.Port));
+            }
+            Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
         }
 
         private static GameUIManager StartMainScene()
