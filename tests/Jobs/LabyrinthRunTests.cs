@@ -210,15 +210,23 @@ namespace Tests.Jobs
         {
             LabyrinthTests.WithLocalSettings(null, () => LabyrinthTests.RunInMainScene(gm =>
             {
-                gm.StartLionsLabyrinth();
-                // The host's room, on the game's fake backend.
-                var backend = new FakeFirebaseBackend();
-                var session = ((IGameSessionInitializer)gm).InitializeGameSessionAsync("ABCD", backend.CreateRoomCommunicator(), false);
-                Assert.True(Run.Until(() => { backend.DrainUntilQuiet(); return session.IsCompleted; }, 10));
-                gm.EndDlcRun(true);
-                Assert.Equal(GameState.GameOver, ((IGameSessionPort)gm).CurrentState);
-                string opening = Localization.T(HallOfHeroesPolicy.Intro1LineKey);
-                Assert.True(Run.Until(() => gm.uiManager.GetPromptText() == opening, 10));
+                // Called from the test, not a frame: the game's awaits come back to this thread, as to the engine's main thread.
+                var previous = SynchronizationContext.Current;
+                var frame = new FrameContext();
+                SynchronizationContext.SetSynchronizationContext(frame);
+                try
+                {
+                    gm.StartLionsLabyrinth();
+                    // The host's room, on the game's fake backend.
+                    var backend = new FakeFirebaseBackend();
+                    var session = ((IGameSessionInitializer)gm).InitializeGameSessionAsync("ABCD", backend.CreateRoomCommunicator(), false);
+                    Assert.True(Run.Until(() => { frame.RunPosted(); backend.DrainUntilQuiet(); return session.IsCompleted; }, 10));
+                    gm.EndDlcRun(true);
+                    Assert.Equal(GameState.GameOver, ((IGameSessionPort)gm).CurrentState);
+                    string opening = Localization.T(HallOfHeroesPolicy.Intro1LineKey);
+                    Assert.True(Run.Until(() => { frame.RunPosted(); return gm.uiManager.GetPromptText() == opening; }, 10));
+                }
+                finally { SynchronizationContext.SetSynchronizationContext(previous); }
             }));
         }
 
