@@ -7,17 +7,19 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Syretec;
 
 namespace Host
 {
     public static class Scenes
     {
         // DontDestroyOnLoad singletons and handlers the boot finds first, then the scene's own behaviour.
-        static readonly string[] StartingScene =
+        public static readonly string[] StartingScene =
         {
             EventSystemType,
             // The singletons that don't keep themselves across scene loads share VersionChecker's object, which does.
-            "VersionChecker+SteamManager+SteamAuthHandler+RewiredInputHandler+SoundEffectManager+TheFixens+SaveSystemManagerComponent",
+            "VersionChecker+SteamManager+SteamAuthHandler+RewiredInputHandler+SoundEffectManager+TheFixens+SaveSystemManagerComponent+AudioDeviceAutoRecover",
             "TextSpeaker", "SoundtrackManager", "NarratorCalibrationProbe", "TransitionManager", "LoadingIndicatorMenu",
             "VoiceSelectMenu", "DebugOverlay", "GameStart",
         };
@@ -34,14 +36,52 @@ namespace Host
             "SyretecLLMManager", "MicrophoneTalkingController",
             // GameManager finds its narrator, environment voice and room-code manager on its own object.
             "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
+            "RemoteTTSService", "WindowAspectResizer",
         };
 
         public static void RegisterAll()
         {
             SceneManager.RegisterBuilder(RenraVoScene.StartingScene.ToString(), _ => Build(StartingScene));
             SceneManager.RegisterBuilder(RenraVoScene.GameSelection.ToString(), _ => Build(GameSelection, PlacePackBoxes));
-            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, ThrowParts.Place));
+            SceneManager.RegisterBuilder(RenraVoScene.MainScene.ToString(), _ => Build(MainScene, roots => { PlaceSeats(roots); ThrowParts.Place(roots); }));
         }
+
+        /// <summary>The main scene's seats: the player grid's and the answer grid's (the ballot seats 8 cards); the tavern's lists; the buttons only the scene wires.</summary>
+        static void PlaceSeats(GameObject[] roots)
+        {
+            foreach (GameObject root in roots)
+            {
+                foreach (PlayerGridUIManager grid in root.GetComponentsInChildren<PlayerGridUIManager>(true))
+                    SceneFiller.Seat(grid.GetComponentInChildren<HorizontalLayoutGroup>(true).transform, typeof(PlayerSlot), GameSettings.PlayerLimitMax);
+                foreach (AnswerGridUIManager grid in root.GetComponentsInChildren<AnswerGridUIManager>(true))
+                    SceneFiller.Seat(grid.GetComponentInChildren<GridLayoutGroup>(true).transform, typeof(AnswerSlot), GameSettings.PlayerLimitMax);
+                // The tavern lists its sub-menus and the Back labels it sets.
+                foreach (TavernViewMenu tavern in root.GetComponentsInChildren<TavernViewMenu>(true))
+                {
+                    tavern.allSubMenuPanelControllers.AddRange(new MenuPanelController[] { tavern.questProgressionMenu, tavern.wantedBoardMenu });
+                    tavern.backButtonLabels.Add(tavern.backButton.GetComponentInChildren<TMPro.TMP_Text>(true));
+                }
+                foreach (var (type, button, target, handler) in SceneWired)
+                    foreach (Component owner in root.GetComponentsInChildren(type, true))
+                    {
+                        object on = target == null ? owner : SceneFiller.Get(owner, target);
+                        ((Button)SceneFiller.Get(owner, button)).onClick.AddListener(() => on.GetType().GetMethod(handler).Invoke(on, null));
+                    }
+            }
+        }
+
+        // Handlers only a scene file wires to its buttons (nothing in src adds them): the component, its button, the
+        // component's reference that holds the handler (none: the component itself), the handler.
+        static readonly (Type, string, string, string)[] SceneWired =
+        {
+            (typeof(PlayerSlotContextPanel), "kickButton", null, "ButtonPressed_Kick"),
+            (typeof(PlayerSlotContextPanel), "banButton", null, "ButtonPressed_Ban"),
+            (typeof(PlayerSlotContextPanel), "addCpuButton", null, "ButtonPressed_AddCpu"),
+            (typeof(PlayerSlotContextPanel), "closeButton", null, "ButtonPressed_Close"),
+            (typeof(TavernViewMenu), "toggleQuestProgressionButton", null, "ButtonPressed_ViewQuestProgression"),
+            (typeof(TavernViewMenu), "toggleWantedBoardButton", null, "ButtonPressed_ViewWantedBoard"),
+            (typeof(TavernViewMenu), "backButton", "uiManager", "BackFromTavernButtonPressed"),
+        };
 
         /// <summary>The selection screen's boxes: the main game's fixed box and the expansion packs beside it.</summary>
         static void PlacePackBoxes(GameObject[] roots)
