@@ -48,6 +48,8 @@ namespace Host
                 // A volume row's slider steps through its notches (0..Steps), as the row prefab's slider is set.
                 menu.SliderRowPrefab.Slider.maxValue = SettingsSliderRow.Steps;
                 menu.SliderRowPrefab.Slider.wholeNumbers = true;
+                // A button row's label is its button's (the Twitch row is pressed by its label).
+                SceneFiller.Set(menu.ButtonRowPrefab, "rowLabel", menu.ButtonRowPrefab.Button.GetComponentInChildren<TMP_Text>(true));
             }
             // The game-over stage's glow template is an image: the layout colours its copy.
             if (component is GameOverMenu gameOver)
