@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
@@ -153,13 +154,15 @@ namespace Tests.Jobs
             }
         }
 
-        // Job 29: the Twitch row's service, signed in through Steam: a device code, the user enters it on Twitch, the link is stored; then unlinked.
+        // Job 29: the settings book's Twitch row, signed in through Steam, pressed by its label: a device code, the user enters it on
+        // Twitch, the link is stored; pressed again, unlinked.
         [Fact]
         public async Task TwitchLinksOnceTheCodeIsEnteredAndUnlinks()
         {
             using var host = new SignedInHost();
             // As host/ points it: Twitch's host goes to the stand-in beside the server.
             Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", "id.twitch.tv=" + host.Server.BaseUrl + "/twitch");
+            AddressablePrefabService.Instance.ReleaseAll();
             try
             {
                 await host.SignIn();
@@ -170,7 +173,13 @@ namespace Tests.Jobs
                     new TwitchDeviceAuth("YOUR_TWITCH_CLIENT_ID", new UnityFormRequester(), delay: (wait, token) => Task.Delay(20, token)),
                     FirebaseFunctionsCommunicator.CreateDefault(), new FirebaseRestSession().RestClient,
                     () => FirebaseRestAuth.Default.UserId, () => null, url => { });
-                Task connect = link.ActivateAsync();
+                TwitchLink.SetDefault(link);
+                // The settings book as host/ builds its prefab; its gameplay page holds the Twitch row.
+                global::Host.Prefabs.Register();
+                GameObject book = await FramesOf(AddressablePrefabService.Instance.GetOrInstantiateAsync("Assets/MelsaVik/Addressable Groups/UIPrefabs/Menus/SettingsMenu.prefab"));
+                SettingsRow row = book.GetComponentsInChildren<SettingsRow>(true).Single(r => r.name == TwitchLinkLabel.RowKey);
+                global::Host.ConsoleInput.Apply(row.LabelText);
+                Task connect = Task.Run(async () => { while (link.State != TwitchLinkState.Connected) await Task.Delay(10); });
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
                 while (link.State != TwitchLinkState.AwaitingUser)
                 {
@@ -187,16 +196,17 @@ namespace Tests.Jobs
                     Assert.True(entered.IsSuccessStatusCode);
                 }
                 await Frames(connect);
-                Assert.Equal(TwitchLinkState.Connected, link.State);
                 Assert.Equal("ada_streams", link.Login);
                 Assert.Equal("ada_streams", (string)host.Server.Get("twitchLinks/" + uid + "/login"));
 
-                await Frames(link.ActivateAsync());
-                Assert.Equal(TwitchLinkState.Disconnected, link.State);
+                global::Host.ConsoleInput.Apply(row.LabelText);
+                await Frames(Task.Run(async () => { while (link.State != TwitchLinkState.Disconnected) await Task.Delay(10); }));
                 Assert.Null(host.Server.Get("twitchLinks/" + uid));
             }
             finally
             {
+                TwitchLink.SetDefault(null);
+                AddressablePrefabService.Instance.ReleaseAll();
                 Environment.SetEnvironmentVariable("UNITY_WEB_REQUEST_HOSTS", null);
             }
         }
