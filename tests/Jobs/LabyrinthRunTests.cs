@@ -163,6 +163,7 @@ namespace Tests.Jobs
                 if (Game != null) UnityEngine.Object.Destroy(Game.gameObject);
                 Until(() => Code == null || Server.Get("games/" + Code) == null, 5);
                 EngineLoop.Reset();
+                GameManager.SelectedGamePackId = null;
                 MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
                 Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", null);
