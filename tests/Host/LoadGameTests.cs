@@ -90,6 +90,7 @@ namespace Tests.Host
                     if (Game != null) UnityEngine.Object.Destroy(Game.gameObject);
                     Until(() => string.IsNullOrEmpty(code) || server.Get("games/" + code) == null, 5);
                     EngineLoop.Reset();
+                    GameManager.SelectedGamePackId = null;
                     AddressablePrefabService.Instance.ReleaseAll();
                     DlcSaveSystem.OverrideService(null);
                     MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
