@@ -1,8 +1,7 @@
 // The engine's asset database for prefabs: an addressable prefab whose file name is one of the game's component
 // types (or names the component its loader uses) is built like a scene object (that component on its root, null
 // serialized references filled, the parts the prefab file holds), kept across scene loads as an asset is and out of
-// the world (its Awake runs and its buttons answer only in its copies); a grid floor tile is its collider. Other keys
-// go on to the stand-in's folder and blank placeholders.
+// the world (its Awake runs and its buttons answer only in its copies). Other keys go on to the stand-in's folder and blank placeholders.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -34,20 +33,13 @@ namespace Host
             string typeName = Components.TryGetValue(name, out string named) ? named : name;
             Type type = typeof(RenraVoScene).Assembly.GetTypes()
                 .FirstOrDefault(t => t.Name == typeName && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
-            // A grid floor tile is solid below its surface (the tile's origin): the grid's dice land on it.
-            bool floorTile = key.Contains("/Modular/Floor/");
-            if (type == null && !floorTile) return null;
+            if (type == null) return null;
             // The asset sits in an inactive holder: out of the world, while its own root is active, so its copies are.
             var asset = new GameObject(name + " (asset)");
             asset.SetActive(false);
             Object.DontDestroyOnLoad(asset);
             var root = new GameObject(name, typeof(RectTransform));
             root.transform.SetParent(asset.transform, false);
-            if (floorTile)
-            {
-                root.AddComponent<BoxCollider>().center = new Vector3(0f, -0.5f, 0f);
-                return root;
-            }
             Component component = root.AddComponent(type);
             SceneFiller.AddLookedUpParts(component);
             if (component is SettingsMenu) AddSettingsTabs(root);

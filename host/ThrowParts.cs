@@ -1,7 +1,8 @@
 // The parts of MainScene that throws play on, as the scene and its prefabs hold them: each die prefab (one per
 // type) is a body with its collider and its face markers as its first children, the dice land on a floor, the dart
 // prefab has its collider, and the quest board's flyers are targets (QuestFlyerTarget, a collider) standing before
-// the dart launcher, left to right, where its throws reach them. Prefabs are inactive, as prefab assets are.
+// the dart launcher, left to right, where its throws reach them. The dice prefabs sit out of the world in their
+// inactive holder, active themselves as prefab assets are (their copies are live); the dart prefab is inactive.
 using System.Linq;
 using System.Reflection;
 using Syretec;
@@ -31,7 +32,6 @@ namespace Host
         {
             // The body and its box are on the die itself (the filled references made them parts of their own).
             var template = (DeterministicDice)Get(launcher, "d20Prefab");
-            template.gameObject.SetActive(false);
             Object.DestroyImmediate(template.myRigidbody.gameObject);
             template.myRigidbody = template.gameObject.AddComponent<Rigidbody>();
             Object.DestroyImmediate(((Collider)Get(template, "physicsCollider")).gameObject);
