@@ -135,6 +135,18 @@ namespace Tests.Jobs
             public void Intent(string playerId, string kind, JObject data) =>
                 Phone("intents/" + playerId + "/-push" + (++pushes), new JObject { ["kind"] = kind, ["data"] = data });
 
+            /// <summary>A phone's move to a cell, sent again until the player stands there (a scene may hold the world).</summary>
+            public void StepTo(string playerId, int x, int y)
+            {
+                bool There() => Db("grid/positions/" + playerId) is JArray at && (int)at[0] == x && (int)at[1] == y;
+                for (int i = 0; i < 30 && !There(); i++)
+                {
+                    Phone("move/" + playerId, new JObject { ["x"] = x, ["y"] = y });
+                    Until(There, 2);
+                }
+                Assert.True(There());
+            }
+
             public void Frames(int count)
             {
                 int frame = 0;
@@ -244,6 +256,54 @@ namespace Tests.Jobs
             }
             Assert.True(Run.Until(() => run.Game.uiManager.GetPromptText()?.Contains("torches") == true, 10));
             Assert.Equal(GameState.GridExploration, run.State);
+        }
+
+        // Job 55: Eloil, an AI-voiced NPC, answers Ada's free-text line through npcDialogue (shown as his line), the
+        // talk ends, and the game is back in the grid.
+        [Fact]
+        public void AiVoicedNpcAnswersAFreeTextLineAndTheGameStaysInTheGrid()
+        {
+            using var run = new Run();
+            run.ToFirstRoom();
+            var eloil = run.Db("grid/objects/eloil/pos");
+            run.StepTo("p1", (int)eloil[0], (int)eloil[1] - 1);
+            // Ada's phone retries while the room's opening scene holds the world.
+            for (int i = 0; i < 30 && !run.Game.GridAnswerRound.IsActive; i++)
+            {
+                run.Intent("p1", "interact", new JObject { ["objectId"] = "eloil", ["action"] = "talk" });
+                Run.Until(() => run.Game.GridAnswerRound.IsActive, 2);
+            }
+            Assert.True(run.Logged("Starting dialogue with Eloil"));
+            // Only Ada answers him: the round closes when its time is up.
+            run.Answer("p1", "Thank you for the warm welcome");
+            string shown = null;
+            Assert.True(Run.Until(() => run.Logged("NPC response: " + (shown = run.Game.uiManager.GetPromptText()) + " (nextState: EndDialogue)"), 90));
+            Assert.True(run.Logged("[Ada]: Thank you for the warm welcome"));
+            Assert.True(Run.Until(() => run.Logged("Ending dialogue with eloil") && run.State == GameState.GridExploration, 10));
+            Assert.False(run.Game.GridAnswerRound.IsActive);
+        }
+
+        // Job 56: Ada picks the first room's locked chest: her phone's throw lands a die on the floor, the check
+        // resolves from its face, and the chest opens only on a pass.
+        [Fact]
+        public void LockpickSkillCheckResolvesFromTheRoll()
+        {
+            using var run = new Run();
+            run.ToFirstRoom();
+            var chest = run.Db("grid/objects/starting_chest/pos");
+            int x = (int)chest[0], y = (int)chest[1];
+            // The chest stands by a side wall: Ada steps beside it, on the room's side.
+            run.StepTo("p1", x < (int)run.Db("grid/gridWidth") / 2 ? x + 1 : x - 1, y);
+            for (int i = 0; i < 30 && run.Db("shared/diceRollers/players/p1") == null; i++)
+            {
+                run.Intent("p1", "interact", new JObject { ["objectId"] = "starting_chest", ["action"] = "lockpick" });
+                Run.Until(() => run.Db("shared/diceRollers/players/p1") != null, 2);
+            }
+            run.Phone("rolls/p1", new JObject { ["submitted"] = true, ["velocityX"] = 0.5, ["velocityY"] = 2.0, ["velocityZ"] = 1.0, ["xOffsetNormalized"] = 0.5 });
+            Assert.True(Run.Until(() => run.Logged("on 'starting_chest/lockpick'"), 30));
+            Assert.False(run.Logged("Dice timeout"));
+            bool passed = run.Logged("-> PASS on 'starting_chest/lockpick'");
+            Assert.True(Run.Until(() => (run.Db("grid/objects/starting_chest/isOpen")?.Value<bool>() == true) == passed, 10));
         }
     }
 }
