@@ -23,6 +23,7 @@ namespace Host
         static readonly Dictionary<string, string> Components = new Dictionary<string, string>
         {
             ["RandomEventBoard"] = "RandomEventBoardView", ["CreditsMenu"] = "CreditsScreen", ["HallOfHeroes"] = "HallOfHeroesStage",
+            ["SkillCheckBanner"] = "WorldSpaceSkillCheckBanner",
         };
 
         static Object Build(string key, Type asked)
