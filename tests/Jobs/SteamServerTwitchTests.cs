@@ -11,6 +11,7 @@ using MelsaVik.Identity;
 using Syretec;
 using Syretec.Twitch;
 using UnityEngine;
+using UnityEngine.LowLevel;
 using Xunit;
 
 namespace Tests.Jobs
@@ -176,9 +177,12 @@ namespace Tests.Jobs
                 TwitchLink.SetDefault(link);
                 // The settings book as host/ builds its prefab; its gameplay page holds the Twitch row.
                 global::Host.Prefabs.Register();
-                GameObject book = await FramesOf(AddressablePrefabService.Instance.GetOrInstantiateAsync("Assets/MelsaVik/Addressable Groups/UIPrefabs/Menus/SettingsMenu.prefab"));
+                // Opened and pressed inside a frame, as the game's menus are: the game's awaits come back to the frames.
+                Task<GameObject> opening = null;
+                InFrame(() => opening = AddressablePrefabService.Instance.GetOrInstantiateAsync("Assets/MelsaVik/Addressable Groups/UIPrefabs/Menus/SettingsMenu.prefab"));
+                GameObject book = await FramesOf(opening);
                 SettingsRow row = book.GetComponentsInChildren<SettingsRow>(true).Single(r => r.name == TwitchLinkLabel.RowKey);
-                global::Host.ConsoleInput.Apply(row.LabelText);
+                InFrame(() => global::Host.ConsoleInput.Apply(row.LabelText));
                 Task connect = Task.Run(async () => { while (link.State != TwitchLinkState.Connected) await Task.Delay(10); });
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
                 while (link.State != TwitchLinkState.AwaitingUser)
@@ -199,7 +203,7 @@ namespace Tests.Jobs
                 Assert.Equal("ada_streams", link.Login);
                 Assert.Equal("ada_streams", (string)host.Server.Get("twitchLinks/" + uid + "/login"));
 
-                global::Host.ConsoleInput.Apply(row.LabelText);
+                InFrame(() => global::Host.ConsoleInput.Apply(row.LabelText));
                 await Frames(Task.Run(async () => { while (link.State != TwitchLinkState.Disconnected) await Task.Delay(10); }));
                 Assert.Null(host.Server.Get("twitchLinks/" + uid));
             }
@@ -234,6 +238,16 @@ namespace Tests.Jobs
             var notice = (Dictionary<string, object>)published[0][QuestRewardBeat.NoticeKey];
             Assert.Contains(items, item => item.id == (string)notice["itemId"]);
             Assert.Equal(new object[] { "p1", "p2" }, (List<object>)notice["playerIds"]);
+        }
+
+        /// <summary>One frame that runs the work in its EarlyUpdate, where host/ applies typed input.</summary>
+        private static void InFrame(Action work)
+        {
+            PlayerLoopSystem loop = PlayerLoop.GetCurrentPlayerLoop();
+            int early = Array.FindIndex(loop.subSystemList, s => s.type == typeof(UnityEngine.PlayerLoop.EarlyUpdate));
+            loop.subSystemList[early].updateDelegate = () => { work?.Invoke(); work = null; };
+            PlayerLoop.SetPlayerLoop(loop);
+            EngineLoop.Tick(0.02f);
         }
 
         private static async Task<T> FramesOf<T>(Task<T> task)
