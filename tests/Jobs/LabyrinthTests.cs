@@ -238,6 +238,8 @@ namespace Tests.Jobs
             var grid = backend.CreateGridCommunicator();
             grid.Connect("ABCD");
             SubmissionResolver resolver = null;
+            var previousContext = System.Threading.SynchronizationContext.Current;
+            var frame = new FrameContext();
             try
             {
                 var players = new Dictionary<string, object>
@@ -276,6 +278,8 @@ namespace Tests.Jobs
                     inventory.Remove(pid, "Gold", inventory.GetCount(pid, "Gold"), false);
                     inventory.Add(pid, "Gold", (int)gold, false);
                 };
+                // The game's awaits come back to this thread, as to the engine's main thread, not to the pool beside the drain.
+                System.Threading.SynchronizationContext.SetSynchronizationContext(frame);
                 resolver.Start();
 
                 Intent("p2", "-b1", "purchase", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
@@ -298,6 +302,7 @@ namespace Tests.Jobs
             }
             finally
             {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(previousContext);
                 resolver?.Stop();
                 grid.Disconnect();
                 room.Disconnect();
@@ -314,10 +319,12 @@ namespace Tests.Jobs
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 while (!done() && clock.Elapsed < TimeSpan.FromSeconds(5))
                 {
+                    frame.RunPosted();
                     backend.DrainUntilQuiet();
                     EngineLoop.Tick(0.02f);
                     System.Threading.Thread.Sleep(5);
                 }
+                frame.RunPosted();
                 backend.DrainUntilQuiet();
             }
         }
