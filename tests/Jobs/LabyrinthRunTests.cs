@@ -11,6 +11,7 @@ using MelsaVik.FirebaseRest.Fakes;
 using Newtonsoft.Json.Linq;
 using Syretec;
 using Syretec.Dungeon;
+using Syretec.Dungeon.Save;
 using Syretec.GameSelection;
 using Syretec.Labyrinth;
 using UnityEngine;
@@ -63,6 +64,18 @@ namespace Tests.Jobs
             /// <summary>Boot, the Lion's Labyrinth box, a room, two phones in the lobby, and the first room's opening round answered.</summary>
             public void ToFirstRoom()
             {
+                ToPreGameMenu();
+                StartRoom();
+                // The first room opens with a round for every player (the guide asks the party about themselves).
+                Assert.True(Until(() => State == GameState.SubmittingAnswers && Game.GridAnswerRound.IsActive, 120));
+                Answer("p1", "I kept a lighthouse");
+                Answer("p2", "I sold turnips");
+                Assert.True(Until(() => State == GameState.GridExploration && !Game.GridAnswerRound.IsActive, 60));
+            }
+
+            /// <summary>Boot, the Lion's Labyrinth box and its Play: the pre-game menu.</summary>
+            public void ToPreGameMenu()
+            {
                 Assert.True(Until(() => !SceneManager.GetSceneByName(RenraVoScene.StartingScene.ToString()).isLoaded, 60));
                 var selection = UnityEngine.Object.FindFirstObjectByType<MainMenuController>();
                 var pick = (PackBoxPickFlow)typeof(MainMenuController).GetField("pick", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(selection);
@@ -73,9 +86,15 @@ namespace Tests.Jobs
                 Type("UISubmit");
                 Assert.True(Until(() => pick.ShowingBack, 10));
                 Type("Play");
-                // The pre-game menu is up: its Play creates the room.
-                Assert.True(Until(() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null
-                    && UnityEngine.Object.FindObjectsByType<LobbyMenu>(FindObjectsSortMode.None).Any(menu => menu.PlayButton.activeInHierarchy), 30));
+                Assert.True(Until(PreGameMenuUp, 30));
+            }
+
+            public bool PreGameMenuUp() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null
+                && UnityEngine.Object.FindObjectsByType<LobbyMenu>(FindObjectsSortMode.None).Any(menu => menu.PlayButton.activeInHierarchy);
+
+            /// <summary>The pre-game menu's Play creates a room; two phones join, pick their heroes and start it.</summary>
+            public void StartRoom()
+            {
                 Type("Play");
                 Assert.True(Until(() => !string.IsNullOrEmpty(Game.GameCode) && State == GameState.Lobby, 30));
                 Code = Game.GameCode;
@@ -94,11 +113,6 @@ namespace Tests.Jobs
                     Phone("lobby/p1", new JObject { ["startGame"] = true });
                     Until(() => State != GameState.Lobby, 2);
                 }
-                // The first room opens with a round for every player (the guide asks the party about themselves).
-                Assert.True(Until(() => State == GameState.SubmittingAnswers && Game.GridAnswerRound.IsActive, 120));
-                Answer("p1", "I kept a lighthouse");
-                Answer("p2", "I sold turnips");
-                Assert.True(Until(() => State == GameState.GridExploration && !Game.GridAnswerRound.IsActive, 60));
             }
 
             /// <summary>The room as the server holds it.</summary>
@@ -305,6 +319,44 @@ namespace Tests.Jobs
             Assert.False(run.Logged("Dice timeout"));
             bool passed = run.Logged("-> PASS on 'starting_chest/lockpick'");
             Assert.True(Run.Until(() => (run.Db("grid/objects/starting_chest/isOpen")?.Value<bool>() == true) == passed, 10));
+        }
+
+        // Job 68: a run saves on entering its first room; back in the pre-game menu, Load and the save row's label load
+        // it, and the next room's start resumes the saved run in its saved room.
+        [Fact]
+        public void SavedRunIsLoadedFromThePreGameMenuAndResumesInItsRoom()
+        {
+            LabyrinthTests.WithLocalSettings(new LocalExperimentSettings { enableSaveLoad = true, isDemo = false }, () =>
+            {
+                using var run = new Run();
+                // The saves of this run's persistent folder (the service keeps the root it first resolved).
+                DlcSaveSystem.OverrideService(null);
+                try
+                {
+                    run.ToPreGameMenu();
+                    run.StartRoom();
+                    Assert.True(Run.Until(() => DlcSaveSystem.Service.ListSlots("LionsLabyrinth").Count == 1, 60));
+                    string slot = DlcSaveSystem.Service.ListSlots("LionsLabyrinth")[0].slotId;
+                    int seed = run.Game.DlcGameManager.DungeonLayout.Seed;
+
+                    // The pause menu's Leave room: the pre-game menu again, where Load opens the saves and the row's label loads one.
+                    run.Type("StartButton");
+                    run.Frames(100);
+                    run.Type("leaveRoom");
+                    Assert.True(Run.Until(run.PreGameMenuUp, 30));
+                    run.Type("Load");
+                    Assert.True(Run.Until(() => UnityEngine.Object.FindFirstObjectByType<LoadGameSaveRow>() != null, 10));
+                    run.Type(Localization.T("common.load"));
+                    Assert.True(Run.Until(() => run.Game.PendingResumeSave != null, 10));
+                    Assert.Equal(slot, run.Game.DlcGameManager.ActiveSaveSlotId);
+
+                    // The saved run (not the menu's fresh one) is played, its heroes placed from the save.
+                    run.StartRoom();
+                    Assert.True(Run.Until(() => run.State == GameState.GridExploration && run.Game.PendingResumeSave == null, 60));
+                    Assert.Equal(seed, run.Game.DlcGameManager.DungeonLayout.Seed);
+                }
+                finally { DlcSaveSystem.OverrideService(null); }
+            });
         }
     }
 }
