@@ -3,6 +3,8 @@
 // prefab has its collider, and the quest board's flyers are targets (QuestFlyerTarget, a collider) standing before
 // the dart launcher, left to right, where its throws reach them. The dice prefabs sit out of the world in their
 // inactive holder, active themselves as prefab assets are (their copies are live); the dart prefab is inactive.
+// Darts are on a layer of their own that, as in the project's physics settings, does not collide with itself (all
+// phones flick at once, from one spawn point); the launcher maps a flick's drag speed (px/s) to its launch speed.
 using System.Linq;
 using System.Reflection;
 using Syretec;
@@ -13,6 +15,8 @@ namespace Host
 {
     public static class ThrowParts
     {
+        const int DartLayer = 8;
+
         static readonly (string field, DiceType type)[] DicePrefabs =
         {
             ("d4Prefab", DiceType.D4), ("d4TPrefab", DiceType.D4), ("d6Prefab", DiceType.D6), ("d8Prefab", DiceType.D8),
@@ -70,6 +74,11 @@ namespace Host
             var dart = (Dart)Get(launcher, "dartPrefab");
             dart.gameObject.SetActive(false);
             dart.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.1f, 0.4f);
+            dart.gameObject.layer = DartLayer;
+            Physics.IgnoreLayerCollision(DartLayer, DartLayer);
+            // A slow flick (or none) launches at 20 m/s, a hard one (3000 px/s and up) at 40: both reach the flyers.
+            launcher.GetType().GetField("webSpeedToUnityLaunchSpeedAnimationCurve", BindingFlags.Instance | BindingFlags.NonPublic)
+                .SetValue(launcher, AnimationCurve.Linear(0f, 20f, 3000f, 40f));
             var spawn = (Transform)Get(launcher, "spawnPoint");
             // The board stands in the launcher's world, not on a screen canvas.
             board.transform.SetParent(launcher.transform, false);

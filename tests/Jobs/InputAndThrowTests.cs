@@ -101,8 +101,8 @@ namespace Tests.Jobs
             Assert.Equal("The miller begs you to find his son.", prompt.GetText());
         }
 
-        // Job 35: a dart flicked left, straight or right flies under gravity to the flyer it is aimed at and
-        // reports that flyer's index.
+        // Job 35: darts flicked left, straight or right in one moment (as all phones flick) fly under gravity to the
+        // flyer each is aimed at and report that flyer's index; a harder flick flies faster.
         [Fact]
         public void ThrownDartHitsTheFlyerItIsAimedAt()
         {
@@ -110,15 +110,16 @@ namespace Tests.Jobs
             var launcher = DartLauncher.FindInLoadedScene();
             launcher.PreSpawnDarts(3);
             int[] hits = { -1, -1, -1 };
-            float[] angles = { -60f, 0f, 60f };
+            float[] angles = { -60f, 0f, 60f }, speeds = new float[3];
             for (int i = 0; i < angles.Length; i++)
             {
                 int dart = i;
-                launcher.LaunchDart(default, angles[i], 900f, "p" + i, (d, flyer) => hits[dart] = flyer.FlyerIndex);
-                Run(() => hits[dart] >= 0, 3f);
+                speeds[i] = launcher.LaunchDart(default, angles[i], 3000f - 1400f * i, "p" + i, (d, flyer) => hits[dart] = flyer.FlyerIndex).MyRigidbody.linearVelocity.magnitude;
             }
+            Run(() => System.Array.TrueForAll(hits, h => h >= 0), 3f);
 
             Assert.Equal(new[] { 0, 1, 2 }, hits);
+            Assert.True(speeds[0] > speeds[1] && speeds[1] > speeds[2]);
         }
 
         // Job 41: a skill-check die, thrown as the skill check throws it, falls, rolls to rest on the floor and reports

@@ -2,8 +2,8 @@
 // non-kinematic rigidbodies under their velocity, gravity and damping, then tests the colliders' world bounds (boxes
 // along the axes) against each other: an overlap with a trigger is a trigger contact; any other overlap that holds a
 // non-kinematic body is a collision, pushed apart along the shallowest axis, with its closing speed taken out (or
-// bounced) and friction on the rest. OnCollisionEnter / OnTriggerEnter / OnTriggerExit reach both objects (and their
-// bodies' objects) as contacts begin and end. Rays hit nothing.
+// bounced) and friction on the rest; colliders, or layers, set to ignore each other never meet. OnCollisionEnter /
+// OnTriggerEnter / OnTriggerExit reach both objects (and their bodies' objects) as contacts begin and end. Rays hit nothing.
 using System;
 using System.Collections.Generic;
 
@@ -31,6 +31,7 @@ namespace UnityEngine
         public const int AllLayers = -1;
 
         private static readonly HashSet<(int, int)> ignoredPairs = new HashSet<(int, int)>();
+        private static readonly bool[,] ignoredLayers = new bool[32, 32];
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
         public static SimulationMode simulationMode { get; set; } = SimulationMode.FixedUpdate;
@@ -89,7 +90,8 @@ namespace UnityEngine
                     var (a, ra) = live[i];
                     var (b, rb) = live[j];
                     // Two parts of one body (or two without one) never meet.
-                    if (ReferenceEquals(ra, rb) || (ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions) || GetIgnoreCollision(a, b)) continue;
+                    if (ReferenceEquals(ra, rb) || (ra != null && !ra.detectCollisions) || (rb != null && !rb.detectCollisions) || GetIgnoreCollision(a, b)
+                        || ignoredLayers[a.gameObject.layer, b.gameObject.layer]) continue;
                     bool trigger = a.isTrigger || b.isTrigger;
                     bool da = ra != null && !ra.isKinematic, db = rb != null && !rb.isKinematic;
                     if (!trigger && !da && !db) continue;
@@ -184,6 +186,11 @@ namespace UnityEngine
 
         public static bool GetIgnoreCollision(Collider collider1, Collider collider2) =>
             collider1 != null && collider2 != null && ignoredPairs.Contains(Key(collider1, collider2));
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            ignoredLayers[layer1, layer2] = ignoredLayers[layer2, layer1] = ignore;
+        }
 
         private static (int, int) Key(Collider a, Collider b)
         {
