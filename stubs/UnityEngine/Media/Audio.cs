@@ -146,6 +146,7 @@ namespace UnityEngine
         private int streamedFrames;
         private AudioClip clipValue;
         private float pitchValue = 1f;
+        private bool loopValue;
         private readonly List<(AudioClip clip, float ends)> oneShots = new List<(AudioClip, float)>();
 
         public AudioClip clip
@@ -162,7 +163,8 @@ namespace UnityEngine
         }
 
         public float volume { get; set; } = 1f;
-        public bool loop { get; set; }
+        // A looping source that stops looping plays out the pass it is in.
+        public bool loop { get => loopValue; set { Advance(); loopValue = value; } }
         public bool mute { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float spatialBlend { get; set; }
