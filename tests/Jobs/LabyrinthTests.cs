@@ -227,7 +227,7 @@ namespace Tests.Jobs
 
         // Job 60: in Bram's shop built from the shipped catalogs, a phone's purchase intent beside Bram takes one from
         // his stock, charges the price and adds the item where phones read inventories; selling it back pays half the
-        // price (at least one); a buyer not beside him is refused.
+        // price (at least one); a buyer not beside him, or without the gold for the price, is refused.
         [Fact]
         public void MerchantPurchaseAndSellIntentsMoveStockGoldAndInventory()
         {
@@ -282,23 +282,32 @@ namespace Tests.Jobs
                 System.Threading.SynchronizationContext.SetSynchronizationContext(frame);
                 resolver.Start();
 
-                Intent("p2", "-b1", "purchase", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
+                Intent("p2", "-b1", "purchase", new Dictionary<string, object> { ["itemId"] = "HealthPotion", ["merchantId"] = bram.id });
                 Settle(() => backend.Db.Get("games/ABCD/intentResults/p2/-b1") != null);
                 Assert.Equal(false, backend.Db.Get("games/ABCD/intentResults/p2/-b1/ok"));
-                Assert.Equal(1, merchant.StockCount(bram.id, "RevivalPotion"));
+                Assert.Equal(3, merchant.StockCount(bram.id, "HealthPotion"));
 
-                Intent("p1", "-a1", "purchase", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
-                Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a1") != null);
+                Intent("p1", "-a1", "purchase", new Dictionary<string, object> { ["itemId"] = "HealthPotion", ["merchantId"] = bram.id });
+                Intent("p1", "-a3", "purchase", new Dictionary<string, object> { ["itemId"] = "JarOfHoney", ["merchantId"] = bram.id });
+                Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a1") != null && backend.Db.Get("games/ABCD/intentResults/p1/-a3") != null);
                 Assert.Equal(true, backend.Db.Get("games/ABCD/intentResults/p1/-a1/ok"));
-                Assert.Equal(1L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/RevivalPotion")));
-                Assert.Equal(9L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
-                Assert.Equal(0, merchant.StockCount(bram.id, "RevivalPotion"));
+                Assert.Equal(1L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/HealthPotion")));
+                Assert.Equal(1L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/JarOfHoney")));
+                Assert.Equal(5L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
+                Assert.Equal(2, merchant.StockCount(bram.id, "HealthPotion"));
 
-                Intent("p1", "-a2", "sell", new Dictionary<string, object> { ["itemId"] = "RevivalPotion", ["merchantId"] = bram.id });
+                Intent("p1", "-a2", "sell", new Dictionary<string, object> { ["itemId"] = "HealthPotion", ["merchantId"] = bram.id });
                 Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a2") != null);
                 Assert.Equal(true, backend.Db.Get("games/ABCD/intentResults/p1/-a2/ok"));
-                Assert.Equal(10L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
-                Assert.Equal(1, merchant.StockCount(bram.id, "RevivalPotion"));
+                Assert.Equal(6L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
+                Assert.Equal(3, merchant.StockCount(bram.id, "HealthPotion"));
+
+                // 6 gold does not buy the 8-gold sabre.
+                Intent("p1", "-a4", "purchase", new Dictionary<string, object> { ["itemId"] = "SoldiersSabre", ["merchantId"] = bram.id });
+                Settle(() => backend.Db.Get("games/ABCD/intentResults/p1/-a4") != null);
+                Assert.Equal(false, backend.Db.Get("games/ABCD/intentResults/p1/-a4/ok"));
+                Assert.Equal(6L, Convert.ToInt64(backend.Db.Get("games/ABCD/playerInventories/p1/Gold")));
+                Assert.Equal(1, merchant.StockCount(bram.id, "SoldiersSabre"));
             }
             finally
             {
