@@ -36,7 +36,7 @@ namespace Host
             "SyretecLLMManager", "MicrophoneTalkingController",
             // GameManager finds its narrator, environment voice and room-code manager on its own object.
             "GameManager+RemoteAIInteractor+EnvironmentAIInteractor+RoomCodeManager",
-            "RemoteTTSService", "WindowAspectResizer",
+            "RemoteTTSService", "WindowAspectResizer", "CombatFloatingTextManager",
         };
 
         public static void RegisterAll()
@@ -52,7 +52,11 @@ namespace Host
             foreach (GameObject root in roots)
             {
                 foreach (PlayerGridUIManager grid in root.GetComponentsInChildren<PlayerGridUIManager>(true))
+                {
                     SceneFiller.Seat(grid.GetComponentInChildren<HorizontalLayoutGroup>(true).transform, typeof(PlayerSlot), GameSettings.PlayerLimitMax);
+                    // A seat's context panel starts hidden: the seat shows it when clicked.
+                    foreach (PlayerSlot slot in grid.GetComponentsInChildren<PlayerSlot>(true)) slot.ContextPanel.gameObject.SetActive(false);
+                }
                 foreach (AnswerGridUIManager grid in root.GetComponentsInChildren<AnswerGridUIManager>(true))
                     SceneFiller.Seat(grid.GetComponentInChildren<GridLayoutGroup>(true).transform, typeof(AnswerSlot), GameSettings.PlayerLimitMax);
                 // The tavern lists its sub-menus and the Back labels it sets.
@@ -60,6 +64,11 @@ namespace Host
                 {
                     tavern.allSubMenuPanelControllers.AddRange(new MenuPanelController[] { tavern.questProgressionMenu, tavern.wantedBoardMenu });
                     tavern.backButtonLabels.Add(tavern.backButton.GetComponentInChildren<TMPro.TMP_Text>(true));
+                    // A completed quest's entry is a button showing the quest's name; its prefab wires the click to the entry.
+                    QuestProgressionEntryUI entry = tavern.questProgressionMenu.questProgressionEntryPrefab;
+                    entry.questNameText = entry.selectableButton.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
+                    PrefabWired wired = entry.gameObject.AddComponent<PrefabWired>();
+                    (wired.button, wired.target, wired.handler) = (entry.selectableButton, entry, nameof(QuestProgressionEntryUI.OnPlayerClicked));
                 }
                 foreach (var (type, button, target, handler) in SceneWired)
                     foreach (Component owner in root.GetComponentsInChildren(type, true))
@@ -82,6 +91,16 @@ namespace Host
             (typeof(TavernViewMenu), "toggleWantedBoardButton", null, "ButtonPressed_ViewWantedBoard"),
             (typeof(TavernViewMenu), "backButton", "uiManager", "BackFromTavernButtonPressed"),
         };
+
+        /// <summary>A handler a prefab file wires to its button: copied with the prefab, as a listener saved in the file is, and added in each copy.</summary>
+        public sealed class PrefabWired : MonoBehaviour
+        {
+            public Button button;
+            public Component target;
+            public string handler;
+
+            void Awake() => button.onClick.AddListener(() => target.GetType().GetMethod(handler).Invoke(target, null));
+        }
 
         /// <summary>The selection screen's boxes: the main game's fixed box and the expansion packs beside it.</summary>
         static void PlacePackBoxes(GameObject[] roots)
