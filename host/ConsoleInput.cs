@@ -1,6 +1,7 @@
 // Console input for the running game: a typed line clicks the visible button or seat whose object name or label is
-// that text, taps the keyboard key of that name (Escape), or presses the input action of that name through the
-// Rewired stand-in ("-" before an axis action presses its negative side).
+// that text (only what a pointer could click: interactable, under no hidden or ray-passing CanvasGroup), taps the
+// keyboard key of that name (Escape), or presses the input action of that name through the Rewired stand-in ("-"
+// before an axis action presses its negative side).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -18,7 +19,7 @@ namespace Host
             // A click reaches buttons and whatever else takes one (a seat, IPointerClickHandler).
             GameObject selected = EventSystem.current != null ? EventSystem.current.currentSelectedGameObject : null;
             MonoBehaviour target = UnityEngine.Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None)
-                .Where(c => c is IPointerClickHandler && c.isActiveAndEnabled && (!(c is Selectable s) || s.interactable))
+                .Where(c => c is IPointerClickHandler && c.isActiveAndEnabled && (!(c is Selectable s) || s.IsInteractable()) && PointerReaches(c.transform))
                 .OrderBy(c => c.gameObject == selected ? 0 : 1).ThenBy(c => c.GetInstanceID())
                 .FirstOrDefault(c => Matches(c.gameObject.name, line)
                     || c.GetComponentsInChildren<TMP_Text>().Any(t => Matches(t.text, line)));
@@ -39,6 +40,19 @@ namespace Host
             }
             Debug.Log($"[Host] press {line}");
             Rewired.ReInput.Press(line);
+        }
+
+        // A pointer reaches what no CanvasGroup above hides (alpha 0) or lets rays through (up to one that ignores its parents).
+        static bool PointerReaches(Transform t)
+        {
+            for (; t != null; t = t.parent)
+            {
+                CanvasGroup group = t.GetComponent<CanvasGroup>();
+                if (group == null || !group.enabled) continue;
+                if (!group.blocksRaycasts || group.alpha <= 0f) return false;
+                if (group.ignoreParentGroups) return true;
+            }
+            return true;
         }
 
         static bool Matches(string text, string line) => text != null && string.Equals(Bare(text), Bare(line), StringComparison.OrdinalIgnoreCase);

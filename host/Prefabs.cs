@@ -57,6 +57,9 @@ namespace Host
                 ((RectTransform)SceneFiller.Get(SceneFiller.Get(gameOver, "stage"), "glowTemplate")).gameObject.AddComponent<Image>();
             if (component is SkillCheckPhaseView view)
                 SceneFiller.Seat((Transform)SceneFiller.Get(view, "resultSlotsContainer"), typeof(SkillCheckResultSlot), GameSettings.PlayerLimitMax);
+            // The room-making page's Back is on the lobby book: it shows with the book.
+            if (component is LobbyMenu lobby)
+                ((GameObject)SceneFiller.Get(lobby, "sessionCreationBackButton")).transform.SetParent(((GameObject)SceneFiller.Get(lobby, "lobbyBook")).transform, false);
             return asked == typeof(GameObject) || asked == typeof(Object) ? root : root.GetComponent(asked);
         }
 

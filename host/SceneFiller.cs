@@ -215,6 +215,8 @@ namespace Host
                 foreach (Component c in child.GetComponents<Component>()) FillObject(c, child, depth - 1, 0);
                 return child;
             }
+            // A component's own fade (its canvasGroup, a menu's) is on its object, over all it holds.
+            if (type == typeof(CanvasGroup) && name == "canvasGroup") return owner.GetComponent<CanvasGroup>() ?? owner.AddComponent<CanvasGroup>();
             if (typeof(Component).IsAssignableFrom(type))
             {
                 if (type.Assembly != typeof(Object).Assembly && !prefab)
