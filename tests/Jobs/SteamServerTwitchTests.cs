@@ -182,6 +182,7 @@ namespace Tests.Jobs
                 InFrame(() => opening = AddressablePrefabService.Instance.GetOrInstantiateAsync("Assets/MelsaVik/Addressable Groups/UIPrefabs/Menus/SettingsMenu.prefab"));
                 GameObject book = await FramesOf(opening);
                 SettingsRow row = book.GetComponentsInChildren<SettingsRow>(true).Single(r => r.name == TwitchLinkLabel.RowKey);
+                InFrame(() => book.GetComponent<SettingsMenu>().ShowMenu(0f, 0f));
                 InFrame(() => global::Host.ConsoleInput.Apply(row.LabelText));
                 Task connect = Task.Run(async () => { while (link.State != TwitchLinkState.Connected) await Task.Delay(10); });
                 DateTime deadline = DateTime.UtcNow.AddSeconds(15);
