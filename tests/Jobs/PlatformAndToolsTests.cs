@@ -91,7 +91,10 @@ namespace Tests.Jobs
 
         /// <summary>A private persistent-data folder (prefs, saves, models) for one test.</summary>
         static readonly string[] EnvVars = { "UNITY_PERSISTENT_DATA_PATH", "UNITY_STREAMING_ASSETS_PATH", "UNITY_BATCH_MODE" };
-        static readonly string[] EnvBefore = Array.ConvertAll(EnvVars, Environment.GetEnvironmentVariable);
+        static readonly string[] EnvBefore;
+
+        // Read as the class is first used, before any test sets them (a field initializer alone may run only at its first read).
+        static PlatformAndToolsTests() => EnvBefore = Array.ConvertAll(EnvVars, Environment.GetEnvironmentVariable);
 
         static void RestoreEnv()
         {
