@@ -223,7 +223,9 @@ namespace UnityEngine
                     if (!IsSerializedField(f) && !IsStandInType(t)) continue;
                     if (f.IsInitOnly || f.IsStatic) continue;
                     object v = f.GetValue(from);
-                    try { f.SetValue(to, CopyValue(v, f.FieldType, map, 0)); }
+                    // Unity serializes no dictionary: the copy keeps the one its own field initializer made.
+                    if (v is IDictionary && !IsStandInType(t)) continue;
+                    try { f.SetValue(to, CopyValue(v, f.FieldType, map, 0, f.IsDefined(typeof(SerializeReference), true))); }
                     catch (ArgumentException) { }
                 }
             }
@@ -232,7 +234,8 @@ namespace UnityEngine
         // Stand-in base classes (in this assembly) keep their state in private fields: copy them all.
         private static bool IsStandInType(Type t) => t.Assembly == typeof(Object).Assembly;
 
-        private static object CopyValue(object v, Type declared, Dictionary<Object, Object> map, int depth)
+        /// <summary>A [SerializeReference] field's objects (<paramref name="byReference"/>) are copied whatever their class, as managed references are.</summary>
+        private static object CopyValue(object v, Type declared, Dictionary<Object, Object> map, int depth, bool byReference = false)
         {
             if (v == null) return null;
             if (v is Object uo) return map.TryGetValue(uo, out Object mapped) ? mapped : uo;
@@ -252,7 +255,7 @@ namespace UnityEngine
                 var list = (IList)v;
                 var nl = (IList)Activator.CreateInstance(vt);
                 Type et = vt.GetGenericArguments()[0];
-                foreach (object e in list) nl.Add(CopyValue(e, et, map, depth + 1));
+                foreach (object e in list) nl.Add(CopyValue(e, et, map, depth + 1, byReference));
                 return nl;
             }
             if (vt.IsValueType)
@@ -262,7 +265,7 @@ namespace UnityEngine
                 CopyNested(v, boxed, vt, map, depth);
                 return boxed;
             }
-            if (vt.IsDefined(typeof(SerializableAttribute), false) && !(v is IDictionary) && vt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
+            if ((byReference || vt.IsDefined(typeof(SerializableAttribute), false)) && !(v is IDictionary) && vt.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null)
             {
                 object n;
                 try { n = Activator.CreateInstance(vt, true); }
