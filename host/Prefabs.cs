@@ -31,6 +31,8 @@ namespace Host
             if (!key.EndsWith(".prefab", StringComparison.OrdinalIgnoreCase)) return null;
             string name = Path.GetFileNameWithoutExtension(key);
             string typeName = Components.TryGetValue(name, out string named) ? named : name;
+            // A character's figure (SpineCharacterPrefabs/<CharacterId>.prefab) holds its Spine representation.
+            if (key.Contains("/SpineCharacterPrefabs/") && Enum.TryParse(name, out Syretec.CharacterId _)) typeName = nameof(SpineUICharacterRepresentation);
             Type type = typeof(RenraVoScene).Assembly.GetTypes()
                 .FirstOrDefault(t => t.Name == typeName && typeof(Component).IsAssignableFrom(t) && !t.IsAbstract);
             if (type == null) return null;
@@ -42,6 +44,7 @@ namespace Host
             root.transform.SetParent(asset.transform, false);
             Component component = root.AddComponent(type);
             SceneFiller.AddLookedUpParts(component);
+            if (component is SpineUICharacterRepresentation figure) AddFigureParts(figure);
             if (component is SettingsMenu) AddSettingsTabs(root);
             SceneFiller.Fill(new[] { root });
             if (component is SettingsMenu menu)
@@ -81,6 +84,74 @@ namespace Host
             }
             SceneFiller.Set(book.GetComponent<SettingsMenu>(), "tabs", tabs.ToArray());
             SceneFiller.Set(book.GetComponent<SettingsMenu>(), "orderedTabMenus", pages);
+        }
+
+        /// <summary>A character's figure: the representation over its visuals (a UI skeleton with its animation controller, skin
+        /// applicator and Spine data) and its responses (idle, talking: each a feedback player setting the skeleton's looping
+        /// animation on its Main track); the drawing rig (Custom) wears a drawing on its body mesh.</summary>
+        static void AddFigureParts(SpineUICharacterRepresentation figure)
+        {
+            var visuals = new GameObject("Visuals", typeof(RectTransform));
+            visuals.transform.SetParent(figure.transform, false);
+            var rig = new GameObject("Skeleton", typeof(RectTransform));
+            rig.transform.SetParent(visuals.transform, false);
+            var graphic = rig.AddComponent<Spine.Unity.SkeletonGraphic>();
+            graphic.skeletonDataAsset = SkeletonFile(figure.name);
+            var controller = rig.AddComponent<SpineUIAnimationController>();
+            controller.skeletonGraphic = graphic;
+            controller.spineDataSO = ScriptableObject.CreateInstance<SpineDataSO>();
+            controller.spineDataSO.skeletonDataAsset = graphic.skeletonDataAsset;
+            controller.spineDataSO.animationTrackDictionary = new List<AnimationTrackNameLink> { new AnimationTrackNameLink { trackName = "Main" } };
+            figure.spineUIAnimationController = controller;
+            figure.spineUISkinApplicator = rig.AddComponent<SpineUISkinApplicator>();
+            figure.spineUISkinApplicator.targetSkeletonGraphic = graphic;
+            if (figure.name == nameof(Syretec.CharacterId.Custom))
+            {
+                var wearer = rig.AddComponent<SkeletonGraphicMeshAttachmentReplacer>();
+                wearer.targetSkeletonGraphic = graphic;
+                wearer.slotName = "body";
+            }
+            SceneFiller.Set(figure, "visualsContainer", visuals);
+            SceneFiller.Set(figure, "visualsContainerHorizontalFlipper", visuals);
+            var responses = new GameObject("Responses", typeof(RectTransform));
+            responses.transform.SetParent(figure.transform, false);
+            figure.responseHandler = responses.AddComponent<ResponseEventsHandler>();
+            foreach (var (response, animation) in new[] { (CharacterRepresentation.RESPONSE_STATE_IDLE, "idle"), (CharacterRepresentation.RESPONSE_STATE_TALKING, "talk") })
+            {
+                var config = new GameObject(response, typeof(RectTransform));
+                config.transform.SetParent(responses.transform, false);
+                var setter = config.AddComponent<SpineAnimationSetter>();
+                setter.spineUIAnimationController = controller;
+                var play = new SpineAnimationConfig { animationName_DataAsset = animation, loop = true };
+                play.trackIndex_TrackResolver.trackName = "Main";
+                setter.spineAnimationProfile = new SpineAnimationProfile { animationConfigurationList = { play }, animationLayerClearList = new List<SpineAnimationClearConfig>() };
+                setter.spineAnimationProfile.SyncSpineDataSO(controller.spineDataSO);
+                var player = config.AddComponent<MoreMountains.Feedbacks.MMF_Player>();
+                player.AddFeedback(new MoreMountains.Feedbacks.MMF_SetSpineAnimation());
+                config.AddComponent<ResponseEventConfig>().responseFeedbackEntries.Add(new ResponseEventConfig.ResponseFeedbackEntry { mmfPlayer = player });
+            }
+        }
+
+        /// <summary>The skeleton file a figure's data asset reads: a root bone, a body slot showing its mesh, and the animations
+        /// its responses play (no art: the mesh has no texture).</summary>
+        static Spine.Unity.SkeletonDataAsset SkeletonFile(string character)
+        {
+            var data = new Spine.SkeletonData { Name = character };
+            var root = new Spine.BoneData(0, "root", null);
+            data.Bones.Add(root);
+            data.Slots.Add(new Spine.SlotData(0, "body", root) { AttachmentName = "body" });
+            data.DefaultSkin = new Spine.Skin("default");
+            data.DefaultSkin.SetAttachment(0, "body", new Spine.MeshAttachment("body")
+            {
+                Vertices = new float[] { -100, 0, 100, 0, 100, 300, -100, 300 }, WorldVerticesLength = 8, HullLength = 8,
+                RegionUVs = new float[] { 0, 1, 1, 1, 1, 0, 0, 0 }, Triangles = new[] { 0, 1, 2, 2, 3, 0 },
+            });
+            data.Skins.Add(data.DefaultSkin);
+            foreach (string animation in new[] { "idle", "talk" }) data.Animations.Add(new Spine.Animation(animation, null, 1f));
+            var asset = ScriptableObject.CreateInstance<Spine.Unity.SkeletonDataAsset>();
+            asset.name = character;
+            asset.InitializeWithData(data);
+            return asset;
         }
     }
 }
