@@ -1,8 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Syretec;
 using UnityEngine;
+using Tests.Jobs;
 using Xunit;
+using Object = UnityEngine.Object;
 
 namespace Tests.Host
 {
@@ -35,6 +39,43 @@ namespace Tests.Host
                 Assert.Equal("idle", Playing(Seat("p1")));
             }
             finally { GameSettings.EnableMicrophoneTalking = false; }
+        }
+
+        // Job 62: the demo's second room is the custom-enemy room: the party's drawings become its creatures, each wearing
+        // its drawing (on the drawing rig) instead of staying a plain goblin.
+        [Fact]
+        public void CustomEnemyRoomsCreatureWearsThePlayersDrawing()
+        {
+            string png = Path.Combine(Path.GetTempPath(), "drawing-" + Guid.NewGuid().ToString("N") + ".png");
+            File.WriteAllBytes(png, new Texture2D(16, 16).EncodeToPNG());
+            Environment.SetEnvironmentVariable("STEAM_STANDIN_APP_ID", MelsaVik.Steam.SteamAppIds.Demo.ToString());
+            try
+            {
+                LabyrinthTests.WithLocalSettings(new LocalExperimentSettings(), () =>
+                {
+                    using var run = new ProgramRun();
+                    run.ToFirstRoom();
+                    var exit = run.Db("grid/objects/exit_north/pos");
+                    run.StepTo("p1", (int)exit[0], (int)exit[1]);
+                    run.StepTo("p2", (int)exit[0] + 1, (int)exit[1]);
+                    Assert.True(ProgramRun.Until(() => run.State == GameState.SubmittingAnswers && run.Game.GridAnswerRound.IsActive, 90));
+                    // The phones send their drawings again until the round takes them (its start clears the answers).
+                    for (int i = 0; i < 20 && run.State == GameState.SubmittingAnswers; i++)
+                    {
+                        foreach (string p in new[] { "p1", "p2" })
+                            run.Phone("answers/" + p, new JObject { ["content"] = "Glorp", ["itemName"] = "Glorp", ["containsDrawing"] = true, ["drawingUrl"] = new Uri(png).AbsoluteUri });
+                        ProgramRun.Until(() => run.State != GameState.SubmittingAnswers, 3);
+                    }
+                    GridCharacterVisual creature = null;
+                    Assert.True(ProgramRun.Until(() => Object.FindFirstObjectByType<GridManager>()?.CharacterVisuals
+                        .TryGetRoomCharacterVisual("custom_enemy_creature_0", out creature) == true && creature.AppliedDrawingSprite != null, 90));
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STEAM_STANDIN_APP_ID", null);
+                File.Delete(png);
+            }
         }
     }
 }
