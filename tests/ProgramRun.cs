@@ -46,6 +46,8 @@ namespace Tests
             MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
             EngineLoop.Reset();
             AddressablePrefabService.Instance.ReleaseAll();
+            // A new process: no character figure cached from an earlier run's (destroyed) assets.
+            CharacterPrefabAddressableService.Instance.ReleaseAll();
             onLog = (text, stack, type) => { lock (Log) Log.Add(text); };
             Application.logMessageReceived += onLog;
             global::Host.Scenes.RegisterAll();
