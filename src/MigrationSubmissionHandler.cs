@@ -149,6 +149,9 @@ public class MigrationSubmissionHandler
             if (seatKeys.TryGetValue(oldUid, out string key))
                 patch["submissions/seatKey/" + newUid] = key;
 
+            // The host's memory moves first: the write's echo reaches the room handlers at once
+            // and would otherwise drop the old id's record before it could move.
+            Deps.IdentityMigrator.RekeyHostMemory?.Invoke(oldUid, newUid);
             await core.WriteRosterPatch(patch);
             if (gen != generation) return;
 
@@ -157,7 +160,6 @@ public class MigrationSubmissionHandler
             migratedAt[newUid] = Stopwatch.GetTimestamp();
             pendingClaims.Remove(newUid);
             UnityEngine.Debug.Log("[SubmissionResolver] migrated seat " + oldUid + " -> " + newUid);
-            Deps.IdentityMigrator.RekeyHostMemory?.Invoke(oldUid, newUid);
         }
         catch (Exception ex)
         {

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using MelsaVik.FirebaseRest.Fakes;
+using Newtonsoft.Json.Linq;
+using Tests;
 using Xunit;
 
 namespace Tests.FirebaseRest
@@ -68,6 +70,38 @@ namespace Tests.FirebaseRest
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
+        }
+
+        // Job 20 from the program's start: Ada's phone comes back on a new device once the game is
+        // under way and reclaims her seat with its key. The host's own record moves with the seat:
+        // the same player under the new id, with her accepted sheet, her gold and her stats.
+        [Fact]
+        public void ReclaimedSeatKeepsItsAcceptedSheetInventoryAndStatsUnderTheNewId()
+        {
+            using var run = new ProgramRun();
+            run.ToPreGameMenu("RenraVo");
+            run.StartRoom();
+            // The opening round's votes pay the answers' authors in gold.
+            Assert.True(ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
+            run.Answer("p1", "The Lamplighters");
+            run.Answer("p2", "The Turnip Guild");
+            Assert.True(ProgramRun.Until(() => run.State == GameState.Voting, 60));
+            run.Phone("vote/p1", "p2");
+            run.Phone("vote/p2", "p1");
+            Assert.True(ProgramRun.Until(() => run.Game.PlayerInventory.GetCount("p1", "Gold") > 0, 60));
+            Player ada = run.Game.players["p1"];
+            int gold = run.Game.PlayerInventory.GetCount("p1", "Gold");
+
+            run.Phone("seatKey/p1", "k-ada");
+            run.Phone("reclaim/p9", new JObject { ["seatKey"] = "k-ada" });
+            Assert.True(ProgramRun.Until(() => run.Db("players/p9") != null && run.Db("players/p1") == null, 10));
+            run.Frames(30);
+
+            Assert.Same(ada, run.Game.players["p9"]);
+            Assert.False(run.Game.players.ContainsKey("p1"));
+            Assert.Same(ada, run.Game.Stats.Get("p9"));
+            Assert.Equal(gold, run.Game.PlayerInventory.GetCount("p9", "Gold"));
+            Assert.True(run.Db("statCustomization/p9/accepted").Value<bool>());
         }
     }
 }
