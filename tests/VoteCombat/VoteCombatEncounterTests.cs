@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using Syretec;
 using Syretec.VoteCombat.Core;
 using Syretec.VoteCombat.Host;
@@ -139,6 +140,40 @@ namespace Tests.VoteCombat
             Assert.Equal(CombatResult.Win, controller.Outcome.Result);
             Assert.Equal(0, goblin.hp);
             Assert.Same(ana, controller.Summary.Humans[0]);
+        }
+
+        // Job 43 from the program's start: a fight the party sits out. The enemy's Slash (the
+        // shipped vote cards) lands on the heroes turn after turn until the party is wiped; the
+        // loss takes the penalty (the gold the opening round paid) and the game goes on.
+        [Fact]
+        public void APartyThatDoesNothingIsSlashedDownAndTheGameGoesOnAfterThePenalty()
+        {
+            using var run = new Tests.ProgramRun();
+            run.ToPreGameMenu("RenraVo");
+            run.StartRoom();
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
+            run.Answer("p1", "The Lamplighters");
+            run.Answer("p2", "The Turnip Guild");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Voting, 60));
+            run.Phone("vote/p1", "p2");
+            run.Phone("vote/p2", "p1");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
+            Assert.True(run.Game.PlayerInventory.GetCount("p1", "Gold") > 0);
+
+            // A fight starts as the combat check (from turn 9 on) starts it. Game time runs a
+            // second a frame, so the unanswered vote windows pass quickly.
+            UnityEngine.Time.maximumDeltaTime = UnityEngine.Time.captureDeltaTime = 1f;
+            run.Game.combatPhaseManager.EnterCombat(new CheckCombatResult
+            {
+                StartCombat = true,
+                EnemyCombatants = new[] { new EnemyCombatant { Id = "goblin", Name = "Goblin" } },
+            });
+            int Hp(string id) => run.Db("playerGameData/" + id + "/stats/hp")?.Value<int>() ?? 12;
+            Assert.True(Tests.ProgramRun.Until(() => Hp("p1") + Hp("p2") < 24, 60));
+            Assert.True(Tests.ProgramRun.Until(() => run.State != GameState.Combat, 300));
+            Assert.True(run.Logged("Combat lost"));
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.ReadingPrompt, 60));
+            Assert.Equal(0, run.Game.PlayerInventory.GetCount("p1", "Gold"));
         }
 
         private static CombatantModel Model(string id, Team team, int hp)

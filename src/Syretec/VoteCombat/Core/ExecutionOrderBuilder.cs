@@ -69,9 +69,9 @@ namespace Syretec.VoteCombat.Core
             if (card == null) return true;
             // During voting an Auto card keeps its number, just as it does at execution.
             if (card.IsAuto) return false;
-            if (card.Side != CombatSide.Enemy)
+            if (card.Side == CombatSide.Enemy)
                 return tally != null && tally.Blocked;
-            // An enemy card is shown as removed until its tally meets the threshold; a player card
+            // A player card is shown as removed until its tally meets the threshold; an enemy card
             // only once it is blocked.
             return tally == null || !tally.Met;
         }
@@ -84,8 +84,8 @@ namespace Syretec.VoteCombat.Core
             if (card.IsAuto) return true;
             // A non-Auto card with no tally never fires, on either side.
             if (tally == null) return false;
-            if (card.Side == CombatSide.Enemy) return tally.Met;
-            return !tally.Blocked;
+            if (card.Side == CombatSide.Enemy) return !tally.Blocked;
+            return tally.Met;
         }
 
         private static List<DealtCard> Alternate(
