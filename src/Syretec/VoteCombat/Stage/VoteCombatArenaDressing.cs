@@ -407,7 +407,9 @@ namespace Syretec.VoteCombat.Stage
             if (root == null) return pieces;
             foreach (Transform child in root)
             {
-                if (child.name.StartsWith(prefix, StringComparison.Ordinal)) pieces.Add(child);
+                // The torches' light pools share the root and the torch prefix; they are no pieces.
+                if (child.name.StartsWith(prefix, StringComparison.Ordinal)
+                    && child.GetComponent<VoteCombatArenaLightQuad>() == null) pieces.Add(child);
             }
             return pieces;
         }
