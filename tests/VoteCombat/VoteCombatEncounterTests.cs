@@ -144,7 +144,8 @@ namespace Tests.VoteCombat
 
         // Job 43 from the program's start: a fight the party sits out. The enemy's Slash (the
         // shipped vote cards) lands on the heroes turn after turn until the party is wiped; the
-        // loss takes the penalty (the gold the opening round paid) and the game goes on.
+        // loss takes the penalty (back to level one: the XP the opening round paid is gone) and the
+        // game goes on.
         [Fact]
         public void APartyThatDoesNothingIsSlashedDownAndTheGameGoesOnAfterThePenalty()
         {
@@ -158,7 +159,8 @@ namespace Tests.VoteCombat
             run.Phone("vote/p1", "p2");
             run.Phone("vote/p2", "p1");
             Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
-            Assert.True(run.Game.PlayerInventory.GetCount("p1", "Gold") > 0);
+            int Xp() => run.Db("playerGameData/p1/progression/personalXp")?.Value<int>() ?? 0;
+            Assert.True(Xp() > 0);
 
             // A fight starts as the combat check (from turn 9 on) starts it. Game time runs a
             // second a frame, so the unanswered vote windows pass quickly.
@@ -173,7 +175,7 @@ namespace Tests.VoteCombat
             Assert.True(Tests.ProgramRun.Until(() => run.State != GameState.Combat, 300));
             Assert.True(run.Logged("Combat lost"));
             Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.ReadingPrompt, 60));
-            Assert.Equal(0, run.Game.PlayerInventory.GetCount("p1", "Gold"));
+            Assert.Equal(0, Xp());
         }
 
         private static CombatantModel Model(string id, Team team, int hp)
