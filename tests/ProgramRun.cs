@@ -184,6 +184,8 @@ namespace Tests
             if (Game != null) UnityEngine.Object.Destroy(Game.gameObject);
             Until(() => Code == null || Server.Get("games/" + Code) == null, 5);
             EngineLoop.Reset();
+            // The process ends: the game's statics (cached folders under the root deleted below) start afresh.
+            EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.SubsystemRegistration, typeof(GameManager).Assembly);
             GameManager.SelectedGamePackId = null;
             MelsaVik.FirebaseRest.FirebaseRestAuth.SetDefault(null);
             Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", null);
