@@ -409,6 +409,9 @@ namespace Tests.Jobs
         {
             string root = Path.Combine(Path.GetTempPath(), "lab-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(root, "persistent"));
+            // A new folder is a new process's: its save manager (the save root) and storage root read it afresh.
+            SaveSystemManager.ResetInstance();
+            EngineLoop.RunInitializeOnLoadMethods(RuntimeInitializeLoadType.SubsystemRegistration, typeof(PersistentStorage).Assembly);
             string oldPack = GameManager.SelectedGamePackId;
             try
             {
