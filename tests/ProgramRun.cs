@@ -90,9 +90,7 @@ namespace Tests
         /// <summary>The pre-game menu's Play creates a room; two phones join, pick their heroes and start it.</summary>
         public void StartRoom()
         {
-            Type("Play");
-            Assert.True(Until(() => !string.IsNullOrEmpty(Game.GameCode) && State == GameState.Lobby, 30));
-            Code = Game.GameCode;
+            ToLobby();
             Phone("join/p1", new JObject { ["playerName"] = "Ada" });
             Phone("join/p2", new JObject { ["playerName"] = "Bo" });
             Assert.True(Until(() => Db("players/p1") != null && Db("players/p2") != null, 10));
@@ -108,6 +106,14 @@ namespace Tests
                 Phone("lobby/p1", new JObject { ["startGame"] = true });
                 Until(() => State != GameState.Lobby, 2);
             }
+        }
+
+        /// <summary>The pre-game menu's Play: the room is made and its lobby open.</summary>
+        public void ToLobby()
+        {
+            Type("Play");
+            Assert.True(Until(() => !string.IsNullOrEmpty(Game.GameCode) && State == GameState.Lobby, 30));
+            Code = Game.GameCode;
         }
 
         /// <summary>The room as the server holds it.</summary>

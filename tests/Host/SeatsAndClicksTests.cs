@@ -77,9 +77,7 @@ namespace Tests.Host
         static void ToLobby(ProgramRun run)
         {
             run.ToPreGameMenu("RenraVo");
-            run.Type("Play");
-            Assert.True(ProgramRun.Until(() => !string.IsNullOrEmpty(run.Game.GameCode) && run.State == GameState.Lobby, 30));
-            run.Code = run.Game.GameCode;
+            run.ToLobby();
         }
     }
 }

@@ -13,9 +13,7 @@ namespace Tests.Jobs
         {
             using var run = new ProgramRun();
             run.ToPreGameMenu("RenraVo");
-            run.Type("Play");
-            Assert.True(ProgramRun.Until(() => !string.IsNullOrEmpty(run.Game.GameCode) && run.State == GameState.Lobby, 30));
-            run.Code = run.Game.GameCode;
+            run.ToLobby();
             run.Phone("join/p1", new JObject { ["playerName"] = "Ada" });
             run.Phone("characterSelection/p1", "Bard");
             Assert.True(ProgramRun.Until(() => run.Db("characters/Bard/claimedBy") != null, 10));

@@ -22,9 +22,7 @@ namespace Tests.Jobs
         {
             using var run = new ProgramRun();
             run.ToPreGameMenu("RenraVo");
-            run.Type("Play");
-            Assert.True(ProgramRun.Until(() => !string.IsNullOrEmpty(run.Game.GameCode) && run.State == GameState.Lobby, 30));
-            run.Code = run.Game.GameCode;
+            run.ToLobby();
             run.Phone("join/p1", new JObject { ["playerName"] = "Ada" });
             Assert.True(ProgramRun.Until(() => run.Db("players/p1") != null, 10));
             run.Phone("characterSelection/p1", "Tiefling");
