@@ -60,6 +60,14 @@ namespace Host
                 ((RectTransform)SceneFiller.Get(SceneFiller.Get(gameOver, "stage"), "glowTemplate")).gameObject.AddComponent<Image>();
             if (component is SkillCheckPhaseView view)
                 SceneFiller.Seat((Transform)SceneFiller.Get(view, "resultSlotsContainer"), typeof(SkillCheckResultSlot), GameSettings.PlayerLimitMax);
+            // The AI-failure menu's Retry is a pause-menu button: its label is the button's text.
+            if (component is ErrorMenu)
+            {
+                var retry = (Button)SceneFiller.Get(component, "retryButton");
+                var labelled = retry.gameObject.AddComponent<PauseMenuButton>();
+                SceneFiller.Set(labelled, "button", retry);
+                SceneFiller.Set(labelled, "buttonLabel", retry.GetComponentInChildren<TMP_Text>(true));
+            }
             // The room-making page's Back is on the lobby book: it shows with the book.
             if (component is LobbyMenu lobby)
                 ((GameObject)SceneFiller.Get(lobby, "sessionCreationBackButton")).transform.SetParent(((GameObject)SceneFiller.Get(lobby, "lobbyBook")).transform, false);

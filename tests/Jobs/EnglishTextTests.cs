@@ -34,7 +34,8 @@ namespace Tests.Jobs
             Assert.Contains("1. A grumpy ogre\n2. A year of free bread", quest.Brief);
         }
 
-        // Job 75: when the narrator's server is gone, the AI-failure menu says so in a sentence.
+        // Job 75: when the narrator's server is gone, the AI-failure menu says so in a sentence, and its Retry (labelled so)
+        // asks the narrator again.
         [Fact]
         public void NarratorFailureMenuExplainsInASentence()
         {
@@ -46,6 +47,15 @@ namespace Tests.Jobs
             var menu = UnityEngine.Object.FindFirstObjectByType<ErrorMenu>();
             var message = (TMP_Text)typeof(ErrorMenu).GetField("messageText", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
             Assert.Equal("The narrator didn't answer. Check your connection and try again.", message.text);
+            var retry = (UnityEngine.UI.Button)typeof(ErrorMenu).GetField("retryButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(menu);
+            Assert.Equal("Retry", retry.GetComponentInChildren<TMP_Text>().text);
+
+            int failures = Failures();
+            run.Type("Retry");
+            Assert.True(ProgramRun.Until(() => !ErrorMenu.IsShowing, 5));
+            Assert.True(ProgramRun.Until(() => Failures() > failures && ErrorMenu.IsShowing, 30));
+
+            int Failures() { lock (run.Log) return run.Log.FindAll(l => l.StartsWith("[RemoteAI] Call failed")).Count; }
         }
 
         // Job 62: the riddle room asks a run's riddles as readable questions, and the answer it reveals on a miss
