@@ -36,18 +36,26 @@ namespace Syretec.Labyrinth
         public const string KeyItemSuffix = "Key";
         public const int LockpickDc = 10;
 
-        /// <summary>The cells of a side's doorway on the masonry ring (two wide on every side).</summary>
+        /// <summary>How many cells wide every doorway is: its exit pad holds a strict majority of the largest party.</summary>
+        public static readonly int DoorwayWidth = GridExitResolver.MajorityThreshold(GameSettings.MaxPartySize);
+
+        /// <summary>The cells of a side's doorway on the masonry ring (DoorwayWidth wide on every side).</summary>
         public static IReadOnlyList<(int X, int Y)> DoorwayCells(Direction side)
         {
-            int midX = Width / 2;
-            int midY = Height / 2;
-            switch (side)
+            var cells = new List<(int X, int Y)>();
+            for (int i = 0; i < DoorwayWidth; i++)
             {
-                case Direction.North: return new[] { (midX - 1, Height - 1), (midX, Height - 1) };
-                case Direction.South: return new[] { (midX - 1, 0), (midX, 0) };
-                case Direction.East: return new[] { (Width - 1, midY - 1), (Width - 1, midY) };
-                default: return new[] { (0, midY - 1), (0, midY) };
+                int x = Width / 2 - DoorwayWidth / 2 + i;
+                int y = Height / 2 - DoorwayWidth / 2 + i;
+                switch (side)
+                {
+                    case Direction.North: cells.Add((x, Height - 1)); break;
+                    case Direction.South: cells.Add((x, 0)); break;
+                    case Direction.East: cells.Add((Width - 1, y)); break;
+                    default: cells.Add((0, y)); break;
+                }
             }
+            return cells;
         }
 
         /// <summary>The interior cells one step inside a side's doorway, where its door stands.</summary>
@@ -124,7 +132,7 @@ namespace Syretec.Labyrinth
                     id = ExitIdPrefix + side.ToString().ToLowerInvariant(),
                     type = "exit",
                     pos = new[] { first.X, first.Y },
-                    size = horizontal ? new[] { 2, 1 } : new[] { 1, 2 },
+                    size = horizontal ? new[] { doorway.Count, 1 } : new[] { 1, doorway.Count },
                     facing = FacingOf(side),
                     leadsTo = exit.TargetSectionId,
                     hidden = exit.Hidden,
@@ -293,7 +301,7 @@ namespace Syretec.Labyrinth
                 id = DoorIdPrefix + side.ToString().ToLowerInvariant(),
                 type = "door",
                 pos = new[] { cell.X, cell.Y },
-                size = horizontal ? new[] { 2, 1 } : new[] { 1, 2 },
+                size = horizontal ? new[] { DoorwayWidth, 1 } : new[] { 1, DoorwayWidth },
                 facing = FacingOf(side),
                 locked = true,
                 sealLocked = exit.DoorType == DoorType.SealLocked,

@@ -59,7 +59,7 @@ namespace Syretec.Labyrinth
                     id = HallwayRoomGenerator.ExitIdPrefix + side.ToString().ToLowerInvariant(),
                     type = "exit",
                     pos = new[] { first.X, first.Y },
-                    size = side == Direction.North || side == Direction.South ? new[] { 2, 1 } : new[] { 1, 2 },
+                    size = side == Direction.North || side == Direction.South ? new[] { doorway.Count, 1 } : new[] { 1, doorway.Count },
                     facing = HallwayRoomGenerator.FacingOf(side),
                     leadsTo = exit.TargetSectionId,
                     hidden = exit.Hidden,
