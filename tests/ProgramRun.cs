@@ -56,15 +56,21 @@ namespace Tests
             EngineLoop.Start(RenraVoScene.StartingScene.ToString(), typeof(RenraVoScene).Assembly);
         }
 
-        /// <summary>Boot, the Lion's Labyrinth box, a room, two phones in the lobby, and the first room's opening round answered.</summary>
-        public void ToFirstRoom()
+        /// <summary>The phones p1, p2, ... in joining order: a player's name, the hero picked and the answer to the first room's round.</summary>
+        static readonly (string Name, string Hero, string Answer)[] Party =
+        {
+            ("Ada", "Ranger", "I kept a lighthouse"), ("Bo", "Cleric", "I sold turnips"),
+            ("Cy", "Wizard", "I read the stars"), ("Di", "Rogue", "I picked locks"),
+        };
+
+        /// <summary>Boot, the Lion's Labyrinth box, a room, the phones (two unless given) in the lobby, and the first room's opening round answered.</summary>
+        public void ToFirstRoom(int phones = 2)
         {
             ToPreGameMenu();
-            StartRoom();
+            StartRoom(phones);
             // The first room opens with a round for every player (the guide asks the party about themselves).
             Assert.True(Until(() => State == GameState.SubmittingAnswers && Game.GridAnswerRound.IsActive, 120));
-            Answer("p1", "I kept a lighthouse");
-            Answer("p2", "I sold turnips");
+            for (int i = 0; i < phones; i++) Answer("p" + (i + 1), Party[i].Answer);
             Assert.True(Until(() => State == GameState.GridExploration && !Game.GridAnswerRound.IsActive, 60));
         }
 
@@ -87,20 +93,18 @@ namespace Tests
         public bool PreGameMenuUp() => (Game = UnityEngine.Object.FindFirstObjectByType<GameManager>()) != null
             && UnityEngine.Object.FindObjectsByType<LobbyMenu>(FindObjectsSortMode.None).Any(menu => menu.PlayButton.activeInHierarchy);
 
-        /// <summary>The pre-game menu's Play creates a room; two phones join, pick their heroes and start it.</summary>
-        public void StartRoom()
+        /// <summary>The pre-game menu's Play creates a room; the phones (two unless given) join, pick their heroes and start it.</summary>
+        public void StartRoom(int phones = 2)
         {
             ToLobby();
-            Phone("join/p1", new JObject { ["playerName"] = "Ada" });
-            Phone("join/p2", new JObject { ["playerName"] = "Bo" });
-            Assert.True(Until(() => Db("players/p1") != null && Db("players/p2") != null, 10));
-            Phone("characterSelection/p1", "Ranger");
-            Phone("characterSelection/p2", "Cleric");
-            Assert.True(Until(() => Db("characters/Ranger/claimedBy") != null && Db("characters/Cleric/claimedBy") != null, 10));
-            Phone("statCustomization/p1", new JObject { ["accepted"] = true });
-            Phone("statCustomization/p2", new JObject { ["accepted"] = true });
-            Assert.True(Until(() => Db("statCustomization/p1/accepted")?.Value<bool>() == true && Db("statCustomization/p2/accepted")?.Value<bool>() == true, 10));
-            // Ada presses Start until the lobby takes it (once both heroes are ready).
+            var party = Party.Take(phones).Select((p, i) => (Id: "p" + (i + 1), p.Name, p.Hero)).ToList();
+            foreach (var p in party) Phone("join/" + p.Id, new JObject { ["playerName"] = p.Name });
+            Assert.True(Until(() => party.All(p => Db("players/" + p.Id) != null), 10));
+            foreach (var p in party) Phone("characterSelection/" + p.Id, p.Hero);
+            Assert.True(Until(() => party.All(p => Db("characters/" + p.Hero + "/claimedBy") != null), 10));
+            foreach (var p in party) Phone("statCustomization/" + p.Id, new JObject { ["accepted"] = true });
+            Assert.True(Until(() => party.All(p => Db("statCustomization/" + p.Id + "/accepted")?.Value<bool>() == true), 10));
+            // Ada presses Start until the lobby takes it (once every hero is ready).
             for (int i = 0; i < 20 && State == GameState.Lobby; i++)
             {
                 Phone("lobby/p1", new JObject { ["startGame"] = true });

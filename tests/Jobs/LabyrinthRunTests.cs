@@ -20,39 +20,31 @@ using Xunit;
 
 namespace Tests.Jobs
 {
-    /// <summary>Lion's Labyrinth jobs played as host/ runs the program: typed input, two phones on the server stand-in.</summary>
+    /// <summary>Lion's Labyrinth jobs played as host/ runs the program: typed input, phones on the server stand-in.</summary>
     public class LabyrinthRunTests
     {
-        // Job 53: two heroes leave a hallway by its east exit: the exit pad spans the doorway, so each stands on it
-        // and the party's majority takes the exit to the section beyond.
+        // Job 53 (issue 33): from the program's start, four heroes leave the start hallway by walking onto one exit
+        // pad: the pad spans the doorway, wide enough for a strict majority of the largest party, so three of them
+        // stand on it (a hero keeps the others off his cell) and the party takes the exit to the section beyond.
         [Fact]
-        public void TwoHeroesLeaveAHallwayByItsEastExit()
+        public void FourHeroesLeaveTheStartHallwayByWalkingOntoOneExitPad()
         {
-            LabyrinthTests.WithLocalSettings(null, () => LabyrinthTests.RunInMainScene(gm =>
+            using var run = new ProgramRun();
+            run.ToFirstRoom(4);
+            var layout = run.Game.DlcGameManager.DungeonLayout;
+            var (side, exit) = layout.GetSection(layout.StartSectionId).Exits.First(e => !e.Value.Hidden && e.Value.DoorType == DoorType.Open);
+            var pad = run.Db("grid/objects/" + HallwayRoomGenerator.ExitIdPrefix + side.ToString().ToLowerInvariant());
+            int x = (int)pad["pos"][0], y = (int)pad["pos"][1];
+            bool across = (int)pad["size"][0] > 1;
+            // Each phone sends its hero to a cell of its own on the pad, again while a scene holds the world.
+            bool Left() => (string)run.Db("grid/roomId") != layout.StartSectionId;
+            for (int i = 0; i < 30 && !Left(); i++)
             {
-                gm.StartLionsLabyrinth();
-                var layout = gm.DlcGameManager.DungeonLayout;
-                var section = layout.Sections.Values.First(s => s.Exits.TryGetValue(Direction.East, out var exit) && !exit.Hidden);
-                var gridManager = new GameObject("Grid").AddComponent<GridManager>();
-                gridManager.LoadRoomFromDataLocal(HallwayRoomGenerator.Generate(section, null, false, layout).RoomData);
-                var logic = gridManager.Logic;
-
-                Assert.True(logic.TryGetObject("exit_east", out var pad));
-                int heroes = 0;
-                for (int x = pad.Pos[0]; x < pad.Pos[0] + pad.Size[0]; x++)
-                    for (int y = pad.Pos[1]; y < pad.Pos[1] + pad.Size[1]; y++)
-                    {
-                        Assert.True(logic.IsWalkable(x, y));
-                        logic.SetPlayerPosition("p" + ++heroes, x, y, "E");
-                    }
-                Assert.Equal(2, heroes);
-
-                Assert.True(GridExitResolver.TryResolveMajorityExit(logic.AllPlayerPositions, null, logic.GetObjectsAt,
-                    id => logic.TryGetObject(id, out var state) ? state : null, id => gridManager.FindRoomObjectById(id)?.leadsTo,
-                    logic.Width, logic.Height, out string target, out Direction direction, out _));
-                Assert.Equal(section.Exits[Direction.East].TargetSectionId, target);
-                Assert.Equal(Direction.East, direction);
-            }));
+                for (int p = 0; p < 4; p++)
+                    run.Phone("move/p" + (p + 1), new JObject { ["x"] = across ? x + p : x, ["y"] = across ? y : y + p });
+                ProgramRun.Until(Left, 2);
+            }
+            Assert.Equal(exit.TargetSectionId, (string)run.Db("grid/roomId"));
         }
 
         // Job 65: a won run ends in the Hall of Heroes (its drawing is armed and Eloil opens the hall) and the game is over.
