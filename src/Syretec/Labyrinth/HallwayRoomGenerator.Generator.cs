@@ -67,12 +67,13 @@ namespace Syretec.Labyrinth
             return cells;
         }
 
-        /// <summary>The interior cells past a side's door, where arrivals from that side stand.</summary>
+        /// <summary>The interior cells past a side's door, where arrivals from that side stand (across the
+        /// doorway's middle two cells, so the rooms' props keep clear of them).</summary>
         public static IReadOnlyList<(int X, int Y)> ArrivalCells(Direction side)
         {
             var cells = new List<(int X, int Y)>();
             var (dx, dy) = Inward(side);
-            foreach (var (x, y) in DoorwayCells(side))
+            foreach (var (x, y) in DoorwayCells(side).Skip(DoorwayWidth / 2 - 1).Take(2))
             {
                 cells.Add((x + 2 * dx, y + 2 * dy));
                 // Beside the doorway's line, one cell each way across it.

@@ -6,8 +6,8 @@ namespace Syretec.Labyrinth
 {
     /// <summary>
     /// Builds a hidden passage section's room: the same 16 x 9 masonry-ringed frame as a hallway
-    /// (so exits line up with the hallways it joins), but a passage, not a hall: only a three-cell
-    /// lane runs between its exits and the rest of the interior is rubble. The section in a passage's
+    /// (so exits line up with the hallways it joins), but a passage, not a hall: only a lane as wide
+    /// as the doorways runs between its exits and the rest of the interior is rubble. The section in a passage's
     /// middle holds its treasure chamber: a chest at the lane's centre.
     /// </summary>
     public static class HiddenPassageRoomGenerator
@@ -40,7 +40,7 @@ namespace Syretec.Labyrinth
                 var doorway = HallwayRoomGenerator.DoorwayCells(side);
                 foreach (var cell in doorway) lane.Add(cell);
 
-                // The lane runs from the doorway straight to the middle, three cells wide.
+                // The lane runs from the doorway straight to the middle, the doorway's width.
                 var (dx, dy) = Inward(side);
                 foreach (var (x0, y0) in doorway)
                 {
@@ -48,7 +48,7 @@ namespace Syretec.Labyrinth
                     while (x != cx && dx != 0 || y != cy && dy != 0)
                     {
                         x += dx; y += dy;
-                        for (int w = -1; w <= 1; w++) lane.Add(dx != 0 ? (x, y + w) : (x + w, y));
+                        lane.Add((x, y));
                         if (x <= 0 || y <= 0 || x >= HallwayRoomGenerator.Width - 1 || y >= HallwayRoomGenerator.Height - 1) break;
                     }
                 }
