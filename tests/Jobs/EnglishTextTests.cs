@@ -81,8 +81,7 @@ namespace Tests.Jobs
         {
             var run = new ProgramRun();
             run.ToPreGameMenu("RenraVo");
-            run.Type("Play");
-            Assert.True(ProgramRun.Until(() => !string.IsNullOrEmpty(run.Game.GameCode) && run.State == GameState.Lobby, 30));
+            run.ToLobby();
             return run;
         }
 
