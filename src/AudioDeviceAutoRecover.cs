@@ -71,9 +71,11 @@ public class AudioDeviceAutoRecover : MonoBehaviour
         // Realtime waits keep the 0.25 s gaps even when Time.timeScale is 0; the whole reset takes
         // about 0.5 s.
         yield return new WaitForSecondsRealtime(0.25f);
+        wasPlayingBeforeReset = selfSource != null && selfSource.isPlaying;
         if (selfSource != null) selfSource.enabled = false;
         yield return new WaitForSecondsRealtime(0.25f);
         if (selfSource != null) selfSource.enabled = true;
+        if (selfSource != null && wasPlayingBeforeReset && !selfSource.isPlaying) selfSource.Play();
 
         // The cooldown counts from the end of the reset, so the next allowed reset is about 3.5 s
         // after the triggering event.
