@@ -272,7 +272,7 @@ RectTransform rect = image.rectTransform;
 float aspect = (float)target.width / target.height;
 // The face shot crops to the upper half of the screen, and the oversized image shows only a part
 // of the frame.
-performerViewport.anchorMin = CurrentShot == Shot.Face ? new Vector2(0.5f, 0f) : Vector2.zero;
+performerViewport.anchorMin = CurrentShot == Shot.Face ? new Vector2(0f, 0.5f) : Vector2.zero;
 performerViewport.anchorMax = Vector2.one;
 performerViewport.offsetMin = performerViewport.offsetMax = Vector2.zero;
 if (CurrentShot == Shot.Face)
