@@ -373,7 +373,7 @@ public static class CustomItemTranslator
     /// Uncommon is the fallback, so an AI that omits rarity gets a cost of 10 gold.
     /// </summary>
     private static ItemRarity ParseRarity(string rarityName) =>
-        Enum.TryParse<ItemRarity>(rarityName ?? string.Empty, out var parsed) ? parsed : ItemRarity.Uncommon;
+        Enum.TryParse<ItemRarity>(rarityName ?? string.Empty, out var parsed) && CostByRarity.ContainsKey(parsed) ? parsed : ItemRarity.Uncommon;
 
     /// <summary>Gold cost of a conjured item by rarity.</summary>
     private static readonly Dictionary<ItemRarity, int> CostByRarity = new Dictionary<ItemRarity, int>
