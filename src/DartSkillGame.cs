@@ -248,7 +248,7 @@ public class DartSkillGame
         }
 
         // Determine the dart index for display ordering
-        int dartIndex = playerResults.Count;
+        int dartIndex = receivedForPlayer;
 
         Debug.Log($"[DartSkillGame] Launching dart {dartIndex + 1}/{expectedForPlayer} for {playerId} " +
                   $"(angle={submission.AngleDeg:F1}, speed={submission.Speed:F0})");
