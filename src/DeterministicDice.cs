@@ -120,7 +120,7 @@ public class DeterministicDice : MonoBehaviour
 
         // A body that is awake but has barely moved this frame is counted as possibly wedged;
         // after StuckNoMotionTimeoutSeconds (2 s) it is treated as resting anyway.
-        var isStuckWithoutSleeping = !didSleep && !isMoving && CurrentActivityStatus != ActivityStatus.Resting;
+        var isStuckWithoutSleeping = !didSleep && !isMoving && CurrentActivityStatus == ActivityStatus.Moving;
 
         if (isStuckWithoutSleeping)
         {
@@ -134,7 +134,7 @@ public class DeterministicDice : MonoBehaviour
         var isStuckTimeout = isStuckWithoutSleeping && _noMotionTimer >= StuckNoMotionTimeoutSeconds;
         // Resting is set only on the transition, so the face is read and effects play once per
         // settle.
-        var shouldForceSetResting = CurrentActivityStatus != ActivityStatus.Resting && (didSleep || isStuckTimeout);
+        var shouldForceSetResting = CurrentActivityStatus == ActivityStatus.Moving && (didSleep || isStuckTimeout);
 
         if (shouldForceSetResting)
         {
