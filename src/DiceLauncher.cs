@@ -442,6 +442,7 @@ public class DiceLauncher : MonoBehaviour
 
         // Snapshot the active dice so the list can be cleared/rebuilt safely while we fade
         List<DeterministicDice> toReturn = new List<DeterministicDice>(_activeDice);
+        _activeDice.Clear();
 
         // If duration is effectively zero, just return immediately
         if (duration < 0.0001f)

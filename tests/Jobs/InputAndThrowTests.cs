@@ -145,6 +145,24 @@ namespace Tests.Jobs
             Assert.True(faces.Count > 1);
         }
 
+        // Job 41: dice cleared twice within one fade (a phase's clear right after the skill check's) go back to the
+        // pool once each, so no die is handed out for two throws at once.
+        [Fact]
+        public void DiceClearedTwiceWithinTheFadeAreEachPooledOnce()
+        {
+            EngineLoop.Start(RenraVoScene.MainScene.ToString(), typeof(RenraVoScene).Assembly);
+            ObjectLauncherManager.LaunchDiceNonDeterministic(new[] { DiceType.D20 }, requestedThrowVelocity: new Vector3(0f, 0f, 10f));
+            ObjectLauncherManager.FadeOutAndClearAllDice(0.3f);
+            ObjectLauncherManager.FadeOutAndClearAllDice(0.1f);
+            for (int frame = 0; frame < 30; frame++) EngineLoop.Tick(0.02f);
+
+            // A full throw of eight, then one more while they still lie there: nine dice on the table.
+            var dice = ObjectLauncherManager.LaunchDiceNonDeterministic(new[] { DiceType.D20, DiceType.D20, DiceType.D20, DiceType.D20, DiceType.D20, DiceType.D20, DiceType.D20, DiceType.D20 }, requestedThrowVelocity: new Vector3(0f, 0f, 10f));
+            dice.AddRange(ObjectLauncherManager.LaunchDiceNonDeterministic(new[] { DiceType.D20 }, requestedThrowVelocity: new Vector3(0f, 0f, 10f)));
+            Assert.Equal(9, dice.Count);
+            Assert.Equal(9, new System.Collections.Generic.HashSet<DeterministicDice>(dice).Count);
+        }
+
         private static object Field(object target, string name) =>
             target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
 
