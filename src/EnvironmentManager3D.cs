@@ -279,6 +279,8 @@ public class EnvironmentManager3D : MonoBehaviour, IEnvironmentManager
 
         // The outgoing scene is released while it is concealed, before the replacement loads.
         ReleaseCurrentScene();
+        currentEnvironmentId = null;
+        environmentActive = false;
 
         string address = ResolveSceneAddress(environmentId);
         Debug.Log($"[EnvironmentManager3D] Loading Addressable scene '{address}'");
