@@ -56,8 +56,7 @@ public class ErrorMenu : MenuPanelController
     private void OnRetryButtonPressed()
     {
         HideMenu(0.15f, 0f, false);
-        // Null-conditional because an instance re-shown through ShowInstance keeps the interactor
-        // from its first load.
+        // Null-conditional because the interactor passed to ShowInstance may be null.
         aiInteractor?.OnRetryPressed();
     }
 
@@ -65,7 +64,8 @@ public class ErrorMenu : MenuPanelController
     {
         if (instance != null)
         {
-            // An existing instance is re-shown as is; the interactor passed here is not stored.
+            // An existing instance is re-shown with the interactor passed here.
+            instance.Initialize(interactor);
             instance.ShowMenu(0f, 0.2f);
         }
         else
