@@ -66,7 +66,7 @@ public readonly struct RollSubmissionEntry {
     public PlayerRollState ToPlayerRollState() => new PlayerRollState {
         WebAppVelocity = Velocity,
         WebAppXOffsetNormalized = XOffsetNormalized,
-        Submitted = true
+        Submitted = Submitted
     };
 }
 
