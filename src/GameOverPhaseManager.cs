@@ -20,6 +20,7 @@ public class GameOverPhaseManager : BasePhaseManager
     private Syretec.CreditsScreen _creditsMenu;
     private GameObject _gameOverMenuGO;
     private GameObject _creditsMenuGO;
+    private int _menuLoadGeneration;
     private readonly Syretec.AccountUnlocks unlocks;
 
     public GameOverPhaseManager(GameManager gm, GameUIManager ui, RoomService roomService,
@@ -186,6 +187,7 @@ public class GameOverPhaseManager : BasePhaseManager
     public override void Exit()
     {
         gameManager.HallOfHeroes?.Abort();
+        _menuLoadGeneration++;
         // Exit may run before LoadMenusAsync finishes. Instances are destroyed before their
         // Addressables handles are released, and each handle is released only if it is valid.
         unlocks.CloseOffers();
@@ -220,12 +222,19 @@ public class GameOverPhaseManager : BasePhaseManager
 
     private async Task LoadMenusAsync()
     {
+        int generation = _menuLoadGeneration;
         _gameOverMenuHandle = Addressables.LoadAssetAsync<GameObject>(GameOverMenuAddress);
         _creditsMenuHandle = Addressables.LoadAssetAsync<GameObject>(CreditsMenuAddress);
 
         // Both loads are awaited together, so neither menu is created until both have ended,
         // whether they succeeded or failed.
         await Task.WhenAll(_gameOverMenuHandle.Task, _creditsMenuHandle.Task);
+
+        // The phase exited while the loads were running; no menus are created.
+        if (generation != _menuLoadGeneration)
+        {
+            return;
+        }
 
         // Instances are parented to the UI canvas so they draw over the game view.
         Transform canvasTransform = uiManager.canvas.transform;
