@@ -274,6 +274,7 @@ public class GridCameraController : MonoBehaviour
     public void PanTo(Vector3 worldTarget, System.Action onComplete = null)
     {
         CommandVersion++;
+        CancelInvoke(nameof(ReturnToOverview));
         panTarget = worldTarget;
         panOnComplete = onComplete;
         currentMode = FocusMode.PanToPosition;
@@ -591,6 +592,12 @@ public class GridCameraController : MonoBehaviour
         internal float CinDistance;
         internal float CinPitchDegrees;
         internal float CinLookHeight;
+        internal float CinFromDistance;
+        internal float CinToDistance;
+        internal float CinFromPitchDegrees;
+        internal float CinToPitchDegrees;
+        internal float CinFromLookHeight;
+        internal float CinToLookHeight;
         internal Transform CinFollowTarget;
         internal List<Transform> CinGroupTargets;
         internal float CinGroupMinDistance;
@@ -620,6 +627,12 @@ public class GridCameraController : MonoBehaviour
             CinDistance = cinDistance,
             CinPitchDegrees = cinPitchDegrees,
             CinLookHeight = cinLookHeight,
+            CinFromDistance = cinFromDistance,
+            CinToDistance = cinToDistance,
+            CinFromPitchDegrees = cinFromPitchDegrees,
+            CinToPitchDegrees = cinToPitchDegrees,
+            CinFromLookHeight = cinFromLookHeight,
+            CinToLookHeight = cinToLookHeight,
             CinFollowTarget = cinFollowTarget,
             CinGroupTargets = new List<Transform>(cinGroupTargets),
             CinGroupMinDistance = cinGroupMinDistance,
@@ -655,6 +668,12 @@ public class GridCameraController : MonoBehaviour
         cinDistance = snapshot.CinDistance;
         cinPitchDegrees = snapshot.CinPitchDegrees;
         cinLookHeight = snapshot.CinLookHeight;
+        cinFromDistance = snapshot.CinFromDistance;
+        cinToDistance = snapshot.CinToDistance;
+        cinFromPitchDegrees = snapshot.CinFromPitchDegrees;
+        cinToPitchDegrees = snapshot.CinToPitchDegrees;
+        cinFromLookHeight = snapshot.CinFromLookHeight;
+        cinToLookHeight = snapshot.CinToLookHeight;
         cinFollowTarget = snapshot.CinFollowTarget;
         // The snapshot's list is copied in rather than aliased, so the snapshot stays reusable
         // after the live list is pruned.
