@@ -465,11 +465,16 @@ public class GridCharacterVisualManager
     /// </summary>
     public void RekeyPlayerVisual(string oldEntityId, string newEntityId)
     {
-        // An existing visual under newEntityId is overwritten without being destroyed; footprints
-        // are not rekeyed.
+        // An existing visual under newEntityId is overwritten without being destroyed; a stored
+        // footprint moves along with the visual.
         if (string.IsNullOrEmpty(oldEntityId) || string.IsNullOrEmpty(newEntityId) || !playerVisuals.TryGetValue(oldEntityId, out GridCharacterVisual visual)) return;
         playerVisuals.Remove(oldEntityId);
         playerVisuals[newEntityId] = visual;
+        if (visualFootprints.TryGetValue(oldEntityId, out var footprint))
+        {
+            visualFootprints.Remove(oldEntityId);
+            visualFootprints[newEntityId] = footprint;
+        }
     }
 
     /// <summary>Despawns one player's visual; the others stay in the world.</summary>
