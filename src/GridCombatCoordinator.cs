@@ -395,8 +395,8 @@ public partial class GridCombatCoordinator : IDisposable
             EndCombatCleanup();
         }
 
-        // These sets are cleared after EndCombatCleanup. Pending death routines check no epoch, so
-        // they still finish against the cleared roster.
+        // These sets are cleared after EndCombatCleanup. Pending death routines check the epoch, so
+        // they stop instead of finishing against the cleared roster.
         dyingEnemies.Clear();
         interceptedDefeats.Clear();
         // Survivors are demoted back to room objects before the roster is cleared, so enemies from
@@ -1075,11 +1075,16 @@ public partial class GridCombatCoordinator : IDisposable
         // Remove both reads and clears the corpseless flag, so it never carries over to a later
         // death under the same id.
         bool corpseless = corpselessDeaths.Remove(enemyId);
+        int epoch = actionEpoch;
 
         if (!corpseless)
         {
             // Hold the body through its death choreography, then drop its loot.
             yield return new WaitForSeconds(DeathHoldSecondsFor(enemyId));
+            if (disposed || epoch != actionEpoch)
+            {
+                yield break;
+            }
             SpawnDeathDrops(enemyId, corpseCell);
         }
 
