@@ -142,8 +142,15 @@ public class GridManager : MonoBehaviour
         SoundEffectManager.Instance?.PlaySound(
             SoundEffectDungeon.UI_PerceptionReveal.ToSoundEffectKey(), 0.85f, 1f);
 
-        if (gridCommunicator != null && roomData?.grid?.blocked != null)
-            await gridCommunicator.UpdateBlockedCells(roomData.grid.blocked);
+        try
+        {
+            if (gridCommunicator != null && roomData?.grid?.blocked != null)
+                await gridCommunicator.UpdateBlockedCells(roomData.grid.blocked);
+        }
+        catch (System.Exception e)
+        {
+            Debug.LogException(e);
+        }
 
         // The room may have been unloaded while the blocked cells were being published; building
         // then would target a gone room.
