@@ -623,10 +623,16 @@ public class GridRoomLifecycle : IGridRoomLoader
         // Load room data into grid logic and create visual layer
         Task loadTask = gridManager.LoadRoomFromData(roomData, gridCommunicator, savedObjectStates);
         // The task is polled frame by frame and never awaited, which keeps the coroutine on the
-        // main thread. A faulted task still ends the wait, and nothing here inspects the fault.
+        // main thread. A faulted task ends the wait and is recorded as a load fault.
         while (!loadTask.IsCompleted)
         {
             yield return null;
+        }
+        if (loadTask.IsFaulted)
+        {
+            loadFault = loadTask.Exception;
+            Debug.LogError($"[GridRoomLifecycle] Room load faulted: {loadTask.Exception}");
+            yield break;
         }
         // One extra frame lets objects created by the load settle before the environment is
         // switched.
@@ -699,6 +705,12 @@ public class GridRoomLifecycle : IGridRoomLoader
         while (!floorTask.IsCompleted || !preloadTask.IsCompleted)
         {
             yield return null;
+        }
+        if (floorTask.IsFaulted)
+        {
+            loadFault = floorTask.Exception;
+            Debug.LogError($"[GridRoomLifecycle] Floor build failed: {floorTask.Exception}");
+            yield break;
         }
         // A failed prefab preload is only logged. Room objects are still spawned afterwards
         // through GridPrefabService.
