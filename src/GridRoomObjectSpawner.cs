@@ -574,6 +574,16 @@ public class GridRoomObjectSpawner
         RoomObject obj = roomData?.GetObject(objectId);
         if (obj == null)
         {
+            // Runtime-only objects have state but no authored entry; spawn them from their state.
+            if (gridLogic != null && gridLogic.TryGetObject(objectId, out var runtimeState) && FindSpawnedVisual(objectId) == null)
+            {
+                GameObject runtimeInstance = SpawnRuntimeObjectVisual(runtimeState);
+                if (runtimeInstance != null && flourish)
+                {
+                    GridCreaturePoof.AppearForObjectType(runtimeState.Type, runtimeInstance.transform.position, 1f);
+                    return PlayRevealTweenAsync(runtimeInstance);
+                }
+            }
             return Task.CompletedTask;
         }
 
