@@ -472,6 +472,8 @@ public class GridTurnBasedCoordinator : IGridTurnGate, IGridOpeningSeatHold
         {
             return;
         }
+        // Any advance consumes a parked one, so it cannot later skip the next seated actor.
+        deferredAdvance = false;
 
         if (activeIndexValid && activeIndex >= 0 && activeIndex < order.Count)
         {
