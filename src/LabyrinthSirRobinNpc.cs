@@ -163,6 +163,7 @@ public class LabyrinthSirRobinNpc : IStationedNpc
     /// the player, vanishes, and drops the Boots of Cowardice on the cell he stood on.</summary>
     internal System.Collections.IEnumerator PlayIntimidatedExit(string playerId, GridExplorationContext context)
     {
+        var room = context.GridManager?.CurrentRoom;
         // The exit waits for the intimidate dialogue to close; a missing dialogue manager ends the
         // wait at once.
         yield return new WaitUntil(() => context.DialogueManager == null
@@ -188,6 +189,7 @@ public class LabyrinthSirRobinNpc : IStationedNpc
         if (playerPos.HasValue) threat = (playerPos.Value.Item1, playerPos.Value.Item2);
 
         yield return PlayFleeChoreography(context, visual, stood, threat);
+        if (context.GridManager?.CurrentRoom != room) yield break;
 
         // Removal comes after the choreography so the model runs before the room object goes.
         RemoveFromRoom(context);
