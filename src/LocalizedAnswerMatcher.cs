@@ -60,7 +60,7 @@ public static class LocalizedAnswerMatcher
 
             // No word separators to honour in these scripts, so containment in the space-stripped guess
             // is the check.
-            if (alias.Length >= 2 && IsSpacelessScript(alias) && compactGuess.Contains(alias))
+            if (alias.Length >= 2 && IsSpacelessScript(alias) && compactGuess.Contains(alias.Replace(" ", string.Empty)))
             {
                 return true;
             }
