@@ -318,6 +318,13 @@ namespace MelsaVik.FirebaseRest.Fakes
 
         static void SetNode(Dictionary<string, object> root, List<string> segments, object value)
         {
+            if (segments.Count == 0)
+            {
+                root.Clear();
+                if (value is Dictionary<string, object> whole)
+                    foreach (var entry in whole) root[entry.Key] = entry.Value;
+                return;
+            }
             var node = root;
             for (int i = 0; i < segments.Count - 1; i++)
             {
