@@ -146,6 +146,7 @@ namespace MelsaVik.FirebaseRest
         {
             CancellationToken lifetimeToken = lifetimeCts.Token;
             int attempt = 0;
+            CancellationTokenSource ownConnectionCts = null;
 
             try
             {
@@ -161,6 +162,7 @@ namespace MelsaVik.FirebaseRest
                     int conn = ++connectionCounter;
                     connectionCts?.Dispose();
                     connectionCts = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken);
+                    ownConnectionCts = connectionCts;
 
                     try
                     {
@@ -223,8 +225,12 @@ namespace MelsaVik.FirebaseRest
             }
             finally
             {
-                connectionCts?.Dispose();
-                connectionCts = null;
+                // Only this loop's own source is released; a newer loop may already own the field.
+                if (connectionCts == ownConnectionCts)
+                {
+                    connectionCts = null;
+                }
+                ownConnectionCts?.Dispose();
                 lifetimeCts.Dispose();
             }
         }
@@ -292,6 +298,12 @@ namespace MelsaVik.FirebaseRest
         // queue is fully drained.
         private bool DrainPending(int conn)
         {
+            // A loop superseded by a newer connection leaves the queue to the loop that owns it.
+            if (conn != connectionCounter)
+            {
+                return true;
+            }
+
             if (pending.IsEmpty)
             {
                 return true;
@@ -381,6 +393,16 @@ namespace MelsaVik.FirebaseRest
                 else
                 {
                     changed = new List<string>(1) { normalizedPath };
+                }
+
+                if (!wasInitial && !changesEverything)
+                {
+                    // Pending local writes touched by this delivery are retired when the cache
+                    // now matches them, or restored otherwise.
+                    foreach (string changedPath in changed)
+                    {
+                        ReconcilePendingLocalEchoes(changedPath);
+                    }
                 }
             }
             else
