@@ -84,6 +84,10 @@ namespace MelsaVik.FirebaseRest
             object current = root;
             foreach (string segment in SplitPath(path))
             {
+                if (current is List<object> list)
+                {
+                    current = IndexKeyed(list);
+                }
                 if (!(current is Dictionary<string, object> map) || !map.TryGetValue(segment, out current))
                 {
                     return null;
@@ -209,6 +213,10 @@ namespace MelsaVik.FirebaseRest
         private void RemoveAt(List<string> segments)
         {
             var trail = new List<Dictionary<string, object>>(segments.Count);
+            if (root is List<object> rootList)
+            {
+                root = IndexKeyed(rootList);
+            }
             Dictionary<string, object> map = root as Dictionary<string, object>;
 
             // Descend to the final key's parent, collapsing any list hit along the way
@@ -305,7 +313,9 @@ namespace MelsaVik.FirebaseRest
             {
                 return existing;
             }
-            var created = new Dictionary<string, object>();
+            var created = root is List<object> list
+                ? IndexKeyed(list)
+                : new Dictionary<string, object>();
             root = created;
             return created;
         }
