@@ -132,13 +132,19 @@ public class MicrophoneTalkingController : MonoBehaviour, ISpeechLevelSource
             return;
         }
 
-        // Each device is opened briefly to test it. Devices that fail to start are left out of the
+        // Each device not already being captured is opened briefly to test it. Devices that fail to start are left out of the
         // working list but stay in allDeviceNames.
         allDeviceNames = Microphone.devices.ToList();
 
         // Filter out devices that don't actually work
         foreach (string deviceName in allDeviceNames)
         {
+            // A device already being captured is known to work and keeps its live capture.
+            if (microphoneStates.ContainsKey(deviceName))
+            {
+                workingMicrophoneNames.Add(deviceName);
+                continue;
+            }
             // Try to verify it's working
             AudioClip testClip = TryStartMicrophone(deviceName, false);
             if (testClip != null)
