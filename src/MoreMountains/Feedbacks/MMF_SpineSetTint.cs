@@ -125,9 +125,12 @@ namespace MoreMountains.Feedbacks
 				return;
 			}
 
-			// The current colour is captured on every play, so each tween starts from whatever
+			// The current colour is captured on every play that is not blocked, so each tween starts from whatever
 			// tint is showing. Restore returns to the colour before the most recent play.
-			_initialColor = GetColorFromSkeletonAnimation();
+			if ((ColorMode == ColorModes.Instant) || AllowAdditivePlays || (_coroutine == null))
+			{
+				_initialColor = GetColorFromSkeletonAnimation();
+			}
 
 			switch (ColorMode)
 			{
