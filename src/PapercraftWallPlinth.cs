@@ -25,9 +25,10 @@ public static class PapercraftWallPlinth
         if (sideLifts == null || sideLifts.Count == 0) return 0f;
         var cells = PapercraftWallLayout.SupportCells(new[] { segment });
         // A segment wholly inside one side band takes that side's lift, or 0 if that side has
-        // none; the first matching side in DirectionHelper.All wins.
+        // none; a segment wholly inside two bands is handled below.
         foreach (var side in DirectionHelper.All)
-            if (cells.All(cell => InBands(cell, side, width, height)))
+            if (cells.All(cell => InBands(cell, side, width, height))
+                && DirectionHelper.All.Count(other => cells.All(cell => InBands(cell, other, width, height))) == 1)
                 return sideLifts.TryGetValue(side, out var lift) ? lift : 0f;
         // a segment bridging two side bands is lifted by its highest one
         var best = 0f;
