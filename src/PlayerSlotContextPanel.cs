@@ -109,6 +109,7 @@ public class PlayerSlotContextPanel : MonoBehaviour
         if (IsShowing)
         {
             RefreshMicrophoneSection();
+            ApplyLayout();
             WireNavigation();
         }
     }
