@@ -406,6 +406,12 @@ public sealed class RTSpeakerService : ITextSpeakerService
                 // game does not use up the deadline.
                 played += useUnscaledTime ? Time.unscaledDeltaTime : Time.deltaTime;
             }
+            else if (!useUnscaledTime && Mathf.Approximately(Time.timeScale, 0f))
+            {
+                // The speaker is held paused with the game clock, so that time does not count
+                // against the start budget.
+                waitStarted += Time.unscaledDeltaTime;
+            }
             else if (Time.realtimeSinceStartup - waitStarted > speech.AudioStartTimeoutSeconds)
             {
                 Debug.LogWarning(
