@@ -243,7 +243,7 @@ public class ReadingPromptPhaseManager : BasePhaseManager
             // rather than settling to idle.
             bool holdSettled = continuing &&
                                string.IsNullOrEmpty(message?.Environment);
-            yield return gameManager.RevealAllDialogueLines(displayed.DialogueLines,
+            yield return gameManager.RevealAllDialogueLines(displayed?.DialogueLines,
                 PromptHeightPolicy.Story, holdSettled);
 
             if (arrivalSplits)
