@@ -53,6 +53,11 @@ public static class RoomFadeUtility
     public static Tween FadeIn(GameObject root, float duration = DefaultDuration,
         Action onComplete = null, bool complementary = false)
     {
+        if (root != null)
+        {
+            CompleteConflictingFades(root);
+        }
+
         if (root != null && !root.activeSelf)
         {
             root.SetActive(true);

@@ -380,6 +380,33 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 53 (exits): the hidden walls start fading back in while their fade-out (which ends by hiding them)
+        // is still running; they come back, shown, instead of staying hidden.
+        [Fact]
+        public void HiddenWallsFadingInDuringTheirFadeOutStayShown()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var walls = new GameObject("HiddenWalls");
+                var wall = new GameObject("Wall");
+                wall.transform.SetParent(walls.transform, false);
+                wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+
+                RoomFadeUtility.FadeOut(walls, 0.3f, () => { if (walls != null) walls.SetActive(false); });
+                for (int frame = 0; frame < 5; frame++) EngineLoop.Tick(0.02f);
+                Assert.True(walls.activeSelf);
+
+                RoomFadeUtility.FadeIn(walls, 0.3f);
+                for (int frame = 0; frame < 30; frame++) EngineLoop.Tick(0.02f);
+                Assert.True(walls.activeSelf);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {
