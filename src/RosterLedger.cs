@@ -179,7 +179,12 @@ internal sealed class RosterLedger {
         if (dropped == null) return patch;
 
         Dictionary<string, object> trimmed = new Dictionary<string, object>(patch);
-        foreach (string key in dropped) trimmed.Remove(key);
+        foreach (string key in dropped) {
+            trimmed.Remove(key);
+            // A claim that is not sent will never echo, so its queued holder goes with it.
+            string charId = ClaimNodeId(key);
+            if (charId != null) RemoveEntry(holders, charId, seq);
+        }
         GameLogger.LogWarning("SubmissionResolver",
             type + ": dropped writes into players not on the roster: [" + string.Join(",", dropped) + "]");
         return trimmed;
@@ -264,6 +269,12 @@ internal sealed class RosterLedger {
                 }
             }
         }
+    }
+
+    private static void RemoveEntry<T>(Dictionary<string, List<Pending<T>>> pending, string key, int seq) {
+        if (!pending.TryGetValue(key, out List<Pending<T>> entries)) return;
+        entries.RemoveAll(entry => entry.Seq == seq);
+        if (entries.Count == 0) pending.Remove(key);
     }
 
     private static void RemoveSeq<T>(Dictionary<string, List<Pending<T>>> pending, int seq) {
