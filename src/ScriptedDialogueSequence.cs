@@ -370,7 +370,7 @@ public class ScriptedDialogueSequence
                 context.UIManager?.HidePrompt();
             }
             // The camera returns to the map only if this sequence moved it.
-            if ((focusWorldPosition.HasValue || cameraFocusedSpeaker) && context.CameraController != null)
+            if (!permanent && (focusWorldPosition.HasValue || cameraFocusedSpeaker) && context.CameraController != null)
             {
                 context.CameraController.SetFocusOnMapCenter();
             }
