@@ -99,8 +99,8 @@ public static class SkillCheckOutcomePipeline
             return allResults.Where(r => check != null && check.IsSuccess(r.ReportedValue)).Max(r => r.ReportedValue);
         }
 
-        // Min throws if every result passes yet overall success was false, which cannot happen
-        // while a non-null check gives each pass at least 1.
-        return allResults.Where(r => check == null || !check.IsSuccess(r.ReportedValue)).Min(r => r.ReportedValue);
+        // If every result passes yet overall success was false (too few passes for the player
+        // count), the lowest roll overall is used instead.
+        return allResults.Where(r => check == null || !check.IsSuccess(r.ReportedValue)).Select(r => r.ReportedValue).DefaultIfEmpty(allResults.Min(r => r.ReportedValue)).Min();
     }
 }
