@@ -74,8 +74,8 @@ public class SpecialFinishedVotingPhaseManager : BasePhaseManager
         if (selected == null)
         {
             // Reached only when a fallback entry is itself null; topVoted may be null here too, so
-            // this message can throw before the catalog fallback runs.
-            Debug.LogError("Quest " + topVoted.Id + " not found");
+            // the message tolerates a missing vote before the catalog fallback runs.
+            Debug.LogError("Quest " + topVoted?.Id + " not found");
             selected = QuestOptions.GetQuestSelectionOptions(false)[0];
         }
         else
