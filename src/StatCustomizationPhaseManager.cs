@@ -198,13 +198,12 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         uiManager.timerText.gameObject.transform.parent.gameObject.SetActive(true);
         uiManager.SetTimerText($"{displayedSecond}");
 
-        // Polls every 0.5s rather than per frame. The loop ends when the accepted count reaches
-        // the player count, so a count that is off after joins or departures can end it early or
-        // late.
-        while (acceptedPlayerIds.Count < gameManager.players.Count && timer > 0f)
+        // Polls every 0.5s rather than per frame. The loop ends when the accepted count of
+        // players still present reaches the player count.
+        while (AcceptedPresentCount() < gameManager.players.Count && timer > 0f)
         {
             // Detect new acceptances → apply stats and flip panel to accepted state.
-            foreach (string playerId in gameManager.players.Keys)
+            foreach (string playerId in new List<string>(gameManager.players.Keys))
             {
                 if (acceptedPlayerIds.Contains(playerId)) continue;
 
@@ -244,10 +243,10 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         uiManager.timerText.gameObject.transform.parent.gameObject.SetActive(false);
 
         // Timeout — auto-accept any players who didn't act.
-        if (acceptedPlayerIds.Count < gameManager.players.Count)
+        if (AcceptedPresentCount() < gameManager.players.Count)
         {
             Debug.LogWarning("[StatCustomizationPhaseManager] Customization timeout - auto-accepting remaining players");
-            foreach (string playerId in gameManager.players.Keys)
+            foreach (string playerId in new List<string>(gameManager.players.Keys))
             {
                 if (acceptedPlayerIds.Contains(playerId)) continue;
                 acceptedPlayerIds.Add(playerId);
@@ -256,6 +255,16 @@ public class StatCustomizationPhaseManager : BasePhaseManager
         }
 
         yield return new WaitForSeconds(1f);
+    }
+
+    private int AcceptedPresentCount()
+    {
+        int count = 0;
+        foreach (string id in acceptedPlayerIds)
+        {
+            if (gameManager.players.ContainsKey(id)) count++;
+        }
+        return count;
     }
 
     /// <summary>
