@@ -155,7 +155,7 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
             if (timer <= 10f && !hasPlayedNarrator)
             {
                 hasPlayedNarrator = true;
-                gameManager.narratorManager.Speak(NarratorDialogue.TimeRunningOut);
+                gameManager.narratorManager?.Speak(NarratorDialogue.TimeRunningOut);
             }
 
             // Play percussion quick tick on last 5 seconds
