@@ -38,9 +38,8 @@ namespace Syretec
                     .FirstOrDefault();
             }
 
-            // Danger is judged over the whole own side, dead members included, since ownSide is
-            // not filtered by IsAlive here; a null entry would throw.
-            bool ownSideInDanger = ownSide.Any(IsLowHp);
+            // Danger is judged over the living members of the own side only; a null entry would throw.
+            bool ownSideInDanger = ownSide.Any(c => c.IsAlive && IsLowHp(c));
 
             var healActions = actionsMenu
                 .Where(a => a.steps != null && a.steps.Count > 0 && a.steps[0].isHeal)
