@@ -53,7 +53,7 @@ namespace Syretec
     {
       // Level "0" holds the starting deck; a copy is returned so callers cannot change the catalog
       // lists.
-      if (actions is not null && actions.TryGetValue("0", out var list))
+      if (actions is not null && actions.TryGetValue("0", out var list) && list != null)
         return new List<string>(list);
       return new List<string>();
     }
@@ -61,7 +61,7 @@ namespace Syretec
     /// <summary>Actions authored at exactly this character level.</summary>
     public List<string> GetActionsAtLevel(int level)
     {
-      if (actions is not null && actions.TryGetValue(level.ToString(), out var list))
+      if (actions is not null && actions.TryGetValue(level.ToString(), out var list) && list != null)
         return new List<string>(list);
       return new List<string>();
     }
