@@ -336,6 +336,10 @@ namespace Syretec
         ? new List<string>(skillProficiencies)
         : new List<string>();
 
+      clone.availableActions = availableActions != null
+        ? new List<string>(availableActions)
+        : null;
+
       // Deep copy stat modifiers
       clone.activeModifiers = new List<ActiveModifier>();
       if (activeModifiers != null)
