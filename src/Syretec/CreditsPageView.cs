@@ -110,11 +110,12 @@ namespace Syretec {
 			Pose(-1f);
 		}
 
-		// A page turn is visual-only motion: under Reduce-motion the page is
-		// already drawn, and the clock simply never starts.
+		// A page turn is visual-only motion: under Reduce-motion the clock
+		// still turns pages, but the sheet is drawn at rest.
 		void Update() {
 			// Unscaled time keeps pages turning when Time.timeScale is zero.
-			if (HostUiMotion.Enabled) Tick(Time.unscaledDeltaTime);
+			Tick(Time.unscaledDeltaTime);
+			if (!HostUiMotion.Enabled) Pose(-1f);
 		}
 
 		/// <summary>
