@@ -432,6 +432,34 @@ namespace Tests.Jobs
             return gm;
         }
 
+        // Job 57: a grid combat's start banner shows in every game of a sitting: a new game loads the main scene
+        // again, which takes the banner's popup with it, and the next combat's banner brings a new one.
+        [Fact]
+        public void CombatBannerShowsInEachNewGameOfASitting()
+        {
+            RunInMainScene(gm =>
+            {
+                for (int game = 0; game < 3; game++)
+                {
+                    if (game > 0)
+                    {
+                        SceneManager.LoadScene(RenraVoScene.MainScene.ToString());
+                        EngineLoop.Tick(0.02f);
+                    }
+
+                    _ = GridCombatBannerPopup.PresentAsync(GridCombatBannerKind.CombatStart, "Combat has started!", "");
+                    for (int frame = 0; frame < 100 && !GridCombatBannerPopup.IsShowing; frame++)
+                    {
+                        EngineLoop.Tick(0.02f);
+                        System.Threading.Thread.Sleep(1);
+                    }
+
+                    Assert.True(GridCombatBannerPopup.IsShowing, "no banner in game " + (game + 1));
+                    GridCombatBannerPopup.Hide();
+                }
+            });
+        }
+
         internal static void RunInMainScene(Action<GameManager> body)
         {
             string root = Path.Combine(Path.GetTempPath(), "lab-" + Guid.NewGuid().ToString("N"));

@@ -136,7 +136,13 @@ public class GridCombatBannerPopup : MenuPanelController {
         }
 
         // Reuses the pending load instead of starting a second instantiate.
-        return loading ??= LoadInstanceAsync();
+        Task<GridCombatBannerPopup> task = loading ??= LoadInstanceAsync();
+        if (task.IsCompleted) {
+            // A load that finished synchronously ran its finally before this assignment.
+            loading = null;
+        }
+
+        return task;
     }
 
     static async Task<GridCombatBannerPopup> LoadInstanceAsync() {
