@@ -123,7 +123,9 @@ public class GridDeadMarkerService {
                 UnityEngine.Object.Destroy(skull);
             }
 
-            if (!entry.Wanted) {
+            if (!entry.Wanted
+                && entries.TryGetValue(entityId, out Entry stale)
+                && ReferenceEquals(stale, entry)) {
                 entries.Remove(entityId);
             }
 
