@@ -33,7 +33,10 @@ public static class GridItemGetBannerService {
             // Does nothing while the banner is still spawning; the first presentation refreshes
             // the text once the banner exists.
             RefreshBannerText(active);
-            await DismissAfterHold(target, active);
+            // While the banner is still spawning, the first presentation starts the hold once it exists.
+            if (active.Banner != null) {
+                await DismissAfterHold(target, active);
+            }
             return;
         }
 
