@@ -560,7 +560,7 @@ namespace Syretec.Dungeon
             placement = Solve(on, true, ref request) ?? Solve(stage, true, ref request);
             // FirstPerson never retries beside; any other style retries once as Beside, which then
             // stops, so the recursion is at most one level deep.
-            if (placement != null || request.style == BubbleStyle.FirstPerson)
+            if (placement != null || request.style == BubbleStyle.FirstPerson || request.style == BubbleStyle.Beside)
             {
                 return placement;
             }
