@@ -72,9 +72,12 @@ namespace Syretec.Dungeon
             if (turns != null)
             {
                 turns.OnTurnStarted -= HandleTurnStarted;
-                // Dispose exits Explore unconditionally, unlike Evaluate, which leaves an
-                // explicitly entered Explore alone.
-                turns.ExitExplore();
+                // ExitExplore leaves an explicitly entered Explore alone, and an inert director
+                // has no Explore to undo.
+                if (stealth != null)
+                {
+                    turns.ExitExplore();
+                }
             }
             if (combatCoordinator != null)
             {
