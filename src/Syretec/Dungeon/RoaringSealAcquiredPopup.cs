@@ -119,8 +119,8 @@ namespace Syretec.Dungeon
                 instance.HideMenu(fadeOutTime: 0f, forceHidingEvenIfShowingMenuFalse: true);
             }
 
-            // No generation check sits between these awaits; if the slots were already built,
-            // ShowProgressAsync finishes at once and the panel shows straight away.
+            // ShowProgressAsync checks the generation again once its slots are built; if they were
+            // already built, it finishes at once and the panel shows straight away.
             await instance.ShowProgressAsync(sealsOwned, requiredSeals);
             await instance.RunPresentationSequence(sealsOwned, requiredSeals, generation);
         }
@@ -236,7 +236,9 @@ namespace Syretec.Dungeon
                 Localization.T(TitleTextKey),
                 Localization.T(SubtitleTextKey));
             ApplyStyle();
+            int generation = showGeneration;
             await EnsureSlotsAsync(requiredSeals);
+            if (generation != showGeneration) return;
             // The panel fades in before the slot states are set; the new seal's slot is held Empty
             // until the award moment.
             ShowMenu(0f, DefaultFadeInSeconds);
