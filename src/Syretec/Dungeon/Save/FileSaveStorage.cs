@@ -195,7 +195,7 @@ namespace Syretec.Dungeon.Save
         ///
         /// Each iteration either dequeues a pending item under
         /// <see cref="writeLock"/> and runs it on the calling thread, or, when
-        /// the queue is empty but work is still in flight, waits on the lock
+        /// work is still in flight, waits on the lock
         /// (up to 30s) until the writer thread signals that it finished.
         /// </summary>
         public void Flush()
@@ -209,15 +209,16 @@ namespace Syretec.Dungeon.Save
                     {
                         return;
                     }
-                    if (writeQueue.Count > 0)
+                    if (writeQueue.Count > 0 && inFlightWrites == 0)
                     {
                         // Pending items run on the calling thread, so Flush can finish work ahead
-                        // of the writer thread and writes may run on two threads at once.
+                        // of the writer thread; only one item runs at a time.
                         next = writeQueue.Dequeue();
+                        Interlocked.Increment(ref inFlightWrites);
                     }
                     else
                     {
-                        // With the queue empty, only a writer-thread item is still running. The
+                        // An item is still running on another thread. The
                         // wait releases the lock, and the 30 s timeout makes the loop recheck even
                         // if no pulse arrives.
                         Monitor.Wait(writeLock, TimeSpan.FromSeconds(30));
@@ -270,7 +271,7 @@ namespace Syretec.Dungeon.Save
                 lock (writeLock)
                 {
                     // Wait for work to become available or for dispose.
-                    while (writeQueue.Count == 0 && !disposed)
+                    while ((writeQueue.Count == 0 || inFlightWrites > 0) && !disposed)
                     {
                         // Wait returns false on timeout. The queue is rechecked because an item
                         // can arrive just as the wait expires.
@@ -281,10 +282,11 @@ namespace Syretec.Dungeon.Save
                             if (writeQueue.Count == 0) return;
                         }
                     }
-                    // The exit check happens under the lock, so queued work is always finished
-                    // before the thread exits on dispose.
-                    if (disposed && writeQueue.Count == 0) break;
+                    // The exit check happens under the lock; on dispose, any work still queued
+                    // is finished by the draining Flush.
+                    if (disposed && (writeQueue.Count == 0 || inFlightWrites > 0)) break;
                     work = writeQueue.Dequeue();
+                    Interlocked.Increment(ref inFlightWrites);
                 }
                 RunQueuedWork(work);
             }
@@ -294,9 +296,7 @@ namespace Syretec.Dungeon.Save
         {
             // The wrapper is read per item, so a test can install or clear it between writes.
             Action body = TestWorkWrapper != null ? TestWorkWrapper(work) : work;
-            // Incremented only after dequeue and outside the lock. A Flush in that gap can see an
-            // empty queue with nothing in flight and return early.
-            Interlocked.Increment(ref inFlightWrites);
+            // The in-flight counter is raised under the lock at dequeue, before this runs.
             try
             {
                 body();
@@ -362,7 +362,7 @@ namespace Syretec.Dungeon.Save
             }
             catch
             {
-                return new List<DlcSaveMetadata>();
+                return RebuildIndexFromSlotFiles(gamePackId);
             }
         }
 
