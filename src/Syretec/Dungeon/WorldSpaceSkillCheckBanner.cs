@@ -122,9 +122,10 @@ namespace Syretec.Dungeon
         {
             if (!gameObject.activeInHierarchy)
             {
-                // Store the callback before destroying so OnDestroy's FireCompletion still reports
-                // completion; StartCoroutine cannot run on an inactive object.
+                // Store the callback and report completion before destroying, since OnDestroy may
+                // not run on a never-active object; StartCoroutine cannot run on an inactive object.
                 onPresentationComplete = onComplete;
+                FireCompletion();
                 Destroy(gameObject);
                 return;
             }
@@ -175,9 +176,10 @@ namespace Syretec.Dungeon
             resultMode = mode;
             onPresentationComplete = onComplete;
             // The callback is stored before this check so a banner spawned inactive still reports
-            // completion through OnDestroy.
+            // completion.
             if (!gameObject.activeInHierarchy)
             {
+                FireCompletion();
                 Destroy(gameObject);
                 return;
             }
