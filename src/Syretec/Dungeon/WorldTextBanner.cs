@@ -444,6 +444,7 @@ namespace Syretec.Dungeon
             // Stops running fades and slides so they do not overwrite the exit tweens started
             // below.
             DOTween.Kill(transform);
+            DOTween.Kill(gameObject);
             if (canvasGroup != null)
             {
                 DOTween.Kill(canvasGroup);
