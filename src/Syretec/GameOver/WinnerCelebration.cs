@@ -262,7 +262,8 @@ namespace Syretec.GameOver
             // without jumping.
             var from = target.Scale;
             return DOVirtual.Float(0f, 1f, seconds,
-                u => target.Scale = Vector2.LerpUnclamped(from, to, u)).SetEase(ease, overshoot);
+                u => target.Scale = Vector2.LerpUnclamped(from, to, u)).SetEase(ease, overshoot)
+                .OnStart(() => from = target.Scale);
         }
 
         /// <summary>
