@@ -307,8 +307,9 @@ namespace Syretec
             {
                 return upload.Exception?.GetBaseException().Message;
             }
-            // Reached only for a completed, non-faulted task, so Result does not throw here.
-            return upload.Result?.Status ?? "no answer";
+            // Reached only for a completed, non-faulted task; a cancelled one is named before
+            // Result is read, so Result does not throw here.
+            return upload.IsCanceled ? "cancelled" : upload.Result?.Status ?? "no answer";
         }
 
         Func<long, HallOfHeroesStoneContent> WallFor(HallOfHeroesEnding ending,
