@@ -137,7 +137,7 @@ namespace Syretec.HostUi
             // The list is reused between calls; each call overwrites what the last one returned.
             held.Clear();
             foreach( var text in GetComponentsInChildren<TMP_Text>() ) {
-                if( text != label && Drawn( text ) ) held.Add( text );
+                if( text != label && text.isActiveAndEnabled && Drawn( text ) ) held.Add( text );
             }
             foreach( var line in lines ) {
                 // Configured lines already found as children are skipped so none is counted twice.
