@@ -25,6 +25,7 @@ namespace Syretec.HostUi
         private ScrollRect scroll;
         private int fitted = -1;
         private bool reached;
+        private Vector2 shifted;
 
         /// <summary>The width a long list wears: its widest label plus both sides of page, never below the narrow one.</summary>
         public static float WidthFor( float widestLabel, float labelMargin, float rowInset, float minWidth )
@@ -83,7 +84,9 @@ namespace Syretec.HostUi
             var shift = scrollingReach - amount;
             // With the default reaches a fitted list moves 26 units back towards its pivot side,
             // keeping its outer edge where the scrolling reach would put it.
-            list.anchoredPosition += new Vector2( 0f, list.pivot.y > 0.5f ? shift : -shift );
+            var offset = new Vector2( 0f, list.pivot.y > 0.5f ? shift : -shift );
+            list.anchoredPosition += offset - shifted;
+            shifted = offset;
         }
     }
 }
