@@ -204,8 +204,9 @@ namespace Syretec
             // OnDisable also runs when this object is disabled or destroyed, so the tweens never
             // outlive the indicator.
             StopTweens();
-            // Hide the container so the next SetActive(true) restarts the animation.
-            if (Container != null)
+            // Hide the container so the next SetActive(true) restarts the animation. A container that is
+            // this object or one of its ancestors is already deactivating and cannot be toggled here.
+            if (Container != null && !transform.IsChildOf(Container.transform))
             {
                 Container.SetActive(false);
             }
