@@ -276,6 +276,10 @@ namespace Syretec
                 Debug.Log($"[LocalLLM] Received response: {response}");
                 OnNarratorMessageReceived?.Invoke(currentMessage);
             }
+            else if (response == null)
+            {
+                OnAICallFailed?.Invoke();
+            }
         }
 
         /// <inheritdoc />
