@@ -647,10 +647,10 @@ namespace Syretec
             // Keys are not escaped, so a JSON key that contains '.' can never be reached.
             foreach (var part in dottedKey.Split('.'))
             {
-                if (node == null)
+                if (!(node is JObject))
                     return null;
                 // Indexing into a non-object token such as a string or an array throws. Stepping
-                // past a string leaf breaks the lookup in that way.
+                // past a string leaf therefore ends the lookup with null.
                 node = node[part];
             }
 

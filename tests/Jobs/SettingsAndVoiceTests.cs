@@ -314,6 +314,33 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 28: a Spanish file that drifted from the English one (a section English nests, flattened to a string)
+        // does not break a lookup through it: the English text shows.
+        [Fact]
+        public void DriftedLocaleSectionFallsBackToEnglish()
+        {
+            string shipped = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Data", "StreamingAssets", "i18n", "en");
+            string assets = System.IO.Path.Combine(persistent, "StreamingAssets");
+            string old = System.Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(assets, "i18n", "en"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(assets, "i18n", "es"));
+            foreach (string file in System.IO.Directory.GetFiles(shipped))
+                System.IO.File.Copy(file, System.IO.Path.Combine(assets, "i18n", "en", System.IO.Path.GetFileName(file)));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(assets, "i18n", "es", "unity-ui.es.json"), "{\"error\": \"Error\"}");
+            System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            try
+            {
+                Localization.SetLocale(LanguageCode.En);
+                Localization.SetLocale(LanguageCode.Es);
+                Assert.Equal("The narrator didn't answer. Check your connection and try again.", Localization.T("error.aiRetryMessage"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", old);
+                Localization.SetLocale(LanguageCode.En);
+            }
+        }
+
         // Job 30: with the narrator speaker up (system voices listed by the stand-in), choosing the picker's last
         // voice saves provider and voice together, the picker then shows it as the saved choice, and the live
         // narrator speaks the next line in it.
