@@ -135,6 +135,9 @@ namespace Syretec {
             if (next == null) {
                 return;
             }
+            if (player.AmbientSuspended || !nowPlaying.HasValue || trackOf(nowPlaying.Value.SongId) != track) {
+                return;
+            }
             MusicQueueEntry advancing = next.Value;
             // next is cleared before Play is called, so an OnTrackStarted raised during Play sees
             // an empty queue and sets loop to true.
