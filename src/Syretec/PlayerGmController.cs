@@ -79,7 +79,7 @@ namespace Syretec
 			bool active = runStarted ? IsActive : seatOffered();
 			// Before the run starts, a player who was offered the seat and no longer is has their
 			// lobby submissions withdrawn; once the run starts nothing is withdrawn.
-			string yielding = runStarted || active ? null : gameMasterId();
+			string yielding = runStarted || active || !publishedSeatFlag ? null : gameMasterId();
 			// Nothing to publish when the flag is unchanged and no release is owed, which keeps
 			// repeated calls from flooding the room document.
 			if (active == publishedSeatFlag && yielding == null) return;
