@@ -213,8 +213,9 @@ namespace Syretec
             questOption2?.SetElementVisibility(displayedQuestCount >= 2, false);
             questOption3?.SetElementVisibility(displayedQuestCount >= 3, false);
             
-            // Show and Hide each start a new coroutine without stopping a running one; overlapping
-            // calls move the container from wherever it currently is.
+            // Show and Hide each stop a running slide before starting their own, which then moves
+            // the container from wherever it currently is.
+            StopAllCoroutines();
             StartCoroutine(ShowAnimation());
         }
         
@@ -225,6 +226,7 @@ namespace Syretec
         {
             if (questBoardContainer == null) return;
             
+            StopAllCoroutines();
             StartCoroutine(HideAnimation());
         }
         
