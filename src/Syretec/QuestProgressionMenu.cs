@@ -129,8 +129,8 @@ namespace Syretec
 
         public void RefreshExplicitUINavigation()
         {
-            // Right after a refresh this can still see children destroyed this frame, so stale
-            // entries may join the navigation grid.
+            // Right after a refresh this can still see children destroyed this frame, so only
+            // entries in the current list join the navigation grid.
             if (gridLayoutGroup == null || gridLayoutGroup.transform.childCount == 0)
                 return;
 
@@ -140,7 +140,8 @@ namespace Syretec
             for (int i = 0; i < gridLayoutGroup.transform.childCount; i++)
             {
                 var childEntryUI = gridLayoutGroup.transform.GetChild(i).GetComponent<QuestProgressionEntryUI>();
-                if (childEntryUI != null && childEntryUI.selectableButton != null)
+                if (childEntryUI != null && childEntryUI.selectableButton != null &&
+                    completedQuestProgressionEntryUIList.Contains(childEntryUI))
                 {
                     validEntries.Add(childEntryUI);
                 }

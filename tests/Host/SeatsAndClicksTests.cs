@@ -55,6 +55,31 @@ namespace Tests.Host
             Assert.Equal((int)QuestPriorityPreference.Favorited, save["questPriorityPreferenceDictionary"]?["RescueMission"]?.Value<int>());
         }
 
+        // Job 21: opened a second time, the tavern's quest page moves right from its first entry to its second one
+        // (the first opening's entries, destroyed at the frame's end, are not in its navigation).
+        [Fact]
+        public void ReopenedQuestPageMovesRightFromItsFirstEntryToItsSecond()
+        {
+            using var run = new ProgramRun();
+            run.ToPreGameMenu("RenraVo");
+            SaveSystemManager.Instance.AddCompletedQuestEntryAndSave("RescueMission");
+            SaveSystemManager.Instance.AddCompletedQuestEntryAndSave("WishingWell");
+            run.Type("UICancel");
+            run.Frames(20);
+            run.Type("toggleQuestProgression");
+            run.Frames(20);
+            run.Type("UICancel");
+            run.Frames(10);
+            run.Type("toggleQuestProgression");
+            run.Frames(20);
+            var entries = UnityEngine.Object.FindFirstObjectByType<TavernViewMenu>().questProgressionMenu.completedQuestProgressionEntryUIList;
+            Assert.Equal(2, entries.Count);
+            Assert.Same(entries[0].selectableButton.gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+            run.Type("UIHorizontal");
+            run.Frames(10);
+            Assert.Same(entries[1].selectableButton.gameObject, UnityEngine.EventSystems.EventSystem.current.currentSelectedGameObject);
+        }
+
         // Typed clicks: the first-launch voice picker, once closed, is not reached by Play typed in the lobby.
         [Fact]
         public void TypedPlayInTheLobbyDoesNotReachTheClosedVoicePicker()
