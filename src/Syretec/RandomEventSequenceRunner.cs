@@ -31,8 +31,8 @@ namespace Syretec
         {
             // The player component is shared on the game manager, so all event sequences queue
             // through the same IsPlaying flag.
-            RandomEventSequencePlayer host = gameManager.GetComponent<RandomEventSequencePlayer>()
-                ?? gameManager.gameObject.AddComponent<RandomEventSequencePlayer>();
+            RandomEventSequencePlayer host = gameManager.GetComponent<RandomEventSequencePlayer>();
+            if (host == null) host = gameManager.gameObject.AddComponent<RandomEventSequencePlayer>();
             yield return host.Play(PlaySequence(roll, playFullDieIntro));
         }
 
