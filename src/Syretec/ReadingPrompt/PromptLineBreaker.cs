@@ -380,7 +380,7 @@ namespace Syretec.ReadingPrompt
             string[] parts = BlankLine.Split(text ?? string.Empty);
             // With no blank line, the text goes to LongSplit untrimmed.
             if (parts.Length == 1)
-                return LongSplit(text);
+                return LongSplit(parts[0]);
 
             var splits = new List<string>();
             foreach (string part in parts)
