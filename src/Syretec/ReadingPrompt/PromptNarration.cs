@@ -69,9 +69,9 @@ namespace Syretec.ReadingPrompt
                     }
                     // When the last lead-in token is followed by a space, that space goes inside
                     // the small caps before the lead-in closes.
-                    if (spaceAfter && inLeadIn && k < block.LeadInTokens && k + 1 >= block.LeadInTokens)
+                    if (inLeadIn && k < block.LeadInTokens && k + 1 >= block.LeadInTokens)
                     {
-                        sb.Append(' ');
+                        if (spaceAfter) sb.Append(' ');
                         sb.Append(close);
                         inLeadIn = false;
                     }
