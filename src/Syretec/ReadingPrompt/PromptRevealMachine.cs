@@ -73,10 +73,14 @@ namespace Syretec.ReadingPrompt {
                 lines[i] = new Line { Stage = done ? LineStage.Done : LineStage.Waiting, OnPage = done };
             }
             bubbles.Prepare(plan!);
+            bool wasShown = PageShown;
             PageShown = true;
             // Only a pageless message may start with its page hidden; every other message always
             // shows the page.
-            if (!Pageless) return;
+            if (!Pageless) {
+                if (!wasShown) showPage?.Invoke(true);
+                return;
+            }
             PageShown = plan!.ShowsPage;
             showPage?.Invoke(PageShown);
         }
