@@ -51,7 +51,7 @@ namespace Syretec.ReadingPrompt {
         /// The head's top is raised to the crown when the crown is higher, but never lowered below
         /// the head's own top.
         /// </summary>
-        public Rect DrawnHead => Rect.MinMaxRect(Head.xMin, Mathf.Min(Crown, Head.yMax), Head.xMax, Head.yMax);
+        public Rect DrawnHead => Rect.MinMaxRect(Head.xMin, Mathf.Min(Crown, Head.yMin), Head.xMax, Head.yMax);
 
         /// <summary>
         /// Speakers whose centre is at x = 960 or more count as on the right.
