@@ -236,8 +236,8 @@ namespace Syretec
             // If already on this track, just reapply its loop setting and the caller's per-track volume.
             if (IsPlaying(id))
             {
-                // While a crossfade runs, the call is ignored so the fade's volumes are not
-                // overwritten; outside one, TrackStarted is raised again for the same track.
+                // While a crossfade runs, the call falls through and starts a new fade to this
+                // track; outside one, TrackStarted is raised again for the same track.
                 if (crossfadeRoutine == null)
                 {
                     var current = audioSources[activeSourceIndex];
@@ -246,8 +246,8 @@ namespace Syretec
                     // Forces LateUpdate to apply the new per-track volume on the next frame.
                     lastAppliedVolume = -1f;
                     RaiseTrackStarted(id);
+                    return;
                 }
-                return;
             }
 
             EnsureAudioSources();
@@ -277,6 +277,13 @@ namespace Syretec
             {
                 StopCoroutine(crossfadeRoutine);
                 crossfadeRoutine = null;
+                var incoming = audioSources[1 - activeSourceIndex];
+                if (incoming != null)
+                {
+                    incoming.Stop();
+                    incoming.volume = 0f;
+                    incoming.clip = null;
+                }
             }
 
             crossfadeRoutine = StartCoroutine(StopRoutine(duration));
@@ -294,6 +301,7 @@ namespace Syretec
             // A load failure keeps the current track playing and currentTrackId unchanged.
             if (!trackCache.TryGetValue(id, out AudioClip nextClip) || nextClip == null)
             {
+                crossfadeRoutine = null;
                 yield break;
             }
 

@@ -24,5 +24,58 @@ namespace Tests.Jobs
             Assert.True(ProgramRun.Until(() => (string)run.Db("shared/musicQueue/nowPlaying/songId") == "battle", 10));
             Assert.Null(run.Db("shared/musicQueue/next"));
         }
+
+        /// <summary>The jukebox over the soundtrack, as GameManager wires them; frames pass until done (at most 10 s).</summary>
+        private static void Settle(System.Func<bool> done)
+        {
+            for (int i = 0; i < 500 && !done(); i++) { UnityEngine.EngineLoop.Tick(0.02f); System.Threading.Thread.Sleep(2); }
+            Assert.True(done());
+        }
+
+        // Job 22: the bard's song changes to another and straight back while the music still fades: the song asked for last is heard.
+        [Fact]
+        public void SongPlayedAgainDuringAFadeIsTheOneHeard()
+        {
+            MusicCatalog.Reload();
+            UnityEngine.EngineLoop.Reset();
+            SoundtrackAddressableService.Instance.ReleaseAll();
+            try
+            {
+                var soundtrack = new UnityEngine.GameObject("Soundtrack").AddComponent<SoundtrackManager>();
+                using var jukebox = new MusicJukebox(soundtrack, id => MusicCatalog.TryGetSong(id, out var song) ? song.Track : (TrackMapping.TrackId?)null, null);
+                jukebox.PlayNow("bard", "tavern");
+                Settle(() => soundtrack.GetCurrentTrack() == TrackMapping.TrackId.CalmTheme);
+                jukebox.PlayNow("bard", "battle");
+                for (int i = 0; i < 5; i++) UnityEngine.EngineLoop.Tick(0.02f);
+                jukebox.PlayNow("bard", "tavern");
+                for (int i = 0; i < 150; i++) UnityEngine.EngineLoop.Tick(0.02f);
+                Assert.Equal("tavern", jukebox.NowPlaying?.SongId);
+                Assert.Equal(TrackMapping.TrackId.CalmTheme, soundtrack.GetCurrentTrack());
+            }
+            finally { UnityEngine.EngineLoop.Reset(); }
+        }
+
+        // Job 22: the music stopped while it fades to the bard's next song: nothing is left playing.
+        [Fact]
+        public void MusicStoppedDuringAFadeFallsSilent()
+        {
+            MusicCatalog.Reload();
+            UnityEngine.EngineLoop.Reset();
+            SoundtrackAddressableService.Instance.ReleaseAll();
+            try
+            {
+                var soundtrack = new UnityEngine.GameObject("Soundtrack").AddComponent<SoundtrackManager>();
+                using var jukebox = new MusicJukebox(soundtrack, id => MusicCatalog.TryGetSong(id, out var song) ? song.Track : (TrackMapping.TrackId?)null, null);
+                jukebox.PlayNow("bard", "tavern");
+                Settle(() => soundtrack.GetCurrentTrack() == TrackMapping.TrackId.CalmTheme);
+                jukebox.PlayNow("bard", "battle");
+                var sources = soundtrack.GetComponents<UnityEngine.AudioSource>();
+                Settle(() => System.Linq.Enumerable.Count(sources, s => s.isPlaying) == 2);
+                soundtrack.Stop(0.2f);
+                for (int i = 0; i < 50; i++) UnityEngine.EngineLoop.Tick(0.02f);
+                Assert.DoesNotContain(sources, s => s.isPlaying);
+            }
+            finally { UnityEngine.EngineLoop.Reset(); }
+        }
     }
 }
