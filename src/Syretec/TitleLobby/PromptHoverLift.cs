@@ -59,9 +59,12 @@ namespace Syretec.TitleLobby
             RectTransform self = (RectTransform)transform;
             if (up)
             {
-                // Captured only on the way up, while the plaque still sits at rest; a drop later
-                // returns to this spot.
-                rest = self.anchoredPosition;
+                // Captured only on the way up, and only while no drop is still in flight, so the
+                // plaque sits at rest; a drop later returns to this spot.
+                if (!motion.IsActive())
+                {
+                    rest = self.anchoredPosition;
+                }
                 if (label != null)
                 {
                     restInk = label.color;
