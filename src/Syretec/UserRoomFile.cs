@@ -72,7 +72,7 @@ namespace Syretec
             // Any root whose "type" is not exactly this string, including one without "type", is
             // treated as a bare RoomData.
             bool wrapped = string.Equals(
-                root["type"]?.Value<string>(),
+                (root["type"] as JValue)?.Value as string,
                 WrapperTypeValue,
                 StringComparison.Ordinal);
 
@@ -126,7 +126,8 @@ namespace Syretec
                     Manifest = manifest
                 };
             }
-            catch (JsonException exception)
+            catch (Exception exception) when (exception is JsonException || exception is FormatException
+                || exception is InvalidCastException || exception is OverflowException)
             {
                 return UserRoomParseResult.Failed("Room data could not be read: " + exception.Message);
             }

@@ -239,6 +239,38 @@ namespace Tests.Jobs
             }
         }
 
+        // ---- Job 70: a room file of the drafts folder whose formatVersion is text is skipped; the other drafts are still listed ----
+        [Fact]
+        public void RoomEditorListsTheDraftsBesideAnUnreadableRoomFile()
+        {
+            UsePrivateDataFolder();
+            RoomAuthoringService.ResetInstance();
+            var published = new List<(string path, object value)>();
+            var bridge = new RoomEditorHostBridge(RoomAuthoringService.Instance,
+                (path, value) => { published.Add((path, value)); return System.Threading.Tasks.Task.CompletedTask; });
+            try
+            {
+                bridge.Refresh(true);
+                bridge.HandleCommand("phone1", new Dictionary<string, object> { ["action"] = "create", ["nonce"] = "n1", ["title"] = "Vault" });
+                string broken = Path.Combine(RoomAuthoringService.Instance.Store.RootDirectory, "user.broken");
+                Directory.CreateDirectory(broken);
+                File.WriteAllText(Path.Combine(broken, UserRoomFile.FileName),
+                    "{\"type\":\"renravo-room\",\"formatVersion\":\"two\",\"room\":{\"grid\":{\"width\":10,\"height\":7}}}");
+
+                bridge.Refresh(true);
+                var state = (Dictionary<string, object>)published[published.Count - 1].value;
+                var drafts = (List<object>)state["drafts"];
+                Assert.Contains(drafts, d => (string)((Dictionary<string, object>)d)["title"] == "Vault");
+                Assert.DoesNotContain(drafts, d => (string)((Dictionary<string, object>)d)["roomId"] == "user.broken");
+            }
+            finally
+            {
+                bridge.Dispose();
+                RoomAuthoringService.ResetInstance();
+                ReleaseDataFolder();
+            }
+        }
+
         // ---- Job 72: the host mirrors a round's answers to the public audience feed and reads the spectators' votes ----
         [Fact]
         public void AudienceFeedCarriesTheRoundsAnswersAndVotesComeBack()
