@@ -502,5 +502,40 @@ namespace Tests.Jobs
                 EngineLoop.Tick(0.05f);
             }
         }
+
+        // Job 30: the voice picker over the settings book is closed and opened again at once, three times: each time
+        // the book behind steps back from its own rest, and after the last close it stands there again, unfaded.
+        [Fact]
+        public void VoicePickerReopenedQuicklyPutsTheBookBackAtRest()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var menu = new GameObject("Menu", typeof(RectTransform)).AddComponent<MenuPanelController>();
+                var book = new GameObject("Book", typeof(RectTransform));
+                book.transform.SetParent(menu.transform, false);
+                book.AddComponent<Syretec.HostUi.HostBookLayout>();
+                Transform body = new GameObject("Body", typeof(RectTransform)).transform;
+                body.SetParent(book.transform, false);
+                Transform content = new GameObject("Content", typeof(RectTransform)).transform;
+                content.SetParent(body, false);
+                body.localPosition = new Vector3(10f, 20f, 0f);
+                var backdrop = new GameObject("Backdrop", typeof(RectTransform)).AddComponent<Syretec.VoiceSelect.VoicePickerBackdrop>();
+                var behind = new List<MenuPanelController> { menu };
+                for (int round = 0; round < 4; round++)
+                {
+                    backdrop.Show(behind);
+                    for (int i = 0; i < 30; i++) EngineLoop.Tick(0.02f);
+                    backdrop.Restore();
+                    for (int i = 0; i < (round < 3 ? 2 : 30); i++) EngineLoop.Tick(0.02f);
+                }
+                Assert.Equal(new Vector3(10f, 20f, 0f), body.localPosition);
+                Assert.Equal(1f, content.GetComponent<CanvasGroup>().alpha);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
     }
 }

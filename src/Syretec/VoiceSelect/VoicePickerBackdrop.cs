@@ -38,6 +38,8 @@ namespace Syretec.VoiceSelect
         private static readonly string[] FadedParts = { "Content", "Prompts", "Bookmarks", "Brooch", "Plant", "Stars" };
 
         private readonly List<SteppedBack> stepped = new List<SteppedBack>();
+        // The books last restored, whose rest poses and alphas still hold while they ease back.
+        private readonly List<SteppedBack> earlier = new List<SteppedBack>();
 
         /// <param name="behind">the menus behind the picker: none is the boot screen.</param>
         public void Show(IReadOnlyList<MenuPanelController> behind)
@@ -81,6 +83,8 @@ namespace Syretec.VoiceSelect
                 if (back.Body == null) continue;
                 Tween(back.Body, back.Rest, back.Paper, back.PaperColour, back.Faded, back.Alphas);
             }
+            // Kept while the books ease back, so a Show that follows soon steps them back from their rest.
+            if (stepped.Count > 0) { earlier.Clear(); earlier.AddRange(stepped); }
             // Clearing the list makes a second call do nothing.
             stepped.Clear();
         }
@@ -115,6 +119,18 @@ namespace Syretec.VoiceSelect
             Image paper = page != null ? page.GetComponent<Image>() : null;
             // The current alphas are recorded before fading, so Restore can put them back.
             SteppedBack back = new SteppedBack { Body = body, Rest = new BodyPose { Position = body.localPosition, Scale = body.localScale, Tilt = body.localEulerAngles.z }, Paper = paper, PaperColour = paper != null ? paper.color : Color.white, Faded = groups.ToArray(), Alphas = groups.ConvertAll(g => g.alpha).ToArray() };
+            // A body still easing back from an earlier step keeps the rest pose, paper and alphas recorded then.
+            int prior = earlier.FindIndex(p => p.Body == body);
+            if (prior >= 0 && DOTween.IsTweening(body))
+            {
+                back.Rest = earlier[prior].Rest;
+                back.PaperColour = earlier[prior].PaperColour;
+                for (int at = 0; at < back.Faded.Length; at++)
+                {
+                    int was = System.Array.IndexOf(earlier[prior].Faded, back.Faded[at]);
+                    if (was >= 0) back.Alphas[at] = earlier[prior].Alphas[was];
+                }
+            }
             stepped.Add(back);
             //  The shift is in reference pixels: scaled by the root canvas and divided by the parent's scale.
             Vector3 parent_scale = body.parent != null ? body.parent.lossyScale : Vector3.one;
