@@ -11,16 +11,16 @@ namespace Syretec.VoteCombat.Core
         /// </summary>
         public static int SlotNumber(CombatSide side, int row, int playerCount, int enemyCount)
         {
-            // Enemy rows in range get odd numbers and player rows even ones: enemy row 0 is 1,
+            // Where both sides hold the row, enemy rows get odd numbers and player rows even ones: enemy row 0 is 1,
             // player row 0 is 2, enemy row 1 is 3.
             if (side == CombatSide.Enemy) {
                 if (row >= enemyCount)
                     return 2 * enemyCount + (row - enemyCount) + 1;
-                return 2 * row + 1;
+                return row + Math.Min(row, playerCount) + 1;
             }
             if (row >= playerCount)
                 return 2 * playerCount + (row - playerCount) + 1;
-            return 2 * row + 2;
+            return row + Math.Min(row + 1, enemyCount) + 1;
         }
 
         public static ExecutionPlan Build(TurnState turn,
