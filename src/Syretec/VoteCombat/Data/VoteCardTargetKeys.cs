@@ -221,6 +221,7 @@ namespace Syretec.VoteCombat.Data
                 case CardTargetRule.AllEnemies:
                 case CardTargetRule.AllEnemiesButOne: return !player;
 
+                case CardTargetRule.None:
                 case CardTargetRule.Self:
                 case CardTargetRule.SingleAlly:
                 case CardTargetRule.LowestHpAlly:
