@@ -329,6 +329,11 @@ namespace Syretec.VoteCombat.Host
             IReadOnlyList<string> targetIds = CurrentTargets(run);
             foreach (CardEffectSpec effect in def.Effects)
             {
+                if (effect == null)
+                {
+                    continue;
+                }
+
                 // A fresh sink per effect carries that effect's potency, and all sinks share one
                 // context for payouts.
                 CombatEffectSink rider = new CardEffectSink(
