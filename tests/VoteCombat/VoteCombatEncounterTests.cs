@@ -178,6 +178,57 @@ namespace Tests.VoteCombat
             Assert.Equal(0, Xp());
         }
 
+        // Job 43, two fights in one room: each encounter is planned from its own seed (the room
+        // code and the encounter's number), so the second fight does not replay the first.
+        [Fact]
+        public void TheSecondFightInARoomIsPlannedFromItsOwnSeed()
+        {
+            using var run = new Tests.ProgramRun();
+            run.ToPreGameMenu("RenraVo");
+            run.StartRoom();
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
+            run.Answer("p1", "The Lamplighters");
+            run.Answer("p2", "The Turnip Guild");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Voting, 60));
+            run.Phone("vote/p1", "p2");
+            run.Phone("vote/p2", "p1");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
+
+            UnityEngine.Time.maximumDeltaTime = UnityEngine.Time.captureDeltaTime = 1f;
+            VoteCombatEncounterLifecycle lifecycle = run.Game.combatPhaseManager.VoteCombat;
+            var check = new CheckCombatResult
+            {
+                StartCombat = true,
+                EnemyCombatants = new[] { new EnemyCombatant { Id = "goblin", Name = "Goblin" } },
+            };
+            var plans = new List<EncounterPlan>();
+            for (int fight = 1; fight <= 2; fight++)
+            {
+                run.Game.combatPhaseManager.EnterCombat(check);
+                Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Combat, 60));
+                Assert.True(Tests.ProgramRun.Until(() => run.State != GameState.Combat, 300));
+                Assert.True(Tests.ProgramRun.Until(() => !lifecycle.IsActive, 60));
+                plans.Add(lifecycle.LastPlan);
+            }
+
+            Assert.Equal(2, lifecycle.EncounterIndex);
+            for (int fight = 1; fight <= 2; fight++)
+            {
+                EncounterPlan expected = VoteCombatEncounterPlanner.Plan(
+                    new EncounterRequest(plans[fight - 1].PartySize,
+                        new[] { new FlavorEnemy("goblin", "Goblin") },
+                        StableHash.CombatSeed(run.Game.GameCode, fight)),
+                    new CatalogEnemyArchetypes(Syretec.VoteCombat.Data.VoteCardCatalog.EnemyFamilies),
+                    Syretec.VoteCombat.Data.VoteCardCatalog.BalanceTable,
+                    Syretec.VoteCombat.Data.VoteCardCatalog.Tiers,
+                    Syretec.VoteCombat.Data.VoteCardCatalog.EnemyFamilies,
+                    null);
+                Assert.Equal(
+                    string.Join(",", Array.ConvertAll(System.Linq.Enumerable.ToArray(expected.Enemies), e => e.CatalogId + "/" + e.Hp + "/" + e.Purse)),
+                    string.Join(",", Array.ConvertAll(System.Linq.Enumerable.ToArray(plans[fight - 1].Enemies), e => e.CatalogId + "/" + e.Hp + "/" + e.Purse)));
+            }
+        }
+
         private static CombatantModel Model(string id, Team team, int hp)
         {
             return new CombatantModel

@@ -186,7 +186,9 @@ namespace Syretec.VoteCombat.Host
         {
             // The encounter's WHOLE setup — the planning, dealing, pool filtering — happens before the
             // first await: the screen reveal, then the vote window.
-            var plan = PlanEncounter(1, check, StableHash.CombatSeed(host.RoomCode, encounterIndex + 1));
+            var roster = BuildRoster(check?.EnemyCombatants);
+            int size = roster.BalancePartySize + CpuCombatAllies.Needed(roster.BalancePartySize);
+            var plan = PlanEncounter(Math.Max(1, size), check, StableHash.CombatSeed(host.RoomCode, encounterIndex + 1));
             LastPlan = plan;
             var player = VoteCombatPresentation.TableauMember(host);
             var enemies = CreateEnemies(plan, encounterIndex + 1);
@@ -194,6 +196,7 @@ namespace Syretec.VoteCombat.Host
             // created, so allies must be made after the enemies.
             var allies = CreateCpuAllies(CpuCombatAllies.Needed(player.Model, enemies),
                                          encounterIndex + 1);
+            encounterIndex++;
             var frame = VoteCombatPresentation.Frame();
 
             var stageInstance = StageFactory != null
