@@ -445,9 +445,12 @@ namespace Syretec.VoteCombat.Stage
             {
                 return true;
             }
-            // An expired hold is removed here together with any texts it queued. A later Release
-            // for that id then returns an empty list.
-            holds.Remove(combatantId);
+            // An expired hold is removed here unless it still has queued texts. Those stay until a
+            // later Release for that id hands them back.
+            if (entry.Texts.Count == 0)
+            {
+                holds.Remove(combatantId);
+            }
             return false;
         }
 
