@@ -154,9 +154,15 @@ namespace Syretec.VoteCombat.Stage
             if (wait.Stale) { ReportStale(flow); yield break; }
             if (!wait.Ok) { yield return Fail(flow, epoch, wait.Reason, wait.Detail); yield break; }
 
-            // The shell is built before its step is recorded; a throw here is not caught by this
-            // coroutine.
-            RoomData shell = VoteCombatArenaShellBuilder.Build(stageKey, request.Combatants);
+            // The shell is built before its step is recorded; a throw here falls back to
+            // cards-only through Fail.
+            RoomData shell = null;
+            if (!Do(() => shell = VoteCombatArenaShellBuilder.Build(stageKey, request.Combatants),
+                "arena shell build", out string shellError))
+            {
+                yield return Fail(flow, epoch, StageFallbackReason.LoadFailed, shellError);
+                yield break;
+            }
             steps.Add(VoteCombatStageStep.ArenaBuilt);
             yield return Await(() => port.BeginArenaBuild(shell), "arena shell", deadline, epoch, wait);
             if (wait.Stale) { ReportStale(flow); yield break; }
@@ -229,12 +235,14 @@ namespace Syretec.VoteCombat.Stage
             yield return Safe(port.Cover(fade), "cover");
             Try(() => port.LogMemory(MemoryExit), "memory log");
             if (hook != null) { yield return Bounded(hook, "exit hook"); }
+            if (Epoch != epoch) { yield break; }
 
             // Teardown happens while covered; the asset unload follows it so the released stage
             // objects can be collected.
             TearDown();
             yield return Safe(port.UnloadUnusedAssetsIfTelevision(), "unload unused assets");
             Try(() => port.LogMemory(MemoryDown), "memory log");
+            if (Epoch != epoch) { yield break; }
             yield return Safe(port.Uncover(fade), "uncover");
         }
 
