@@ -137,7 +137,10 @@ namespace Syretec.VoteCombat.UI
       {
         yield return null;
       }
-      Hide();
+      if (sequence == running)
+      {
+        Hide();
+      }
     }
 
     public void Hide()
