@@ -106,9 +106,9 @@ public class TMProWarpText : MonoBehaviour
             return;
         }
 
-        // characterInfo can be longer than characterCount, so entries past the count rely on
-        // isVisible being false.
-        int characterCount = textInfo.characterInfo.Length; // Total slot count, including unused entries TMP may reserve for expansion.
+        // characterInfo can be longer than characterCount, so entries past the count are not
+        // read.
+        int characterCount = textInfo.characterCount; // Live character count, excluding unused entries TMP may reserve for expansion.
         if (characterCount == 0 || textInfo.characterCount == 0) // Guard against empty labels or placeholder-only TMP layouts.
         {
             isForceUpdatingMesh = false; // Release reentrancy guard before exiting.
