@@ -128,6 +128,7 @@ public class UIJitter : MonoBehaviour
 
     public void StopJitter(bool resetPosition)
     {
+        bool wasRunning = routine != null;
         if (routine != null)
         {
             StopCoroutine(routine);
@@ -137,7 +138,7 @@ public class UIJitter : MonoBehaviour
         // Velocity is cleared, so a restart does not carry momentum from the last run.
         currentVelocity = Vector2.zero;
 
-        if (resetPosition && rectTransform != null)
+        if (resetPosition && wasRunning && rectTransform != null)
         {
             rectTransform.anchoredPosition = baseAnchoredPosition;
         }
