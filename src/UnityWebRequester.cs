@@ -38,9 +38,8 @@ public class UnityWebRequester : IWebRequester
             var completed = new TaskCompletionSource<bool>();
             using (cancellationToken.Register(() =>
             {
-                // Aborting makes the request finish, and the await below then unblocks on
-                // whichever signal fires first.
-                request.Abort();
+                // Only the awaited task is released here; the request is aborted after the await,
+                // back on the calling thread, whichever signal fires first.
                 completed.TrySetResult(true);
             }))
             {
@@ -52,6 +51,8 @@ public class UnityWebRequester : IWebRequester
 
             // Checked again after the await, so a cancelled request throws rather than returning a
             // partial result.
+            if (cancellationToken.IsCancellationRequested)
+                request.Abort();
             cancellationToken.ThrowIfCancellationRequested();
             return new WebRequestResult
             {
