@@ -53,9 +53,6 @@ public static class WallDecorationCatalog
     public static Vector3 LocalOffset(WallDecorationType type, GridWallAutotile.WallSegment segment,
         float? alongCells = null)
     {
-        if (type == WallDecorationType.Torches)
-            return Vector3.zero;
-
         // Only single-cell pieces get the pillar face depth; longer walls sit at zero depth.
         float faceDepth = segment.Length == 1 ? PillarFaceDepth : 0f;
         float alongOffset = alongCells ?? segment.Length * 0.5f;
@@ -67,6 +64,7 @@ public static class WallDecorationCatalog
         float alongLocal = northSouth ? alongOffset - segment.Length : -alongOffset;
         return type switch
         {
+            WallDecorationType.Torches => new Vector3(alongLocal, 0f, 0f),
             WallDecorationType.WantedPosters => new Vector3(alongLocal, 1.5f, 0.015f),
             WallDecorationType.Banners => new Vector3(alongLocal, BannerCrossbarHeight, BannerWallClearance),
             _ => new Vector3(alongLocal, 2f, faceDepth + 0.005f),

@@ -380,6 +380,34 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 53 (a room's walls): the top wall's mirrored pair of torches stands where the planner put them,
+        // each over its own cell of the strip, not both on the strip's end.
+        [Fact]
+        public void TopWallTorchPairStandsApartOnItsPlannedCells()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var top = new GridWallAutotile.WallSegment(GridWallAutotile.WallSegmentKind.Straight, 1, 9, 9, WallTorchPlanner.TopWallRotation);
+                var plan = WallTorchPlanner.Plan(new[] { top });
+                Assert.Equal(2, plan.Count);
+                var parent = new GameObject("Decorations");
+                var torch = new GameObject("PaperWallTorch");
+                var placed = new List<GameObject>();
+                ModularGridPlacer.PlaceDecorations(parent.transform, 1f, _ => torch, plan,
+                    (prefab, p) => UnityEngine.Object.Instantiate(prefab, p), default, (_, instance) => placed.Add(instance));
+
+                Assert.Equal(2, placed.Count);
+                Assert.NotEqual(placed[0].transform.localPosition.x, placed[1].transform.localPosition.x, 3);
+                for (int i = 0; i < 2; i++)
+                    Assert.Equal(top.X + plan[i].AlongCells.Value, placed[i].transform.localPosition.x, 3);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
         // Job 53 (exits): the hidden walls start fading back in while their fade-out (which ends by hiding them)
         // is still running; they come back, shown, instead of staying hidden.
         [Fact]
