@@ -76,7 +76,7 @@ namespace Syretec
 
             // Only an exact, case-sensitive type value selects the wrapped path; anything else is
             // read as bare QuestData.
-            bool wrapped = string.Equals(root["type"]?.Value<string>(), WrapperTypeValue, StringComparison.Ordinal);
+            bool wrapped = string.Equals((root["type"] as JValue)?.Value as string, WrapperTypeValue, StringComparison.Ordinal);
 
             JsonSerializer serializer = JsonSerializer.Create(QuestJson.ReadSettings);
             try
@@ -131,7 +131,8 @@ namespace Syretec
                     Manifest = manifest,
                 };
             }
-            catch (JsonException ex)
+            catch (Exception ex) when (ex is JsonException || ex is FormatException
+                || ex is InvalidCastException || ex is OverflowException)
             {
                 return UserQuestParseResult.Failed("Quest data could not be read: " + ex.Message);
             }
