@@ -338,6 +338,9 @@ public class GridRoomTransitionManager
         var preloadTask = GridPrefabService.Instance.PreloadRoomAsync(roomData);
         while (!floorTask.IsCompleted || !preloadTask.IsCompleted)
             yield return null;
+        if (floorTask.IsFaulted)
+            throw new InvalidOperationException(
+                $"Building the floor of '{roomData?.roomId}' faulted", floorTask.Exception);
 
         // Reveal everything that was hidden during creation in one frame - the room pops in
         // complete instead of trickling in over the first frames.
