@@ -226,12 +226,18 @@ public class GridSessionControllers
         // A launcher handed over via SetDiceLauncher is kept; otherwise an existing component on
         // the host is reused before one is added, so repeated calls never stack duplicates.
         if (gridDiceLauncher == null)
-            gridDiceLauncher = host.GetComponent<GridDiceLauncher>() ?? host.AddComponent<GridDiceLauncher>();
+        {
+            gridDiceLauncher = host.GetComponent<GridDiceLauncher>();
+            if (gridDiceLauncher == null) gridDiceLauncher = host.AddComponent<GridDiceLauncher>();
+        }
         // The controller is created once and re-initialized on every call, so later calls refresh
         // its dependencies without rebuilding the component.
         if (manualSkillCheckController == null)
-            manualSkillCheckController = host.GetComponent<GridManualSkillCheckController>()
-                ?? host.AddComponent<GridManualSkillCheckController>();
+        {
+            manualSkillCheckController = host.GetComponent<GridManualSkillCheckController>();
+            if (manualSkillCheckController == null)
+                manualSkillCheckController = host.AddComponent<GridManualSkillCheckController>();
+        }
         manualSkillCheckController.Initialize(
             game: game,
             gridManager: gridManager,
