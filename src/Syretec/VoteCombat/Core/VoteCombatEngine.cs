@@ -409,7 +409,7 @@ namespace Syretec.VoteCombat.Core
                 // An explicit effect result takes precedence. Only a Flee card with no result
                 // falls back to its side: a player card means the party fled, an enemy card means
                 // the enemies fled.
-                if (effect.Result.HasValue) { result = effect.Result.Value; break; }
+                if (effect != null && effect.Result.HasValue) { result = effect.Result.Value; break; }
             }
             if (result == null && card.Def.Kind == CardKind.Flee)
             {
