@@ -48,6 +48,8 @@ namespace Tests
             AddressablePrefabService.Instance.ReleaseAll();
             // A new process: no character figure cached from an earlier run's (destroyed) assets.
             CharacterPrefabAddressableService.Instance.ReleaseAll();
+            // Nor a soundtrack load that an earlier run started and never saw finish (loads finish in a frame).
+            SoundtrackAddressableService.Instance.ReleaseAll();
             onLog = (text, stack, type) => { lock (Log) Log.Add(text); };
             Application.logMessageReceived += onLog;
             global::Host.Scenes.RegisterAll();
