@@ -380,6 +380,61 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 53 (a room's walls): the top wall's mirrored pair of torches stands where the planner put them,
+        // each over its own cell of the strip, not both on the strip's end.
+        [Fact]
+        public void TopWallTorchPairStandsApartOnItsPlannedCells()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var top = new GridWallAutotile.WallSegment(GridWallAutotile.WallSegmentKind.Straight, 1, 9, 9, WallTorchPlanner.TopWallRotation);
+                var plan = WallTorchPlanner.Plan(new[] { top });
+                Assert.Equal(2, plan.Count);
+                var parent = new GameObject("Decorations");
+                var torch = new GameObject("PaperWallTorch");
+                var placed = new List<GameObject>();
+                ModularGridPlacer.PlaceDecorations(parent.transform, 1f, _ => torch, plan,
+                    (prefab, p) => UnityEngine.Object.Instantiate(prefab, p), default, (_, instance) => placed.Add(instance));
+
+                Assert.Equal(2, placed.Count);
+                Assert.NotEqual(placed[0].transform.localPosition.x, placed[1].transform.localPosition.x, 3);
+                for (int i = 0; i < 2; i++)
+                    Assert.Equal(top.X + plan[i].AlongCells.Value, placed[i].transform.localPosition.x, 3);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
+        // Job 53 (exits): the hidden walls start fading back in while their fade-out (which ends by hiding them)
+        // is still running; they come back, shown, instead of staying hidden.
+        [Fact]
+        public void HiddenWallsFadingInDuringTheirFadeOutStayShown()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var walls = new GameObject("HiddenWalls");
+                var wall = new GameObject("Wall");
+                wall.transform.SetParent(walls.transform, false);
+                wall.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
+
+                RoomFadeUtility.FadeOut(walls, 0.3f, () => { if (walls != null) walls.SetActive(false); });
+                for (int frame = 0; frame < 5; frame++) EngineLoop.Tick(0.02f);
+                Assert.True(walls.activeSelf);
+
+                RoomFadeUtility.FadeIn(walls, 0.3f);
+                for (int frame = 0; frame < 30; frame++) EngineLoop.Tick(0.02f);
+                Assert.True(walls.activeSelf);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {
@@ -403,6 +458,34 @@ namespace Tests.Jobs
             var gm = UnityEngine.Object.FindFirstObjectByType<GameManager>();
             Assert.NotNull(gm);
             return gm;
+        }
+
+        // Job 57: a grid combat's start banner shows in every game of a sitting: a new game loads the main scene
+        // again, which takes the banner's popup with it, and the next combat's banner brings a new one.
+        [Fact]
+        public void CombatBannerShowsInEachNewGameOfASitting()
+        {
+            RunInMainScene(gm =>
+            {
+                for (int game = 0; game < 3; game++)
+                {
+                    if (game > 0)
+                    {
+                        SceneManager.LoadScene(RenraVoScene.MainScene.ToString());
+                        EngineLoop.Tick(0.02f);
+                    }
+
+                    _ = GridCombatBannerPopup.PresentAsync(GridCombatBannerKind.CombatStart, "Combat has started!", "");
+                    for (int frame = 0; frame < 100 && !GridCombatBannerPopup.IsShowing; frame++)
+                    {
+                        EngineLoop.Tick(0.02f);
+                        System.Threading.Thread.Sleep(1);
+                    }
+
+                    Assert.True(GridCombatBannerPopup.IsShowing, "no banner in game " + (game + 1));
+                    GridCombatBannerPopup.Hide();
+                }
+            });
         }
 
         internal static void RunInMainScene(Action<GameManager> body)

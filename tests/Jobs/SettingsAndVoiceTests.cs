@@ -314,6 +314,33 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 28: a Spanish file that drifted from the English one (a section English nests, flattened to a string)
+        // does not break a lookup through it: the English text shows.
+        [Fact]
+        public void DriftedLocaleSectionFallsBackToEnglish()
+        {
+            string shipped = System.IO.Path.Combine(System.AppContext.BaseDirectory, "Data", "StreamingAssets", "i18n", "en");
+            string assets = System.IO.Path.Combine(persistent, "StreamingAssets");
+            string old = System.Environment.GetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(assets, "i18n", "en"));
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(assets, "i18n", "es"));
+            foreach (string file in System.IO.Directory.GetFiles(shipped))
+                System.IO.File.Copy(file, System.IO.Path.Combine(assets, "i18n", "en", System.IO.Path.GetFileName(file)));
+            System.IO.File.WriteAllText(System.IO.Path.Combine(assets, "i18n", "es", "unity-ui.es.json"), "{\"error\": \"Error\"}");
+            System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", assets);
+            try
+            {
+                Localization.SetLocale(LanguageCode.En);
+                Localization.SetLocale(LanguageCode.Es);
+                Assert.Equal("The narrator didn't answer. Check your connection and try again.", Localization.T("error.aiRetryMessage"));
+            }
+            finally
+            {
+                System.Environment.SetEnvironmentVariable("UNITY_STREAMING_ASSETS_PATH", old);
+                Localization.SetLocale(LanguageCode.En);
+            }
+        }
+
         // Job 30: with the narrator speaker up (system voices listed by the stand-in), choosing the picker's last
         // voice saves provider and voice together, the picker then shows it as the saved choice, and the live
         // narrator speaks the next line in it.
@@ -473,6 +500,41 @@ namespace Tests.Jobs
             for (int i = 0; i < count; i++)
             {
                 EngineLoop.Tick(0.05f);
+            }
+        }
+
+        // Job 30: the voice picker over the settings book is closed and opened again at once, three times: each time
+        // the book behind steps back from its own rest, and after the last close it stands there again, unfaded.
+        [Fact]
+        public void VoicePickerReopenedQuicklyPutsTheBookBackAtRest()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var menu = new GameObject("Menu", typeof(RectTransform)).AddComponent<MenuPanelController>();
+                var book = new GameObject("Book", typeof(RectTransform));
+                book.transform.SetParent(menu.transform, false);
+                book.AddComponent<Syretec.HostUi.HostBookLayout>();
+                Transform body = new GameObject("Body", typeof(RectTransform)).transform;
+                body.SetParent(book.transform, false);
+                Transform content = new GameObject("Content", typeof(RectTransform)).transform;
+                content.SetParent(body, false);
+                body.localPosition = new Vector3(10f, 20f, 0f);
+                var backdrop = new GameObject("Backdrop", typeof(RectTransform)).AddComponent<Syretec.VoiceSelect.VoicePickerBackdrop>();
+                var behind = new List<MenuPanelController> { menu };
+                for (int round = 0; round < 4; round++)
+                {
+                    backdrop.Show(behind);
+                    for (int i = 0; i < 30; i++) EngineLoop.Tick(0.02f);
+                    backdrop.Restore();
+                    for (int i = 0; i < (round < 3 ? 2 : 30); i++) EngineLoop.Tick(0.02f);
+                }
+                Assert.Equal(new Vector3(10f, 20f, 0f), body.localPosition);
+                Assert.Equal(1f, content.GetComponent<CanvasGroup>().alpha);
+            }
+            finally
+            {
+                EngineLoop.Reset();
             }
         }
     }
