@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Syretec.VoteCombat.Stage
 {
     // IStageOperation (a load step polled by the caller: wait for IsDone, then read Succeeded,
-    // and Error when it failed) is declared once, in IVoteCombatStage.cs.
+    // and Error when it failed) is declared once, in VoteCombatStageRequests.cs.
 
     /// <summary>
     /// Everything the adapter asks of the host - the dungeon's guards, fade and debug log, and the
