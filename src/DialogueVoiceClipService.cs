@@ -50,16 +50,16 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
   public AudioClip GetClip(string localizationKey)
   {
     if (string.IsNullOrEmpty(localizationKey))
-      return (AudioClip) null;
+      return null;
     string address = DialogueVoiceClipService.BuildAddress(localizationKey);
     // Known-missing addresses return at once without another load attempt.
     if (this.missingAddresses.Contains(address))
-      return (AudioClip) null;
+      return null;
     bool missing;
     AudioClip audioClip = this.LoadAndCacheImmediate(address, out missing);
     // Only a load reported as missing is remembered; a null for any other reason is tried again
     // next time.
-    if ((UnityEngine.Object) audioClip == (UnityEngine.Object) null & missing)
+    if (audioClip == null & missing)
       this.missingAddresses.Add(address);
     return audioClip;
   }
@@ -74,7 +74,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
   public bool TryGetClip(string localizationKey, out AudioClip clip)
   {
     clip = this.GetClip(localizationKey);
-    return (UnityEngine.Object) clip != (UnityEngine.Object) null;
+    return clip != null;
   }
 
   public async Task PreloadKeysAsync(IEnumerable<string> localizationKeys)

@@ -25,7 +25,7 @@ public static class DialogueVoiceover
     AudioClip clip;
     if (!DialogueVoiceClipService.Instance.TryGetClip(localizationKey, out clip))
       return 0.0f;
-    if ((UnityEngine.Object) SoundEffectManager.Instance == (UnityEngine.Object) null)
+    if (SoundEffectManager.Instance == null)
       return 0.0f;
     float num = DialogueVoiceover.ResolvePitch(localizationKey);
     DialogueVoiceover.current = SoundEffectManager.Instance.PlaySound(clip, 1f, num);
@@ -36,7 +36,7 @@ public static class DialogueVoiceover
 
   public static void Stop()
   {
-    if ((UnityEngine.Object) DialogueVoiceover.current == (UnityEngine.Object) null)
+    if (DialogueVoiceover.current == null)
       return;
     DialogueVoiceover.current.Stop();
     Syretec.SyretecObjectUtil.DestroySafely(((Component) DialogueVoiceover.current).gameObject);

@@ -26,14 +26,13 @@ public static class RoomDataLoader
   {
       // Unlike LoadRoomData, a missing path here returns null with no log.
       if (!File.Exists(path))
-          return (RoomData) null;
+          return null;
       string str = File.ReadAllText(path);
       // Enums are read as strings and unknown JSON keys are ignored, so extra authoring fields do
       // not break loading.
-      JsonSerializerSettings settings = new JsonSerializerSettings() { Converters = { (JsonConverter) new StringEnumConverter() } };
+      JsonSerializerSettings settings = new JsonSerializerSettings() { Converters = { new StringEnumConverter() } };
       settings.MissingMemberHandling = MissingMemberHandling.Ignore;
-      JsonSerializerSettings serializer = settings;
-      RoomData roomData = JsonConvert.DeserializeObject<RoomData>(str, serializer);
+      RoomData roomData = JsonConvert.DeserializeObject<RoomData>(str, settings);
       // Templates are merged after deserialisation so objects can rely on template values; a JSON
       // null document passes through as null.
       RoomDataLoader.ApplyObjectTemplates(roomData);
@@ -58,7 +57,7 @@ public static class RoomDataLoader
               else
               {
                   // An unknown template only warns, and the object loads without it.
-                  Debug.LogWarning((object) $"[RoomDataLoader] Object '{roomObject.id}' references unknown template '{roomObject.template}'");
+                  Debug.LogWarning($"[RoomDataLoader] Object '{roomObject.id}' references unknown template '{roomObject.template}'");
               }
           }
       }

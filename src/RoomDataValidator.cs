@@ -47,18 +47,18 @@ public static class RoomDataValidator
     {
       // Objects with fewer than two position values are skipped rather than reported.
       if (roomObject != null && roomObject.type == "exit" && roomObject.hidden && roomObject.pos != null && roomObject.pos.Length >= 2)
-        hiddenExitCells.UnionWith((IEnumerable<ValueTuple<int, int>>) GridLogic.ExpandMultiCellPositions(roomObject.pos, roomObject.size));
+        hiddenExitCells.UnionWith(GridLogic.ExpandMultiCellPositions(roomObject.pos, roomObject.size));
     }
     HashSet<ValueTuple<int, int>> holeCells = new HashSet<ValueTuple<int, int>>();
     foreach (RoomObject roomObject in data.objects ?? new List<RoomObject>())
     {
       if (roomObject?.pos != null && roomObject.pos.Length >= 2 && GridHoles.IsHole(roomObject.type))
-        holeCells.UnionWith((IEnumerable<ValueTuple<int, int>>) GridLogic.ExpandMultiCellPositions(roomObject.pos, roomObject.size));
+        holeCells.UnionWith(GridLogic.ExpandMultiCellPositions(roomObject.pos, roomObject.size));
     }
     for (int index = 0; index < elevation.Count; ++index)
     {
       int[] entry = elevation[index];
-      string prefix = $"[RoomDataValidator] Room '{data.roomId}': grid.elevation[{(object) index}]";
+      string prefix = $"[RoomDataValidator] Room '{data.roomId}': grid.elevation[{index}]";
       // Each entry must be exactly [x, y, level]; anything shorter or longer is rejected before
       // indexing.
       if (entry == null || entry.Length != 3)
@@ -87,7 +87,7 @@ public static class RoomDataValidator
         int exitLevel = GridElevation.LevelAt(levels, exitCell);
         int landingLevel = GridElevation.LevelAt(levels, landing.Value);
         if (exitLevel != landingLevel)
-          throw new InvalidOperationException($"[RoomDataValidator] Room '{data.roomId}': exit pad {(object) exitCell} stands at level {exitLevel} but opens onto " + $"{landing.Value} at level {landingLevel}. A doorway is flush with its landing " + "(GridDoorwayLevels.RaiseToLandings).");
+          throw new InvalidOperationException($"[RoomDataValidator] Room '{data.roomId}': exit pad {exitCell} stands at level {exitLevel} but opens onto " + $"{landing.Value} at level {landingLevel}. A doorway is flush with its landing " + "(GridDoorwayLevels.RaiseToLandings).");
       }
     }
   }

@@ -85,7 +85,7 @@ public static class RoomDialogueCatalog
   {
     RoomDialogueData empty = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
     if (empty == null)
-      return (RoomDialogueData) null;
+      return null;
     if (empty.roomId == null)
       empty.roomId = roomId;
     if (empty.characters == null)
@@ -95,7 +95,7 @@ public static class RoomDialogueCatalog
     // The shared cast merges after the room's own characters, so room entries win on duplicate
     // ids.
     RoomDialogueCatalog.MergeSharedCast(empty);
-    Debug.Log((object) $"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{empty.characters.Count} characters, {empty.dialogueSequences.Count} sequences"}");
+    Debug.Log($"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{empty.characters.Count} characters, {empty.dialogueSequences.Count} sequences"}");
     return empty;
   }
 
@@ -115,28 +115,27 @@ public static class RoomDialogueCatalog
   {
     if (!File.Exists(filePath))
     {
-      Debug.LogError((object) $"[RoomDialogueCatalog] No dialogue file for {label} at {filePath}");
-      return (T) null;
+      Debug.LogError($"[RoomDialogueCatalog] No dialogue file for {label} at {filePath}");
+      return null;
     }
     try
     {
       JsonSerializerSettings serializerSettings = new JsonSerializerSettings()
       {
         Converters = {
-          (JsonConverter) new StringEnumConverter()
+          new StringEnumConverter()
         }
       };
       serializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
-      JsonSerializerSettings serializer = serializerSettings;
-      T obj = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), serializer);
+      T obj = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), serializerSettings);
       // A JSON null document gives null with a log; a malformed one is caught below.
-      if ((object) obj == null)
-        Debug.LogError((object) $"[RoomDialogueCatalog] Dialogue file for {label} parsed to nothing");
+      if (obj == null)
+        Debug.LogError($"[RoomDialogueCatalog] Dialogue file for {label} parsed to nothing");
       return obj;
     }
     catch (JsonException ex)
     {
-      Debug.LogError((object) $"[RoomDialogueCatalog] Could not parse dialogue for {label}: {ex.Message}");
+      Debug.LogError($"[RoomDialogueCatalog] Could not parse dialogue for {label}: {ex.Message}");
       return default (T);
     }
   }
