@@ -103,8 +103,8 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
     {
       // Only ASCII letters, digits, '-' and '_' survive; any other character becomes '_', so
       // different keys can share one file name.
-      bool flag = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z' || c >= '0' && c <= '9' || c == '-' || c == '_';
-      stringBuilder.Append(flag ? c : '_');
+      bool keep = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z' || c >= '0' && c <= '9' || c == '-' || c == '_';
+      stringBuilder.Append(keep ? c : '_');
     }
     return stringBuilder.ToString();
   }

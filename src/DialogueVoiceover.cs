@@ -27,11 +27,11 @@ public static class DialogueVoiceover
       return 0.0f;
     if (SoundEffectManager.Instance == null)
       return 0.0f;
-    float num = DialogueVoiceover.ResolvePitch(localizationKey);
-    DialogueVoiceover.current = SoundEffectManager.Instance.PlaySound(clip, 1f, num);
+    float pitch = DialogueVoiceover.ResolvePitch(localizationKey);
+    DialogueVoiceover.current = SoundEffectManager.Instance.PlaySound(clip, 1f, pitch);
     // Returns the playback time in seconds: a 3 s clip at pitch 1.5 lasts 2 s. Returns 0 when
     // nothing plays.
-    return clip.length / num;
+    return clip.length / pitch;
   }
 
   public static void Stop()

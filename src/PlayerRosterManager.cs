@@ -97,16 +97,16 @@ if (roomPlayers == null || roomPlayers.All(InParty))
 return roomPlayers;
 }
 
-Dictionary<string, Player> dictionary = new Dictionary<string, Player>(roomPlayers.Count);
+Dictionary<string, Player> partyPlayers = new Dictionary<string, Player>(roomPlayers.Count);
 foreach (KeyValuePair<string, Player> item in roomPlayers)
 {
 if (InParty(item))
 {
-dictionary[item.Key] = item.Value;
+partyPlayers[item.Key] = item.Value;
 }
 }
 
-return dictionary;
+return partyPlayers;
 }
 
 static bool InParty(KeyValuePair<string, Player> member)
@@ -132,24 +132,24 @@ if (!GameMasterHasGridSlot(state))
 return seated;
 }
 
-string text = FindGameMasterId(roomPlayers);
+string gameMasterId = FindGameMasterId(roomPlayers);
 // With no game master, or one already seated, the seated map is returned unchanged.
-if (text == null || (seated != null && seated.ContainsKey(text)))
+if (gameMasterId == null || (seated != null && seated.ContainsKey(gameMasterId)))
 {
 return seated;
 }
 
-Dictionary<string, Player> dictionary = new Dictionary<string, Player>();
+Dictionary<string, Player> withGameMaster = new Dictionary<string, Player>();
 if (seated != null)
 {
 foreach (KeyValuePair<string, Player> item in seated)
 {
-dictionary[item.Key] = item.Value;
+withGameMaster[item.Key] = item.Value;
 }
 }
 
-dictionary[text] = roomPlayers[text];
-return dictionary;
+withGameMaster[gameMasterId] = roomPlayers[gameMasterId];
+return withGameMaster;
 }
 
 public static int OffGridSeats(IReadOnlyDictionary<string, Player> roomPlayers, GameState state)
@@ -170,21 +170,21 @@ return roomPlayers.Values.Count(IsGameMaster);
 
 public static int CountedPlayerCount(IEnumerable<Player> players)
 {
-int num = 0;
+int count = 0;
 if (players == null)
 {
-return num;
+return count;
 }
 
 foreach (Player player in players)
 {
 if (CountsTowardRoundCompletion(player))
 {
-num++;
+count++;
 }
 }
 
-return num;
+return count;
 }
 
 public static bool AllCountedPlayersSatisfy(IEnumerable<Player> players, Func<Player, bool> condition)
@@ -219,53 +219,53 @@ return result;
 /// </summary>
 public (List<Player> newJoiners, List<Player> leavers) ReconcilePlayers(Dictionary<string, Player> currentPlayers, GameState currentState)
 {
-List<Player> list = new List<Player>();
-List<Player> list2 = new List<Player>();
+List<Player> newJoiners = new List<Player>();
+List<Player> leavers = new List<Player>();
 // A null or empty snapshot counts as everyone leaving. Every cached player is reported as a leaver
 // and the cache is emptied.
 if (currentPlayers == null || currentPlayers.Count == 0)
 {
 foreach (KeyValuePair<string, Player> knownPlayer in knownPlayers)
 {
-list2.Add(knownPlayer.Value);
+leavers.Add(knownPlayer.Value);
 }
 
 knownPlayers.Clear();
-return (newJoiners: list, leavers: list2);
+return (newJoiners: newJoiners, leavers: leavers);
 }
 
-HashSet<string> hashSet = new HashSet<string>(currentPlayers.Keys);
+HashSet<string> currentIds = new HashSet<string>(currentPlayers.Keys);
 // Outside the lobby, or in a DLC run, a newcomer is treated as a late joiner and may get their
 // saved character back. In the lobby they pick their own.
-bool flag = currentState != GameState.Lobby || IsDlcRun;
-foreach (KeyValuePair<string, Player> knownPlayer2 in knownPlayers)
+bool isLateJoin = currentState != GameState.Lobby || IsDlcRun;
+foreach (KeyValuePair<string, Player> knownPlayer in knownPlayers)
 {
-if (!hashSet.Contains(knownPlayer2.Key))
+if (!currentIds.Contains(knownPlayer.Key))
 {
-list2.Add(knownPlayer2.Value);
+leavers.Add(knownPlayer.Value);
 }
 }
 
-foreach (string item in hashSet)
+foreach (string playerId in currentIds)
 {
-if (!knownPlayers.ContainsKey(item))
+if (!knownPlayers.ContainsKey(playerId))
 {
 // Any new arrival clears their kick flag, so a kicked player who rejoins is not kicked again. This
 // sends one patch per joiner, even for players who were never kicked.
-ClearKickedFlag(item);
-if (flag)
+ClearKickedFlag(playerId);
+if (isLateJoin)
 {
-HandleLateJoin(currentPlayers[item], currentPlayers);
+HandleLateJoin(currentPlayers[playerId], currentPlayers);
 }
 
-list.Add(currentPlayers[item]);
+newJoiners.Add(currentPlayers[playerId]);
 }
 }
 
 // The cache is replaced by a copy. Later edits to the caller's dictionary are not mistaken for
 // joins or leaves on the next reconcile.
 knownPlayers = new Dictionary<string, Player>(currentPlayers);
-return (newJoiners: list, leavers: list2);
+return (newJoiners: newJoiners, leavers: leavers);
 }
 
 /// <summary>
@@ -335,17 +335,17 @@ if (dlcSavedCharacter != null && Enum.TryParse<CharacterId>(dlcSavedCharacter.ch
 {
 // The saved character is restored only if no other player in the room holds it. Otherwise the
 // joiner is left unassigned here.
-bool flag = false;
-foreach (KeyValuePair<string, Player> allPlayer in allPlayers)
+bool heldByAnother = false;
+foreach (KeyValuePair<string, Player> other in allPlayers)
 {
-if (!(allPlayer.Key == newPlayer.Id) && allPlayer.Value != null && allPlayer.Value.Character == result)
+if (!(other.Key == newPlayer.Id) && other.Value != null && other.Value.Character == result)
 {
-flag = true;
+heldByAnother = true;
 break;
 }
 }
 
-if (!flag)
+if (!heldByAnother)
 {
 newPlayer.Character = result;
 // Any players holding this character's roster slot are displaced, and their mostRecentPlayerId
@@ -357,9 +357,9 @@ Dictionary<string, object> updates = new Dictionary<string, object>
 { $"characterRoster/{result}/mostRecentPlayerId", newPlayer.Id }
 };
 RoomSessionReset.AppendCharacterClaim(updates, newPlayer.Id, result.ToString());
-foreach (string item in displacedPlayerIds)
+foreach (string displacedId in displacedPlayerIds)
 {
-updates[$"characterRoster/{item}/mostRecentPlayerId"] = null;
+updates[$"characterRoster/{displacedId}/mostRecentPlayerId"] = null;
 }
 
 ApplyFirebasePatchAsync(updates);
@@ -377,24 +377,24 @@ return;
 /// </summary>
 public void AssignCharactersToUnassignedPlayers(Dictionary<string, Player> allPlayers)
 {
-Dictionary<string, object> dictionary = new Dictionary<string, object>();
-foreach (KeyValuePair<string, Player> allPlayer in allPlayers)
+Dictionary<string, object> updates = new Dictionary<string, object>();
+foreach (KeyValuePair<string, Player> player in allPlayers)
 {
 // Each assignment writes into its player object before the next loop pass. Later players then see
 // earlier picks as taken and get different characters.
-if ((int)allPlayer.Value.Character == 0)
+if ((int)player.Value.Character == 0)
 {
-foreach (KeyValuePair<string, object> item in AssignAvailableCharacterToPlayer(allPlayer.Value, allPlayers))
+foreach (KeyValuePair<string, object> item in AssignAvailableCharacterToPlayer(player.Value, allPlayers))
 {
-dictionary[item.Key] = item.Value;
+updates[item.Key] = item.Value;
 }
 }
 }
 
 // No write is made when everyone already has a character.
-if (dictionary.Count > 0)
+if (updates.Count > 0)
 {
-ApplyFirebasePatchAsync(dictionary);
+ApplyFirebasePatchAsync(updates);
 }
 }
 
@@ -478,7 +478,7 @@ AppendClaimReleases(roomService.Characters, playerId, patch);
 /// </summary>
 public static List<string> AppendClaimReleases(IReadOnlyDictionary<string, CharacterClaim> characters, string playerId, Dictionary<string, object> patch)
 {
-List<string> list = new List<string>();
+List<string> released = new List<string>();
 foreach (KeyValuePair<string, CharacterClaim> character in characters)
 {
 // This matches claims held by playerId. Null claims are skipped.
@@ -490,12 +490,12 @@ string key = "characters/" + character.Key;
 if (!patch.ContainsKey(key) && !patch.ContainsKey(key + "/claimedBy"))
 {
 patch[key] = null;
-list.Add(character.Key);
+released.Add(character.Key);
 }
 }
 }
 
-return list;
+return released;
 }
 
 public void RunCleanup(string playerId)

@@ -27,12 +27,12 @@ public static class RoomDataLoader
       // Unlike LoadRoomData, a missing path here returns null with no log.
       if (!File.Exists(path))
           return null;
-      string str = File.ReadAllText(path);
+      string json = File.ReadAllText(path);
       // Enums are read as strings and unknown JSON keys are ignored, so extra authoring fields do
       // not break loading.
       JsonSerializerSettings settings = new JsonSerializerSettings() { Converters = { new StringEnumConverter() } };
       settings.MissingMemberHandling = MissingMemberHandling.Ignore;
-      RoomData roomData = JsonConvert.DeserializeObject<RoomData>(str, settings);
+      RoomData roomData = JsonConvert.DeserializeObject<RoomData>(json, settings);
       // Templates are merged after deserialisation so objects can rely on template values; a JSON
       // null document passes through as null.
       RoomDataLoader.ApplyObjectTemplates(roomData);

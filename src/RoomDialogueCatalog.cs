@@ -40,9 +40,9 @@ public static class RoomDialogueCatalog
     RoomDialogueData roomDialogueData;
     if (RoomDialogueCatalog.cache.TryGetValue(roomId, out roomDialogueData))
       return roomDialogueData;
-    RoomDialogueData empty = RoomDialogueCatalog.Load(roomId) ?? RoomDialogueData.Empty(roomId);
-    RoomDialogueCatalog.cache[roomId] = empty;
-    return empty;
+    RoomDialogueData loaded = RoomDialogueCatalog.Load(roomId) ?? RoomDialogueData.Empty(roomId);
+    RoomDialogueCatalog.cache[roomId] = loaded;
+    return loaded;
   }
 
   public static bool Exists(string roomId)
@@ -67,36 +67,36 @@ public static class RoomDialogueCatalog
     RoomDialogueCast cast;
     if (RoomDialogueCatalog.castCache.TryGetValue(castId, out cast))
       return cast;
-    RoomDialogueCast empty = RoomDialogueCatalog.LoadJson<RoomDialogueCast>(RoomDialogueCatalog.CastFilePath(castId), $"cast '{castId}'") ?? new RoomDialogueCast()
+    RoomDialogueCast loaded = RoomDialogueCatalog.LoadJson<RoomDialogueCast>(RoomDialogueCatalog.CastFilePath(castId), $"cast '{castId}'") ?? new RoomDialogueCast()
     {
       castId = castId,
       characters = new List<RoomDialogueCharacter>()
     };
     // Fills gaps from partial JSON so callers can loop over characters without null checks.
-    if (empty.characters == null)
-      empty.characters = new List<RoomDialogueCharacter>();
-    if (empty.castId == null)
-      empty.castId = castId;
-    RoomDialogueCatalog.castCache[castId] = empty;
-    return empty;
+    if (loaded.characters == null)
+      loaded.characters = new List<RoomDialogueCharacter>();
+    if (loaded.castId == null)
+      loaded.castId = castId;
+    RoomDialogueCatalog.castCache[castId] = loaded;
+    return loaded;
   }
 
   private static RoomDialogueData Load(string roomId)
   {
-    RoomDialogueData empty = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
-    if (empty == null)
+    RoomDialogueData data = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
+    if (data == null)
       return null;
-    if (empty.roomId == null)
-      empty.roomId = roomId;
-    if (empty.characters == null)
-      empty.characters = new List<RoomDialogueCharacter>();
-    if (empty.dialogueSequences == null)
-      empty.dialogueSequences = new List<RoomDialogueSequence>();
+    if (data.roomId == null)
+      data.roomId = roomId;
+    if (data.characters == null)
+      data.characters = new List<RoomDialogueCharacter>();
+    if (data.dialogueSequences == null)
+      data.dialogueSequences = new List<RoomDialogueSequence>();
     // The shared cast merges after the room's own characters, so room entries win on duplicate
     // ids.
-    RoomDialogueCatalog.MergeSharedCast(empty);
-    Debug.Log($"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{empty.characters.Count} characters, {empty.dialogueSequences.Count} sequences"}");
-    return empty;
+    RoomDialogueCatalog.MergeSharedCast(data);
+    Debug.Log($"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{data.characters.Count} characters, {data.dialogueSequences.Count} sequences"}");
+    return data;
   }
 
   private static void MergeSharedCast(RoomDialogueData data)

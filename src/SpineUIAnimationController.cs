@@ -120,8 +120,8 @@ public class SpineUIAnimationController : MonoBehaviour
         if (eventReceivers.Count > 0) {
             SpineEventData spineEventData = new SpineEventData(this, trackEntry, e);
 
-            foreach (ISpineUIEventReceiver receIver in eventReceivers) {
-                receIver.HandleSpineEvent(spineEventData);
+            foreach (ISpineUIEventReceiver receiver in eventReceivers) {
+                receiver.HandleSpineEvent(spineEventData);
             }
         }
     }

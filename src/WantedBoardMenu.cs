@@ -35,14 +35,14 @@ public class WantedBoardMenu : MenuPanelController
 
         // Old previews are destroyed first; Destroy takes effect at frame end, so for one frame
         // both old and new children exist.
-        foreach (Transform tranform in randomWantedFlyerPreview1.transform)
+        foreach (Transform child in randomWantedFlyerPreview1.transform)
         {
-            Destroy(tranform.gameObject);
+            Destroy(child.gameObject);
         }
 
-        foreach (Transform tranform in randomWantedFlyerPreview2.transform)
+        foreach (Transform child in randomWantedFlyerPreview2.transform)
         {
-            Destroy(tranform.gameObject);
+            Destroy(child.gameObject);
         }
 
         // Sorting by a random key picks two different prefabs; no prefab can fill both slots.

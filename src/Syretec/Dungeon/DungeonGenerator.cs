@@ -98,9 +98,9 @@ namespace Syretec.Dungeon
             // BuildLayout in a different state than in the selecting overload, which gives a
             // different layout.
             var rng = new System.Random(seed);
-            var rooms2 = new List<DungeonRoomDef>(rooms);
-            var npcs2 = new List<DungeonNpcDef>(npcs);
-            return BuildLayout(seed, rng, rooms2, npcs2, keyCount, gridWidth, gridHeight);
+            var roomsCopy = new List<DungeonRoomDef>(rooms);
+            var npcsCopy = new List<DungeonNpcDef>(npcs);
+            return BuildLayout(seed, rng, roomsCopy, npcsCopy, keyCount, gridWidth, gridHeight);
         }
 
         DungeonLayout BuildLayout(

@@ -504,11 +504,11 @@ namespace Syretec.VoteCombat.Stage
                 // When icons overflow, the last slot shows a count in place of its own duration.
                 // Example: 5 statuses with 3 slots puts "+3" in the last slot, counting itself and
                 // the two that did not fit.
-                string count2 = slot == shown - 1 && count > shown ? "+" + (count - shown + 1) : icon.DurationLabel;
-                bool hasCount = !string.IsNullOrEmpty(count2);
+                string countLabel = slot == shown - 1 && count > shown ? "+" + (count - shown + 1) : icon.DurationLabel;
+                bool hasCount = !string.IsNullOrEmpty(countLabel);
                 target.Pip.gameObject.SetActive(hasCount && target.Pip.sprite != null);
                 target.Count.Root.gameObject.SetActive(hasCount);
-                target.Count.SetText(count2);
+                target.Count.SetText(countLabel);
                 slot++;
             }
             for (int i = shown; i < statusSlots.Count; i++) statusSlots[i].Root.gameObject.SetActive(false);
