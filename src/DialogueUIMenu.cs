@@ -199,20 +199,20 @@ public class DialogueUIMenu : MenuPanelController, IGridDialogueBox
     // revealLoopSoundKey optionally plays a looping sound while the line
     // reveals; it stops the instant the reveal completes (or on Hide).
     public void Show(string speakerName, string line, IReadOnlyList<DialogueUIMenuOption> options = null, bool showBackground = true,
-        string revealLoopSoundKey = null, float fadeInTime = 0.15f)
+        string revealLoopSoundKey = null, float fadeInTime = DefaultFadeInSeconds)
     {
         Arrive(false, fadeInTime);
         SetContent(speakerName, line, options, showBackground, revealLoopSoundKey, true);
     }
 
-    public void ShowOptions(IReadOnlyList<DialogueUIMenuOption> options, float fadeInTime = 0.15f)
+    public void ShowOptions(IReadOnlyList<DialogueUIMenuOption> options, float fadeInTime = DefaultFadeInSeconds)
     {
         // Show only the options, held unseen until Reveal; the line label is hidden.
         Arrive(true, fadeInTime);
         SetContent(null, null, options, true, null, false);
     }
 
-    public void Reveal(float fadeInTime = 0.15f)
+    public void Reveal(float fadeInTime = DefaultFadeInSeconds)
     {
         // Calling Reveal on a visible view, or one that is not showing, does nothing, so the timed
         // reveal from HoldUnseen is harmless after a manual Reveal.
@@ -306,7 +306,7 @@ public class DialogueUIMenu : MenuPanelController, IGridDialogueBox
         }
     }
 
-    public void Hide(float fadeOutTime = 0.15f)
+    public void Hide(float fadeOutTime = DefaultFadeOutSeconds)
     {
         StopRevealLoop();
         HideMenu(fadeOutTime);

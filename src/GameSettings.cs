@@ -207,17 +207,15 @@ public static class GameSettings
         get
         {
             int stored = store.GetInt(TurnTimeLimitKey, DefaultTurnTimeLimit);
-            // The lower bound is written as 60 here rather than TurnTimeLimitMin, so changing that
-            // constant alone would not change this range. Example: a stored 30 is repaired to 60
-            // and persisted.
-            int clamped = Mathf.Clamp(stored, 60, TurnTimeLimitMax);
+            // Example: a stored 30 is repaired to 60 and persisted.
+            int clamped = Mathf.Clamp(stored, TurnTimeLimitMin, TurnTimeLimitMax);
             if (clamped != stored)
                 store.SetInt(TurnTimeLimitKey, clamped);
             return clamped;
         }
         set
         {
-            int bounded = Mathf.Clamp(value, 60, TurnTimeLimitMax);
+            int bounded = Mathf.Clamp(value, TurnTimeLimitMin, TurnTimeLimitMax);
             store.SetInt(TurnTimeLimitKey, bounded);
         }
     }

@@ -244,7 +244,7 @@ public class GridPlayerController : IDisposable
     /// Waits until the entity's step has landed — arrival clock done and the visual no longer
     /// moving — giving up after <paramref name="timeoutSeconds"/>.
     /// </summary>
-    public System.Collections.IEnumerator WaitForStepToLand(string entityId, float timeoutSeconds = 1.5f)
+    public System.Collections.IEnumerator WaitForStepToLand(string entityId, float timeoutSeconds = StepLandTimeoutSeconds)
     {
         float deadline = Time.realtimeSinceStartup + timeoutSeconds;
         // Uses unscaled real time, so a zero time scale can't stall a waiter past the deadline.

@@ -46,10 +46,10 @@ public static class PaperStandeeShape
 		=> Mathf.CeilToInt(Reach(MaxPop) / texelCanvas) + 2;
 
 	public static int BandRows(float texelCanvas)
-		=> Mathf.CeilToInt(16f / texelCanvas);
+		=> Mathf.CeilToInt(FloorBand / texelCanvas);
 
 	public static int FootColumns(float texelCanvas)
-		=> Mathf.CeilToInt(40f / texelCanvas);
+		=> Mathf.CeilToInt(FootWidth / texelCanvas);
 
 	public static float FootCutRows(float texelCanvas)
 		=> FootCut / texelCanvas;

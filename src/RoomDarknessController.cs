@@ -48,7 +48,7 @@ public class RoomDarknessController : MonoBehaviour
     // The flag is set before the writes, so the defaults are written only once until
     // ResetGlobalDefaults clears it.
     RoomDarknessController.globalsInitialized = true;
-    Shader.SetGlobalVector(RoomDarknessController.FalloffId, new Vector4(4.5f, 5.5f, 0.0f, 0.0f));
+    Shader.SetGlobalVector(RoomDarknessController.FalloffId, new Vector4(RoomDarknessController.FalloffX, RoomDarknessController.FalloffZ, 0.0f, 0.0f));
     // The huge min and max bounds make the lit area cover everything until a room sets real
     // bounds.
     Shader.SetGlobalVector(RoomDarknessController.RoomMinId, new Vector4(-100000f, -100000f, 0.0f, 0.0f));

@@ -17,10 +17,10 @@ public static class RoomDialogueCatalog
 
   public static string DirectoryPath
   {
-    get => Path.Combine(Application.streamingAssetsPath, "grid", "room-dialogue");
+    get => Path.Combine(Application.streamingAssetsPath, "grid", RoomDialogueCatalog.FolderName);
   }
 
-  public static string CastDirectoryPath => Path.Combine(RoomDialogueCatalog.DirectoryPath, "cast");
+  public static string CastDirectoryPath => Path.Combine(RoomDialogueCatalog.DirectoryPath, RoomDialogueCatalog.CastFolderName);
 
   public static string FilePath(string roomId)
   {

@@ -122,7 +122,7 @@ namespace Syretec.Dungeon
             var (sections, startId, finalRoomId, startBranchIds) = mazeBuilder.Build(rooms, start);
 
             // Required seals: the override if given, otherwise the room count capped at 5.
-            var layout = new DungeonLayout(seed, startId, finalRoomId, requiredSealCountOverride ?? Mathf.Min(rooms.Count, 5), sections);
+            var layout = new DungeonLayout(seed, startId, finalRoomId, requiredSealCountOverride ?? Mathf.Min(rooms.Count, DefaultRequiredSealCount), sections);
 
             // Hidden passages first, then keys, then map pieces.
             var passagePlacer = new HiddenPassagePlacer(rng);

@@ -275,7 +275,7 @@ namespace Syretec.ReadingPrompt {
                                 // each candidate's offset, 0 for the box or the ring's rise,
                                 // pushes the gap down further.
                                 if (x1 > ox0 && ox1 > x0) {
-                                    float clear = kind == Kind.Over || okind == Kind.Over ? OverhangGap : 8;
+                                    float clear = kind == Kind.Over || okind == Kind.Over ? OverhangGap : BodyGap;
                                     gap = Math.Max(gap, bottom + clear + obottom);
                                 }
                             }

@@ -137,10 +137,10 @@ namespace Syretec.VoteCombat.UI
             int seed = VoteCombatDiscGraphic.SeedOf(name);
             // Per-circle, not per-call-site: each circle's rings wear their own wobble.
             view.inkSeed = seed;
-            view.fill.SetInk(0.03f, 0f, seed);
-            view.shade.SetInk(0.03f, 0.2f, seed);
-            view.ring.SetInk(0.03f, 0.4f, seed);
-            view.keyline.SetInk(0.03f, 0.4f, seed);
+            view.fill.SetInk(InkWobble, 0f, seed);
+            view.shade.SetInk(InkWobble, 0.2f, seed);
+            view.ring.SetInk(InkWobble, InkWeightWobble, seed);
+            view.keyline.SetInk(InkWobble, InkWeightWobble, seed);
 
             view.inkVariant = VariantOf(name, seed);
             return view;
@@ -702,7 +702,7 @@ namespace Syretec.VoteCombat.UI
                 hpChipDisc.raycastTarget = false;
                 // XORing the seed gives the chip disc its own wobble, distinct from the rings,
                 // while staying fixed per circle.
-                hpChipDisc.SetInk(0.03f, 0.4f, inkSeed ^ 47);
+                hpChipDisc.SetInk(InkWobble, InkWeightWobble, inkSeed ^ 47);
                 hpChipText = VoteCombatUiFactory.Text(
                     "Hp",
                     hpChip,
@@ -756,19 +756,19 @@ namespace Syretec.VoteCombat.UI
             // the track, ends up rearmost behind the keyline and the arc, and all three sit behind
             // the circle's own layers.
             hpArc.transform.SetAsFirstSibling();
-            hpArc.SetInk(0.03f, 0.2f, inkSeed);
+            hpArc.SetInk(InkWobble, 0.2f, inkSeed);
 
             hpArcInk = VoteCombatUiFactory.Add<VoteCombatDiscGraphic>("HpKeyline", rect);
             hpArcInk.FillColor = Color.clear;
             hpArcInk.raycastTarget = false;
             hpArcInk.transform.SetAsFirstSibling();
-            hpArcInk.SetInk(0.03f, 0.4f, inkSeed ^ 81);
+            hpArcInk.SetInk(InkWobble, InkWeightWobble, inkSeed ^ 81);
 
             hpTrack = VoteCombatUiFactory.Add<VoteCombatDiscGraphic>("HpTrack", rect);
             hpTrack.FillColor = Color.clear;
             hpTrack.raycastTarget = false;
             hpTrack.transform.SetAsFirstSibling();
-            hpTrack.SetInk(0.03f, 0.2f, inkSeed);
+            hpTrack.SetInk(InkWobble, 0.2f, inkSeed);
         }
 
         /// <summary>Anchors to the circle and grows the rect by <paramref name="outset"/>

@@ -1529,7 +1529,7 @@ namespace Syretec.VoteCombat.UI
                 var enemy = view.Model != null && view.Model.Side == CombatSide.Enemy;
                 // Enemy cards come in from the right and player cards from the left, both from 980
                 // units away.
-                view.PlayFlickIn(delay, new Vector2(enemy ? FlickDistance : -980f, 0f));
+                view.PlayFlickIn(delay, new Vector2(enemy ? FlickDistance : -FlickDistance, 0f));
                 // The first card, or any card when motion is off, cues immediately. Later cards
                 // schedule a delayed cue that Dispose can cancel.
                 if (!motion || delay <= 0f)
