@@ -416,7 +416,7 @@ public class GridExplorationModule
         // The session controllers need the turn coordinator, which only exists from this point.
         sessionControllers.SetTurnCoordinator(TurnCoordinator);
 
-        // === Combat session (grid_combat.md Phase 1) ===
+        // === Combat session ===
         var combatRoster = new GridEnemyRoster(
             gameManager.Stats,
             gridManager,
@@ -556,7 +556,7 @@ public class GridExplorationModule
         CombatCoordinator.OnCombatEnded += reactionTracker.Reset;
         CombatCoordinator.SetReactionTracker(reactionTracker);
 
-        // === Opportunity attacks (grid_combat.md Phase 4) ===
+        // === Opportunity attacks ===
         opportunityAttacks = new GridOpportunityAttackController(
             playerController,
             TurnCoordinator,
@@ -625,7 +625,7 @@ public class GridExplorationModule
         CombatCoordinator.OnCombatEnded += campCoordinator.NotifyRestVotingResumed;
         dialogueManager.DialogueEnded += campCoordinator.NotifyRestVotingResumed;
 
-        // === Retroactive item pickups (grid_combat.md) ===
+        // === Retroactive item pickups ===
         gameManager.Equipment?.ConfigureSession(gridCommunicator);
         PileCoordinator = new GridPileCoordinator(
             gameManager.PlayerInventory,
@@ -676,7 +676,7 @@ public class GridExplorationModule
         // Steal permissions come from the merchant's shop.
         sessionControllers.SetStealGrantLookup(merchantCoordinator.HasStealGrant);
 
-        // === Portal items / mid-room exits (enterable_portal_design.md) ===
+        // === Portal items / mid-room exits ===
         EnterableExitCoordinator = new GridEnterableExitCoordinator(
             gridManager,
             playerController,
@@ -725,7 +725,7 @@ public class GridExplorationModule
         // The exit detector was built before the enterable coordinator, so it is attached here.
         exitDetector.SetEnterableExitCoordinator(EnterableExitCoordinator);
 
-        // === Binary portal stones (`portal/1.md`) ===
+        // === Binary portal stones ===
         var portalCoordinator = new GridPortalCoordinator(
             gridManager: gridManager,
             communicator: gridCommunicator,
@@ -770,7 +770,7 @@ public class GridExplorationModule
 
         CombatCoordinator.SetJumpCoordinator(Jumps);
 
-        // === World-chat effects (room_messaging.md Phase 3) ===
+        // === World-chat effects ===
         var worldEffectHandler = new GridWorldEffectHandler(
             game: gameManager,
             gridManager: gridManager,

@@ -38,7 +38,7 @@ public class GridLogic
         objectCells = new Dictionary<string, List<string>>();
         playerPositions = new Dictionary<string, (int x, int y, string facing)>();
         entityFootprints = new Dictionary<string, (int width, int height)>();
-        // Per-cell height offsets (slice 16): absent cells stay at level 0.
+        // Per-cell height offsets: absent cells stay at level 0.
         elevations = GridElevation.ParseCells(elevation);
 
         if (blocked != null)
@@ -99,7 +99,7 @@ public class GridLogic
     public IReadOnlyDictionary<(int x, int y), int> Elevations { get { return elevations; } }
 
     /// <summary>
-    /// Marks an entity as flying (slice 16): it ignores <see cref="GridElevation.StepLimit"/>
+    /// Marks an entity as flying: it ignores <see cref="GridElevation.StepLimit"/>
     /// only. The blocked/enemy occupancy rules are NOT waived (decision 3).
     /// </summary>
     public void SetEntityFlying(string entityId, bool flies)
@@ -310,7 +310,7 @@ public class GridLogic
     /// <summary>
     /// Highest elevation over the cells the player or enemy currently spans — a multi-cell actor
     /// stands across several cells, so its level is the peak, not the anchor's. Null when the id
-    /// resolves to neither (slice 26: exported for the enemy-hold rule).
+    /// resolves to neither (exported for the enemy-hold rule).
     /// </summary>
     public int? StandingLevelOf(string id)
     {
@@ -470,7 +470,7 @@ public class GridLogic
                 if (obj.Hidden || obj.Actions == null)
                     continue;
                 // A door offers actions only from its own cell or from the approach side in front
-                // of its facing (combat-engine-rework-notes.md L1).
+                // of its facing.
                 if (obj.Type == "door")
                 {
                     if (!IsPlayerFlankingDoor(px, py, obj))
@@ -481,7 +481,7 @@ public class GridLogic
                         || !GridElevation.IsWithinMeleeReach(ElevationAt(px, py), ElevationAt(ax, ay))))
                 {
                     // A cardinal step needs the edge open; every neighbour must be within the
-                    // meleeReach band (slice 16).
+                    // meleeReach band.
                     continue;
                 }
                 foreach (var a in obj.Actions)
@@ -555,7 +555,7 @@ public class GridLogic
     }
 
     /// <summary>
-    /// Door arm filter (combat-engine-rework-notes.md #4) for locked doors: a seal lock exposes
+    /// Door arm filter for locked doors: a seal lock exposes
     /// neither open nor lockpick; lockpick is withheld from the facing-step cell and open is
     /// withheld while standing on the door. Unlocked doors offer every arm.
     /// </summary>
@@ -877,7 +877,7 @@ public class GridLogic
             return false;
         }
 
-        // The elevation rule (slice 26): the step's level difference must stay within
+        // The elevation rule: the step's level difference must stay within
         // StepLimit, and diagonal corner seams must not block the step. Flyers ignore ONLY
         // this — blocked, hole, door, trigger/trap and enemy occupancy below are untouched.
         if (!IsFlying(movingPlayerId) && !IsElevationStepAllowed(fromX, fromY, toX, toY, isDiag))
@@ -902,7 +902,7 @@ public class GridLogic
     }
 
     /// <summary>
-    /// Elevation rule for one step's endpoints (slice 26): the level difference must stay within
+    /// Elevation rule for one step's endpoints: the level difference must stay within
     /// <see cref="GridElevation.StepLimit"/>, and a diagonal additionally needs neither cardinal
     /// corner seam to block it. No-op while every cell is level 0.
     /// </summary>

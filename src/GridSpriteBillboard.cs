@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Rotates the sprite plane about its vertical axis so it always faces the camera's horizontal
 /// direction, then tilts it about its own local X by an angle derived from the camera's current
-/// pitch (URM-50).
+/// pitch.
 ///
 /// Two-step rather than one `camera.rotation * correction`: the horizontal yaw must stay perfectly
 /// vertical no matter how far the tilt goes, or the sprite visibly shears into an oblique parallelogram.

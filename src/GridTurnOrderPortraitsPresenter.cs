@@ -2,7 +2,7 @@ using Syretec;
 using UnityEngine;
 
 /// <summary>
-/// URM-81 Phase 2: the exploration client wires the shared combat execution-order panel
+/// The exploration client wires the shared combat execution-order panel
 /// into the grid screen.
 /// </summary>
 public class GridTurnOrderPortraitsPresenter

@@ -19,7 +19,7 @@ public static class SVGHandler
     private const int MinAnchorsPerContour = 3;
 
     // Over-shrink when re-fitting so the re-tessellated shape clears the budget: each contour's vertex
-    // count is not linear in its anchor target, so an estimate usually needs another pass or two (#6).
+    // count is not linear in its anchor target, so an estimate usually needs another pass or two.
     private const float ShapeShrinkSafety = 0.8f;
 
     // Re-fit passes per shape before giving up and dropping it.
@@ -88,7 +88,7 @@ public static class SVGHandler
         return GenerateTexture2DFromSVGSync(svgText, width, height, antiAliasing, 65535);
     }
 
-    /// <summary>Boundary overload for callers that only need the rendered texture (#7).</summary>
+    /// <summary>Boundary overload for callers that only need the rendered texture.</summary>
     public static Texture2D GenerateTexture2DFromSVGSync(string svgText)
     {
         return GenerateTexture2DFromSVGSync(svgText, 1024, 1024, 8);
@@ -244,7 +244,7 @@ public static class SVGHandler
         }
     }
 
-    // #6 -- thin each over-budget shape with a re-fit loop. The headroom factor overshoots on purpose so the
+    // Thin each over-budget shape with a re-fit loop. The headroom factor overshoots on purpose so the
     // re-tessellated shape clears the budget; a shape that still tessellates oversized is shrunk further on
     // the next pass, and a shape that cannot be shrunk any more is reported up as unfittable.
     private static int FitOversizedShapes(Scene scene, int maxVerticesPerSprite, out int unfittableShapes)

@@ -4,7 +4,7 @@ namespace Syretec
 {
     /// <summary>
     /// The in-between layer between the authoritative grid's instant tile hop and the presenter's
-    /// watch on a body actually reaching it (URM-26 Phase 2).
+    /// watch on a body actually reaching it.
     ///
     /// A tile hop is logically instant - GridEntity.MoveToCell sets X/Y before the body has travelled a
     /// single centimetre - but an actor's own world walk can last far longer than the stride: a

@@ -5,10 +5,7 @@ using UnityEngine;
 namespace Syretec
 {
     /// <summary>
-    /// Game Master leg of the in-game personality plumbing. F1 of "p2d2" (see
-    /// <c>Knowledge/Systems/FulfilGreatGameMaster.md</c> for the vision,
-    /// <c>WriteYourNarrationsFirst.md</c> for the F1 spine,
-    /// <c>FillInWhoDoesWhat.md</c> for the plumbing) adds the OPT-IN Player GM
+    /// Game Master leg of the in-game personality plumbing. It adds the OPT-IN Player GM
     /// branch: <c>PlayerGmManager</c> takes over narration/moderation for one
     /// room when the Game Master seat was put in Player mode at lobby. It rides
     /// the existing <c>PlayerWhisperController</c> production system (the GM
@@ -26,7 +23,7 @@ namespace Syretec
         private const float BannerRefreshSeconds = 5f;
 
         /// <summary>
-        /// Player-GM takeover for the "who won this check?" line (p2d2 F1): the
+        /// Player-GM takeover for the "who won this check?" line: the
         /// winner is called by the SEAT's own manager (it grants the heroic
         /// item, the stats write, and the banner credit -- one owner, no
         /// doubles). Does nothing when no seat manager owns the line or the
@@ -76,8 +73,7 @@ namespace Syretec
         }
 
         /// <summary>
-        /// The whole F1 owed-line beat weld (WriteYourNarrationsFirst.md step
-        /// C + GM UX polish): fresh opportunity each turn (submission state
+        /// The whole owed-line beat: fresh opportunity each turn (submission state
         /// resets and the submit row + dice preview open), ownership taken
         /// (the same trigger may re-fire mid-beat without short-circuiting —
         /// the GM still owes this very beat), the "writing..." banner up
@@ -119,9 +115,9 @@ namespace Syretec
 
         /// <summary>
         /// The "writing..." banner for this peer's game: a centred
-        /// overlay-mode banner (the F9 seam, option A) showing WHO owes the
+        /// overlay-mode banner showing WHO owes the
         /// beat, held until the beat lands or the phase/scene changes.
-        /// Reads the room roster live (p2d2 W2), so a colour change or a
+        /// Reads the room roster live, so a colour change or a
         /// join mid-beat still names the right card; a vanished seat reverts
         /// to the unclaimed wording.
         /// </summary>

@@ -81,7 +81,7 @@ namespace Syretec
 
         /// <summary>
         /// Re-keys a player's entire collection from <paramref name="oldPlayerId"/> to
-        /// <paramref name="newPlayerId"/> (p2d2 W1d). The collection belongs to a SEAT, so a colour change —
+        /// <paramref name="newPlayerId"/>. The collection belongs to a SEAT, so a colour change —
         /// delete-then-rejoin under a new ID on a host-run room — just follows the seat instead of stranding
         /// the old-ID collection as a frozen ghost nobody renders. Fires no events: PlayerMosaicController
         /// migrates collection-owner ownership from its PlayerRosterManager.OnRosterReordered pass, which

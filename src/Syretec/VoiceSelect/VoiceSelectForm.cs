@@ -10,7 +10,7 @@ using Syretec.Tts;
 namespace Syretec.VoiceSelect {
     /// <summary>
     /// A narrator's sample, set in ink: blind-revealed word by word while the
-    /// audition speaks (#587, #599), and shown whole in full ink otherwise.
+    /// audition speaks, and shown whole in full ink otherwise.
     /// </summary>
     [RequireComponent(typeof(TMP_Text))]
     public sealed class InkedSampleLine : MonoBehaviour, IHostMotion {
@@ -48,7 +48,7 @@ namespace Syretec.VoiceSelect {
         public bool Speaking => speaking;
 
         /// <summary>
-        /// Characters uncovered so far (#694).
+        /// Characters uncovered so far.
         /// </summary>
         public int Spoken => Mathf.Max(0, shown);
 
@@ -90,7 +90,7 @@ namespace Syretec.VoiceSelect {
         }
 
         private int SpokenNow() {
-            // One flag, one pace: motion off shows a placeholder share, not the whole line (#587).
+            // One flag, one pace: motion off shows a placeholder share, not the whole line.
             float elapsed = HostUiMotion.Enabled
                 ? (VoiceMotionClock.Now - startedAt) * charactersPerSecond * pace
                 : stillShare * line.Length;
@@ -142,7 +142,7 @@ namespace Syretec.VoiceSelect {
         }
 
         /// <summary>
-        /// <see cref="Inked"/> with line breaks the label can honour (#698 → #708).
+        /// <see cref="Inked"/> with line breaks the label can honour.
         /// A spaceless line is cut into unbreakable phrases after its punctuation
         /// (、。，！？；：!? and the closers that trail it), with a zero-width space
         /// between phrases; a spaced line holding Hangul keeps each word whole
@@ -177,7 +177,7 @@ namespace Syretec.VoiceSelect {
         }
 
         /// <summary>
-        /// Word-safe inline layout for a paced line (#635): <c>&lt;nobr&gt;</c> keeps each
+        /// Word-safe inline layout for a paced line: <c>&lt;nobr&gt;</c> keeps each
         /// word on one line, so wrapping reaches only at the spaces between words.
         /// </summary>
         public static string Worded(string text, int cut, float alpha) {
@@ -221,7 +221,7 @@ namespace Syretec.VoiceSelect {
     }
 
     /// <summary>
-    /// The lectern (#425 f): the narrator's name, the audition medallion and the
+    /// The lectern: the narrator's name, the audition medallion and the
     /// sample line, laid out once per language so the card fits the sample.
     /// </summary>
     public sealed class VoiceLectern : MonoBehaviour {
@@ -266,7 +266,7 @@ namespace Syretec.VoiceSelect {
             if (play != null) play.onClick.AddListener(() => PlayPressed?.Invoke());
         }
 
-        // Re-shows the name and sample whenever the locale changes (#160).
+        // Re-shows the name and sample whenever the locale changes.
         private void OnEnable() {
             Localization.OnLocaleChanged += ShowText;
             ShowText();
@@ -307,7 +307,7 @@ namespace Syretec.VoiceSelect {
         }
 
         // Once per language: the resting positions are captured the first time, the card's
-        // height follows the sample's measured lines (#672, #698), and the card, page, sample,
+        // height follows the sample's measured lines, and the card, page, sample,
         // narrator and the parts below are moved by the extra height.
         private void LayOut() {
             if (card == null) return;
@@ -361,7 +361,7 @@ namespace Syretec.VoiceSelect {
         /// </summary>
         public static int Lines(TMP_Text text, float width) {
             if (text == null || string.IsNullOrEmpty(text.text)) return 0;
-            // Refresh the host text first so the measure reads the current string (#663).
+            // Refresh the host text first so the measure reads the current string.
             HostUiText html = text.GetComponent<HostUiText>();
             if (html != null) html.Refresh();
             // Measured without the label's margins, which are restored afterwards.
@@ -388,8 +388,8 @@ namespace Syretec.VoiceSelect {
         }
 
         /// <summary>
-        /// A line in the language's own double quotes (§31B,
-        /// #414). Presentation only: every lookup keeps the bare string.
+        /// A line in the language's own double quotes.
+        /// Presentation only: every lookup keeps the bare string.
         /// </summary>
         public static string Quoted(string line, LanguageCode locale) {
             // A null line returns an empty string; an empty line returns with no quotes around it.
@@ -397,7 +397,7 @@ namespace Syretec.VoiceSelect {
             switch (locale) {
                 case LanguageCode.De: return "„" + line + "“";      // 99 low-9 opener, 66 closer
                 case LanguageCode.Pl: return "„" + line + "”";      // low-9 opener, 99 closer
-                case LanguageCode.Fr: return "«\u00A0" + line + "\u00A0»"; // no-break space inside (#414(3))
+                case LanguageCode.Fr: return "«\u00A0" + line + "\u00A0»"; // no-break space inside
                 case LanguageCode.Ru:
                 case LanguageCode.Es:
                 case LanguageCode.It: return "«" + line + "»";      // no space inside

@@ -9,7 +9,7 @@ namespace Syretec.VoteCombat.Core {
     /// plain facts, and <see cref="VoterSeat"/> is the immutable per-turn result.
     /// </summary>
     /// <remarks>
-    /// Ghost participation (#187): a character at 0 HP may vote as a ghost, but not on
+    /// Ghost participation: a character at 0 HP may vote as a ghost, but not on
     /// player-side cards. Stun removes vote weight for that round: the stunned voter keeps
     /// a seat with no votes, so they never count toward the bases nor gate the others.
     /// <see cref="VotesAllowed"/> returns exactly <c>1 + <see cref="VoterCandidate.ExtraVotesFromItems"/></c>.
@@ -65,7 +65,7 @@ namespace Syretec.VoteCombat.Core {
                     if (allowed > 0) {
                         if (role == VoterRole.Alive) activationBase++; else blockBase++;
                     }
-                    seats.Add(new VoterSeat(candidate.PlayerId, role, allowed, candidate.CharacterId, candidate.IsStunned)); // #188
+                    seats.Add(new VoterSeat(candidate.PlayerId, role, allowed, candidate.CharacterId, candidate.IsStunned));
                 }
             }
             // The block base is passed as the sum: living voters with votes plus ghosts with
@@ -92,7 +92,7 @@ namespace Syretec.VoteCombat.Core {
         }
 
         /// <summary>
-        /// Whether <paramref name="seat"/> is exempt from the collapse gate (#192): no role,
+        /// Whether <paramref name="seat"/> is exempt from the collapse gate: no role,
         /// no votes, or no legal option on any card of the turn. A voter who has already
         /// voted is never exempt.
         /// </summary>
@@ -138,7 +138,7 @@ namespace Syretec.VoteCombat.Core {
 
         /// <summary>
         /// Whether a non-automatic card is a legal vote target for this voter — the
-        /// per-voter complement to TurnState's roster-wide capacity (#177). A ghost may
+        /// per-voter complement to TurnState's roster-wide capacity. A ghost may
         /// not act on player-side cards; a target card is open only to a named target;
         /// a single-voter card claimed by another voter is closed; an enemy card stays
         /// open only while another vote would still change its outcome.
@@ -149,7 +149,7 @@ namespace Syretec.VoteCombat.Core {
             if (seat.Role == VoterRole.None || seat.VotesAllowed <= 0) return false;
             // Ghosts are closed out of player-side cards, but enemy cards remain open to them.
             if (seat.Role == VoterRole.Ghost && card.Side == CombatSide.Player) return false;
-            // A mandatory target card is votable only by its named target (#184): the symmetric
+            // A mandatory target card is votable only by its named target: the symmetric
             // twin of a ghost being closed out of harmful cards. A ghost named on a card at 0 HP
             // is a legal option here, so they are not exempt from the collapse gate.
             if (card.Def.VoterRestriction == VoterRestriction.Target && !IsTarget(card, seat.PlayerId)) return false;
@@ -159,13 +159,13 @@ namespace Syretec.VoteCombat.Core {
                 // An unclaimed card (null claimant) or one the seat claimed itself stays open.
                 if (owner != null && owner != seat.PlayerId) return false;
             }
-            // #58: a voter blocked for CAPACITY has nothing here (a ghost can still raise cards at 0 HP).
+            // A voter blocked for CAPACITY has nothing here (a ghost can still raise cards at 0 HP).
             if (t.RemainingCapacityFor(card, seat) <= 0) return false;
             if (card.Side == CombatSide.Enemy && !StillBlockable(card, seat, t)) return false;
             return true;
         }
 
-        // #189: a Block card stays open until the party's tally meets its requirements — above them an extra vote adds nothing.
+        // A Block card stays open until the party's tally meets its requirements — above them an extra vote adds nothing.
         private static bool StillBlockable(DealtCard card, VoterSeat seat, TurnState t) {
             // For cards with an activation rule the test is a plain count: open while the others'
             // votes are still below the effective minimum.

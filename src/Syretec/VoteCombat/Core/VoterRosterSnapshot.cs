@@ -27,7 +27,7 @@ namespace Syretec.VoteCombat.Core {
         public int ActivationBase { get; }
 
         /// <summary>
-        /// The turn's base for block requirements: living voters plus ghosts with votes (#187).
+        /// The turn's base for block requirements: living voters plus ghosts with votes.
         /// </summary>
         public int BlockBase { get; }
     }

@@ -1,9 +1,9 @@
 namespace Syretec.VoteCombat.Core {
     /// <summary>
-    /// One participant's seat for this turn (#187): who they are, which role they vote
+    /// One participant's seat for this turn: who they are, which role they vote
     /// in, and how many votes they get. Frozen at turn start — VotesAllowed is 1 plus
     /// item-granted extras, 0 when stunned for the round — so the spend-per-ballot gate
-    /// holds without re-reading characters mid-turn. <see cref="Stunned"/> (#188) freezes
+    /// holds without re-reading characters mid-turn. <see cref="Stunned"/> freezes
     /// "stunned this round" too.
     /// </summary>
     public sealed class VoterSeat {
@@ -24,13 +24,13 @@ namespace Syretec.VoteCombat.Core {
         public int VotesAllowed { get; }
 
         /// <summary>
-        /// The character this seat's vote contributes to a card's ally context (#58).
+        /// The character this seat's vote contributes to a card's ally context.
         /// </summary>
         public string CharacterId { get; }
 
         /// <summary>
         /// Stunned for this round: they have no votes, and their lock-in must not stall
-        /// others (#188 — <see cref="VoterEligibilityPolicy"/>).
+        /// others (<see cref="VoterEligibilityPolicy"/>).
         /// </summary>
         public bool Stunned { get; }
 
@@ -38,7 +38,7 @@ namespace Syretec.VoteCombat.Core {
         public VoterSeat WithPlayerId(string playerId) => new VoterSeat(playerId, Role, VotesAllowed, CharacterId, Stunned);
 
         /// <summary>
-        /// Same identity and budget, under another role (#188).
+        /// Same identity and budget, under another role.
         /// </summary>
         public VoterSeat WithRole(VoterRole role) => new VoterSeat(PlayerId, role, VotesAllowed, CharacterId, Stunned);
     }
