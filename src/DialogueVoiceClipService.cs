@@ -89,7 +89,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
     }
     // Blank keys are dropped, and an empty list skips the async load entirely.
     if (keys.Count != 0)
-      await this.LoadAndCacheAllAsync((IEnumerable<string>) keys);
+      await this.LoadAndCacheAllAsync(keys);
   }
 
   private static string Sanitize(string localizationKey)

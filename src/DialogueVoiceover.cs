@@ -39,8 +39,8 @@ public static class DialogueVoiceover
     if (DialogueVoiceover.current == null)
       return;
     DialogueVoiceover.current.Stop();
-    Syretec.SyretecObjectUtil.DestroySafely(((Component) DialogueVoiceover.current).gameObject);
-    DialogueVoiceover.current = (AudioSource) null;
+    Syretec.SyretecObjectUtil.DestroySafely(DialogueVoiceover.current.gameObject);
+    DialogueVoiceover.current = null;
   }
 
   private static float ResolvePitch(string localizationKey)

@@ -9,7 +9,7 @@ public static class RoomBehaviorFactory
   {
     // A null room gets no behaviour rather than an exception.
     if (roomData == null)
-      return (IRoomBehavior) null;
+      return null;
     
     // behaviorId overrides roomId so several rooms can share one behaviour; an empty behaviorId
     // falls back to the room's own id.
@@ -18,88 +18,88 @@ public static class RoomBehaviorFactory
     // User rooms are checked before the scripted and fixed ids, so a user room id is never matched
     // against the switch below.
     if (Syretec.UserRoomIds.IsUserRoom(behaviorKey))
-      return (IRoomBehavior) new DetachedRoomLobbyBehavior((DetachedRoomLobbyBehavior.DetachedRoomShellBuilder) (lobbySectionId => UserRoomShellBuilder.BuildShells(behaviorKey, lobbySectionId)));
+      return new DetachedRoomLobbyBehavior(lobbySectionId => UserRoomShellBuilder.BuildShells(behaviorKey, lobbySectionId));
     
     string scriptedRoomId;
     // Scripted ids are recognised by parsing, not by listing, so they must not collide with any
     // fixed case below.
     if (ScriptedRoomBehavior.TryParseBehaviorId(behaviorKey, out scriptedRoomId))
-      return (IRoomBehavior) new ScriptedRoomBehavior(Syretec.UserRoomCatalog.Get(scriptedRoomId));
+      return new ScriptedRoomBehavior(Syretec.UserRoomCatalog.Get(scriptedRoomId));
     
     IRoomBehavior roomBehavior;
     switch (behaviorKey)
     {
       case "labyrinth_demo_exit":
-        roomBehavior = (IRoomBehavior) new DemoExitRoomBehavior();
+        roomBehavior = new DemoExitRoomBehavior();
         break;
       case "labyrinth_final_boss":
-        roomBehavior = (IRoomBehavior) new FinalBossRoomBehavior();
+        roomBehavior = new FinalBossRoomBehavior();
         break;
       case "labyrinth_custom_item":
-        roomBehavior = (IRoomBehavior) new CustomItemRoomBehavior();
+        roomBehavior = new CustomItemRoomBehavior();
         break;
       case "labyrinth_gnomish_bridge_upper":
-        roomBehavior = (IRoomBehavior) new GnomishBridgeRoomBehavior();
+        roomBehavior = new GnomishBridgeRoomBehavior();
         break;
       case "labyrinth_two_guards":
         // Lobby-style rooms pass a shell builder instead of a behaviour; the builder creates the
         // detached rooms on demand.
-        roomBehavior = (IRoomBehavior) new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(TwoGuardsRoomBehavior.BuildDetachedRooms));
+        roomBehavior = new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(TwoGuardsRoomBehavior.BuildDetachedRooms));
         break;
       case "labyrinth_prison":
-        roomBehavior = (IRoomBehavior) new PrisonRoomBehavior();
+        roomBehavior = new PrisonRoomBehavior();
         break;
       case "labyrinth_gnomish_bridge":
-        roomBehavior = (IRoomBehavior) new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(GnomishBridgeRoomBehavior.BuildDetachedRooms));
+        roomBehavior = new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(GnomishBridgeRoomBehavior.BuildDetachedRooms));
         break;
       case "labyrinth_monty_hall":
-        roomBehavior = (IRoomBehavior) new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(MontyHallRoomBehavior.BuildDetachedRooms));
+        roomBehavior = new DetachedRoomLobbyBehavior(new DetachedRoomLobbyBehavior.DetachedRoomShellBuilder(MontyHallRoomBehavior.BuildDetachedRooms));
         break;
       case "labyrinth_merchant_bram":
-        roomBehavior = (IRoomBehavior) new MerchantBramRoomBehavior();
+        roomBehavior = new MerchantBramRoomBehavior();
         break;
       case "labyrinth_starting_hallway":
-        roomBehavior = (IRoomBehavior) new StartingRoomBehavior();
+        roomBehavior = new StartingRoomBehavior();
         break;
       case "labyrinth_lottery":
-        roomBehavior = (IRoomBehavior) new LotteryRoomBehavior();
+        roomBehavior = new LotteryRoomBehavior();
         break;
       case "labyrinth_trolls":
-        roomBehavior = (IRoomBehavior) new TrollsRoomBehavior();
+        roomBehavior = new TrollsRoomBehavior();
         break;
       case "labyrinth_monty_hall_first":
         // Both Monty Hall ids share one behaviour class and differ only in the variant passed in.
-        roomBehavior = (IRoomBehavior) new MontyHallRoomBehavior(MontyHallRoomVariant.First());
+        roomBehavior = new MontyHallRoomBehavior(MontyHallRoomVariant.First());
         break;
       case "labyrinth_custom_trap":
-        roomBehavior = (IRoomBehavior) new CustomTrapRoomBehavior();
+        roomBehavior = new CustomTrapRoomBehavior();
         break;
       case "labyrinth_mimic_room":
-        roomBehavior = (IRoomBehavior) new MimicRoomBehavior();
+        roomBehavior = new MimicRoomBehavior();
         break;
       case "labyrinth_riddle_room":
-        roomBehavior = (IRoomBehavior) new RiddleRoomBehavior();
+        roomBehavior = new RiddleRoomBehavior();
         break;
       case "labyrinth_final_room":
-        roomBehavior = (IRoomBehavior) new FinalRoomBehavior();
+        roomBehavior = new FinalRoomBehavior();
         break;
       case "labyrinth_monty_hall_second":
-        roomBehavior = (IRoomBehavior) new MontyHallRoomBehavior(MontyHallRoomVariant.Second());
+        roomBehavior = new MontyHallRoomBehavior(MontyHallRoomVariant.Second());
         break;
       case "labyrinth_two_guards_chamber":
-        roomBehavior = (IRoomBehavior) new TwoGuardsRoomBehavior();
+        roomBehavior = new TwoGuardsRoomBehavior();
         break;
       case "labyrinth_library":
-        roomBehavior = (IRoomBehavior) new LibraryRoomBehavior();
+        roomBehavior = new LibraryRoomBehavior();
         break;
       case "labyrinth_custom_enemy":
-        roomBehavior = (IRoomBehavior) new CustomEnemyRoomBehavior();
+        roomBehavior = new CustomEnemyRoomBehavior();
         break;
       case "labyrinth_tribute_room":
-        roomBehavior = (IRoomBehavior) new TributeRoomBehavior();
+        roomBehavior = new TributeRoomBehavior();
         break;
       case "labyrinth_art_gallery":
-        roomBehavior = (IRoomBehavior) new ArtGalleryRoomBehavior();
+        roomBehavior = new ArtGalleryRoomBehavior();
         break;
       default:
         // Any other key gets a stationed-NPC behaviour when the room hosts one; what comes back

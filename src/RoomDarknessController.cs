@@ -31,7 +31,7 @@ public class RoomDarknessController : MonoBehaviour
   public static RoomDarknessController Create(Transform parent)
   {
     GameObject gameObject = new GameObject("RoomDarknessController");
-    if ((Object) parent != (Object) null)
+    if (parent != null)
       gameObject.transform.SetParent(parent, false);
     return gameObject.AddComponent<RoomDarknessController>();
   }
@@ -84,11 +84,11 @@ public class RoomDarknessController : MonoBehaviour
       // already moved.
       Rect start = this.currentBounds;
       // The getter always returns 0 and the tween runs t from 0 to 1; only the setter's t matters.
-      this.boundsTween = DOTween.To((DOGetter<float>) (() => 0.0f), (DOSetter<float>) (t =>
+      this.boundsTween = DOTween.To(() => 0.0f, t =>
       {
         this.currentBounds = RoomDarknessController.LerpRect(start, target, t);
         RoomDarknessController.ApplyBounds(this.currentBounds);
-      }), 1f, duration);
+      }, 1f, duration);
     }
   }
 
@@ -112,7 +112,7 @@ public class RoomDarknessController : MonoBehaviour
   {
     if (this.boundsTween != null && this.boundsTween.IsActive())
       this.boundsTween.Kill();
-    this.boundsTween = (Tween) null;
+    this.boundsTween = null;
   }
 
   private void OnDestroy()

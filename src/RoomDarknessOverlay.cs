@@ -5,6 +5,6 @@ public static class RoomDarknessOverlay
   public static CameraFrustumQuad Attach(Camera camera)
   {
     // Always returns null; callers must handle a missing quad.
-    return (CameraFrustumQuad) null;
+    return null;
   }
 }

@@ -21,9 +21,9 @@ public class RoomData
   {
     // An empty id or a room with no objects gives null instead of throwing.
     if (string.IsNullOrEmpty(id) || this.objects == null)
-      return (RoomObject) null;
+      return null;
     // On duplicate ids the first object in list order wins.
-    return this.objects.FirstOrDefault<RoomObject>((Func<RoomObject, bool>) (o => o.id == id));
+    return this.objects.FirstOrDefault<RoomObject>(o => o.id == id);
   }
 }
 

@@ -139,7 +139,7 @@ namespace Syretec
             if (authored)
             {
                 // The authored shadow keeps its own size; only its x position is tracked.
-                x = SkeletonX(body, ((RectTransform)shadow.rectTransform).localPosition.x);
+                x = SkeletonX(body, shadow.rectTransform.localPosition.x);
             }
             else if (TryMeasureStance(pose, out left, out right))
             {
@@ -318,9 +318,9 @@ namespace Syretec
                         region.ComputeWorldVertices(slot, attachmentVertices, 0, 2);
                         break;
                     case MeshAttachment mesh when mesh.A > 0f:
-                        length = ((VertexAttachment)mesh).WorldVerticesLength;
+                        length = mesh.WorldVerticesLength;
                         Reserve(length);
-                        ((VertexAttachment)mesh).ComputeWorldVertices(slot, 0, length, attachmentVertices, 0, 2);
+                        mesh.ComputeWorldVertices(slot, 0, length, attachmentVertices, 0, 2);
                         break;
                     default:
                         continue;

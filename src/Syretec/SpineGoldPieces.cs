@@ -178,9 +178,9 @@ namespace Syretec
                     return true;
                 case MeshAttachment mesh:
                     var triangles = mesh.Triangles;
-                    int length = ((VertexAttachment)mesh).WorldVerticesLength;
+                    int length = mesh.WorldVerticesLength;
                     if (vertices.Length < length) vertices = new float[Mathf.NextPowerOfTwo(length)];
-                    ((VertexAttachment)mesh).ComputeWorldVertices(slot, 0, length, vertices, 0, 2);
+                    mesh.ComputeWorldVertices(slot, 0, length, vertices, 0, 2);
 
                     float total = 0;
                     for (int j = 0; j + 2 < triangles.Length; j += 3) total += Area(triangles, j);
@@ -250,7 +250,7 @@ namespace Syretec
         /// <summary>One mesh vertex in skeleton space, computed on its own.</summary>
         Vector2 MeshVertex(Slot slot, MeshAttachment mesh, int index)
         {
-            ((VertexAttachment)mesh).ComputeWorldVertices(slot, index * 2, 2, point, 0, 2);
+            mesh.ComputeWorldVertices(slot, index * 2, 2, point, 0, 2);
             // Only this one vertex is computed, instead of the whole mesh, each time a spot is
             // located.
             return new Vector2(point[0], point[1]);

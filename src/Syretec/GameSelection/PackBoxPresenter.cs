@@ -25,7 +25,7 @@ namespace Syretec.GameSelection
         /// </summary>
         [Tooltip("Blended in linear light: 0.75 takes the table about half way down as the eye sees it.")]
         [SerializeField, Range(0f, 1f)] private float dimAlpha = 0.75f;
-        [SerializeField] private Color dimColor = (Color32)new Color32(26, 15, 10, 255);
+        [SerializeField] private Color dimColor = new Color32(26, 15, 10, 255);
 
         /// <summary>The camera the box is held up to.</summary>
         [SerializeField] private Camera viewCamera;

@@ -44,7 +44,7 @@ namespace Syretec.ReadingPrompt
 			// The true argument includes inactive children, so pooled views that are hidden are
 			// removed too.
 			foreach (var view in copy.GetComponentsInChildren<SpeechBubbleView>(true))
-				if ((Object)view != (Object)copy.template)
+				if (view != copy.template)
 					Destroy(view.gameObject);
 			return copy;
 		}

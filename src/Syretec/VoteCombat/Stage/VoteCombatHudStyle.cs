@@ -124,7 +124,7 @@ namespace Syretec.VoteCombat.Stage
             layer.extraPadding = true;
             // Each layer fills the root so all three stay aligned; only the shadow is offset
             // afterwards.
-            VoteCombatUiFactory.Stretch(((TMP_Text)layer).rectTransform);
+            VoteCombatUiFactory.Stretch(layer.rectTransform);
             return layer;
         }
 
@@ -150,7 +150,7 @@ namespace Syretec.VoteCombat.Stage
             public TextMeshProUGUI Face { get; }
             public TextMeshProUGUI Stroke { get; }
             public TextMeshProUGUI Shadow { get; }
-            public string Text => Face != null ? ((TMP_Text)Face).text : string.Empty;
+            public string Text => Face != null ? Face.text : string.Empty;
 
             public void SetSpacing(float value)
             {
@@ -185,7 +185,7 @@ namespace Syretec.VoteCombat.Stage
             {
                 value = value ?? string.Empty;
                 // Unchanged text returns early and skips the preferred-width measurement.
-                if (((TMP_Text)Face).text == value)
+                if (Face.text == value)
                 {
                     return;
                 }
@@ -193,12 +193,12 @@ namespace Syretec.VoteCombat.Stage
                 float size = maxSize;
                 foreach (TextMeshProUGUI layer in Layers())
                 {
-                    ((TMP_Text)layer).fontSize = maxSize;
-                    ((TMP_Text)layer).text = value;
+                    layer.fontSize = maxSize;
+                    layer.text = value;
                 }
                 if (fitWidth > 0f && value.Length > 0)
                 {
-                    float width = ((TMP_Text)Face).GetPreferredValues(value).x;
+                    float width = Face.GetPreferredValues(value).x;
                     if (width > fitWidth)
                     {
                         // Shrinks in proportion to the overflow, never below 8. Example: maxSize
@@ -208,20 +208,20 @@ namespace Syretec.VoteCombat.Stage
                 }
                 foreach (TextMeshProUGUI layer in Layers())
                 {
-                    ((TMP_Text)layer).fontSize = size;
+                    layer.fontSize = size;
                 }
             }
 
             public void SetFaceColor(Color color)
             {
-                ((Graphic)Face).color = color;
+                Face.color = color;
             }
 
             public void SetAlpha(float alpha)
             {
-                ((TMP_Text)Face).alpha = alpha;
-                ((TMP_Text)Stroke).alpha = alpha;
-                ((TMP_Text)Shadow).alpha = alpha * ShadowAlpha;
+                Face.alpha = alpha;
+                Stroke.alpha = alpha;
+                Shadow.alpha = alpha * ShadowAlpha;
             }
 
             private TextMeshProUGUI[] Layers()
