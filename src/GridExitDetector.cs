@@ -94,8 +94,7 @@ public class GridExitDetector
                 gridManager.Logic.GetObjectsAt,
                 id =>
                 {
-                    var obj = gridManager.Logic.TryGetObject(id, out var roomObject) ? roomObject : null;
-                    return obj;
+                    return gridManager.Logic.TryGetObject(id, out var roomObject) ? roomObject : null;
                 },
                 id => enterableCoordinator != null
                     ? enterableCoordinator.ResolveLeadsTo(id)

@@ -56,9 +56,8 @@ public class LotteryRoomBehavior : IRoomBehavior
         if (roomData == null) return;
         this.roomData = roomData;
 
-        var roomData1 = roomData;
         // The list is made non-null here so the chest can be added to it below.
-        roomData1.objects ??= new List<RoomObject>();
+        roomData.objects ??= new List<RoomObject>();
 
         var lotteryChest = roomData.GetObject(LotteryChestId);
         if (lotteryChest == null)

@@ -198,8 +198,7 @@ public class RemoteTTSService : MonoBehaviour
 
         try
         {
-            var result = await taskToWait;
-            return result;
+            return await taskToWait;
         }
         catch (Exception ex)
         {

@@ -59,8 +59,7 @@ namespace MelsaVik.FirebaseRest.Fakes
         /// </summary>
         public static Dictionary<string, object> Node(FakeFirebaseBackend backend, string room)
         {
-            var node = backend.Db.GetDict(RootPath(room));
-            return node;
+            return backend.Db.GetDict(RootPath(room));
         }
 
         /// <summary>The server <c>turn</c>, or null when absent or not a number.</summary>
