@@ -291,7 +291,7 @@ public class GridInteractionOutcomeRouter
         }
     }
 
-    /// <summary>Consequences for a finished check that did not pass (DD-MERCHANT-1.5 §3.5).</summary>
+    /// <summary>Consequences for a finished check that did not pass.</summary>
     private void HandleFailedCheckConsequence(string playerId, string objectId, string actionId)
     {
         // A failed investigate only shows the unsure line; it never starts a fight.
@@ -474,8 +474,8 @@ public class GridInteractionOutcomeRouter
     }
 
     /// <summary>
-    /// Grants one ItemEntry to its recipient, party-shared or individual, and feeds the pop-up
-    /// (DD-MERCHANT-1.6 §7.5). Overflow of an individual grant lands on the player's feet as a pile.
+    /// Grants one ItemEntry to its recipient, party-shared or individual, and feeds the pop-up.
+    /// Overflow of an individual grant lands on the player's feet as a pile.
     /// </summary>
     private void GrantEntry(string playerId, Syretec.ItemEntry entry)
     {
