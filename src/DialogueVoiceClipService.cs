@@ -37,7 +37,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
 
   public static string ToFileName(string localizationKey)
   {
-    return DialogueVoiceClipService.Sanitize(localizationKey) + ".ogg";
+    return DialogueVoiceClipService.Sanitize(localizationKey) + DialogueVoiceClipService.AudioFileExtension;
   }
 
   public static string BuildAddress(string localizationKey)
@@ -96,7 +96,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
   {
     // A blank key maps to the fixed name "line".
     if (string.IsNullOrWhiteSpace(localizationKey))
-      return "line";
+      return DialogueVoiceClipService.FallbackFileName;
     string trimmed = localizationKey.Trim();
     StringBuilder stringBuilder = new StringBuilder(trimmed.Length);
     foreach (char c in trimmed)

@@ -40,7 +40,7 @@ public class EnvironmentManager2D : MonoBehaviour, IEnvironmentManager
     private AsyncOperationHandle<GameObject>? currentPrefabHandle; // Kept so the loaded prefab can be released
     private Coroutine transitionCoroutine;                // guards against overlapping
     public bool isUsingCustomBackground = false;
-    private string currentEnvironmentId = "Tavern";
+    private string currentEnvironmentId = BUILTIN_ENVIRONMENT_ID_TAVERN;
 
     // events for fade completion or background swap
     public event Action BackgroundSwapped;

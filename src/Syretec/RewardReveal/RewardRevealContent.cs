@@ -71,7 +71,7 @@ namespace Syretec.RewardReveal
         public static RewardRevealContent ForCharacter(CharacterId character)
         {
             string name = Localization.TCharacterName(character.ToString());
-            return new RewardRevealContent(RewardCentrepiece.Portrait, name, Localization.T("rewardReveal.playableCharacter", ("name", name)))
+            return new RewardRevealContent(RewardCentrepiece.Portrait, name, Localization.T(PlayableCharacterKey, ("name", name)))
             {
                 Character = character,
             };
@@ -95,7 +95,7 @@ namespace Syretec.RewardReveal
 
             // For the Steam key the icon id is a sprite name, not an item id, yet it loads through
             // the same item-icon path.
-            return new RewardRevealContent(RewardCentrepiece.ItemIcon, Localization.T(title), Localization.T("rewardReveal.claimOnPhone"))
+            return new RewardRevealContent(RewardCentrepiece.ItemIcon, Localization.T(title), Localization.T(ClaimOnPhoneKey))
             {
                 IconItemId = key,
             };

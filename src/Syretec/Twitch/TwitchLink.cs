@@ -22,7 +22,7 @@ namespace Syretec.Twitch
         private static TwitchLinkService CreateDefault()
         {
             var service = new TwitchLinkService(
-                new TwitchDeviceAuth("YOUR_TWITCH_CLIENT_ID", new UnityFormRequester()),
+                new TwitchDeviceAuth(TwitchLinkService.ClientId, new UnityFormRequester()),
                 FirebaseFunctionsCommunicator.CreateDefault(),
                 new FirebaseRestSession().RestClient,
                 () => FirebaseRestAuth.Default.UserId,

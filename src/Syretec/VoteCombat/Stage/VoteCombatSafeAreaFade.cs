@@ -35,7 +35,7 @@ namespace Syretec.VoteCombat.Stage
             foreach (var c in corners)
             {
                 var vp = cam.WorldToViewportPoint(c);
-                if (vp.z <= 0f || vp.y < Margin || vp.y > 1f - 0.044444446f) inside = false;
+                if (vp.z <= 0f || vp.y < Margin || vp.y > 1f - Margin) inside = false;
             }
             Inside = inside;
             float target = inside ? 1f : 0f;
