@@ -37,7 +37,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
 
   public static string ToFileName(string localizationKey)
   {
-    return DialogueVoiceClipService.Sanitize(localizationKey) + ".ogg";
+    return DialogueVoiceClipService.Sanitize(localizationKey) + DialogueVoiceClipService.AudioFileExtension;
   }
 
   public static string BuildAddress(string localizationKey)
@@ -50,16 +50,16 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
   public AudioClip GetClip(string localizationKey)
   {
     if (string.IsNullOrEmpty(localizationKey))
-      return (AudioClip) null;
+      return null;
     string address = DialogueVoiceClipService.BuildAddress(localizationKey);
     // Known-missing addresses return at once without another load attempt.
     if (this.missingAddresses.Contains(address))
-      return (AudioClip) null;
+      return null;
     bool missing;
     AudioClip audioClip = this.LoadAndCacheImmediate(address, out missing);
     // Only a load reported as missing is remembered; a null for any other reason is tried again
     // next time.
-    if ((UnityEngine.Object) audioClip == (UnityEngine.Object) null & missing)
+    if (audioClip == null & missing)
       this.missingAddresses.Add(address);
     return audioClip;
   }
@@ -74,7 +74,7 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
   public bool TryGetClip(string localizationKey, out AudioClip clip)
   {
     clip = this.GetClip(localizationKey);
-    return (UnityEngine.Object) clip != (UnityEngine.Object) null;
+    return clip != null;
   }
 
   public async Task PreloadKeysAsync(IEnumerable<string> localizationKeys)
@@ -89,22 +89,22 @@ public class DialogueVoiceClipService : SyretecAddressableService<AudioClip>
     }
     // Blank keys are dropped, and an empty list skips the async load entirely.
     if (keys.Count != 0)
-      await this.LoadAndCacheAllAsync((IEnumerable<string>) keys);
+      await this.LoadAndCacheAllAsync(keys);
   }
 
   private static string Sanitize(string localizationKey)
   {
     // A blank key maps to the fixed name "line".
     if (string.IsNullOrWhiteSpace(localizationKey))
-      return "line";
+      return DialogueVoiceClipService.FallbackFileName;
     string trimmed = localizationKey.Trim();
     StringBuilder stringBuilder = new StringBuilder(trimmed.Length);
     foreach (char c in trimmed)
     {
       // Only ASCII letters, digits, '-' and '_' survive; any other character becomes '_', so
       // different keys can share one file name.
-      bool flag = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z' || c >= '0' && c <= '9' || c == '-' || c == '_';
-      stringBuilder.Append(flag ? c : '_');
+      bool keep = c >= 'a' && c <= 'z' || c >= 'A' && c <= 'Z' || c >= '0' && c <= '9' || c == '-' || c == '_';
+      stringBuilder.Append(keep ? c : '_');
     }
     return stringBuilder.ToString();
   }

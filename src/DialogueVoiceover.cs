@@ -25,22 +25,22 @@ public static class DialogueVoiceover
     AudioClip clip;
     if (!DialogueVoiceClipService.Instance.TryGetClip(localizationKey, out clip))
       return 0.0f;
-    if ((UnityEngine.Object) SoundEffectManager.Instance == (UnityEngine.Object) null)
+    if (SoundEffectManager.Instance == null)
       return 0.0f;
-    float num = DialogueVoiceover.ResolvePitch(localizationKey);
-    DialogueVoiceover.current = SoundEffectManager.Instance.PlaySound(clip, 1f, num);
+    float pitch = DialogueVoiceover.ResolvePitch(localizationKey);
+    DialogueVoiceover.current = SoundEffectManager.Instance.PlaySound(clip, 1f, pitch);
     // Returns the playback time in seconds: a 3 s clip at pitch 1.5 lasts 2 s. Returns 0 when
     // nothing plays.
-    return clip.length / num;
+    return clip.length / pitch;
   }
 
   public static void Stop()
   {
-    if ((UnityEngine.Object) DialogueVoiceover.current == (UnityEngine.Object) null)
+    if (DialogueVoiceover.current == null)
       return;
     DialogueVoiceover.current.Stop();
-    Syretec.SyretecObjectUtil.DestroySafely(((Component) DialogueVoiceover.current).gameObject);
-    DialogueVoiceover.current = (AudioSource) null;
+    Syretec.SyretecObjectUtil.DestroySafely(DialogueVoiceover.current.gameObject);
+    DialogueVoiceover.current = null;
   }
 
   private static float ResolvePitch(string localizationKey)

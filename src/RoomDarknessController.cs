@@ -31,7 +31,7 @@ public class RoomDarknessController : MonoBehaviour
   public static RoomDarknessController Create(Transform parent)
   {
     GameObject gameObject = new GameObject("RoomDarknessController");
-    if ((Object) parent != (Object) null)
+    if (parent != null)
       gameObject.transform.SetParent(parent, false);
     return gameObject.AddComponent<RoomDarknessController>();
   }
@@ -48,7 +48,7 @@ public class RoomDarknessController : MonoBehaviour
     // The flag is set before the writes, so the defaults are written only once until
     // ResetGlobalDefaults clears it.
     RoomDarknessController.globalsInitialized = true;
-    Shader.SetGlobalVector(RoomDarknessController.FalloffId, new Vector4(4.5f, 5.5f, 0.0f, 0.0f));
+    Shader.SetGlobalVector(RoomDarknessController.FalloffId, new Vector4(RoomDarknessController.FalloffX, RoomDarknessController.FalloffZ, 0.0f, 0.0f));
     // The huge min and max bounds make the lit area cover everything until a room sets real
     // bounds.
     Shader.SetGlobalVector(RoomDarknessController.RoomMinId, new Vector4(-100000f, -100000f, 0.0f, 0.0f));
@@ -84,11 +84,11 @@ public class RoomDarknessController : MonoBehaviour
       // already moved.
       Rect start = this.currentBounds;
       // The getter always returns 0 and the tween runs t from 0 to 1; only the setter's t matters.
-      this.boundsTween = DOTween.To((DOGetter<float>) (() => 0.0f), (DOSetter<float>) (t =>
+      this.boundsTween = DOTween.To(() => 0.0f, t =>
       {
         this.currentBounds = RoomDarknessController.LerpRect(start, target, t);
         RoomDarknessController.ApplyBounds(this.currentBounds);
-      }), 1f, duration);
+      }, 1f, duration);
     }
   }
 
@@ -112,7 +112,7 @@ public class RoomDarknessController : MonoBehaviour
   {
     if (this.boundsTween != null && this.boundsTween.IsActive())
       this.boundsTween.Kill();
-    this.boundsTween = (Tween) null;
+    this.boundsTween = null;
   }
 
   private void OnDestroy()

@@ -17,10 +17,10 @@ public static class RoomDialogueCatalog
 
   public static string DirectoryPath
   {
-    get => Path.Combine(Application.streamingAssetsPath, "grid", "room-dialogue");
+    get => Path.Combine(Application.streamingAssetsPath, "grid", RoomDialogueCatalog.FolderName);
   }
 
-  public static string CastDirectoryPath => Path.Combine(RoomDialogueCatalog.DirectoryPath, "cast");
+  public static string CastDirectoryPath => Path.Combine(RoomDialogueCatalog.DirectoryPath, RoomDialogueCatalog.CastFolderName);
 
   public static string FilePath(string roomId)
   {
@@ -40,9 +40,9 @@ public static class RoomDialogueCatalog
     RoomDialogueData roomDialogueData;
     if (RoomDialogueCatalog.cache.TryGetValue(roomId, out roomDialogueData))
       return roomDialogueData;
-    RoomDialogueData empty = RoomDialogueCatalog.Load(roomId) ?? RoomDialogueData.Empty(roomId);
-    RoomDialogueCatalog.cache[roomId] = empty;
-    return empty;
+    RoomDialogueData loaded = RoomDialogueCatalog.Load(roomId) ?? RoomDialogueData.Empty(roomId);
+    RoomDialogueCatalog.cache[roomId] = loaded;
+    return loaded;
   }
 
   public static bool Exists(string roomId)
@@ -67,36 +67,36 @@ public static class RoomDialogueCatalog
     RoomDialogueCast cast;
     if (RoomDialogueCatalog.castCache.TryGetValue(castId, out cast))
       return cast;
-    RoomDialogueCast empty = RoomDialogueCatalog.LoadJson<RoomDialogueCast>(RoomDialogueCatalog.CastFilePath(castId), $"cast '{castId}'") ?? new RoomDialogueCast()
+    RoomDialogueCast loaded = RoomDialogueCatalog.LoadJson<RoomDialogueCast>(RoomDialogueCatalog.CastFilePath(castId), $"cast '{castId}'") ?? new RoomDialogueCast()
     {
       castId = castId,
       characters = new List<RoomDialogueCharacter>()
     };
     // Fills gaps from partial JSON so callers can loop over characters without null checks.
-    if (empty.characters == null)
-      empty.characters = new List<RoomDialogueCharacter>();
-    if (empty.castId == null)
-      empty.castId = castId;
-    RoomDialogueCatalog.castCache[castId] = empty;
-    return empty;
+    if (loaded.characters == null)
+      loaded.characters = new List<RoomDialogueCharacter>();
+    if (loaded.castId == null)
+      loaded.castId = castId;
+    RoomDialogueCatalog.castCache[castId] = loaded;
+    return loaded;
   }
 
   private static RoomDialogueData Load(string roomId)
   {
-    RoomDialogueData empty = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
-    if (empty == null)
-      return (RoomDialogueData) null;
-    if (empty.roomId == null)
-      empty.roomId = roomId;
-    if (empty.characters == null)
-      empty.characters = new List<RoomDialogueCharacter>();
-    if (empty.dialogueSequences == null)
-      empty.dialogueSequences = new List<RoomDialogueSequence>();
+    RoomDialogueData data = RoomDialogueCatalog.LoadJson<RoomDialogueData>(RoomDialogueCatalog.FilePath(roomId), $"room '{roomId}'");
+    if (data == null)
+      return null;
+    if (data.roomId == null)
+      data.roomId = roomId;
+    if (data.characters == null)
+      data.characters = new List<RoomDialogueCharacter>();
+    if (data.dialogueSequences == null)
+      data.dialogueSequences = new List<RoomDialogueSequence>();
     // The shared cast merges after the room's own characters, so room entries win on duplicate
     // ids.
-    RoomDialogueCatalog.MergeSharedCast(empty);
-    Debug.Log((object) $"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{empty.characters.Count} characters, {empty.dialogueSequences.Count} sequences"}");
-    return empty;
+    RoomDialogueCatalog.MergeSharedCast(data);
+    Debug.Log($"[RoomDialogueCatalog] Loaded dialogue for '{roomId}': {$"{data.characters.Count} characters, {data.dialogueSequences.Count} sequences"}");
+    return data;
   }
 
   private static void MergeSharedCast(RoomDialogueData data)
@@ -115,28 +115,27 @@ public static class RoomDialogueCatalog
   {
     if (!File.Exists(filePath))
     {
-      Debug.LogError((object) $"[RoomDialogueCatalog] No dialogue file for {label} at {filePath}");
-      return (T) null;
+      Debug.LogError($"[RoomDialogueCatalog] No dialogue file for {label} at {filePath}");
+      return null;
     }
     try
     {
       JsonSerializerSettings serializerSettings = new JsonSerializerSettings()
       {
         Converters = {
-          (JsonConverter) new StringEnumConverter()
+          new StringEnumConverter()
         }
       };
       serializerSettings.MissingMemberHandling = MissingMemberHandling.Ignore;
-      JsonSerializerSettings serializer = serializerSettings;
-      T obj = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), serializer);
+      T obj = JsonConvert.DeserializeObject<T>(File.ReadAllText(filePath), serializerSettings);
       // A JSON null document gives null with a log; a malformed one is caught below.
-      if ((object) obj == null)
-        Debug.LogError((object) $"[RoomDialogueCatalog] Dialogue file for {label} parsed to nothing");
+      if (obj == null)
+        Debug.LogError($"[RoomDialogueCatalog] Dialogue file for {label} parsed to nothing");
       return obj;
     }
     catch (JsonException ex)
     {
-      Debug.LogError((object) $"[RoomDialogueCatalog] Could not parse dialogue for {label}: {ex.Message}");
+      Debug.LogError($"[RoomDialogueCatalog] Could not parse dialogue for {label}: {ex.Message}");
       return default (T);
     }
   }

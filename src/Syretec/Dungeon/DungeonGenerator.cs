@@ -98,9 +98,9 @@ namespace Syretec.Dungeon
             // BuildLayout in a different state than in the selecting overload, which gives a
             // different layout.
             var rng = new System.Random(seed);
-            var rooms2 = new List<DungeonRoomDef>(rooms);
-            var npcs2 = new List<DungeonNpcDef>(npcs);
-            return BuildLayout(seed, rng, rooms2, npcs2, keyCount, gridWidth, gridHeight);
+            var roomsCopy = new List<DungeonRoomDef>(rooms);
+            var npcsCopy = new List<DungeonNpcDef>(npcs);
+            return BuildLayout(seed, rng, roomsCopy, npcsCopy, keyCount, gridWidth, gridHeight);
         }
 
         DungeonLayout BuildLayout(
@@ -122,7 +122,7 @@ namespace Syretec.Dungeon
             var (sections, startId, finalRoomId, startBranchIds) = mazeBuilder.Build(rooms, start);
 
             // Required seals: the override if given, otherwise the room count capped at 5.
-            var layout = new DungeonLayout(seed, startId, finalRoomId, requiredSealCountOverride ?? Mathf.Min(rooms.Count, 5), sections);
+            var layout = new DungeonLayout(seed, startId, finalRoomId, requiredSealCountOverride ?? Mathf.Min(rooms.Count, DefaultRequiredSealCount), sections);
 
             // Hidden passages first, then keys, then map pieces.
             var passagePlacer = new HiddenPassagePlacer(rng);
