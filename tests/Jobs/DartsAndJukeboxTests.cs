@@ -26,11 +26,7 @@ namespace Tests.Jobs
         }
 
         /// <summary>The jukebox over the soundtrack, as GameManager wires them; frames pass until done (at most 10 s).</summary>
-        private static void Settle(System.Func<bool> done)
-        {
-            for (int i = 0; i < 500 && !done(); i++) { UnityEngine.EngineLoop.Tick(0.02f); System.Threading.Thread.Sleep(2); }
-            Assert.True(done());
-        }
+        private static void Settle(System.Func<bool> done) => Assert.True(ProgramRun.Until(done, 10));
 
         // Job 22: the bard's song changes to another and straight back while the music still fades: the song asked for last is heard.
         [Fact]

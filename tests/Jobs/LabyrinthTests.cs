@@ -465,6 +465,9 @@ namespace Tests.Jobs
         [Fact]
         public void CombatBannerShowsInEachNewGameOfASitting()
         {
+            // A new process: no banner load that an earlier test's engine reset cut off (a load finishes in a frame).
+            typeof(GridCombatBannerPopup).GetField("loading", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            AddressablePrefabService.Instance.ReleaseAll();
             RunInMainScene(gm =>
             {
                 for (int game = 0; game < 3; game++)
@@ -476,13 +479,7 @@ namespace Tests.Jobs
                     }
 
                     _ = GridCombatBannerPopup.PresentAsync(GridCombatBannerKind.CombatStart, "Combat has started!", "");
-                    for (int frame = 0; frame < 100 && !GridCombatBannerPopup.IsShowing; frame++)
-                    {
-                        EngineLoop.Tick(0.02f);
-                        System.Threading.Thread.Sleep(1);
-                    }
-
-                    Assert.True(GridCombatBannerPopup.IsShowing, "no banner in game " + (game + 1));
+                    Assert.True(ProgramRun.Until(() => GridCombatBannerPopup.IsShowing, 10), "no banner in game " + (game + 1));
                     GridCombatBannerPopup.Hide();
                 }
             });
