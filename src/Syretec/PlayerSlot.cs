@@ -3,7 +3,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
@@ -18,38 +17,7 @@ namespace Syretec
     /// </summary>
     public class PlayerSlot : MonoBehaviour, IPointerClickHandler
     {
-        private Action<PlayerSlot> onSlotClicked;
-
-        public event Action<PlayerSlot> OnSlotClicked
-        {
-            add
-            {
-                // The event accessors swap the delegate with a compare-and-swap loop. If another
-                // thread changed the field between the read and the exchange, the loop retries
-                // with the fresh value, so a concurrent add or remove is not lost.
-                Action<PlayerSlot> action = onSlotClicked;
-                Action<PlayerSlot> action2;
-                do
-                {
-                    action2 = action;
-                    Action<PlayerSlot> value2 = (Action<PlayerSlot>)Delegate.Combine(action2, value);
-                    action = Interlocked.CompareExchange(ref onSlotClicked, value2, action2);
-                }
-                while ((object)action != action2);
-            }
-            remove
-            {
-                Action<PlayerSlot> action = onSlotClicked;
-                Action<PlayerSlot> action2;
-                do
-                {
-                    action2 = action;
-                    Action<PlayerSlot> value2 = (Action<PlayerSlot>)Delegate.Remove(action2, value);
-                    action = Interlocked.CompareExchange(ref onSlotClicked, value2, action2);
-                }
-                while ((object)action != action2);
-            }
-        }
+        public event Action<PlayerSlot> OnSlotClicked;
 
         [SerializeField]
         public CharacterRepresentationSlot characterRepresentationSlot;
@@ -663,7 +631,7 @@ namespace Syretec
         //REACT ON CLICK
         public void OnPointerClick(PointerEventData eventData)
         {
-            onSlotClicked?.Invoke(this);
+            OnSlotClicked?.Invoke(this);
         }
 
         public DiceSkinId GetDefaultDiceSkin()
