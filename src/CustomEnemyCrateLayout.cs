@@ -40,9 +40,9 @@ if (count <= SingleRowMax)
 {
 // Every other cell is used: 3 creatures span 5 cells starting at x+1, giving x+1, x+3 and x+5.
 int span = count == 0 ? 0 : count * 2 - 1;
-int firstForRightyTighty = x + (Width - span) / 2;
+int firstInRow = x + (Width - span) / 2;
 for (int column = 0; column < count; column++)
-cells.Add((firstForRightyTighty + column * 2, topY));
+cells.Add((firstInRow + column * 2, topY));
 return cells;
 }
 
