@@ -850,7 +850,7 @@ public class GridCameraController : MonoBehaviour
         gridCamera.backgroundColor = Color.black;
 
         // Position and angle are set dynamically in LateUpdate().
-        gridCamera.depth = (float)this.cameraDepth; // Render BEFORE canvases so UI stays sharp.
+        gridCamera.depth = this.cameraDepth; // Render BEFORE canvases so UI stays sharp.
         gridCamera.nearClipPlane = 1f;
         gridCamera.farClipPlane = 100f;
         gridCamera.fieldOfView = VerticalFieldOfView;

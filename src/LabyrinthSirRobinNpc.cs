@@ -215,7 +215,7 @@ public class LabyrinthSirRobinNpc : IStationedNpc
 
         // The party may have filled while he was talking, so fullness is checked again here rather
         // than taken from the choice.
-        CompanionRecruitResult result = ((ICompanionRecruiter)game).TryRecruitCompanion(
+        CompanionRecruitResult result = game.TryRecruitCompanion(
             CompanionId, Character, Localization.T(NameKey), out _);
         switch (result)
         {

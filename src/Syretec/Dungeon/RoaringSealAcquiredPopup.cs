@@ -247,7 +247,7 @@ namespace Syretec.Dungeon
 
         internal void AwardJustGained(int sealsOwned, int requiredSeals)
         {
-            AwardJustGained((IReadOnlyList<RoaringSealAcquiredSlot>)slots, sealsOwned, requiredSeals);
+            AwardJustGained(slots, sealsOwned, requiredSeals);
         }
 
         internal void SetTitleText(string title, string subtitle)
@@ -274,7 +274,7 @@ namespace Syretec.Dungeon
 
         internal void ApplySlotVisuals(int sealsOwned, int requiredSeals, bool awardJustGained = true)
         {
-            ApplySlotVisuals((IReadOnlyList<RoaringSealAcquiredSlot>)slots, sealsOwned, requiredSeals, awardJustGained);
+            ApplySlotVisuals(slots, sealsOwned, requiredSeals, awardJustGained);
         }
 
         internal static void ApplySlotVisuals(

@@ -316,7 +316,7 @@ namespace Syretec.VoteCombat.Host
             // The controller's Summary roster is preferred. The snapshot of fightingHumans covers
             // a controller that produced no Summary.
             var humans = running.Summary?.Humans
-                         ?? (IReadOnlyList<CombatantModel>)fightingHumans.ToArray();
+                         ?? fightingHumans.ToArray();
             var heldStage = stage;
             // exitStarted guards against running the stage exit twice if another tail has already
             // begun it.
@@ -480,7 +480,7 @@ namespace Syretec.VoteCombat.Host
             // to fightingHumans covers a Summary that is gone.
             Try(() => running?.Dispose(), "controller dispose");
             var humans = running?.Summary?.Humans
-                         ?? (IReadOnlyList<CombatantModel>)fightingHumans.ToArray();
+                         ?? fightingHumans.ToArray();
             // EXACTLY ONE hand-back per encounter. A null report means this tail owns the hand-back
             // (the broken-off prompt below); a non-null one already got its prompt.
             bool handBack = !handedBack && host.CurrentState == GameState.Combat;
@@ -537,7 +537,7 @@ namespace Syretec.VoteCombat.Host
             var exiting = stage;
             IReadOnlyList<CombatantModel> humans =
                 running?.Summary?.Humans
-                ?? (IReadOnlyList<CombatantModel>)fightingHumans.ToArray();
+                ?? fightingHumans.ToArray();
             // Disposing here stops the controller from driving rounds while the settle runs.
             Try(() => running?.Dispose(), "controller dispose");
             // Owed settle: the fighters' real HP closes BEFORE anything unregisters or the detached
