@@ -25,22 +25,26 @@ namespace Tests.Jobs
             Assert.Null(run.Db("shared/musicQueue/next"));
         }
 
-        /// <summary>The jukebox over the soundtrack, as GameManager wires them; frames pass until done (at most 10 s).</summary>
-        private static void Settle(System.Func<bool> done) => Assert.True(ProgramRun.Until(done, 10));
+        /// <summary>The jukebox over the soundtrack, as GameManager wires them, with the bard's tavern song heard.</summary>
+        private static MusicJukebox TavernPlaying(out SoundtrackManager soundtrack)
+        {
+            MusicCatalog.Reload();
+            UnityEngine.EngineLoop.Reset();
+            SoundtrackAddressableService.Instance.ReleaseAll();
+            var player = soundtrack = new UnityEngine.GameObject("Soundtrack").AddComponent<SoundtrackManager>();
+            var jukebox = new MusicJukebox(player, id => MusicCatalog.TryGetSong(id, out var song) ? song.Track : (TrackMapping.TrackId?)null, null);
+            jukebox.PlayNow("bard", "tavern");
+            Assert.True(ProgramRun.Until(() => player.GetCurrentTrack() == TrackMapping.TrackId.CalmTheme, 10));
+            return jukebox;
+        }
 
         // Job 22: the bard's song changes to another and straight back while the music still fades: the song asked for last is heard.
         [Fact]
         public void SongPlayedAgainDuringAFadeIsTheOneHeard()
         {
-            MusicCatalog.Reload();
-            UnityEngine.EngineLoop.Reset();
-            SoundtrackAddressableService.Instance.ReleaseAll();
             try
             {
-                var soundtrack = new UnityEngine.GameObject("Soundtrack").AddComponent<SoundtrackManager>();
-                using var jukebox = new MusicJukebox(soundtrack, id => MusicCatalog.TryGetSong(id, out var song) ? song.Track : (TrackMapping.TrackId?)null, null);
-                jukebox.PlayNow("bard", "tavern");
-                Settle(() => soundtrack.GetCurrentTrack() == TrackMapping.TrackId.CalmTheme);
+                using var jukebox = TavernPlaying(out var soundtrack);
                 jukebox.PlayNow("bard", "battle");
                 for (int i = 0; i < 5; i++) UnityEngine.EngineLoop.Tick(0.02f);
                 jukebox.PlayNow("bard", "tavern");
@@ -55,18 +59,12 @@ namespace Tests.Jobs
         [Fact]
         public void MusicStoppedDuringAFadeFallsSilent()
         {
-            MusicCatalog.Reload();
-            UnityEngine.EngineLoop.Reset();
-            SoundtrackAddressableService.Instance.ReleaseAll();
             try
             {
-                var soundtrack = new UnityEngine.GameObject("Soundtrack").AddComponent<SoundtrackManager>();
-                using var jukebox = new MusicJukebox(soundtrack, id => MusicCatalog.TryGetSong(id, out var song) ? song.Track : (TrackMapping.TrackId?)null, null);
-                jukebox.PlayNow("bard", "tavern");
-                Settle(() => soundtrack.GetCurrentTrack() == TrackMapping.TrackId.CalmTheme);
+                using var jukebox = TavernPlaying(out var soundtrack);
                 jukebox.PlayNow("bard", "battle");
                 var sources = soundtrack.GetComponents<UnityEngine.AudioSource>();
-                Settle(() => System.Linq.Enumerable.Count(sources, s => s.isPlaying) == 2);
+                Assert.True(ProgramRun.Until(() => System.Linq.Enumerable.Count(sources, s => s.isPlaying) == 2, 10));
                 soundtrack.Stop(0.2f);
                 for (int i = 0; i < 50; i++) UnityEngine.EngineLoop.Tick(0.02f);
                 Assert.DoesNotContain(sources, s => s.isPlaying);

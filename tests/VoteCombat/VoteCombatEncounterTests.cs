@@ -149,16 +149,7 @@ namespace Tests.VoteCombat
         [Fact]
         public void APartyThatDoesNothingIsSlashedDownAndTheGameGoesOnAfterThePenalty()
         {
-            using var run = new Tests.ProgramRun();
-            run.ToPreGameMenu("RenraVo");
-            run.StartRoom();
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
-            run.Answer("p1", "The Lamplighters");
-            run.Answer("p2", "The Turnip Guild");
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Voting, 60));
-            run.Phone("vote/p1", "p2");
-            run.Phone("vote/p2", "p1");
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
+            using var run = ToQuestSelection();
             int Xp() => run.Db("playerGameData/p1/progression/personalXp")?.Value<int>() ?? 0;
             Assert.True(Xp() > 0);
 
@@ -183,16 +174,7 @@ namespace Tests.VoteCombat
         [Fact]
         public void TheSecondFightInARoomIsPlannedFromItsOwnSeed()
         {
-            using var run = new Tests.ProgramRun();
-            run.ToPreGameMenu("RenraVo");
-            run.StartRoom();
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
-            run.Answer("p1", "The Lamplighters");
-            run.Answer("p2", "The Turnip Guild");
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Voting, 60));
-            run.Phone("vote/p1", "p2");
-            run.Phone("vote/p2", "p1");
-            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
+            using var run = ToQuestSelection();
 
             UnityEngine.Time.maximumDeltaTime = UnityEngine.Time.captureDeltaTime = 1f;
             VoteCombatEncounterLifecycle lifecycle = run.Game.combatPhaseManager.VoteCombat;
@@ -227,6 +209,22 @@ namespace Tests.VoteCombat
                     string.Join(",", Array.ConvertAll(System.Linq.Enumerable.ToArray(expected.Enemies), e => e.CatalogId + "/" + e.Hp + "/" + e.Purse)),
                     string.Join(",", Array.ConvertAll(System.Linq.Enumerable.ToArray(plans[fight - 1].Enemies), e => e.CatalogId + "/" + e.Hp + "/" + e.Purse)));
             }
+        }
+
+        /// <summary>The main pack from the program's start: two phones answer the first round and vote, and the quest board is up.</summary>
+        private static Tests.ProgramRun ToQuestSelection()
+        {
+            var run = new Tests.ProgramRun();
+            run.ToPreGameMenu("RenraVo");
+            run.StartRoom();
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.SubmittingAnswers, 60));
+            run.Answer("p1", "The Lamplighters");
+            run.Answer("p2", "The Turnip Guild");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.Voting, 60));
+            run.Phone("vote/p1", "p2");
+            run.Phone("vote/p2", "p1");
+            Assert.True(Tests.ProgramRun.Until(() => run.State == GameState.QuestSelection, 60));
+            return run;
         }
 
         private static CombatantModel Model(string id, Team team, int hp)
