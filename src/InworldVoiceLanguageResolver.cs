@@ -61,7 +61,7 @@ public static partial class InworldVoiceLanguageResolver
     if (Recast.TryGetValue(requested, out Dictionary<LanguageCode, InworldVoice> recasts) && recasts.TryGetValue(language, out InworldVoice exact))
       return exact;
 
-    // A requested voice of gender None matches candidates of any gender.
+    // A requested voice of gender Unknown matches candidates of any gender.
     InworldVoiceGender gender = InworldVoiceCatalog.GetGender(requested);
 
     List<InworldVoice> pool = Enum.GetValues(typeof(InworldVoice)).Cast<InworldVoice>()
