@@ -135,7 +135,9 @@ public class ScriptedRoomBehavior : IRoomBehavior, IInteractionInterceptingRoomB
         this.context = context;
         bool consume = false;
         TriggerPayload payload = new TriggerPayload { PlayerId = playerId, ObjectId = objectId, ActionId = actionId };
-        foreach (RoomRule rule in MatchingRules(RoomTriggerKind.Interact, payload))
+        // The match list is built in full before any action runs, as in FireRules, so one rule's
+        // actions cannot add or drop a later rule.
+        foreach (RoomRule rule in MatchingRules(RoomTriggerKind.Interact, payload).ToList())
         {
             // Consume is OR-ed across all matching rules, so a single rule asking to consume is
             // enough, and every matching rule still runs.

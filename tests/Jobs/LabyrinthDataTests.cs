@@ -50,5 +50,32 @@ namespace Tests.Jobs
                 Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistent);
             }
         }
+
+        // A room's rule book: the first interact rule's action changes the var that the second rule's condition
+        // reads; both matched when the player interacted, so the second one still runs and asks to consume.
+        [Fact]
+        public void InteractRulesAreMatchedBeforeAnyOfTheirActionsRun()
+        {
+            var logic = new RoomLogicData
+            {
+                rules = new List<RoomRule>
+                {
+                    new RoomRule
+                    {
+                        id = "pull", when = new RoomRuleTrigger { kind = RoomTriggerKind.Interact, objectId = "lever" },
+                        actions = new List<RoomRuleAction> { new RoomRuleAction { kind = RoomActionKind.SetVar, name = "pulled", amount = 1 } },
+                    },
+                    new RoomRule
+                    {
+                        id = "firstPull", when = new RoomRuleTrigger { kind = RoomTriggerKind.Interact, objectId = "lever", consume = true },
+                        conditions = new List<RoomRuleCondition> { new RoomRuleCondition { kind = RoomConditionKind.VarEquals, name = "pulled", value = 0 } },
+                    },
+                },
+            };
+            var behavior = new ScriptedRoomBehavior(new UserRoomDocument { room = new RoomData { roomId = "lab-rules" }, logic = logic });
+
+            Assert.True(behavior.TryInterceptInteraction("p1", "lever", "use", null));
+            Assert.False(behavior.TryInterceptInteraction("p1", "lever", "use", null));
+        }
     }
 }
