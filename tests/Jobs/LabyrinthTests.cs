@@ -435,6 +435,17 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 52, the demo's track: every section after the start of a linear layout holds a room and is typed as one,
+        // so the game loads the authored room there and room lookups (keys, seals) find them.
+        [Fact]
+        public void LinearLayoutTypesEachRoomSectionAsARoom()
+        {
+            var pool = SteamDemoContent.BuildLabyrinthRoomPool();
+            var layout = LinearDungeonLayoutBuilder.Build(7, pool);
+            Assert.Equal(SectionType.Hallway, layout.GetSection(layout.StartSectionId).Type);
+            Assert.Equal(pool.Select(r => r.RoomId).OrderBy(id => id), layout.Rooms.Select(s => s.RoomDef.RoomId).OrderBy(id => id));
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {

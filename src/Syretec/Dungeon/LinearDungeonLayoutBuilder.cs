@@ -39,7 +39,7 @@ namespace Syretec.Dungeon
                 string id = MazeBuilder.SectionId(gridPosition.x, gridPosition.y);
                 // Index 0 is the start section and takes no room; the sections at index 1 and
                 // beyond take rooms[i-1], so the line has roomCount+1 sections.
-                DungeonSection section = new DungeonSection(id, i == 0 ? SectionType.Hallway : SectionType.Hallway, gridPosition);
+                DungeonSection section = new DungeonSection(id, i == 0 ? SectionType.Hallway : SectionType.Room, gridPosition);
                 if (i > 0)
                     section.RoomDef = rooms[i - 1];
                 ordered.Add(section);
