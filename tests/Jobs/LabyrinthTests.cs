@@ -446,6 +446,48 @@ namespace Tests.Jobs
             Assert.Equal(pool.Select(r => r.RoomId).OrderBy(id => id), layout.Rooms.Select(s => s.RoomDef.RoomId).OrderBy(id => id));
         }
 
+        // Job 53 (exits): a room unloads while an enterable's badge is still loading and the enterable is entered
+        // again at once; when its occupants leave, the new badge is dismissed instead of staying on screen.
+        [Fact]
+        public void EnterableBadgeClearedWhileLoadingIsDismissedWhenItsNewOccupantsLeave()
+        {
+            EngineLoop.Reset();
+            global::Host.Prefabs.Register();
+            // A new process: the banner's prefab loads over a frame.
+            AddressablePrefabService.Instance.ReleaseAll();
+            // The game's awaits come back to this thread, as to the engine's main thread.
+            var previousContext = System.Threading.SynchronizationContext.Current;
+            var frame = new FrameContext();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(frame);
+            try
+            {
+                var door = new RoomObject { id = "door1", type = "door", pos = new[] { 2, 2 }, facing = "N" };
+                var gridManager = new GameObject("Grid").AddComponent<GridManager>();
+                gridManager.LoadRoomFromDataLocal(new RoomData { roomId = "r", grid = new GridDimensions { width = 5, height = 3 },
+                    objects = new List<RoomObject> { door } });
+                gridManager.CreateRoomContainer();
+                var badges = new GridEnterableOccupantBadgeService(gridManager, null, null);
+                int Shown()
+                {
+                    frame.RunPosted();
+                    return UnityEngine.Object.FindObjectsOfType<WorldTextBanner>()
+                        .Count(b => b.transform.parent == gridManager.CurrentRoomContainer.transform);
+                }
+
+                badges.HandleOccupancyChanged("door1", 1);
+                badges.ClearAll();
+                badges.HandleOccupancyChanged("door1", 1);
+                Assert.True(ProgramRun.Until(() => Shown() == 1, 5));
+                badges.HandleOccupancyChanged("door1", 0);
+                Assert.True(ProgramRun.Until(() => Shown() == 0, 5));
+            }
+            finally
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(previousContext);
+                EngineLoop.Reset();
+            }
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {

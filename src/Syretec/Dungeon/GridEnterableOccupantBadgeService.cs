@@ -117,9 +117,12 @@ public class GridEnterableOccupantBadgeService
             : null;
         entry.Spawning = false;
 
+        // ClearAll may have dropped this entry and a newer one may hold the id by now; only this
+        // spawn's own entry is removed.
+        bool ownsId = entries.TryGetValue(objectId, out Entry current) && current == entry;
         if (banner == null)
         {
-            if (entry.Count <= 0) entries.Remove(objectId);
+            if (entry.Count <= 0 && ownsId) entries.Remove(objectId);
             return;
         }
 
@@ -130,7 +133,7 @@ public class GridEnterableOccupantBadgeService
         if (entry.Count <= 0 || roomContainer == null)
         {
             banner.Dismiss();
-            entries.Remove(objectId);
+            if (ownsId) entries.Remove(objectId);
             return;
         }
 
