@@ -462,7 +462,7 @@ public class GridDialogueManager
 		else
 		{
 			// A free-form dialogue that takes no custom response ends after its opening line.
-			EndDialogue();
+			EndDialogue(session.PlayerId);
 		}
 	}
 
@@ -481,7 +481,7 @@ public class GridDialogueManager
 		if (functionsCommunicator == null)
 		{
 			Debug.LogWarning("[GridDialogueManager] No IFunctionsCommunicator set, ending dialogue");
-			EndDialogue();
+			EndDialogue(session.PlayerId);
 			yield break;
 		}
 
@@ -515,7 +515,7 @@ public class GridDialogueManager
 		catch (Exception exception)
 		{
 			Debug.LogError($"[GridDialogueManager] Failed to start npcDialogue call: {exception}");
-			EndDialogue();
+			EndDialogue(session.PlayerId);
 			yield break;
 		}
 
@@ -531,7 +531,7 @@ public class GridDialogueManager
 			if (callTask.IsFaulted && !ContentBlockedException.TryUnwrap(callTask.Exception, out blocked))
 			{
 				Debug.LogError($"[GridDialogueManager] npcDialogue call failed: {callTask.Exception}");
-				EndDialogue();
+				EndDialogue(session.PlayerId);
 				yield break;
 			}
 		}
@@ -549,7 +549,7 @@ public class GridDialogueManager
 			// any unblocked reply resets the count.
 			if (RegisterBlockedReply(session))
 			{
-				EndDialogue();
+				EndDialogue(session.PlayerId);
 			}
 			else
 			{
@@ -582,7 +582,7 @@ public class GridDialogueManager
 			case "EndDialogue":
 				DisplayNpcLine(session, npcName, narration);
 				yield return new WaitForSeconds(2f);
-				EndDialogue();
+				EndDialogue(session.PlayerId);
 				break;
 			case "Combat":
 				DisplayNpcLine(session, npcName, narration);
@@ -600,7 +600,7 @@ public class GridDialogueManager
 				break;
 			default:
 				Debug.LogWarning("[GridDialogueManager] Unknown nextState '" + response.nextState + "', ending dialogue");
-				EndDialogue();
+				EndDialogue(session.PlayerId);
 				break;
 		}
 	}
@@ -614,7 +614,7 @@ public class GridDialogueManager
 			Answer reply = answers.Find(answer => answer.PlayerId == session.PlayerId);
 			if (reply == null)
 			{
-				EndDialogue();
+				EndDialogue(session.PlayerId);
 				return;
 			}
 			game.StartCoroutine(ProcessPlayerResponse(session.PlayerId, reply.Content));
@@ -1536,10 +1536,11 @@ public class GridDialogueManager
 		uiManager.HidePrompt();
 	}
 
-	public void EndDialogue()
+	public void EndDialogue(string playerId)
 	{
-		// Ends only the first session in the dictionary; other open sessions keep running.
-		DialogueSession session = FirstSessionOrNull();
+		// Ends only this player's session; other open sessions keep running.
+		DialogueSession session;
+		sessions.TryGetValue(SessionKey(playerId), out session);
 		Debug.Log("[GridDialogueManager] Ending dialogue with " + (session != null ? session.NpcId : null));
 		if (session != null)
 		{

@@ -488,6 +488,35 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 55: Bo's one-line talk (no reply asked) ends while Ada is still choosing in the beggar's dialogue; it
+        // ends Bo's talk, and Ada's dialogue stays open.
+        [Fact]
+        public void OneLineTalkEndsItsOwnSessionNotAnotherPlayersChoiceDialogue()
+        {
+            var backend = new FakeFirebaseBackend();
+            var room = new RoomService(backend.CreateRoomCommunicator());
+            room.Connect("ABCD");
+            try
+            {
+                RunInMainScene(gm =>
+                {
+                    var dialogues = new GridDialogueManager(gm, gm.uiManager, room);
+                    dialogues.RegisterRuntimeDialogue(new DialogueData { dialogueId = "owl_greeting", npcId = "owl", npcName = "Owl",
+                        initialLineKey = DialogueData.AiNpcFallbackLineKey });
+                    gm.StartCoroutine(dialogues.StartDialogue("beggar_dialogue", "p1", "starting_beggar"));
+                    gm.StartCoroutine(dialogues.StartDialogue("owl_greeting", "p2", "owl"));
+                    Assert.True(dialogues.IsPlayerInDialogue("p1") && dialogues.IsPlayerInDialogue("p2"));
+
+                    Assert.True(ProgramRun.Until(() => !dialogues.IsPlayerInDialogue("p2"), 10));
+                    Assert.True(dialogues.IsPlayerInDialogue("p1"));
+                });
+            }
+            finally
+            {
+                room.Disconnect();
+            }
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {
