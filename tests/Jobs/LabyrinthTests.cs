@@ -435,6 +435,88 @@ namespace Tests.Jobs
             }
         }
 
+        // Job 52, the demo's track: every section after the start of a linear layout holds a room and is typed as one,
+        // so the game loads the authored room there and room lookups (keys, seals) find them.
+        [Fact]
+        public void LinearLayoutTypesEachRoomSectionAsARoom()
+        {
+            var pool = SteamDemoContent.BuildLabyrinthRoomPool();
+            var layout = LinearDungeonLayoutBuilder.Build(7, pool);
+            Assert.Equal(SectionType.Hallway, layout.GetSection(layout.StartSectionId).Type);
+            Assert.Equal(pool.Select(r => r.RoomId).OrderBy(id => id), layout.Rooms.Select(s => s.RoomDef.RoomId).OrderBy(id => id));
+        }
+
+        // Job 53 (exits): a room unloads while an enterable's badge is still loading and the enterable is entered
+        // again at once; when its occupants leave, the new badge is dismissed instead of staying on screen.
+        [Fact]
+        public void EnterableBadgeClearedWhileLoadingIsDismissedWhenItsNewOccupantsLeave()
+        {
+            EngineLoop.Reset();
+            global::Host.Prefabs.Register();
+            // A new process: the banner's prefab loads over a frame.
+            AddressablePrefabService.Instance.ReleaseAll();
+            // The game's awaits come back to this thread, as to the engine's main thread.
+            var previousContext = System.Threading.SynchronizationContext.Current;
+            var frame = new FrameContext();
+            System.Threading.SynchronizationContext.SetSynchronizationContext(frame);
+            try
+            {
+                var door = new RoomObject { id = "door1", type = "door", pos = new[] { 2, 2 }, facing = "N" };
+                var gridManager = new GameObject("Grid").AddComponent<GridManager>();
+                gridManager.LoadRoomFromDataLocal(new RoomData { roomId = "r", grid = new GridDimensions { width = 5, height = 3 },
+                    objects = new List<RoomObject> { door } });
+                gridManager.CreateRoomContainer();
+                var badges = new GridEnterableOccupantBadgeService(gridManager, null, null);
+                int Shown()
+                {
+                    frame.RunPosted();
+                    return UnityEngine.Object.FindObjectsOfType<WorldTextBanner>()
+                        .Count(b => b.transform.parent == gridManager.CurrentRoomContainer.transform);
+                }
+
+                badges.HandleOccupancyChanged("door1", 1);
+                badges.ClearAll();
+                badges.HandleOccupancyChanged("door1", 1);
+                Assert.True(ProgramRun.Until(() => Shown() == 1, 5));
+                badges.HandleOccupancyChanged("door1", 0);
+                Assert.True(ProgramRun.Until(() => Shown() == 0, 5));
+            }
+            finally
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(previousContext);
+                EngineLoop.Reset();
+            }
+        }
+
+        // Job 55: Bo's one-line talk (no reply asked) ends while Ada is still choosing in the beggar's dialogue; it
+        // ends Bo's talk, and Ada's dialogue stays open.
+        [Fact]
+        public void OneLineTalkEndsItsOwnSessionNotAnotherPlayersChoiceDialogue()
+        {
+            var backend = new FakeFirebaseBackend();
+            var room = new RoomService(backend.CreateRoomCommunicator());
+            room.Connect("ABCD");
+            try
+            {
+                RunInMainScene(gm =>
+                {
+                    var dialogues = new GridDialogueManager(gm, gm.uiManager, room);
+                    dialogues.RegisterRuntimeDialogue(new DialogueData { dialogueId = "owl_greeting", npcId = "owl", npcName = "Owl",
+                        initialLineKey = DialogueData.AiNpcFallbackLineKey });
+                    gm.StartCoroutine(dialogues.StartDialogue("beggar_dialogue", "p1", "starting_beggar"));
+                    gm.StartCoroutine(dialogues.StartDialogue("owl_greeting", "p2", "owl"));
+                    Assert.True(dialogues.IsPlayerInDialogue("p1") && dialogues.IsPlayerInDialogue("p2"));
+
+                    Assert.True(ProgramRun.Until(() => !dialogues.IsPlayerInDialogue("p2"), 10));
+                    Assert.True(dialogues.IsPlayerInDialogue("p1"));
+                });
+            }
+            finally
+            {
+                room.Disconnect();
+            }
+        }
+
         // Plays a user's RenraVo.local.json (the game reads it once, at type load).
         internal static void WithLocalSettings(LocalExperimentSettings settings, Action body)
         {
