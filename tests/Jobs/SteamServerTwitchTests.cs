@@ -155,6 +155,22 @@ namespace Tests.Jobs
             }
         }
 
+        // With no session yet, two token requests at once both wait for the one Steam sign-in the first starts.
+        [Fact]
+        public async Task TokenRequestsAtOnceShareOneSessionRecovery()
+        {
+            using var host = new SignedInHost();
+            typeof(SteamManager).GetMethod("InitOnPlayMode", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            var steam = new GameObject("SteamManager");
+            steam.AddComponent<SteamManager>();
+            steam.AddComponent<MelsaVik.Steam.SteamAuthHandler>();
+
+            Task<string> first = FirebaseRestAuth.Default.GetIdTokenAsync();
+            Task<string> second = FirebaseRestAuth.Default.GetIdTokenAsync();
+            Assert.Equal(await FramesOf(first), await FramesOf(second));
+            Assert.StartsWith("steam:", FirebaseRestAuth.Default.UserId);
+        }
+
         // Job 29: the settings book's Twitch row, signed in through Steam, pressed by its label: a device code, the user enters it on
         // Twitch, the link is stored; pressed again, unlinked.
         [Fact]

@@ -24,9 +24,14 @@ namespace MelsaVik.FirebaseRest
         private DateTimeOffset expiresAtUtc;
         private Func<Task> sessionRecoverer;
         /// <summary>
-        /// Prevents recursion when the recoverer itself requests a token while recovery is running.
+        /// The recovery in flight, which every caller needing recovery meanwhile waits for.
         /// </summary>
-        private bool recovering;
+        private Task recovery;
+        /// <summary>
+        /// Set within the recoverer's own flow, so a token it requests does not recurse into (and wait
+        /// for) the recovery it is part of.
+        /// </summary>
+        private readonly AsyncLocal<bool> inRecoverer = new AsyncLocal<bool>();
 
         public RestFirebaseAuthProvider(
             IFirebaseAuthRestClient client,
@@ -177,13 +182,20 @@ namespace MelsaVik.FirebaseRest
         private async Task<bool> TryRecoverSessionAsync()
         {
             Func<Task> recover = sessionRecoverer;
-            // Returns false rather than re-entering while recovery is already running.
-            if (recover == null || recovering)
+            // Returns false rather than re-entering from within the recoverer itself.
+            if (recover == null || inRecoverer.Value)
                 return false;
-            recovering = true;
+            // A caller arriving while recovery is running waits for that same recovery.
+            Task running = recovery;
             try
             {
-                await recover();
+                if (running == null)
+                {
+                    inRecoverer.Value = true;
+                    recovery = running = recover();
+                    inRecoverer.Value = false;
+                }
+                await running;
             }
             catch
             {
@@ -191,7 +203,8 @@ namespace MelsaVik.FirebaseRest
             }
             finally
             {
-                recovering = false;
+                if (recovery == running)
+                    recovery = null;
             }
             // Succeeds only if the recoverer actually left a refresh token behind; completing
             // without error is not enough.
