@@ -57,17 +57,13 @@ public class NarratorManager : MonoBehaviour
     public Transform ContainerTransform => container != null ? container.transform : null;
 
     /// <summary>
-    /// The on-screen spot is read from the layout only after the preload await. Line 73 must come
-    /// after lines 70 to 72, or every position would be measured from the off-screen spot.
+    /// The on-screen spot is read from the layout before the preload await, so a Show or Speak
+    /// called from another object's Start while the preload runs already slides to the right spots.
+    /// The container is moved off-screen only after all three positions are measured.
     /// </summary>
     private async void Awake()
     {
         containerRect = container.GetComponent<RectTransform>();
-
-        // The preload runs again on every locale change, because recorded clips depend on the
-        // current language.
-        Localization.OnLocaleChanged += PreloadRecordedLines;
-        await PreloadRecordedLinesAsync();
 
         onScreenPosition = containerRect.anchoredPosition;
         // Off-screen is 1100 units below the resting spot. Quest narration sits 380 units below
@@ -75,6 +71,11 @@ public class NarratorManager : MonoBehaviour
         offScreenPosition = onScreenPosition + new Vector2(0, -1100f);
         questNarrationPosition = onScreenPosition + new Vector2(0, -380f);
         containerRect.anchoredPosition = offScreenPosition;
+
+        // The preload runs again on every locale change, because recorded clips depend on the
+        // current language.
+        Localization.OnLocaleChanged += PreloadRecordedLines;
+        await PreloadRecordedLinesAsync();
     }
 
     private void OnDestroy()
@@ -90,7 +91,7 @@ public class NarratorManager : MonoBehaviour
     }
 
     /// <summary>
-    /// Failures are logged and swallowed, so Awake still goes on to place the container.
+    /// Failures are logged and swallowed, so none escapes Awake or a locale change.
     /// </summary>
     private async System.Threading.Tasks.Task PreloadRecordedLinesAsync()
     {

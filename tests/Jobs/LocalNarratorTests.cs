@@ -63,6 +63,36 @@ namespace Tests.Jobs
             });
         }
 
+        // The narrator box shown from another object's Start while its recorded lines still load slides to the spot its
+        // scene gives it, and back there after a hide.
+        [Fact]
+        public void NarratorShownWhileItsLinesLoadRestsAtItsSceneSpot()
+        {
+            EngineLoop.Reset();
+            NarratorAudioAddressableService.Instance.ReleaseAll();
+            var resting = new Vector2(0f, 40f);
+            NarratorManager narrator = global::Host.Scenes.Build(new[] { "NarratorManager" },
+                roots => ((RectTransform)roots[0].GetComponent<NarratorManager>().ContainerTransform).anchoredPosition = resting)[0]
+                .GetComponent<NarratorManager>();
+            var box = (RectTransform)narrator.ContainerTransform;
+            try
+            {
+                narrator.Show();
+                Assert.True(ProgramRun.Until(() => NarratorAudioAddressableService.Instance.IsPreloaded, 10));
+                ProgramRun.Until(() => false, 1);
+                Assert.Equal(resting, box.anchoredPosition);
+
+                narrator.Hide(true);
+                narrator.Show();
+                ProgramRun.Until(() => false, 1);
+                Assert.Equal(resting, box.anchoredPosition);
+            }
+            finally
+            {
+                EngineLoop.Reset();
+            }
+        }
+
         static GameManager BootMainScene()
         {
             EngineLoop.Reset();
