@@ -155,18 +155,24 @@ namespace Tests.Jobs
             }
         }
 
-        // With no session yet, two token requests at once both wait for the one Steam sign-in the first starts.
+        // A stored session the server no longer takes, and two token requests at once: both wait for the one Steam
+        // sign-in that replaces it.
         [Fact]
         public async Task TokenRequestsAtOnceShareOneSessionRecovery()
         {
             using var host = new SignedInHost();
+            new PlayerPrefsRefreshTokenStore(FirebaseRestConfig.CreateDefault().AuthEmulatorHost).Save("revoked-token", "steam:76561190000000001");
             typeof(SteamManager).GetMethod("InitOnPlayMode", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
             var steam = new GameObject("SteamManager");
             steam.AddComponent<SteamManager>();
             steam.AddComponent<MelsaVik.Steam.SteamAuthHandler>();
 
-            Task<string> first = FirebaseRestAuth.Default.GetIdTokenAsync();
-            Task<string> second = FirebaseRestAuth.Default.GetIdTokenAsync();
+            Task<string> first = null, second = null;
+            InFrame(() =>
+            {
+                first = FirebaseRestAuth.Default.GetIdTokenAsync();
+                second = FirebaseRestAuth.Default.GetIdTokenAsync();
+            });
             Assert.Equal(await FramesOf(first), await FramesOf(second));
             Assert.StartsWith("steam:", FirebaseRestAuth.Default.UserId);
         }

@@ -154,6 +154,10 @@ namespace MelsaVik.FirebaseRest
             await gate.WaitAsync();
             try
             {
+                // A session cleared by a rejected refresh while this call waited at the gate is
+                // recovered like that one, not exchanged with no token.
+                if (!IsSignedIn)
+                    return (false, null);
                 // expiresAtUtc is set refreshSkewSeconds early. With 3600 s and a 60 s skew, a
                 // refresh happens after 3540 s.
                 if (forceRefresh || clock.UtcNow >= expiresAtUtc)
