@@ -104,8 +104,8 @@ public class IntroSkipVoteMonitor {
         if (humans == 0) {
             return false;
         }
-        // Every player's vote is counted, CPU ones included.
-        int votes = System.Linq.Enumerable.Count(players.Values, pl => pl.SkipIntro);
+        // Only human votes are counted, keyed like HumanCount.
+        int votes = System.Linq.Enumerable.Count(players, kv => kv.Value.SkipIntro && !CpuPlayers.IsCpu(kv.Key));
         // Rounds up: with 3 humans 2 votes are needed, and with 1 human 1 vote is needed.
         int required = Mathf.CeilToInt(humans * 0.5f);
         return votes >= required;
