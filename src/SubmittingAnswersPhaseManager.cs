@@ -564,6 +564,9 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
             if (gameManager.currentAnswers == null || gameManager.currentAnswers.Count == 0)
                 return;
 
+            // Paired mode: the answer standing for each party, whichever member wrote it.
+            HashSet<Answer> partyAnswers = null;
+
             // Group answers by their merge key
             if (gameManager.pairedSubmitters != null && gameManager.pairedSubmitters.Count > 0)
             {
@@ -584,6 +587,7 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
                         partyToLatestAnswer[leaderId] = answer;
                     }
                 }
+                partyAnswers = new HashSet<Answer>(partyToLatestAnswer.Values);
 
                 // 2. Group those latest answers by content
                 var groups = partyToLatestAnswer.Values
@@ -601,6 +605,7 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
                     if (uniquePartiesInGroup.Count >= 2)
                     {
                         Answer leaderAnswer = AnswerMergeHelper.SelectLeaderAnswer(group);
+                        partyAnswers.ExceptWith(group.Where(a => a != leaderAnswer));
                         string leaderPartyId = gameManager.PartyLeaderManager?.FindLeaderId(gameManager.pairedSubmitters, leaderAnswer.PlayerId) ?? leaderAnswer.PlayerId;
 
                         var mergedSubmitters = new HashSet<string>();
@@ -673,10 +678,11 @@ public class SubmittingAnswersPhaseManager : BasePhaseManager
                 {
                     var mergedLeaderId = gameManager.PartyLeaderManager?.FindLeaderId(gameManager.pairedSubmitters, answer.PlayerId)
                                          ?? answer.PlayerId;
-                    // An answer is removed when its player resolves to a different leader id. Only
-                    // the leader's own answer stays in the list, so voting sees one row per merged
-                    // group.
-                    if (!string.IsNullOrEmpty(mergedLeaderId) && answer.PlayerId != mergedLeaderId)
+                    // An answer is removed when its player resolves to a different leader id; in
+                    // paired mode, when it is not the answer standing for its party, which any
+                    // member may have written. Voting sees one row per merged group.
+                    bool stands = partyAnswers != null ? partyAnswers.Contains(answer) : answer.PlayerId == mergedLeaderId;
+                    if (!string.IsNullOrEmpty(mergedLeaderId) && !stands)
                         toRemove.Add(answer);
                 }
                 if (toRemove.Count > 0)

@@ -143,6 +143,33 @@ namespace Tests.Jobs
             Assert.Equal(new[] { "ana", "ben" }, result.PairedSubmitters["ana"].OrderBy(x => x));
         }
 
+        // Job 37: in a party-leader round any member may write the party's answer (it completes
+        // the party); the answer it wrote is the party's card at the ballot.
+        [Fact]
+        public void PartyAnswerWrittenByAMemberOtherThanTheLeaderReachesTheBallot()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                var host = new GameObject("GameManager");
+                host.SetActive(false);
+                var gm = host.AddComponent<GameManager>();
+                var leaders = new PartyLeaderManager();
+                typeof(GameManager).GetProperty(nameof(GameManager.PartyLeaderManager)).SetValue(gm, leaders);
+                foreach (var id in new[] { "ana", "ben" }) gm.players[id] = new Player(id, id);
+                gm.pairedSubmitters = leaders.BuildPartyLeaderSubmitterGroup(gm.players);
+                string member = gm.players.Keys.First(id => !gm.pairedSubmitters.ContainsKey(id));
+                gm.currentAnswers.Add(new Answer(member, "Bribe the troll"));
+
+                var phase = new SubmittingAnswersPhaseManager(gm, null, null, null);
+                typeof(SubmittingAnswersPhaseManager).GetMethod("HandleMergingDuplicateAnswers",
+                    System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(phase, null);
+
+                Assert.Equal(member, Assert.Single(gm.currentAnswers).PlayerId);
+            }
+            finally { EngineLoop.Reset(); }
+        }
+
         // Job 38: phones vote on the cards; the host records each vote on the player, and the
         // tally (FinishedVotingPhaseManager -> GameManager.TallyVotesPhase) counts them per card,
         // drops unbacked cards to zero and picks the most-voted card as the winner.
